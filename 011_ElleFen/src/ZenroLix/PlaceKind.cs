@@ -1,0 +1,7 @@
+/*
+ * Declares a placement kind with two values, Ground and Wall.
+ */
+namespace ZenroLix
+{
+    internal enum PlaceKind { Ground, Wall }
+}
