@@ -1,0 +1,34 @@
+// Stand-in for the interop mscorlib (Il2CppSystem): the few types the mods name, backed by the
+// managed collections.
+using System.Collections;
+using System.Collections.Generic;
+using Il2CppInterop.Runtime.InteropTypes;
+
+namespace Il2CppSystem
+{
+    public class Object : Il2CppObjectBase
+    {
+    }
+}
+
+namespace Il2CppSystem.Collections.Generic
+{
+    public class List<T> : Il2CppSystem.Object, IEnumerable<T>
+    {
+        readonly System.Collections.Generic.List<T> _items = new();
+        public List() { }
+        public List(IEnumerable<T> items) { _items.AddRange(items); }
+        public int Count => _items.Count;
+        public T this[int i] { get => _items[i]; set => _items[i] = value; }
+        public void Add(T item) => _items.Add(item);
+        public bool Remove(T item) => _items.Remove(item);
+        public void RemoveAt(int i) => _items.RemoveAt(i);
+        public bool Contains(T item) => _items.Contains(item);
+        public int IndexOf(T item) => _items.IndexOf(item);
+        public void Insert(int i, T item) => _items.Insert(i, item);
+        public void Clear() => _items.Clear();
+        public T[] ToArray() => _items.ToArray();
+        public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
+    }
+}

@@ -1,0 +1,53 @@
+// Stand-in for Il2CppInterop's object base and arrays: managed objects play the part of the
+// native ones, so a cast is a managed cast and a pointer is a number unique to each object.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Threading;
+
+namespace Il2CppInterop.Runtime.InteropTypes
+{
+    public class Il2CppObjectBase
+    {
+        static long _next;
+        static readonly ConditionalWeakTable<object, object> Ids = new();
+
+        /// <summary>A stable number per object, standing in for the native address.</summary>
+        public IntPtr Pointer => (IntPtr)(long)Ids.GetValue(this, _ => Interlocked.Increment(ref _next));
+
+        public T TryCast<T>() where T : class => this as T;
+
+        public T Cast<T>() where T : class =>
+            this as T ?? throw new InvalidCastException(GetType().Name + " is not a " + typeof(T).Name);
+    }
+}
+
+namespace Il2CppInterop.Runtime.InteropTypes.Arrays
+{
+    public abstract class Il2CppArrayBase<T> : Il2CppObjectBase, IEnumerable<T>
+    {
+        protected readonly T[] Items;
+        protected Il2CppArrayBase(T[] items) { Items = items ?? Array.Empty<T>(); }
+        public int Length => Items.Length;
+        public int Count => Items.Length;
+        public T this[int i] { get => Items[i]; set => Items[i] = value; }
+        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Items).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
+        public static implicit operator T[](Il2CppArrayBase<T> a) => a?.Items;
+    }
+
+    public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
+    {
+        public Il2CppStructArray(long size) : base(new T[size]) { }
+        public Il2CppStructArray(T[] items) : base(items) { }
+        public static implicit operator Il2CppStructArray<T>(T[] a) => a == null ? null : new Il2CppStructArray<T>(a);
+    }
+
+    public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
+    {
+        public Il2CppReferenceArray(long size) : base(new T[size]) { }
+        public Il2CppReferenceArray(T[] items) : base(items) { }
+        public static implicit operator Il2CppReferenceArray<T>(T[] a) => a == null ? null : new Il2CppReferenceArray<T>(a);
+    }
+}

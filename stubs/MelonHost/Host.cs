@@ -1,0 +1,110 @@
+// The start: MelonLoader's part for the mods. It loads mod assemblies, reads each one's MelonInfo,
+// creates the mod with its logger and Harmony instance, calls its start, then plays a session:
+// a save loaded into the "Main" scene, frames, a save, the scene left, and the quit.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using MelonLoader;
+using MelonLoader.Utils;
+using UnityEngine;
+
+namespace MelonHost
+{
+    public sealed class Host
+    {
+        public readonly List<MelonMod> Mods = new();
+        /// <summary>The mods whose start threw, with the exception.</summary>
+        public readonly List<(string Mod, Exception Error)> Failed = new();
+
+        /// <summary>Points the game's folder (UserData, Mods) at root, creating it.</summary>
+        public Host(string root)
+        {
+            Directory.CreateDirectory(Path.Combine(root, "UserData"));
+            Directory.CreateDirectory(Path.Combine(root, "Mods"));
+            MelonEnvironment.GameRootDirectory = Path.GetFullPath(root);
+        }
+
+        /// <summary>Creates the mod an assembly names in its MelonInfo and registers it.</summary>
+        public MelonMod Load(Assembly assembly)
+        {
+            var info = assembly.GetCustomAttribute<MelonInfoAttribute>()
+                ?? throw new InvalidOperationException(assembly.GetName().Name + " has no MelonInfo");
+            var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
+            mod.Info = info;
+            mod.LoggerInstance = new MelonLogger.Instance(info.Name);
+            mod.HarmonyInstance = new HarmonyLib.Harmony(assembly.GetName().Name);
+            MelonMod.Register(mod);
+            Mods.Add(mod);
+            return mod;
+        }
+
+        /// <summary>OnInitializeMelon for every mod, then OnLateInitializeMelon; a throw is logged and kept.</summary>
+        public void Start()
+        {
+            foreach (var m in Mods) Call(m, "OnInitializeMelon", m.OnInitializeMelon);
+            foreach (var m in Mods) Call(m, "OnLateInitializeMelon", m.OnLateInitializeMelon);
+        }
+
+        void Call(MelonMod m, string what, Action a)
+        {
+            try { a(); }
+            catch (Exception e)
+            {
+                Failed.Add((m.Info.Name, e));
+                MelonLogger.Error(m.Info.Name + " threw in " + what + ": " + e);
+            }
+        }
+
+        /// <summary>The game's part of loading a save: the "Main" scene, then the load-complete events.</summary>
+        public void LoadSave()
+        {
+            Each(m => m.OnSceneWasLoaded(1, "Main"));
+            Each(m => m.OnSceneWasInitialized(1, "Main"));
+        }
+
+        /// <summary>Runs frames: coroutines, OnUpdate, OnFixedUpdate, OnLateUpdate and OnGUI per frame.</summary>
+        public void Frames(int count, float dt = 1f / 60f)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                Engine.Advance(dt);
+                MelonCoroutines.Process(Time.unscaledTime);
+                Each(m => m.OnUpdate());
+                Each(m => m.OnFixedUpdate());
+                Each(m => m.OnLateUpdate());
+                Each(m => m.OnGUI());
+            }
+        }
+
+        /// <summary>The game's part of saving: the save events the mods listen to.</summary>
+        public void Save()
+        {
+        }
+
+        /// <summary>Leaves the scene: the mods hear it, and the scene's objects go.</summary>
+        public void LeaveScene()
+        {
+            Each(m => m.OnSceneWasUnloaded(1, "Main"));
+            Engine.UnloadScene();
+            Each(m => m.OnSceneWasLoaded(0, "Menu"));
+        }
+
+        public void Quit()
+        {
+            Each(m => m.OnApplicationQuit());
+            MelonPreferences.Save();
+        }
+
+        /// <summary>A callback on every mod; a throw outside the start is logged, as MelonLoader does.</summary>
+        void Each(Action<MelonMod> a)
+        {
+            foreach (var m in Mods)
+            {
+                try { a(m); }
+                catch (Exception e) { MelonLogger.Error(m.Info.Name + ": " + e); }
+            }
+        }
+    }
+}

@@ -1,0 +1,409 @@
+// Stand-in for Unity's object model: objects live in one managed registry that the finders search,
+// a destroyed object compares equal to null as in Unity, and a Transform keeps a real hierarchy
+// with local and world positions, rotations and scales.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    [Flags]
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+
+    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsInactive { Exclude, Include }
+
+    public class Object : Il2CppSystem.Object
+    {
+        static int _nextId;
+        internal static readonly List<Object> Live = new();
+
+        readonly int _id = ++_nextId;
+        internal bool Destroyed;
+        internal bool KeepOnLoad;
+
+        public string name { get; set; } = "";
+        public HideFlags hideFlags { get; set; }
+
+        public Object() { Live.Add(this); }
+
+        public int GetInstanceID() => _id;
+        public override string ToString() => name + " (" + GetType().FullName + ")";
+        public override bool Equals(object o) => o is Object ob ? this == ob : o == null && Destroyed;
+        public override int GetHashCode() => _id;
+
+        static bool Dead(Object o) => o is null || o.Destroyed;
+        public static bool operator ==(Object a, Object b)
+        {
+            if (Dead(a) || Dead(b)) return Dead(a) && Dead(b);
+            return ReferenceEquals(a, b);
+        }
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => !Dead(o);
+
+        public static void Destroy(Object o) => DestroyImmediate(o);
+        public static void Destroy(Object o, float delay) => DestroyImmediate(o);
+        public static void DestroyImmediate(Object o)
+        {
+            if (Dead(o)) return;
+            o.OnDestroyed();
+        }
+
+        internal virtual void OnDestroyed()
+        {
+            Destroyed = true;
+            Live.Remove(this);
+        }
+
+        public static void DontDestroyOnLoad(Object o)
+        {
+            var go = o as GameObject ?? (o as Component)?.gameObject;
+            if (go != null) go.transform.root.gameObject.KeepOnLoad = true;
+            else if (o != null) o.KeepOnLoad = true;
+        }
+
+        public static T Instantiate<T>(T original) where T : Object => (T)original.CloneObject(null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.CloneObject(parent);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            var c = (T)original.CloneObject(null);
+            var t = (c as GameObject)?.transform ?? (c as Component)?.transform;
+            if (t != null) { t.position = position; t.rotation = rotation; }
+            return c;
+        }
+
+        /// <summary>Copies this object; a GameObject copies its components and children.</summary>
+        internal virtual Object CloneObject(Transform parent)
+        {
+            var copy = (Object)MemberwiseClone();
+            copy.Register();
+            return copy;
+        }
+
+        internal void Register()
+        {
+            typeof(Object).GetField("_id", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(this, ++_nextId);
+            Destroyed = false;
+            Live.Add(this);
+        }
+
+        static bool Active(Object o) => o is not Component c || c.gameObject.activeInHierarchy;
+
+        public static T FindObjectOfType<T>() where T : Object => Live.OfType<T>().FirstOrDefault(Active);
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object =>
+            Live.OfType<T>().FirstOrDefault(o => includeInactive || Active(o));
+        public static T[] FindObjectsOfType<T>() where T : Object => Live.OfType<T>().Where(Active).ToArray();
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
+            Live.OfType<T>().Where(o => includeInactive || Active(o)).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sort) where T : Object => FindObjectsOfType<T>();
+        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sort) where T : Object =>
+            FindObjectsOfType<T>(inactive == FindObjectsInactive.Include);
+        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
+    }
+
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> Components = new();
+        bool _active = true;
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name)
+        {
+            this.name = name;
+            var t = new Transform();
+            t.Attach(this);
+            Components.Add(t);
+        }
+        public GameObject(string name, params Type[] components) : this(name)
+        {
+            foreach (var c in components) AddComponent(c);
+        }
+
+        public Transform transform => (Transform)Components[0];
+        public GameObject gameObject => this;
+        public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public bool CompareTag(string t) => tag == t;
+        public bool activeSelf => _active;
+        public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public void SetActive(bool value) => _active = value;
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public Component AddComponent(Type type)
+        {
+            var c = (Component)Activator.CreateInstance(type, true);
+            c.Attach(this);
+            Components.Add(c);
+            return c;
+        }
+
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+        public Component GetComponent(Type type) => Components.FirstOrDefault(c => !c.Destroyed && type.IsInstanceOfType(c));
+        public T[] GetComponents<T>() => Components.Where(c => !c.Destroyed).OfType<T>().ToArray();
+        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>(false).FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            var found = new List<T>();
+            Collect(this, includeInactive, found);
+            return found.ToArray();
+        }
+        static void Collect<T>(GameObject go, bool includeInactive, List<T> found)
+        {
+            if (!includeInactive && !go.activeInHierarchy) return;
+            found.AddRange(go.GetComponents<T>());
+            foreach (var child in go.transform.Children.ToArray()) Collect(child.gameObject, includeInactive, found);
+        }
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive)
+        {
+            for (var t = transform; t != null; t = t.parent)
+                if (includeInactive || t.gameObject.activeInHierarchy)
+                {
+                    var c = t.gameObject.GetComponent<T>();
+                    if (c != null) return c;
+                }
+            return default;
+        }
+        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
+        public T[] GetComponentsInParent<T>(bool includeInactive)
+        {
+            var found = new List<T>();
+            for (var t = transform; t != null; t = t.parent)
+                if (includeInactive || t.gameObject.activeInHierarchy) found.AddRange(t.gameObject.GetComponents<T>());
+            return found.ToArray();
+        }
+
+        /// <summary>An active object by name, or by a path of names from a root.</summary>
+        public static GameObject Find(string name)
+        {
+            if (name == null) return null;
+            if (name.Contains('/'))
+            {
+                var parts = name.Trim('/').Split('/');
+                foreach (var root in Live.OfType<GameObject>().Where(g => g.transform.parent == null && g.name == parts[0] && g.activeInHierarchy))
+                {
+                    var t = root.transform.Find(string.Join("/", parts.Skip(1)));
+                    if (parts.Length == 1) return root;
+                    if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
+                }
+                return null;
+            }
+            return Live.OfType<GameObject>().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
+        }
+
+        internal override void OnDestroyed()
+        {
+            foreach (var child in transform.Children.ToArray()) child.gameObject.OnDestroyed();
+            foreach (var c in Components.ToArray()) c.OnDestroyed();
+            transform.SetParent(null);
+            base.OnDestroyed();
+        }
+
+        internal override Object CloneObject(Transform parent)
+        {
+            var copy = new GameObject(name) { layer = layer, tag = tag, hideFlags = hideFlags };
+            copy._active = _active;
+            var t = copy.transform;
+            t.SetParent(parent, false);
+            t.localPosition = transform.localPosition;
+            t.localRotation = transform.localRotation;
+            t.localScale = transform.localScale;
+            foreach (var c in Components.Skip(1).Where(c => !c.Destroyed))
+            {
+                var cc = (Component)c.CloneComponent();
+                cc.Attach(copy);
+                copy.Components.Add(cc);
+            }
+            foreach (var child in transform.Children.ToArray()) child.gameObject.CloneObject(t);
+            return copy;
+        }
+    }
+
+    public class Component : Object
+    {
+        GameObject _go;
+        internal void Attach(GameObject go) { _go = go; name = go.name; }
+
+        public GameObject gameObject => _go;
+        public Transform transform => _go?.transform;
+        public string tag { get => _go.tag; set => _go.tag = value; }
+        public bool CompareTag(string t) => _go.CompareTag(t);
+
+        public T GetComponent<T>() => _go.GetComponent<T>();
+        public Component GetComponent(Type type) => _go.GetComponent(type);
+        public T[] GetComponents<T>() => _go.GetComponents<T>();
+        public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>();
+        public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => _go.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
+        public T[] GetComponentsInParent<T>() => _go.GetComponentsInParent<T>();
+        public T[] GetComponentsInParent<T>(bool includeInactive) => _go.GetComponentsInParent<T>(includeInactive);
+
+        internal override Object CloneObject(Transform parent)
+        {
+            var go = (GameObject)_go.CloneObject(parent);
+            return go.Components[_go.Components.IndexOf(this)];
+        }
+
+        /// <summary>A field-by-field copy for Instantiate; a component holding lists copies them itself.</summary>
+        internal virtual Object CloneComponent()
+        {
+            var copy = (Component)MemberwiseClone();
+            copy.Register();
+            return copy;
+        }
+    }
+
+    public class Behaviour : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+    }
+
+    public class Transform : Component, IEnumerable<Transform>
+    {
+        Transform _parent;
+        internal readonly List<Transform> Children = new();
+        Vector3 _pos;
+        Quaternion _rot = Quaternion.identity;
+        Vector3 _scale = Vector3.one;
+
+        public Transform parent { get => _parent; set => SetParent(value); }
+        public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
+        public int childCount => Children.Count;
+        public Transform GetChild(int i) => Children[i];
+        public void SetParent(Transform p) => SetParent(p, true);
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            Vector3 wp = position; Quaternion wr = rotation; Vector3 ws = lossyScale;
+            _parent?.Children.Remove(this);
+            _parent = p;
+            p?.Children.Add(this);
+            if (worldPositionStays)
+            {
+                position = wp;
+                rotation = wr;
+                var ps = p == null ? Vector3.one : p.lossyScale;
+                _scale = new Vector3(Div(ws.x, ps.x), Div(ws.y, ps.y), Div(ws.z, ps.z));
+            }
+        }
+        static float Div(float a, float b) => Math.Abs(b) < 1e-9f ? a : a / b;
+        public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
+        public void SetSiblingIndex(int i)
+        {
+            if (_parent == null) return;
+            _parent.Children.Remove(this);
+            _parent.Children.Insert(Math.Clamp(i, 0, _parent.Children.Count), this);
+        }
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
+
+        /// <summary>A child by name, or by a path of names.</summary>
+        public Transform Find(string path)
+        {
+            var t = this;
+            foreach (var part in path.Split('/'))
+            {
+                t = t.Children.FirstOrDefault(c => c.gameObject.name == part);
+                if (t == null) return null;
+            }
+            return t;
+        }
+
+        public Vector3 localPosition { get => _pos; set => _pos = value; }
+        public Quaternion localRotation { get => _rot; set => _rot = value.normalized; }
+        public Vector3 localScale { get => _scale; set => _scale = value; }
+        public Vector3 localEulerAngles { get => _rot.eulerAngles; set => _rot = Quaternion.Euler(value); }
+
+        public Vector3 position
+        {
+            get => _parent == null ? _pos : _parent.TransformPoint(_pos);
+            set => _pos = _parent == null ? value : _parent.InverseTransformPoint(value);
+        }
+        public Quaternion rotation
+        {
+            get => _parent == null ? _rot : _parent.rotation * _rot;
+            set => _rot = (_parent == null ? value : Quaternion.Inverse(_parent.rotation) * value).normalized;
+        }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 lossyScale => _parent == null ? _scale : Vector3.Scale(_parent.lossyScale, _scale);
+
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+
+        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { _pos = p; localRotation = r; }
+
+        public Vector3 TransformPoint(Vector3 p)
+        {
+            var v = rotation * Vector3.Scale(lossyScale, p);
+            return position + v;
+        }
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            var v = Quaternion.Inverse(rotation) * (p - position);
+            var s = lossyScale;
+            return new Vector3(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
+        }
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
+        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(position + v) ;
+
+        public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
+        public void LookAt(Vector3 target, Vector3 up)
+        {
+            var d = target - position;
+            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, up);
+        }
+        public void LookAt(Transform target) => LookAt(target.position);
+        public void Rotate(Vector3 euler) => Rotate(euler, Space.Self);
+        public void Rotate(Vector3 euler, Space space)
+        {
+            var q = Quaternion.Euler(euler);
+            if (space == Space.Self) localRotation = _rot * q;
+            else rotation = q * rotation;
+        }
+        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
+        public void Rotate(Vector3 axis, float angle) => localRotation = _rot * Quaternion.AngleAxis(angle, axis);
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            var q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point);
+            rotation = q * rotation;
+        }
+        public void Translate(Vector3 d) => position += rotation * d;
+        public void Translate(Vector3 d, Space space) => position += space == Space.Self ? rotation * d : d;
+        public void DetachChildren() { foreach (var c in Children.ToArray()) c.SetParent(null); }
+
+        public IEnumerator<Transform> GetEnumerator() => Children.ToList().GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public enum Space { World, Self }
+
+    /// <summary>The engine's clock. The host advances it a frame at a time.</summary>
+    public static class Time
+    {
+        public static float time { get; internal set; }
+        public static float unscaledTime { get; internal set; }
+        public static float deltaTime { get; internal set; } = 1f / 60f;
+        public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float timeScale { get; set; } = 1f;
+        public static float realtimeSinceStartup { get; internal set; }
+        public static int frameCount { get; internal set; }
+    }
+}
