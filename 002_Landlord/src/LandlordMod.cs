@@ -9,6 +9,8 @@ using MelonLoader;
 using Il2CppScheduleOne.GameTime;
 using S1API.Lifecycle;
 
+[assembly: MelonInfo(typeof(Landlord.LandlordMod), "Landlord", "1.0.0", "EldeLio")]
+
 namespace Landlord
 {
     public sealed class LandlordMod : MelonMod

@@ -28,6 +28,8 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
 
+[assembly: MelonInfo(typeof(AccessibilityPack.AccessMod), "Accessibility Pack", "1.0.0", "EldeLio")]
+
 namespace AccessibilityPack;
 
 /// <summary>

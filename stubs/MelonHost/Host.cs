@@ -8,6 +8,9 @@ using System.Linq;
 using System.Reflection;
 using MelonLoader;
 using MelonLoader.Utils;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.Persistence;
+using S1API.Lifecycle;
 using UnityEngine;
 
 namespace MelonHost
@@ -57,12 +60,18 @@ namespace MelonHost
             }
         }
 
-        /// <summary>The game's part of loading a save: the "Main" scene, then the load-complete events.</summary>
+        /// <summary>The game's part of loading a save (UserData/Saves/SaveGame_1): the world's state and
+        /// the "Main" scene, then the load-complete events (S1API makes the mods' phone apps first).</summary>
         public void LoadSave()
         {
+            LoadManager.Load(Path.Combine(MelonEnvironment.UserDataDirectory, "Saves", "SaveGame_1"));
             Each(m => m.OnSceneWasLoaded(1, "Main"));
             Each(m => m.OnSceneWasInitialized(1, "Main"));
+            GameLifecycle.LoadComplete();
         }
+
+        /// <summary>Holds a game button down for the next frame.</summary>
+        public void Press(GameInput.ButtonCode button) => GameInput.Pressed.Add(button);
 
         /// <summary>Runs frames: coroutines, OnUpdate, OnFixedUpdate, OnLateUpdate and OnGUI per frame.</summary>
         public void Frames(int count, float dt = 1f / 60f)
@@ -75,17 +84,20 @@ namespace MelonHost
                 Each(m => m.OnFixedUpdate());
                 Each(m => m.OnLateUpdate());
                 Each(m => m.OnGUI());
+                GameInput.Pressed.Clear();
             }
         }
 
         /// <summary>The game's part of saving: the save events the mods listen to.</summary>
         public void Save()
         {
+            GameLifecycle.SaveStart();
         }
 
         /// <summary>Leaves the scene: the mods hear it, and the scene's objects go.</summary>
         public void LeaveScene()
         {
+            GameLifecycle.PreSceneChange();
             Each(m => m.OnSceneWasUnloaded(1, "Main"));
             Engine.UnloadScene();
             Each(m => m.OnSceneWasLoaded(0, "Menu"));

@@ -22,7 +22,9 @@ namespace UnityEngine
         internal bool Destroyed;
         internal bool KeepOnLoad;
 
-        public string name { get; set; } = "";
+        string _name = "";
+        /// <summary>A component's name is its GameObject's, as in Unity.</summary>
+        public virtual string name { get => _name; set => _name = value; }
         public HideFlags hideFlags { get; set; }
 
         public Object() { Live.Add(this); }
@@ -132,6 +134,21 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
+            // A RectTransform takes the place of the plain Transform, keeping its place in the hierarchy.
+            if (typeof(Transform).IsAssignableFrom(type))
+            {
+                if (type.IsInstanceOfType(transform)) return transform;
+                var old = transform;
+                var nt = (Transform)Activator.CreateInstance(type, true);
+                nt.Attach(this);
+                nt.TakePlaceOf(old);
+                Components[0] = nt;
+                old.OnDestroyed();
+                return nt;
+            }
+            foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (var req in r.Types)
+                    if (GetComponent(req) == null) AddComponent(req);
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this);
             Components.Add(c);
@@ -225,7 +242,8 @@ namespace UnityEngine
     public class Component : Object
     {
         GameObject _go;
-        internal void Attach(GameObject go) { _go = go; name = go.name; }
+        internal void Attach(GameObject go) { _go = go; }
+        public override string name { get => _go != null ? _go.name : base.name; set { if (_go != null) _go.name = value; else base.name = value; } }
 
         public GameObject gameObject => _go;
         public Transform transform => _go?.transform;
@@ -257,6 +275,15 @@ namespace UnityEngine
             copy.Register();
             return copy;
         }
+    }
+
+    /// <summary>Components that AddComponent adds first, when the object lacks them.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public readonly Type[] Types;
+        public RequireComponent(Type type) { Types = new[] { type }; }
+        public RequireComponent(Type type, Type type2) { Types = new[] { type, type2 }; }
     }
 
     public class Behaviour : Component
@@ -295,6 +322,15 @@ namespace UnityEngine
                 var ps = p == null ? Vector3.one : p.lossyScale;
                 _scale = new Vector3(Div(ws.x, ps.x), Div(ws.y, ps.y), Div(ws.z, ps.z));
             }
+        }
+        /// <summary>Takes another transform's parent, children and local values (AddComponent of a RectTransform).</summary>
+        internal void TakePlaceOf(Transform old)
+        {
+            _parent = old._parent; _pos = old._pos; _rot = old._rot; _scale = old._scale;
+            if (_parent != null) _parent.Children[_parent.Children.IndexOf(old)] = this;
+            foreach (var c in old.Children) { c._parent = this; Children.Add(c); }
+            old.Children.Clear();
+            old._parent = null;
         }
         static float Div(float a, float b) => Math.Abs(b) < 1e-9f ? a : a / b;
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);

@@ -1,0 +1,9 @@
+// Stand-in for the game's built items (Il2CppScheduleOne.EntityFramework).
+using UnityEngine;
+
+namespace Il2CppScheduleOne.EntityFramework
+{
+    public class BuildableItem : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,38 @@
+// Stand-in for S1API's game lifecycle events (S1API.Lifecycle). The host raises them where the game
+// would: load complete after a save loads (with the phone apps made first), save start before a
+// save, pre-scene-change before leaving the scene. A handler that throws is logged and the others
+// still run.
+using System;
+using System.Runtime.CompilerServices;
+using MelonLoader;
+
+[assembly: InternalsVisibleTo("MelonHost")]
+
+namespace S1API.Lifecycle
+{
+    public static class GameLifecycle
+    {
+        public static event Action OnLoadComplete;
+        public static event Action OnSaveStart;
+        public static event Action OnPreSceneChange;
+
+        internal static void LoadComplete()
+        {
+            S1API.PhoneApp.PhoneApp.CreateAll();
+            Raise(OnLoadComplete, nameof(OnLoadComplete));
+        }
+
+        internal static void SaveStart() => Raise(OnSaveStart, nameof(OnSaveStart));
+        internal static void PreSceneChange() => Raise(OnPreSceneChange, nameof(OnPreSceneChange));
+
+        static void Raise(Action e, string name)
+        {
+            if (e == null) return;
+            foreach (Action h in e.GetInvocationList())
+            {
+                try { h(); }
+                catch (Exception ex) { MelonLogger.Error(name + " handler threw: " + ex); }
+            }
+        }
+    }
+}

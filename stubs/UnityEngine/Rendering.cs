@@ -1,0 +1,76 @@
+// Stand-in for the Scriptable Render Pipeline's volumes (UnityEngine.Rendering) and the Universal
+// Render Pipeline's effects and camera data (UnityEngine.Rendering.Universal). Profiles and
+// parameters keep what is set on them; nothing is rendered.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Rendering
+{
+    public class VolumeParameter<T>
+    {
+        protected T m_Value;
+        public bool overrideState { get; set; }
+        public virtual T value { get => m_Value; set => m_Value = value; }
+    }
+
+    /// <summary>A float kept within its range.</summary>
+    public class ClampedFloatParameter : VolumeParameter<float>
+    {
+        public readonly float min, max;
+        public ClampedFloatParameter(float value, float min, float max) { this.min = min; this.max = max; m_Value = value; }
+        public override float value { get => m_Value; set => m_Value = Mathf.Clamp(value, min, max); }
+    }
+
+    public class VolumeComponent : ScriptableObject
+    {
+        public bool active { get; set; } = true;
+    }
+
+    public sealed class VolumeProfile : ScriptableObject
+    {
+        public readonly List<VolumeComponent> components = new();
+
+        public T Add<T>(bool overrides = false) where T : VolumeComponent
+        {
+            var c = CreateInstance<T>();
+            components.Add(c);
+            return c;
+        }
+    }
+
+    public sealed class Volume : Behaviour
+    {
+        public bool isGlobal { get; set; } = true;
+        public float priority { get; set; }
+        public float weight { get; set; } = 1f;
+        public VolumeProfile sharedProfile { get; set; }
+    }
+}
+
+namespace UnityEngine.Rendering.Universal
+{
+    public sealed class ChannelMixer : VolumeComponent
+    {
+        public ClampedFloatParameter redOutRedIn = new(100f, -200f, 200f);
+        public ClampedFloatParameter redOutGreenIn = new(0f, -200f, 200f);
+        public ClampedFloatParameter redOutBlueIn = new(0f, -200f, 200f);
+        public ClampedFloatParameter greenOutRedIn = new(0f, -200f, 200f);
+        public ClampedFloatParameter greenOutGreenIn = new(100f, -200f, 200f);
+        public ClampedFloatParameter greenOutBlueIn = new(0f, -200f, 200f);
+        public ClampedFloatParameter blueOutRedIn = new(0f, -200f, 200f);
+        public ClampedFloatParameter blueOutGreenIn = new(0f, -200f, 200f);
+        public ClampedFloatParameter blueOutBlueIn = new(100f, -200f, 200f);
+    }
+
+    public sealed class ColorAdjustments : VolumeComponent
+    {
+        public ClampedFloatParameter contrast = new(0f, -100f, 100f);
+        public ClampedFloatParameter saturation = new(0f, -100f, 100f);
+    }
+
+    public sealed class UniversalAdditionalCameraData : MonoBehaviour
+    {
+        public bool renderPostProcessing { get; set; }
+        public LayerMask volumeLayerMask { get; set; } = 1;
+    }
+}
