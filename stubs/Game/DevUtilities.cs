@@ -7,6 +7,7 @@ namespace Il2CppScheduleOne.DevUtilities
     public abstract class Singleton<T> : MonoBehaviour where T : Singleton<T>
     {
         public static T Instance { get; private set; }
+        public static bool InstanceExists => Instance != null;
         protected Singleton() { Instance = (T)this; }
     }
 

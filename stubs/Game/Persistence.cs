@@ -1,8 +1,9 @@
 // Stand-in for the game's save loading (Il2CppScheduleOne.Persistence). LoadManager knows the
-// loaded save's folder, and Load plays the game's part of loading a save into the "Main" scene:
-// the save folder with its metadata, the managers with the plain state of a loaded world, the
-// network host and the local player with its movement, phone and camera. The host
-// (stubs/MelonHost) calls Load; parts that need more of the world add it here.
+// loaded save's folder and its metadata, and Load plays the game's part of loading a save into the
+// "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
+// world, the world's places (the RV), the network host, the local player with its movement, phone,
+// hotbar and camera, then the save's property data. SaveManager.Save plays the game's part of
+// saving. The host (stubs/MelonHost) calls both; parts that need more of the world add it here.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -10,8 +11,11 @@ using Il2CppFishNet;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.Money;
+using Il2CppScheduleOne.Levelling;
+using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Police;
+using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone;
 using UnityEngine;
@@ -21,9 +25,18 @@ using UnityEngine.Rendering.Universal;
 
 namespace Il2CppScheduleOne.Persistence
 {
+    /// <summary>A save slot: its folder and when its game began.</summary>
+    public sealed class SaveInfo
+    {
+        public string SavePath;
+        public Il2CppSystem.DateTime DateCreated;
+    }
+
     public sealed class LoadManager : Singleton<LoadManager>
     {
         public string LoadedGameFolderPath { get; private set; }
+        public SaveInfo ActiveSaveInfo { get; private set; }
+        public bool IsGameLoaded { get; private set; }
 
         /// <summary>Loads the save in folder (made when new) into a fresh "Main" scene.</summary>
         internal static void Load(string folder)
@@ -32,24 +45,112 @@ namespace Il2CppScheduleOne.Persistence
             var meta = Path.Combine(folder, "Metadata.json");
             if (!File.Exists(meta)) File.WriteAllText(meta, "{ \"CreationDate\": \"" + DateTime.UtcNow.ToString("o") + "\" }");
 
+            var created = DateTime.Parse(System.Text.Json.JsonDocument.Parse(File.ReadAllText(meta)).RootElement.GetProperty("CreationDate").GetString(),
+                null, System.Globalization.DateTimeStyles.RoundtripKind);
+
             Property.Property.OwnedProperties.Clear();
+            Property.Property.Properties.Clear();
             PoliceOfficer.Officers.Clear();
+            NPCManager.NPCRegistry.Clear();
+            Player.PlayerList.Clear();
             InstanceFinder.IsServer = InstanceFinder.IsClient = true;
 
             var managers = new GameObject("Managers");
-            managers.AddComponent<LoadManager>().LoadedGameFolderPath = folder;
+            var lm = managers.AddComponent<LoadManager>();
+            lm.LoadedGameFolderPath = folder;
+            lm.ActiveSaveInfo = new SaveInfo { SavePath = folder, DateCreated = new Il2CppSystem.DateTime(created.Ticks, (Il2CppSystem.DateTimeKind)created.Kind) };
             managers.AddComponent<TimeManager>();
             managers.AddComponent<MoneyManager>();
             managers.AddComponent<NotificationsManager>();
+            managers.AddComponent<LevelManager>();
+            managers.AddComponent<SaveManager>();
+            var properties = managers.AddComponent<PropertyManager>();
+
+            // The player's first home, which every world has.
+            var rv = new GameObject("RV").AddComponent<Property.Property>();
+            rv.PropertyName = "RV"; rv.PropertyCode = "rv"; rv.OwnedByDefault = true;
+            rv.SetOwned();
 
             var player = new GameObject("Player");
             Player.Local = player.AddComponent<Player>();
             player.AddComponent<PlayerMovement>();
+            player.AddComponent<PlayerInventory>();
             player.AddComponent<Phone>();
             var cam = new GameObject("Camera") { tag = "MainCamera" };
             cam.transform.SetParent(player.transform, false);
-            cam.AddComponent<Camera>();
+            player.AddComponent<PlayerCamera>().Camera = cam.AddComponent<Camera>();
             cam.AddComponent<UniversalAdditionalCameraData>();
+
+            properties.LoadAll(folder);
+            lm.IsGameLoaded = true;
         }
+    }
+
+    /// <summary>The game's saving: each manager writes its data into the save folder, then onSaveComplete.</summary>
+    public sealed class SaveManager : Singleton<SaveManager>
+    {
+        public UnityEngine.Events.UnityEvent onSaveComplete = new();
+
+        internal void Save()
+        {
+            var folder = Singleton<LoadManager>.Instance.LoadedGameFolderPath;
+            Singleton<PropertyManager>.Instance.WriteData(folder);
+            Singleton<PropertyManager>.Instance.DeleteUnapprovedFiles(folder);
+            onSaveComplete.Invoke();
+        }
+    }
+}
+
+namespace Il2CppScheduleOne.Persistence.Datas
+{
+    public class SaveData
+    {
+        public string DataType { get; set; }
+    }
+
+    public class PropertyData : SaveData
+    {
+        public string PropertyCode { get; set; }
+        public bool IsOwned { get; set; }
+    }
+
+    /// <summary>A saved object's data: its base JSON.</summary>
+    public class DynamicSaveData : SaveData
+    {
+        public string BaseData { get; set; }
+    }
+}
+
+namespace Il2CppScheduleOne.Persistence.Loaders
+{
+    /// <summary>Loads a saved worker; each kind of worker has its own loader.</summary>
+    public class EmployeeLoader : Il2CppSystem.Object
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual void Load(Datas.DynamicSaveData saveData) { }
+    }
+
+    public class BotanistLoader : EmployeeLoader
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void Load(Datas.DynamicSaveData saveData) { }
+    }
+
+    public class ChemistLoader : EmployeeLoader
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void Load(Datas.DynamicSaveData saveData) { }
+    }
+
+    public class CleanerLoader : EmployeeLoader
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void Load(Datas.DynamicSaveData saveData) { }
+    }
+
+    public class PackagerLoader : EmployeeLoader
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void Load(Datas.DynamicSaveData saveData) { }
     }
 }

@@ -1,5 +1,6 @@
-// Stand-in for the game's player (Il2CppScheduleOne.PlayerScripts): the local player and its
-// movement, which keeps the forced-sprint flag and moves the player on a teleport.
+// Stand-in for the game's player (Il2CppScheduleOne.PlayerScripts): the local player and the list of
+// players, its movement, which keeps its flags and moves the player on a teleport, its camera and
+// its hotbar.
 using Il2CppScheduleOne.DevUtilities;
 using UnityEngine;
 
@@ -8,11 +9,54 @@ namespace Il2CppScheduleOne.PlayerScripts
     public sealed class Player : MonoBehaviour
     {
         public static Player Local { get; internal set; }
+        /// <summary>Every player in the game, listed when created, until the next save load.</summary>
+        public static Il2CppSystem.Collections.Generic.List<Player> PlayerList = new();
+        public Player() { PlayerList.Add(this); }
+    }
+
+    /// <summary>The first-person camera: the camera it looks through and the menus holding it still.</summary>
+    public sealed class PlayerCamera : PlayerSingleton<PlayerCamera>
+    {
+        public Camera Camera;
+        public readonly System.Collections.Generic.List<string> activeUIElements = new();
+        public bool CanLook { get; private set; } = true;
+        public void AddActiveUIElement(string name) => activeUIElements.Add(name);
+        public void RemoveActiveUIElement(string name) => activeUIElements.Remove(name);
+        public void SetCanLook(bool c) => CanLook = c;
+    }
+
+    /// <summary>The hotbar: nine slots that items stack into.</summary>
+    public sealed class PlayerInventory : PlayerSingleton<PlayerInventory>
+    {
+        public readonly System.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemSlot> hotbarSlots = new();
+        public PlayerInventory() { for (int i = 0; i < 9; i++) hotbarSlots.Add(new Il2CppScheduleOne.ItemFramework.ItemSlot()); }
+
+        public bool CanItemFitInInventory(Il2CppScheduleOne.ItemFramework.ItemInstance item, int quantity = 1)
+        {
+            int room = 0;
+            foreach (var s in hotbarSlots) if (!s.IsLocked && !s.IsAddLocked) room += s.GetCapacityForItem(item);
+            return room >= quantity;
+        }
+
+        public void AddItemToInventory(Il2CppScheduleOne.ItemFramework.ItemInstance item)
+        {
+            int left = item.Quantity;
+            foreach (var empty in new[] { false, true })
+                foreach (var s in hotbarSlots)
+                {
+                    if (left <= 0 || s.IsLocked || s.IsAddLocked || (s.ItemInstance == null) != empty) continue;
+                    int n = System.Math.Min(left, s.GetCapacityForItem(item));
+                    if (n <= 0) continue;
+                    if (s.ItemInstance == null) s.SetStoredItem(item.GetCopy(n)); else s.ChangeQuantity(n);
+                    left -= n;
+                }
+        }
     }
 
     public sealed class PlayerMovement : PlayerSingleton<PlayerMovement>
     {
         public bool ForceSprint;
+        public bool CanMove = true;
         public void Teleport(Vector3 position, bool keepVelocity) { transform.position = position; }
     }
 }

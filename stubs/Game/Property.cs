@@ -1,5 +1,14 @@
 // Stand-in for the game's properties (Il2CppScheduleOne.Property): a place with its code, name and
-// price, the items built and the workers in it. OwnedProperties lists the places the player owns.
+// price, the items built and the workers in it. Properties lists every place in the world and
+// OwnedProperties the places the player owns. PropertyManager finds a place by code, loads a
+// save's property data into it, and writes the places' data into a save, deleting the files of
+// places it no longer writes. The methods the mods patch are real methods.
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Persistence.Datas;
 using UnityEngine;
 
 namespace Il2CppScheduleOne.Property
@@ -7,6 +16,8 @@ namespace Il2CppScheduleOne.Property
     public class Property : MonoBehaviour
     {
         public static Il2CppSystem.Collections.Generic.List<Property> OwnedProperties = new();
+        public static Il2CppSystem.Collections.Generic.List<Property> Properties = new();
+        public Property() { Properties.Add(this); }
 
         public string PropertyName;
         public string PropertyCode;
@@ -14,6 +25,78 @@ namespace Il2CppScheduleOne.Property
         public bool OwnedByDefault;
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.EntityFramework.BuildableItem> BuildableItems = new();
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Employees.Employee> Employees = new();
+        public bool IsOwned { get; private set; }
+
+        public void SetOwned()
+        {
+            if (IsOwned) return;
+            IsOwned = true;
+            OwnedProperties.Add(this);
+        }
+
+        /// <summary>Takes the saved state of the place's contents; ownership comes through SetOwned.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Load(PropertyData propertyData) { }
+
+        internal PropertyData GetSaveData() => new PropertyData { PropertyCode = PropertyCode, IsOwned = IsOwned };
+    }
+
+    public sealed class PropertyManager : Singleton<PropertyManager>
+    {
+        readonly HashSet<string> _written = new();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Property GetProperty(string code)
+        {
+            foreach (var p in Property.Properties)
+                if (p != null && p.PropertyCode == code) return p;
+            return null;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void LoadProperty(PropertyData propertyData, string propertyDataString)
+        {
+            GetProperty(propertyData.PropertyCode)?.Load(propertyData);
+        }
+
+        /// <summary>Writes each place's data as Properties/&lt;name&gt;.json in the save folder.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void WriteData(string parentFolderPath)
+        {
+            var dir = Path.Combine(parentFolderPath, "Properties");
+            Directory.CreateDirectory(dir);
+            _written.Clear();
+            foreach (var p in Property.Properties)
+            {
+                if (p == null) continue;
+                var file = (p.PropertyName ?? p.PropertyCode) + ".json";
+                File.WriteAllText(Path.Combine(dir, file), JsonSerializer.Serialize(p.GetSaveData(), new JsonSerializerOptions { WriteIndented = true }));
+                _written.Add(file);
+            }
+        }
+
+        /// <summary>Deletes the files in Properties that the last WriteData did not write.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DeleteUnapprovedFiles(string parentFolderPath)
+        {
+            var dir = Path.Combine(parentFolderPath, "Properties");
+            if (!Directory.Exists(dir)) return;
+            foreach (var f in Directory.GetFiles(dir, "*.json"))
+                if (!_written.Contains(Path.GetFileName(f))) File.Delete(f);
+        }
+
+        /// <summary>The save load's part: each file in the save's Properties folder goes through LoadProperty.</summary>
+        internal void LoadAll(string saveFolder)
+        {
+            var dir = Path.Combine(saveFolder, "Properties");
+            if (!Directory.Exists(dir)) return;
+            foreach (var f in Directory.GetFiles(dir, "*.json"))
+            {
+                var json = File.ReadAllText(f);
+                var data = JsonSerializer.Deserialize<PropertyData>(json);
+                if (data?.PropertyCode != null) LoadProperty(data, json);
+            }
+        }
     }
 
     public class Business : Property

@@ -9,6 +9,16 @@ namespace Il2CppSystem
     public class Object : Il2CppObjectBase
     {
     }
+
+    public enum DateTimeKind { Unspecified, Utc, Local }
+
+    /// <summary>A point in time as ticks and their kind, like System.DateTime.</summary>
+    public struct DateTime
+    {
+        public DateTime(long ticks, DateTimeKind kind) { Ticks = ticks; Kind = kind; }
+        public long Ticks { get; }
+        public DateTimeKind Kind { get; }
+    }
 }
 
 namespace Il2CppSystem.Collections.Generic

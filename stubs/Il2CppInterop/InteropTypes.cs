@@ -18,6 +18,9 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
         public T TryCast<T>() where T : class => this as T;
 
+        /// <summary>The object's runtime type; managed types stand for the native ones.</summary>
+        public Type GetIl2CppType() => GetType();
+
         public T Cast<T>() where T : class =>
             this as T ?? throw new InvalidCastException(GetType().Name + " is not a " + typeof(T).Name);
     }

@@ -89,7 +89,8 @@ namespace MelonLoader
         public string DisplayName { get; }
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null,
-            string description = null, bool is_hidden = false, bool dont_save_default = false)
+            string description = null, bool is_hidden = false, bool dont_save_default = false,
+            Preferences.ValueValidator validator = null, string oldIdentifier = null)
         {
             var e = GetEntry<T>(identifier);
             if (e != null) return e;
@@ -149,5 +150,14 @@ namespace MelonLoader
             catch (OverflowException) { return false; }
             catch (ArgumentException) { return false; }
         }
+    }
+}
+
+namespace MelonLoader.Preferences
+{
+    /// <summary>Checks a value given to an entry; the entries here take every value.</summary>
+    public abstract class ValueValidator
+    {
+        public abstract bool IsValid(object value);
     }
 }

@@ -1,5 +1,6 @@
-// Stand-in for Unity's graphics objects: textures keep their pixels, sprites their texture, and
-// cameras their settings; nothing is rendered. Camera.main is the first active camera tagged
+// Stand-in for Unity's graphics objects: textures keep their pixels (the graphics card's copies
+// copy them), sprites their texture, and meshes, materials, renderers, lights and cameras their
+// settings; nothing is rendered. Camera.main is the first active camera tagged
 // "MainCamera". The screen is a fixed 1920x1080.
 using System;
 using System.Collections.Generic;
@@ -8,26 +9,203 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAHalf = 17, RGBAFloat = 20 }
     public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, ARGBFloat = 11 }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows { None, Hard, Soft }
+    [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
 
     public class Texture : Object
     {
+        internal Color[] Pixels = new Color[0];
         public int width { get; protected set; }
         public int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; }
+        public virtual bool isReadable => true;
+        public int mipmapCount { get; protected set; } = 1;
     }
 
+    /// <summary>A texture keeping its pixels, so reads and writes of them work.</summary>
     public sealed class Texture2D : Texture
     {
-        Color32[] _pixels;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height, format, mipChain, false) { }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear)
         {
-            this.width = width; this.height = height;
-            _pixels = new Color32[width * height];
+            this.width = width; this.height = height; this.format = format;
+            mipmapCount = mipChain ? 1 + (int)Math.Floor(Math.Log2(Math.Max(1, Math.Max(width, height)))) : 1;
+            Pixels = new Color[width * height];
         }
-        public void SetPixels32(Il2CppStructArray<Color32> colors) => _pixels = ((Color32[])colors).ToArray();
+        public TextureFormat format { get; }
+        public Il2CppStructArray<Color> GetPixels() => (Color[])Pixels.Clone();
+        public void SetPixels(Il2CppStructArray<Color> colors) { Color[] c = colors; Array.Copy(c, Pixels, Math.Min(c.Length, Pixels.Length)); }
+        public Il2CppStructArray<Color32> GetPixels32() => Pixels.Select(c => (Color32)c).ToArray();
+        public void SetPixels32(Il2CppStructArray<Color32> colors)
+        {
+            Color32[] c = colors;
+            for (int i = 0; i < c.Length && i < Pixels.Length; i++) Pixels[i] = c[i];
+        }
+        public Color GetPixel(int x, int y) => Pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) Pixels[y * width + x] = c; }
+        public void Apply() { }
         public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+        /// <summary>Copies pixels of the active render texture into this one.</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            var rt = RenderTexture.active;
+            if (rt == null) return;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                    SetPixel(destX + x, destY + y, rt.Pixels[Math.Clamp((int)source.y + y, 0, rt.height - 1) * rt.width + Math.Clamp((int)source.x + x, 0, rt.width - 1)]);
+        }
+    }
+
+    public sealed class RenderTexture : Texture
+    {
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+        { this.width = width; this.height = height; this.format = format; Pixels = new Color[width * height]; }
+        public RenderTextureFormat format { get; }
+        public override bool isReadable => false;
+        public static RenderTexture active { get; set; }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) =>
+            new RenderTexture(width, height, depthBuffer, format);
+        public static void ReleaseTemporary(RenderTexture temp) => DestroyImmediate(temp);
+    }
+
+    /// <summary>The graphics card's copies, done on the kept pixels.</summary>
+    public static class Graphics
+    {
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            if (source == null || dest == null) return;
+            Array.Copy(source.Pixels, dest.Pixels, Math.Min(source.Pixels.Length, dest.Pixels.Length));
+        }
+        public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip)
+        {
+            if (src == null || dst == null) return;
+            Array.Copy(src.Pixels, dst.Pixels, Math.Min(src.Pixels.Length, dst.Pixels.Length));
+        }
+    }
+
+    public static class SystemInfo
+    {
+        public static Rendering.CopyTextureSupport copyTextureSupport => Rendering.CopyTextureSupport.Basic;
+        public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
+    }
+
+    public struct Bounds
+    {
+        public Vector3 center;
+        public Vector3 extents;
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
+        public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
+        public Vector3 min => center - extents;
+        public Vector3 max => center + extents;
+        public void Encapsulate(Vector3 p)
+        {
+            var lo = Vector3.Min(min, p); var hi = Vector3.Max(max, p);
+            center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f;
+        }
+        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
+        public void Expand(float amount) => extents += Vector3.one * (amount * 0.5f);
+        public void Expand(Vector3 amount) => extents += amount * 0.5f;
+        public bool Contains(Vector3 p) =>
+            p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
+
+        /// <summary>The world box around a local box seen through a transform.</summary>
+        internal static Bounds Around(Transform t, Vector3 centre, Vector3 size)
+        {
+            var b = new Bounds(t.TransformPoint(centre), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                b.Encapsulate(t.TransformPoint(centre + Vector3.Scale(size * 0.5f,
+                    new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+            return b;
+        }
+    }
+
+    public sealed class Shader : Object
+    {
+        static readonly Dictionary<string, Shader> Known = new();
+        /// <summary>The engine's shader of that name; one object per name.</summary>
+        public static Shader Find(string name)
+        {
+            if (name == null) return null;
+            if (!Known.TryGetValue(name, out var s) || s == null) Known[name] = s = new Shader { name = name };
+            return s;
+        }
+    }
+
+    /// <summary>A material keeps its shader, colour, properties and keywords; a property is there once set.</summary>
+    public class Material : Object
+    {
+        readonly Dictionary<string, object> _props = new();
+        readonly HashSet<string> _keywords = new();
+        public Material(Shader shader) { this.shader = shader; }
+        public Shader shader { get; set; }
+        public Color color { get; set; } = Color.white;
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
+        public bool HasProperty(string name) => _props.ContainsKey(name);
+        public void SetColor(string name, Color c) => _props[name] = c;
+        public Color GetColor(string name) => _props.TryGetValue(name, out var v) && v is Color c ? c : default;
+        public void SetFloat(string name, float f) => _props[name] = f;
+        public float GetFloat(string name) => _props.TryGetValue(name, out var v) && v is float f ? f : 0f;
+        public void EnableKeyword(string k) => _keywords.Add(k);
+        public void DisableKeyword(string k) => _keywords.Remove(k);
+        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
+    }
+
+    public sealed class Mesh : Object
+    {
+        public Vector3[] vertices { get; set; } = new Vector3[0];
+        public Vector3[] normals { get; set; } = new Vector3[0];
+        public int[] triangles { get; set; } = new int[0];
+        public Rendering.IndexFormat indexFormat { get; set; }
+        public Bounds bounds { get; set; }
+        public void RecalculateBounds()
+        {
+            var b = new Bounds(vertices.Length > 0 ? vertices[0] : Vector3.zero, Vector3.zero);
+            foreach (var v in vertices) b.Encapsulate(v);
+            bounds = b;
+        }
+    }
+
+    public sealed class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+    }
+
+    public class Renderer : Component
+    {
+        public bool enabled { get; set; } = true;
+        public Material sharedMaterial { get; set; }
+        /// <summary>The world box of the mesh drawn, or a point at the renderer.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                var mesh = GetComponent<MeshFilter>()?.sharedMesh;
+                return mesh == null ? new Bounds(transform.position, Vector3.zero) : Bounds.Around(transform, mesh.bounds.center, mesh.bounds.size);
+            }
+        }
+    }
+
+    public sealed class MeshRenderer : Renderer
+    {
+    }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public LightShadows shadows { get; set; }
     }
 
     public sealed class Sprite : Object
@@ -62,6 +240,10 @@ namespace UnityEngine
 
     public static class Resources
     {
+        /// <summary>Every object of the type that exists, active or not.</summary>
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().ToArray();
+        public static void UnloadUnusedAssets() { }
+
         static readonly Dictionary<string, Object> Builtin = new();
 
         /// <summary>One engine resource per path, made on first use.</summary>

@@ -131,6 +131,35 @@ namespace UnityEngine
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => _active = value;
 
+        /// <summary>A primitive: the engine's shared mesh for it, a renderer and a fitting collider.</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = PrimitiveMesh(type);
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                default: go.AddComponent<MeshCollider>().sharedMesh = go.GetComponent<MeshFilter>().sharedMesh; break;
+            }
+            return go;
+        }
+        static readonly Dictionary<PrimitiveType, Mesh> Primitives = new();
+        static Mesh PrimitiveMesh(PrimitiveType type)
+        {
+            if (Primitives.TryGetValue(type, out var m) && m != null) return m;
+            var size = type switch
+            {
+                PrimitiveType.Capsule or PrimitiveType.Cylinder => new Vector3(1f, 2f, 1f),
+                PrimitiveType.Plane => new Vector3(10f, 0f, 10f),
+                PrimitiveType.Quad => new Vector3(1f, 1f, 0f),
+                _ => Vector3.one,
+            };
+            return Primitives[type] = new Mesh { name = type.ToString(), bounds = new Bounds(Vector3.zero, size) };
+        }
+
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {

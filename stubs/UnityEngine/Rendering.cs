@@ -1,11 +1,24 @@
-// Stand-in for the Scriptable Render Pipeline's volumes (UnityEngine.Rendering) and the Universal
-// Render Pipeline's effects and camera data (UnityEngine.Rendering.Universal). Profiles and
+// Stand-in for the Scriptable Render Pipeline's volumes and settings (UnityEngine.Rendering) and the
+// Universal Render Pipeline's effects, renderer features and camera data (UnityEngine.Rendering.Universal). Profiles and
 // parameters keep what is set on them; nothing is rendered.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
+    public enum IndexFormat { UInt16, UInt32 }
+    [Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
+
+    public class RenderPipelineAsset : ScriptableObject
+    {
+    }
+
+    public static class GraphicsSettings
+    {
+        /// <summary>The pipeline asset the game renders with; none is set up here.</summary>
+        public static RenderPipelineAsset currentRenderPipeline { get; set; }
+    }
+
     public class VolumeParameter<T>
     {
         protected T m_Value;
@@ -49,6 +62,22 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
+    public class ScriptableRendererFeature : ScriptableObject
+    {
+        public bool isActive { get; private set; } = true;
+        public void SetActive(bool active) => isActive = active;
+    }
+
+    public class ScriptableRendererData : ScriptableObject
+    {
+        public List<ScriptableRendererFeature> rendererFeatures { get; } = new();
+    }
+
+    public sealed class UniversalRenderPipelineAsset : RenderPipelineAsset
+    {
+        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<ScriptableRendererData> m_RendererDataList { get; set; } = new ScriptableRendererData[0];
+    }
+
     public sealed class ChannelMixer : VolumeComponent
     {
         public ClampedFloatParameter redOutRedIn = new(100f, -200f, 200f);

@@ -16,6 +16,13 @@ namespace UnityEngine
     {
     }
 
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+    }
+
     /// <summary>A transform with a box: anchors, pivot, size and position relative to its anchors.</summary>
     public sealed class RectTransform : Transform
     {
@@ -134,19 +141,14 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour
     {
+        public Graphic targetGraphic { get; set; }
+        public bool interactable { get; set; } = true;
     }
 
     public class Button : Selectable
     {
         public class ButtonClickedEvent : UnityEngine.Events.UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-    }
-
-    public class RectOffset
-    {
-        public int left, right, top, bottom;
-        public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
     }
 
     public class LayoutGroup : UIBehaviour

@@ -18,7 +18,7 @@ namespace ElleFen;
 /// runtime, so the mod still starts when it is absent. Every fortress call goes through a
 /// [MethodImpl(NoInlining)] wrapper, so a caller never JITs a direct reference into HoldTheFort.
 /// </summary>
-internal static class PrivonorLink
+internal static class FybLink
 {
     /// <summary>
     /// Cached answer for Present: -1 not yet checked, 0 absent or too old, 1 usable. Only Present

@@ -9,7 +9,7 @@ using Il2CppScheduleOne.Instancing;
 using Il2CppScheduleOne.Map;
 using UnityEngine;
 
-namespace EvlaTo.ElleFen;
+namespace ElleFen;
 /// <summary>
 /// Add-ons share state through scene objects rather than statics: the root's x position is a
 /// version counter, each "c|" child is one clearing, and one "L|" child marks the add-on that edits

@@ -21,12 +21,4 @@ namespace Schedule2.Game
         public static bool BenziesAround => true;
         public static bool LabOpen(string t) => true;
     }
-
-    static class Sfx
-    {
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => AudioClip.Create(name, lengthSamples, channels, frequency, stream);
-        public static bool SetData(AudioClip clip, Il2CppStructArray<float> data, int offset)
-            => clip != null && clip.SetData(data, offset);
-    }
 }

@@ -1,0 +1,78 @@
+// Stand-in for the game's characters (Il2CppScheduleOne.NPCs, .AvatarFramework, .NPCs.Relation):
+// every NPC created is in NPCRegistry until the next save load; an NPC keeps its id, movement,
+// avatar and relation data. The movement and animation methods the mods patch are real methods.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace Il2CppScheduleOne.NPCs
+{
+    public class NPC : MonoBehaviour
+    {
+        public string ID;
+        public NPCMovement Movement;
+        public Il2CppScheduleOne.AvatarFramework.Avatar Avatar;
+        public Relation.NPCRelationData RelationData;
+        public NPC() { NPCManager.NPCRegistry.Add(this); }
+    }
+
+    public static class NPCManager
+    {
+        public static Il2CppSystem.Collections.Generic.List<NPC> NPCRegistry = new();
+    }
+
+    public class NPCMovement : MonoBehaviour
+    {
+        public CapsuleCollider _capsuleCollider;
+        public UnityEngine.AI.NavMeshAgent _agent;
+
+        public Vector3 Velocity
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get => _agent != null ? _agent.velocity : Vector3.zero;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Warp(Vector3 position) { transform.position = position; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool IsNPCPositionValid(Vector3 position) => true;
+    }
+
+    public class NPCAnimation : MonoBehaviour
+    {
+        public NPC npc;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void UpdateMovementAnimation() { }
+    }
+}
+
+namespace Il2CppScheduleOne.NPCs.Relation
+{
+    public class NPCRelationData
+    {
+    }
+}
+
+namespace Il2CppScheduleOne.AvatarFramework
+{
+    public class Avatar : MonoBehaviour
+    {
+        public float _cullingRange = 60f;
+        public float _visibilityRangeSqr = 60f * 60f;
+        public Animation.AvatarAnimation Animation;
+    }
+}
+
+namespace Il2CppScheduleOne.AvatarFramework.Animation
+{
+    public class AvatarAnimation : MonoBehaviour
+    {
+        public Vector3 Motion { get; private set; }
+        public float Direction { get; private set; }
+        public float Strafe { get; private set; }
+        public void SetMotion(Vector3 motion, bool instant) { Motion = motion; }
+        public void SetDirection(float direction) { Direction = direction; }
+        public void SetStrafe(float strafe) { Strafe = strafe; }
+    }
+}

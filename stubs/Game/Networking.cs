@@ -1,0 +1,12 @@
+// Stand-in for the game's Steam lobby (Il2CppScheduleOne.Networking): whether the game is in a
+// lobby and which; a game loaded by the host is in none.
+using Il2CppScheduleOne.DevUtilities;
+
+namespace Il2CppScheduleOne.Networking
+{
+    public sealed class Lobby : Singleton<Lobby>
+    {
+        public bool IsInLobby { get; internal set; }
+        public ulong LobbyID { get; internal set; }
+    }
+}

@@ -1,0 +1,61 @@
+// Stand-in for the game's world objects the mods look for: storage (Il2CppScheduleOne.Storage),
+// rain (.Weather), instanced scenery (.Instancing) and rustling foliage (.Map). They keep what is
+// set on them; the world made by the host's save load has none of them.
+using UnityEngine;
+
+namespace Il2CppScheduleOne.Storage
+{
+    public class StorageEntity : MonoBehaviour
+    {
+        public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemSlot> ItemSlots = new();
+
+        /// <summary>Stacks the item into the slots, topping up stacks before filling empty slots.</summary>
+        public void InsertItem(Il2CppScheduleOne.ItemFramework.ItemInstance item, bool network = true)
+        {
+            int left = item.Quantity;
+            foreach (var empty in new[] { false, true })
+                foreach (var s in ItemSlots)
+                {
+                    if (left <= 0 || (s.ItemInstance == null) != empty) continue;
+                    int n = System.Math.Min(left, s.GetCapacityForItem(item));
+                    if (n <= 0) continue;
+                    if (s.ItemInstance == null) s.SetStoredItem(item.GetCopy(n)); else s.ChangeQuantity(n);
+                    left -= n;
+                }
+        }
+    }
+}
+
+namespace Il2CppScheduleOne.Weather
+{
+    public class RainController : MonoBehaviour
+    {
+    }
+}
+
+namespace Il2CppScheduleOne.Instancing
+{
+    /// <summary>One instanced set: its id, count, and the texture holding each instance's position.</summary>
+    public class InstanceObjectData : Il2CppSystem.Object
+    {
+        public string Id;
+        public int InstanceCount;
+        public Texture2D PositionData;
+        public Vector3 PositionOffset;
+    }
+
+    public class InstancingManager : Il2CppScheduleOne.DevUtilities.Singleton<InstancingManager>
+    {
+        public Il2CppSystem.Collections.Generic.List<InstanceObjectData> BackedInstanceObjects = new();
+        public bool InstancingEnabled { get; private set; } = true;
+        public void DisableInstancing() => InstancingEnabled = false;
+        public void EnableInstancing() => InstancingEnabled = true;
+    }
+}
+
+namespace Il2CppScheduleOne.Map
+{
+    public class FoliageRustleSound : MonoBehaviour
+    {
+    }
+}

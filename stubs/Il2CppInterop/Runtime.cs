@@ -1,0 +1,20 @@
+// Stand-in for Il2CppInterop's runtime helpers: delegates convert by rebinding the same method,
+// since managed delegates stand for the native ones here.
+using System;
+
+namespace Il2CppInterop.Runtime
+{
+    public static class DelegateSupport
+    {
+        public static T ConvertDelegate<T>(Delegate d) where T : Delegate =>
+            d == null ? null : (T)Delegate.CreateDelegate(typeof(T), d.Target, d.Method);
+    }
+}
+
+namespace Il2CppInterop.Runtime.Injection
+{
+    /// <summary>Registers managed classes with the native runtime; nothing to register here. The mods import its namespace.</summary>
+    public static class ClassInjector
+    {
+    }
+}

@@ -1,0 +1,34 @@
+// Stand-in for Steamworks.NET (Il2CppSteamworks): Steam ids, the signed-in user and the lobby data
+// calls. No Steam client runs here: the user is id 0, there is no lobby (no members, no owner),
+// and lobby and member data keep what is set on them.
+using System.Collections.Generic;
+
+namespace Il2CppSteamworks
+{
+    public struct CSteamID
+    {
+        public ulong m_SteamID;
+        public CSteamID(ulong id) { m_SteamID = id; }
+    }
+
+    public static class SteamUser
+    {
+        public static CSteamID GetSteamID() => new CSteamID(0);
+    }
+
+    public static class SteamMatchmaking
+    {
+        static readonly Dictionary<(ulong lobby, ulong member, string key), string> Data = new();
+
+        public static int GetNumLobbyMembers(CSteamID lobby) => 0;
+        public static CSteamID GetLobbyMemberByIndex(CSteamID lobby, int index) => default;
+        public static CSteamID GetLobbyOwner(CSteamID lobby) => default;
+        public static string GetLobbyData(CSteamID lobby, string key) => Data.TryGetValue((lobby.m_SteamID, 0, key), out var v) ? v : "";
+        public static bool SetLobbyData(CSteamID lobby, string key, string value) { Data[(lobby.m_SteamID, 0, key)] = value; return true; }
+        public static string GetLobbyMemberData(CSteamID lobby, CSteamID member, string key) =>
+            Data.TryGetValue((lobby.m_SteamID, member.m_SteamID, key), out var v) ? v : "";
+        /// <summary>Sets the signed-in user's own data in the lobby.</summary>
+        public static void SetLobbyMemberData(CSteamID lobby, string key, string value) =>
+            Data[(lobby.m_SteamID, SteamUser.GetSteamID().m_SteamID, key)] = value;
+    }
+}
