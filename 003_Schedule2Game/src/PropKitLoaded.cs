@@ -263,13 +263,14 @@ namespace Schedule2.Game
                 if (string.IsNullOrEmpty(json)) return true;
                 // The code is read as the text between the first two quotes after the key's colon.
                 // For {"AssignedProperty": "s2_lot"}, k finds the key, q1 and q2 bracket s2_lot,
-                // and code becomes "s2_lot".
+                // and code becomes "s2_lot". A value that is not a string, such as null, names no
+                // property, so that employee loads normally.
                 int k = json.IndexOf("\"AssignedProperty\"", StringComparison.Ordinal);
                 if (k < 0) return true;
                 int colon = json.IndexOf(':', k);
                 int q1 = json.IndexOf('"', colon + 1);
                 int q2 = q1 >= 0 ? json.IndexOf('"', q1 + 1) : -1;
-                if (q1 < 0 || q2 < 0) return true;
+                if (q1 < 0 || q2 < 0 || json.Substring(colon + 1, q1 - colon - 1).Trim().Length > 0) return true;
                 string code = json.Substring(q1 + 1, q2 - q1 - 1);
                 if (!PropKit.IsOurs(code)) return true;
                 var sp = PropKit.Find(code);

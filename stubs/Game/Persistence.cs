@@ -2,7 +2,7 @@
 // loaded save's folder and its metadata, and Load plays the game's part of loading a save into the
 // "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
 // world, the world's places (the RV), the network host, the local player with its movement, phone,
-// hotbar and camera, then the save's property data. SaveManager.Save plays the game's part of
+// hotbar and camera, then the save's property data and workers. SaveManager.Save plays the game's part of
 // saving. The host (stubs/MelonHost) calls both; parts that need more of the world add it here.
 using System;
 using System.IO;
@@ -82,6 +82,15 @@ namespace Il2CppScheduleOne.Persistence
             cam.AddComponent<UniversalAdditionalCameraData>();
 
             properties.LoadAll(folder);
+            // The save's workers (Employees/*.json), each through the loader of its kind.
+            var staff = Path.Combine(folder, "Employees");
+            if (Directory.Exists(staff))
+                foreach (var f in Directory.GetFiles(staff, "*.json"))
+                {
+                    var json = File.ReadAllText(f);
+                    var kind = System.Text.Json.JsonSerializer.Deserialize<Datas.DynamicSaveData>(json)?.DataType;
+                    Loaders.EmployeeLoader.For(kind)?.Load(new Datas.DynamicSaveData { DataType = kind, BaseData = json });
+                }
             lm.IsGameLoaded = true;
         }
     }
@@ -123,34 +132,52 @@ namespace Il2CppScheduleOne.Persistence.Datas
 
 namespace Il2CppScheduleOne.Persistence.Loaders
 {
-    /// <summary>Loads a saved worker; each kind of worker has its own loader.</summary>
+    /// <summary>Loads a saved worker into the world, at the place its data names; each kind of worker has its own loader.</summary>
     public class EmployeeLoader : Il2CppSystem.Object
     {
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public virtual void Load(Datas.DynamicSaveData saveData) { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void Load(Datas.DynamicSaveData saveData)
+        {
+            string code = null;
+            using (var doc = System.Text.Json.JsonDocument.Parse(saveData.BaseData))
+                if (doc.RootElement.TryGetProperty("AssignedProperty", out var a) && a.ValueKind == System.Text.Json.JsonValueKind.String) code = a.GetString();
+            var worker = new GameObject(saveData.DataType ?? "Employee").AddComponent<Employees.Employee>();
+            var place = code == null ? null : Singleton<Property.PropertyManager>.Instance.GetProperty(code);
+            if (place != null) place.Employees.Add(worker);
+        }
+
+        /// <summary>The loader for a worker's saved kind ("BotanistData" and so on), or null.</summary>
+        internal static EmployeeLoader For(string dataType) => dataType switch
+        {
+            "BotanistData" => new BotanistLoader(),
+            "ChemistData" => new ChemistLoader(),
+            "CleanerData" => new CleanerLoader(),
+            "PackagerData" => new PackagerLoader(),
+            _ => null,
+        };
     }
 
     public class BotanistLoader : EmployeeLoader
     {
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override void Load(Datas.DynamicSaveData saveData) { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Load(Datas.DynamicSaveData saveData) => base.Load(saveData);
     }
 
     public class ChemistLoader : EmployeeLoader
     {
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override void Load(Datas.DynamicSaveData saveData) { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Load(Datas.DynamicSaveData saveData) => base.Load(saveData);
     }
 
     public class CleanerLoader : EmployeeLoader
     {
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override void Load(Datas.DynamicSaveData saveData) { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Load(Datas.DynamicSaveData saveData) => base.Load(saveData);
     }
 
     public class PackagerLoader : EmployeeLoader
     {
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public override void Load(Datas.DynamicSaveData saveData) { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Load(Datas.DynamicSaveData saveData) => base.Load(saveData);
     }
 }

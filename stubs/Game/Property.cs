@@ -25,6 +25,7 @@ namespace Il2CppScheduleOne.Property
         public bool OwnedByDefault;
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.EntityFramework.BuildableItem> BuildableItems = new();
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Employees.Employee> Employees = new();
+        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<BoxCollider> propertyBoundsColliders = new BoxCollider[0];
         public bool IsOwned { get; private set; }
 
         public void SetOwned()

@@ -88,10 +88,11 @@ namespace MelonHost
             }
         }
 
-        /// <summary>The game's part of saving: the save events the mods listen to.</summary>
+        /// <summary>The game's part of saving: the save events the mods listen to, then the game writes the save.</summary>
         public void Save()
         {
             GameLifecycle.SaveStart();
+            Il2CppScheduleOne.DevUtilities.Singleton<SaveManager>.Instance?.Save();
         }
 
         /// <summary>Leaves the scene: the mods hear it, and the scene's objects go.</summary>

@@ -11,7 +11,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
-using S2_MB.ElleFen;
+using ElleFen;
 
 namespace TreehouseHideout
 {

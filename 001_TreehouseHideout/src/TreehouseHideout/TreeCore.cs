@@ -9,7 +9,9 @@ using System;
 using System.Reflection;
 using HarmonyLib;
 using MelonLoader;
-using S2_MB.ElleFen;
+using ElleFen;
+
+[assembly: MelonInfo(typeof(TreehouseHideout.TreeCore), "Treehouse Hideout", "1.0.0", "EldeLio")]
 
 namespace TreehouseHideout;
 
@@ -53,6 +55,7 @@ public class TreeCore : MelonMod
             HarmonyInstance.PatchAll(typeof(Schedule2.Game.PropKitLoaded));
             HarmonyInstance.PatchAll(typeof(Schedule2.Game.PropKitSaveWrite));
             HarmonyInstance.PatchAll(typeof(Schedule2.Game.PropKitSaveDelete));
+            HarmonyInstance.PatchAll(typeof(Schedule2.Game.PropKitStaff));
 
             // Prints a literal dollar sign before 30000 formatted with N0, which is 30,000 in an
             // English culture.
