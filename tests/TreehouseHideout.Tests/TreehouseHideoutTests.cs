@@ -1,0 +1,225 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+using ElleFen;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Employees;
+using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.Property;
+using Il2CppScheduleOne.Weather;
+using MelonHost;
+using Schedule2.Game;
+using UnityEngine;
+using Xunit;
+
+namespace TreehouseHideout.Tests
+{
+    /// <summary>The Treehouse Hideout started once by the host, as MelonLoader starts it.</summary>
+    public sealed class Hideout
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "treehouse-tests-" + Guid.NewGuid().ToString("N"));
+        public readonly Host Host;
+        /// <summary>A spot as the mod saves it: "x,y,z,yaw".</summary>
+        public const string Spot = "12.50,3.25,-30.75,90.0";
+
+        public Hideout()
+        {
+            Host = new Host(Root);
+            Host.Load(typeof(TreeCore).Assembly);
+            Host.Start();
+        }
+
+        public string SaveFolder => Path.Combine(Root, "UserData", "Saves", "SaveGame_1");
+        public string ModSaves => Path.Combine(Root, "UserData", "TreehouseHideout", "Saves");
+
+        /// <summary>Leaves the loaded save and starts a new one: no game save, no data of the mod.</summary>
+        public void NewGame()
+        {
+            Host.LeaveScene();
+            if (Directory.Exists(SaveFolder)) Directory.Delete(SaveFolder, true);
+            if (Directory.Exists(ModSaves)) Directory.Delete(ModSaves, true);
+        }
+
+        /// <summary>Loads the save; a spot given stands for one this world found before. The lot is built 12 s in.</summary>
+        public void Load(string spot = Spot)
+        {
+            Host.LeaveScene();
+            Host.LoadSave();
+            if (spot != null) FortifyApi.SetData("TreehouseHideoutSpot", spot);
+            Host.Frames(1, 13f);
+        }
+
+        public static Vector3 At(float x, float y, float z) => TreeLot.Root.transform.TransformPoint(new Vector3(x, y, z));
+        public static Transform Me => Player.Local.transform;
+        public static string Hint => (string)typeof(TreeLot).GetField("_hint", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+        public static void Money(float bank, float cash)
+        {
+            S1API.Money.Money.CreateOnlineTransaction("test", bank - S1API.Money.Money.GetOnlineBalance(), 1f, "");
+            S1API.Money.Money.ChangeCashBalance(cash - S1API.Money.Money.GetCashBalance());
+        }
+
+        /// <summary>The use key, pressed for one frame.</summary>
+        public void Use()
+        {
+            Keys.FakeKey = FortifyApi.UseKey;
+            Host.Frames(1);
+        }
+
+        public string ModFile() => Directory.GetFiles(ModSaves, "*.json").Single();
+    }
+
+    [CollectionDefinition("Treehouse")]
+    public sealed class TreehouseCollection : ICollectionFixture<Hideout> { }
+
+    [Collection("Treehouse")]
+    public sealed class TreehouseHideoutTests
+    {
+        readonly Hideout g;
+        public TreehouseHideoutTests(Hideout hideout) { g = hideout; }
+
+        [Fact]
+        public void EachSaveBuildsTheLotAtItsSpotWithTheSignTreesClearedAndThePropertyRegistered()
+        {
+            g.NewGame();
+            g.Load();
+            Assert.True(TreeLot.Built);
+            Assert.True(Vector3.Distance(new Vector3(12.5f, 3.19f, -30.75f), TreeLot.Root.transform.position) < 0.001f);
+            Assert.Equal(90f, TreeLot.Root.transform.eulerAngles.y, 2);
+            Assert.True(TreeLot.Root.transform.Find("ForSale").gameObject.activeSelf);
+            Assert.Contains(GameObject.Find("WS_TreeClearings").transform.Cast<Transform>(), c => c.name.EndsWith("|th_hideout"));
+            var home = PropKit.Find("th_hideout").Prop;
+            Assert.Equal("Treehouse Hideout", home.PropertyName);
+            Assert.True(home.transform.IsChildOf(TreeLot.Root.transform));
+        }
+
+        [Fact]
+        public void BuyingAtTheSignTakesTheBankFirstThenCashAndIsSaved()
+        {
+            g.NewGame();
+            g.Load();
+            Hideout.Money(20000f, 15000f);
+            Hideout.Me.position = TreeLot.Root.transform.Find("ForSale").position;
+            g.Host.Frames(1);
+            Assert.Equal("[E] Buy the Treehouse Hideout ($30,000)", Hideout.Hint);
+            g.Use();
+            Assert.True(TreeLot.Owned);
+            Assert.Equal((0f, 5000f), (S1API.Money.Money.GetOnlineBalance(), S1API.Money.Money.GetCashBalance()));
+            Assert.False(TreeLot.Root.transform.Find("ForSale").gameObject.activeSelf);
+            g.Host.Save();
+            Assert.Contains("\"TreehouseHideoutOwned\": \"1", File.ReadAllText(g.ModFile()));
+        }
+
+        [Fact]
+        public void TheOwnerClimbsTheLadderUpAndDown()
+        {
+            g.NewGame();
+            g.Load();
+            TreeLot.Owned = true;
+            Hideout.Me.position = Hideout.At(0f, 0f, -1.5f);
+            g.Host.Frames(1);
+            Assert.Equal("[E] Climb the ladder up to the treehouse", Hideout.Hint);
+            g.Use();
+            g.Host.Frames(150);
+            Assert.True(Vector3.Distance(Hideout.At(0f, 15.1f, -1.6f), Hideout.Me.position) < 0.001f);
+            Assert.Equal("[E] Climb down the ladder", Hideout.Hint);
+            g.Use();
+            g.Host.Frames(150);
+            Assert.True(Vector3.Distance(Hideout.At(0f, 0.08f, -1.5f), Hideout.Me.position) < 0.001f);
+        }
+
+        [Fact]
+        public void TheCabinKeepsRainOutAndTheHostIsToldOnceAboutTheSale()
+        {
+            g.NewGame();
+            g.Load();
+            var rain = new GameObject("Rain").AddComponent<RainController>();
+            var drops = new GameObject("Drops").AddComponent<MeshRenderer>();
+            drops.transform.SetParent(rain.transform, false);
+            Hideout.Me.position = Hideout.At(0f, 15.5f, 1f);
+            g.Host.Frames(1, 0.3f);
+            Assert.False(drops.enabled);
+            Hideout.Me.position = Hideout.At(0f, 0f, 20f);
+            g.Host.Frames(1, 0.3f);
+            Assert.True(drops.enabled);
+            g.Host.Save();
+            Assert.Contains("\"TreehouseHideoutOwned\": \"0t\"", File.ReadAllText(g.ModFile()));
+        }
+
+        [Fact]
+        public void OwnershipAndSpotComeBackWithTheSaveAndLeavingClearsTheLot()
+        {
+            g.NewGame();
+            g.Load();
+            Hideout.Money(30000f, 0f);
+            Assert.Equal("Bought.", TreeLot.Buy());
+            g.Host.Save();
+            g.Host.LeaveScene();
+            Assert.Null(TreeLot.Root);
+            Assert.Empty(PropKit.Specs);
+            g.Load(spot: null);
+            Assert.True(TreeLot.Owned);
+            Assert.True(Vector3.Distance(new Vector3(12.5f, 3.19f, -30.75f), TreeLot.Root.transform.position) < 0.001f);
+            Assert.False(TreeLot.Root.transform.Find("ForSale").gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void StaysOffWhenScheduleTwoIsLoaded()
+        {
+            var other = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("EldeLio.Schedule2"), AssemblyBuilderAccess.RunAndCollect);
+            var host = new Host(g.Root);
+            host.Load(typeof(TreeCore).Assembly);
+            host.Start();
+            bool off = TreeCore.Off;
+            TreeCore.Off = false;
+            GC.KeepAlive(other);
+            Assert.True(off);
+        }
+
+        [Fact]
+        public void APropertySavedForTheLotWaitsForItsHomeThenLoadsOwnedAndAnswersByCode()
+        {
+            g.NewGame();
+            Directory.CreateDirectory(Path.Combine(g.SaveFolder, "Properties"));
+            File.WriteAllText(Path.Combine(g.SaveFolder, "Properties", "Treehouse Hideout.json"), "{\"PropertyCode\": \"th_hideout\", \"IsOwned\": true}");
+            g.Host.LoadSave();
+            var pm = Singleton<PropertyManager>.Instance;
+            Assert.NotNull(PropKit.Find("th_hideout").Pending);
+            Assert.Null(pm.GetProperty("th_hideout"));
+            FortifyApi.SetData("TreehouseHideoutSpot", Hideout.Spot);
+            g.Host.Frames(1, 13f);
+            var home = PropKit.Find("th_hideout").Prop;
+            Assert.False(TreeLot.Owned);
+            Assert.True(home.IsOwned);
+            Assert.Same(home, pm.GetProperty("th_hideout"));
+        }
+
+        [Fact]
+        public void SavingBeforeTheHomeIsBuiltKeepsTheLotsFile()
+        {
+            g.NewGame();
+            var file = Path.Combine(g.SaveFolder, "Properties", "Treehouse Hideout.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "{\"PropertyCode\": \"th_hideout\", \"IsOwned\": true}");
+            g.Host.LoadSave();
+            g.Host.Save();
+            Assert.Equal("{\"PropertyCode\": \"th_hideout\", \"IsOwned\": true}", File.ReadAllText(file));
+            Assert.True(File.Exists(Path.Combine(g.SaveFolder, "Properties", "RV.json")));
+        }
+
+        [Fact]
+        public void TheLotsWorkersWaitForTheHome()
+        {
+            g.NewGame();
+            Directory.CreateDirectory(Path.Combine(g.SaveFolder, "Employees"));
+            File.WriteAllText(Path.Combine(g.SaveFolder, "Employees", "Bea.json"), "{\"DataType\": \"BotanistData\", \"AssignedProperty\": \"th_hideout\"}");
+            g.Host.LoadSave();
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<Employee>());
+            FortifyApi.SetData("TreehouseHideoutSpot", Hideout.Spot);
+            g.Host.Frames(1, 13f);
+            Assert.Single(PropKit.Find("th_hideout").Prop.Employees);
+        }
+    }
+}

@@ -1,0 +1,121 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using ElleFen;
+using Il2CppScheduleOne.Employees;
+using Schedule2.Game;
+using UnityEngine;
+using Xunit;
+
+namespace TreehouseHideout.Tests
+{
+    [Collection("Treehouse")]
+    public sealed class TreehouseRulesTests
+    {
+        readonly Hideout g;
+        public TreehouseRulesTests(Hideout hideout) { g = hideout; }
+
+        /// <summary>The mod's file name for a save folder: the folder's name and an FNV-1a hash of its lower-case path.</summary>
+        static string Hashed(string savePath)
+        {
+            uint hash = 2166136261;
+            foreach (char c in savePath.ToLowerInvariant().Replace('\\', '/')) hash = (hash ^ c) * 16777619u;
+            return hash.ToString("x8");
+        }
+
+        static string FileFor(string savePath) =>
+            (string)typeof(FortifyApi).GetMethod("FileFor", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { savePath });
+
+        [Fact]
+        public void TheSavedSpotReadsTheSameInAnyCultureAndABadOneFallsBackToTheSearch()
+        {
+            var was = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                g.NewGame();
+                g.Load("12.50,3.25,-30.75,90.0");
+                Assert.True(Vector3.Distance(new Vector3(12.5f, 3.19f, -30.75f), TreeLot.Root.transform.position) < 0.001f);
+            }
+            finally { CultureInfo.CurrentCulture = was; }
+            g.NewGame();
+            g.Load("12.5;3.25");
+            Assert.False(TreeLot.Built);
+            Assert.Equal("no open ground behind the RV", TreeLot.Why);
+        }
+
+        [Theory]
+        [InlineData(20000f, 8000f, "The Treehouse Hideout costs $30,000. You have $28,000.", 20000f, 8000f)]
+        [InlineData(40000f, 5000f, "Bought.", 10000f, 5000f)]
+        [InlineData(12000f, 20000f, "Bought.", 0f, 2000f)]
+        [InlineData(-5000f, 40000f, "Bought.", -5000f, 10000f)]
+        public void BuyingNeedsThePriceAcrossBankAndCashAndTakesTheBankFirst(float bank, float cash, string reply, float bankAfter, float cashAfter)
+        {
+            g.NewGame();
+            g.Load();
+            Hideout.Money(bank, cash);
+            Assert.Equal(reply, TreeLot.Buy());
+            Assert.Equal((bankAfter, cashAfter, reply == "Bought."), (S1API.Money.Money.GetOnlineBalance(), S1API.Money.Money.GetCashBalance(), TreeLot.Owned));
+            Assert.Equal(reply == "Bought." ? "You already own it." : reply, TreeLot.Buy());
+        }
+
+        [Fact]
+        public void EachSaveHasItsOwnDataFileNamedAfterItsFolderAndPath()
+        {
+            g.NewGame();
+            g.Load();
+            g.Host.Save();
+            Assert.Equal("SaveGame_1_" + Hashed(g.SaveFolder) + ".json", Path.GetFileName(g.ModFile()));
+            Assert.Null(FileFor("  "));
+            var name = Path.GetFileName(FileFor("/Games/Saves/My Slot 1/"));
+            Assert.Equal("My_Slot_1_" + Hashed("/Games/Saves/My Slot 1") + ".json", name);
+            Assert.EndsWith(name[^14..], FileFor("\\GAMES\\saves\\my slot 1"));
+        }
+
+        [Theory]
+        [InlineData("\"42\"", 0, false)]
+        [InlineData("STAMP", 0, true)]
+        [InlineData("null", -3, false)]
+        [InlineData("null", -1, true)]
+        public void DataFromAnotherGameInTheSlotIsSetAsideAndTheModStartsFresh(string created, int minutesBeforeCreation, bool kept)
+        {
+            g.NewGame();
+            var born = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+            Directory.CreateDirectory(g.SaveFolder);
+            File.WriteAllText(Path.Combine(g.SaveFolder, "Metadata.json"), "{ \"CreationDate\": \"" + born.ToString("o") + "\" }");
+            Directory.CreateDirectory(g.ModSaves);
+            var file = Path.Combine(g.ModSaves, "SaveGame_1_" + Hashed(g.SaveFolder) + ".json");
+            File.WriteAllText(file, "{\"Created\": " + created.Replace("STAMP", "\"" + born.Ticks + "\"") + ", \"Version\": 1, \"Data\": {\"TreehouseHideoutOwned\": \"1\"}}");
+            File.SetLastWriteTimeUtc(file, born.AddMinutes(minutesBeforeCreation == 0 ? 5 : minutesBeforeCreation));
+            g.Load();
+            Assert.Equal(kept, TreeLot.Owned);
+            Assert.Equal(!kept, File.Exists(file + ".previous-game"));
+        }
+
+        [Fact]
+        public void ALotsSaveFileIsFoundByItsExactCode()
+        {
+            g.NewGame();
+            g.Load();
+            var dir = Directory.CreateDirectory(Path.Combine(g.SaveFolder, "Properties")).FullName;
+            File.WriteAllText(Path.Combine(dir, "a.json"), "{\"PropertyCode\":\"s2_lot2\"}");
+            File.WriteAllText(Path.Combine(dir, "b.json"), "{\n  \"PropertyCode\" :  \"s2_lot\",\n  \"IsOwned\": false\n}");
+            Assert.Equal("b.json", PropKitSave.FindFile("s2_lot"));
+            Assert.Equal("a.json", PropKitSave.FindFile("s2_lot2"));
+            Assert.Null(PropKitSave.FindFile("s2.lot"));
+            Assert.Null(PropKitSave.FindFile("th_hideout"));
+        }
+
+        [Fact]
+        public void AWorkerWithNoPlaceLoadsAtOnce()
+        {
+            g.NewGame();
+            Directory.CreateDirectory(Path.Combine(g.SaveFolder, "Employees"));
+            File.WriteAllText(Path.Combine(g.SaveFolder, "Employees", "Al.json"), "{\"DataType\": \"CleanerData\", \"AssignedProperty\": null, \"Name\": \"Al\"}");
+            g.Host.LeaveScene();
+            g.Host.LoadSave();
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<Employee>());
+        }
+    }
+}
