@@ -183,7 +183,7 @@ namespace Landlord
                     col = Blue; break;
                 case Stage.Leaving:
                     int outD = Math.Max(0, lz.Day - now);
-                    status = "Tenant moving out " + (outD <= 1 ? "tomorrow" : "in " + outD + " days") + ".";
+                    status = "Tenant moving out " + (outD <= 0 ? "today" : outD == 1 ? "tomorrow" : "in " + outD + " days") + ".";
                     col = Grey; break;
                 default:
                     if (items > 0 || wk > 0) { status = "In use: " + items + " item" + (items == 1 ? "" : "s") + (wk > 0 ? ", " + wk + " worker" + (wk == 1 ? "" : "s") : "") + ". Clear it out to rent it."; col = Grey; }
