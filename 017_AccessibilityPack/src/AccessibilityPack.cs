@@ -195,7 +195,7 @@ internal static class TextSize
         // At scale 1 with nothing remembered there is nothing to restore, so the scene scan is
         // skipped entirely.
         if (Mathf.Approximately(scale, 1f) && Tmp.Count == 0 && Ugui.Count == 0) { _applied = 1f; return; }
-        if (Tmp.Count + Ugui.Count > 6000) { Tmp.Clear(); Ugui.Clear(); }
+        var live = new HashSet<IntPtr>();
 
         // These counters and Sample describe this pass only. Seen counts every text object found,
         // whether on screen or not.
@@ -206,12 +206,13 @@ internal static class TextSize
             if (t == null || !OnScreen(t.canvas)) continue;
             LastTmp++;
             var key = t.Pointer;
+            live.Add(key);
             // An original is kept while the widget's current size still equals what was last
             // written. Any other size means the game changed it, so that size becomes the new
             // original. Example at 1.2: 20 is written as 24 and stays original 20; if the game
             // then sets 30, 30 becomes the original and 36 is written.
             if (!Tmp.TryGetValue(key, out var o) || Mathf.Abs((t.enableAutoSizing ? t.fontSizeMax : t.fontSize) - o.Set) > 0.01f)
-                o = new Orig { Size = t.fontSize, Min = t.fontSizeMin, Max = t.fontSizeMax, Wrap = t.enableWordWrapping };
+                o = new Orig { Size = t.fontSize, Min = t.fontSizeMin, Max = t.fontSizeMax, Wrap = t.enableWordWrapping || o.Touched, Touched = o.Touched };
             // One-word labels wrap badly once they grow (NOTIFICATIO / N). Only
             // while scaling, and only when there is nothing to wrap.
             if (o.Wrap && scale > 1.01f)
@@ -248,6 +249,7 @@ internal static class TextSize
             if (t.name == "WSA_Label") continue;
             LastUgui++;
             var key = t.Pointer;
+            live.Add(key);
             var cur = t.resizeTextForBestFit ? t.resizeTextMaxSize : (float)t.fontSize;
             // Legacy sizes are integers, so the drift check allows 0.5 rather than 0.01 and
             // rounding isn't mistaken for an outside change. Example: 14 at 1.2 is written as 17,
@@ -267,6 +269,8 @@ internal static class TextSize
             }
             Ugui[key] = o;
         }
+        // Past the cap only the entries of widgets no longer on screen go, so a live widget keeps its original.
+        if (Tmp.Count + Ugui.Count > 6000) { foreach (var k in new List<IntPtr>(Tmp.Keys)) if (!live.Contains(k)) Tmp.Remove(k); foreach (var k in new List<IntPtr>(Ugui.Keys)) if (!live.Contains(k)) Ugui.Remove(k); }
         _applied = scale;
         // Returning to scale 1 works through this last pass: it writes every original back and
         // restores wrapping, then empties the maps. After that the early exit above keeps the
