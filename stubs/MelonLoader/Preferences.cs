@@ -60,10 +60,18 @@ namespace MelonLoader
         public static MelonPreferences_Entry<T> GetEntry<T>(string category, string entry) =>
             GetCategory(category)?.GetEntry<T>(entry);
 
+        /// <summary>Writes every category; those of mods not loaded this run keep their saved lines.</summary>
         public static void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+            Saved("", "");
             var lines = new List<string>();
+            foreach (var kept in _file.Where(f => GetCategory(f.Key) == null).ToList())
+            {
+                lines.Add("[" + kept.Key + "]");
+                foreach (var e in kept.Value) lines.Add(e.Key + " = " + e.Value);
+                lines.Add("");
+            }
             foreach (var c in Categories)
             {
                 lines.Add("[" + c.Identifier + "]");
