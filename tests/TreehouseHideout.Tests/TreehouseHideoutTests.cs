@@ -6,6 +6,9 @@ using System.Reflection.Emit;
 using ElleFen;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Employees;
+using Il2CppScheduleOne.Instancing;
+using Il2CppScheduleOne.Map;
+using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.Weather;
@@ -220,6 +223,60 @@ namespace TreehouseHideout.Tests
             FortifyApi.SetData("TreehouseHideoutSpot", Hideout.Spot);
             g.Host.Frames(1, 13f);
             Assert.Single(PropKit.Find("th_hideout").Prop.Employees);
+        }
+
+        [Fact]
+        public void TheLotsClearingSinksTheInstancedTreesOnItAndHidesTheirTrunks()
+        {
+            g.NewGame();
+            g.Host.LeaveScene();
+            g.Host.LoadSave();
+            var spot = new Vector3(12.5f, 3.25f, -30.75f);
+            var forest = new Texture2D(2, 1, TextureFormat.RGBAFloat, false);
+            forest.SetPixels(new[] { new Color(spot.x + 3f, spot.y, spot.z, 1f), new Color(spot.x + 40f, spot.y, spot.z, 1f) });
+            var trees = new InstanceObjectData { Id = "PineTrees", InstanceCount = 2, PositionData = forest };
+            new GameObject("Instancing").AddComponent<InstancingManager>().BackedInstanceObjects.Add(trees);
+            var trunk = new GameObject("Tree_Pine").AddComponent<FoliageRustleSound>();
+            trunk.transform.position = spot + Vector3.forward * 2f;
+            FortifyApi.SetData("TreehouseHideoutSpot", Hideout.Spot);
+            g.Host.Frames(1, 13f);
+            g.Host.Frames(2, 0.5f);
+            var px = forest.GetPixels();
+            Assert.Equal((-5000f, spot.y), (px[0].g, px[1].g));
+            Assert.False(trunk.gameObject.activeSelf);
+            g.Host.LeaveScene();
+            g.Host.Frames(1, 0.5f);
+            Assert.Equal(spot.y, forest.GetPixels()[0].g);
+        }
+
+        [Fact]
+        public void APinnedNpcStaysWhereItIs()
+        {
+            g.NewGame();
+            g.Load();
+            var npc = new GameObject("Guard").AddComponent<NPC>();
+            npc.Movement = npc.gameObject.AddComponent<NPCMovement>();
+            FortifyApi.Pin(npc.gameObject, true);
+            npc.Movement.Warp(new Vector3(5f, 0f, 5f));
+            Assert.Equal(Vector3.zero, npc.transform.position);
+            FortifyApi.Pin(npc.gameObject, false);
+            npc.Movement.Warp(new Vector3(5f, 0f, 5f));
+            Assert.Equal(new Vector3(5f, 0f, 5f), npc.transform.position);
+        }
+
+        [Fact]
+        public void OutsideALobbyTheHostReadsItsOwnSharedStateAndTakesItsOwnRequests()
+        {
+            g.NewGame();
+            g.Load();
+            FortifyApi.ShareState("th door", "open");
+            FortifyApi.SendRequest("th buy", "1");
+            FortifyApi.SendRequest("th buy", "2");
+            Assert.Equal("open", FortifyApi.SharedState("th door"));
+            Assert.Equal(new[] { "1", "2" }, FortifyApi.TakeRequests("th buy"));
+            Assert.Empty(FortifyApi.TakeRequests("th buy"));
+            g.Host.LeaveScene();
+            Assert.Null(FortifyApi.SharedState("th door"));
         }
     }
 }
