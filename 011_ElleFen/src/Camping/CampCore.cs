@@ -11,6 +11,8 @@ using MelonLoader;
 using UnityEngine;
 using ZenroLix;
 
+[assembly: MelonInfo(typeof(Camping.CampCore), "Camping Gear", "1.0.0", "EldeLio")]
+
 namespace Camping
 {
     public sealed class CampCore : MelonMod

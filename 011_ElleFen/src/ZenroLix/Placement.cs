@@ -412,7 +412,7 @@ namespace ZenroLix
                 return;
             }
 
-            string snapNote = free ? "    Free placement" : (spec.Kind == PlaceKind.Floor ? "    [Hold Left Alt] Place freely" : "");
+            string snapNote = free ? "    Free placement" : (spec.Kind == PlaceKind.Ground ? "    [Hold Left Alt] Place freely" : "");
             _hint = "[Click] Place " + spec.Name + rotateNote + snapNote;
             // A click places only after the fit check passed, and PlaceNow then checks the
             // equipped slot again.

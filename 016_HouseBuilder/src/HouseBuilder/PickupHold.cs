@@ -1,6 +1,11 @@
 using UnityEngine;
+using ElleFen;
 
+#if ZENROLIX
+namespace ZenroLix
+#else
 namespace HouseBuilder
+#endif
 {
     /// <summary>
     /// Put-down and pick-up of your own buildings wait on a timed hold of the right
@@ -59,6 +64,15 @@ namespace HouseBuilder
             // press.
             _start = -1f; Progress = 0f;
             return true;
+        }
+
+        /// <summary>The hold's progress bar, 220 px wide below the hint, drawn from OnGUI while a hold shows.</summary>
+        public static void Draw()
+        {
+            if (!Showing) return;
+            float w = 220f, x = Screen.width * 0.5f - w * 0.5f, y = Screen.height * 0.68f + 40f;
+            FortifyApi.UiFill(new Rect(x, y, w, 8f), new Color(0f, 0f, 0f, 0.6f));
+            FortifyApi.UiFill(new Rect(x, y, w * Progress, 8f), new Color(1f, 1f, 1f, 0.9f));
         }
 
         // The legacy reader first; the Input System's mouse where that one is unavailable.

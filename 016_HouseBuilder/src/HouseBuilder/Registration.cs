@@ -22,7 +22,11 @@ using Il2CppScheduleOne.Storage;
 using Registry = Il2CppScheduleOne.Registry;
 using ShopCategory = Il2CppScheduleOne.UI.Shop.ShopListing.CategoryInstance;
 
+#if ZENROLIX
+namespace ZenroLix
+#else
 namespace HouseBuilder
+#endif
 {
     internal static class Registration
     {
@@ -489,7 +493,7 @@ namespace HouseBuilder
             {
                 // A failure here is only logged, and the render goes ahead with whatever prep was
                 // applied.
-                MelonLogger.Warning("[House Builder] icon prep: " + ex.Message);
+                Kit.Log?.Warning("icon prep: " + ex.Message);
             }
         }
 
@@ -518,7 +522,7 @@ namespace HouseBuilder
                 // renders it again with a board.
                 if (sprite == null)
                 {
-                    MelonLogger.Warning("[House Builder] Icon for " + spec.Name
+                    Kit.Log?.Warning("Icon for " + spec.Name
                         + " came back empty, trying again on a backing board.");
                     Backed.Add(spec.Id);
                     return false;
@@ -542,7 +546,7 @@ namespace HouseBuilder
             }
             catch (Exception ex)
             {
-                MelonLogger.Warning("[House Builder] Icon for " + spec.Name + " couldn't be rendered: " + ex.Message);
+                Kit.Log?.Warning("Icon for " + spec.Name + " couldn't be rendered: " + ex.Message);
                 // Exceptions are logged but count as success, so the item is not retried.
                 return true;
             }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace EVTATEC.ZenroLix
+namespace ZenroLix
 {
     internal static class Catalog
     {

@@ -8,7 +8,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.Networking;
 using Il2CppSteamworks;
 
-namespace EVTATEC.ZenroLix
+namespace ZenroLix
 {
     internal static class CoopMirror
     {

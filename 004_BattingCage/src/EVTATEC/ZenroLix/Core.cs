@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace EVTATEC.ZenroLix
+namespace ZenroLix
 {
     internal static class Core
     {

@@ -5,7 +5,7 @@ using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
-namespace EVTATEC.ZenroLix
+namespace ZenroLix
 {
     /// <summary>
     /// Minimal binary glTF (GLB) loader: loads a .glb embedded in the plugin as a Unity GameObject tree (meshes, normals, UVs, materials from the glTF PBR base colour and base colour texture). Coordinates

@@ -1,8 +1,8 @@
 using MelonLoader;
 using UnityEngine;
-using EVTATEC.ElleFen;
+using ElleFen;
 
-namespace EVTATEC.ZenroLix
+namespace ZenroLix
 {
     internal static class Host
     {

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace EVTATEC.ZenroLix
+namespace ZenroLix
 {
     /// <summary>
     /// Keyboard and mouse input through the legacy Input class, with a fallback to the new Input System if the legacy input is unavailable. Down()/Held() report false while input is

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-namespace EVTATEC.ZenroLix
+namespace ZenroLix
 {
     /// <summary>
     /// Recipe for one standalone shop item: its listing, placement kind, model builders and, once built, its template.

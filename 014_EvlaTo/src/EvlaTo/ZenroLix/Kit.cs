@@ -5,9 +5,9 @@ using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.PlayerScripts;
 using MelonLoader;
 using UnityEngine;
-using EvlaTo.ElleFen;
+using ElleFen;
 
-namespace EvlaTo.ZenroLix;
+namespace ZenroLix;
 
 /// <summary>
 /// The building side, shared by every mod in the folder: the settings and hooks each host

@@ -5,9 +5,9 @@ using Il2CppScheduleOne.Map;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Relation;
 using UnityEngine;
-using EvlaTo.ElleFen;
+using ElleFen;
 
-namespace EvlaTo.ZenroLix;
+namespace ZenroLix;
 
 /// <summary>
 /// Who a stall's customer already knows, so a sample can be offered to them.
