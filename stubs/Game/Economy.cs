@@ -16,6 +16,9 @@ namespace Il2CppScheduleOne.Economy
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetIsAwaitingDelivery(bool awaiting) { }
 
+        /// <summary>Whether the player may offer this customer a sample now; nothing rules it out here.</summary>
+        public bool SampleOptionValid(ref string invalidReason) => true;
+
         public void ForceDealOffer()
         {
             SetOfferedContract();

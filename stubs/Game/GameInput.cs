@@ -7,7 +7,7 @@ namespace Il2CppScheduleOne
 {
     public static class GameInput
     {
-        public enum ButtonCode { Sprint }
+        public enum ButtonCode { Sprint, PrimaryClick }
 
         /// <summary>Buttons pressed this frame; the host fills and clears it.</summary>
         internal static readonly HashSet<ButtonCode> Pressed = new();

@@ -1,6 +1,7 @@
 // Stand-in for the game's items (Il2CppScheduleOne.ItemFramework) and its item registry
 // (Il2CppScheduleOne.Registry): definitions keep their settings, an instance its id and quantity,
-// and a slot the instance stored in it. The registry finds the definitions that were created.
+// and a slot the instance stored in it. The registry finds the definitions that were created; its
+// instance is made by the save load.
 using System.Linq;
 using UnityEngine;
 
@@ -10,6 +11,7 @@ namespace Il2CppScheduleOne.ItemFramework
     {
         public string ID;
         public string Name;
+        public string Description;
         public Sprite Icon;
         public int StackLimit = 10;
         public ItemDefinition() { Registry.Items.Add(this); }
@@ -19,7 +21,10 @@ namespace Il2CppScheduleOne.ItemFramework
     public class StorableItemDefinition : ItemDefinition
     {
         public float BasePurchasePrice;
+        public float ResellMultiplier = 0.5f;
         public bool RequiresLevelToPurchase;
+        public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.UI.Shop.ShopListing.CategoryInstance> ShopCategories = new();
+        public Il2CppScheduleOne.Storage.StoredItem StoredItem;
         public Il2CppScheduleOne.Levelling.FullRank RequiredRank;
     }
 
@@ -62,9 +67,10 @@ namespace Il2CppScheduleOne.ItemFramework
 
 namespace Il2CppScheduleOne
 {
-    public static class Registry
+    public sealed class Registry : DevUtilities.Singleton<Registry>
     {
         internal static readonly System.Collections.Generic.List<ItemFramework.ItemDefinition> Items = new();
+        public static bool ItemExists(string id) => GetItem(id) != null;
         public static ItemFramework.ItemDefinition GetItem(string id) => GetItem<ItemFramework.ItemDefinition>(id);
         public static T GetItem<T>(string id) where T : ItemFramework.ItemDefinition =>
             Items.OfType<T>().LastOrDefault(d => d != null && string.Equals(d.ID, id, System.StringComparison.OrdinalIgnoreCase));

@@ -9,6 +9,8 @@ namespace Il2CppScheduleOne.NPCs
     public class NPC : MonoBehaviour
     {
         public string ID;
+        public string FirstName;
+        public Il2CppScheduleOne.Map.EMapRegion Region;
         public NPCMovement Movement;
         public Il2CppScheduleOne.AvatarFramework.Avatar Avatar;
         public Relation.NPCRelationData RelationData;
@@ -51,6 +53,9 @@ namespace Il2CppScheduleOne.NPCs.Relation
 {
     public class NPCRelationData
     {
+        /// <summary>Whether the player knows this character, and whom the character knows.</summary>
+        public bool Unlocked;
+        public Il2CppSystem.Collections.Generic.List<NPC> Connections = new();
     }
 }
 

@@ -2,3 +2,4 @@
 namespace Il2CppScheduleOne.Combat { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Dialogue { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Product { internal static class NamespaceOnly { } }
+namespace Il2CppScheduleOne.Vehicles { internal static class NamespaceOnly { } }

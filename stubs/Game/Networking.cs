@@ -8,5 +8,12 @@ namespace Il2CppScheduleOne.Networking
     {
         public bool IsInLobby { get; internal set; }
         public ulong LobbyID { get; internal set; }
+        /// <summary>The lobby service in use (Steam's, when there is one); none here.</summary>
+        public Il2CppSystem.Object _lobbyService;
+    }
+
+    public sealed class SteamLobbyService : Il2CppSystem.Object
+    {
+        public ulong _lobbyID;
     }
 }

@@ -91,7 +91,7 @@ namespace Il2CppScheduleOne.Persistence
     {
         public UnityEngine.Events.UnityEvent onSaveComplete = new();
 
-        internal void Save()
+        public void Save()
         {
             var folder = Singleton<LoadManager>.Instance.LoadedGameFolderPath;
             Singleton<PropertyManager>.Instance.WriteData(folder);

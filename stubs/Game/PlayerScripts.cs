@@ -1,6 +1,6 @@
 // Stand-in for the game's player (Il2CppScheduleOne.PlayerScripts): the local player and the list of
 // players, its movement, which keeps its flags and moves the player on a teleport, its camera and
-// its hotbar.
+// its hotbar with the slot in hand.
 using Il2CppScheduleOne.DevUtilities;
 using UnityEngine;
 
@@ -12,6 +12,9 @@ namespace Il2CppScheduleOne.PlayerScripts
         /// <summary>Every player in the game, listed when created, until the next save load.</summary>
         public static Il2CppSystem.Collections.Generic.List<Player> PlayerList = new();
         public Player() { PlayerList.Add(this); }
+        public bool IsInVehicle { get; internal set; }
+        public bool IsSleeping { get; internal set; }
+        public bool IsArrested { get; internal set; }
     }
 
     /// <summary>The first-person camera: the camera it looks through and the menus holding it still.</summary>
@@ -23,13 +26,20 @@ namespace Il2CppScheduleOne.PlayerScripts
         public void AddActiveUIElement(string name) => activeUIElements.Add(name);
         public void RemoveActiveUIElement(string name) => activeUIElements.Remove(name);
         public void SetCanLook(bool c) => CanLook = c;
+        public int ActiveUIElementCount => activeUIElements.Count;
     }
 
     /// <summary>The hotbar: nine slots that items stack into.</summary>
     public sealed class PlayerInventory : PlayerSingleton<PlayerInventory>
     {
         public readonly System.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemSlot> hotbarSlots = new();
-        public PlayerInventory() { for (int i = 0; i < 9; i++) hotbarSlots.Add(new Il2CppScheduleOne.ItemFramework.ItemSlot()); }
+        public PlayerInventory() { for (int i = 0; i < 9; i++) hotbarSlots.Add(new HotbarSlot()); }
+
+        /// <summary>The slot in hand, chosen by the player (the host); none after a load.</summary>
+        public HotbarSlot equippedSlot { get; private set; }
+        /// <summary>What is held ready to use; nothing held is null.</summary>
+        public Il2CppScheduleOne.Equipping.Equippable Equippable { get; private set; }
+        internal void Equip(int slot) => equippedSlot = slot < 0 ? null : (HotbarSlot)hotbarSlots[slot];
 
         public bool CanItemFitInInventory(Il2CppScheduleOne.ItemFramework.ItemInstance item, int quantity = 1)
         {
@@ -53,10 +63,21 @@ namespace Il2CppScheduleOne.PlayerScripts
         }
     }
 
+    public sealed class HotbarSlot : Il2CppScheduleOne.ItemFramework.ItemSlot
+    {
+    }
+
     public sealed class PlayerMovement : PlayerSingleton<PlayerMovement>
     {
         public bool ForceSprint;
         public bool CanMove = true;
         public void Teleport(Vector3 position, bool keepVelocity) { transform.position = position; }
     }
+}
+
+namespace Il2CppScheduleOne.Equipping
+{
+    public class Equippable : MonoBehaviour { }
+    public class Equippable_RangedWeapon : Equippable { }
+    public class Equippable_MeleeWeapon : Equippable { }
 }

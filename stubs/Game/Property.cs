@@ -1,5 +1,5 @@
 // Stand-in for the game's properties (Il2CppScheduleOne.Property): a place with its code, name and
-// price, the items built and the workers in it. Properties lists every place in the world and
+// price, the items built, the workers in it, its build grids and the boxes bounding its ground. Properties lists every place in the world and
 // OwnedProperties the places the player owns. PropertyManager finds a place by code, loads a
 // save's property data into it, and writes the places' data into a save, deleting the files of
 // places it no longer writes. The methods the mods patch are real methods.
@@ -25,6 +25,9 @@ namespace Il2CppScheduleOne.Property
         public bool OwnedByDefault;
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.EntityFramework.BuildableItem> BuildableItems = new();
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Employees.Employee> Employees = new();
+        /// <summary>The place's build grids and the boxes marking out its ground.</summary>
+        public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Tiles.Grid> Grids = new();
+        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<BoxCollider> propertyBoundsColliders = new(0);
         public bool IsOwned { get; private set; }
 
         public void SetOwned()
@@ -104,6 +107,14 @@ namespace Il2CppScheduleOne.Property
     }
 
     public sealed class SewerOffice : Property
+    {
+    }
+}
+
+namespace Il2CppScheduleOne.Tiles
+{
+    /// <summary>A build grid: its transform gives the grid's origin and facing.</summary>
+    public class Grid : MonoBehaviour
     {
     }
 }

@@ -1,5 +1,7 @@
-// Stand-in for the game's menus, notifications and phone (Il2CppScheduleOne.UI, .UI.Phone).
-// Nothing is shown: a notification goes nowhere, and the phone keeps whether it is open.
+// Stand-in for the game's menus, notifications, phone and shops (Il2CppScheduleOne.UI, .UI.Phone,
+// .UI.Shop). Nothing is shown: a notification goes nowhere, the phone and the sleep menu keep
+// whether they are open, and a shop keeps its name and the items it lists. AllShops lists every
+// shop made, until the next save load.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
 using UnityEngine;
@@ -10,6 +12,14 @@ namespace Il2CppScheduleOne.UI
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SendNotification(string title, string subtitle, Sprite icon, float duration = 5f, bool playSound = true) { }
+    }
+
+    /// <summary>The menu where the player picks how long to sleep; it keeps whether it is open.</summary>
+    public sealed class SleepMenu : Singleton<SleepMenu>
+    {
+        public bool IsMenuOpen { get; private set; }
+        public void OpenMenu() => IsMenuOpen = true;
+        public void CloseMenu() => IsMenuOpen = false;
     }
 
     public sealed class GameplayMenu : Singleton<GameplayMenu>
@@ -24,5 +34,31 @@ namespace Il2CppScheduleOne.UI.Phone
     public sealed class Phone : PlayerSingleton<Phone>
     {
         public bool IsOpen;
+    }
+}
+
+namespace Il2CppScheduleOne.UI.Shop
+{
+    public sealed class ShopInterface : MonoBehaviour
+    {
+        public static Il2CppSystem.Collections.Generic.List<ShopInterface> AllShops = new();
+        public ShopInterface() { AllShops.Add(this); }
+        public string ShopName;
+        public Il2CppSystem.Collections.Generic.List<ShopListing> Listings = new();
+    }
+
+    /// <summary>One item a shop sells, at the item's price unless the listing overrides it.</summary>
+    public sealed class ShopListing : Il2CppSystem.Object
+    {
+        public ItemFramework.StorableItemDefinition Item;
+        public bool OverridePrice;
+        public float OverriddenPrice;
+        public float Price => OverridePrice ? OverriddenPrice : Item.BasePurchasePrice;
+
+        /// <summary>A shop tab the item is listed under.</summary>
+        public sealed class CategoryInstance : Il2CppSystem.Object
+        {
+            public string Category;
+        }
     }
 }

@@ -1,10 +1,16 @@
 // Stand-in for the game's world objects the mods look for: storage (Il2CppScheduleOne.Storage),
-// rain (.Weather), instanced scenery (.Instancing) and rustling foliage (.Map). They keep what is
-// set on them; the world made by the host's save load has none of them.
+// rain (.Weather), instanced scenery (.Instancing), rustling foliage and the regions (.Map). They
+// keep what is set on them; the world made by the host's save load has none of them.
 using UnityEngine;
 
 namespace Il2CppScheduleOne.Storage
 {
+    /// <summary>The model of an item stored on a rack, with the tiles its footprint covers.</summary>
+    public class StoredItem : MonoBehaviour
+    {
+        public Il2CppSystem.Collections.Generic.List<Il2CppSystem.Object> _coordinateFootprintTilePairs = new();
+    }
+
     public class StorageEntity : MonoBehaviour
     {
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemSlot> ItemSlots = new();
@@ -55,6 +61,9 @@ namespace Il2CppScheduleOne.Instancing
 
 namespace Il2CppScheduleOne.Map
 {
+    /// <summary>The map's regions; a character keeps the one it lives in.</summary>
+    public enum EMapRegion { }
+
     public class FoliageRustleSound : MonoBehaviour
     {
     }

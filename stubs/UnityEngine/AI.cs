@@ -1,7 +1,17 @@
-// Stand-in for Unity's navigation (UnityEngine.AI): agents keep what is set on them; no path is
-// ever computed.
+// Stand-in for Unity's navigation (UnityEngine.AI): agents and obstacles keep what is set on them;
+// no path is ever computed.
 namespace UnityEngine.AI
 {
+    public enum NavMeshObstacleShape { Capsule, Box }
+
+    public class NavMeshObstacle : Behaviour
+    {
+        public NavMeshObstacleShape shape { get; set; }
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        public bool carving { get; set; }
+    }
+
     public class NavMeshAgent : Behaviour
     {
         public float speed { get; set; } = 3.5f;

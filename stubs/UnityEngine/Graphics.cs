@@ -1,6 +1,6 @@
 // Stand-in for Unity's graphics objects: textures keep their pixels (the graphics card's copies
 // copy them), sprites their texture, and meshes, materials, renderers, lights and cameras their
-// settings; nothing is rendered. Camera.main is the first active camera tagged
+// settings; nothing is rendered and no image is decoded or encoded. Camera.main is the first active camera tagged
 // "MainCamera". The screen is a fixed 1920x1080.
 using System;
 using System.Collections.Generic;
@@ -28,6 +28,7 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
         public virtual bool isReadable => true;
         public int mipmapCount { get; protected set; } = 1;
+        public int anisoLevel { get; set; } = 1;
     }
 
     /// <summary>A texture keeping its pixels, so reads and writes of them work.</summary>
@@ -56,6 +57,7 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         /// <summary>Copies pixels of the active render texture into this one.</summary>
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) => ReadPixels(source, destX, destY);
         public void ReadPixels(Rect source, int destX, int destY)
         {
             var rt = RenderTexture.active;
@@ -71,6 +73,7 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         { this.width = width; this.height = height; this.format = format; Pixels = new Color[width * height]; }
         public RenderTextureFormat format { get; }
+        public int antiAliasing { get; set; } = 1;
         public override bool isReadable => false;
         public static RenderTexture active { get; set; }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) =>
@@ -149,6 +152,9 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; }
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
+        public Texture mainTexture { get; set; }
+        public void SetTexture(string name, Texture t) => _props[name] = t;
+        public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
         public bool HasProperty(string name) => _props.ContainsKey(name);
         public void SetColor(string name, Color c) => _props[name] = c;
@@ -164,7 +170,24 @@ namespace UnityEngine
     {
         public Vector3[] vertices { get; set; } = new Vector3[0];
         public Vector3[] normals { get; set; } = new Vector3[0];
-        public int[] triangles { get; set; } = new int[0];
+        public int[] triangles { get => _subs[0]; set => _subs[0] = value ?? new int[0]; }
+        public Vector2[] uv { get; set; } = new Vector2[0];
+        int[][] _subs = { new int[0] };
+        public int subMeshCount { get => _subs.Length; set => Array.Resize(ref _subs, Math.Max(1, value)); }
+        public void SetTriangles(Il2CppStructArray<int> tris, int submesh) { if (submesh >= 0 && submesh < _subs.Length) _subs[submesh] = tris; }
+        /// <summary>Each vertex's normal: the sum of its triangles' face normals, normalised.</summary>
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[vertices.Length];
+            foreach (var t in _subs)
+                for (int i = 0; i + 2 < t.Length; i += 3)
+                {
+                    var f = Vector3.Cross(vertices[t[i + 1]] - vertices[t[i]], vertices[t[i + 2]] - vertices[t[i]]);
+                    n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
+                }
+            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
+            normals = n;
+        }
         public Rendering.IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
         public void RecalculateBounds()
@@ -183,7 +206,13 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
-        public Material sharedMaterial { get; set; }
+        Material[] _mats = new Material[0];
+        public Material sharedMaterial
+        {
+            get => _mats.Length > 0 ? _mats[0] : null;
+            set { if (_mats.Length == 0) _mats = new[] { value }; else _mats[0] = value; }
+        }
+        public Il2CppReferenceArray<Material> sharedMaterials { get => (Material[])_mats.Clone(); set => _mats = (Material[])value ?? new Material[0]; }
         /// <summary>The world box of the mesh drawn, or a point at the renderer.</summary>
         public Bounds bounds
         {
@@ -199,6 +228,15 @@ namespace UnityEngine
     {
     }
 
+    /// <summary>A line through its points; baking it into a mesh draws nothing, so the mesh stays empty.</summary>
+    public sealed class LineRenderer : Renderer
+    {
+        public int positionCount { get; set; }
+        public float widthMultiplier { get; set; } = 1f;
+        public bool useWorldSpace { get; set; } = true;
+        public void BakeMesh(Mesh mesh, bool useTransform) { }
+    }
+
     public sealed class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
@@ -212,6 +250,7 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
     }
 
     public class ScriptableObject : Object
@@ -230,6 +269,26 @@ namespace UnityEngine
     {
         /// <summary>The first active, enabled camera tagged "MainCamera".</summary>
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+        public float fieldOfView { get; set; } = 60f;
+        public RenderTexture targetTexture { get; set; }
+        /// <summary>Takes the other camera's settings and place.</summary>
+        public void CopyFrom(Camera other)
+        {
+            if (other == null) return;
+            fieldOfView = other.fieldOfView; targetTexture = other.targetTexture;
+            transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
+        }
+        /// <summary>Draws nothing: the target keeps its pixels.</summary>
+        public void Render() { }
+    }
+
+    /// <summary>No image codec runs here: nothing decodes into a texture and encoding gives no bytes.</summary>
+    public static class ImageConversion
+    {
+        public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data) => false;
+        public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data, bool markNonReadable) => false;
+        public static Il2CppStructArray<byte> EncodeToJPG(Texture2D tex, int quality) => new byte[0];
+        public static Il2CppStructArray<byte> EncodeToPNG(Texture2D tex) => new byte[0];
     }
 
     public static class Screen

@@ -292,6 +292,7 @@ namespace UnityEngine
         public static Color blue => new(0, 0, 1, 1);
         public static Color yellow => new(1, 0.921568632f, 0.0156862754f, 1);
 
+        public float maxColorComponent => MathF.Max(MathF.Max(r, g), b);
         public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
         public static Color operator -(Color a, Color b) => new(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
         public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);

@@ -1,6 +1,10 @@
-// Stand-in for Unity's physics: colliders keep their shape and report the world box it covers;
-// the physics queries find nothing (no hit, no overlap), since no physics world runs here.
+// Stand-in for Unity's physics: colliders keep their shape and report the world box it covers.
+// Nothing moves or collides by itself; the scene queries look at the colliders that exist, enabled
+// on active objects, each taken as its box (a sphere or capsule as the box around it): a ray hits a
+// box it starts outside of, and a box or sphere overlaps the boxes it touches.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -64,15 +68,93 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
     }
 
+    public struct Ray
+    {
+        public Vector3 origin, direction;
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+        public Vector3 GetPoint(float distance) => origin + direction * distance;
+    }
+
     public static class Physics
     {
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) => Array.Empty<RaycastHit>();
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Array.Empty<RaycastHit>();
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance) => Array.Empty<RaycastHit>();
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q) { hit = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask) { hit = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance) { hit = default; return false; }
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction q) => Array.Empty<Collider>();
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) => Array.Empty<Collider>();
+        public const int DefaultRaycastLayers = -5;
+        public static bool queriesHitTriggers = true;
+
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction q) =>
+            Boxes(layerMask, q).Select(b => (ok: Hit(b, ray, maxDistance, out var h), h)).Where(x => x.ok).Select(x => x.h).ToArray();
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) =>
+            RaycastAll(new Ray(origin, direction), maxDistance, layerMask, q);
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) =>
+            RaycastAll(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance) =>
+            RaycastAll(origin, direction, maxDistance, DefaultRaycastLayers);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q)
+        {
+            var all = RaycastAll(origin, direction, maxDistance, layerMask, q);
+            hit = all.OrderBy(h => h.distance).FirstOrDefault();
+            return all.Length > 0;
+        }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask) =>
+            Raycast(origin, direction, out hit, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance) =>
+            Raycast(origin, direction, out hit, maxDistance, DefaultRaycastLayers);
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction q) =>
+            Boxes(layerMask, q).Where(b => Overlap(center, halfExtents, orientation, b)).ToArray();
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) =>
+            Boxes(layerMask, q).Where(b => { var (c, h, r) = Box(b); var l = Quaternion.Inverse(r) * (position - c);
+                return (l - Vector3.Max(-h, Vector3.Min(h, l))).sqrMagnitude <= radius * radius; }).ToArray();
+
+        static List<Collider> Boxes(int mask, QueryTriggerInteraction q) =>
+            Object.Live.OfType<Collider>().Where(c => c.enabled && c.gameObject != null && c.gameObject.activeInHierarchy
+                && (mask & (1 << c.gameObject.layer)) != 0 && c.LocalBox().size != Vector3.zero
+                && (!c.isTrigger || q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers))).ToList();
+
+        /// <summary>The collider's box in the world: centre, half size and rotation.</summary>
+        static (Vector3 centre, Vector3 half, Quaternion rot) Box(Collider c)
+        {
+            var (centre, size) = c.LocalBox();
+            var s = Vector3.Scale(size * 0.5f, c.transform.lossyScale);
+            return (c.transform.TransformPoint(centre), new Vector3(MathF.Abs(s.x), MathF.Abs(s.y), MathF.Abs(s.z)), c.transform.rotation);
+        }
+
+        /// <summary>Slab test in the box's own frame; a ray starting inside the box does not hit it.</summary>
+        static bool Hit(Collider c, Ray ray, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            var (centre, h, r) = Box(c);
+            Quaternion inv = Quaternion.Inverse(r);
+            Vector3 o = inv * (ray.origin - centre), d = inv * ray.direction, n = Vector3.zero;
+            float near = float.NegativeInfinity, far = float.PositiveInfinity;
+            for (int i = 0; i < 3; i++)
+            {
+                if (MathF.Abs(d[i]) < 1e-9f) { if (MathF.Abs(o[i]) > h[i]) return false; continue; }
+                float t1 = (-h[i] - o[i]) / d[i], t2 = (h[i] - o[i]) / d[i];
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                if (t1 > near) { near = t1; n = Vector3.zero; n[i] = d[i] > 0 ? -1f : 1f; }
+                far = MathF.Min(far, t2);
+                if (near > far) return false;
+            }
+            if (near < 0f || near > maxDistance) return false;
+            hit = new RaycastHit { point = ray.GetPoint(near), normal = r * n, distance = near, collider = c };
+            return true;
+        }
+
+        /// <summary>Separating-axis test of the query box against the collider's box.</summary>
+        static bool Overlap(Vector3 ca, Vector3 ha, Quaternion ra, Collider c)
+        {
+            var (cb, hb, rb) = Box(c);
+            Vector3[] a = { ra * Vector3.right, ra * Vector3.up, ra * Vector3.forward };
+            Vector3[] b = { rb * Vector3.right, rb * Vector3.up, rb * Vector3.forward };
+            var axes = new List<Vector3>(a.Concat(b));
+            foreach (var x in a) foreach (var y in b) { var cr = Vector3.Cross(x, y); if (cr.sqrMagnitude > 1e-8f) axes.Add(cr.normalized); }
+            Vector3 t = cb - ca;
+            foreach (var l in axes)
+            {
+                float rA = 0f, rB = 0f;
+                for (int i = 0; i < 3; i++) { rA += ha[i] * MathF.Abs(Vector3.Dot(a[i], l)); rB += hb[i] * MathF.Abs(Vector3.Dot(b[i], l)); }
+                if (MathF.Abs(Vector3.Dot(t, l)) > rA + rB) return false;
+            }
+            return true;
+        }
     }
 }

@@ -1,0 +1,11 @@
+// Stand-in for S1API's clock (S1API.GameTime): the game's time of day and days elapsed.
+using Il2CppScheduleOne.DevUtilities;
+
+namespace S1API.GameTime
+{
+    public static class TimeManager
+    {
+        public static int CurrentTime => NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance?.CurrentTime ?? 0;
+        public static int ElapsedDays => NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance?.ElapsedDays ?? 0;
+    }
+}
