@@ -1,7 +1,8 @@
 // Stand-in for the game's save loading (Il2CppScheduleOne.Persistence). LoadManager knows the
 // loaded save's folder and its metadata, and Load plays the game's part of loading a save into the
 // "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
-// world, the world's places (the RV), the network host, the local player with its movement, phone,
+// world (clock, sleep, the item registry with the game's items the mods look for), the hardware
+// stores, the world's places (the RV), the network host, the local player with its movement, phone,
 // hotbar and camera, then the save's property data. SaveManager.Save plays the game's part of
 // saving. The host (stubs/MelonHost) calls both; parts that need more of the world add it here.
 using System;
@@ -10,6 +11,7 @@ using System.Runtime.CompilerServices;
 using Il2CppFishNet;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.GameTime;
+using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.Levelling;
 using Il2CppScheduleOne.NPCs;
@@ -18,6 +20,7 @@ using Il2CppScheduleOne.Police;
 using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone;
+using Il2CppScheduleOne.UI.Shop;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
@@ -65,6 +68,18 @@ namespace Il2CppScheduleOne.Persistence
             managers.AddComponent<LevelManager>();
             managers.AddComponent<SaveManager>();
             var properties = managers.AddComponent<PropertyManager>();
+            managers.AddComponent<SleepController>();
+            managers.AddComponent<SleepMenu>();
+
+            // The item registry, holding the game's own items the mods look for.
+            managers.AddComponent<Registry>();
+            foreach (var id in new[] { "grandfatherclock" })
+                if (!Registry.ItemExists(id)) ScriptableObject.CreateInstance<StorableItemDefinition>().ID = id;
+
+            // The shops the mods stock: the two hardware stores.
+            ShopInterface.AllShops.Clear();
+            foreach (var name in new[] { "Dan's Hardware", "Handy Hank's Hardware" })
+                new GameObject(name).AddComponent<ShopInterface>().ShopName = name;
 
             // The player's first home, which every world has.
             var rv = new GameObject("RV").AddComponent<Property.Property>();

@@ -73,6 +73,15 @@ namespace MelonHost
         /// <summary>Holds a game button down for the next frame.</summary>
         public void Press(GameInput.ButtonCode button) => GameInput.Pressed.Add(button);
 
+        /// <summary>Presses a key or mouse button (KeyCode.Mouse0 + n) for the next frame.</summary>
+        public void Press(KeyCode key) => Input.Pressed.Add(key);
+
+        /// <summary>Holds a key or mouse button down, or lets it go, until told otherwise.</summary>
+        public void Hold(KeyCode key, bool down = true) { if (down) Input.Held.Add(key); else Input.Held.Remove(key); }
+
+        /// <summary>The player takes a hotbar slot in hand (0-8), or none (-1).</summary>
+        public void Equip(int slot) => Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerInventory>.Instance.Equip(slot);
+
         /// <summary>Runs frames: coroutines, OnUpdate, OnFixedUpdate, OnLateUpdate and OnGUI per frame.</summary>
         public void Frames(int count, float dt = 1f / 60f)
         {
@@ -85,6 +94,7 @@ namespace MelonHost
                 Each(m => m.OnLateUpdate());
                 Each(m => m.OnGUI());
                 GameInput.Pressed.Clear();
+                Input.Pressed.Clear();
             }
         }
 

@@ -1,7 +1,9 @@
 // Stand-in for Unity's input: the legacy Input class and the Input System package
-// (UnityEngine.InputSystem). No device is attached, so nothing is ever pressed: every key and
-// button reads up, the mouse sits at zero and Keyboard.current / Mouse.current are null.
+// (UnityEngine.InputSystem). No device is attached: a key or mouse button (Mouse0, Mouse1, ...)
+// reads up unless the host presses it for a frame or holds it down, the mouse sits at zero and
+// Keyboard.current / Mouse.current are null.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -28,11 +30,14 @@ namespace UnityEngine
 
     public static class Input
     {
-        public static bool GetKeyDown(KeyCode key) => false;
-        public static bool GetKey(KeyCode key) => false;
+        /// <summary>Keys pressed this frame and keys held down; the host fills them.</summary>
+        internal static readonly HashSet<KeyCode> Pressed = new(), Held = new();
+
+        public static bool GetKeyDown(KeyCode key) => Pressed.Contains(key);
+        public static bool GetKey(KeyCode key) => Pressed.Contains(key) || Held.Contains(key);
         public static bool GetKeyUp(KeyCode key) => false;
-        public static bool GetMouseButtonDown(int button) => false;
-        public static bool GetMouseButton(int button) => false;
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => false;
         public static bool anyKeyDown => false;
         public static bool anyKey => false;

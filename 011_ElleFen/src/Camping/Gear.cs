@@ -261,8 +261,9 @@ namespace Camping
                     {
                         float a = j / (float)seg * Mathf.PI;
                         // Raising sin to the power .7 lifts values below 1, so the sides bulge
-                        // fuller than a plain ellipse.
-                        v.Add(new Vector3(Mathf.Cos(a) * sx, H0 + Mathf.Pow(Mathf.Sin(a), .7f) * sy, z));
+                        // fuller than a plain ellipse. Sin(PI) is a hair below 0 in floats, whose
+                        // power would be NaN, so it is held at 0.
+                        v.Add(new Vector3(Mathf.Cos(a) * sx, H0 + Mathf.Pow(Mathf.Max(0f, Mathf.Sin(a)), .7f) * sy, z));
                     }
                 }
                 for (int i = 0; i < rings; i++)
