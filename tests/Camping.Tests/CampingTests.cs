@@ -37,7 +37,11 @@ namespace Camping.Tests
         public void Reload() { Host.LeaveScene(); Host.LoadSave(); Ground(); Host.Frames(150); }
 
         /// <summary>The world as loaded, with nothing placed and nothing in hand.</summary>
-        public void Fresh() { Reload(); Placement.Reset(); Host.Equip(-1); }
+        public void Fresh()
+        {
+            Reload(); Placement.Reset(); Host.Equip(-1);
+            Host.Hold(KeyCode.LeftAlt, false); Host.Hold(KeyCode.Mouse1, false);
+        }
 
         static void Ground()
         {
