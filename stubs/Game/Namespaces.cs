@@ -12,3 +12,4 @@ namespace Il2CppScheduleOne.Stealth { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.UI.Phone.Calls { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.UI.Phone.Messages { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.VoiceOver { internal static class NamespaceOnly { } }
+namespace Il2CppScheduleOne.Vehicles { internal static class NamespaceOnly { } }
