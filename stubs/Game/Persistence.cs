@@ -1,12 +1,11 @@
 // Stand-in for the game's save loading (Il2CppScheduleOne.Persistence). LoadManager knows the
 // loaded save's folder and its metadata, and Load plays the game's part of loading a save into the
 // "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
-// world, the world's places (the RV), the network host, the local player with its movement, phone,
-// hotbar and camera, then the save's property data and workers. SaveManager.Save plays the game's part of
 // world (clock, sleep, the item registry with the game's items the mods look for), the hardware
-// stores, the world's places (the RV), the network host, the local player with its movement, phone,
-// hotbar and camera, then the save's property data. SaveManager.Save plays the game's part of
-// saving. The host (stubs/MelonHost) calls both; parts that need more of the world add it here.
+// stores, the land (flat), the world's places (the RV), the network host, the local player with
+// its movement, phone, hotbar and camera, then the save's property data and workers.
+// SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost) calls both; parts
+// that need more of the world add it here.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -82,6 +81,11 @@ namespace Il2CppScheduleOne.Persistence
             ShopInterface.AllShops.Clear();
             foreach (var name in new[] { "Dan's Hardware", "Handy Hank's Hardware" })
                 new GameObject(name).AddComponent<ShopInterface>().ShopName = name;
+
+            // The land: flat ground a kilometre across, the RV in its middle.
+            var land = new GameObject("Terrain");
+            land.transform.position = new Vector3(-500f, 0f, -500f);
+            land.AddComponent<TerrainCollider>().terrainData = new TerrainData { size = new Vector3(1000f, 0f, 1000f) };
 
             // The player's first home, which every world has.
             var rv = new GameObject("RV").AddComponent<Property.Property>();

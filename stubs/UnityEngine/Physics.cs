@@ -50,7 +50,19 @@ namespace UnityEngine
         internal override (Vector3, Vector3) LocalBox() => sharedMesh == null ? (Vector3.zero, Vector3.zero) : (sharedMesh.bounds.center, sharedMesh.bounds.size);
     }
 
-    public class TerrainCollider : Collider { }
+    /// <summary>A terrain's size; its heights are not kept, so the land it makes is flat.</summary>
+    public sealed class TerrainData : Object
+    {
+        public Vector3 size { get; set; }
+    }
+
+    /// <summary>The ground of a terrain: flat, from the object's position across the terrain's size.</summary>
+    public class TerrainCollider : Collider
+    {
+        public TerrainData terrainData { get; set; }
+        internal override (Vector3, Vector3) LocalBox() => terrainData == null ? (Vector3.zero, Vector3.zero)
+            : (new Vector3(terrainData.size.x * 0.5f, 0f, terrainData.size.z * 0.5f), new Vector3(terrainData.size.x, 0f, terrainData.size.z));
+    }
 
     public struct RaycastHit
     {

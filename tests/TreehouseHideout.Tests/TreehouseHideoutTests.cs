@@ -58,6 +58,13 @@ namespace TreehouseHideout.Tests
         public static Transform Me => Player.Local.transform;
         public static string Hint => (string)typeof(TreeLot).GetField("_hint", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
+        /// <summary>Whether the spot this save keeps is at x, y, z facing yaw, to a hundredth.</summary>
+        public static bool SpotIs(float x, float y, float z, float yaw)
+        {
+            var p = Array.ConvertAll(FortifyApi.GetData("TreehouseHideoutSpot").Split(','), v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture));
+            return Vector3.Distance(new Vector3(x, y, z), new Vector3(p[0], p[1], p[2])) < 0.01f && Mathf.Abs(Mathf.DeltaAngle(yaw, p[3])) < 0.1f;
+        }
+
         public static void Money(float bank, float cash)
         {
             S1API.Money.Money.CreateOnlineTransaction("test", bank - S1API.Money.Money.GetOnlineBalance(), 1f, "");
@@ -67,7 +74,7 @@ namespace TreehouseHideout.Tests
         /// <summary>The use key, pressed for one frame.</summary>
         public void Use()
         {
-            Keys.FakeKey = FortifyApi.UseKey;
+            Host.Press(FortifyApi.UseKey);
             Host.Frames(1);
         }
 
@@ -84,13 +91,13 @@ namespace TreehouseHideout.Tests
         public TreehouseHideoutTests(Hideout hideout) { g = hideout; }
 
         [Fact]
-        public void EachSaveBuildsTheLotAtItsSpotWithTheSignTreesClearedAndThePropertyRegistered()
+        public void ANewSaveFindsOpenGroundBehindTheRvAndBuildsTheLotWithItsSignTreesClearedAndProperty()
         {
             g.NewGame();
-            g.Load();
+            g.Load(spot: null);
             Assert.True(TreeLot.Built);
-            Assert.True(Vector3.Distance(new Vector3(12.5f, 3.19f, -30.75f), TreeLot.Root.transform.position) < 0.001f);
-            Assert.Equal(90f, TreeLot.Root.transform.eulerAngles.y, 2);
+            Assert.True(Hideout.SpotIs(0f, 0f, -16f, 180f));
+            Assert.True(Vector3.Distance(new Vector3(0f, -0.06f, -16f), TreeLot.Root.transform.position) < 0.001f);
             Assert.True(TreeLot.Root.transform.Find("ForSale").gameObject.activeSelf);
             Assert.Contains(GameObject.Find("WS_TreeClearings").transform.Cast<Transform>(), c => c.name.EndsWith("|th_hideout"));
             var home = PropKit.Find("th_hideout").Prop;

@@ -28,21 +28,39 @@ namespace TreehouseHideout.Tests
             (string)typeof(FortifyApi).GetMethod("FileFor", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { savePath });
 
         [Fact]
-        public void TheSavedSpotReadsTheSameInAnyCultureAndABadOneFallsBackToTheSearch()
+        public void TheFoundSpotIsSavedAndReadBackTheSameInAnyCultureAndABadOneIsSearchedAgain()
         {
             var was = CultureInfo.CurrentCulture;
             try
             {
                 CultureInfo.CurrentCulture = new CultureInfo("de-DE");
                 g.NewGame();
-                g.Load("12.50,3.25,-30.75,90.0");
-                Assert.True(Vector3.Distance(new Vector3(12.5f, 3.19f, -30.75f), TreeLot.Root.transform.position) < 0.001f);
+                g.Load(spot: null);
+                g.Host.Save();
+                g.Load(spot: null);
+                Assert.True(Hideout.SpotIs(0f, 0f, -16f, 180f));
+                Assert.True(Vector3.Distance(new Vector3(0f, -0.06f, -16f), TreeLot.Root.transform.position) < 0.001f);
             }
             finally { CultureInfo.CurrentCulture = was; }
             g.NewGame();
             g.Load("12.5;3.25");
-            Assert.False(TreeLot.Built);
-            Assert.Equal("no open ground behind the RV", TreeLot.Why);
+            Assert.True(Hideout.SpotIs(0f, 0f, -16f, 180f));
+        }
+
+        [Fact]
+        public void TheSearchKeepsOffRoadsAndLeansAwayFromThemAndSkipsGroundWithSomethingStanding()
+        {
+            g.NewGame();
+            g.Host.LeaveScene();
+            g.Host.LoadSave();
+            var road = new GameObject("Road_South").AddComponent<BoxCollider>();
+            road.size = new Vector3(200f, 0.1f, 10f);
+            road.transform.position = new Vector3(0f, 0f, -25f);
+            var shed = new GameObject("Shed").AddComponent<BoxCollider>();
+            shed.size = new Vector3(2f, 2f, 2f);
+            shed.transform.position = new Vector3(0f, 1f, 16f);
+            g.Host.Frames(1, 13f);
+            Assert.True(Hideout.SpotIs(0f, 0f, 26f, 0f));
         }
 
         [Theory]
