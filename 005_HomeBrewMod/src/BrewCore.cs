@@ -11,6 +11,8 @@ using DordeTia;
 using p = S1API.Properties.Property;
 using S1API.Products;
 
+[assembly: MelonInfo(typeof(HomeBrewMod.BrewCore), "Home Brew", "1.0.0", "EldeLio")]
+
 namespace HomeBrewMod
 {
     // Home Brew: twelve drinks and a full brewery on DordeTia.
@@ -351,4 +353,7 @@ namespace HomeBrewMod
             ("br_reflux",  4, "Bagman"),
         };
     }
+
+    // Earl Haskins, the supplier: S1API creates him from this subclass.
+    public sealed class EarlHaskins : LabSupplierNpc { }
 }

@@ -179,6 +179,18 @@ public static partial class MixGuard
         catch { }
     }
 
+    // A known recipe whose output lands outside the mixed product's family is no recipe: the mix
+    // is worked out fresh, and KnownPost keeps that in the family.
+    static void RecipeIdPost(string __0, ref Il2CppScheduleOne.Product.MixRecipe __result)
+    {
+        if (__result?.Output != null && !Off() && Family(__result.Output.ID) != Family(_src ?? __0)) __result = null;
+    }
+
+    static void RecipePost(ref Il2CppScheduleOne.Product.MixRecipe __result)
+    {
+        if (__result?.Output != null && _src != null && !Off() && Family(__result.Output.ID) != Family(_src)) __result = null;
+    }
+
     // the family's own product with THIS effect set and drug type. Exact set match.
     static Il2CppScheduleOne.Product.ProductDefinition Find(Il2CppScheduleOne.Product.EDrugType type, Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Effects.Effect> props, string family)
     {

@@ -3,13 +3,13 @@ using System.Collections;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using DP_LsdLab.ZenroLix;
+using ZenroLix;
 using UnityEngine;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.Core.Items.Framework;
 using Il2CppScheduleOne.Product;
 
-namespace DP_LsdLab.DordeTia
+namespace DordeTia
 {
     /// <summary>Keeps a product's catalogue icon on disk once the game has rendered it, and serves it back as a plain
     /// sprite on later loads.

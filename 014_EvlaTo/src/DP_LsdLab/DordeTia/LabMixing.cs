@@ -3,9 +3,9 @@ using HarmonyLib;
 using Il2CppScheduleOne.Product;
 using S1API.Products;
 using UnityEngine;
-using DP_LsdLab.ZenroLix;
+using ZenroLix;
 
-namespace DP_LsdLab.DordeTia
+namespace DordeTia
 {
     /// <summary>Mixing, for every product the lab ships. The mixing station only takes drug types it has
     /// a mixer for, so a type without one borrows a type already in the game while the result is made,
@@ -141,6 +141,13 @@ namespace DP_LsdLab.DordeTia
                 }
             }
             catch { }
+        }
+
+        /// <summary>The game has no mixer map for our own type: it uses the borrowed type's.</summary>
+        static void MapPostfix(EDrugType __0, ref MixerMap __result)
+        {
+            if (__result == null && __0 == _own && _own != _borrowed)
+                __result = Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Product.ProductManager>.Instance?.GetMixerMap(_borrowed);
         }
 
         static void LookPostfix(string productID, string mixID)

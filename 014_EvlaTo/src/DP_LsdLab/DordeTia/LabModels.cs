@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
-using DP_LsdLab.ZenroLix;
+using ZenroLix;
 
-namespace DP_LsdLab.DordeTia
+namespace DordeTia
 {
     /// <summary>3D models for the lab's pieces, built out of the kit's catalogue.</summary>
     internal static class LabModels

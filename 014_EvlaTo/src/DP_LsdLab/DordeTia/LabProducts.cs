@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using DP_LsdLab.ZenroLix;
+using ZenroLix;
 using HarmonyLib;
 using Il2CppScheduleOne.DevUtilities;
 using S1API.Items;
@@ -8,7 +8,7 @@ using S1API.Products;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-namespace DP_LsdLab.DordeTia;
+namespace DordeTia;
 
 /// <summary>
 /// Builds the lab's products when a save loads and registers their looks and packaging. It also
@@ -264,6 +264,18 @@ internal static class LabProducts
         var jar = jarb.Build();
         ProductPackagingContentProfileRegistry.Register(def.Ns, p.Id, "jar", jar);
         MixLooks.Jar[p.Key] = jar;
+    }
+
+    /// <summary>A finished batch of a product: the game now knows the product, so it can be listed and sold.</summary>
+    public static void Made(ProductSpec p)
+    {
+        try
+        {
+            var pm = NetworkSingleton<Il2CppScheduleOne.Product.ProductManager>.Instance;
+            var d = Native(p);
+            if (pm != null && d != null && !Il2CppScheduleOne.Product.ProductManager.DiscoveredProducts.Contains(d)) pm.DiscoverProduct(d.ID);
+        }
+        catch { }
     }
 
     // ------------------------------------------------------------------ which product is which

@@ -3,7 +3,7 @@ using S1API.Products;
 using S1API.Properties.Interfaces;
 using UnityEngine;
 
-namespace DP_LsdLab.DordeTia
+namespace DordeTia
 {
     internal sealed class ProductSpec
     {

@@ -1,4 +1,4 @@
-using EvlaTo.ZenroLix;
+using ZenroLix;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -7,7 +7,7 @@ using Il2CppScheduleOne.Product;
 using MelonLoader;
 using UnityEngine;
 
-namespace EvlaTo.DordeTia
+namespace DordeTia
 {
     // Orders take any listed product a customer would buy, not just their favourites.
     // The offered products are sorted by appeal (enjoyment less a price penalty) and the
@@ -69,6 +69,18 @@ namespace EvlaTo.DordeTia
         }
 
         static void ContractPostfix() => _choosing = System.IntPtr.Zero;
+
+        // While a contract is being made for this customer, the orderable list becomes the one
+        // product Choose picks from everything listed; with four or fewer the game's list stands.
+        static void OrderablePostfix(Customer __instance, ref Il2CppSystem.Collections.Generic.List<Il2CppSystem.Tuple<ProductDefinition, int>> __result)
+        {
+            if (!On || __instance == null || __result == null || _choosing != __instance.Pointer || UnityEngine.Time.frameCount != _choosingFrame) return;
+            var pick = Choose(__instance, __result, out _, out _);
+            if (pick == null) return;
+            __result = new Il2CppSystem.Collections.Generic.List<Il2CppSystem.Tuple<ProductDefinition, int>>();
+            __result.Add(pick);
+            _replaced++;
+        }
 
         /// <summary>
         /// Keyed by product pointer and cleared at the start of each Choose, so values never carry
@@ -158,9 +170,9 @@ namespace EvlaTo.DordeTia
         {
             // A _surveyAt below zero means no survey is pending.
             if (!_mine || _surveyAt < 0f || Time.unscaledTime < _surveyAt) return;
-            if (!EvlaTo.ElleFen.FortifyApi.InGame) return;
+            if (!ElleFen.FortifyApi.InGame) return;
             // Without dev keys the survey is dropped, not delayed.
-            if (!EvlaTo.ElleFen.FortifyApi.DevKeys) { _surveyAt = -1f; return; }
+            if (!ElleFen.FortifyApi.DevKeys) { _surveyAt = -1f; return; }
             try
             {
                 if (_surveyStep == 0)

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using EvlaTo.ElleFen;
-using EvlaTo.ZenroLix;
+using ElleFen;
+using ZenroLix;
 using S1API.Entities;
 using S1API.Entities.Supplier;
 using S1API.GameTime;
@@ -11,7 +11,7 @@ using UnityEngine;
 
 // Lab runtime: recipe queue + progress + tray stations, supplier NPC.
 
-namespace EvlaTo.DordeTia
+namespace DordeTia
 {
     /// <summary>Placed lab stations: a queue of batches for one recipe, timed on the game
     /// clock, finishing into a tray. State lives in the placed object's text.</summary>
@@ -417,7 +417,7 @@ namespace EvlaTo.DordeTia
                 var product = LabHost.Def.Product(r.OutProduct);
                 if (product == null) return;
                 id = product.Id;
-                quality = q;
+                quality = LabHost.Def.FinishQuality?.Invoke(st, q) ?? q;
                 LabProducts.Made(product);
             }
             else id = r.OutItem;

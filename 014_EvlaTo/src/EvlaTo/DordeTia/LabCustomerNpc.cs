@@ -6,7 +6,7 @@ using S1API.Entities.Relation;
 using S1API.Entities.Schedule;
 using S1API.Map;
 
-namespace EvlaTo.DordeTia
+namespace DordeTia
 {
     /// <summary>The install's customers: each walks between a few spots in its region by day.</summary>
     public abstract class LabCustomerNpc : NPC

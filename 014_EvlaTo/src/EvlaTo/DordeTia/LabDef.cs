@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-namespace EvlaTo.DordeTia
+namespace DordeTia
 {
     /// <summary>
     /// What one copy of the lab module is set up from. The tobacco, chem and cocaine installs
@@ -43,6 +43,8 @@ namespace EvlaTo.DordeTia
         public float PriceMultiplier = 1f;
         /// <summary>Optional: give the bag a picture of the packed product (called once it's built).</summary>
         public Action<ProductSpec, GameObject>? Decorate;
+        /// <summary>Optional: the quality a finished batch comes out at, from its station and the batch's quality.</summary>
+        public Func<LabStations.Station, int, int>? FinishQuality;
 
         /// <summary>
         /// Case-insensitive scan of Products by Key; with duplicate keys the first listed wins, and

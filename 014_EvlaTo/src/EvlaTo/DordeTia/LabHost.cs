@@ -7,10 +7,10 @@ using UnityEngine;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.Product.Packaging;
-using EvlaTo.ZenroLix;
-using Placed = EvlaTo.ZenroLix.Placement.Placed;
+using ZenroLix;
+using Placed = ZenroLix.Placement.Placed;
 
-namespace EvlaTo.DordeTia
+namespace DordeTia
 {
     internal static class LabHost
     {
@@ -67,7 +67,7 @@ namespace EvlaTo.DordeTia
         public static bool WorkerMessages => _workerMsgs?.Value ?? true;
 
         /// <summary>Set up the whole lab for one install. Called once, from that install's Init_*.cs.</summary>
-        public static void Init(DrugPack.LabModule mod, LabDef def, HarmonyLib.Harmony harmony)
+        public static void Init(MelonMod mod, LabDef def, HarmonyLib.Harmony harmony)
         {
             // Def is set first because the callbacks handed to Host.Init and everything after read
             // it rather than the parameter.
@@ -232,7 +232,7 @@ namespace EvlaTo.DordeTia
             // When the host update is skipped or reports false, the lab parts, the UI capture and
             // the dev keys all wait for the next frame.
             if (!kitOk) return;
-            try { ZenroLix.Ui.Capture(); } catch { }
+            try { ElleFen.Ui.Capture(); } catch { }
             // Any exception in here is logged by message only, at most once every 30 seconds of
             // real time.
             try

@@ -10,10 +10,10 @@ using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Relation;
 using Il2CppScheduleOne.UI.Relations;
 using UnityEngine;
-using EvlaTo.ElleFen;
-using EvlaTo.ZenroLix;
+using ElleFen;
+using ZenroLix;
 
-namespace EvlaTo.DordeTia
+namespace DordeTia
 {
     /// <summary>
     /// Keeps a lab's customers showing: their potential-customer map marker is set up and

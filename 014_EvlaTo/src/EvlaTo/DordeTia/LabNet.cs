@@ -1,10 +1,10 @@
-using EvlaTo.ZenroLix;
+using ZenroLix;
 using Il2CppScheduleOne.Interaction;
 using MelonLoader;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace EvlaTo.DordeTia;
+namespace DordeTia;
 
 internal static class LabNet
 {

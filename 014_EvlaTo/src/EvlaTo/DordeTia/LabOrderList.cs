@@ -5,10 +5,10 @@ using Il2CppScheduleOne.UI.Phone;
 using MelonLoader;
 using UnityEngine;
 using UnityEngine.UI;
-using EvlaTo.ElleFen;
-using EvlaTo.ZenroLix;
+using ElleFen;
+using ZenroLix;
 
-namespace EvlaTo.DordeTia
+namespace DordeTia
 {
     // Once the phone shop's order list holds more rows than the view can show,
     // the rows are moved into a scrolling area so every row stays reachable.

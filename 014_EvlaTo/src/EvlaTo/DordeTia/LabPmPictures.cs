@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
-using EvlaTo.ZenroLix;
+using ZenroLix;
 using HarmonyLib;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.UI.Phone.ProductManagerApp;
 using UnityEngine;
 
-namespace EvlaTo.DordeTia;
+namespace DordeTia;
 
 // <summary>
 // Keeps the Product Manager app's rows showing each product's current picture. A product

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-namespace EvlaTo.DordeTia {
+namespace DordeTia {
 /// <summary>Adds higher-quality versions of the stations' recipes.</summary>
 internal static class LabQuality
 {

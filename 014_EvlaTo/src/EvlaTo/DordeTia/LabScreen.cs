@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using MelonLoader;
-using EvlaTo.ZenroLix;
-using EvlaTo.ElleFen;
+using ZenroLix;
+using ElleFen;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.DevUtilities;
 
-namespace EvlaTo.DordeTia
+namespace DordeTia
 {
     // Full-screen crafting UI for one station. Pause-menu style: clicks eaten before the
     // game's own handling, and Fortify told we are typing so it lets our keys through.

@@ -1,11 +1,11 @@
 using System;
-using EvlaTo.ZenroLix;
+using ZenroLix;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.SpecialCustomers;
 using UnityEngine;
 
-namespace EvlaTo.DordeTia
+namespace DordeTia
 {
     /// <summary>Adds the lab's drug to every special customer group's preferences, once per
     /// manager instance, checked every 5 seconds.</summary>

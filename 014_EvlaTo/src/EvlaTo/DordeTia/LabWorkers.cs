@@ -22,11 +22,11 @@ using Il2CppScheduleOne.Storage;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.Core.Items.Framework;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using EvlaTo.ElleFen;
-using EvlaTo.ZenroLix;
+using ElleFen;
+using ZenroLix;
 using Schedule2;
 
-namespace EvlaTo.DordeTia
+namespace DordeTia
 {
     // A worker takes what a station's recipe needs off a shelf, loads the batches, lifts the
     // finished ones out onto a shelf, then loads again. They walk over to the station first.

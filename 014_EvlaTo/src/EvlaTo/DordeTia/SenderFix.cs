@@ -1,6 +1,6 @@
 using System;
 using System.Reflection;
-using EvlaTo.ZenroLix;
+using ZenroLix;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -9,7 +9,7 @@ using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.UI.Phone.Messages;
 using UnityEngine;
 
-namespace EvlaTo.DordeTia
+namespace DordeTia
 {
     // After S1API refreshes a character's messaging icons (NPC.RefreshMessagingIcons),
     // the character's conversation is handed to Guard so its contact card stays intact.

@@ -4,11 +4,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using MelonLoader;
-using EvlaTo.ElleFen;
-using EvlaTo.ZenroLix;
+using ElleFen;
+using ZenroLix;
 using UnityEngine;
 
-namespace EvlaTo.DordeTia
+namespace DordeTia
 {
     // S1API reads each supplier's stash dead drop from its setup. If another mod's supplier
     // already uses the same dead drop as ours, point our supplier's stash at a free one instead.

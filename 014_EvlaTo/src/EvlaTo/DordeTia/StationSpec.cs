@@ -1,8 +1,8 @@
 using System.Text.Json;
-using EvlaTo.ZenroLix;
+using ZenroLix;
 using UnityEngine;
 
-namespace EvlaTo.DordeTia
+namespace DordeTia
 {
     /// <summary>
     /// Recipes starts as an empty array, not null; Verb starts as "Working"; Box starts as 1.2 x 1
