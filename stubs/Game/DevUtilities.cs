@@ -7,12 +7,14 @@ namespace Il2CppScheduleOne.DevUtilities
     public abstract class Singleton<T> : MonoBehaviour where T : Singleton<T>
     {
         public static T Instance { get; private set; }
+        public static bool InstanceExists => Instance != null;
         protected Singleton() { Instance = (T)this; }
     }
 
     public abstract class NetworkSingleton<T> : MonoBehaviour where T : NetworkSingleton<T>
     {
         public static T Instance { get; private set; }
+        public static bool InstanceExists => Instance != null;
         protected NetworkSingleton() { Instance = (T)this; }
     }
 

@@ -1,3 +1,2 @@
 // Stand-in for S1API namespaces that the mods import without using a type from them (yet).
-namespace S1API.Entities { internal static class NamespaceOnly { } }
 namespace S1API.Time { internal static class NamespaceOnly { } }

@@ -11,7 +11,6 @@ using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.Product.Packaging;
-using S1API.Products;
 using Schedule2;
 using UnityEngine;
 
@@ -132,7 +131,7 @@ internal static class LabInv
     }
 
     /// <summary>The id of a product of the drug type: one the player carries, else one the game knows.</summary>
-    public static string AnyOfTypeId(DrugType t)
+    public static string AnyOfTypeId(S1API.Products.DrugType t)
     {
         foreach (var slot in Slots())
         {

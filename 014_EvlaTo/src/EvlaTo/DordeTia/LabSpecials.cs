@@ -23,7 +23,7 @@ namespace DordeTia
             {
                 var def = LabHost.Def;
                 if (def == null) return;
-                var drug = def.Compat;
+                var drug = (EDrugType)def.Compat;
                 // Forgetting the id lets a new manager instance get the preferences again.
                 if (!NetworkSingleton<SpecialCustomerManager>.InstanceExists) { _doneFor = -1; return; } // gone: reread a fresh instance
                 var mgr = NetworkSingleton<SpecialCustomerManager>.Instance;

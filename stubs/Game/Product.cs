@@ -1,0 +1,131 @@
+// Stand-in for the game's products (Il2CppScheduleOne.Product, .Product.Packaging,
+// Il2CppScheduleOne.Effects): product definitions with their drug type and effects, packaging,
+// the product manager's lists (discovered, listed, all), mixer maps and known mix recipes.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.ItemFramework;
+using UnityEngine;
+
+namespace Il2CppScheduleOne.Effects
+{
+    public class Effect : ScriptableObject
+    {
+        public string ID;
+        public string Name;
+    }
+}
+
+namespace Il2CppScheduleOne.Product
+{
+    public enum EDrugType { Marijuana, Methamphetamine, Cocaine, MDMA, Shrooms, Heroin }
+
+    public class DrugTypeContainer : Il2CppSystem.Object
+    {
+        public EDrugType DrugType;
+    }
+
+    public class PropertyItemDefinition : StorableItemDefinition
+    {
+        public Il2CppSystem.Collections.Generic.List<Effects.Effect> Properties = new();
+    }
+
+    public class ProductDefinition : PropertyItemDefinition
+    {
+        public Il2CppSystem.Collections.Generic.List<DrugTypeContainer> DrugTypes = new();
+        public float MarketValue;
+        public float Price;
+        public EDrugType DrugType => DrugTypes.Count > 0 ? DrugTypes[0].DrugType : EDrugType.Marijuana;
+        public override ItemInstance GetDefaultInstance(int quantity = 1) => new ProductItemInstance(this, quantity, EQuality.Standard, null);
+    }
+
+    public class ProductItemInstance : QualityItemInstance
+    {
+        public Packaging.PackagingDefinition AppliedPackaging;
+        public ProductItemInstance(ItemDefinition definition, int quantity, EQuality quality, Packaging.PackagingDefinition packaging = null)
+            : base(definition, quantity, quality) { AppliedPackaging = packaging; }
+        public override ItemInstance GetCopy(int overrideQuantity = -1) => new ProductItemInstance(Definition, overrideQuantity < 0 ? Quantity : overrideQuantity, Quality, AppliedPackaging);
+    }
+
+    /// <summary>Which mixer turns which effect into which.</summary>
+    public class MixerMap : ScriptableObject
+    {
+    }
+
+    /// <summary>A mix the game has seen: a product and a mixer making an output.</summary>
+    public class MixRecipe : Il2CppSystem.Object
+    {
+        public string ProductID;
+        public string MixerID;
+        public ProductDefinition Output;
+    }
+
+    public sealed class ProductManager : NetworkSingleton<ProductManager>
+    {
+        public static Il2CppSystem.Collections.Generic.List<ProductDefinition> DiscoveredProducts = new();
+        public static Il2CppSystem.Collections.Generic.List<ProductDefinition> ListedProducts = new();
+        public static bool IsAcceptingOrders = true;
+
+        public Il2CppSystem.Collections.Generic.List<ProductDefinition> AllProducts = new();
+        public readonly Dictionary<EDrugType, MixerMap> MixerMaps = new();
+        public readonly List<MixRecipe> Recipes = new();
+        public float TimeSinceProductListingChanged;
+
+        public void DiscoverProduct(string productID)
+        {
+            var p = Registry.GetItem<ProductDefinition>(productID);
+            if (p != null && !DiscoveredProducts.Contains(p)) DiscoveredProducts.Add(p);
+        }
+
+        public void SetProductListed(string productID, bool listed)
+        {
+            var p = Registry.GetItem<ProductDefinition>(productID);
+            if (p == null) return;
+            if (listed && !ListedProducts.Contains(p)) ListedProducts.Add(p);
+            if (!listed) ListedProducts.Remove(p);
+            TimeSinceProductListingChanged = 0f;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public MixerMap GetMixerMap(EDrugType type) => MixerMaps.TryGetValue(type, out var m) ? m : null;
+
+        /// <summary>The product of this drug type with exactly these effects, if one exists.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ProductDefinition GetKnownProduct(EDrugType type, Il2CppSystem.Collections.Generic.List<Effects.Effect> properties)
+        {
+            foreach (var p in AllProducts)
+            {
+                if (p.DrugType != type || p.Properties.Count != properties.Count) continue;
+                bool all = true;
+                foreach (var e in properties) if (!p.Properties.Contains(e)) all = false;
+                if (all) return p;
+            }
+            return null;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public MixRecipe GetRecipe(string product, string mixer) => Recipes.Find(r => r.ProductID == product && r.MixerID == mixer);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public MixRecipe GetRecipe(Il2CppSystem.Collections.Generic.List<Effects.Effect> productProperties, Effects.Effect mixerProperty) => null;
+
+        /// <summary>A new mix gets its name: the mixed product becomes known.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RpcLogic___FinishAndNameMix_4237212381(string productID, string ingredientID, string mixName) { }
+    }
+
+    /// <summary>A product as shown on a station or a table.</summary>
+    public class FunctionalProduct : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void Initialize(ObjectScripts.PackagingStation station, ItemInstance item, Transform parent, bool isVisible) { }
+    }
+}
+
+namespace Il2CppScheduleOne.Product.Packaging
+{
+    public class PackagingDefinition : StorableItemDefinition
+    {
+        public int Quantity = 1;
+    }
+}

@@ -1,0 +1,196 @@
+// Stand-in for S1API's NPCs (S1API.Entities, .Map, .GameTime, .Economy): custom NPCs are the NPC
+// subclasses of the loaded mods, created (ConfigurePrefab, then OnCreated) when a save loads;
+// the prefab builder keeps what it is given. Suppliers keep their delivery items and stash drop.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace S1API.Map
+{
+    public enum Region { Northtown, Westville, Downtown, Docks, Suburbia, Uptown }
+}
+
+namespace S1API.GameTime
+{
+    public enum Day { Monday, Tuesday, Wednesday, Thursday, Friday, Saturday, Sunday }
+}
+
+namespace S1API.Economy
+{
+    public enum CustomerStandard { VeryLow, Low, Moderate, High, VeryHigh }
+}
+
+namespace S1API.Entities
+{
+    using S1API.Entities.Customer;
+    using S1API.Entities.Relation;
+    using S1API.Entities.Schedule;
+    using S1API.Entities.Supplier;
+
+    /// <summary>A custom NPC. The host's save load creates one of each NPC subclass in the loaded
+    /// mods: its ConfigurePrefab fills a builder, its object is made from it, then OnCreated runs.</summary>
+    public abstract class NPC
+    {
+        public static readonly List<NPC> All = new();
+
+        public virtual bool IsPhysical => false;
+        public virtual bool IsSupplier => false;
+        public virtual bool IsCustomer => false;
+        public NPCPrefabBuilder Prefab { get; private set; }
+        public string ID => Prefab?.Id;
+        public string FirstName => Prefab?.First;
+        public string LastName => Prefab?.Last;
+        public string FullName => (FirstName + " " + LastName).Trim();
+        public GameObject gameObject { get; private set; }
+        public Transform transform => gameObject?.transform;
+        public NPCAppearance Appearance { get; } = new();
+        public NPCSchedule Schedule { get; } = new();
+        public Il2CppScheduleOne.NPCs.NPC S1NPC { get; private set; }
+
+        protected abstract void ConfigurePrefab(NPCPrefabBuilder builder);
+        protected virtual void OnCreated() { }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void RefreshMessagingIcons() { }
+
+        /// <summary>Makes the NPC: its prefab, its game object at the spawn position, then OnCreated.</summary>
+        internal static NPC Create(Type t)
+        {
+            var npc = (NPC)Activator.CreateInstance(t, true);
+            npc.Prefab = new NPCPrefabBuilder();
+            npc.ConfigurePrefab(npc.Prefab);
+            npc.gameObject = new GameObject(npc.FullName);
+            npc.gameObject.transform.position = npc.Prefab.Spawn;
+            npc.S1NPC = npc.Prefab.Supplier != null ? npc.gameObject.AddComponent<Il2CppScheduleOne.Economy.Supplier>() : npc.gameObject.AddComponent<Il2CppScheduleOne.NPCs.NPC>();
+            npc.S1NPC.ID = npc.ID; npc.S1NPC.FirstName = npc.FirstName; npc.S1NPC.LastName = npc.LastName;
+            All.Add(npc);
+            npc.OnCreated();
+            return npc;
+        }
+
+        /// <summary>Every concrete NPC subclass in the loaded mods, once each.</summary>
+        internal static void CreateAll(IEnumerable<System.Reflection.Assembly> mods)
+        {
+            foreach (var a in mods)
+                foreach (var t in a.GetTypes())
+                    if (typeof(NPC).IsAssignableFrom(t) && !t.IsAbstract && !All.Exists(n => n.GetType() == t))
+                    {
+                        try { Create(t); }
+                        catch (Exception e) { MelonLoader.MelonLogger.Error("NPC " + t.Name + " couldn't be created: " + e); }
+                    }
+        }
+
+        internal static void ClearAll() => All.Clear();
+    }
+
+    public sealed class NPCAppearance
+    {
+        public bool Built { get; private set; }
+        public void Build() { Built = true; }
+    }
+
+    public sealed class NPCSchedule
+    {
+        public bool Enabled { get; private set; }
+        public void Enable() { Enabled = true; }
+    }
+
+    public sealed class NPCPrefabBuilder
+    {
+        public string Id, First, Last;
+        public Vector3 Spawn;
+        public S1API.Map.Region Region;
+        public bool Customer;
+        public readonly AvatarDefaultsBuilder Avatar = new();
+        public SupplierDataBuilder Supplier;
+        public CustomerDataBuilder CustomerData;
+        public RelationshipBuilder Relationship;
+        public SchedulePlanBuilder SchedulePlan;
+
+        public NPCPrefabBuilder WithIdentity(string id, string first, string last) { Id = id; First = first; Last = last; return this; }
+        public NPCPrefabBuilder WithAppearanceDefaults(Action<AvatarDefaultsBuilder> f) { f(Avatar); return this; }
+        public NPCPrefabBuilder WithSpawnPosition(Vector3 p) { Spawn = p; return this; }
+        public NPCPrefabBuilder WithRegion(S1API.Map.Region r) { Region = r; return this; }
+        public NPCPrefabBuilder WithSupplierDefaults(Action<SupplierDataBuilder> f) { f(Supplier = new SupplierDataBuilder()); return this; }
+        public NPCPrefabBuilder EnsureCustomer() { Customer = true; return this; }
+        public NPCPrefabBuilder WithCustomerDefaults(Action<CustomerDataBuilder> f) { f(CustomerData = new CustomerDataBuilder()); return this; }
+        public NPCPrefabBuilder WithRelationshipDefaults(Action<RelationshipBuilder> f) { f(Relationship = new RelationshipBuilder()); return this; }
+        public NPCPrefabBuilder WithSchedule(Action<SchedulePlanBuilder> f) { f(SchedulePlan = new SchedulePlanBuilder()); return this; }
+
+        public sealed class AvatarDefaultsBuilder
+        {
+            public float Gender, Height, Weight, PupilDilation, EyebrowScale, EyebrowThickness;
+            public Color SkinColor, LeftEyeLidColor, RightEyeLidColor, EyeBallTint, HairColor;
+            public string HairPath;
+            public readonly List<(string path, Color color)> Layers = new();
+            public AvatarDefaultsBuilder WithFaceLayer(string path, Color c) { Layers.Add((path, c)); return this; }
+            public AvatarDefaultsBuilder WithBodyLayer(string path, Color c) { Layers.Add((path, c)); return this; }
+            public AvatarDefaultsBuilder WithAccessoryLayer(string path, Color c) { Layers.Add((path, c)); return this; }
+        }
+    }
+}
+
+namespace S1API.Entities.Supplier
+{
+    public sealed class SupplierDataBuilder
+    {
+        public float MinOrder, MaxOrder;
+        public readonly List<string> DeliveryItems = new();
+        public string StashDeadDrop, RecommendationMessage, UnlockHint;
+        public SupplierDataBuilder WithOrderLimits(float min, float max) { MinOrder = min; MaxOrder = max; return this; }
+        public SupplierDataBuilder WithDeliveryItem(string id) { DeliveryItems.Add(id); return this; }
+        public SupplierDataBuilder WithStashDeadDrop(string guid) { StashDeadDrop = guid; return this; }
+        public SupplierDataBuilder WithRecommendationMessage(string m) { RecommendationMessage = m; return this; }
+        public SupplierDataBuilder WithUnlockHint(string m) { UnlockHint = m; return this; }
+    }
+}
+
+namespace S1API.Entities.Customer
+{
+    public sealed class CustomerDataBuilder
+    {
+        public float MinSpend, MaxSpend;
+        public int MinOrders, MaxOrders, OrderTime;
+        public S1API.GameTime.Day OrderDay;
+        public S1API.Economy.CustomerStandard Standards;
+        public CustomerDataBuilder WithSpending(float min, float max) { MinSpend = min; MaxSpend = max; return this; }
+        public CustomerDataBuilder WithOrdersPerWeek(int min, int max) { MinOrders = min; MaxOrders = max; return this; }
+        public CustomerDataBuilder WithPreferredOrderDay(S1API.GameTime.Day d) { OrderDay = d; return this; }
+        public CustomerDataBuilder WithOrderTime(int t) { OrderTime = t; return this; }
+        public CustomerDataBuilder WithStandards(S1API.Economy.CustomerStandard s) { Standards = s; return this; }
+        public CustomerDataBuilder AllowDirectApproach(bool b) => this;
+        public CustomerDataBuilder GuaranteeFirstSample(bool b) => this;
+        public CustomerDataBuilder WithMutualRelationRequirement(float min, float max) => this;
+        public CustomerDataBuilder WithCallPoliceChance(float c) => this;
+        public CustomerDataBuilder WithDependence(float b, float m) => this;
+        public CustomerDataBuilder WithAffinities((S1API.Products.DrugType, float)[] a) => this;
+        public CustomerDataBuilder WithPreferredProperties(params S1API.Properties.Interfaces.PropertyBase[] p) => this;
+    }
+}
+
+namespace S1API.Entities.Relation
+{
+    public static class NPCRelationship
+    {
+        public enum UnlockType { DirectApproach, Recommendation }
+    }
+
+    public sealed class RelationshipBuilder
+    {
+        public float Delta; public bool Unlocked; public readonly List<string> Connections = new();
+        public RelationshipBuilder WithDelta(float d) { Delta = d; return this; }
+        public RelationshipBuilder SetUnlocked(bool u) { Unlocked = u; return this; }
+        public RelationshipBuilder SetUnlockType(NPCRelationship.UnlockType t) => this;
+        public RelationshipBuilder WithConnectionsById(IEnumerable<string> ids) { Connections.AddRange(ids); return this; }
+    }
+}
+
+namespace S1API.Entities.Schedule
+{
+    public sealed class SchedulePlanBuilder
+    {
+        public readonly List<(Vector3 at, int time)> Walks = new();
+        public SchedulePlanBuilder EnsureDealSignal() => this;
+        public SchedulePlanBuilder WalkTo(Vector3 at, int time) { Walks.Add((at, time)); return this; }
+    }
+}
