@@ -23,6 +23,14 @@ namespace Il2CppScheduleOne.ItemFramework
 {
     public enum EQuality { Trash, Poor, Standard, Premium, Heavenly }
 
+// Stand-in for the game's items (Il2CppScheduleOne.ItemFramework) and its item registry
+// (Il2CppScheduleOne.Registry): definitions keep their settings, an instance its id and quantity,
+// and a slot the instance stored in it. The registry finds the definitions that were created.
+using System.Linq;
+using UnityEngine;
+
+namespace Il2CppScheduleOne.ItemFramework
+{
     public class ItemDefinition : ScriptableObject
     {
         public string ID;
@@ -31,6 +39,10 @@ namespace Il2CppScheduleOne.ItemFramework
         public Sprite Icon;
         public int StackLimit = 10;
         public virtual ItemInstance GetDefaultInstance(int quantity = 1) => new ItemInstance(this, quantity);
+        public Sprite Icon;
+        public int StackLimit = 10;
+        public ItemDefinition() { Registry.Items.Add(this); }
+        public virtual ItemInstance GetDefaultInstance(int quantity = 1) => new ItemInstance { Definition = this, ID = ID, Quantity = quantity };
     }
 
     public class StorableItemDefinition : ItemDefinition
@@ -38,6 +50,7 @@ namespace Il2CppScheduleOne.ItemFramework
         public float BasePurchasePrice;
         public bool RequiresLevelToPurchase;
         public Levelling.FullRank RequiredRank;
+        public Il2CppScheduleOne.Levelling.FullRank RequiredRank;
     }
 
     public class ItemInstance : Il2CppSystem.Object
@@ -54,6 +67,13 @@ namespace Il2CppScheduleOne.ItemFramework
     {
         public EQuality Quality;
         public QualityItemInstance(ItemDefinition definition, int quantity, EQuality quality) : base(definition, quantity) { Quality = quality; }
+        public string ID;
+        public int Quantity = 1;
+        public int StackLimit => Definition != null ? Definition.StackLimit : 10;
+        public ItemInstance GetCopy(int overrideQuantity = -1) =>
+            new ItemInstance { Definition = Definition, ID = ID, Quantity = overrideQuantity >= 0 ? overrideQuantity : Quantity };
+        public bool CanStackWith(ItemInstance other, bool checkQuantities = true) =>
+            other != null && other.ID == ID && (!checkQuantities || Quantity + other.Quantity <= StackLimit);
     }
 
     public class ItemSlot : Il2CppSystem.Object
@@ -62,11 +82,35 @@ namespace Il2CppScheduleOne.ItemFramework
         public int Quantity => ItemInstance?.Quantity ?? 0;
         public void SetStoredItem(ItemInstance item, bool _internal = false) { ItemInstance = item; }
         public void ClearStoredInstance(bool _internal = false) { ItemInstance = null; }
+        public bool IsLocked { get; set; }
+        public bool IsAddLocked { get; set; }
+        public int Quantity => ItemInstance != null ? ItemInstance.Quantity : 0;
+
+        /// <summary>How many of the item fit here: the stack's room, or a whole stack when empty.</summary>
+        public int GetCapacityForItem(ItemInstance item, bool checkQuantities = false)
+        {
+            if (item == null) return 0;
+            if (ItemInstance == null) return item.StackLimit;
+            return ItemInstance.CanStackWith(item, false) ? System.Math.Max(0, ItemInstance.StackLimit - ItemInstance.Quantity) : 0;
+        }
+
+        public void SetStoredItem(ItemInstance instance, bool _internal = false) => ItemInstance = instance;
         public void ChangeQuantity(int change, bool _internal = false)
         {
             if (ItemInstance == null) return;
             ItemInstance.Quantity += change;
             if (ItemInstance.Quantity <= 0) ItemInstance = null;
         }
+    }
+}
+
+namespace Il2CppScheduleOne
+{
+    public static class Registry
+    {
+        internal static readonly System.Collections.Generic.List<ItemFramework.ItemDefinition> Items = new();
+        public static ItemFramework.ItemDefinition GetItem(string id) => GetItem<ItemFramework.ItemDefinition>(id);
+        public static T GetItem<T>(string id) where T : ItemFramework.ItemDefinition =>
+            Items.OfType<T>().LastOrDefault(d => d != null && string.Equals(d.ID, id, System.StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -7,3 +7,6 @@ namespace Il2CppScheduleOne.NPCs.Relation { internal static class NamespaceOnly 
 namespace Il2CppScheduleOne.Packaging { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.PlayerTasks { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Core.Items.Framework { internal static class NamespaceOnly { } }
+namespace Il2CppScheduleOne.Combat { internal static class NamespaceOnly { } }
+namespace Il2CppScheduleOne.Dialogue { internal static class NamespaceOnly { } }
+namespace Il2CppScheduleOne.Product { internal static class NamespaceOnly { } }
