@@ -1,28 +1,3 @@
-// Stand-in for the game's items (Il2CppScheduleOne.ItemFramework, Il2CppScheduleOne.Registry):
-// definitions registered by id, instances with a quantity, slots holding an instance.
-using System.Collections.Generic;
-using Il2CppScheduleOne.DevUtilities;
-using UnityEngine;
-
-namespace Il2CppScheduleOne
-{
-    public sealed class Registry : Singleton<Registry>
-    {
-        static readonly Dictionary<string, ItemFramework.ItemDefinition> Items = new(System.StringComparer.OrdinalIgnoreCase);
-
-        /// <summary>Registers a definition under its id (the game fills the registry at start).</summary>
-        public static void AddToRegistry(ItemFramework.ItemDefinition def) { if (def?.ID != null) Items[def.ID] = def; }
-        public static ItemFramework.ItemDefinition GetItem(string id) => id != null && Items.TryGetValue(id, out var d) ? d : null;
-        public static T GetItem<T>(string id) where T : ItemFramework.ItemDefinition => GetItem(id) as T;
-        public static bool ItemExists(string id) => GetItem(id) != null;
-        public Il2CppSystem.Collections.Generic.List<ItemFramework.ItemDefinition> GetAllItems() => new(Items.Values);
-    }
-}
-
-namespace Il2CppScheduleOne.ItemFramework
-{
-    public enum EQuality { Trash, Poor, Standard, Premium, Heavenly }
-
 // Stand-in for the game's items (Il2CppScheduleOne.ItemFramework) and its item registry
 // (Il2CppScheduleOne.Registry): definitions keep their settings, an instance its id and quantity,
 // and a slot the instance stored in it. The registry finds the definitions that were created.
@@ -31,14 +6,13 @@ using UnityEngine;
 
 namespace Il2CppScheduleOne.ItemFramework
 {
+    public enum EQuality { Trash, Poor, Standard, Premium, Heavenly }
+
     public class ItemDefinition : ScriptableObject
     {
         public string ID;
         public string Name;
         public string Description;
-        public Sprite Icon;
-        public int StackLimit = 10;
-        public virtual ItemInstance GetDefaultInstance(int quantity = 1) => new ItemInstance(this, quantity);
         public Sprite Icon;
         public int StackLimit = 10;
         public ItemDefinition() { Registry.Items.Add(this); }
@@ -49,39 +23,35 @@ namespace Il2CppScheduleOne.ItemFramework
     {
         public float BasePurchasePrice;
         public bool RequiresLevelToPurchase;
-        public Levelling.FullRank RequiredRank;
         public Il2CppScheduleOne.Levelling.FullRank RequiredRank;
     }
 
     public class ItemInstance : Il2CppSystem.Object
     {
         public ItemDefinition Definition;
-        public int Quantity;
-        public ItemInstance(ItemDefinition definition, int quantity) { Definition = definition; Quantity = quantity; }
-        public string ID => Definition?.ID;
+        public string ID;
+        public int Quantity = 1;
+        public ItemInstance() { }
+        public ItemInstance(ItemDefinition definition, int quantity) { Definition = definition; ID = definition?.ID; Quantity = quantity; }
         public string Name => Definition?.Name;
-        public virtual ItemInstance GetCopy(int overrideQuantity = -1) => new ItemInstance(Definition, overrideQuantity < 0 ? Quantity : overrideQuantity);
+        public int StackLimit => Definition != null ? Definition.StackLimit : 10;
+        public virtual ItemInstance GetCopy(int overrideQuantity = -1) =>
+            new ItemInstance { Definition = Definition, ID = ID, Quantity = overrideQuantity >= 0 ? overrideQuantity : Quantity };
+        public virtual bool CanStackWith(ItemInstance other, bool checkQuantities = true) =>
+            other != null && other.ID == ID && (!checkQuantities || Quantity + other.Quantity <= StackLimit);
     }
 
     public class QualityItemInstance : ItemInstance
     {
         public EQuality Quality;
         public QualityItemInstance(ItemDefinition definition, int quantity, EQuality quality) : base(definition, quantity) { Quality = quality; }
-        public string ID;
-        public int Quantity = 1;
-        public int StackLimit => Definition != null ? Definition.StackLimit : 10;
-        public ItemInstance GetCopy(int overrideQuantity = -1) =>
-            new ItemInstance { Definition = Definition, ID = ID, Quantity = overrideQuantity >= 0 ? overrideQuantity : Quantity };
-        public bool CanStackWith(ItemInstance other, bool checkQuantities = true) =>
-            other != null && other.ID == ID && (!checkQuantities || Quantity + other.Quantity <= StackLimit);
+        public override bool CanStackWith(ItemInstance other, bool checkQuantities = true) =>
+            base.CanStackWith(other, checkQuantities) && other is QualityItemInstance q && q.Quality == Quality;
     }
 
     public class ItemSlot : Il2CppSystem.Object
     {
         public ItemInstance ItemInstance { get; private set; }
-        public int Quantity => ItemInstance?.Quantity ?? 0;
-        public void SetStoredItem(ItemInstance item, bool _internal = false) { ItemInstance = item; }
-        public void ClearStoredInstance(bool _internal = false) { ItemInstance = null; }
         public bool IsLocked { get; set; }
         public bool IsAddLocked { get; set; }
         public int Quantity => ItemInstance != null ? ItemInstance.Quantity : 0;
@@ -106,11 +76,13 @@ namespace Il2CppScheduleOne.ItemFramework
 
 namespace Il2CppScheduleOne
 {
-    public static class Registry
+    public sealed class Registry : DevUtilities.Singleton<Registry>
     {
         internal static readonly System.Collections.Generic.List<ItemFramework.ItemDefinition> Items = new();
         public static ItemFramework.ItemDefinition GetItem(string id) => GetItem<ItemFramework.ItemDefinition>(id);
         public static T GetItem<T>(string id) where T : ItemFramework.ItemDefinition =>
             Items.OfType<T>().LastOrDefault(d => d != null && string.Equals(d.ID, id, System.StringComparison.OrdinalIgnoreCase));
+        public static bool ItemExists(string id) => GetItem(id) != null;
+        public Il2CppSystem.Collections.Generic.List<ItemFramework.ItemDefinition> GetAllItems() => new(Items);
     }
 }

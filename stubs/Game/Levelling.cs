@@ -1,5 +1,3 @@
-// Stand-in for the game's ranks (Il2CppScheduleOne.Levelling): a rank and tier, compared in order,
-// and the local player's rank, which the host's save load sets.
 // Stand-in for the game's ranks (Il2CppScheduleOne.Levelling): a full rank is a rank and a tier,
 // ordered rank first; the level manager keeps the player's.
 using System;
@@ -9,7 +7,6 @@ namespace Il2CppScheduleOne.Levelling
 {
     public enum ERank { Street_Rat, Hoodlum, Peddler, Hustler, Bagman, Enforcer, Shot_Caller, Block_Boss, Underlord, Baron, Kingpin }
 
-    public struct FullRank : IComparable<FullRank>
     public struct FullRank : IComparable<FullRank>, IEquatable<FullRank>
     {
         public ERank Rank;
@@ -24,9 +21,6 @@ namespace Il2CppScheduleOne.Levelling
         public static bool operator <=(FullRank a, FullRank b) => a.CompareTo(b) <= 0;
         public static bool operator >(FullRank a, FullRank b) => a.CompareTo(b) > 0;
         public static bool operator <(FullRank a, FullRank b) => a.CompareTo(b) < 0;
-        public static bool operator ==(FullRank a, FullRank b) => a.CompareTo(b) == 0;
-        public static bool operator !=(FullRank a, FullRank b) => a.CompareTo(b) != 0;
-        public override string ToString() => Rank.ToString().Replace('_', ' ') + " " + Tier;
         public static bool operator ==(FullRank a, FullRank b) => a.Equals(b);
         public static bool operator !=(FullRank a, FullRank b) => !a.Equals(b);
     }

@@ -1,9 +1,6 @@
-// Stand-in for the game's characters (Il2CppScheduleOne.NPCs, the supplier in .Economy): an NPC
-// with its id, names and conversation; a supplier with its unlock state and delivery items.
-using System.Collections.Generic;
-// Stand-in for the game's characters (Il2CppScheduleOne.NPCs, .AvatarFramework, .NPCs.Relation):
-// every NPC created is in NPCRegistry until the next save load; an NPC keeps its id, movement,
-// avatar and relation data. The movement and animation methods the mods patch are real methods.
+// Stand-in for the game's characters (Il2CppScheduleOne.NPCs, .AvatarFramework, .NPCs.Relation,
+// the supplier in .Economy): every NPC created is in NPCRegistry until the next save load; an NPC
+// keeps its id, names, conversation, movement, avatar and relation data; a supplier its unlock state. The movement and animation methods the mods patch are real methods.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -16,17 +13,6 @@ namespace Il2CppScheduleOne.NPCs
         public string LastName;
         public string fullName => (FirstName + " " + LastName).Trim();
         public Messaging.MSGConversation MSGConversation = new();
-    }
-}
-
-namespace Il2CppScheduleOne.Economy
-{
-    public class Supplier : NPCs.NPC
-    {
-        public enum ESupplierStatus { Idle, PreparingDeliveries, Delivering }
-        public ESupplierStatus Status;
-        public bool Unlocked { get; private set; }
-        public void Unlock() { Unlocked = true; }
         public NPCMovement Movement;
         public Il2CppScheduleOne.AvatarFramework.Avatar Avatar;
         public Relation.NPCRelationData RelationData;
@@ -92,5 +78,16 @@ namespace Il2CppScheduleOne.AvatarFramework.Animation
         public void SetMotion(Vector3 motion, bool instant) { Motion = motion; }
         public void SetDirection(float direction) { Direction = direction; }
         public void SetStrafe(float strafe) { Strafe = strafe; }
+    }
+}
+
+namespace Il2CppScheduleOne.Economy
+{
+    public class Supplier : NPCs.NPC
+    {
+        public enum ESupplierStatus { Idle, PreparingDeliveries, Delivering }
+        public ESupplierStatus Status;
+        public bool Unlocked { get; private set; }
+        public void Unlock() { Unlocked = true; }
     }
 }

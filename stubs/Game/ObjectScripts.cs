@@ -1,34 +1,11 @@
-// Stand-in for the game's station objects (Il2CppScheduleOne.ObjectScripts, .Storage,
-// .Temperature, .UI.Stations): storage slots, the mixing station and its operation, the
+// Stand-in for the game's station objects (Il2CppScheduleOne.ObjectScripts, .Temperature,
+// .UI.Stations): the mixing station and its operation, the
 // packaging station, air conditioners and drying racks, and the temperature at a point.
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Product;
 using UnityEngine;
-
-namespace Il2CppScheduleOne.Storage
-{
-    public class StorageEntity : MonoBehaviour
-    {
-        public string StorageEntityName = "Storage";
-        public Il2CppSystem.Collections.Generic.List<ItemSlot> ItemSlots = new();
-
-        /// <summary>How many of the item fit: room left in matching stacks plus empty slots.</summary>
-        public int HowManyCanFit(ItemInstance item)
-        {
-            int limit = System.Math.Max(1, item.Definition?.StackLimit ?? 1), n = 0;
-            foreach (var s in ItemSlots)
-            {
-                if (s.ItemInstance == null) n += limit;
-                else if (s.ItemInstance.ID == item.ID) n += System.Math.Max(0, limit - s.Quantity);
-            }
-            return n;
-        }
-
-        public bool CanItemFit(ItemInstance item, int quantity = 1) => HowManyCanFit(item) >= quantity;
-    }
-}
 
 namespace Il2CppScheduleOne.Temperature
 {

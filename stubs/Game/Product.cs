@@ -45,6 +45,8 @@ namespace Il2CppScheduleOne.Product
         public ProductItemInstance(ItemDefinition definition, int quantity, EQuality quality, Packaging.PackagingDefinition packaging = null)
             : base(definition, quantity, quality) { AppliedPackaging = packaging; }
         public override ItemInstance GetCopy(int overrideQuantity = -1) => new ProductItemInstance(Definition, overrideQuantity < 0 ? Quantity : overrideQuantity, Quality, AppliedPackaging);
+        public override bool CanStackWith(ItemInstance other, bool checkQuantities = true) =>
+            base.CanStackWith(other, checkQuantities) && other is ProductItemInstance p && p.AppliedPackaging == AppliedPackaging;
     }
 
     /// <summary>Which mixer turns which effect into which.</summary>

@@ -1,64 +1,26 @@
-// Stand-in for the game's map, contracts and special customer groups (Il2CppScheduleOne.Map,
-// .Quests, .SpecialCustomers).
-using Il2CppScheduleOne.DevUtilities;
-using UnityEngine;
-
-namespace Il2CppScheduleOne.Map
-{
-    public enum EMapRegion { Northtown, Westville, Downtown, Docks, Suburbia, Uptown }
-
-    public class DeliveryLocation : MonoBehaviour
-    {
-        public Transform CustomerStandPoint;
-    }
-
-    public class MapRegionData : Il2CppSystem.Object
-    {
-        public EMapRegion Region;
-        public DeliveryLocation[] RegionDeliveryLocations = new DeliveryLocation[0];
-    }
-
-    public class Map : MonoBehaviour
-    {
-        public MapRegionData[] Regions = new MapRegionData[0];
-        public MapRegionData GetRegionData(EMapRegion region) => System.Array.Find(Regions, r => r.Region == region);
-    }
-}
-
-namespace Il2CppScheduleOne.Quests
-{
-    public class ProductList : Il2CppSystem.Object
-    {
-        public string GetCommaSeperatedString() => "";
-    }
-
-    public class ContractInfo : Il2CppSystem.Object
-    {
-        public ProductList Products = new();
-    }
-}
-
-namespace Il2CppScheduleOne.SpecialCustomers
-{
-    public class SpecialCustomerData : Il2CppSystem.Object
-    {
-        public string GroupName;
-        public Il2CppSystem.Collections.Generic.List<Product.EDrugType> DrugPreference;
-    }
-
-    public sealed class SpecialCustomerManager : NetworkSingleton<SpecialCustomerManager>
-    {
-        public Il2CppSystem.Collections.Generic.List<SpecialCustomerData> _specialCustomerGroups = new();
 // Stand-in for the game's world objects the mods look for: storage (Il2CppScheduleOne.Storage),
-// rain (.Weather), instanced scenery (.Instancing) and rustling foliage (.Map). They keep what is
-// set on them; the world made by the host's save load has none of them.
+// rain (.Weather), instanced scenery (.Instancing), rustling foliage and the map's regions (.Map),
+// contracts (.Quests) and special customer groups (.SpecialCustomers). They keep what is set on
+// them; the world made by the host's save load has none of them.
+using Il2CppScheduleOne.DevUtilities;
 using UnityEngine;
 
 namespace Il2CppScheduleOne.Storage
 {
     public class StorageEntity : MonoBehaviour
     {
+        public string StorageEntityName = "Storage";
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemSlot> ItemSlots = new();
+
+        /// <summary>How many of the item fit across the slots.</summary>
+        public int HowManyCanFit(Il2CppScheduleOne.ItemFramework.ItemInstance item)
+        {
+            int n = 0;
+            foreach (var s in ItemSlots) n += s.GetCapacityForItem(item);
+            return n;
+        }
+
+        public bool CanItemFit(Il2CppScheduleOne.ItemFramework.ItemInstance item, int quantity = 1) => HowManyCanFit(item) >= quantity;
 
         /// <summary>Stacks the item into the slots, topping up stacks before filling empty slots.</summary>
         public void InsertItem(Il2CppScheduleOne.ItemFramework.ItemInstance item, bool network = true)
@@ -108,5 +70,51 @@ namespace Il2CppScheduleOne.Map
 {
     public class FoliageRustleSound : MonoBehaviour
     {
+    }
+
+    public enum EMapRegion { Northtown, Westville, Downtown, Docks, Suburbia, Uptown }
+
+    public class DeliveryLocation : MonoBehaviour
+    {
+        public Transform CustomerStandPoint;
+    }
+
+    public class MapRegionData : Il2CppSystem.Object
+    {
+        public EMapRegion Region;
+        public DeliveryLocation[] RegionDeliveryLocations = new DeliveryLocation[0];
+    }
+
+    public class Map : MonoBehaviour
+    {
+        public MapRegionData[] Regions = new MapRegionData[0];
+        public MapRegionData GetRegionData(EMapRegion region) => System.Array.Find(Regions, r => r.Region == region);
+    }
+}
+
+namespace Il2CppScheduleOne.Quests
+{
+    public class ProductList : Il2CppSystem.Object
+    {
+        public string GetCommaSeperatedString() => "";
+    }
+
+    public class ContractInfo : Il2CppSystem.Object
+    {
+        public ProductList Products = new();
+    }
+}
+
+namespace Il2CppScheduleOne.SpecialCustomers
+{
+    public class SpecialCustomerData : Il2CppSystem.Object
+    {
+        public string GroupName;
+        public Il2CppSystem.Collections.Generic.List<Product.EDrugType> DrugPreference;
+    }
+
+    public sealed class SpecialCustomerManager : NetworkSingleton<SpecialCustomerManager>
+    {
+        public Il2CppSystem.Collections.Generic.List<SpecialCustomerData> _specialCustomerGroups = new();
     }
 }

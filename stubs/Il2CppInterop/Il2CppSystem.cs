@@ -10,6 +10,13 @@ namespace Il2CppSystem
     {
     }
 
+    public class Tuple<T1, T2> : Object
+    {
+        public T1 Item1 { get; }
+        public T2 Item2 { get; }
+        public Tuple(T1 item1, T2 item2) { Item1 = item1; Item2 = item2; }
+    }
+
     public enum DateTimeKind { Unspecified, Utc, Local }
 
     /// <summary>A point in time as ticks and their kind, like System.DateTime.</summary>

@@ -31,7 +31,10 @@ namespace S1API.Entities
     /// mods: its ConfigurePrefab fills a builder, its object is made from it, then OnCreated runs.</summary>
     public abstract class NPC
     {
-        public static readonly List<NPC> All = new();
+        static readonly List<NPC> Made = new();
+        /// <summary>The NPC wrappers S1API keeps, each made for a game character or added by a mod.</summary>
+        public static IReadOnlyList<NPC> All => Made;
+        protected NPC() { Made.Add(this); }
 
         public virtual bool IsPhysical => false;
         public virtual bool IsSupplier => false;
@@ -41,7 +44,7 @@ namespace S1API.Entities
         public string FirstName => Prefab?.First;
         public string LastName => Prefab?.Last;
         public string FullName => (FirstName + " " + LastName).Trim();
-        public GameObject gameObject { get; private set; }
+        public GameObject gameObject { get; protected set; }
         public Transform transform => gameObject?.transform;
         public NPCAppearance Appearance { get; } = new();
         public NPCSchedule Schedule { get; } = new();
@@ -63,7 +66,6 @@ namespace S1API.Entities
             npc.gameObject.transform.position = npc.Prefab.Spawn;
             npc.S1NPC = npc.Prefab.Supplier != null ? npc.gameObject.AddComponent<Il2CppScheduleOne.Economy.Supplier>() : npc.gameObject.AddComponent<Il2CppScheduleOne.NPCs.NPC>();
             npc.S1NPC.ID = npc.ID; npc.S1NPC.FirstName = npc.FirstName; npc.S1NPC.LastName = npc.LastName;
-            All.Add(npc);
             npc.OnCreated();
             return npc;
         }
@@ -73,14 +75,14 @@ namespace S1API.Entities
         {
             foreach (var a in mods)
                 foreach (var t in a.GetTypes())
-                    if (typeof(NPC).IsAssignableFrom(t) && !t.IsAbstract && !All.Exists(n => n.GetType() == t))
+                    if (typeof(NPC).IsAssignableFrom(t) && !t.IsAbstract && !Made.Exists(n => n.GetType() == t))
                     {
                         try { Create(t); }
                         catch (Exception e) { MelonLoader.MelonLogger.Error("NPC " + t.Name + " couldn't be created: " + e); }
                     }
         }
 
-        internal static void ClearAll() => All.Clear();
+        internal static void ClearAll() => Made.Clear();
     }
 
     public sealed class NPCAppearance
@@ -192,18 +194,5 @@ namespace S1API.Entities.Schedule
         public readonly List<(Vector3 at, int time)> Walks = new();
         public SchedulePlanBuilder EnsureDealSignal() => this;
         public SchedulePlanBuilder WalkTo(Vector3 at, int time) { Walks.Add((at, time)); return this; }
-// Stand-in for S1API's characters (S1API.Entities): the NPC wrappers S1API keeps, each made for a
-// game character or added by a mod, listed in All.
-using System.Collections.Generic;
-using UnityEngine;
-
-namespace S1API.Entities
-{
-    public abstract class NPC
-    {
-        static readonly List<NPC> Made = new();
-        public static IReadOnlyList<NPC> All => Made;
-        protected NPC() { Made.Add(this); }
-        public GameObject gameObject { get; protected set; }
     }
 }

@@ -126,7 +126,6 @@ namespace S1API.Products
         }
         public CustomProductDefinition Build()
         {
-            Registry.AddToRegistry(_d);
             var pm = Il2CppScheduleOne.DevUtilities.NetworkSingleton<G.ProductManager>.Instance;
             if (pm != null && !pm.AllProducts.Contains(_d)) pm.AllProducts.Add(_d);
             return new CustomProductDefinition(_d, _kind);

@@ -1,7 +1,8 @@
 // Stand-in for Steamworks.NET (Il2CppSteamworks): Steam ids, the signed-in user and the lobby data
-// calls. No Steam client runs here: the user is id 0, there is no lobby (no members, no owner),
+// and chat calls. No Steam client runs here: the user is id 0, there is no lobby (no members, no owner, no chat),
 // and lobby and member data keep what is set on them.
 using System.Collections.Generic;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace Il2CppSteamworks
 {
@@ -10,6 +11,8 @@ namespace Il2CppSteamworks
         public ulong m_SteamID;
         public CSteamID(ulong id) { m_SteamID = id; }
     }
+
+    public enum EChatEntryType { Invalid = 0, ChatMsg = 1 }
 
     public static class SteamUser
     {
@@ -21,6 +24,12 @@ namespace Il2CppSteamworks
         static readonly Dictionary<(ulong lobby, ulong member, string key), string> Data = new();
 
         public static int GetNumLobbyMembers(CSteamID lobby) => 0;
+        public static bool SendLobbyChatMsg(CSteamID lobby, Il2CppStructArray<byte> body, int size) => false;
+        public static int GetLobbyChatEntry(CSteamID lobby, int chatId, out CSteamID user, Il2CppStructArray<byte> data, int size, out EChatEntryType type)
+        {
+            user = default; type = EChatEntryType.Invalid;
+            return 0;
+        }
         public static CSteamID GetLobbyMemberByIndex(CSteamID lobby, int index) => default;
         public static CSteamID GetLobbyOwner(CSteamID lobby) => default;
         public static string GetLobbyData(CSteamID lobby, string key) => Data.TryGetValue((lobby.m_SteamID, 0, key), out var v) ? v : "";
