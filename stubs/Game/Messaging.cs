@@ -10,8 +10,11 @@ namespace Il2CppScheduleOne.Messaging
         public ESenderType sender;
     }
 
-    public class MSGConversation
+    public class MSGConversation : Il2CppSystem.Object
     {
+        public bool EntryVisible { get; private set; } = true;
+        public void SetEntryVisibility(bool visible) { EntryVisible = visible; }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SendMessage(Message message, bool notify = true) { }
     }

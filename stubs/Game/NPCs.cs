@@ -12,7 +12,10 @@ namespace Il2CppScheduleOne.NPCs
         public string FirstName;
         public string LastName;
         public string fullName => (FirstName + " " + LastName).Trim();
+        public string FullName => fullName;
         public Messaging.MSGConversation MSGConversation = new();
+        public Map.EMapRegion Region;
+        public bool isVisible = true;
         public NPCMovement Movement;
         public Il2CppScheduleOne.AvatarFramework.Avatar Avatar;
         public Relation.NPCRelationData RelationData;
@@ -55,6 +58,8 @@ namespace Il2CppScheduleOne.NPCs.Relation
 {
     public class NPCRelationData
     {
+        public bool Unlocked;
+        public System.Collections.Generic.List<NPC> Connections = new();
     }
 }
 
@@ -89,5 +94,14 @@ namespace Il2CppScheduleOne.Economy
         public ESupplierStatus Status;
         public bool Unlocked { get; private set; }
         public void Unlock() { Unlocked = true; }
+        public bool DeliveriesEnabled { get; private set; }
+        public void EnableDeliveries(object conn) { DeliveriesEnabled = true; }
+        public SupplierStash Stash;
+        public float GetDeadDropLimit() => 10000f;
+    }
+
+    /// <summary>Where a supplier's payments are left: a dead drop.</summary>
+    public class SupplierStash : MonoBehaviour
+    {
     }
 }

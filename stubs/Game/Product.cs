@@ -7,6 +7,30 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
 using UnityEngine;
 
+namespace Il2CppScheduleOne.Equipping
+{
+    /// <summary>What the player holds in hand for an item.</summary>
+    public class Equippable : MonoBehaviour
+    {
+    }
+}
+
+namespace Il2CppScheduleOne.Storage
+{
+    /// <summary>How an item looks stored on a shelf.</summary>
+    public class StoredItem : MonoBehaviour
+    {
+    }
+}
+
+namespace Il2CppScheduleOne.Packaging
+{
+    /// <summary>A packaging item as placed on a packaging station.</summary>
+    public class FunctionalPackaging : MonoBehaviour
+    {
+    }
+}
+
 namespace Il2CppScheduleOne.Effects
 {
     public class Effect : ScriptableObject
@@ -116,9 +140,17 @@ namespace Il2CppScheduleOne.Product
         public void RpcLogic___FinishAndNameMix_4237212381(string productID, string ingredientID, string mixName) { }
     }
 
+    /// <summary>The picture of a product in a packaging: none made here, the caller's own stands.</summary>
+    public class ProductIconManager : DevUtilities.Singleton<ProductIconManager>
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Sprite GetIcon(string productID, string packagingID, bool ignoreError = false) => null;
+    }
+
     /// <summary>A product as shown on a station or a table.</summary>
     public class FunctionalProduct : MonoBehaviour
     {
+        public Rigidbody Rb;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void Initialize(ObjectScripts.PackagingStation station, ItemInstance item, Transform parent, bool isVisible) { }
     }
@@ -129,5 +161,8 @@ namespace Il2CppScheduleOne.Product.Packaging
     public class PackagingDefinition : StorableItemDefinition
     {
         public int Quantity = 1;
+        public Equipping.Equippable Equippable, Equippable_Filled;
+        public Storage.StoredItem StoredItem, StoredItem_Filled;
+        public Il2CppScheduleOne.Packaging.FunctionalPackaging FunctionalPackaging;
     }
 }

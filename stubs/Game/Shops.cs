@@ -64,6 +64,12 @@ namespace Il2CppScheduleOne.UI.Phone.Messages
 
 namespace Il2CppScheduleOne.UI.Phone.ProductManagerApp
 {
+    public class ProductManagerApp : DevUtilities.PlayerSingleton<ProductManagerApp>
+    {
+        public Il2CppSystem.Collections.Generic.List<ProductEntry> entries = new();
+        public Il2CppSystem.Collections.Generic.List<ProductEntry> favouriteEntries = new();
+    }
+
     public class ProductEntry : MonoBehaviour
     {
         public Image Icon;
@@ -75,5 +81,7 @@ namespace Il2CppScheduleOne.UI.Relations
 {
     public class RelationCircle : MonoBehaviour
     {
+        public NPCs.NPC AssignedNPC;
+        public void UpdateBlackout() { }
     }
 }

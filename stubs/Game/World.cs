@@ -72,6 +72,11 @@ namespace Il2CppScheduleOne.Map
     {
     }
 
+    /// <summary>A point of interest on the map.</summary>
+    public class POI : MonoBehaviour
+    {
+    }
+
     public enum EMapRegion { Northtown, Westville, Downtown, Docks, Suburbia, Uptown }
 
     public class DeliveryLocation : MonoBehaviour
@@ -96,7 +101,20 @@ namespace Il2CppScheduleOne.Quests
 {
     public class ProductList : Il2CppSystem.Object
     {
-        public string GetCommaSeperatedString() => "";
+        public class Entry : Il2CppSystem.Object
+        {
+            public string ProductID;
+            public int Quantity;
+        }
+
+        public Il2CppSystem.Collections.Generic.List<Entry> entries = new();
+
+        public string GetCommaSeperatedString()
+        {
+            var parts = new System.Collections.Generic.List<string>();
+            foreach (var e in entries) parts.Add(e.Quantity + "x " + (Registry.GetItem(e.ProductID)?.Name ?? e.ProductID));
+            return string.Join(", ", parts);
+        }
     }
 
     public class ContractInfo : Il2CppSystem.Object

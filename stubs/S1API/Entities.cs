@@ -13,6 +13,27 @@ namespace S1API.Map
 namespace S1API.GameTime
 {
     public enum Day { Monday, Tuesday, Wednesday, Thursday, Friday, Saturday, Sunday }
+
+    /// <summary>The game's clock: days elapsed and the time of day (hhmm).</summary>
+    public static class TimeManager
+    {
+        static Il2CppScheduleOne.GameTime.TimeManager Game => Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance;
+        public static int ElapsedDays => Game?.ElapsedDays ?? 0;
+        public static int CurrentTime => Game?.CurrentTime ?? 0;
+        public static bool IsNight => CurrentTime >= 1800 || CurrentTime < 600;
+        public static int GetMinutesFrom24HourTime(int hhmm) => hhmm / 100 * 60 + hhmm % 100;
+    }
+}
+
+namespace S1API.Money
+{
+    /// <summary>The player's bank balance, moved by online transactions.</summary>
+    public static class Money
+    {
+        static Il2CppScheduleOne.Money.MoneyManager Game => Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Money.MoneyManager>.Instance;
+        public static float GetOnlineBalance() => Game?.onlineBalance ?? 0f;
+        public static void CreateOnlineTransaction(string name, float unitAmount, float quantity, string note) => Game?.CreateOnlineTransaction(name, unitAmount, quantity, note);
+    }
 }
 
 namespace S1API.Economy
@@ -49,6 +70,19 @@ namespace S1API.Entities
         public NPCAppearance Appearance { get; } = new();
         public NPCSchedule Schedule { get; } = new();
         public Il2CppScheduleOne.NPCs.NPC S1NPC { get; private set; }
+        public NPCRelationship Relationship { get; } = new();
+        /// <summary>The supplier side of a supplier NPC (null for others).</summary>
+        public SupplierInfo Supplier { get; private set; }
+        /// <summary>The customer side of a customer NPC (null for others).</summary>
+        public CustomerInfo Customer { get; private set; }
+        /// <summary>Texts the NPC has sent the player, in order.</summary>
+        public readonly List<string> Texts = new();
+
+        public void SendTextMessage(string text, object responses = null, float delay = 1f, bool network = true)
+        {
+            Texts.Add(text);
+            MelonLoader.MelonLogger.Msg("[text from " + FullName + "] " + text);
+        }
 
         protected abstract void ConfigurePrefab(NPCPrefabBuilder builder);
         protected virtual void OnCreated() { }
@@ -66,6 +100,8 @@ namespace S1API.Entities
             npc.gameObject.transform.position = npc.Prefab.Spawn;
             npc.S1NPC = npc.Prefab.Supplier != null ? npc.gameObject.AddComponent<Il2CppScheduleOne.Economy.Supplier>() : npc.gameObject.AddComponent<Il2CppScheduleOne.NPCs.NPC>();
             npc.S1NPC.ID = npc.ID; npc.S1NPC.FirstName = npc.FirstName; npc.S1NPC.LastName = npc.LastName;
+            if (npc.S1NPC is Il2CppScheduleOne.Economy.Supplier sup) npc.Supplier = new SupplierInfo(sup);
+            if (npc.Prefab.Customer) npc.Customer = new CustomerInfo(npc.gameObject.AddComponent<Il2CppScheduleOne.Economy.Customer>());
             npc.OnCreated();
             return npc;
         }
@@ -83,6 +119,44 @@ namespace S1API.Entities
         }
 
         internal static void ClearAll() => Made.Clear();
+    }
+
+    public sealed class NPCRelationship
+    {
+        public enum UnlockType { DirectApproach, Recommendation }
+        public bool IsUnlocked { get; private set; }
+        public void Unlock(UnlockType how, bool notify = true) { IsUnlocked = true; }
+    }
+
+    public sealed class SupplierInfo
+    {
+        readonly Il2CppScheduleOne.Economy.Supplier _s;
+        internal SupplierInfo(Il2CppScheduleOne.Economy.Supplier s) { _s = s; }
+        public Il2CppScheduleOne.Economy.Supplier.ESupplierStatus Status => _s.Status;
+        /// <summary>The supplier's shop: the shop screen named after the supplier, when there is one.</summary>
+        public S1API.Shops.Shop Shop
+        {
+            get
+            {
+                foreach (var s in S1API.Shops.ShopManager.GetAllShops()) if (s.Name == _s.fullName) return s;
+                return null;
+            }
+        }
+        public void Unlock() => _s.Unlock();
+    }
+
+    public sealed class CustomerInfo
+    {
+        readonly Il2CppScheduleOne.Economy.Customer _c;
+        internal CustomerInfo(Il2CppScheduleOne.Economy.Customer c) { _c = c; }
+        /// <summary>Asks the customer for a deal now; false when nothing can be ordered.</summary>
+        public bool ForceDealOffer()
+        {
+            var info = _c.TryGenerateContract(null);
+            if (info == null) return false;
+            _c.OfferContract(info);
+            return true;
+        }
     }
 
     public sealed class NPCAppearance
@@ -172,17 +246,12 @@ namespace S1API.Entities.Customer
 
 namespace S1API.Entities.Relation
 {
-    public static class NPCRelationship
-    {
-        public enum UnlockType { DirectApproach, Recommendation }
-    }
-
     public sealed class RelationshipBuilder
     {
         public float Delta; public bool Unlocked; public readonly List<string> Connections = new();
         public RelationshipBuilder WithDelta(float d) { Delta = d; return this; }
         public RelationshipBuilder SetUnlocked(bool u) { Unlocked = u; return this; }
-        public RelationshipBuilder SetUnlockType(NPCRelationship.UnlockType t) => this;
+        public RelationshipBuilder SetUnlockType(S1API.Entities.NPCRelationship.UnlockType t) => this;
         public RelationshipBuilder WithConnectionsById(IEnumerable<string> ids) { Connections.AddRange(ids); return this; }
     }
 }

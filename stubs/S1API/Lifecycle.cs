@@ -1,5 +1,5 @@
 // Stand-in for S1API's game lifecycle events (S1API.Lifecycle). The host raises them where the game
-// would: load complete after a save loads (with the phone apps made first), save start before a
+// would: pre-load once the loaded world is there, load complete after a save loads (with the phone apps made first), save start before a
 // save, pre-scene-change before leaving the scene. A handler that throws is logged and the others
 // still run.
 using System;
@@ -12,6 +12,7 @@ namespace S1API.Lifecycle
 {
     public static class GameLifecycle
     {
+        public static event Action OnPreLoad;
         public static event Action OnLoadComplete;
         public static event Action OnSaveStart;
         public static event Action OnPreSceneChange;
@@ -22,6 +23,7 @@ namespace S1API.Lifecycle
             Raise(OnLoadComplete, nameof(OnLoadComplete));
         }
 
+        internal static void PreLoad() => Raise(OnPreLoad, nameof(OnPreLoad));
         internal static void SaveStart() => Raise(OnSaveStart, nameof(OnSaveStart));
         internal static void PreSceneChange() => Raise(OnPreSceneChange, nameof(OnPreSceneChange));
 

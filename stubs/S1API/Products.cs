@@ -118,7 +118,7 @@ namespace S1API.Products
         public CustomProductItemCreator WithLegalStatus(LegalStatus s) => this;
         public CustomProductItemCreator WithBaseAddictiveness(float a) => this;
         public CustomProductItemCreator WithDefaultQuality(Quality q) => this;
-        public CustomProductItemCreator WithValidPackaging(params G.Packaging.PackagingDefinition[] packs) => this;
+        public CustomProductItemCreator WithValidPackaging(params PackagingDefinition[] packs) => this;
         public CustomProductItemCreator WithRepresentationsFrom(ProductDefinition template)
         {
             if (template?.S1 != null) _d.Icon = template.S1.Icon;
@@ -236,5 +236,11 @@ namespace S1API.Products
     public sealed class PackagingDefinition : S1API.Items.ItemDefinition
     {
         internal PackagingDefinition(Il2CppScheduleOne.Product.Packaging.PackagingDefinition d) : base(d) { }
+    }
+
+    /// <summary>The game's own packagings by id (baggie, jar, brick).</summary>
+    public static class ProductPopulator
+    {
+        public static PackagingDefinition GetPackaging(string id) => S1API.Items.ItemManager.GetItemDefinition(id) as PackagingDefinition;
     }
 }
