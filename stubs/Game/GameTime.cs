@@ -1,5 +1,6 @@
 // Stand-in for the game's clock (Il2CppScheduleOne.GameTime): the days elapsed in the loaded world
 // and the time of day (hhmm). The host runs the clock each frame, a game minute per second.
+// and the time of day (HHMM, 0 after a load until set), and whether a sleep is under way.
 using Il2CppScheduleOne.DevUtilities;
 
 namespace Il2CppScheduleOne.GameTime
@@ -24,5 +25,12 @@ namespace Il2CppScheduleOne.GameTime
                 CurrentTime = m / 60 * 100 + m % 60;
             }
         }
+        public void SetTime(int time) => CurrentTime = time;
+    }
+
+    public sealed class SleepController : NetworkSingleton<SleepController>
+    {
+        public bool IsSleepInProgress { get; private set; }
+        public void StartSleep() => IsSleepInProgress = true;
     }
 }

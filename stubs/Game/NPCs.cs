@@ -16,6 +16,7 @@ namespace Il2CppScheduleOne.NPCs
         public Messaging.MSGConversation MSGConversation = new();
         public Map.EMapRegion Region;
         public bool isVisible = true;
+        public Il2CppScheduleOne.Map.EMapRegion Region;
         public NPCMovement Movement;
         public Il2CppScheduleOne.AvatarFramework.Avatar Avatar;
         public Relation.NPCRelationData RelationData;
@@ -60,6 +61,9 @@ namespace Il2CppScheduleOne.NPCs.Relation
     {
         public bool Unlocked;
         public System.Collections.Generic.List<NPC> Connections = new();
+        /// <summary>Whether the player knows this character, and whom the character knows.</summary>
+        public bool Unlocked;
+        public Il2CppSystem.Collections.Generic.List<NPC> Connections = new();
     }
 }
 

@@ -8,3 +8,4 @@ namespace Il2CppScheduleOne.Core.Items.Framework { internal static class Namespa
 namespace Il2CppScheduleOne.Combat { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Dialogue { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Product { internal static class NamespaceOnly { } }
+namespace Il2CppScheduleOne.Vehicles { internal static class NamespaceOnly { } }
