@@ -1,6 +1,6 @@
 // Stand-in for the game's clock (Il2CppScheduleOne.GameTime): the days elapsed in the loaded world
-// and the time of day (hhmm). The host runs the clock each frame, a game minute per second.
-// and the time of day (HHMM, 0 after a load until set), and whether a sleep is under way.
+// and the time of day (HHMM, 0 after a load until set), and whether a sleep is under way. The host
+// runs the clock each frame, a game minute per second.
 using Il2CppScheduleOne.DevUtilities;
 
 namespace Il2CppScheduleOne.GameTime
@@ -10,8 +10,6 @@ namespace Il2CppScheduleOne.GameTime
         public int ElapsedDays { get; set; }
         public int CurrentTime { get; private set; }
         float _seconds;
-
-        public void SetTime(int hhmm) { CurrentTime = hhmm; }
 
         /// <summary>The game's part of a frame: seconds pass as game minutes, midnight starts a new day.</summary>
         internal void Pass(float seconds)

@@ -87,7 +87,6 @@ namespace Il2CppScheduleOne
         public static ItemFramework.ItemDefinition GetItem(string id) => GetItem<ItemFramework.ItemDefinition>(id);
         public static T GetItem<T>(string id) where T : ItemFramework.ItemDefinition =>
             Items.OfType<T>().LastOrDefault(d => d != null && string.Equals(d.ID, id, System.StringComparison.OrdinalIgnoreCase));
-        public static bool ItemExists(string id) => GetItem(id) != null;
         public void AddToRegistry(ItemFramework.ItemDefinition def) { if (!Items.Contains(def)) Items.Add(def); }
         public Il2CppSystem.Collections.Generic.List<ItemFramework.ItemDefinition> GetAllItems() => new(Items);
     }

@@ -14,7 +14,6 @@ namespace Il2CppScheduleOne.NPCs
         public string fullName => (FirstName + " " + LastName).Trim();
         public string FullName => fullName;
         public Messaging.MSGConversation MSGConversation = new();
-        public Map.EMapRegion Region;
         public bool isVisible = true;
         public Il2CppScheduleOne.Map.EMapRegion Region;
         public NPCMovement Movement;
@@ -59,8 +58,6 @@ namespace Il2CppScheduleOne.NPCs.Relation
 {
     public class NPCRelationData
     {
-        public bool Unlocked;
-        public System.Collections.Generic.List<NPC> Connections = new();
         /// <summary>Whether the player knows this character, and whom the character knows.</summary>
         public bool Unlocked;
         public Il2CppSystem.Collections.Generic.List<NPC> Connections = new();

@@ -7,22 +7,6 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
 using UnityEngine;
 
-namespace Il2CppScheduleOne.Equipping
-{
-    /// <summary>What the player holds in hand for an item.</summary>
-    public class Equippable : MonoBehaviour
-    {
-    }
-}
-
-namespace Il2CppScheduleOne.Storage
-{
-    /// <summary>How an item looks stored on a shelf.</summary>
-    public class StoredItem : MonoBehaviour
-    {
-    }
-}
-
 namespace Il2CppScheduleOne.Packaging
 {
     /// <summary>A packaging item as placed on a packaging station.</summary>

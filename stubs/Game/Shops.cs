@@ -1,26 +1,10 @@
-// Stand-in for the game's shop and phone screens (Il2CppScheduleOne.UI.Shop, .UI.Phone,
+// Stand-in for the game's phone screens (Il2CppScheduleOne.UI.Phone,
 // .UI.Phone.Delivery, .UI.Phone.Messages, .UI.Phone.ProductManagerApp, .UI.Relations): shops
 // with their listings, the delivery app's shop pages, the phone's order list, the product
-// manager's rows and the relation circles. Nothing is drawn.
+// manager's rows and the relation circles (the shops themselves are in UI.cs). Nothing is drawn.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
-
-namespace Il2CppScheduleOne.UI.Shop
-{
-    public class ShopListing : Il2CppSystem.Object
-    {
-        public ItemFramework.StorableItemDefinition Item;
-        public bool CanBeDelivered;
-        public class CategoryInstance : Il2CppSystem.Object { }
-    }
-
-    public class ShopInterface : MonoBehaviour
-    {
-        public string ShopName;
-        public Il2CppSystem.Collections.Generic.List<ShopListing> Listings = new();
-    }
-}
 
 namespace Il2CppScheduleOne.UI.Phone
 {

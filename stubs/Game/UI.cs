@@ -53,6 +53,7 @@ namespace Il2CppScheduleOne.UI.Shop
         public ItemFramework.StorableItemDefinition Item;
         public bool OverridePrice;
         public float OverriddenPrice;
+        public bool CanBeDelivered;
         public float Price => OverridePrice ? OverriddenPrice : Item.BasePurchasePrice;
 
         /// <summary>A shop tab the item is listed under.</summary>

@@ -77,8 +77,6 @@ namespace Il2CppScheduleOne.Instancing
 namespace Il2CppScheduleOne.Map
 {
     /// <summary>The map's regions; a character keeps the one it lives in.</summary>
-    public enum EMapRegion { }
-
     public class FoliageRustleSound : MonoBehaviour
     {
     }

@@ -1,4 +1,4 @@
-// Stand-in for S1API's NPCs (S1API.Entities, .Map, .GameTime, .Economy): custom NPCs are the NPC
+// Stand-in for S1API's NPCs (S1API.Entities, .Map, .Economy, .Money): custom NPCs are the NPC
 // subclasses of the loaded mods, created (ConfigurePrefab, then OnCreated) when a save loads;
 // the prefab builder keeps what it is given. Suppliers keep their delivery items and stash drop.
 using System;
@@ -8,21 +8,6 @@ using UnityEngine;
 namespace S1API.Map
 {
     public enum Region { Northtown, Westville, Downtown, Docks, Suburbia, Uptown }
-}
-
-namespace S1API.GameTime
-{
-    public enum Day { Monday, Tuesday, Wednesday, Thursday, Friday, Saturday, Sunday }
-
-    /// <summary>The game's clock: days elapsed and the time of day (hhmm).</summary>
-    public static class TimeManager
-    {
-        static Il2CppScheduleOne.GameTime.TimeManager Game => Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance;
-        public static int ElapsedDays => Game?.ElapsedDays ?? 0;
-        public static int CurrentTime => Game?.CurrentTime ?? 0;
-        public static bool IsNight => CurrentTime >= 1800 || CurrentTime < 600;
-        public static int GetMinutesFrom24HourTime(int hhmm) => hhmm / 100 * 60 + hhmm % 100;
-    }
 }
 
 namespace S1API.Money

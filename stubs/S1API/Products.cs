@@ -1,4 +1,4 @@
-// Stand-in for S1API's products (S1API.Products, S1API.Properties, S1API.Rendering): product kinds,
+// Stand-in for S1API's products (S1API.Products, S1API.Properties): product kinds,
 // custom products built into game product definitions and registered by id, their presentation,
 // packaging-content and mixing profiles kept in registries, and the effect properties.
 using System;
@@ -26,16 +26,6 @@ namespace S1API.Properties
         public static readonly PropertyBase Disorienting = new("disorienting"), Euphoric = new("euphoric"), Refreshing = new("refreshing"),
             Calming = new("calming"), ThoughtProvoking = new("thoughtprovoking"), Sedating = new("sedating"), Energizing = new("energizing"),
             Focused = new("focused"), Toxic = new("toxic");
-    }
-}
-
-namespace S1API.Rendering
-{
-    public static class IconFactory
-    {
-        /// <summary>Nothing is rendered here: the icon is a blank sprite of the asked size.</summary>
-        public static Sprite GenerateIconSprite(Transform root, int size, bool transparent, bool fit, float padding)
-            => Sprite.Create(new Texture2D(size, size, TextureFormat.RGBA32, false), new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 100f);
     }
 }
 

@@ -15,6 +15,8 @@ namespace S1API.Shops
         public bool HasItem(string itemId) =>
             S1Shop.Listings.Any(l => l.Item != null && string.Equals(l.Item.ID, itemId, System.StringComparison.OrdinalIgnoreCase));
 
+        public string[] GetItemIds() => S1Shop.Listings.Where(l => l.Item != null).Select(l => l.Item.ID).ToArray();
+
         public bool AddItem(Items.ItemDefinition item, float? price = null)
         {
             if (item?.S1ItemDefinition is not Il2CppScheduleOne.ItemFramework.StorableItemDefinition def || HasItem(def.ID)) return false;
@@ -30,6 +32,8 @@ namespace S1API.Shops
             var s = ShopInterface.AllShops.FirstOrDefault(x => x != null && x.ShopName == name);
             return s == null ? null : new Shop(s);
         }
+
+        public static Shop[] GetAllShops() => ShopInterface.AllShops.Where(x => x != null).Select(x => new Shop(x)).ToArray();
 
         public static void RefreshItemIcon(string itemId) { }
     }

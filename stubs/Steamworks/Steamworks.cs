@@ -1,6 +1,4 @@
 // Stand-in for Steamworks.NET (Il2CppSteamworks): Steam ids, the signed-in user and the lobby data
-// and chat calls. No Steam client runs here: the user is id 0, there is no lobby (no members, no owner, no chat),
-// and lobby and member data keep what is set on them.
 // and chat calls. No Steam client runs here: the user is id 0, there is no lobby (no members, no
 // owner, no chat), and lobby and member data keep what is set on them.
 using System.Collections.Generic;
@@ -26,12 +24,6 @@ namespace Il2CppSteamworks
         static readonly Dictionary<(ulong lobby, ulong member, string key), string> Data = new();
 
         public static int GetNumLobbyMembers(CSteamID lobby) => 0;
-        public static bool SendLobbyChatMsg(CSteamID lobby, Il2CppStructArray<byte> body, int size) => false;
-        public static int GetLobbyChatEntry(CSteamID lobby, int chatId, out CSteamID user, Il2CppStructArray<byte> data, int size, out EChatEntryType type)
-        {
-            user = default; type = EChatEntryType.Invalid;
-            return 0;
-        }
         public static CSteamID GetLobbyMemberByIndex(CSteamID lobby, int index) => default;
         public static CSteamID GetLobbyOwner(CSteamID lobby) => default;
         public static string GetLobbyData(CSteamID lobby, string key) => Data.TryGetValue((lobby.m_SteamID, 0, key), out var v) ? v : "";
