@@ -8,6 +8,12 @@ using UnityEngine;
 
 namespace Il2CppScheduleOne.Economy
 {
+    /// <summary>Where a customer waits for a delivery.</summary>
+    public class DeliveryLocation : MonoBehaviour
+    {
+        public Transform CustomerStandPoint;
+    }
+
     public class Customer : MonoBehaviour
     {
         public static Il2CppSystem.Collections.Generic.List<Customer> UnlockedCustomers = new();

@@ -104,5 +104,6 @@ namespace Il2CppScheduleOne.Economy
     /// <summary>Where a supplier's payments are left: a dead drop.</summary>
     public class SupplierStash : MonoBehaviour
     {
+        public string locationDescription;
     }
 }

@@ -27,6 +27,14 @@ namespace Il2CppScheduleOne.PlayerScripts
         public void RemoveActiveUIElement(string name) => activeUIElements.Remove(name);
         public void SetCanLook(bool c) => CanLook = c;
         public int ActiveUIElementCount => activeUIElements.Count;
+        /// <summary>Moves the camera to a point and angle (in at once here), until stopped.</summary>
+        public void OverrideTransform(Vector3 position, Quaternion rotation, float lerpTime, bool keepParented = false)
+        {
+            if (Camera != null) Camera.transform.SetPositionAndRotation(position, rotation);
+        }
+        public void StopTransformOverride(float lerpTime, bool reenableCameraLook = true, bool returnToOriginalRotation = true) { }
+        public void OverrideFOV(float fov, float lerpTime) { if (Camera != null) Camera.fieldOfView = fov; }
+        public void StopFOVOverride(float lerpTime) { }
     }
 
     /// <summary>The hotbar: nine slots that items stack into.</summary>

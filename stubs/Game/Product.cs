@@ -12,6 +12,7 @@ namespace Il2CppScheduleOne.Packaging
     /// <summary>A packaging item as placed on a packaging station.</summary>
     public class FunctionalPackaging : MonoBehaviour
     {
+        public Product.Packaging.PackagingDefinition Definition;
     }
 }
 

@@ -88,15 +88,10 @@ namespace Il2CppScheduleOne.Map
 
     public enum EMapRegion { Northtown, Westville, Downtown, Docks, Suburbia, Uptown }
 
-    public class DeliveryLocation : MonoBehaviour
-    {
-        public Transform CustomerStandPoint;
-    }
-
     public class MapRegionData : Il2CppSystem.Object
     {
         public EMapRegion Region;
-        public DeliveryLocation[] RegionDeliveryLocations = new DeliveryLocation[0];
+        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Economy.DeliveryLocation> RegionDeliveryLocations = new(0);
     }
 
     public class Map : MonoBehaviour

@@ -1,5 +1,6 @@
 // Stand-in for Il2CppInterop's object base and arrays: managed objects play the part of the
-// native ones, so a cast is a managed cast and a pointer is a number unique to each object.
+// native ones, so a cast is a managed cast and a pointer is a number unique to each object; the
+// native class and field lookups find nothing.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -52,5 +53,23 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppReferenceArray(long size) : base(new T[size]) { }
         public Il2CppReferenceArray(T[] items) : base(items) { }
         public static implicit operator Il2CppReferenceArray<T>(T[] a) => a == null ? null : new Il2CppReferenceArray<T>(a);
+    }
+}
+
+namespace Il2CppInterop.Runtime
+{
+    /// <summary>No native classes here: every class pointer is zero.</summary>
+    public static class Il2CppClassPointerStore<T>
+    {
+        public static IntPtr NativeClassPtr => IntPtr.Zero;
+    }
+
+    /// <summary>The native runtime's field calls: no native class has fields here, so lookups find
+    /// none (zero) and reads give zero.</summary>
+    public static class IL2CPP
+    {
+        public static IntPtr GetIl2CppField(IntPtr clazz, string fieldName) => IntPtr.Zero;
+        public static unsafe void il2cpp_field_get_value(IntPtr obj, IntPtr field, void* value) { *(IntPtr*)value = IntPtr.Zero; }
+        public static unsafe void il2cpp_field_set_value(IntPtr obj, IntPtr field, void* value) { }
     }
 }

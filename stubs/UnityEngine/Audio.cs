@@ -34,5 +34,6 @@ namespace UnityEngine
         public float spatialBlend { get; set; }
         public bool playOnAwake { get; set; } = true;
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
     }
 }

@@ -46,3 +46,13 @@ namespace UnityEngine
         }
     }
 }
+
+namespace UnityEngine.SceneManagement
+{
+    /// <summary>The scene an object is in: valid while the object lives (not yet destroyed).</summary>
+    public struct Scene
+    {
+        internal GameObject Of;
+        public bool IsValid() => Of != null;
+    }
+}

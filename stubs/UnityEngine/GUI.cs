@@ -17,6 +17,7 @@ namespace UnityEngine
         public static Event current { get; internal set; } = new Event { type = EventType.Repaint };
         public EventType type { get; set; }
         public Vector2 mousePosition { get; set; }
+        public Vector2 delta { get; set; }
         public KeyCode keyCode { get; set; }
         public void Use() => type = EventType.Layout;
     }

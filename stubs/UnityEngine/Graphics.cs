@@ -76,6 +76,7 @@ namespace UnityEngine
         public int antiAliasing { get; set; } = 1;
         public override bool isReadable => false;
         public static RenderTexture active { get; set; }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) =>
             new RenderTexture(width, height, depthBuffer, format);
         public static void ReleaseTemporary(RenderTexture temp) => DestroyImmediate(temp);
@@ -150,6 +151,16 @@ namespace UnityEngine
         readonly Dictionary<string, object> _props = new();
         readonly HashSet<string> _keywords = new();
         public Material(Shader shader) { this.shader = shader; }
+        /// <summary>A copy of another material: its shader, colour, properties and keywords.</summary>
+        public Material(Material source)
+        {
+            shader = source.shader; color = source.color; mainTexture = source.mainTexture; renderQueue = source.renderQueue;
+            foreach (var kv in source._props) _props[kv.Key] = kv.Value;
+            _keywords.UnionWith(source._keywords);
+        }
+        public int renderQueue { get; set; } = -1;
+        public void SetInt(string name, int v) => _props[name] = v;
+        public void SetOverrideTag(string tag, string value) => _props["tag:" + tag] = value;
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
@@ -206,6 +217,7 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         Material[] _mats = new Material[0];
         public Material sharedMaterial
         {
@@ -228,6 +240,21 @@ namespace UnityEngine
     {
     }
 
+    public sealed class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+    }
+
+    public sealed class ParticleSystemRenderer : Renderer
+    {
+    }
+
+    public static class ColorUtility
+    {
+        public static string ToHtmlStringRGB(Color c) => ((Color32)c).r.ToString("X2") + ((Color32)c).g.ToString("X2") + ((Color32)c).b.ToString("X2");
+        public static string ToHtmlStringRGBA(Color c) => ToHtmlStringRGB(c) + ((Color32)c).a.ToString("X2");
+    }
+
     /// <summary>A line through its points; baking it into a mesh draws nothing, so the mesh stays empty.</summary>
     public sealed class LineRenderer : Renderer
     {
@@ -244,12 +271,16 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; }
+        public float spotAngle { get; set; } = 30f;
+        public float innerSpotAngle { get; set; } = 21.8f;
     }
 
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture };
+        public Rect textureRect { get; private set; }
+        public float pixelsPerUnit { get; private set; } = 100f;
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, textureRect = rect, pixelsPerUnit = pixelsPerUnit };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
     }
 
@@ -280,6 +311,13 @@ namespace UnityEngine
         }
         /// <summary>Draws nothing: the target keeps its pixels.</summary>
         public void Render() { }
+        /// <summary>The ray from the camera through a screen point (the screen's middle looks straight ahead).</summary>
+        public Ray ScreenPointToRay(Vector3 p)
+        {
+            float tan = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            var d = new Vector3((p.x / Screen.width * 2f - 1f) * tan * Screen.width / Screen.height, (p.y / Screen.height * 2f - 1f) * tan, 1f);
+            return new Ray(transform.position, transform.rotation * d);
+        }
     }
 
     /// <summary>No image codec runs here: nothing decodes into a texture and encoding gives no bytes.</summary>

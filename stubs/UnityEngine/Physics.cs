@@ -63,9 +63,27 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public float maxDepenetrationVelocity { get; set; } = 1e10f;
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public Vector3 velocity { get; set; }
+    }
+
+    /// <summary>A plane through a point, facing its normal.</summary>
+    public struct Plane
+    {
+        public Vector3 normal;
+        public float distance;
+        public Plane(Vector3 inNormal, Vector3 inPoint) { normal = inNormal.normalized; distance = -Vector3.Dot(normal, inPoint); }
+        public bool Raycast(Ray ray, out float enter)
+        {
+            float d = Vector3.Dot(ray.direction, normal);
+            enter = 0f;
+            if (Mathf.Abs(d) < 1e-6f) return false;
+            enter = -(Vector3.Dot(ray.origin, normal) + distance) / d;
+            return enter > 0f;
+        }
     }
 
     public struct Ray

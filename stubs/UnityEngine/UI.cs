@@ -31,6 +31,15 @@ namespace UnityEngine
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
         public Vector2 anchoredPosition { get; set; }
+        /// <summary>The box in its own space: its size, placed around the pivot.</summary>
+        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
+        /// <summary>The box's corners in world space, from lower left clockwise.</summary>
+        public void GetWorldCorners(Vector3[] corners)
+        {
+            var r = rect;
+            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0)); corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0));
+            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0)); corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0));
+        }
 
         /// <summary>The lower-left corner's offset from its anchor.</summary>
         public Vector2 offsetMin
@@ -52,6 +61,8 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
+        public float scaleFactor { get; set; } = 1f;
+        public Camera worldCamera { get; set; }
 
         /// <summary>The outermost canvas this one sits in (itself when it has none above).</summary>
         public Canvas rootCanvas
@@ -167,6 +178,31 @@ namespace UnityEngine.UI
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
     {
+        public TextAnchor childAlignment { get; set; }
+        public bool childScaleWidth { get; set; }
+        public bool childScaleHeight { get; set; }
+        public bool reverseArrangement { get; set; }
+    }
+
+    public static class RectTransformUtility
+    {
+        /// <summary>Where a world point shows on the screen: as it is for an overlay (no camera).</summary>
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => new(worldPoint.x, worldPoint.y);
+    }
+
+    /// <summary>Lays out nothing here: sizes stay as they were set.</summary>
+    public static class LayoutRebuilder
+    {
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+    }
+
+    public class Scrollbar : Selectable
+    {
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public Direction direction { get; set; }
+        public RectTransform handleRect { get; set; }
+        public float value { get; set; }
+        public float size { get; set; } = 0.2f;
     }
 
     public class ContentSizeFitter : UIBehaviour
@@ -181,6 +217,8 @@ namespace UnityEngine.UI
         public float minHeight { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
         public float flexibleWidth { get; set; } = -1f;
+        public float flexibleHeight { get; set; } = -1f;
+        public bool ignoreLayout { get; set; }
     }
 
     public class ScrollRect : UIBehaviour
@@ -192,5 +230,12 @@ namespace UnityEngine.UI
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
+        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public bool inertia { get; set; } = true;
+        public float decelerationRate { get; set; } = 0.135f;
+        public float verticalNormalizedPosition { get; set; }
+        public Scrollbar verticalScrollbar { get; set; }
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
+        public void StopMovement() { }
     }
 }

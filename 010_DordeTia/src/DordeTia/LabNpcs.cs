@@ -130,7 +130,7 @@ namespace DordeTia
                     // If no map object exists yet, map?. yields null and the empty array is used,
                     // so the Known table takes over.
                     Il2CppScheduleOne.Map.Map map = UnityEngine.Object.FindObjectOfType<Il2CppScheduleOne.Map.Map>();
-                    foreach (DeliveryLocation l in map?.GetRegionData(region)?.RegionDeliveryLocations ?? new Il2CppReferenceArray<DeliveryLocation>(0))
+                    foreach (DeliveryLocation l in map?.GetRegionData((Il2CppScheduleOne.Map.EMapRegion)region)?.RegionDeliveryLocations ?? new Il2CppReferenceArray<DeliveryLocation>(0))
                         if (l != null && l.CustomerStandPoint != null) list.Add(l.CustomerStandPoint.position);
                 }
                 catch (Exception e) { Kit.Log?.Warning(LabHost.Def.Title + ": finding spots in " + region + " (" + e.Message + ")."); }

@@ -45,6 +45,7 @@ namespace ElleFen
         }
 
         public static bool Hover(Rect r) => r.Contains(_mouse);
+        public static Vector2 MousePos => _mouse;
 
         /// <summary>
         /// Clicking clears the latch, so when rects overlap, only the first one checked in a frame
@@ -105,6 +106,8 @@ namespace ElleFen
             Solid[key] = s;
             return s;
         }
+
+        public static void Image(Rect r, Texture t) { if (t != null) GUI.DrawTexture(r, t); }
 
         public static void Fill(Rect r, Color c)
         {

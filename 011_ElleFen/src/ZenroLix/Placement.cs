@@ -1036,5 +1036,34 @@ namespace ZenroLix
         private static float[] F(Quaternion q) => new[] { q.x, q.y, q.z, q.w };
         private static Vector3 V(float[] a) => a == null || a.Length < 3 ? Vector3.zero : new Vector3(a[0], a[1], a[2]);
         private static Quaternion Q(float[] a) => a == null || a.Length < 4 ? Quaternion.identity : new Quaternion(a[0], a[1], a[2], a[3]);
+
+        // ----- co-op: a guest's use of a host's item, routed by the item's uid -------------------
+        /// <summary>The host's handlers for guests' requests, by op: (session, uid, args).</summary>
+        internal static readonly Dictionary<string, Action<string, string, string[]>> NetOps = new Dictionary<string, Action<string, string, string[]>>();
+        /// <summary>Gives this player items (id, quality, count) and says how many went in.</summary>
+        internal static Func<string, int, int, int> NetGive;
+        internal const string LocalSession = "local";
+
+        /// <summary>The same id on every machine: the item's id and where it stands, to the centimetre.</summary>
+        internal static string UidOf(Placed p)
+        {
+            if (p?.Go == null || p.Spec == null) return null;
+            var v = p.Go.transform.position;
+            return p.Spec.Id + "@" + Mathf.RoundToInt(v.x * 100f) + "," + Mathf.RoundToInt(v.y * 100f) + "," + Mathf.RoundToInt(v.z * 100f);
+        }
+
+        internal static Placed FindByUid(string uid) => uid == null ? null : Items.Find(p => UidOf(p) == uid);
+
+        /// <summary>Asks the host to run an op on an item. On the host it runs here; no other machine is connected.</summary>
+        internal static void NetSend(string op, string uid, params string[] args)
+        {
+            if (InstanceFinder.IsServer && NetOps.TryGetValue(op, out var run)) run(LocalSession, uid, args);
+        }
+
+        /// <summary>Gives the player of a session items; this machine's own player through NetGive.</summary>
+        internal static void NetGrant(string session, string id, int q, int n)
+        {
+            if (session == LocalSession) NetGive?.Invoke(id, q, n);
+        }
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using HarmonyLib;
-using DP_LsdLab.ZenroLix;
+using ZenroLix;
 using MelonLoader;
 using S1API.Items.Storable;
 using S1API.Rendering;
@@ -15,7 +15,7 @@ using Il2CppScheduleOne.Product.Packaging;
 using Il2CppScheduleOne.Storage;
 using UnityEngine;
 
-namespace DP_LsdLab.DordeTia
+namespace DordeTia
 {
     /// <summary>
     /// Owns the packaging definition this lab sells. Its id comes from the <c>Pack</c> block of the lab's

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using ZenroLix;
+using EvlaTo.ZenroLix;
 using HarmonyLib;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.Core.Items.Framework;
@@ -15,7 +15,7 @@ using Il2CppScheduleOne.Storage;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-namespace DordeTia;
+namespace EvlaTo.DordeTia;
 // <summary>
 // The Lab's own packaging: a clone of an existing packaging definition whose models are
 // replaced by the Lab's sleeve, registered as a new item. It also makes the sleeve's icon,

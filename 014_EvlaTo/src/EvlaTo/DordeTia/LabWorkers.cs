@@ -303,6 +303,15 @@ namespace DordeTia
         /// Searches the staff of every owned property, so a worker is found even if housed
         /// somewhere other than the station's property.
         /// </summary>
+        // Why the picked worker can't work this station now (null when they can): gone from your
+        // staff, or working at another of your places.
+        private static string Issue(Employee worker, Property prop, string who)
+        {
+            if (worker == null) return who + " doesn't work for you any more. Pick another worker.";
+            if (!Staff(prop).Contains(worker)) return who + " works at another place. Pick someone from this one.";
+            return null;
+        }
+
         public static Employee FindWorker(string id)
         {
             if (string.IsNullOrEmpty(id)) return null;

@@ -49,6 +49,30 @@ namespace DordeTia
             }
             catch (Exception e) { Kit.Log?.Warning("Message contact card guard couldn't start: " + e.Message); }
         }
+        /// <summary>
+        /// The contact card last seen whole for each conversation. A refresh that leaves the
+        /// card's name, id or icon empty gets them back from it.
+        /// </summary>
+        private static readonly System.Collections.Generic.Dictionary<IntPtr, (IntPtr name, IntPtr id, IntPtr icon)> Cards = new();
+
+        private static unsafe void Guard(MSGConversation convo)
+        {
+            IntPtr contact = IntPtr.Zero;
+            IL2CPP.il2cpp_field_get_value(convo.Pointer, _fSender, &contact);
+            if (contact == IntPtr.Zero) return;
+            IntPtr name = IntPtr.Zero, id = IntPtr.Zero, icon = IntPtr.Zero;
+            IL2CPP.il2cpp_field_get_value(contact, _fName, &name);
+            IL2CPP.il2cpp_field_get_value(contact, _fId, &id);
+            IL2CPP.il2cpp_field_get_value(contact, _fIcon, &icon);
+            if (Cards.TryGetValue(convo.Pointer, out var kept))
+            {
+                if (name == IntPtr.Zero && kept.name != IntPtr.Zero) { name = kept.name; IL2CPP.il2cpp_field_set_value(contact, _fName, (void*)name); }
+                if (id == IntPtr.Zero && kept.id != IntPtr.Zero) { id = kept.id; IL2CPP.il2cpp_field_set_value(contact, _fId, (void*)id); }
+                if (icon == IntPtr.Zero && kept.icon != IntPtr.Zero) { icon = kept.icon; IL2CPP.il2cpp_field_set_value(contact, _fIcon, (void*)icon); }
+            }
+            Cards[convo.Pointer] = (name, id, icon);
+        }
+
         private static void Postfix(S1API.Entities.NPC __instance)
         {
             try
