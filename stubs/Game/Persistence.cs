@@ -1,7 +1,8 @@
 // Stand-in for the game's save loading (Il2CppScheduleOne.Persistence). LoadManager knows the
 // loaded save's folder and its metadata, and Load plays the game's part of loading a save into the
 // "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
-// world, the world's places (the RV), the network host, the local player with its movement, phone,
+// world (with the item registry, the product manager, the base packagings and first strain), the
+// world's places (the RV), the network host, the local player with its movement, phone,
 // hotbar and camera, then the save's property data. SaveManager.Save plays the game's part of
 // saving. The host (stubs/MelonHost) calls both; parts that need more of the world add it here.
 using System;
@@ -64,6 +65,13 @@ namespace Il2CppScheduleOne.Persistence
             managers.AddComponent<NotificationsManager>();
             managers.AddComponent<LevelManager>();
             managers.AddComponent<SaveManager>();
+            managers.AddComponent<Registry>();
+            managers.AddComponent<Product.ProductManager>();
+            // The game's own packagings and first strain, which every world has.
+            Base<Product.Packaging.PackagingDefinition>("baggie", "Baggie", p => p.Quantity = 1);
+            Base<Product.Packaging.PackagingDefinition>("jar", "Jar", p => p.Quantity = 5);
+            var kush = Base<Product.ProductDefinition>("ogkush", "OG Kush", p => p.DrugTypes.Add(new Product.DrugTypeContainer { DrugType = Product.EDrugType.Marijuana }));
+            NetworkSingleton<Product.ProductManager>.Instance.AllProducts.Add(kush);
             var properties = managers.AddComponent<PropertyManager>();
 
             // The player's first home, which every world has.
@@ -83,6 +91,16 @@ namespace Il2CppScheduleOne.Persistence
 
             properties.LoadAll(folder);
             lm.IsGameLoaded = true;
+        }
+
+        static T Base<T>(string id, string name, Action<T> set) where T : ItemFramework.ItemDefinition
+        {
+            var d = Registry.GetItem<T>(id);
+            if (d != null) return d;
+            d = ScriptableObject.CreateInstance<T>();
+            d.ID = id; d.Name = name;
+            set(d);
+            return d;
         }
     }
 

@@ -122,7 +122,7 @@ namespace Il2CppScheduleOne.Product
 
         /// <summary>A new mix gets its name: the mixed product becomes known.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void RpcLogic___FinishAndNameMix_4237212381(string productID, string ingredientID, string mixName) { }
+        public void RpcLogic___FinishAndNameMix_4237212381(string productID, string ingredientID, string mixName, string mixID) { }
     }
 
     /// <summary>The picture of a product in a packaging: none made here, the caller's own stands.</summary>

@@ -65,7 +65,10 @@ namespace MelonHost
         public void LoadSave()
         {
             LoadManager.Load(Path.Combine(MelonEnvironment.UserDataDirectory, "Saves", "SaveGame_1"));
+            S1API.Entities.NPC.CreateAll(Mods.Select(m => m.GetType().Assembly));
+            GameLifecycle.PreLoad();
             Each(m => m.OnSceneWasLoaded(1, "Main"));
+            MelonEvents.OnSceneWasLoaded.Invoke(1, "Main");
             Each(m => m.OnSceneWasInitialized(1, "Main"));
             GameLifecycle.LoadComplete();
         }
@@ -79,6 +82,7 @@ namespace MelonHost
             for (int i = 0; i < count; i++)
             {
                 Engine.Advance(dt);
+                Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance?.Pass(dt);
                 MelonCoroutines.Process(Time.unscaledTime);
                 Each(m => m.OnUpdate());
                 Each(m => m.OnFixedUpdate());
@@ -101,6 +105,7 @@ namespace MelonHost
             Each(m => m.OnSceneWasUnloaded(1, "Main"));
             Engine.UnloadScene();
             Each(m => m.OnSceneWasLoaded(0, "Menu"));
+            MelonEvents.OnSceneWasLoaded.Invoke(0, "Menu");
         }
 
         public void Quit()

@@ -85,7 +85,7 @@ namespace S1API.Entities
             npc.gameObject.transform.position = npc.Prefab.Spawn;
             npc.S1NPC = npc.Prefab.Supplier != null ? npc.gameObject.AddComponent<Il2CppScheduleOne.Economy.Supplier>() : npc.gameObject.AddComponent<Il2CppScheduleOne.NPCs.NPC>();
             npc.S1NPC.ID = npc.ID; npc.S1NPC.FirstName = npc.FirstName; npc.S1NPC.LastName = npc.LastName;
-            if (npc.S1NPC is Il2CppScheduleOne.Economy.Supplier sup) npc.Supplier = new SupplierInfo(sup);
+            if (npc.S1NPC is Il2CppScheduleOne.Economy.Supplier sup) npc.Supplier = new SupplierInfo(sup, npc.Prefab.Supplier);
             if (npc.Prefab.Customer) npc.Customer = new CustomerInfo(npc.gameObject.AddComponent<Il2CppScheduleOne.Economy.Customer>());
             npc.OnCreated();
             return npc;
@@ -116,15 +116,23 @@ namespace S1API.Entities
     public sealed class SupplierInfo
     {
         readonly Il2CppScheduleOne.Economy.Supplier _s;
-        internal SupplierInfo(Il2CppScheduleOne.Economy.Supplier s) { _s = s; }
+        readonly SupplierDataBuilder _data;
+        readonly Il2CppScheduleOne.UI.Shop.ShopInterface _shop;
+        internal SupplierInfo(Il2CppScheduleOne.Economy.Supplier s, SupplierDataBuilder data)
+        {
+            _s = s; _data = data;
+            _shop = s.gameObject.AddComponent<Il2CppScheduleOne.UI.Shop.ShopInterface>();
+            _shop.ShopName = s.fullName;
+        }
         public Il2CppScheduleOne.Economy.Supplier.ESupplierStatus Status => _s.Status;
-        /// <summary>The supplier's shop: the shop screen named after the supplier, when there is one.</summary>
+        /// <summary>The supplier's shop, named after them: it sells their delivery items that the game has.</summary>
         public S1API.Shops.Shop Shop
         {
             get
             {
-                foreach (var s in S1API.Shops.ShopManager.GetAllShops()) if (s.Name == _s.fullName) return s;
-                return null;
+                var shop = S1API.Shops.ShopManager.GetShopByName(_shop.ShopName);
+                foreach (var id in _data.DeliveryItems) shop.AddItem(S1API.Items.ItemManager.GetItemDefinition(id));
+                return shop;
             }
         }
         public void Unlock() => _s.Unlock();
