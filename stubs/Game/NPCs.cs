@@ -93,8 +93,8 @@ namespace Il2CppScheduleOne.Economy
     {
         public enum ESupplierStatus { Idle, PreparingDeliveries, Delivering }
         public ESupplierStatus Status;
-        public bool Unlocked { get; private set; }
-        public void Unlock() { Unlocked = true; }
+        /// <summary>Unlocking a supplier makes them a contact: the relation is unlocked.</summary>
+        public void Unlock() { (RelationData ??= new NPCs.Relation.NPCRelationData()).Unlocked = true; }
         public bool DeliveriesEnabled { get; private set; }
         public void EnableDeliveries(object conn) { DeliveriesEnabled = true; }
         public SupplierStash Stash;

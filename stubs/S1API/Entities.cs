@@ -1,6 +1,7 @@
 // Stand-in for S1API's NPCs (S1API.Entities, .Map, .Economy, .Money): custom NPCs are the NPC
 // subclasses of the loaded mods, created (ConfigurePrefab, then OnCreated) when a save loads;
-// the prefab builder keeps what it is given. Suppliers keep their delivery items and stash drop.
+// the prefab builder keeps what it is given. A supplier gets its shop and, where the world has its
+// dead drop, its stash there. NPCs gone with a scene are made again at the next load.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -55,7 +56,7 @@ namespace S1API.Entities
         public NPCAppearance Appearance { get; } = new();
         public NPCSchedule Schedule { get; } = new();
         public Il2CppScheduleOne.NPCs.NPC S1NPC { get; private set; }
-        public NPCRelationship Relationship { get; } = new();
+        public NPCRelationship Relationship { get; private set; }
         /// <summary>The supplier side of a supplier NPC (null for others).</summary>
         public SupplierInfo Supplier { get; private set; }
         /// <summary>The customer side of a customer NPC (null for others).</summary>
@@ -85,7 +86,14 @@ namespace S1API.Entities
             npc.gameObject.transform.position = npc.Prefab.Spawn;
             npc.S1NPC = npc.Prefab.Supplier != null ? npc.gameObject.AddComponent<Il2CppScheduleOne.Economy.Supplier>() : npc.gameObject.AddComponent<Il2CppScheduleOne.NPCs.NPC>();
             npc.S1NPC.ID = npc.ID; npc.S1NPC.FirstName = npc.FirstName; npc.S1NPC.LastName = npc.LastName;
-            if (npc.S1NPC is Il2CppScheduleOne.Economy.Supplier sup) npc.Supplier = new SupplierInfo(sup, npc.Prefab.Supplier);
+            npc.S1NPC.RelationData = new Il2CppScheduleOne.NPCs.Relation.NPCRelationData();
+            npc.Relationship = new NPCRelationship(npc.S1NPC);
+            if (npc.S1NPC is Il2CppScheduleOne.Economy.Supplier sup)
+            {
+                npc.Supplier = new SupplierInfo(sup, npc.Prefab.Supplier);
+                var drop = S1API.DeadDrops.DeadDropManager.All.Find(d => d.GUID == npc.Prefab.Supplier.StashDeadDrop);
+                if (drop != null) (sup.Stash = npc.gameObject.AddComponent<Il2CppScheduleOne.Economy.SupplierStash>()).locationDescription = drop.Description;
+            }
             if (npc.Prefab.Customer) npc.Customer = new CustomerInfo(npc.gameObject.AddComponent<Il2CppScheduleOne.Economy.Customer>());
             npc.OnCreated();
             return npc;
@@ -94,6 +102,7 @@ namespace S1API.Entities
         /// <summary>Every concrete NPC subclass in the loaded mods, once each.</summary>
         internal static void CreateAll(IEnumerable<System.Reflection.Assembly> mods)
         {
+            Made.RemoveAll(n => n.gameObject == null);   // gone with the last scene
             foreach (var a in mods)
                 foreach (var t in a.GetTypes())
                     if (typeof(NPC).IsAssignableFrom(t) && !t.IsAbstract && !Made.Exists(n => n.GetType() == t))
@@ -106,11 +115,14 @@ namespace S1API.Entities
         internal static void ClearAll() => Made.Clear();
     }
 
+    /// <summary>The player's standing with an NPC, kept in the game NPC's relation data.</summary>
     public sealed class NPCRelationship
     {
         public enum UnlockType { DirectApproach, Recommendation }
-        public bool IsUnlocked { get; private set; }
-        public void Unlock(UnlockType how, bool notify = true) { IsUnlocked = true; }
+        readonly Il2CppScheduleOne.NPCs.NPC _npc;
+        internal NPCRelationship(Il2CppScheduleOne.NPCs.NPC npc) { _npc = npc; }
+        public bool IsUnlocked => _npc.RelationData.Unlocked;
+        public void Unlock(UnlockType how, bool notify = true) { _npc.RelationData.Unlocked = true; }
     }
 
     public sealed class SupplierInfo
