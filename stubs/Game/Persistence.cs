@@ -1,9 +1,8 @@
 // Stand-in for the game's save loading (Il2CppScheduleOne.Persistence). LoadManager knows the
 // loaded save's folder and its metadata, and Load plays the game's part of loading a save into the
 // "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
-// world (with the item registry, the product manager, the base packagings and first strain), the
-// world's places (the RV), the network host, the local player with its movement, phone,
-// world (clock, sleep, the item registry with the game's items the mods look for), the hardware
+// world (clock, sleep, the item registry with the game's items the mods look for, the product
+// manager with the base packagings and first strain), the hardware
 // stores, the world's places (the RV), the network host, the local player with its movement, phone,
 // hotbar and camera, then the save's property data. SaveManager.Save plays the game's part of
 // saving. The host (stubs/MelonHost) calls both; parts that need more of the world add it here.
@@ -69,13 +68,6 @@ namespace Il2CppScheduleOne.Persistence
             managers.AddComponent<NotificationsManager>();
             managers.AddComponent<LevelManager>();
             managers.AddComponent<SaveManager>();
-            managers.AddComponent<Registry>();
-            managers.AddComponent<Product.ProductManager>();
-            // The game's own packagings and first strain, which every world has.
-            Base<Product.Packaging.PackagingDefinition>("baggie", "Baggie", p => p.Quantity = 1);
-            Base<Product.Packaging.PackagingDefinition>("jar", "Jar", p => p.Quantity = 5);
-            var kush = Base<Product.ProductDefinition>("ogkush", "OG Kush", p => p.DrugTypes.Add(new Product.DrugTypeContainer { DrugType = Product.EDrugType.Marijuana }));
-            NetworkSingleton<Product.ProductManager>.Instance.AllProducts.Add(kush);
             var properties = managers.AddComponent<PropertyManager>();
             managers.AddComponent<SleepController>();
             managers.AddComponent<SleepMenu>();
@@ -84,6 +76,11 @@ namespace Il2CppScheduleOne.Persistence
             managers.AddComponent<Registry>();
             foreach (var id in new[] { "grandfatherclock" })
                 if (!Registry.ItemExists(id)) ScriptableObject.CreateInstance<StorableItemDefinition>().ID = id;
+            // The game's own packagings and first strain, which every world has.
+            Base<Product.Packaging.PackagingDefinition>("baggie", "Baggie", p => p.Quantity = 1);
+            Base<Product.Packaging.PackagingDefinition>("jar", "Jar", p => p.Quantity = 5);
+            var kush = Base<Product.ProductDefinition>("ogkush", "OG Kush", p => p.DrugTypes.Add(new Product.DrugTypeContainer { DrugType = Product.EDrugType.Marijuana }));
+            managers.AddComponent<Product.ProductManager>().AllProducts.Add(kush);
 
             // The shops the mods stock: the two hardware stores.
             ShopInterface.AllShops.Clear();

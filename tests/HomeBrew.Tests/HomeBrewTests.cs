@@ -36,7 +36,13 @@ namespace HomeBrew.Tests
             Host.Frames(5);
         }
 
-        internal LabStations.Station Station(string id) => LabStations.All.First(s => s.Spec.Id == id);
+        /// <summary>A placed station, emptied.</summary>
+        internal LabStations.Station Station(string id)
+        {
+            var st = LabStations.All.First(s => s.Spec.Id == id);
+            st.Queue.Clear(); st.Tray.Clear(); st.Start = -1d;
+            return st;
+        }
 
         /// <summary>Game minutes pass, a minute a frame.</summary>
         public void Minutes(int n) => Host.Frames(n, 1f);
@@ -77,10 +83,12 @@ namespace HomeBrew.Tests
         {
             World.Empty();
             var jug = w.Station("br_jugrack");
-            LabInv.Give("br_sugar", -1, 2);
-            LabInv.Give("br_yeast", -1, 1);
-            Assert.Equal(1, LabStations.CanMake(jug.Spec.Recipes[0]));
-            Assert.Equal(1, LabStations.Load(jug, 0, 1));
+            Assert.Equal(2, LabInv.Give("br_sugar", -1, 2));
+            Assert.Equal(1, LabInv.Give("br_yeast", -1, 1));
+            Assert.Equal(2, World.Have("br_sugar"));
+            int kilju = Array.FindIndex(jug.Spec.Recipes, r => r.Name == "Kilju");
+            Assert.Equal(1, LabStations.CanMake(jug.Spec.Recipes[kilju]));
+            Assert.Equal(1, LabStations.Load(jug, kilju, 1));
             Assert.Equal(0, World.Have("br_sugar"));
             Assert.True(jug.Working);
             w.Minutes((int)LabStations.StMinutes(jug, jug.Current) + 2);
@@ -94,10 +102,9 @@ namespace HomeBrew.Tests
         {
             World.Empty();
             var jug = w.Station("br_jugrack");
-            jug.Tray.Clear(); jug.Queue.Clear();
             LabInv.Give("br_juice", -1, 2);
             LabInv.Give("br_yeast", -1, 1);
-            LabScreen.DevDemo("Jug Fermenter", 2, 0, 0f);
+            LabScreen.DevDemo("Jug Fermenter", Array.FindIndex(jug.Spec.Recipes, r => r.Name == "Hard Cider"), 0, 0f);
             Assert.True(LabScreen.Open);
             LabScreen.DevComplete(0.95f);
             Assert.Equal(new[] { 2 }, jug.Queue);          // quality 1, one up for clean work
