@@ -39,7 +39,7 @@ namespace HomeBrew.Tests
         /// <summary>A placed station, emptied.</summary>
         internal LabStations.Station Station(string id)
         {
-            var st = LabStations.All.First(s => s.Spec.Id == id);
+            var st = LabStations.All.First(s => s.Spec.Id == id && s.P?.Go != null);
             st.Queue.Clear(); st.Tray.Clear(); st.Start = -1d;
             return st;
         }
@@ -58,6 +58,23 @@ namespace HomeBrew.Tests
             .Select(s => s.ItemInstance as ProductItemInstance).FirstOrDefault(p => p != null && p.ID == productId);
 
         public static string Product(string key) => "eldelio.homebrew:products/" + key;
+
+        /// <summary>The phone notes the game was asked to show.</summary>
+        public static readonly System.Collections.Generic.List<string> Notes = new();
+        static void Noted(string title, string subtitle) => Notes.Add(title + ": " + subtitle);
+        static World() => new HarmonyLib.Harmony("HomeBrew.Tests").Patch(
+            HarmonyLib.AccessTools.Method(typeof(Il2CppScheduleOne.UI.NotificationsManager), "SendNotification"),
+            postfix: new HarmonyLib.HarmonyMethod(typeof(World), nameof(Noted)));
+
+        /// <summary>Loads batches of a recipe from items handed to the player.</summary>
+        internal static int Brew(LabStations.Station st, string recipe, int batches)
+        {
+            int i = Array.FindIndex(st.Spec.Recipes, r => r.Name == recipe);
+            foreach (var input in st.Spec.Recipes[i].Inputs)
+                if (input.Item != null) LabInv.Give(input.Item, -1, input.Qty * batches);
+                else LabInv.Give(Product(input.Product), 2, input.Qty * batches);
+            return LabStations.Load(st, i, batches);
+        }
     }
 
     [CollectionDefinition("HomeBrew")]
@@ -109,6 +126,121 @@ namespace HomeBrew.Tests
             LabScreen.DevComplete(0.95f);
             Assert.Equal(new[] { 2 }, jug.Queue);          // quality 1, one up for clean work
             LabScreen.Close();
+        }
+    
+        [Fact]
+        public void AFinishedBatchChimesAndTextsThePhone()
+        {
+            World.Empty();
+            var bucket = w.Station("br_bucket");
+            Assert.Equal(1, World.Brew(bucket, "Sugar Wash", 1));
+            w.Minutes((int)LabStations.StMinutes(bucket, bucket.Current) + 2);
+            Assert.Contains("Home Brew: The Fermenting Bucket is done: 2 ready to take.", World.Notes);
+        }
+
+        [Fact]
+        public void BrewsAreGameProductsInTheirPackagingAndCustomersOrderThem()
+        {
+            var kilju = Registry.GetItem<ProductDefinition>(World.Product("kilju"));
+            Assert.Equal("Kilju", kilju.Name);
+            Assert.Equal(EDrugType.Marijuana, kilju.DrugType);
+            Assert.Equal(5, Registry.GetItem<Il2CppScheduleOne.Product.Packaging.PackagingDefinition>("br_case").Quantity);
+            World.Empty();
+            var jug = w.Station("br_jugrack");
+            World.Brew(jug, "Kilju", 1);
+            w.Minutes((int)LabStations.StMinutes(jug, jug.Current) + 2);
+            LabStations.Take(jug);
+            Assert.Contains(kilju, ProductManager.DiscoveredProducts);   // made, so the game knows it
+            NetworkSingleton<ProductManager>.Instance.SetProductListed(kilju.ID, true);
+            var customer = new GameObject("Customer").AddComponent<Il2CppScheduleOne.Economy.Customer>();
+            var contract = customer.TryGenerateContract(null);
+            Assert.Contains(contract.Products.entries, e => e.ProductID == kilju.ID);
+        }
+
+        [Fact]
+        public void EarlUnlocksTextsHisIntroAndStashAndDelivers()
+        {
+            w.Host.Frames(1200);
+            var earl = LabNpcs.SupplierNpc;
+            Assert.True(earl.Relationship.IsUnlocked);
+            Assert.StartsWith("Earl Haskins. My granddaddy ran shine", earl.Texts[0]);
+            Assert.Contains("Settle up at my stash behind the fire station when you've got the cash. It's on your map.", earl.Texts);
+            Assert.True(earl.gameObject.GetComponent<Il2CppScheduleOne.Economy.Supplier>().DeliveriesEnabled);
+        }
+
+        [Fact]
+        public void StationsUnlockAtTheirRanks()
+        {
+            w.Host.Frames(2);
+            var bucket = Registry.GetItem<StorableItemDefinition>("br_bucket");
+            Assert.True(bucket.RequiresLevelToPurchase);
+            Assert.Equal(new FullRank(ERank.Hoodlum, 1), bucket.RequiredRank);
+            Assert.Equal(new FullRank(ERank.Bagman, 1), Registry.GetItem<StorableItemDefinition>("br_reflux").RequiredRank);
+            Assert.False(Registry.GetItem<StorableItemDefinition>("br_jugrack").RequiresLevelToPurchase);
+        }
+
+        [Fact]
+        public void AFermentKeptWarmAndDarkComesOutAStepBetter()
+        {
+            World.Empty();
+            var jug = w.Station("br_jugrack");
+            var ac = new GameObject("AC").AddComponent<Il2CppScheduleOne.ObjectScripts.AirConditioner>();
+            ac.CurrentMode = Il2CppScheduleOne.ObjectScripts.AirConditioner.EMode.Heating;
+            ac.TemperatureEmitter = ac.gameObject.AddComponent<Il2CppScheduleOne.Temperature.TemperatureEmitter>();
+            ac.TemperatureEmitter.Temperature = 24f;
+            ac.transform.position = jug.P.Go.transform.position;
+            try
+            {
+                w.Minutes(4);                                   // the air conditioners are looked for every 3 s
+                World.Brew(jug, "Kilju", 1);
+                w.Minutes((int)LabStations.StMinutes(jug, jug.Current) + 2);
+                Assert.Equal(2, jug.Tray[0].Q);                 // Kilju is made at 1
+                var lamp = new GameObject("Lamp").AddComponent<Light>();
+                lamp.transform.position = jug.P.Go.transform.position + Vector3.up;
+                Assert.Equal(1, BrewEnv.Adjust(jug, 1));       // a lit lamp: not dark
+                UnityEngine.Object.DestroyImmediate(lamp.gameObject);
+            }
+            finally { UnityEngine.Object.DestroyImmediate(ac.gameObject); w.Minutes(4); }
+            Assert.Equal(1, BrewEnv.Adjust(jug, 1));           // 20 C: too cool
+        }
+
+        [Fact]
+        public void BrewsMixAsWeedAndTheGuardKeepsMixesInTheFamily()
+        {
+            var profile = S1API.Products.ProductMixingProfiles.Get(LabProducts.Kind);
+            Assert.Equal(S1API.Products.ProductMixingMap.Marijuana, profile.Map);
+            // A mixer whose effect turns Kilju's effects into OG Kush's: the game would answer OG
+            // Kush, and the guard says it is a new mix instead.
+            var kilju = Registry.GetItem<ProductDefinition>(World.Product("kilju"));
+            var mixer = ScriptableObject.CreateInstance<PropertyItemDefinition>();
+            mixer.ID = "testmixer";
+            mixer.Properties.Add(ScriptableObject.CreateInstance<Il2CppScheduleOne.Effects.Effect>());
+            var kush = Registry.GetItem<ProductDefinition>("ogkush");
+            kush.Properties.Clear();
+            foreach (var e in kilju.Properties) kush.Properties.Add(e);
+            kush.Properties.Add(mixer.Properties[0]);
+            var op = new Il2CppScheduleOne.ObjectScripts.MixOperation(kilju.ID, EQuality.Standard, "testmixer", 1);
+            Assert.False(op.IsOutputKnown(out var known));
+            Assert.Null(known);
+            var weed = new Il2CppScheduleOne.ObjectScripts.MixOperation("ogkush", EQuality.Standard, "testmixer", 1);
+            Assert.True(weed.IsOutputKnown(out var same));     // a game product's own family answers
+            Assert.Same(kush, same);
+        }
+
+        [Fact]
+        public void StationsComeBackWithTheSave()
+        {
+            World.Empty();
+            var barrel = w.Station("br_barrel");
+            Assert.Equal(1, World.Brew(barrel, "Barrel-Aged Whiskey", 1));
+            w.Host.Save();
+            w.Host.LeaveScene();
+            Assert.Empty(LabStations.All.Where(s => s.P?.Go != null));
+            w.Host.LoadSave();
+            w.Host.Frames(3);
+            var back = LabStations.All.Single(s => s.Spec.Id == "br_barrel" && s.P?.Go != null);
+            Assert.Equal(1, back.Queue.Count);
+            Assert.Equal(Array.FindIndex(back.Spec.Recipes, r => r.Name == "Barrel-Aged Whiskey"), back.Recipe);
         }
     }
 }
