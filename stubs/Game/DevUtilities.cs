@@ -14,6 +14,7 @@ namespace Il2CppScheduleOne.DevUtilities
     public abstract class NetworkSingleton<T> : MonoBehaviour where T : NetworkSingleton<T>
     {
         public static T Instance { get; private set; }
+        public static bool InstanceExists => Instance != null;
         protected NetworkSingleton() { Instance = (T)this; }
     }
 

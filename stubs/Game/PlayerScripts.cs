@@ -27,6 +27,14 @@ namespace Il2CppScheduleOne.PlayerScripts
         public void RemoveActiveUIElement(string name) => activeUIElements.Remove(name);
         public void SetCanLook(bool c) => CanLook = c;
         public int ActiveUIElementCount => activeUIElements.Count;
+        /// <summary>Moves the camera to a point and angle (in at once here), until stopped.</summary>
+        public void OverrideTransform(Vector3 position, Quaternion rotation, float lerpTime, bool keepParented = false)
+        {
+            if (Camera != null) Camera.transform.SetPositionAndRotation(position, rotation);
+        }
+        public void StopTransformOverride(float lerpTime, bool reenableCameraLook = true, bool returnToOriginalRotation = true) { }
+        public void OverrideFOV(float fov, float lerpTime) { if (Camera != null) Camera.fieldOfView = fov; }
+        public void StopFOVOverride(float lerpTime) { }
     }
 
     /// <summary>The hotbar: nine slots that items stack into.</summary>
@@ -40,6 +48,25 @@ namespace Il2CppScheduleOne.PlayerScripts
         /// <summary>What is held ready to use; nothing held is null.</summary>
         public Il2CppScheduleOne.Equipping.Equippable Equippable { get; private set; }
         internal void Equip(int slot) => equippedSlot = slot < 0 ? null : (HotbarSlot)hotbarSlots[slot];
+
+        public uint GetAmountOfItem(string id)
+        {
+            uint n = 0;
+            foreach (var s in hotbarSlots) if (s.ItemInstance != null && string.Equals(s.ItemInstance.ID, id, System.StringComparison.OrdinalIgnoreCase)) n += (uint)s.Quantity;
+            return n;
+        }
+
+        public void RemoveAmountOfItem(string id, uint amount = 1)
+        {
+            foreach (var s in hotbarSlots)
+            {
+                if (amount == 0) break;
+                if (s.ItemInstance == null || !string.Equals(s.ItemInstance.ID, id, System.StringComparison.OrdinalIgnoreCase)) continue;
+                int take = (int)System.Math.Min(amount, (uint)s.Quantity);
+                s.ChangeQuantity(-take);
+                amount -= (uint)take;
+            }
+        }
 
         public bool CanItemFitInInventory(Il2CppScheduleOne.ItemFramework.ItemInstance item, int quantity = 1)
         {
