@@ -76,5 +76,73 @@ namespace Il2CppScheduleOne.Economy
             SetOfferedContract();
             NotifyPlayerOfContract();
         }
+
+        /// <summary>How much the customer likes each drug type, from -1 to 1.</summary>
+        public CustomerAffinityData currentAffinityData = new();
+
+        /// <summary>Moves the customer's liking of a drug type; a type without an entry stays unliked.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AdjustAffinity(EDrugType drugType, float change)
+        {
+            foreach (var a in currentAffinityData.ProductAffinities)
+                if (a.DrugType == drugType) a.Affinity = Mathf.Clamp(a.Affinity + change, -1f, 1f);
+        }
+
+        /// <summary>The player hands over a contract's products: the customer pays it in cash.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ProcessHandover(Contract contract)
+        {
+            DevUtilities.NetworkSingleton<Money.MoneyManager>.Instance?.ChangeCashBalance(contract.Payment);
+            OfferedContractInfo = null;
+        }
+
+        /// <summary>A co-op client's hand-over, which the host (this game) processes.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ProcessHandoverClient(Contract contract) => ProcessHandover(contract);
+    }
+
+    public class CustomerAffinityData : Il2CppSystem.Object
+    {
+        public Il2CppSystem.Collections.Generic.List<ProductTypeAffinity> ProductAffinities = new();
+    }
+
+    public class ProductTypeAffinity : Il2CppSystem.Object
+    {
+        public EDrugType DrugType;
+        public float Affinity;
+    }
+}
+
+namespace Il2CppScheduleOne.Economy
+{
+    /// <summary>A dealer working for the player: he sells from the product in his slots.</summary>
+    public class Dealer : NPCs.NPC
+    {
+        public Il2CppSystem.Collections.Generic.List<ItemFramework.ItemSlot> ItemSlots = new();
+
+        /// <summary>Units of the product he can sell: each stack's count times its packaging's.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public int GetOrderableProductQuantity(ProductDefinition product)
+        {
+            int n = 0;
+            foreach (var s in ItemSlots)
+                if (s.ItemInstance is ProductItemInstance p && p.ID == product?.ID)
+                    n += p.Quantity * (p.AppliedPackaging != null ? p.AppliedPackaging.Quantity : 1);
+            return n;
+        }
+
+        /// <summary>Takes one packed stack of the product out of his slots and returns it.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ProductItemInstance RemoveAndReturnProductFromInventory(string productId)
+        {
+            foreach (var s in ItemSlots)
+                if (s.ItemInstance is ProductItemInstance p && p.ID == productId)
+                {
+                    var one = (ProductItemInstance)p.GetCopy(1);
+                    s.ChangeQuantity(-1);
+                    return one;
+                }
+            return null;
+        }
     }
 }

@@ -8,6 +8,7 @@ using UnityEngine;
 namespace Il2CppScheduleOne.ItemFramework
 {
     public enum EQuality { Trash, Poor, Standard, Premium, Heavenly }
+    public enum ELegalStatus { Legal, Illegal }
 
     public class ItemDefinition : ScriptableObject
     {
@@ -16,6 +17,7 @@ namespace Il2CppScheduleOne.ItemFramework
         public string Description;
         public Sprite Icon;
         public int StackLimit = 10;
+        public ELegalStatus legalStatus;
         public ItemDefinition() { Registry.Items.Add(this); }
         public virtual ItemInstance GetDefaultInstance(int quantity = 1) => new ItemInstance { Definition = this, ID = ID, Quantity = quantity };
     }
@@ -69,6 +71,8 @@ namespace Il2CppScheduleOne.ItemFramework
         }
 
         public void SetStoredItem(ItemInstance instance, bool _internal = false) => ItemInstance = instance;
+        /// <summary>Sends the slot's item to the other players; no one else plays here.</summary>
+        public void ReplicateStoredInstance() { }
         public void ChangeQuantity(int change, bool _internal = false)
         {
             if (ItemInstance == null) return;

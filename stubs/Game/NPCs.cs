@@ -99,11 +99,58 @@ namespace Il2CppScheduleOne.Economy
         public void EnableDeliveries(object conn) { DeliveriesEnabled = true; }
         public SupplierStash Stash;
         public float GetDeadDropLimit() => 10000f;
+
+        /// <summary>Most items one dead drop order may hold, for every supplier.</summary>
+        public static int DeaddropItemLimit = 10;
+        public static float DeaddropWaitPerItem = 1f, DeaddropMaxWait = 60f;
+        /// <summary>The supplier's order screen, opened when the player asks for a dead drop delivery.</summary>
+        public UI.Phone.PhoneShopInterface OrderScreen;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DeaddropRequested()
+        {
+            OrderScreen ??= gameObject.AddComponent<UI.Phone.PhoneShopInterface>();
+            OrderScreen.orderLimit = GetDeadDropLimit();
+            OrderScreen.Open();
+        }
+    }
+
+    /// <summary>A dead drop: a hidden storage the suppliers deliver to.</summary>
+    public class DeadDrop : MonoBehaviour
+    {
+        public static Il2CppSystem.Collections.Generic.List<DeadDrop> DeadDrops = new();
+        public DeadDrop() { DeadDrops.Add(this); }
+        public string DeadDropName;
+        public Storage.StorageEntity Storage;
     }
 
     /// <summary>Where a supplier's payments are left: a dead drop.</summary>
     public class SupplierStash : MonoBehaviour
     {
         public string locationDescription;
+    }
+}
+
+namespace Il2CppScheduleOne.NPCs.Behaviour
+{
+    /// <summary>An officer patting the player down: it finds what the player's hotbar holds that is
+    /// not legal, unless a product's packaging hides it better than this search looks.</summary>
+    public class BodySearchBehaviour : MonoBehaviour
+    {
+        public int MaxStealthLevel;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool DoesPlayerContainItemsOfInterest()
+        {
+            var inv = DevUtilities.PlayerSingleton<PlayerScripts.PlayerInventory>.Instance;
+            if (inv == null) return false;
+            foreach (var s in inv.hotbarSlots)
+            {
+                var item = s.ItemInstance;
+                if (item is Product.ProductItemInstance p) { if (p.AppliedPackaging == null || p.AppliedPackaging.StealthLevel <= MaxStealthLevel) return true; }
+                else if (item?.Definition != null && item.Definition.legalStatus != ItemFramework.ELegalStatus.Legal) return true;
+            }
+            return false;
+        }
     }
 }

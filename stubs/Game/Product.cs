@@ -53,6 +53,7 @@ namespace Il2CppScheduleOne.Product
         public Packaging.PackagingDefinition AppliedPackaging;
         public ProductItemInstance(ItemDefinition definition, int quantity, EQuality quality, Packaging.PackagingDefinition packaging = null)
             : base(definition, quantity, quality) { AppliedPackaging = packaging; }
+        public void SetPackaging(Packaging.PackagingDefinition packaging) => AppliedPackaging = packaging;
         public override ItemInstance GetCopy(int overrideQuantity = -1) => new ProductItemInstance(Definition, overrideQuantity < 0 ? Quantity : overrideQuantity, Quality, AppliedPackaging);
         public override bool CanStackWith(ItemInstance other, bool checkQuantities = true) =>
             base.CanStackWith(other, checkQuantities) && other is ProductItemInstance p && p.AppliedPackaging == AppliedPackaging;
@@ -146,6 +147,8 @@ namespace Il2CppScheduleOne.Product.Packaging
     public class PackagingDefinition : StorableItemDefinition
     {
         public int Quantity = 1;
+        /// <summary>How well it hides what is in it from a search; 0 hides nothing.</summary>
+        public int StealthLevel;
         public Equipping.Equippable Equippable, Equippable_Filled;
         public Storage.StoredItem StoredItem, StoredItem_Filled;
         public Il2CppScheduleOne.Packaging.FunctionalPackaging FunctionalPackaging;

@@ -117,4 +117,9 @@ namespace Il2CppScheduleOne.Tiles
     public class Grid : MonoBehaviour
     {
     }
+
+    /// <summary>One tile of the ground an item stands on.</summary>
+    public class FootprintTile : MonoBehaviour
+    {
+    }
 }

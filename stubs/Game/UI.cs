@@ -27,6 +27,14 @@ namespace Il2CppScheduleOne.UI
         public void Open() { }
         public void Close() { }
     }
+
+    /// <summary>The popup after a deal: it keeps the customer it last showed.</summary>
+    public sealed class DealCompletionPopup : Singleton<DealCompletionPopup>
+    {
+        public Economy.Customer Shown;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void PlayPopup(Economy.Customer customer) => Shown = customer;
+    }
 }
 
 namespace Il2CppScheduleOne.UI.Phone
@@ -44,6 +52,7 @@ namespace Il2CppScheduleOne.UI.Shop
         public static Il2CppSystem.Collections.Generic.List<ShopInterface> AllShops = new();
         public ShopInterface() { AllShops.Add(this); }
         public string ShopName;
+        public string ShopCode;
         public Il2CppSystem.Collections.Generic.List<ShopListing> Listings = new();
     }
 

@@ -19,6 +19,7 @@ namespace Il2CppScheduleOne.Storage
     {
         public string StorageEntityName = "Storage";
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.ItemFramework.ItemSlot> ItemSlots = new();
+        public int SlotCount => ItemSlots.Count;
 
         /// <summary>How many of the item fit across the slots.</summary>
         public int HowManyCanFit(Il2CppScheduleOne.ItemFramework.ItemInstance item)
@@ -124,6 +125,13 @@ namespace Il2CppScheduleOne.Quests
     public class ContractInfo : Il2CppSystem.Object
     {
         public ProductList Products = new();
+    }
+
+    /// <summary>A deal the player has taken on: what the customer is paid for on handover.</summary>
+    public class Contract : Il2CppSystem.Object
+    {
+        public ProductList ProductList = new();
+        public float Payment;
     }
 }
 

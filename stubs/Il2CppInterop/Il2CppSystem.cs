@@ -10,6 +10,24 @@ namespace Il2CppSystem
     {
     }
 
+    /// <summary>An interop delegate: it holds the managed delegate it was made from.</summary>
+    public class Delegate : Object
+    {
+        internal System.Delegate Managed;
+        public static Delegate Combine(Delegate a, Delegate b)
+        {
+            if (a == null || b == null) return a ?? b;
+            var d = (Delegate)System.Activator.CreateInstance(a.GetType());
+            d.Managed = System.Delegate.Combine(a.Managed, b.Managed);
+            return d;
+        }
+    }
+
+    public class Action<T> : Delegate
+    {
+        public void Invoke(T arg) => ((System.Action<T>)Managed)?.Invoke(arg);
+    }
+
     public class Tuple<T1, T2> : Object
     {
         public T1 Item1 { get; }

@@ -6,8 +6,14 @@ namespace Il2CppInterop.Runtime
 {
     public static class DelegateSupport
     {
-        public static T ConvertDelegate<T>(Delegate d) where T : Delegate =>
-            d == null ? null : (T)Delegate.CreateDelegate(typeof(T), d.Target, d.Method);
+        public static T ConvertDelegate<T>(Delegate d) where T : class
+        {
+            if (d == null) return null;
+            if (!typeof(Il2CppSystem.Delegate).IsAssignableFrom(typeof(T))) return (T)(object)Delegate.CreateDelegate(typeof(T), d.Target, d.Method);
+            var w = (Il2CppSystem.Delegate)Activator.CreateInstance(typeof(T));
+            w.Managed = d;
+            return (T)(object)w;
+        }
     }
 }
 

@@ -25,7 +25,10 @@ namespace S1API.Properties
     {
         public static readonly PropertyBase Disorienting = new("disorienting"), Euphoric = new("euphoric"), Refreshing = new("refreshing"),
             Calming = new("calming"), ThoughtProvoking = new("thoughtprovoking"), Sedating = new("sedating"), Energizing = new("energizing"),
-            Focused = new("focused"), Toxic = new("toxic");
+            Focused = new("focused"), Toxic = new("toxic"), AntiGravity = new("antigravity"), BrightEyed = new("brighteyed"),
+            CalorieDense = new("caloriedense"), Cyclopean = new("cyclopean"), Electrifying = new("electrifying"), Foggy = new("foggy"),
+            Glowie = new("glowie"), Munchies = new("munchies"), Schizophrenic = new("schizophrenic"), Smelly = new("smelly"),
+            Sneaky = new("sneaky"), Spicy = new("spicy"), TropicThunder = new("tropicthunder");
     }
 }
 
@@ -33,7 +36,8 @@ namespace S1API.Products
 {
     using S1API.Properties.Interfaces;
 
-    public enum DrugType { Marijuana, Methamphetamine, Cocaine, MDMA, Shrooms, Heroin }
+    /// <summary>The drug types; some mods name them in other words (Weed, Meth, Pill).</summary>
+    public enum DrugType { Marijuana, Methamphetamine, Cocaine, MDMA, Shrooms, Heroin, Weed = Marijuana, Meth = Methamphetamine, Pill = MDMA }
     public enum LegalStatus { Legal, ControlledSubstance, LowSeverityDrug, ModerateSeverityDrug, HighSeverityDrug }
     public enum Quality { Trash, Poor, Standard, Premium, Heavenly }
     public enum ProductMixingMap { Marijuana, Methamphetamine, Cocaine, Shrooms }

@@ -166,6 +166,10 @@ namespace UnityEngine
         public Texture mainTexture { get; set; }
         public void SetTexture(string name, Texture t) => _props[name] = t;
         public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null;
+        public Vector2 mainTextureScale { get; set; } = Vector2.one;
+        public Vector2 mainTextureOffset { get; set; }
+        public void SetTextureScale(string name, Vector2 v) => _props[name + "_ST.scale"] = v;
+        public void SetTextureOffset(string name, Vector2 v) => _props[name + "_ST.offset"] = v;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
         public bool HasProperty(string name) => _props.ContainsKey(name);
         public void SetColor(string name, Color c) => _props[name] = c;

@@ -95,6 +95,15 @@ namespace UnityEngine.Events
     }
 }
 
+namespace UnityEngine
+{
+    /// <summary>Il2CppInterop turns a managed Action into the UnityAction a listener takes.</summary>
+    public static class UnityEventActions
+    {
+        public static void AddListener(this Events.UnityEvent e, System.Action call) => e.AddListener(new Events.UnityAction(call));
+    }
+}
+
 namespace UnityEngine.UI
 {
     public class UIBehaviour : MonoBehaviour
@@ -237,5 +246,15 @@ namespace UnityEngine.UI
         public Scrollbar verticalScrollbar { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public void StopMovement() { }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    /// <summary>The UI's input: the object last selected; nothing is selected unless something sets it.</summary>
+    public class EventSystem : UI.UIBehaviour
+    {
+        public static EventSystem current { get; set; }
+        public GameObject currentSelectedGameObject { get; set; }
     }
 }

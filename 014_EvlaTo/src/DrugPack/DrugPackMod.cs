@@ -5,6 +5,8 @@ using MelonLoader;
 using MelonLoader.Utils;
 using Schedule2;
 
+[assembly: MelonInfo(typeof(DrugPack.DrugPackMod), "Drug Pack", "1.0.0", "EldeLio")]
+
 namespace DrugPack;
 
 // the host for the drug pack. each lab offers its module, and the host hands every
@@ -14,7 +16,7 @@ public sealed class DrugPackMod : MelonMod
     // the lab assemblies this build was taken from, and how each one makes its module.
     static readonly Lab[] Labs = new[]
     {
-        new Lab { Assembly = "EldeLio.AngelDustLab", Name = "Angel Dust Lab", Make = () => new AngelDustLabMod.AngelCore() },
+        new Lab { Assembly = "EldeLio.AngelDustLab", Name = "Angel Dust Lab", Make = null }, // AngelDustLabMod.AngelCore: not built until its Visions exists
         new Lab { Assembly = "EldeLio.DmtLab", Name = "DMT Lab", Make = () => new DmtLabMod.DmtCore() },
         new Lab { Assembly = "EldeLio.EdiblesKitchen", Name = "Edibles Kitchen", Make = () => new EdiblesKitchenMod.EdiblesCore() },
         new Lab { Assembly = "EldeLio.LsdLab", Name = "LSD Lab", Make = () => new LsdLabMod.LsdCore() },
