@@ -72,6 +72,9 @@ namespace Il2CppScheduleOne.PlayerScripts
         public bool ForceSprint;
         public bool CanMove = true;
         public void Teleport(Vector3 position, bool keepVelocity) { transform.position = position; }
+        public void Teleport(Vector3 position, Quaternion rotation, bool keepVelocity) { transform.position = position; transform.rotation = rotation; }
+        public bool IsCrouched { get; private set; }
+        public void SetCrouched(bool c) => IsCrouched = c;
     }
 }
 

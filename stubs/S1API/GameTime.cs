@@ -7,5 +7,6 @@ namespace S1API.GameTime
     {
         public static int CurrentTime => NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance?.CurrentTime ?? 0;
         public static int ElapsedDays => NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance?.ElapsedDays ?? 0;
+        public static bool IsNight => CurrentTime >= 1800 || CurrentTime < 600;
     }
 }

@@ -34,5 +34,12 @@ namespace UnityEngine
         public float spatialBlend { get; set; }
         public bool playOnAwake { get; set; } = true;
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
+        public AudioClip clip { get; set; }
+        public bool loop { get; set; }
+        /// <summary>Playing from Play until Stop (nothing is heard).</summary>
+        public bool isPlaying { get; private set; }
+        public void Play() => isPlaying = clip != null;
+        public void Stop() => isPlaying = false;
     }
 }

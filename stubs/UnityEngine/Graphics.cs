@@ -150,6 +150,16 @@ namespace UnityEngine
         readonly Dictionary<string, object> _props = new();
         readonly HashSet<string> _keywords = new();
         public Material(Shader shader) { this.shader = shader; }
+        /// <summary>A copy of another material: its shader, colour, properties and keywords.</summary>
+        public Material(Material source)
+        {
+            shader = source.shader; color = source.color; mainTexture = source.mainTexture; renderQueue = source.renderQueue;
+            foreach (var kv in source._props) _props[kv.Key] = kv.Value;
+            _keywords.UnionWith(source._keywords);
+        }
+        public int renderQueue { get; set; } = -1;
+        public void SetInt(string name, int v) => _props[name] = v;
+        public void SetOverrideTag(string tag, string value) => _props["tag:" + tag] = value;
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
@@ -196,6 +206,40 @@ namespace UnityEngine
             foreach (var v in vertices) b.Encapsulate(v);
             bounds = b;
         }
+        /// <summary>Merges the meshes' chosen sub-meshes, each carried by its matrix when useMatrices,
+        /// into one sub-mesh or one each; the bounds take in every mesh's box.</summary>
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
+        {
+            var v = new List<Vector3>(); var n = new List<Vector3>(); var uvs = new List<Vector2>(); var subs = new List<int[]>();
+            Bounds? b = null;
+            foreach (var c in combine)
+            {
+                var m = useMatrices ? c.transform : Matrix4x4.identity;
+                var src = c.mesh;
+                int at = v.Count;
+                foreach (var p in src.vertices) v.Add(m.MultiplyPoint3x4(p));
+                for (int i = 0; i < src.vertices.Length; i++) n.Add(i < src.normals.Length ? m.MultiplyVector(src.normals[i]).normalized : Vector3.zero);
+                for (int i = 0; i < src.vertices.Length; i++) uvs.Add(i < src.uv.Length ? src.uv[i] : Vector2.zero);
+                subs.Add(src._subs[Math.Clamp(c.subMeshIndex, 0, src._subs.Length - 1)].Select(i => i + at).ToArray());
+                for (int i = 0; i < 8; i++)
+                {
+                    var e = src.bounds.extents;
+                    var p = m.MultiplyPoint3x4(src.bounds.center + new Vector3((i & 1) != 0 ? e.x : -e.x, (i & 2) != 0 ? e.y : -e.y, (i & 4) != 0 ? e.z : -e.z));
+                    if (b is Bounds had) { had.Encapsulate(p); b = had; } else b = new Bounds(p, Vector3.zero);
+                }
+            }
+            vertices = v.ToArray(); normals = n.ToArray(); uv = uvs.ToArray();
+            _subs = mergeSubMeshes ? new[] { subs.SelectMany(t => t).ToArray() } : subs.Count > 0 ? subs.ToArray() : new[] { new int[0] };
+            bounds = b ?? default;
+        }
+    }
+
+    /// <summary>A mesh to merge, with its sub-mesh and pose.</summary>
+    public struct CombineInstance
+    {
+        public Mesh mesh { get; set; }
+        public int subMeshIndex { get; set; }
+        public Matrix4x4 transform { get; set; }
     }
 
     public sealed class MeshFilter : Component
@@ -206,6 +250,7 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         Material[] _mats = new Material[0];
         public Material sharedMaterial
         {

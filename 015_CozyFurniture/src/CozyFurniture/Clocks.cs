@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using S1API.GameTime;
-using ZALLATRA.ZenroLix;
+using ZenroLix;
 using UnityEngine;
 
 namespace CozyFurniture

@@ -5,9 +5,9 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.PlayerScripts;
 using S1API.GameTime;
-using ZALLATRA.ElleFen;
-using ZALLATRA.ZenroLix;
-using static ZALLATRA.ZenroLix.Placement;
+using ElleFen;
+using ZenroLix;
+using static ZenroLix.Placement;
 using UnityEngine;
 
 namespace CozyFurniture;

@@ -1,5 +1,9 @@
 using UnityEngine;
-using ZALLATRA.ZenroLix;
+using ZenroLix;
+using ElleFen;
+using MelonLoader;
+
+[assembly: MelonInfo(typeof(CozyFurniture.CozyCore), "Cozy Furniture", "1.0.0", "EldeLio")]
 
 namespace CozyFurniture;
 
@@ -21,7 +25,7 @@ public sealed class CozyCore : MelonLoader.MelonMod
             // The entry is read on every call. If it is missing, the multiplier is 1.
             Kit.PriceMultiplier = () => (_price?.Value ?? 1f);
             ElleFen.FortifyApi.SetNotifyIcon("bed");
-            foreach (var spec in Cozy.Specs(soldWithFyb: true)) { Catalog.Add(spec); Kit.Use[spec.Id] = Cozy.TryUse; }
+            foreach (var spec in Cozy.Specs(withRug: true)) { Catalog.Add(spec); Kit.Use[spec.Id] = Cozy.TryUse; }
             foreach (var spec in Rooms.Specs()) { Catalog.Add(spec); Kit.Use[spec.Id] = Rooms.TryUse; }
             var framed = Posters.Spec();
             Catalog.Add(framed);

@@ -1,5 +1,5 @@
 using UnityEngine;
-using ZALLATRA.ZenroLix;
+using ZenroLix;
 
 namespace CozyFurniture;
 

@@ -5,8 +5,8 @@ using System.Runtime.InteropServices;
 using Il2CppCollections = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte>;
 using MelonLoader;
 using MelonLoader.Utils;
-using ZALLATRA.ZenroLix;
-using static ZALLATRA.ZenroLix.Placement;
+using ZenroLix;
+using static ZenroLix.Placement;
 using UnityEngine;
 
 namespace CozyFurniture;

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using Il2CppInterop.Runtime;
 using UnityEngine;
 using UnityEngine.Rendering;
-using ZALLATRA.ZenroLix;
-using static ZALLATRA.ZenroLix.Placement;
-using ItemSpec = ZALLATRA.ZenroLix.ItemSpec;
+using ZenroLix;
+using static ZenroLix.Placement;
+using ItemSpec = ZenroLix.ItemSpec;
 namespace CozyFurniture;
 
 // the bathroom and the kitchens, the wardrobe and the twin bed: things swinging
