@@ -1,9 +1,11 @@
 // Stand-in for Il2CppInterop's object base and arrays: managed objects play the part of the
-// native ones, so a cast is a managed cast and a pointer is a number unique to each object.
+// native ones, so a cast is a managed cast and a pointer is a number unique to each object (a
+// struct array's is the address of its pinned items, behind a native array's header).
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace Il2CppInterop.Runtime.InteropTypes
@@ -44,6 +46,18 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     {
         public Il2CppStructArray(long size) : base(new T[size]) { }
         public Il2CppStructArray(T[] items) : base(items) { }
+
+        /// <summary>The array's address: as in a native array, the items stand after a header of four
+        /// pointer-size fields, so a block copied to Pointer + 4 * IntPtr.Size lands in them. The items
+        /// are pinned from the first ask until the array is collected.</summary>
+        public new IntPtr Pointer => (_pin ??= new Pin(Items)).Handle.AddrOfPinnedObject() - 4 * IntPtr.Size;
+        Pin _pin;
+        sealed class Pin
+        {
+            public GCHandle Handle;
+            public Pin(T[] items) { Handle = GCHandle.Alloc(items, GCHandleType.Pinned); }
+            ~Pin() { Handle.Free(); }
+        }
         public static implicit operator Il2CppStructArray<T>(T[] a) => a == null ? null : new Il2CppStructArray<T>(a);
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for Unity's graphics objects: textures keep their pixels (the graphics card's copies
 // copy them), sprites their texture, and meshes, materials, renderers, lights and cameras their
-// settings; nothing is rendered and no image is decoded or encoded. Camera.main is the first active camera tagged
+// settings; nothing is rendered, and images are decoded (PNG, JPEG, through StbImageSharp) but not encoded. Camera.main is the first active camera tagged
 // "MainCamera". The screen is a fixed 1920x1080.
 using System;
 using System.Collections.Generic;
@@ -50,6 +50,13 @@ namespace UnityEngine
         {
             Color32[] c = colors;
             for (int i = 0; i < c.Length && i < Pixels.Length; i++) Pixels[i] = c[i];
+        }
+        /// <summary>Takes a decoded image's size and its RGBA rows, which run top to bottom (a texture's run bottom to top).</summary>
+        internal void Load(int w, int h, byte[] rgba)
+        {
+            width = w; height = h; Pixels = new Color[w * h];
+            for (int i = 0; i < Pixels.Length; i++)
+                Pixels[(h - 1 - i / w) * w + i % w] = new Color32(rgba[i * 4], rgba[i * 4 + 1], rgba[i * 4 + 2], rgba[i * 4 + 3]);
         }
         public Color GetPixel(int x, int y) => Pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) Pixels[y * width + x] = c; }
@@ -330,8 +337,18 @@ namespace UnityEngine
     /// <summary>No image codec runs here: nothing decodes into a texture and encoding gives no bytes.</summary>
     public static class ImageConversion
     {
-        public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data) => false;
-        public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data, bool markNonReadable) => false;
+        public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data) => LoadImage(tex, data, false);
+        /// <summary>Decodes a PNG or JPEG (through StbImageSharp) into the texture, which takes its size.</summary>
+        public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data, bool markNonReadable)
+        {
+            try
+            {
+                var img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+                tex.Load(img.Width, img.Height, img.Data);
+                return true;
+            }
+            catch { return false; }
+        }
         public static Il2CppStructArray<byte> EncodeToJPG(Texture2D tex, int quality) => new byte[0];
         public static Il2CppStructArray<byte> EncodeToPNG(Texture2D tex) => new byte[0];
     }
