@@ -343,16 +343,20 @@ namespace CozyFurniture.Tests
             Assert.True(File.Exists(Path.Combine(folder, "README.txt")));
 
             File.WriteAllBytes(Path.Combine(folder, "Beach.png"), PosterWall.Png(300, 200));
-            Assert.StartsWith("Poster: Rock and Roll (1 of 5)    [E] Next picture", PosterWall.Look(w, poster));
-            for (int i = 0; i < 4; i++) { w.Use(); PosterWall.Look(w, poster); }
-            Assert.StartsWith("Poster: Beach (5 of 5)", PosterWall.Look(w, poster));
-            Assert.Equal(new Vector3(0.95f, 0.65f, 0.025f), poster.Go.transform.Find("Frame").localScale);
+            try
+            {
+                Assert.StartsWith("Poster: Rock and Roll (1 of 5)    [E] Next picture", PosterWall.Look(w, poster));
+                for (int i = 0; i < 4; i++) { w.Use(); PosterWall.Look(w, poster); }
+                Assert.StartsWith("Poster: Beach (5 of 5)", PosterWall.Look(w, poster));
+                Assert.Equal(new Vector3(0.95f, 0.65f, 0.025f), poster.Go.transform.Find("Frame").localScale);
 
-            w.Host.Save();
-            w.Reload();
-            var back = Assert.Single(Placement.Items);
-            Assert.Equal("Beach.png", back.Text);
-            Assert.StartsWith("Poster: Beach (5 of 5)", PosterWall.Look(w, back));
+                w.Host.Save();
+                w.Reload();
+                var back = Assert.Single(Placement.Items);
+                Assert.Equal("Beach.png", back.Text);
+                Assert.StartsWith("Poster: Beach (5 of 5)", PosterWall.Look(w, back));
+            }
+            finally { File.Delete(Path.Combine(folder, "Beach.png")); }
         }
 
         [Fact]
