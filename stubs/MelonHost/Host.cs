@@ -64,7 +64,7 @@ namespace MelonHost
             Each(m => m.OnSceneWasInitialized(1, "Main"));
         }
 
-        /// <summary>Runs frames: coroutines, OnUpdate, OnFixedUpdate, OnLateUpdate and OnGUI per frame.</summary>
+        /// <summary>Runs frames: coroutines, OnUpdate, OnFixedUpdate, OnLateUpdate and OnGUI (on the repaint event) per frame.</summary>
         public void Frames(int count, float dt = 1f / 60f)
         {
             for (int i = 0; i < count; i++)
@@ -74,7 +74,9 @@ namespace MelonHost
                 Each(m => m.OnUpdate());
                 Each(m => m.OnFixedUpdate());
                 Each(m => m.OnLateUpdate());
+                Event.current = new Event { type = EventType.Repaint };
                 Each(m => m.OnGUI());
+                Event.current = null;
             }
         }
 

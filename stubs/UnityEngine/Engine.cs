@@ -1,5 +1,5 @@
-// Stand-in for the engine loop's own state: the coroutine waits, the scene list, and the clock
-// the host (stubs/MelonHost) advances a frame at a time.
+// Stand-in for the engine loop's own state: the coroutine waits, the scene list, the screen, and the
+// clock the host (stubs/MelonHost) advances a frame at a time.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -44,5 +44,15 @@ namespace UnityEngine
             foreach (var go in Object.Live.OfType<GameObject>().Where(g => g.transform.parent == null && !g.KeepOnLoad).ToList())
                 Object.DestroyImmediate(go);
         }
+    }
+}
+
+namespace UnityEngine
+{
+    /// <summary>The game window: a 1920x1080 screen unless the host says otherwise.</summary>
+    public static class Screen
+    {
+        public static int width { get; internal set; } = 1920;
+        public static int height { get; internal set; } = 1080;
     }
 }

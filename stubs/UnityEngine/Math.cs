@@ -1,4 +1,4 @@
-// Stand-in for Unity's value types and maths (Vector2/3, Quaternion, Color, Mathf, Rect, Random):
+// Stand-in for Unity's value types and maths (Vector2/3, Quaternion, Matrix4x4, Color, Mathf, Rect, Random):
 // plain single-precision maths with Unity's left-handed, Y-up conventions.
 using System;
 using System.Globalization;
@@ -274,6 +274,36 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Quaternion q && Equals(q);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
+    }
+
+    /// <summary>A 4x4 matrix, stored column by column as Unity stores it.</summary>
+    public struct Matrix4x4
+    {
+        public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
+
+        public unsafe float this[int row, int col]
+        {
+            get { fixed (float* p = &m00) return p[row + col * 4]; }
+            set { fixed (float* p = &m00) p[row + col * 4] = value; }
+        }
+
+        public static Matrix4x4 identity => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
+
+        public static Matrix4x4 Translate(Vector3 v)
+        {
+            var m = identity;
+            m.m03 = v.x; m.m13 = v.y; m.m23 = v.z;
+            return m;
+        }
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            var m = new Matrix4x4();
+            for (int r = 0; r < 4; r++)
+                for (int c = 0; c < 4; c++)
+                    m[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];
+            return m;
+        }
     }
 
     public struct Color : IEquatable<Color>

@@ -134,6 +134,8 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this);
+            // A RectTransform takes the place of the plain Transform, as on a UI object.
+            if (c is RectTransform rt && Components[0] is not RectTransform) { rt.TakeOver(transform); Components[0] = rt; return rt; }
             Components.Add(c);
             return c;
         }
@@ -297,6 +299,17 @@ namespace UnityEngine
             }
         }
         static float Div(float a, float b) => Math.Abs(b) < 1e-9f ? a : a / b;
+        /// <summary>Takes the place of another transform of the same object in the hierarchy.</summary>
+        internal void TakeOver(Transform old)
+        {
+            _pos = old._pos; _rot = old._rot; _scale = old._scale;
+            _parent = old._parent;
+            if (_parent != null) _parent.Children[_parent.Children.IndexOf(old)] = this;
+            foreach (var c in old.Children) { c._parent = this; Children.Add(c); }
+            old.Children.Clear();
+            old._parent = null;
+            old.OnDestroyed();
+        }
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
         public void SetSiblingIndex(int i)
         {
@@ -390,6 +403,27 @@ namespace UnityEngine
 
         public IEnumerator<Transform> GetEnumerator() => Children.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>A UI object's transform: anchors, pivot and size within its parent's rect.</summary>
+    public sealed class RectTransform : Transform
+    {
+        public Vector2 anchorMin { get; set; } = new(0.5f, 0.5f);
+        public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
+        public Vector2 anchoredPosition { get; set; }
+        public Vector2 sizeDelta { get; set; } = new(100f, 100f);
+        public Vector2 pivot { get; set; } = new(0.5f, 0.5f);
+
+        /// <summary>Its own rect: sizeDelta plus the anchors' share of the parent's rect.</summary>
+        public Rect rect
+        {
+            get
+            {
+                var p = (parent as RectTransform)?.rect.size ?? Vector2.zero;
+                var size = new Vector2(sizeDelta.x + (anchorMax.x - anchorMin.x) * p.x, sizeDelta.y + (anchorMax.y - anchorMin.y) * p.y);
+                return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
+            }
+        }
     }
 
     public enum Space { World, Self }

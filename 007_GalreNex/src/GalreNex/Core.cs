@@ -9,6 +9,8 @@ using VelsaTix;
 using Il2CppTMPro;
 using Il2CppScheduleOne.UI;
 
+[assembly: MelonInfo(typeof(GalreNex.Core), "Look", "1.0.0", "EldeLio")]
+
 namespace GalreNex
 {
     public sealed class Core : MelonMod
@@ -108,7 +110,7 @@ namespace GalreNex
         }
 
         // A large, dark, near-grey panel fill becomes the game's near-black panel.
-        static Color Panel(Color c, Rect r)
+        internal static Color Panel(Color c, Rect r)
         {
             // Only fills at least 120x44 and 70% opaque are recolored, so small swatches, bars and
             // see-through overlays keep their own color.

@@ -1,7 +1,7 @@
 using System;
 using HarmonyLib;
 using Il2CppScheduleOne.Interaction;
-using Il2CppScheduleOne.Player;
+using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
 
 namespace VelsaTix;
