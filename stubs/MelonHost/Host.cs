@@ -6,6 +6,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Il2CppFishNet;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Networking;
+using Il2CppSteamworks;
 using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
@@ -91,6 +95,46 @@ namespace MelonHost
             Each(m => m.OnSceneWasUnloaded(1, "Main"));
             Engine.UnloadScene();
             Each(m => m.OnSceneWasLoaded(0, "Menu"));
+        }
+
+        /// <summary>
+        /// Puts this machine, signed in to Steam as <paramref name="me"/>, in a Steam lobby with its owner
+        /// and members, running the game as server (a host) or as client only (a guest).
+        /// </summary>
+        public void EnterLobby(ulong me, bool server, ulong lobby, ulong owner, params ulong[] members)
+        {
+            SteamUser.Me = me;
+            var state = new SteamMatchmaking.LobbyState { Owner = owner };
+            state.Members.AddRange(members);
+            SteamMatchmaking.Lobbies[lobby] = state;
+            var l = Singleton<Lobby>.Instance;
+            if (l == null)
+            {
+                l = new GameObject("Lobby").AddComponent<Lobby>();
+                UnityEngine.Object.DontDestroyOnLoad(l);
+            }
+            l.IsInLobby = true;
+            l.LobbyID = lobby;
+            InstanceFinder.IsServer = server;
+            InstanceFinder.IsClient = true;
+        }
+
+        /// <summary>What a lobby member (or, for member 0, the lobby itself) publishes under a key.</summary>
+        public void LobbyData(ulong lobby, ulong member, string key, string value)
+        {
+            var state = SteamMatchmaking.Lobbies[lobby];
+            if (member == 0) state.Data[key] = value;
+            else state.MemberData[(member, key)] = value;
+        }
+
+        /// <summary>Leaves every lobby: the game runs alone again, as its own server.</summary>
+        public void LeaveLobby()
+        {
+            SteamMatchmaking.Lobbies.Clear();
+            var l = Singleton<Lobby>.Instance;
+            if (l != null) { l.IsInLobby = false; l.LobbyID = 0; }
+            InstanceFinder.IsServer = true;
+            InstanceFinder.IsClient = true;
         }
 
         public void Quit()

@@ -151,14 +151,15 @@ namespace GalreNex
             if (!__2) fill = new Color(_grey.r * 0.6f, _grey.g * 0.6f, _grey.b * 0.6f, 0.85f);
             else if (__3) fill = hover ? Color.Lerp(_blue, Color.white, 0.12f) : _blue;
             else fill = hover ? Color.Lerp(_grey, Color.white, 0.14f) : _grey;
-            Rounded(__0, fill);
+            // Too small to round: the original Button draws it flat, in its own colours.
+            if (!Rounded(__0, fill)) return true;
             try { k.Text(__0, __1, __4, __2 ? Color.white : new Color(0.6f, 0.6f, 0.6f), TextAnchor.MiddleCenter, true, true); } catch { }
             bool clicked = false;
             // A disabled button never reports a click.
             if (__2) { try { clicked = k.Click(__0); } catch { } }
             __result = clicked;
-            // The original Button is skipped entirely. Its label comes from the mod's own Text
-            // helper through the kit.
+            // The original Button is skipped. Its label comes from the mod's own Text helper
+            // through the kit.
             return false;
         }
 
