@@ -1,7 +1,8 @@
-// Stand-in for FishNet's InstanceFinder (Il2CppFishNet): this machine runs the game as server and
-// client (a host) or as client only (a guest), as the host sets it.
+// Stand-in for FishNet's InstanceFinder (Il2CppFishNet): whether this game runs the server and a
+// client. A single-player game is both once a save has loaded (the game stand-in sets it).
 using System.Runtime.CompilerServices;
 
+[assembly: InternalsVisibleTo("Assembly-CSharp")]
 [assembly: InternalsVisibleTo("MelonHost")]
 
 namespace Il2CppFishNet

@@ -22,7 +22,9 @@ namespace UnityEngine
         internal bool Destroyed;
         internal bool KeepOnLoad;
 
-        public string name { get; set; } = "";
+        string _name = "";
+        /// <summary>A component's name is its GameObject's, as in Unity.</summary>
+        public virtual string name { get => _name; set => _name = value; }
         public HideFlags hideFlags { get; set; }
 
         public Object() { Live.Add(this); }
@@ -132,10 +134,23 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
+            // A RectTransform takes the place of the plain Transform, keeping its place in the hierarchy.
+            if (typeof(Transform).IsAssignableFrom(type))
+            {
+                if (type.IsInstanceOfType(transform)) return transform;
+                var old = transform;
+                var nt = (Transform)Activator.CreateInstance(type, true);
+                nt.Attach(this);
+                nt.TakePlaceOf(old);
+                Components[0] = nt;
+                old.OnDestroyed();
+                return nt;
+            }
+            foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (var req in r.Types)
+                    if (GetComponent(req) == null) AddComponent(req);
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this);
-            // A RectTransform takes the place of the plain Transform, as on a UI object.
-            if (c is RectTransform rt && Components[0] is not RectTransform) { rt.TakeOver(transform); Components[0] = rt; return rt; }
             Components.Add(c);
             return c;
         }
@@ -227,7 +242,8 @@ namespace UnityEngine
     public class Component : Object
     {
         GameObject _go;
-        internal void Attach(GameObject go) { _go = go; name = go.name; }
+        internal void Attach(GameObject go) { _go = go; }
+        public override string name { get => _go != null ? _go.name : base.name; set { if (_go != null) _go.name = value; else base.name = value; } }
 
         public GameObject gameObject => _go;
         public Transform transform => _go?.transform;
@@ -259,6 +275,15 @@ namespace UnityEngine
             copy.Register();
             return copy;
         }
+    }
+
+    /// <summary>Components that AddComponent adds first, when the object lacks them.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public readonly Type[] Types;
+        public RequireComponent(Type type) { Types = new[] { type }; }
+        public RequireComponent(Type type, Type type2) { Types = new[] { type, type2 }; }
     }
 
     public class Behaviour : Component
@@ -298,18 +323,16 @@ namespace UnityEngine
                 _scale = new Vector3(Div(ws.x, ps.x), Div(ws.y, ps.y), Div(ws.z, ps.z));
             }
         }
-        static float Div(float a, float b) => Math.Abs(b) < 1e-9f ? a : a / b;
-        /// <summary>Takes the place of another transform of the same object in the hierarchy.</summary>
-        internal void TakeOver(Transform old)
+        /// <summary>Takes another transform's parent, children and local values (AddComponent of a RectTransform).</summary>
+        internal void TakePlaceOf(Transform old)
         {
-            _pos = old._pos; _rot = old._rot; _scale = old._scale;
-            _parent = old._parent;
+            _parent = old._parent; _pos = old._pos; _rot = old._rot; _scale = old._scale;
             if (_parent != null) _parent.Children[_parent.Children.IndexOf(old)] = this;
             foreach (var c in old.Children) { c._parent = this; Children.Add(c); }
             old.Children.Clear();
             old._parent = null;
-            old.OnDestroyed();
         }
+        static float Div(float a, float b) => Math.Abs(b) < 1e-9f ? a : a / b;
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.Children.IndexOf(this);
         public void SetSiblingIndex(int i)
         {
@@ -403,27 +426,6 @@ namespace UnityEngine
 
         public IEnumerator<Transform> GetEnumerator() => Children.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    /// <summary>A UI object's transform: anchors, pivot and size within its parent's rect.</summary>
-    public sealed class RectTransform : Transform
-    {
-        public Vector2 anchorMin { get; set; } = new(0.5f, 0.5f);
-        public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
-        public Vector2 anchoredPosition { get; set; }
-        public Vector2 sizeDelta { get; set; } = new(100f, 100f);
-        public Vector2 pivot { get; set; } = new(0.5f, 0.5f);
-
-        /// <summary>Its own rect: sizeDelta plus the anchors' share of the parent's rect.</summary>
-        public Rect rect
-        {
-            get
-            {
-                var p = (parent as RectTransform)?.rect.size ?? Vector2.zero;
-                var size = new Vector2(sizeDelta.x + (anchorMax.x - anchorMin.x) * p.x, sizeDelta.y + (anchorMax.y - anchorMin.y) * p.y);
-                return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
-            }
-        }
     }
 
     public enum Space { World, Self }

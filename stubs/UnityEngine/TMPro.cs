@@ -1,17 +1,21 @@
-// Stand-in for TextMesh Pro (Il2CppTMPro): text components and font assets keep what is set on them;
-// nothing is drawn.
-using UnityEngine;
-
+// Stand-in for TextMesh Pro (the Il2CppTMPro namespace): a text graphic that keeps its text, sizes,
+// wrapping and font asset; nothing is drawn.
 namespace Il2CppTMPro
 {
-    public sealed class TMP_FontAsset : Object
+    public class TMP_Text : UnityEngine.UI.MaskableGraphic
     {
-        /// <summary>The font file the asset was made from.</summary>
-        public Font sourceFontFile { get; set; }
+        public string text { get; set; } = "";
+        public float fontSize { get; set; } = 36f;
+        public float fontSizeMin { get; set; } = 18f;
+        public float fontSizeMax { get; set; } = 72f;
+        public bool enableAutoSizing { get; set; }
+        public bool enableWordWrapping { get; set; } = true;
+        public TMP_FontAsset font { get; set; }
     }
 
-    public class TMP_Text : MonoBehaviour
+    public sealed class TMP_FontAsset : UnityEngine.Object
     {
-        public TMP_FontAsset font { get; set; }
+        /// <summary>The font file the asset was made from.</summary>
+        public UnityEngine.Font sourceFontFile { get; set; }
     }
 }

@@ -25,7 +25,7 @@ namespace Look.Tests
         [Fact]
         public void GameFontReachesImguiAndDefaultTextsInThreePasses()
         {
-            var legacy = new Font("GameSans");
+            var legacy = new Font { name = "GameSans" };
             var game = new TMP_FontAsset { name = "GameSans SDF", sourceFontFile = legacy };
             var screen = new GameObject("TextInputScreen");
             screen.AddComponent<TextInputScreen>();
@@ -38,9 +38,9 @@ namespace Look.Tests
             var chosen = Tmp(Asset("Bangers SDF"));
             var none = Tmp(null);
             var arial = new GameObject("mod label").AddComponent<UnityEngine.UI.Text>();
-            arial.font = new Font("Arial");
+            arial.font = new Font { name = "Arial" };
             var own = new GameObject("mod label").AddComponent<UnityEngine.UI.Text>();
-            own.font = new Font("Bangers");
+            own.font = new Font { name = "Bangers" };
 
             _h.Host.Frames(8, 0.5f);                            // 4 s
             Assert.Same(legacy, GUI.skin.font);
