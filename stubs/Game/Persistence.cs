@@ -49,6 +49,7 @@ namespace Il2CppScheduleOne.Persistence
             var cam = new GameObject("Camera") { tag = "MainCamera" };
             cam.transform.SetParent(player.transform, false);
             cam.AddComponent<Camera>();
+            cam.AddComponent<PlayerCamera>();
             cam.AddComponent<UniversalAdditionalCameraData>();
         }
     }
