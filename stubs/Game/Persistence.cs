@@ -1,19 +1,27 @@
 // Stand-in for the game's save loading (Il2CppScheduleOne.Persistence). LoadManager knows the
-// loaded save's folder, and Load plays the game's part of loading a save into the "Main" scene:
-// the save folder with its metadata, the managers with the plain state of a loaded world, the
-// network host and the local player with its movement, phone and camera. The host
-// (stubs/MelonHost) calls Load; parts that need more of the world add it here.
+// loaded save's folder and its metadata, and Load plays the game's part of loading a save into the
+// "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
+// world (clock, sleep, the item registry with the game's items the mods look for), the hardware
+// stores, the land (flat), the world's places (the RV), the network host, the local player with
+// its movement, phone, hotbar and camera, then the save's property data and workers.
+// SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost) calls both; parts
+// that need more of the world add it here.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 using Il2CppFishNet;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.GameTime;
+using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Money;
+using Il2CppScheduleOne.Levelling;
+using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Police;
+using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone;
+using Il2CppScheduleOne.UI.Shop;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
@@ -21,9 +29,18 @@ using UnityEngine.Rendering.Universal;
 
 namespace Il2CppScheduleOne.Persistence
 {
+    /// <summary>A save slot: its folder and when its game began.</summary>
+    public sealed class SaveInfo
+    {
+        public string SavePath;
+        public Il2CppSystem.DateTime DateCreated;
+    }
+
     public sealed class LoadManager : Singleton<LoadManager>
     {
         public string LoadedGameFolderPath { get; private set; }
+        public SaveInfo ActiveSaveInfo { get; private set; }
+        public bool IsGameLoaded { get; private set; }
 
         /// <summary>Loads the save in folder (made when new) into a fresh "Main" scene.</summary>
         internal static void Load(string folder)
@@ -32,25 +49,156 @@ namespace Il2CppScheduleOne.Persistence
             var meta = Path.Combine(folder, "Metadata.json");
             if (!File.Exists(meta)) File.WriteAllText(meta, "{ \"CreationDate\": \"" + DateTime.UtcNow.ToString("o") + "\" }");
 
+            var created = DateTime.Parse(System.Text.Json.JsonDocument.Parse(File.ReadAllText(meta)).RootElement.GetProperty("CreationDate").GetString(),
+                null, System.Globalization.DateTimeStyles.RoundtripKind);
+
             Property.Property.OwnedProperties.Clear();
+            Property.Property.Properties.Clear();
             PoliceOfficer.Officers.Clear();
+            NPCManager.NPCRegistry.Clear();
+            Player.PlayerList.Clear();
             InstanceFinder.IsServer = InstanceFinder.IsClient = true;
 
             var managers = new GameObject("Managers");
-            managers.AddComponent<LoadManager>().LoadedGameFolderPath = folder;
+            var lm = managers.AddComponent<LoadManager>();
+            lm.LoadedGameFolderPath = folder;
+            lm.ActiveSaveInfo = new SaveInfo { SavePath = folder, DateCreated = new Il2CppSystem.DateTime(created.Ticks, (Il2CppSystem.DateTimeKind)created.Kind) };
             managers.AddComponent<TimeManager>();
             managers.AddComponent<MoneyManager>();
             managers.AddComponent<NotificationsManager>();
+            managers.AddComponent<LevelManager>();
+            managers.AddComponent<SaveManager>();
+            var properties = managers.AddComponent<PropertyManager>();
+            managers.AddComponent<SleepController>();
+            managers.AddComponent<SleepMenu>();
+
+            // The item registry, holding the game's own items the mods look for.
+            managers.AddComponent<Registry>();
+            foreach (var id in new[] { "grandfatherclock" })
+                if (!Registry.ItemExists(id)) ScriptableObject.CreateInstance<StorableItemDefinition>().ID = id;
+
+            // The shops the mods stock: the two hardware stores.
+            ShopInterface.AllShops.Clear();
+            foreach (var name in new[] { "Dan's Hardware", "Handy Hank's Hardware" })
+                new GameObject(name).AddComponent<ShopInterface>().ShopName = name;
+
+            // The land: flat ground a kilometre across, the RV in its middle.
+            var land = new GameObject("Terrain");
+            land.transform.position = new Vector3(-500f, 0f, -500f);
+            land.AddComponent<TerrainCollider>().terrainData = new TerrainData { size = new Vector3(1000f, 0f, 1000f) };
+
+            // The player's first home, which every world has.
+            var rv = new GameObject("RV").AddComponent<Property.Property>();
+            rv.PropertyName = "RV"; rv.PropertyCode = "rv"; rv.OwnedByDefault = true;
+            rv.SetOwned();
 
             var player = new GameObject("Player");
             Player.Local = player.AddComponent<Player>();
             player.AddComponent<PlayerMovement>();
+            player.AddComponent<PlayerInventory>();
             player.AddComponent<Phone>();
             var cam = new GameObject("Camera") { tag = "MainCamera" };
             cam.transform.SetParent(player.transform, false);
-            cam.AddComponent<Camera>();
-            cam.AddComponent<PlayerCamera>();
+            player.AddComponent<PlayerCamera>().Camera = cam.AddComponent<Camera>();
             cam.AddComponent<UniversalAdditionalCameraData>();
+
+            properties.LoadAll(folder);
+            // The save's workers (Employees/*.json), each through the loader of its kind.
+            var staff = Path.Combine(folder, "Employees");
+            if (Directory.Exists(staff))
+                foreach (var f in Directory.GetFiles(staff, "*.json"))
+                {
+                    var json = File.ReadAllText(f);
+                    var kind = System.Text.Json.JsonSerializer.Deserialize<Datas.DynamicSaveData>(json)?.DataType;
+                    Loaders.EmployeeLoader.For(kind)?.Load(new Datas.DynamicSaveData { DataType = kind, BaseData = json });
+                }
+            lm.IsGameLoaded = true;
         }
+    }
+
+    /// <summary>The game's saving: each manager writes its data into the save folder, then onSaveComplete.</summary>
+    public sealed class SaveManager : Singleton<SaveManager>
+    {
+        public UnityEngine.Events.UnityEvent onSaveComplete = new();
+
+        public void Save()
+        {
+            var folder = Singleton<LoadManager>.Instance.LoadedGameFolderPath;
+            Singleton<PropertyManager>.Instance.WriteData(folder);
+            Singleton<PropertyManager>.Instance.DeleteUnapprovedFiles(folder);
+            onSaveComplete.Invoke();
+        }
+    }
+}
+
+namespace Il2CppScheduleOne.Persistence.Datas
+{
+    public class SaveData
+    {
+        public string DataType { get; set; }
+    }
+
+    public class PropertyData : SaveData
+    {
+        public string PropertyCode { get; set; }
+        public bool IsOwned { get; set; }
+    }
+
+    /// <summary>A saved object's data: its base JSON.</summary>
+    public class DynamicSaveData : SaveData
+    {
+        public string BaseData { get; set; }
+    }
+}
+
+namespace Il2CppScheduleOne.Persistence.Loaders
+{
+    /// <summary>Loads a saved worker into the world, at the place its data names; each kind of worker has its own loader.</summary>
+    public class EmployeeLoader : Il2CppSystem.Object
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void Load(Datas.DynamicSaveData saveData)
+        {
+            string code = null;
+            using (var doc = System.Text.Json.JsonDocument.Parse(saveData.BaseData))
+                if (doc.RootElement.TryGetProperty("AssignedProperty", out var a) && a.ValueKind == System.Text.Json.JsonValueKind.String) code = a.GetString();
+            var worker = new GameObject(saveData.DataType ?? "Employee").AddComponent<Employees.Employee>();
+            var place = code == null ? null : Singleton<Property.PropertyManager>.Instance.GetProperty(code);
+            if (place != null) place.Employees.Add(worker);
+        }
+
+        /// <summary>The loader for a worker's saved kind ("BotanistData" and so on), or null.</summary>
+        internal static EmployeeLoader For(string dataType) => dataType switch
+        {
+            "BotanistData" => new BotanistLoader(),
+            "ChemistData" => new ChemistLoader(),
+            "CleanerData" => new CleanerLoader(),
+            "PackagerData" => new PackagerLoader(),
+            _ => null,
+        };
+    }
+
+    public class BotanistLoader : EmployeeLoader
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Load(Datas.DynamicSaveData saveData) => base.Load(saveData);
+    }
+
+    public class ChemistLoader : EmployeeLoader
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Load(Datas.DynamicSaveData saveData) => base.Load(saveData);
+    }
+
+    public class CleanerLoader : EmployeeLoader
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Load(Datas.DynamicSaveData saveData) => base.Load(saveData);
+    }
+
+    public class PackagerLoader : EmployeeLoader
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Load(Datas.DynamicSaveData saveData) => base.Load(saveData);
     }
 }

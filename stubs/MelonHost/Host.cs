@@ -77,7 +77,17 @@ namespace MelonHost
         /// <summary>Holds a game button down for the next frame.</summary>
         public void Press(GameInput.ButtonCode button) => GameInput.Pressed.Add(button);
 
-        /// <summary>Runs frames: coroutines, OnUpdate, OnFixedUpdate, OnLateUpdate and OnGUI (on the repaint event) per frame.</summary>
+        /// <summary>Runs frames: coroutines, OnUpdate, OnFixedUpdate, OnLateUpdate and OnGUI per frame.</summary>
+        /// <summary>Presses a key or mouse button (KeyCode.Mouse0 + n) for the next frame.</summary>
+        public void Press(KeyCode key) => Input.Pressed.Add(key);
+
+        /// <summary>Holds a key or mouse button down, or lets it go, until told otherwise.</summary>
+        public void Hold(KeyCode key, bool down = true) { if (down) Input.Held.Add(key); else Input.Held.Remove(key); }
+
+        /// <summary>The player takes a hotbar slot in hand (0-8), or none (-1).</summary>
+        public void Equip(int slot) => Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerInventory>.Instance.Equip(slot);
+
+        /// <summary>Runs frames: coroutines, OnUpdate, OnFixedUpdate, OnLateUpdate and OnGUI per frame.</summary>
         public void Frames(int count, float dt = 1f / 60f)
         {
             for (int i = 0; i < count; i++)
@@ -87,17 +97,17 @@ namespace MelonHost
                 Each(m => m.OnUpdate());
                 Each(m => m.OnFixedUpdate());
                 Each(m => m.OnLateUpdate());
-                Event.current = new Event { type = EventType.Repaint };
                 Each(m => m.OnGUI());
-                Event.current = null;
                 GameInput.Pressed.Clear();
+                Input.Pressed.Clear();
             }
         }
 
-        /// <summary>The game's part of saving: the save events the mods listen to.</summary>
+        /// <summary>The game's part of saving: the save events the mods listen to, then the game writes the save.</summary>
         public void Save()
         {
             GameLifecycle.SaveStart();
+            Il2CppScheduleOne.DevUtilities.Singleton<SaveManager>.Instance?.Save();
         }
 
         /// <summary>Leaves the scene: the mods hear it, and the scene's objects go.</summary>
@@ -116,9 +126,7 @@ namespace MelonHost
         public void EnterLobby(ulong me, bool server, ulong lobby, ulong owner, params ulong[] members)
         {
             SteamUser.Me = me;
-            var state = new SteamMatchmaking.LobbyState { Owner = owner };
-            state.Members.AddRange(members);
-            SteamMatchmaking.Lobbies[lobby] = state;
+            SteamMatchmaking.Lobbies[lobby] = (owner, members.ToList());
             var l = Singleton<Lobby>.Instance;
             if (l == null)
             {
@@ -134,15 +142,14 @@ namespace MelonHost
         /// <summary>What a lobby member (or, for member 0, the lobby itself) publishes under a key.</summary>
         public void LobbyData(ulong lobby, ulong member, string key, string value)
         {
-            var state = SteamMatchmaking.Lobbies[lobby];
-            if (member == 0) state.Data[key] = value;
-            else state.MemberData[(member, key)] = value;
+            SteamMatchmaking.Data[(lobby, member, key)] = value;
         }
 
         /// <summary>Leaves every lobby: the game runs alone again, as its own server.</summary>
         public void LeaveLobby()
         {
             SteamMatchmaking.Lobbies.Clear();
+            SteamMatchmaking.Data.Clear();
             var l = Singleton<Lobby>.Instance;
             if (l != null) { l.IsInLobby = false; l.LobbyID = 0; }
             InstanceFinder.IsServer = true;

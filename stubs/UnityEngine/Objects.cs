@@ -131,6 +131,35 @@ namespace UnityEngine
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => _active = value;
 
+        /// <summary>A primitive: the engine's shared mesh for it, a renderer and a fitting collider.</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = PrimitiveMesh(type);
+            go.AddComponent<MeshRenderer>();
+            switch (type)
+            {
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                default: go.AddComponent<MeshCollider>().sharedMesh = go.GetComponent<MeshFilter>().sharedMesh; break;
+            }
+            return go;
+        }
+        static readonly Dictionary<PrimitiveType, Mesh> Primitives = new();
+        static Mesh PrimitiveMesh(PrimitiveType type)
+        {
+            if (Primitives.TryGetValue(type, out var m) && m != null) return m;
+            var size = type switch
+            {
+                PrimitiveType.Capsule or PrimitiveType.Cylinder => new Vector3(1f, 2f, 1f),
+                PrimitiveType.Plane => new Vector3(10f, 0f, 10f),
+                PrimitiveType.Quad => new Vector3(1f, 1f, 0f),
+                _ => Vector3.one,
+            };
+            return Primitives[type] = new Mesh { name = type.ToString(), bounds = new Bounds(Vector3.zero, size) };
+        }
+
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
@@ -373,6 +402,8 @@ namespace UnityEngine
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent == null ? _scale : Vector3.Scale(_parent.lossyScale, _scale);
+        public Matrix4x4 localToWorldMatrix => _parent == null ? Matrix4x4.TRS(_pos, _rot, _scale) : _parent.localToWorldMatrix * Matrix4x4.TRS(_pos, _rot, _scale);
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }

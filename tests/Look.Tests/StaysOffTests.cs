@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Look.Tests
 {
-    /// <summary>One host for the whole assembly: Look loaded as the host loads it, started, and a save loaded.</summary>
+    /// <summary>One host for the whole assembly: Look and the Treehouse Hideout loaded as the host loads them, started, and a save loaded.</summary>
     public sealed class LookHost
     {
         public readonly MelonHost.Host Host;
@@ -20,6 +20,7 @@ namespace Look.Tests
             MelonLogger.Logged += l => { lock (Log) Log.Add(l); };
             Host = new MelonHost.Host(Path.Combine(Path.GetTempPath(), "look-tests-" + Guid.NewGuid().ToString("N")));
             Host.Load(typeof(GalreNex.Core).Assembly);
+            Host.Load(typeof(TreehouseHideout.TreeCore).Assembly);
             Host.Start();
             Host.LoadSave();
             Host.Frames(1);
