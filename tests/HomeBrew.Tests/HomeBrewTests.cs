@@ -242,5 +242,53 @@ namespace HomeBrew.Tests
             Assert.Equal(1, back.Queue.Count);
             Assert.Equal(Array.FindIndex(back.Spec.Recipes, r => r.Name == "Barrel-Aged Whiskey"), back.Recipe);
         }
+    
+        [Fact]
+        public void OscarStocksTheGearOnceYouReachTheRank()
+        {
+            var oscar = new GameObject("Oscar's").AddComponent<Il2CppScheduleOne.UI.Shop.ShopInterface>();
+            oscar.ShopName = "Oscar's";
+            var lm = NetworkSingleton<LevelManager>.Instance;
+            lm.Rank = ERank.Hoodlum; lm.Tier = 5;
+            try
+            {
+                w.Host.Frames(240);
+                Assert.Contains(oscar.Listings, l => l.Item.ID == "br_jugrack");
+                Assert.Contains(oscar.Listings, l => l.Item.ID == "br_sugar");
+            }
+            finally { lm.Rank = ERank.Street_Rat; lm.Tier = 1; }
+        }
+
+        [Fact]
+        public void AWorkerKeepsTheStationLoadedFromTheShelfAndUnloadsIt()
+        {
+            var bucket = w.Station("br_bucket");
+            var rv = Il2CppScheduleOne.Property.Property.OwnedProperties[0];
+            bucket.P.Go.transform.position = rv.transform.position;
+            var worker = new GameObject("Packer").AddComponent<Il2CppScheduleOne.Employees.Employee>();
+            worker.ID = "packer"; worker.FirstName = "Pat";
+            rv.Employees.Add(worker);
+            var shelf = new GameObject("Shelf").AddComponent<Il2CppScheduleOne.EntityFramework.BuildableItem>();
+            var storage = shelf.gameObject.AddComponent<Il2CppScheduleOne.Storage.StorageEntity>();
+            for (int i = 0; i < 8; i++) storage.ItemSlots.Add(new ItemSlot());
+            rv.BuildableItems.Add(shelf);
+            storage.InsertItem(Registry.GetItem("br_sugar").GetDefaultInstance(6));
+            storage.InsertItem(Registry.GetItem("br_turbo").GetDefaultInstance(2));
+            try
+            {
+                int wash = Array.FindIndex(bucket.Spec.Recipes, r => r.Name == "Sugar Wash");
+                Assert.StartsWith("Pat (Botanist) runs the Fermenting Bucket", LabWorkers.NextWorker(bucket, wash));
+                bucket.Job.Restock = false;
+                w.Host.Frames(200);
+                Assert.Equal(2, bucket.Queue.Count);                 // two batches' worth on the shelf
+                w.Minutes((int)LabStations.StMinutes(bucket, bucket.Current) * 2 + 10);
+                Assert.Empty(bucket.Tray);
+                Assert.Equal(4, Count(storage, "br_wash"));
+            }
+            finally { bucket.Job = null; rv.Employees.Remove(worker); rv.BuildableItems.Remove(shelf); }
+        }
+
+        static int Count(Il2CppScheduleOne.Storage.StorageEntity s, string id) =>
+            s.ItemSlots.Where(x => x.ItemInstance?.ID == id).Sum(x => x.Quantity);
     }
 }
