@@ -160,7 +160,7 @@ namespace HomeBrewMod
                     I("br_corn", "Cracked Corn", 6f, "BR_Sack.glb", new Color(0.9f, 0.75f, 0.2f), "A sack of cracked corn for a grain mash. Moonshine and whiskey start here.", new Color(0.9f, 0.72f, 0.2f)),
                     I("br_barley", "Malted Barley", 9f, "BR_Sack.glb", new Color(0.65f, 0.45f, 0.2f), "A sack of malted barley. Its enzymes turn the corn's starch into sugar in a grain mash.", new Color(0.62f, 0.4f, 0.18f)),
                     I("br_botanicals", "Juniper Botanicals", 16f, "BR_Botanicals.glb", new Color(0.15f, 0.18f, 0.35f), "Juniper berries, coriander and citrus peel for the gin basket."),
-                    I("br_wash", "Sugar Wash", 8f, "BR_Wash.glb", new Color(0.85f, 0.78f, 0.5f), "A jug of fermented sugar wash, ready for a still. Made in a Fermenting Bucket or Glass Carboy.", new Color(0.85f, 0.78f, 0.5f)),
+                    I("br_wash", "Sugar Wash", 8f, "BR_Wash.glb", new Color(0.85f, 0.78f, 0.5f), "A jug of fermented sugar wash, ready for a still. Made in a Fermenting Bucket.", new Color(0.85f, 0.78f, 0.5f)),
                     I("br_mash", "Grain Mash", 10f, "BR_Wash.glb", new Color(0.7f, 0.55f, 0.25f), "A jug of fermented corn and barley mash. Run it through the Copper Pot Still.", new Color(0.66f, 0.5f, 0.22f)),
                     I("br_newmake", "New-Make Spirit", 30f, "BR_Mason.glb", new Color(0.92f, 0.92f, 0.86f), "Clear unaged whiskey straight off the pot still. Age it in an Oak Barrel.", new Color(0.92f, 0.92f, 0.86f)),
                 },

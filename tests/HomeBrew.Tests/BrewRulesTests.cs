@@ -122,5 +122,16 @@ namespace HomeBrew.Tests
             Assert.Equal("BehindFireStation", DeadDrops.NameOf(fire));
             Assert.Equal("not-a-drop", DeadDrops.NameOf("not-a-drop"));
         }
+    
+        [Fact]
+        public void AnItemSaysWhichStationsMakeIt()
+        {
+            foreach (var item in LabHost.Def.Items.Where(i => i.Description.Contains("Made in a ")))
+            {
+                var named = item.Description.Split("Made in a ")[1].TrimEnd('.').Split(" or ");
+                var makers = LabHost.Def.Stations.Where(s => s.Recipes.Any(r => r.OutItem == item.Id)).Select(s => s.Name);
+                Assert.Equal(makers.OrderBy(n => n), named.OrderBy(n => n));
+            }
+        }
     }
 }
