@@ -147,7 +147,7 @@ namespace Il2CppScheduleOne.Product.Packaging
     {
         public int Quantity = 1;
         public Equipping.Equippable Equippable, Equippable_Filled;
-        public Storage.StoredItem StoredItem, StoredItem_Filled;
+        public Storage.StoredItem StoredItem_Filled;
         public Il2CppScheduleOne.Packaging.FunctionalPackaging FunctionalPackaging;
     }
 }

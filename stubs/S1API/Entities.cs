@@ -1,4 +1,4 @@
-// Stand-in for S1API's NPCs (S1API.Entities, .Map, .Economy, .Money): custom NPCs are the NPC
+// Stand-in for S1API's NPCs (S1API.Entities, .Map, .Economy): custom NPCs are the NPC
 // subclasses of the loaded mods, created (ConfigurePrefab, then OnCreated) when a save loads;
 // the prefab builder keeps what it is given. A supplier gets its shop and, where the world has its
 // dead drop, its stash there. NPCs gone with a scene are made again at the next load.
@@ -9,17 +9,6 @@ using UnityEngine;
 namespace S1API.Map
 {
     public enum Region { Northtown, Westville, Downtown, Docks, Suburbia, Uptown }
-}
-
-namespace S1API.Money
-{
-    /// <summary>The player's bank balance, moved by online transactions.</summary>
-    public static class Money
-    {
-        static Il2CppScheduleOne.Money.MoneyManager Game => Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Money.MoneyManager>.Instance;
-        public static float GetOnlineBalance() => Game?.onlineBalance ?? 0f;
-        public static void CreateOnlineTransaction(string name, float unitAmount, float quantity, string note) => Game?.CreateOnlineTransaction(name, unitAmount, quantity, note);
-    }
 }
 
 namespace S1API.Economy
