@@ -225,6 +225,10 @@ namespace HomeBrew.Tests
             var weed = new Il2CppScheduleOne.ObjectScripts.MixOperation("ogkush", EQuality.Standard, "testmixer", 1);
             Assert.True(weed.IsOutputKnown(out var same));     // a game product's own family answers
             Assert.Same(kush, same);
+            // A Kilju mix looks like Kilju.
+            MixLooks.Bind("eldelio.homebrew:mix/products/kilju/7f3a");
+            Assert.Same(S1API.Products.ProductPresentationProfileRegistry.Profiles[kilju.ID],
+                S1API.Products.ProductPresentationProfileRegistry.Profiles["eldelio.homebrew:mix/products/kilju/7f3a"]);
         }
 
         [Fact]
