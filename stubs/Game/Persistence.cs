@@ -1,6 +1,11 @@
 // Stand-in for the game's save loading (Il2CppScheduleOne.Persistence). LoadManager knows the
 // loaded save's folder and its metadata, and Load plays the game's part of loading a save into the
 // "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
+// world (clock, sleep, the item registry with the game's items the mods look for, the product
+// manager with the base packagings and first strain), the hardware
+// stores, the world's places (the RV), the network host, the local player with its movement, phone,
+// hotbar and camera, then the save's property data. SaveManager.Save plays the game's part of
+// saving. The host (stubs/MelonHost) calls both; parts that need more of the world add it here.
 // world (clock, sleep, the item registry with the game's items the mods look for), the hardware
 // stores, the land (flat), the world's places (the RV), the network host, the local player with
 // its movement, phone, hotbar and camera, then the save's property data and workers.
@@ -76,6 +81,11 @@ namespace Il2CppScheduleOne.Persistence
             managers.AddComponent<Registry>();
             foreach (var id in new[] { "grandfatherclock" })
                 if (!Registry.ItemExists(id)) ScriptableObject.CreateInstance<StorableItemDefinition>().ID = id;
+            // The game's own packagings and first strain, which every world has.
+            Base<Product.Packaging.PackagingDefinition>("baggie", "Baggie", p => p.Quantity = 1);
+            Base<Product.Packaging.PackagingDefinition>("jar", "Jar", p => p.Quantity = 5);
+            var kush = Base<Product.ProductDefinition>("ogkush", "OG Kush", p => p.DrugTypes.Add(new Product.DrugTypeContainer { DrugType = Product.EDrugType.Marijuana }));
+            managers.AddComponent<Product.ProductManager>().AllProducts.Add(kush);
 
             // The shops the mods stock: the two hardware stores.
             ShopInterface.AllShops.Clear();
@@ -113,6 +123,16 @@ namespace Il2CppScheduleOne.Persistence
                     Loaders.EmployeeLoader.For(kind)?.Load(new Datas.DynamicSaveData { DataType = kind, BaseData = json });
                 }
             lm.IsGameLoaded = true;
+        }
+
+        static T Base<T>(string id, string name, Action<T> set) where T : ItemFramework.ItemDefinition
+        {
+            var d = Registry.GetItem<T>(id);
+            if (d != null) return d;
+            d = ScriptableObject.CreateInstance<T>();
+            d.ID = id; d.Name = name;
+            set(d);
+            return d;
         }
     }
 
