@@ -1,5 +1,5 @@
 // Stand-in for S1API's items (S1API.Items, .Items.Storable): a definition wraps the game's item
-// definition, and ItemCreator's builders make a new storable item in the game's item registry and
+// definition (a product or packaging as its own wrapper), ItemManager finds one by id, and ItemCreator's builders make a new storable item in the game's item registry and
 // hand back its wrapper. An equippable made by its builder keeps its name and what the
 // player may do with it.
 using Il2CppScheduleOne.ItemFramework;
@@ -15,6 +15,24 @@ namespace S1API.Items
         internal ItemDefinition(Il2CppScheduleOne.ItemFramework.ItemDefinition definition) { S1ItemDefinition = definition; }
         public string ID => S1ItemDefinition.ID;
         public string Name => S1ItemDefinition.Name;
+    }
+
+    public static class ItemManager
+    {
+        /// <summary>The registered item, wrapped as a product or packaging where it is one.</summary>
+        public static ItemDefinition GetItemDefinition(string id)
+        {
+            var d = Il2CppScheduleOne.Registry.GetItem(id);
+            return d switch
+            {
+                null => null,
+                Il2CppScheduleOne.Product.ProductDefinition p => new S1API.Products.ProductDefinition(p),
+                Il2CppScheduleOne.Product.Packaging.PackagingDefinition k => new S1API.Products.PackagingDefinition(k),
+                _ => new ItemDefinition(d),
+            };
+        }
+
+        public static ItemDefinition GetDefinition(string id) => GetItemDefinition(id);
     }
 
     public sealed class Equippable

@@ -1,4 +1,4 @@
-// Stand-in for Unity's value types and maths (Vector2/3, Quaternion, Color, Mathf, Rect, Random):
+// Stand-in for Unity's value types and maths (Vector2/3, Quaternion, Matrix4x4, Color, Mathf, Rect, Random):
 // plain single-precision maths with Unity's left-handed, Y-up conventions.
 using System;
 using System.Globalization;
@@ -296,6 +296,8 @@ namespace UnityEngine
         public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
         public static Color operator -(Color a, Color b) => new(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
         public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
+        /// <summary>The colour in gamma space (channels to the power 1/2.2; alpha kept).</summary>
+        public Color gamma => new(MathF.Pow(r, 1f / 2.2f), MathF.Pow(g, 1f / 2.2f), MathF.Pow(b, 1f / 2.2f), a);
         public static Color operator *(Color a, float d) => new(a.r * d, a.g * d, a.b * d, a.a * d);
         public static Color operator *(float d, Color a) => a * d;
         public static Color operator /(Color a, float d) => new(a.r / d, a.g / d, a.b / d, a.a / d);
@@ -504,6 +506,8 @@ namespace UnityEngine
         }
 
         public static Matrix4x4 identity => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
+
+        public static Matrix4x4 Translate(Vector3 v) => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1, m03 = v.x, m13 = v.y, m23 = v.z };
 
         public static Matrix4x4 TRS(Vector3 t, Quaternion q, Vector3 s)
         {

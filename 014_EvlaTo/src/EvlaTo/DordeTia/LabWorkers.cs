@@ -22,11 +22,11 @@ using Il2CppScheduleOne.Storage;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.Core.Items.Framework;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using EvlaTo.ElleFen;
-using EvlaTo.ZenroLix;
+using ElleFen;
+using ZenroLix;
 using Schedule2;
 
-namespace EvlaTo.DordeTia
+namespace DordeTia
 {
     // A worker takes what a station's recipe needs off a shelf, loads the batches, lifts the
     // finished ones out onto a shelf, then loads again. They walk over to the station first.
@@ -303,6 +303,15 @@ namespace EvlaTo.DordeTia
         /// Searches the staff of every owned property, so a worker is found even if housed
         /// somewhere other than the station's property.
         /// </summary>
+        // Why the picked worker can't work this station now (null when they can): gone from your
+        // staff, or working at another of your places.
+        private static string Issue(Employee worker, Property prop, string who)
+        {
+            if (worker == null) return who + " doesn't work for you any more. Pick another worker.";
+            if (!Staff(prop).Contains(worker)) return who + " works at another place. Pick someone from this one.";
+            return null;
+        }
+
         public static Employee FindWorker(string id)
         {
             if (string.IsNullOrEmpty(id)) return null;
