@@ -365,12 +365,17 @@ namespace CozyFurniture.Tests
             w.Fresh();
             var sofa = w.Place("cf_sofa", new Vector3(-4f, 0f, 4f));
             var stove = w.Place("cf_stove", new Vector3(4f, 0f, 4f));
+            var chest = w.Place("cf_toolchest", new Vector3(0f, 0f, 6f));
             var (sofaAt, stoveAt) = (sofa.Go.transform.position, stove.Go.transform.position);
+            // The tool chest's parts are merged into one mesh on the piece, a sub-mesh per material.
+            Assert.Equal(0, chest.Go.transform.childCount);
+            Assert.Equal(5, chest.Go.GetComponent<MeshRenderer>().sharedMaterials.Length);
+            Assert.Equal(1.21f, chest.Go.GetComponent<MeshFilter>().sharedMesh.bounds.max.y, 3);
 
             w.Host.Save();
             w.Reload();
 
-            Assert.Equal(new[] { "cf_sofa", "cf_stove" }, Placement.Items.Select(p => p.Spec.Id));
+            Assert.Equal(new[] { "cf_sofa", "cf_stove", "cf_toolchest" }, Placement.Items.Select(p => p.Spec.Id));
             Assert.Equal(sofaAt, Placement.Items[0].Go.transform.position);
             Assert.Equal(stoveAt, Placement.Items[1].Go.transform.position);
             World.SetTime(905);

@@ -24,7 +24,7 @@ internal static class RoomSound
 
     /// <summary>A machine's switch or the recliner's catch: a short knock with a hard edge.</summary>
     public static AudioClip Clunk => Get("cf_clunk", 0.3f, (t, r, s) =>
-        Mathf.Sin(Tau * (190f - 80f * t) * t) * Mathf.Exp(-t * 18f) * 0.6f + Noise(r) * Mathf.Exp(-t * 70f) * 0.5f);
+        Mathf.Sin(Tau * (190f - 80f * t) * t) * Mathf.Exp(-t * 18f) * 0.6f + Noise(r) * Mathf.Exp(-t * 70f) * 0.4f);
 
     /// <summary>A wooden door creaking open: a rough tone that sticks and slips, wandering in pitch.</summary>
     public static AudioClip Creak => Get("cf_creak", 0.7f, (t, r, s) =>
@@ -38,7 +38,7 @@ internal static class RoomSound
     public static AudioClip Chime => Get("cf_chime", 1.1f, (t, r, s) =>
     {
         var k = t % 0.35f;
-        return k < 0.2f ? Mathf.Sin(Tau * 1568f * t) * Mathf.Clamp01(k * 200f) * Mathf.Clamp01((0.2f - k) * 200f) * 0.35f : 0f;
+        return t < 1.05f && k < 0.2f ? Mathf.Sin(Tau * 1568f * t) * Mathf.Clamp01(k * 200f) * Mathf.Clamp01((0.2f - k) * 200f) * 0.35f : 0f;
     });
 
     /// <summary>Bath water running away: a low gurgle with bubbles (a loop).</summary>
