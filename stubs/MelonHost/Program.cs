@@ -14,7 +14,7 @@ namespace MelonHost
         static int Main(string[] args)
         {
             string root = "run";
-            int frames = 600;
+            int frames = 1200;
             var names = new System.Collections.Generic.List<string>();
             for (int i = 0; i < args.Length; i++)
             {
