@@ -1,5 +1,7 @@
 // Stand-in for Unity's immediate-mode GUI and the cursor. Styles and contents keep
 // what is set on them; drawing draws nothing, and text measures as empty (zero size).
+using System.Runtime.CompilerServices;
+
 namespace UnityEngine
 {
     public enum CursorLockMode { None, Locked, Confined }
@@ -58,11 +60,13 @@ namespace UnityEngine
         public int clipping { get; set; }
         public Vector2 CalcSize(GUIContent content) => Vector2.zero;
         public float CalcHeight(GUIContent content, float width) => 0f;
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
     }
 
     public sealed class GUISkin
     {
+        public Font font { get; set; }
         public GUIStyle label { get; set; } = new() { wordWrap = true };
         public GUIStyle box { get; set; } = new();
         public GUIStyle button { get; set; } = new();
@@ -72,10 +76,12 @@ namespace UnityEngine
     {
         public static GUISkin skin { get; set; } = new();
         public static Color color { get; set; } = Color.white;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static Color backgroundColor { get; set; } = Color.white;
         public static Color contentColor { get; set; } = Color.white;
         public static int depth { get; set; }
         public static void Label(Rect position, string text) { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Label(Rect position, string text, GUIStyle style) { }
         public static void Box(Rect position, string text) { }
         public static void Box(Rect position, string text, GUIStyle style) { }

@@ -31,14 +31,23 @@ namespace UnityEngine
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
         public Vector2 anchoredPosition { get; set; }
-        /// <summary>The box in its own space: its size, placed around the pivot.</summary>
-        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
         /// <summary>The box's corners in world space, from lower left clockwise.</summary>
         public void GetWorldCorners(Vector3[] corners)
         {
             var r = rect;
             corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0)); corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0));
             corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0)); corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0));
+        }
+
+        /// <summary>Its own rect: sizeDelta plus the anchors' share of the parent's rect.</summary>
+        public Rect rect
+        {
+            get
+            {
+                var p = (parent as RectTransform)?.rect.size ?? Vector2.zero;
+                var size = new Vector2(sizeDelta.x + (anchorMax.x - anchorMin.x) * p.x, sizeDelta.y + (anchorMax.y - anchorMin.y) * p.y);
+                return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
+            }
         }
 
         /// <summary>The lower-left corner's offset from its anchor.</summary>
