@@ -203,8 +203,8 @@ namespace LsdLabMod
             // The set can hold fewer masks than Names lists, so an index past the loaded masks
             // counts as unknown.
             int i = Array.FindIndex(Names, x => string.Equals(x, name, StringComparison.OrdinalIgnoreCase));
-            // Unknown names fall back to the sun (18).
-            return i >= 0 && i < count ? i : 18;
+            // Unknown names fall back to the sun (18), or to the first mask in a set too short to hold it.
+            return i >= 0 && i < count ? i : 18 < count ? 18 : 0;
         }
 
         private static bool _looked;
