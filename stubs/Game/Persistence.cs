@@ -1,9 +1,10 @@
 // Stand-in for the game's save loading (Il2CppScheduleOne.Persistence). LoadManager knows the
 // loaded save's folder and its metadata, and Load plays the game's part of loading a save into the
 // "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
-// world (clock, sleep, the item registry with the game's items the mods look for), the hardware
-// stores, the land (flat), the world's places (the RV), the network host, the local player with
-// its movement, phone, hotbar and camera, then the save's property data and workers.
+// world (clock, sleep, the item registry with the game's items the mods look for: the base
+// packagings, the painkiller and its stored model), the hardware stores, the land (flat), the
+// world's places (the RV), the network host, the local player with its movement, phone (with the
+// Products app's sections), hotbar and camera, then the save's property data and workers.
 // SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost) calls both; parts
 // that need more of the world add it here.
 // world (clock, sleep, the item registry with the game's items the mods look for, the product
@@ -84,6 +85,15 @@ namespace Il2CppScheduleOne.Persistence
             // The game's own packagings and first strain, which every world has.
             Base<Product.Packaging.PackagingDefinition>("baggie", "Baggie", p => p.Quantity = 1);
             Base<Product.Packaging.PackagingDefinition>("jar", "Jar", p => p.Quantity = 5);
+            Base<Product.Packaging.PackagingDefinition>("brick", "Brick", p => p.Quantity = 20);
+            // The painkiller, whose stored model (one tile on a rack, kept like a prefab) stands on shelves.
+            Base<StorableItemDefinition>("paracetamol", "Paracetamol", p =>
+            {
+                var model = new GameObject("Paracetamol_Stored");
+                model.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(model);
+                (p.StoredItem = model.AddComponent<Storage.StoredItem>())._coordinateFootprintTilePairs.Add(new Il2CppSystem.Object());
+            });
             var kush = Base<Product.ProductDefinition>("ogkush", "OG Kush", p => p.DrugTypes.Add(new Product.DrugTypeContainer { DrugType = Product.EDrugType.Marijuana }));
             managers.AddComponent<Product.ProductManager>().AllProducts.Add(kush);
 
@@ -107,6 +117,22 @@ namespace Il2CppScheduleOne.Persistence
             player.AddComponent<PlayerMovement>();
             player.AddComponent<PlayerInventory>();
             player.AddComponent<Phone>();
+            // The phone's Products app: a section for each drug type the game sells, and the favourites.
+            var products = player.AddComponent<UI.Phone.ProductManagerApp.ProductManagerApp>();
+            foreach (var type in new[] { "Favourites", "Marijuana", "Methamphetamine", "Cocaine", "Shrooms" })
+            {
+                var section = new GameObject(type + "_Container");
+                section.transform.SetParent(player.transform, false);
+                var c = section.AddComponent<UI.Phone.ProductManagerApp.ProductTypeContainer>();
+                if (type == "Favourites") products.FavouritesContainer = c;
+                else c._drugType = Enum.Parse<Product.EDrugType>(type);
+                var title = new GameObject("Title");
+                title.transform.SetParent(section.transform, false);
+                title.AddComponent<Il2CppTMPro.TextMeshPro>().text = type;
+                c.Enteries = new GameObject("Entries").AddComponent<RectTransform>();
+                c.Enteries.SetParent(section.transform, false);
+                products.ProductTypeContainers.Add(c);
+            }
             var cam = new GameObject("Camera") { tag = "MainCamera" };
             cam.transform.SetParent(player.transform, false);
             player.AddComponent<PlayerCamera>().Camera = cam.AddComponent<Camera>();

@@ -86,7 +86,9 @@ namespace Il2CppScheduleOne.Product
         public void DiscoverProduct(string productID)
         {
             var p = Registry.GetItem<ProductDefinition>(productID);
-            if (p != null && !DiscoveredProducts.Contains(p)) DiscoveredProducts.Add(p);
+            if (p == null || DiscoveredProducts.Contains(p)) return;
+            DiscoveredProducts.Add(p);
+            PlayerSingleton<UI.Phone.ProductManagerApp.ProductManagerApp>.Instance?.CreateEntry(p);
         }
 
         public void SetProductListed(string productID, bool listed)

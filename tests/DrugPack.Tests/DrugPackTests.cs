@@ -2,6 +2,17 @@ using System;
 using System.IO;
 using System.Linq;
 using DrugPack;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Economy;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Money;
+using Il2CppScheduleOne.NPCs.Behaviour;
+using Il2CppScheduleOne.Product;
+using Il2CppScheduleOne.Product.Packaging;
+using Il2CppScheduleOne.Quests;
+using Il2CppScheduleOne.UI;
+using Il2CppScheduleOne.UI.Phone.ProductManagerApp;
 using MelonHost;
 using MelonLoader;
 using UnityEngine;
@@ -142,6 +153,148 @@ namespace DrugPack.Tests
             w.Finish(filler);
             Assert.Equal(10, Vl.LabStations.Take(filler));
             Assert.Equal(10, World.Have("eldelio.vapelab:products/mint-frost"));
+        }
+
+        [Fact]
+        public void ACustomerMissingADrugTypeGetsANeutralEntryBeforeTheAffinityMoves()
+        {
+            var c = new GameObject("Customer").AddComponent<Customer>();
+            c.currentAffinityData.ProductAffinities.Add(new ProductTypeAffinity { DrugType = EDrugType.Marijuana, Affinity = 0.5f });
+            c.AdjustAffinity(EDrugType.Heroin, 0.25f);
+            Assert.Equal(0.25f, c.currentAffinityData.ProductAffinities.Single(a => a.DrugType == EDrugType.Heroin).Affinity);
+        }
+
+        [Fact]
+        public void TheSweepGivesRegistryCustomersEveryDrugType()
+        {
+            var go = new GameObject("Regular");
+            go.AddComponent<Il2CppScheduleOne.NPCs.NPC>();
+            var c = go.AddComponent<Customer>();
+            w.Host.Frames(21, 1f);
+            Assert.Equal(Enum.GetValues<EDrugType>().Length, c.currentAffinityData.ProductAffinities.Count);
+            Assert.All(c.currentAffinityData.ProductAffinities, a => Assert.Equal(0f, a.Affinity));
+        }
+
+        [Fact]
+        public void APillProductGetsAPillsSectionInTheProductsApp()
+        {
+            var app = PlayerSingleton<ProductManagerApp>.Instance;
+            NetworkSingleton<ProductManager>.Instance.DiscoverProduct("eldelio.pillpress:products/blue-diamonds");
+            var pills = app.ProductTypeContainers.Single(c => c.DrugType == EDrugType.MDMA);
+            Assert.Equal("Pills", pills.GetComponentsInChildren<Il2CppTMPro.TMP_Text>(true)[0].text);
+            Assert.Equal("eldelio.pillpress:products/blue-diamonds", pills.Enteries.GetChild(0).GetComponent<ProductEntry>().Definition.ID);
+            Assert.Single(app.ProductTypeContainers, c => c.DrugType == EDrugType.Marijuana && c != app.FavouritesContainer);
+        }
+
+        [Fact]
+        public void ADealerUnpacksCustomPackagingIntoTheGamesOfTheSameSize()
+        {
+            var dealer = new GameObject("Dealer").AddComponent<Dealer>();
+            var reds = Registry.GetItem<ProductDefinition>("eldelio.tobaccobarn:products/classic-reds");
+            var tin = Registry.GetItem<PackagingDefinition>("tb_tin");
+            var ten = ScriptableObject.CreateInstance<PackagingDefinition>();
+            ten.ID = "test_box10"; ten.Quantity = 10;
+            var twenty = ScriptableObject.CreateInstance<PackagingDefinition>();
+            twenty.ID = "test_box20"; twenty.Quantity = 20;
+            foreach (var pack in new[] { tin, ten, twenty })
+            {
+                var slot = new ItemSlot();
+                slot.SetStoredItem(new ProductItemInstance(reds, 1, EQuality.Standard, pack));
+                dealer.ItemSlots.Add(slot);
+            }
+            Assert.Equal(35, dealer.GetOrderableProductQuantity(reds));
+            var packs = dealer.ItemSlots.Select(s => ((ProductItemInstance)s.ItemInstance).AppliedPackaging.ID).ToArray();
+            Assert.Equal(new[] { "jar", "test_box10", "brick" }, packs);
+        }
+
+        [Fact]
+        public void RepeatedHandoversWithinTheirWindowsAreDropped()
+        {
+            var money = NetworkSingleton<MoneyManager>.Instance;
+            var c = new GameObject("Buyer").AddComponent<Customer>();
+            var deal = new Contract { Payment = 100f };
+            float cash = money.cashBalance;
+            c.ProcessHandover(deal);
+            w.Host.Frames(5, 1f);
+            c.ProcessHandover(deal);                 // 5 s later: the same contract again
+            Assert.Equal(cash + 100f, money.cashBalance);
+            w.Host.Frames(4, 1f);
+            c.ProcessHandover(deal);                 // 9 s after the first
+            Assert.Equal(cash + 200f, money.cashBalance);
+            var other = new GameObject("Other").AddComponent<Customer>();
+            other.ProcessHandoverClient(new Contract { Payment = 10f });
+            w.Host.Frames(2, 1f);
+            other.ProcessHandoverClient(new Contract { Payment = 10f });   // the same customer 2 s later
+            Assert.Equal(cash + 210f, money.cashBalance);
+            var popup = new GameObject("Popup").AddComponent<DealCompletionPopup>();
+            popup.PlayPopup(c);
+            popup.PlayPopup(other);                  // within 1.5 s
+            Assert.Same(c, popup.Shown);
+            w.Host.Frames(2, 1f);
+            popup.PlayPopup(other);
+            Assert.Same(other, popup.Shown);
+        }
+
+        [Fact]
+        public void ABodySearchThatFindsOnlyTobaccoLetsThePlayerGo()
+        {
+            World.Empty();
+            var search = new GameObject("Officer").AddComponent<BodySearchBehaviour>();
+            Tb.LabInv.Give("eldelio.tobaccobarn:products/classic-reds", 2, 3);
+            Assert.False(search.DoesPlayerContainItemsOfInterest());
+            Vl.LabInv.Give("eldelio.vapelab:products/mint-frost", 2, 1);
+            Assert.True(search.DoesPlayerContainItemsOfInterest());
+            World.Empty();
+        }
+
+        [Fact]
+        public void UsingHeldTobaccoPuffsSmoke()
+        {
+            World.Empty();
+            Tb.LabInv.Give("eldelio.tobaccobarn:products/classic-reds", 2, 5);
+            w.Host.Equip(0);
+            Cursor.visible = false;                                    // playing, no menu open
+            w.Host.Hold(KeyCode.Mouse0);
+            try
+            {
+                w.Host.Frames(2);
+                Tb.LabInv.Inv.hotbarSlots[0].ChangeQuantity(-1);      // the game uses one up
+                w.Host.Frames(1);
+            }
+            finally { w.Host.Hold(KeyCode.Mouse0, false); w.Host.Equip(-1); Cursor.visible = true; }
+            Assert.True(w.Logged("Tobacco Barn: smoked one (5 -> 4)."));
+            Assert.NotNull(GameObject.Find("tb_SmokePuff"));
+            World.Empty();
+        }
+
+        [Fact]
+        public void CuringRacksNearARunningAirConditionerCureFaster()
+        {
+            var rack = World.Tobacco("tb_rack");
+            var cure = rack.Spec.Recipes[0];
+            float plain = Tb.LabStations.StMinutes(rack, cure);
+            var ac = new GameObject("AC").AddComponent<Il2CppScheduleOne.ObjectScripts.AirConditioner>();
+            ac.CurrentMode = Il2CppScheduleOne.ObjectScripts.AirConditioner.EMode.Heating;
+            ac.TemperatureEmitter = ac.gameObject.AddComponent<Il2CppScheduleOne.Temperature.TemperatureEmitter>();
+            ac.TemperatureEmitter.Temperature = 30f;
+            ac.transform.position = rack.P.Go.transform.position;
+            try
+            {
+                w.Host.Frames(4, 1f);                  // the air conditioners are looked for every 3 s
+                Assert.True(Tb.LabStations.StMinutes(rack, cure) < plain);
+            }
+            finally { UnityEngine.Object.DestroyImmediate(ac.gameObject); w.Host.Frames(4, 1f); }
+        }
+
+        [Fact]
+        public void GrowBedsGrowFasterInAGreenhouse()
+        {
+            var bed = World.Tobacco("tb_growbed");
+            var grow = bed.Spec.Recipes[0];
+            float plain = Tb.LabStations.StMinutes(bed, grow);
+            AppDomain.CurrentDomain.SetData("EldeLio.GreenhouseBoost", (Func<Vector3, float>)(p => 1.5f));
+            try { Assert.Equal(plain / 1.5f, Tb.LabStations.StMinutes(bed, grow), 3); }
+            finally { AppDomain.CurrentDomain.SetData("EldeLio.GreenhouseBoost", null); }
         }
     }
 }
