@@ -13,6 +13,7 @@ using Il2CppScheduleOne.Product.Packaging;
 using Il2CppScheduleOne.Quests;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone.ProductManagerApp;
+using Il2CppScheduleOne.UI.Shop;
 using MelonHost;
 using MelonLoader;
 using UnityEngine;
@@ -295,6 +296,62 @@ namespace DrugPack.Tests
             AppDomain.CurrentDomain.SetData("EldeLio.GreenhouseBoost", (Func<Vector3, float>)(p => 1.5f));
             try { Assert.Equal(plain / 1.5f, Tb.LabStations.StMinutes(bed, grow), 3); }
             finally { AppDomain.CurrentDomain.SetData("EldeLio.GreenhouseBoost", null); }
+        }
+
+        [Fact]
+        public void EveryRunningLabPutsItsDevStationsInARowOfItsOwn()
+        {
+            var rows = new[] { "DP_DmtLab", "DP_EdiblesKitchen", "DP_LsdLab", "DP_PillPress", "DP_PreRollShop", "DP_VapeLab", "EvlaTo" }
+                .Select(p => typeof(DrugPackMod).Assembly.GetType(p + ".DordeTia.LabHost").GetField("Def").GetValue(null))
+                .Select(d => (int)d.GetType().GetField("DevRow").GetValue(d)).ToList();
+            Assert.Equal(rows.Count, rows.Distinct().Count());
+        }
+
+        [Fact]
+        public void LabItemsLentThePainkillersShelfModelGetOneOfTheirOwn()
+        {
+            w.Host.Frames(9, 1f);
+            var seeds = Registry.GetItem<StorableItemDefinition>("tb_seeds");
+            Assert.Equal("Shelf_tb_seeds", seeds.StoredItem.name);
+            Assert.NotNull(seeds.StoredItem.transform.Find("Picture"));
+            var prefixes = new[] { "tb_", "vl_", "ek_", "pr_", "ad_", "dl_", "ls_", "pp_", "pl_" };
+            int labItems = Registry.Instance.GetAllItems().Count(d => d is StorableItemDefinition && prefixes.Any(d.ID.StartsWith));
+            Assert.True(w.Logged("[Drug Pack] Shelf models: " + labItems + " modded item(s)"));
+        }
+
+        [Fact]
+        public void LabSuppliersTakeFourTimesTheItemsWhileTheStacksFitTheSmallestDrop()
+        {
+            var drop = new GameObject("Drop").AddComponent<DeadDrop>();
+            drop.Storage = drop.gameObject.AddComponent<Il2CppScheduleOne.Storage.StorageEntity>();
+            for (int i = 0; i < 3; i++) drop.Storage.ItemSlots.Add(new ItemSlot());
+            var vern = Tb.LabNpcs.SupplierNpc.gameObject.GetComponent<Supplier>();
+            vern.DeaddropRequested();
+            Assert.Equal(40, Supplier.DeaddropItemLimit);
+            var screen = vern.OrderScreen;
+            screen.ItemLimitLabel = new GameObject("Limit").AddComponent<Il2CppTMPro.TextMeshPro>();
+            var seeds = new ShopListing { Item = Registry.GetItem<StorableItemDefinition>("tb_seeds") };   // 20 a stack
+            var food = new ShopListing { Item = Registry.GetItem<StorableItemDefinition>("tb_food") };     // 10 a stack
+            screen.ChangeListingQuantity(seeds, 40);
+            Assert.True(screen.CanConfirmOrder());
+            screen.ChangeListingQuantity(food, 1);                // 41 items
+            Assert.False(screen.CanConfirmOrder());
+            screen.ChangeListingQuantity(seeds, -40);
+            screen.ChangeListingQuantity(food, 30);               // 31 food: 4 stacks for 3 slots
+            Assert.False(screen.CanConfirmOrder());
+            Assert.Equal("Too many stacks for one dead drop (4/3)", screen.ItemLimitLabel.text);
+            screen.ChangeListingQuantity(food, -31);
+            screen.ChangeListingQuantity(seeds, 30);
+            Supplier.DeaddropItemLimit = 20;                      // the game's own limit refuses 30
+            Assert.False(screen.CanConfirmOrder());
+            Supplier.DeaddropItemLimit = 40;
+            screen.Close();
+            Assert.Equal(10, Supplier.DeaddropItemLimit);
+            var other = new GameObject("Supplier").AddComponent<Supplier>();
+            other.ID = "someone";
+            other.DeaddropRequested();
+            Assert.Equal(10, Supplier.DeaddropItemLimit);
+            other.OrderScreen.Close();
         }
     }
 }

@@ -105,7 +105,8 @@ internal static class ShelfLook
                 ItemDefinition q = items[i];
                 if (q?.ID == null) continue;
                 if (!(q.ID.StartsWith("htf_") || q.ID.StartsWith("vl_") || q.ID.StartsWith("tb_") ||
-                    q.ID.StartsWith("ek_") || q.ID.StartsWith("pr_"))) continue;
+                    q.ID.StartsWith("ek_") || q.ID.StartsWith("pr_") || q.ID.StartsWith("ad_") || q.ID.StartsWith("dl_") ||
+                    q.ID.StartsWith("ls_") || q.ID.StartsWith("pp_") || q.ID.StartsWith("pl_"))) continue;
                 StorableItemDefinition s = q.TryCast<StorableItemDefinition>();
                 if (s == null) continue;
                 n++;

@@ -36,7 +36,7 @@ namespace DrugPack
                     postfix: new HarmonyMethod(typeof(ShopFix2), nameof(ClosePost)));
 
                 var can = new HarmonyMethod(typeof(ShopFix2), nameof(CanPost));
-                // Running last lets this postfix overwrite any earlier patch's answer.
+                // Running last, this postfix only refuses once every earlier patch has answered.
                 can.priority = Priority.Last;
                 h.Patch(AccessTools.Method(typeof(PhoneShopInterface), "CanConfirmOrder", null, null), postfix: can);
 
@@ -178,7 +178,7 @@ namespace DrugPack
             try
             {
                 int n; bool big;
-                __result = Ok(__instance, out n, out big);
+                __result = __result && Ok(__instance, out n, out big);
             }
             catch { }
         }

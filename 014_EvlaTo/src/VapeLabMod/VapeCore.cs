@@ -22,7 +22,7 @@ namespace VapeLabMod
                 Short = "vapes", KindName = "Vapes", Accent = Teal,
                 Compat = S1API.Products.DrugType.Marijuana, InputType = S1API.Products.DrugType.Marijuana,
                 InputName = "weed", Template = "ogkush", Region = S1API.Map.Region.Westville,
-                DevKey = KeyCode.Comma, DevRow = 0,
+                DevKey = KeyCode.Comma, DevRow = 7,
 
                 Products = new[]
                 {
