@@ -4,7 +4,8 @@
 // world (clock, sleep, the item registry with the game's items the mods look for: the base
 // packagings, the painkiller and its stored model), the hardware stores, the land (flat), the
 // world's places (the RV), the network host, the local player with its movement, phone (with the
-// Products app's sections), hotbar and camera, then the save's property data and workers.
+// Delivery app's store rows and the Products app's sections), hotbar and camera, then the save's
+// property data and workers.
 // SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost) calls both; parts
 // that need more of the world add it here.
 // world (clock, sleep, the item registry with the game's items the mods look for, the product
@@ -32,6 +33,7 @@ using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
 [assembly: InternalsVisibleTo("MelonHost")]
+[assembly: InternalsVisibleTo("S1API")]
 
 namespace Il2CppScheduleOne.Persistence
 {
@@ -78,8 +80,11 @@ namespace Il2CppScheduleOne.Persistence
             managers.AddComponent<SleepController>();
             managers.AddComponent<SleepMenu>();
 
-            // The item registry, holding the game's own items the mods look for.
+            // The item registry, holding the game's own items the mods look for; the products mixed
+            // in the last session are gone.
             managers.AddComponent<Registry>();
+            foreach (var mix in Product.ProductManager.Mixed) Registry.Items.Remove(mix);
+            Product.ProductManager.Mixed.Clear();
             foreach (var id in new[] { "grandfatherclock" })
                 if (!Registry.ItemExists(id)) ScriptableObject.CreateInstance<StorableItemDefinition>().ID = id;
             // The game's own packagings and first strain, which every world has.
@@ -117,6 +122,15 @@ namespace Il2CppScheduleOne.Persistence
             player.AddComponent<PlayerMovement>();
             player.AddComponent<PlayerInventory>();
             player.AddComponent<Phone>();
+            // The phone's Delivery app: a row for each store there is, matched to it.
+            var delivery = player.AddComponent<UI.Phone.Delivery.DeliveryApp>();
+            foreach (var store in ShopInterface.AllShops)
+            {
+                var row = new GameObject(store.ShopName + " Deliveries").AddComponent<UI.Phone.Delivery.DeliveryShop>();
+                row.MatchingShopInterfaceName = store.ShopName;
+                row._MatchingShop_k__BackingField = store;
+                delivery.AddShop(row);
+            }
             // The phone's Products app: a section for each drug type the game sells, and the favourites.
             var products = player.AddComponent<UI.Phone.ProductManagerApp.ProductManagerApp>();
             foreach (var type in new[] { "Favourites", "Marijuana", "Methamphetamine", "Cocaine", "Shrooms" })

@@ -123,9 +123,26 @@ namespace Il2CppScheduleOne.Product
         [MethodImpl(MethodImplOptions.NoInlining)]
         public MixRecipe GetRecipe(Il2CppSystem.Collections.Generic.List<Effects.Effect> productProperties, Effects.Effect mixerProperty) => null;
 
-        /// <summary>A new mix gets its name: the mixed product becomes known.</summary>
+        /// <summary>The products mixed in this session; a new session starts without them.</summary>
+        internal static readonly List<ProductDefinition> Mixed = new();
+
+        /// <summary>A new mix gets its name: a product with the source's effects and the mixer's,
+        /// recorded as a recipe and known.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void RpcLogic___FinishAndNameMix_4237212381(string productID, string ingredientID, string mixName, string mixID) { }
+        public void RpcLogic___FinishAndNameMix_4237212381(string productID, string ingredientID, string mixName, string mixID)
+        {
+            var source = Registry.GetItem<ProductDefinition>(productID);
+            if (source == null || Registry.ItemExists(mixID)) return;
+            var mix = ScriptableObject.CreateInstance<ProductDefinition>();
+            mix.ID = mixID; mix.Name = mixName; mix.Price = source.Price; mix.MarketValue = source.MarketValue;
+            foreach (var t in source.DrugTypes) mix.DrugTypes.Add(t);
+            new ObjectScripts.MixOperation(productID, EQuality.Standard, ingredientID, 1).GetOutput(out var effects);
+            foreach (var e in effects) mix.Properties.Add(e);
+            AllProducts.Add(mix);
+            Mixed.Add(mix);
+            Recipes.Add(new MixRecipe { ProductID = productID, MixerID = ingredientID, Output = mix });
+            DiscoverProduct(mixID);
+        }
     }
 
     /// <summary>The picture of a product in a packaging: none made here, the caller's own stands.</summary>

@@ -83,7 +83,7 @@ namespace Il2CppScheduleOne.UI.Phone.Delivery
     }
 
     /// <summary>The delivery app: a row per shop that delivers; opening a row opens its shop page.</summary>
-    public class DeliveryApp : MonoBehaviour
+    public class DeliveryApp : DevUtilities.PlayerSingleton<DeliveryApp>
     {
         public sealed class ShopElement : Il2CppSystem.Object
         {

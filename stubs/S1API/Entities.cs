@@ -1,7 +1,7 @@
 // Stand-in for S1API's NPCs (S1API.Entities, .Map, .Economy): custom NPCs are the NPC
 // subclasses of the loaded mods, created (ConfigurePrefab, then OnCreated) when a save loads;
-// the prefab builder keeps what it is given. A supplier gets its shop and, where the world has its
-// dead drop, its stash there. NPCs gone with a scene are made again at the next load.
+// the prefab builder keeps what it is given. A supplier gets its shop, with an unmatched row in the
+// Delivery app, and, where the world has its dead drop, its stash there. NPCs gone with a scene are made again at the next load.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -124,6 +124,16 @@ namespace S1API.Entities
             _s = s; _data = data;
             _shop = s.gameObject.AddComponent<Il2CppScheduleOne.UI.Shop.ShopInterface>();
             _shop.ShopName = s.fullName;
+            _shop.ShopCode = "s1api_supplier_" + s.ID;
+            // A row in the phone's Delivery app; the app matched its rows when it was made, so this
+            // one names its shop but is not matched to it.
+            var app = Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.UI.Phone.Delivery.DeliveryApp>.Instance;
+            if (app != null)
+            {
+                var row = new GameObject(_shop.ShopName + " Deliveries").AddComponent<Il2CppScheduleOne.UI.Phone.Delivery.DeliveryShop>();
+                row.MatchingShopInterfaceName = _shop.ShopCode;
+                app.AddShop(row);
+            }
         }
         public Il2CppScheduleOne.Economy.Supplier.ESupplierStatus Status => _s.Status;
         /// <summary>The supplier's shop, named after them: it sells their delivery items that the game has.</summary>

@@ -353,5 +353,51 @@ namespace DrugPack.Tests
             Assert.Equal(10, Supplier.DeaddropItemLimit);
             other.OrderScreen.Close();
         }
+
+        [Fact]
+        public void TheDeliveryAppFindsTheLabSuppliersShops()
+        {
+            var app = PlayerSingleton<Il2CppScheduleOne.UI.Phone.Delivery.DeliveryApp>.Instance;
+            var row = app._shopElements.Single(e => e.Shop.MatchingShopInterfaceName == "s1api_supplier_vl_skye");
+            app.SetOpen(true);
+            try
+            {
+                Assert.Equal("Skye Vance", row.Shop.MatchingShop?.ShopName);
+                row.Button.onClick.Invoke();
+                Assert.True(row.Shop.IsOpen);
+            }
+            finally { app.SetOpen(false); }
+        }
+
+        [Fact]
+        public void TheVansReadyCheckIsTakenAsTrueForFiveSeconds()
+        {
+            Assert.True(S1API.Internal.Deliveries.SupplierDeliveryVehicleRuntime.PrefabsReadyForLocalProcess);
+            w.Host.Save();
+            w.Host.LeaveScene();
+            try
+            {
+                Assert.True(S1API.Internal.Deliveries.SupplierDeliveryVehicleRuntime.PrefabsReadyForLocalProcess);
+                w.Host.Frames(6, 1f);
+                Assert.False(S1API.Internal.Deliveries.SupplierDeliveryVehicleRuntime.PrefabsReadyForLocalProcess);
+            }
+            finally { w.Host.LoadSave(); w.Host.Frames(3); }
+        }
+
+        [Fact]
+        public void ModdedMixesComeBackAfterAReload()
+        {
+            var mixer = ScriptableObject.CreateInstance<PropertyItemDefinition>();
+            mixer.ID = "testmint";
+            NetworkSingleton<ProductManager>.Instance.RpcLogic___FinishAndNameMix_4237212381(
+                "eldelio.tobaccobarn:products/classic-reds", "testmint", "Minty Reds", "eldelio.tobaccobarn:mix/minty-reds");
+            w.Host.Save();
+            w.Host.LeaveScene();
+            w.Host.LoadSave();
+            w.Host.Frames(3);
+            Assert.Equal("Minty Reds", Registry.GetItem<ProductDefinition>("eldelio.tobaccobarn:mix/minty-reds")?.Name);
+            Assert.True(w.Logged("Restored 1 mixed product(s) from the save."));
+            Assert.False(w.Logged("asset-free fallback"));
+        }
     }
 }
