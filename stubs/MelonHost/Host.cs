@@ -27,6 +27,8 @@ namespace MelonHost
             Directory.CreateDirectory(Path.Combine(root, "UserData"));
             Directory.CreateDirectory(Path.Combine(root, "Mods"));
             MelonEnvironment.GameRootDirectory = Path.GetFullPath(root);
+            // MelonLoader has the game's and the libraries' assemblies loaded before any mod starts.
+            foreach (var a in typeof(Host).Assembly.GetReferencedAssemblies()) Assembly.Load(a);
         }
 
         /// <summary>Creates the mod an assembly names in its MelonInfo and registers it.</summary>

@@ -1,0 +1,143 @@
+using System;
+using System.Linq;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Economy;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.Levelling;
+using Il2CppScheduleOne.Product;
+using Il2CppScheduleOne.Product.Packaging;
+using UnityEngine;
+using Xunit;
+using Tb = EvlaTo.DordeTia;
+using Vl = DP_VapeLab.DordeTia;
+
+namespace DrugPack.Tests
+{
+    /// <summary>The Tobacco Barn and the Vape Lab through the lab framework, each in its own copy.</summary>
+    [Collection("DrugPack")]
+    public sealed class LabTests
+    {
+        readonly World w;
+        public LabTests(World world) { w = world; }
+
+        [Fact]
+        public void WithTheLsdLabInThePackJuniperSuppliesBothLabsAndVernAndSkyeStepBack()
+        {
+            var lm = NetworkSingleton<LevelManager>.Instance;
+            lm.Rank = ERank.Hoodlum; lm.Tier = 1;                // the first labs open at Hoodlum
+            try { w.Host.Frames(1200); }
+            finally { lm.Rank = ERank.Street_Rat; lm.Tier = 1; }
+            var juniper = DP_LsdLab.DordeTia.LabNpcs.SupplierNpc;
+            Assert.True(juniper.Relationship.IsUnlocked);
+            Assert.StartsWith("Hey, it's Juniper. I supply every lab in town now", juniper.Texts[0]);
+            Assert.True(juniper.gameObject.GetComponent<Supplier>().DeliveriesEnabled);
+            foreach (var id in new[] { "tb_growbed", "tb_seeds", "tb_tin", "vl_press", "vl_terp_mint", "vl_box" })
+                Assert.True(juniper.Supplier.Shop.HasItem(id), id);
+            Assert.False(Tb.LabNpcs.SupplierNpc.Relationship.IsUnlocked);
+            Assert.False(Vl.LabNpcs.SupplierNpc.Relationship.IsUnlocked);
+        }
+
+        [Fact]
+        public void VapesAreGameProductsInTheirBoxAndCustomersOrderThem()
+        {
+            var vape = Registry.GetItem<ProductDefinition>("eldelio.vapelab:products/blue-razz");
+            Assert.Equal("Blue Razz Ice Vape", vape.Name);
+            Assert.Equal(EDrugType.Marijuana, vape.DrugType);
+            Assert.Equal(5, Registry.GetItem<PackagingDefinition>("vl_box").Quantity);
+            NetworkSingleton<ProductManager>.Instance.SetProductListed(vape.ID, true);
+            try
+            {
+                var customer = new GameObject("Customer").AddComponent<Customer>();
+                Assert.Contains(customer.TryGenerateContract(null).Products.entries, e => e.ProductID == vape.ID);
+            }
+            finally { NetworkSingleton<ProductManager>.Instance.SetProductListed(vape.ID, false); }
+        }
+
+        [Fact]
+        public void HandsOnStepsOnTheScreenSetTheBatchQuality()
+        {
+            World.Empty();
+            var rack = World.Tobacco("tb_rack");
+            Tb.LabInv.Give("tb_greenleaf", -1, 10);
+            Tb.LabScreen.DevDemo("Curing Rack", 0, 0, 0f);
+            Assert.True(Tb.LabScreen.Open);
+            Tb.LabScreen.DevComplete(0.95f);
+            Assert.Equal(new[] { 3 }, rack.Queue);                  // Air Cure makes 2, one up for clean work
+            Tb.LabScreen.Close();
+            rack.Queue.Clear();
+        }
+
+        [Fact]
+        public void OscarStocksBothLabsGearOnceYouReachTheRank()
+        {
+            var oscar = new GameObject("Oscar's").AddComponent<Il2CppScheduleOne.UI.Shop.ShopInterface>();
+            oscar.ShopName = "Oscar's";
+            var lm = NetworkSingleton<LevelManager>.Instance;
+            lm.Rank = ERank.Hoodlum; lm.Tier = 5;
+            try
+            {
+                w.Host.Frames(240);
+                Assert.Contains(oscar.Listings, l => l.Item.ID == "tb_growbed");
+                Assert.Contains(oscar.Listings, l => l.Item.ID == "vl_cart");
+            }
+            finally { lm.Rank = ERank.Street_Rat; lm.Tier = 1; }
+        }
+
+        [Fact]
+        public void AWorkerKeepsTheGrowBedLoadedFromTheShelf()
+        {
+            var bed = World.Tobacco("tb_growbed");
+            var rv = Il2CppScheduleOne.Property.Property.OwnedProperties[0];
+            bed.P.Go.transform.position = rv.transform.position;
+            var worker = new GameObject("Botanist").AddComponent<Il2CppScheduleOne.Employees.Employee>();
+            worker.ID = "botanist"; worker.FirstName = "Bo";
+            rv.Employees.Add(worker);
+            var shelf = new GameObject("Shelf").AddComponent<Il2CppScheduleOne.EntityFramework.BuildableItem>();
+            var storage = shelf.gameObject.AddComponent<Il2CppScheduleOne.Storage.StorageEntity>();
+            for (int i = 0; i < 8; i++) storage.ItemSlots.Add(new ItemSlot());
+            rv.BuildableItems.Add(shelf);
+            storage.InsertItem(Registry.GetItem("tb_seeds").GetDefaultInstance(2));
+            storage.InsertItem(Registry.GetItem("tb_food").GetDefaultInstance(2));
+            try
+            {
+                Assert.StartsWith("Bo (Botanist) runs the Tobacco Grow Bed", Tb.LabWorkers.NextWorker(bed, 0));
+                bed.Job.Restock = false;
+                w.Host.Frames(200);
+                Assert.Equal(2, bed.Queue.Count);
+            }
+            finally { bed.Job = null; bed.Queue.Clear(); rv.Employees.Remove(worker); rv.BuildableItems.Remove(shelf); }
+        }
+
+        [Fact]
+        public void VapesMixAsWeedAtFifteenPercentMore()
+        {
+            var profile = S1API.Products.ProductMixingProfiles.Get(Vl.LabProducts.Kind);
+            Assert.Equal(S1API.Products.ProductMixingMap.Marijuana, profile.Map);
+            var output = profile.Output(new S1API.Products.ProductMixingOutputRequest { SourcePrice = 80f, MixName = "Haze Cloud" });
+            Assert.Equal(92f, output.Price);
+            Assert.Equal("Haze Cloud", output.Name);
+        }
+
+        [Fact]
+        public void BothLabsStationsComeBackWithTheSave()
+        {
+            World.Empty();
+            var bed = World.Tobacco("tb_growbed");
+            Tb.LabInv.Give("tb_seeds", -1, 1);
+            Tb.LabInv.Give("tb_food", -1, 1);
+            Assert.Equal(1, Tb.LabStations.Load(bed, 0, 1));
+            var press = World.Vape("vl_press");
+            Vl.LabInv.Give("ogkush", 3, 5);
+            Vl.LabInv.Give("vl_filterbags", -1, 1);
+            Assert.Equal(1, Vl.LabStations.Load(press, 0, 1));
+            w.Host.Save();
+            w.Host.LeaveScene();
+            Assert.DoesNotContain(Tb.LabStations.All, s => s.P?.Go != null);
+            w.Host.LoadSave();
+            w.Host.Frames(3);
+            Assert.Single(Tb.LabStations.All.Single(s => s.Spec.Id == "tb_growbed" && s.P?.Go != null).Queue);
+            Assert.Equal(new[] { 3 }, Vl.LabStations.All.Single(s => s.Spec.Id == "vl_press" && s.P?.Go != null).Queue);
+        }
+    }
+}
