@@ -1,5 +1,5 @@
 // Stand-in for the game's player (Il2CppScheduleOne.PlayerScripts): the local player and the list of
-// players, its movement, which keeps its flags and moves the player on a teleport, its camera and
+// players, its movement, which keeps its flags and moves the player on a teleport, its camera (turned and moved at once) and
 // its hotbar with the slot in hand.
 using Il2CppScheduleOne.DevUtilities;
 using UnityEngine;
@@ -15,6 +15,9 @@ namespace Il2CppScheduleOne.PlayerScripts
         public bool IsInVehicle { get; internal set; }
         public bool IsSleeping { get; internal set; }
         public bool IsArrested { get; internal set; }
+        public string PlayerName { get; internal set; }
+        /// <summary>The player's character model.</summary>
+        public AvatarFramework.Avatar Avatar;
     }
 
     /// <summary>The first-person camera: the camera it looks through and the menus holding it still.</summary>
@@ -27,6 +30,17 @@ namespace Il2CppScheduleOne.PlayerScripts
         public void RemoveActiveUIElement(string name) => activeUIElements.Remove(name);
         public void SetCanLook(bool c) => CanLook = c;
         public int ActiveUIElementCount => activeUIElements.Count;
+        /// <summary>Turns the camera to face a point (at once here).</summary>
+        public void LookAt(Vector3 target, float duration = 0.2f)
+        {
+            if (Camera != null) Camera.transform.LookAt(target);
+        }
+        /// <summary>Moves the camera to a point and angle (in at once here), until stopped.</summary>
+        public void OverrideTransform(Vector3 position, Quaternion rotation, float lerpTime, bool keepParented = false)
+        {
+            if (Camera != null) Camera.transform.SetPositionAndRotation(position, rotation);
+        }
+        public void StopTransformOverride(float lerpTime, bool reenableCameraLook = true, bool returnToOriginalRotation = true) { }
     }
 
     /// <summary>The hotbar: nine slots that items stack into.</summary>
@@ -40,6 +54,9 @@ namespace Il2CppScheduleOne.PlayerScripts
         /// <summary>What is held ready to use; nothing held is null.</summary>
         public Il2CppScheduleOne.Equipping.Equippable Equippable { get; private set; }
         internal void Equip(int slot) => equippedSlot = slot < 0 ? null : (HotbarSlot)hotbarSlots[slot];
+        /// <summary>Whether the player may take items in hand.</summary>
+        public bool EquippingEnabled { get; private set; } = true;
+        public void SetEquippingEnabled(bool enabled) => EquippingEnabled = enabled;
 
         public bool CanItemFitInInventory(Il2CppScheduleOne.ItemFramework.ItemInstance item, int quantity = 1)
         {
@@ -72,6 +89,7 @@ namespace Il2CppScheduleOne.PlayerScripts
         public bool ForceSprint;
         public bool CanMove = true;
         public void Teleport(Vector3 position, bool keepVelocity) { transform.position = position; }
+        public void Teleport(Vector3 position, Quaternion rotation, bool keepVelocity) { transform.SetPositionAndRotation(position, rotation); }
     }
 }
 

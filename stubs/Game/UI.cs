@@ -1,10 +1,11 @@
-// Stand-in for the game's menus, notifications, phone and shops (Il2CppScheduleOne.UI, .UI.Phone,
+// Stand-in for the game's menus, loading screen, notifications, phone and shops (Il2CppScheduleOne.UI, .UI.Phone,
 // .UI.Shop). Nothing is shown: a notification goes nowhere, the phone and the sleep menu keep
 // whether they are open, and a shop keeps its name and the items it lists. AllShops lists every
 // shop made, until the next save load.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Il2CppScheduleOne.UI
 {
@@ -20,6 +21,18 @@ namespace Il2CppScheduleOne.UI
         public bool IsMenuOpen { get; private set; }
         public void OpenMenu() => IsMenuOpen = true;
         public void CloseMenu() => IsMenuOpen = false;
+    }
+
+    /// <summary>The game's loading screen: it keeps its pictures, labels and whether it is open.</summary>
+    public sealed class LoadingScreen : Singleton<LoadingScreen>
+    {
+        public CanvasGroup Group;
+        public Image BackgroundImage1, BackgroundImage2;
+        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Sprite> BackgroundImages;
+        public Il2CppTMPro.TMP_Text LoadingMessageLabel, LoadStatusLabel;
+        public bool IsOpen { get; private set; }
+        public void Open(bool loadingScreen = false) => IsOpen = true;
+        public void Close() => IsOpen = false;
     }
 
     public sealed class GameplayMenu : Singleton<GameplayMenu>

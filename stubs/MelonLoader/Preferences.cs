@@ -111,6 +111,9 @@ namespace MelonLoader
 
         public MelonPreferences_Entry<T> GetEntry<T>(string identifier) =>
             Entries.FirstOrDefault(e => e.Identifier == identifier) as MelonPreferences_Entry<T>;
+
+        /// <summary>Writes the preferences file now (the other categories with it, at their current values).</summary>
+        public void SaveToFile(bool printmsg = true) => MelonPreferences.Save();
     }
 
     public abstract class MelonPreferences_Entry

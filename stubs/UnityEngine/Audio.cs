@@ -28,8 +28,17 @@ namespace UnityEngine
         }
     }
 
+    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+
     public sealed class AudioSource : Behaviour
     {
+        public AudioClip clip { get; set; }
+        public bool loop { get; set; }
+        public float minDistance { get; set; } = 1f;
+        public float maxDistance { get; set; } = 500f;
+        public AudioRolloffMode rolloffMode { get; set; }
+        public void Play() { }
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
         public float volume { get; set; } = 1f;
         public float spatialBlend { get; set; }
         public bool playOnAwake { get; set; } = true;

@@ -2,6 +2,7 @@
 // what is set on them; drawing draws nothing, and text measures as empty (zero size).
 namespace UnityEngine
 {
+    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
     public enum CursorLockMode { None, Locked, Confined }
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8 }
 
@@ -79,6 +80,7 @@ namespace UnityEngine
         public static void Box(Rect position, string text) { }
         public static void Box(Rect position, string text, GUIStyle style) { }
         public static void DrawTexture(Rect position, Texture image) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static bool Button(Rect position, string text) => false;
     }
 }

@@ -150,6 +150,14 @@ namespace UnityEngine
         readonly Dictionary<string, object> _props = new();
         readonly HashSet<string> _keywords = new();
         public Material(Shader shader) { this.shader = shader; }
+        /// <summary>A copy of another material: its shader, colour, properties and keywords.</summary>
+        public Material(Material source)
+        {
+            shader = source.shader; color = source.color; mainTexture = source.mainTexture;
+            foreach (var kv in source._props) _props[kv.Key] = kv.Value;
+            _keywords.UnionWith(source._keywords);
+        }
+        public bool doubleSidedGI { get; set; }
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
@@ -189,6 +197,8 @@ namespace UnityEngine
             normals = n;
         }
         public Rendering.IndexFormat indexFormat { get; set; }
+        /// <summary>Tangents serve only shading; none are kept.</summary>
+        public void RecalculateTangents() { }
         public Bounds bounds { get; set; }
         public void RecalculateBounds()
         {
@@ -206,6 +216,10 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public bool allowOcclusionWhenDynamic { get; set; } = true;
+        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         Material[] _mats = new Material[0];
         public Material sharedMaterial
         {
@@ -228,10 +242,43 @@ namespace UnityEngine
     {
     }
 
+    /// <summary>Levels of detail for a model; with nothing rendered, it only keeps whether it is on.</summary>
+    public sealed class LODGroup : Behaviour
+    {
+    }
+
+    public sealed class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool updateWhenOffscreen { get; set; }
+    }
+
+    /// <summary>A fading trail behind a moving object; nothing is drawn, so clearing it has nothing to clear.</summary>
+    public sealed class TrailRenderer : Renderer
+    {
+        public float time { get; set; } = 5f;
+        public float minVertexDistance { get; set; } = 0.1f;
+        public AnimationCurve widthCurve { get; set; }
+        public bool emitting { get; set; } = true;
+        public void Clear() { }
+    }
+
+    /// <summary>A curve through keys (time, value); it keeps its keys.</summary>
+    public sealed class AnimationCurve
+    {
+        readonly (float t, float v)[] _keys;
+        AnimationCurve(params (float, float)[] keys) { _keys = keys; }
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new((timeStart, valueStart), (timeEnd, valueEnd));
+    }
+
     /// <summary>A line through its points; baking it into a mesh draws nothing, so the mesh stays empty.</summary>
     public sealed class LineRenderer : Renderer
     {
-        public int positionCount { get; set; }
+        Vector3[] _points = new Vector3[0];
+        public int positionCount { get => _points.Length; set => Array.Resize(ref _points, Math.Max(0, value)); }
+        public void SetPosition(int index, Vector3 position) => _points[index] = position;
+        public int numCapVertices { get; set; }
+        public AnimationCurve widthCurve { get; set; }
         public float widthMultiplier { get; set; } = 1f;
         public bool useWorldSpace { get; set; } = true;
         public void BakeMesh(Mesh mesh, bool useTransform) { }
@@ -244,6 +291,8 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; }
+        public float spotAngle { get; set; } = 30f;
+        public float innerSpotAngle { get; set; } = 21.8f;
     }
 
     public sealed class Sprite : Object
@@ -280,6 +329,14 @@ namespace UnityEngine
         }
         /// <summary>Draws nothing: the target keeps its pixels.</summary>
         public void Render() { }
+        /// <summary>Where a world point shows on the screen (pixels from the lower left; z is the depth ahead of the camera).</summary>
+        public Vector3 WorldToScreenPoint(Vector3 p)
+        {
+            var l = Quaternion.Inverse(transform.rotation) * (p - transform.position);
+            float tan = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad), aspect = (float)Screen.width / Screen.height;
+            if (Mathf.Abs(l.z) < 1e-6f) return new Vector3(0f, 0f, l.z);
+            return new Vector3((l.x / (l.z * tan * aspect) + 1f) * 0.5f * Screen.width, (l.y / (l.z * tan) + 1f) * 0.5f * Screen.height, l.z);
+        }
     }
 
     /// <summary>No image codec runs here: nothing decodes into a texture and encoding gives no bytes.</summary>
@@ -289,6 +346,16 @@ namespace UnityEngine
         public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data, bool markNonReadable) => false;
         public static Il2CppStructArray<byte> EncodeToJPG(Texture2D tex, int quality) => new byte[0];
         public static Il2CppStructArray<byte> EncodeToPNG(Texture2D tex) => new byte[0];
+    }
+
+    /// <summary>The scene's lighting and fog settings; they keep what is set on them.</summary>
+    public static class RenderSettings
+    {
+        public static Light sun { get; set; }
+        public static Rendering.SphericalHarmonicsL2 ambientProbe { get; set; }
+        public static Color fogColor { get; set; } = Color.gray;
+        public static bool fog { get; set; }
+        public static float fogDensity { get; set; } = 0.01f;
     }
 
     public static class Screen

@@ -79,6 +79,7 @@ namespace UnityEngine.InputSystem
         public Controls.Vector2Control position { get; } = new();
         public Controls.ButtonControl leftButton { get; } = new();
         public Controls.ButtonControl rightButton { get; } = new();
+        public Controls.Vector2Control delta { get; } = new();
     }
 }
 

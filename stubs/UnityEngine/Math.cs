@@ -296,6 +296,8 @@ namespace UnityEngine
         public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
         public static Color operator -(Color a, Color b) => new(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
         public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
+        /// <summary>The colour in gamma space (channels to the power 1/2.2; alpha kept).</summary>
+        public Color gamma => new(MathF.Pow(r, 1f / 2.2f), MathF.Pow(g, 1f / 2.2f), MathF.Pow(b, 1f / 2.2f), a);
         public static Color operator *(Color a, float d) => new(a.r * d, a.g * d, a.b * d, a.a * d);
         public static Color operator *(float d, Color a) => a * d;
         public static Color operator /(Color a, float d) => new(a.r / d, a.g / d, a.b / d, a.a / d);

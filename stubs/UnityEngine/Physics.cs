@@ -54,6 +54,20 @@ namespace UnityEngine
     public sealed class TerrainData : Object
     {
         public Vector3 size { get; set; }
+        /// <summary>The kinds of tree painted on the terrain.</summary>
+        public TreePrototype[] treePrototypes { get; set; } = new TreePrototype[0];
+    }
+
+    public sealed class TreePrototype
+    {
+        public GameObject prefab { get; set; }
+    }
+
+    /// <summary>A terrain; activeTerrains lists those on active objects.</summary>
+    public sealed class Terrain : Behaviour
+    {
+        public TerrainData terrainData { get; set; }
+        public static Terrain[] activeTerrains => FindObjectsOfType<Terrain>();
     }
 
     /// <summary>The ground of a terrain: flat, from the object's position across the terrain's size.</summary>

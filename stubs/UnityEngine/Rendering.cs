@@ -7,7 +7,15 @@ using System.Collections.Generic;
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     [Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
+
+    /// <summary>Ambient light as spherical harmonics; only its constant term (light from every direction) is kept.</summary>
+    public struct SphericalHarmonicsL2
+    {
+        Color _ambient;
+        public void AddAmbientLight(Color color) => _ambient += color;
+    }
 
     public class RenderPipelineAsset : ScriptableObject
     {

@@ -68,6 +68,12 @@ namespace UnityEngine
             }
         }
     }
+
+    /// <summary>Fades a group of UI objects together: it keeps its alpha.</summary>
+    public sealed class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
+    }
 }
 
 namespace UnityEngine.Events

@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Il2CppScheduleOne.PlayerScripts;
-using EVTATEC.ZenroLix;
+using ZenroLix;
 
 namespace BattingCage
 {

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
-using EVTATEC.ElleFen;
-using EVTATEC.ZenroLix;
+using ElleFen;
+using ZenroLix;
 
 namespace BattingCage;
 

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using UnityEngine;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.PlayerScripts;
-using FybMain = EVTATEC.ElleFen.FortifyApi;
-using KeyInput = EVTATEC.ElleFen.Keys;
-using Ui = EVTATEC.ElleFen.Ui;
+using FybMain = ElleFen.FortifyApi;
+using KeyInput = ElleFen.Keys;
+using Ui = ElleFen.Ui;
 
 namespace BattingCage;
 
@@ -44,7 +44,7 @@ internal static class Cage
     private const float G = 9.81f, Drag = 0.2f, Mps = 0.44704f, Ft = 3.28084f, HomerFt = 330f;
     static float _swingAt = - 10f;
     static readonly List<Vector3> Trail = new();
-    private static EVTATEC.ZenroLix.Placement.Placed _at;
+    private static ZenroLix.Placement.Placed _at;
     static int _speed = 1;
     static string _skin = "Classic";
     static Transform _cage;
@@ -279,7 +279,7 @@ internal static class Cage
     /// <summary>
     /// Returns true whenever the cage handles this look, including when it only sets a hint.
     /// </summary>
-    public static bool Use(EVTATEC.ZenroLix.Placement.Placed p, RaycastHit hit, out string hint)
+    public static bool Use(ZenroLix.Placement.Placed p, RaycastHit hit, out string hint)
     {
         hint = null;
         if (p?.Go == null || Batting)
@@ -320,7 +320,7 @@ internal static class Cage
     private static bool Inside(Vector3 local) =>
         Mathf.Abs(local.x) < 2.1f && local.z > -1.5f && local.z < 14.5f;
 
-    public static void Enter(EVTATEC.ZenroLix.Placement.Placed p)
+    public static void Enter(ZenroLix.Placement.Placed p)
     {
         EnterAt(p.Go.transform, Venue.Cage, p);
     }
@@ -328,7 +328,7 @@ internal static class Cage
     /// Seats the player in the batter's box of any frame, either the placed cage or another venue's
     /// frame that has no placement.
     /// </summary>
-    public static void EnterAt(Transform frame, Venue where, EVTATEC.ZenroLix.Placement.Placed p = null)
+    public static void EnterAt(Transform frame, Venue where, ZenroLix.Placement.Placed p = null)
     {
         var player = Player.Local;
         _at = p;
@@ -659,7 +659,7 @@ internal static class Cage
         }
         catch { lit = false; }
         // This repeats every 2 s, so Clear relies on its key set to add each clearing only once.
-        foreach (var p in EVTATEC.ZenroLix.Placement.All)
+        foreach (var p in ZenroLix.Placement.All)
             if (p?.Go != null && p.Active)
             {
                 if (p.Spec?.Id == "bc_cage")
@@ -1392,7 +1392,7 @@ internal static class Cage
             return true;
         try
         {
-            if (EVTATEC.ZenroLix.Placement.IsPropertyBounds(c))
+            if (ZenroLix.Placement.IsPropertyBounds(c))
                 return true;
             var player = Player.Local;
             if (player != null && c.transform.IsChildOf(player.transform))

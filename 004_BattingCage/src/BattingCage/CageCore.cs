@@ -1,7 +1,9 @@
 using MelonLoader;
 using UnityEngine;
-using EVTATEC.ElleFen;
-using EVTATEC.ZenroLix;
+using ElleFen;
+using ZenroLix;
+
+[assembly: MelonInfo(typeof(BattingCage.CageCore), "Floodlight Batting Cage", "1.0.0", "EldeLio")]
 
 namespace BattingCage;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
-using EVTATEC.ZenroLix;
-using Models = EVTATEC.ZenroLix.Models;
+using ZenroLix;
+using Models = ZenroLix.Models;
 
 namespace BattingCage;
 

@@ -1,4 +1,4 @@
-using EVTATEC.ElleFen;
+using ElleFen;
 using HarmonyLib;
 using Il2CppScheduleOne.AvatarFramework;
 using Il2CppScheduleOne.AvatarFramework.Equipping;
@@ -16,7 +16,8 @@ using System.Reflection;
 using System.Text;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
-using EVTATEC;
+using Avatar = Il2CppScheduleOne.AvatarFramework.Avatar;
+using ZenroLix;
 
 namespace BattingCage
 {

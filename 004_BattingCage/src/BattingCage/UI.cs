@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.UI;
-using EVTATEC.ElleFen;
+using ElleFen;
 
 namespace BattingCage
 {

@@ -20,6 +20,14 @@ namespace ZenroLix
         public static Material Mat(string key, Color c, float metallic = 0f, float smooth = 0.3f, Color? emission = null)
             => emission == null ? FortifyApi.Mat(key, c, metallic, smooth) : FortifyApi.Emissive(key, c, emission.Value, smooth);
 
+        /// <summary>Solid meshes: every mesh under root whose object's name starts with prefix gets a collider of its own shape.</summary>
+        public static void MeshColliders(GameObject root, string prefix)
+        {
+            foreach (var mf in root.GetComponentsInChildren<MeshFilter>(true))
+                if (mf.sharedMesh != null && mf.gameObject.name.StartsWith(prefix) && mf.GetComponent<MeshCollider>() == null)
+                    mf.gameObject.AddComponent<MeshCollider>().sharedMesh = mf.sharedMesh;
+        }
+
         /// <summary>A plain square icon in the given colour with a darker rim.</summary>
         public static Sprite FallbackIcon(Color color)
         {
