@@ -3,7 +3,8 @@
 // "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
 // world (clock, sleep, the item registry with the game's items the mods look for), the hardware
 // stores, the land (flat), the world's places (the RV), the network host, the local player with
-// its movement, phone, hotbar and camera, then the save's property data and workers.
+// its movement, phone, hotbar, camera and character (a humanoid skeleton), in first person with the
+// cursor locked and hidden, then the save's property data and workers.
 // SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost) calls both; parts
 // that need more of the world add it here.
 using System;
@@ -101,6 +102,10 @@ namespace Il2CppScheduleOne.Persistence
             cam.transform.SetParent(player.transform, false);
             player.AddComponent<PlayerCamera>().Camera = cam.AddComponent<Camera>();
             cam.AddComponent<UniversalAdditionalCameraData>();
+            Player.Local.Avatar = Avatar(player.transform);
+            // In first person the cursor is locked and hidden.
+            Cursor.lockState = CursorLockMode.Locked;
+            Cursor.visible = false;
 
             properties.LoadAll(folder);
             // The save's workers (Employees/*.json), each through the loader of its kind.
@@ -113,6 +118,30 @@ namespace Il2CppScheduleOne.Persistence
                     Loaders.EmployeeLoader.For(kind)?.Load(new Datas.DynamicSaveData { DataType = kind, BaseData = json });
                 }
             lm.IsGameLoaded = true;
+        }
+
+        /// <summary>The player's character: a humanoid skeleton under an animator.</summary>
+        static AvatarFramework.Avatar Avatar(Transform player)
+        {
+            var av = new GameObject("Avatar");
+            av.transform.SetParent(player, false);
+            var anim = av.AddComponent<Animator>();
+            var made = new System.Collections.Generic.Dictionary<string, Transform> { [""] = av.transform };
+            // Each bone, its parent and its place under the parent in metres (x to the right); the arms and legs once a side.
+            foreach (var (bone, parent, x, y) in new[] {
+                ("Hips", "", 0f, 1f), ("Spine", "Hips", 0f, 0.1f), ("Chest", "Spine", 0f, 0.15f), ("UpperChest", "Chest", 0f, 0.15f),
+                ("Neck", "UpperChest", 0f, 0.15f), ("Head", "Neck", 0f, 0.1f),
+                ("LeftUpperArm", "UpperChest", -0.18f, 0.1f), ("LeftLowerArm", "LeftUpperArm", -0.28f, 0f), ("LeftHand", "LeftLowerArm", -0.25f, 0f),
+                ("RightUpperArm", "UpperChest", 0.18f, 0.1f), ("RightLowerArm", "RightUpperArm", 0.28f, 0f), ("RightHand", "RightLowerArm", 0.25f, 0f),
+                ("LeftUpperLeg", "Hips", -0.1f, -0.05f), ("LeftLowerLeg", "LeftUpperLeg", 0f, -0.42f), ("LeftFoot", "LeftLowerLeg", 0f, -0.42f),
+                ("RightUpperLeg", "Hips", 0.1f, -0.05f), ("RightLowerLeg", "RightUpperLeg", 0f, -0.42f), ("RightFoot", "RightLowerLeg", 0f, -0.42f) })
+            {
+                var t = made[bone] = new GameObject(bone).transform;
+                t.SetParent(made[parent], false);
+                t.localPosition = new Vector3(x, y, 0f);
+                anim.Bones[Enum.Parse<HumanBodyBones>(bone)] = bone;
+            }
+            return av.AddComponent<AvatarFramework.Avatar>();
         }
     }
 

@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("MelonLoader")]
 [assembly: InternalsVisibleTo("MelonHost")]
+[assembly: InternalsVisibleTo("Assembly-CSharp")]
 
 namespace UnityEngine
 {
