@@ -9,6 +9,11 @@ using UnityEngine.UI;
 
 namespace Il2CppScheduleOne.UI
 {
+    /// <summary>The game's text entry screen, with its own texts and buttons as children.</summary>
+    public class TextInputScreen : MonoBehaviour
+    {
+    }
+
     public sealed class NotificationsManager : Singleton<NotificationsManager>
     {
         [MethodImpl(MethodImplOptions.NoInlining)]

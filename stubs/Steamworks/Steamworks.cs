@@ -1,8 +1,12 @@
 // Stand-in for Steamworks.NET (Il2CppSteamworks): Steam ids, the signed-in user and the lobby data
-// and chat calls. No Steam client runs here: the user is id 0, there is no lobby (no members, no
-// owner, no chat), and lobby and member data keep what is set on them.
+// and chat calls. No Steam client runs here: the user is id 0 and there is no lobby (no members, no
+// owner) until the host puts this machine in one; there is no chat, and lobby and member data keep
+// what is set on them.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
+
+[assembly: InternalsVisibleTo("MelonHost")]
 
 namespace Il2CppSteamworks
 {
@@ -16,16 +20,20 @@ namespace Il2CppSteamworks
 
     public static class SteamUser
     {
-        public static CSteamID GetSteamID() => new CSteamID(0);
+        internal static ulong Me;
+        public static CSteamID GetSteamID() => new CSteamID(Me);
     }
 
     public static class SteamMatchmaking
     {
-        static readonly Dictionary<(ulong lobby, ulong member, string key), string> Data = new();
+        /// <summary>The lobbies this machine is in: owner and members.</summary>
+        internal static readonly Dictionary<ulong, (ulong Owner, List<ulong> Members)> Lobbies = new();
+        internal static readonly Dictionary<(ulong lobby, ulong member, string key), string> Data = new();
 
-        public static int GetNumLobbyMembers(CSteamID lobby) => 0;
-        public static CSteamID GetLobbyMemberByIndex(CSteamID lobby, int index) => default;
-        public static CSteamID GetLobbyOwner(CSteamID lobby) => default;
+        public static int GetNumLobbyMembers(CSteamID lobby) => Lobbies.TryGetValue(lobby.m_SteamID, out var l) ? l.Members.Count : 0;
+        public static CSteamID GetLobbyMemberByIndex(CSteamID lobby, int index) =>
+            Lobbies.TryGetValue(lobby.m_SteamID, out var l) && index >= 0 && index < l.Members.Count ? new CSteamID(l.Members[index]) : default;
+        public static CSteamID GetLobbyOwner(CSteamID lobby) => Lobbies.TryGetValue(lobby.m_SteamID, out var l) ? new CSteamID(l.Owner) : default;
         public static string GetLobbyData(CSteamID lobby, string key) => Data.TryGetValue((lobby.m_SteamID, 0, key), out var v) ? v : "";
         public static bool SetLobbyData(CSteamID lobby, string key, string value) { Data[(lobby.m_SteamID, 0, key)] = value; return true; }
         public static string GetLobbyMemberData(CSteamID lobby, CSteamID member, string key) =>

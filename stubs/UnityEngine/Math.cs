@@ -1,4 +1,4 @@
-// Stand-in for Unity's value types and maths (Vector2/3, Quaternion, Color, Mathf, Rect, Random):
+// Stand-in for Unity's value types and maths (Vector2/3, Quaternion, Matrix4x4, Color, Mathf, Rect, Random):
 // plain single-precision maths with Unity's left-handed, Y-up conventions.
 using System;
 using System.Globalization;
@@ -506,6 +506,8 @@ namespace UnityEngine
         }
 
         public static Matrix4x4 identity => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
+
+        public static Matrix4x4 Translate(Vector3 v) => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1, m03 = v.x, m13 = v.y, m23 = v.z };
 
         public static Matrix4x4 TRS(Vector3 t, Quaternion q, Vector3 s)
         {

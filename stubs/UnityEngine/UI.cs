@@ -32,6 +32,17 @@ namespace UnityEngine
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
         public Vector2 anchoredPosition { get; set; }
 
+        /// <summary>Its own rect: sizeDelta plus the anchors' share of the parent's rect.</summary>
+        public Rect rect
+        {
+            get
+            {
+                var p = (parent as RectTransform)?.rect.size ?? Vector2.zero;
+                var size = new Vector2(sizeDelta.x + (anchorMax.x - anchorMin.x) * p.x, sizeDelta.y + (anchorMax.y - anchorMin.y) * p.y);
+                return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
+            }
+        }
+
         /// <summary>The lower-left corner's offset from its anchor.</summary>
         public Vector2 offsetMin
         {
