@@ -145,11 +145,16 @@ namespace MelonHost
             SteamMatchmaking.Data[(lobby, member, key)] = value;
         }
 
+        /// <summary>A lobby member posts a message to the lobby's chat.</summary>
+        public void LobbyChat(ulong lobby, ulong member, string text) =>
+            SteamMatchmaking.Post(lobby, member, System.Text.Encoding.UTF8.GetBytes(text));
+
         /// <summary>Leaves every lobby: the game runs alone again, as its own server.</summary>
         public void LeaveLobby()
         {
             SteamMatchmaking.Lobbies.Clear();
             SteamMatchmaking.Data.Clear();
+            SteamMatchmaking.Chat.Clear();
             var l = Singleton<Lobby>.Instance;
             if (l != null) { l.IsInLobby = false; l.LobbyID = 0; }
             InstanceFinder.IsServer = true;

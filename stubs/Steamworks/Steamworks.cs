@@ -1,7 +1,7 @@
 // Stand-in for Steamworks.NET (Il2CppSteamworks): Steam ids, the signed-in user and the lobby data
 // and chat calls. No Steam client runs here: the user is id 0 and there is no lobby (no members, no
-// owner) until the host puts this machine in one; there is no chat, and lobby and member data keep
-// what is set on them.
+// owner) until the host puts this machine in one; lobby and member data keep what is set on them,
+// and a lobby's chat keeps the messages posted to it.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -41,12 +41,34 @@ namespace Il2CppSteamworks
         /// <summary>Sets the signed-in user's own data in the lobby.</summary>
         public static void SetLobbyMemberData(CSteamID lobby, string key, string value) =>
             Data[(lobby.m_SteamID, SteamUser.GetSteamID().m_SteamID, key)] = value;
-        /// <summary>Lobby chat: nothing is sent and no message arrives.</summary>
-        public static bool SendLobbyChatMsg(CSteamID lobby, Il2CppStructArray<byte> body, int size) => false;
+        /// <summary>Each lobby's chat, in order: who sent each message and its bytes.</summary>
+        internal static readonly Dictionary<ulong, List<(ulong From, byte[] Body)>> Chat = new();
+
+        /// <summary>Posts a message to the lobby's chat, as the signed-in user; only in a lobby this machine is in.</summary>
+        public static bool SendLobbyChatMsg(CSteamID lobby, Il2CppStructArray<byte> body, int size)
+        {
+            if (!Lobbies.ContainsKey(lobby.m_SteamID)) return false;
+            byte[] all = body;
+            Post(lobby.m_SteamID, SteamUser.Me, all[..System.Math.Min(size, all.Length)]);
+            return true;
+        }
+
+        internal static void Post(ulong lobby, ulong from, byte[] body)
+        {
+            if (!Chat.TryGetValue(lobby, out var c)) Chat[lobby] = c = new();
+            c.Add((from, body));
+        }
+
+        /// <summary>The chat message at that index: its sender, and its bytes copied into data (their count, or 0 past the end).</summary>
         public static int GetLobbyChatEntry(CSteamID lobby, int chatId, out CSteamID user, Il2CppStructArray<byte> data, int size, out EChatEntryType type)
         {
             user = default; type = EChatEntryType.Invalid;
-            return 0;
+            if (!Chat.TryGetValue(lobby.m_SteamID, out var c) || chatId < 0 || chatId >= c.Count) return 0;
+            var (from, body) = c[chatId];
+            int n = System.Math.Min(System.Math.Min(size, body.Length), data.Length);
+            for (int i = 0; i < n; i++) data[i] = body[i];
+            user = new CSteamID(from); type = EChatEntryType.ChatMsg;
+            return n;
         }
     }
 }

@@ -1,12 +1,14 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BattingCage;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.UI.Shop;
+using Il2CppSteamworks;
 using MelonLoader;
 using Host = MelonHost.Host;
 using UnityEngine;
@@ -82,13 +84,40 @@ namespace BattingCage.Tests
         internal void SwingAtNextPitch(float offset = 0f)
         {
             for (int i = 0; i < 600 && Cage.DevPhase != "Pitch"; i++) Host.Frames(1);
-            while (Time.time + Time.deltaTime < Cage.DevPlateAt - 0.09f + offset) Host.Frames(1);
+            // The swing is judged six frames (0.1 s) after the click: the click goes in the frame nearest plate time - 0.1 s + offset.
+            while (Time.time + 1.5f * Time.deltaTime < Cage.DevPlateAt - 0.1f + offset) Host.Frames(1);
             Host.Press(KeyCode.Mouse0);
             Host.Frames(1);
             for (int i = 0; i < 12 && Cage.DevPhase == "Pitch"; i++) Host.Frames(1);
         }
 
+        /// <summary>A number after a label in a line such as "exit 106 launch 15".</summary>
+        public static int Num(string line, string label) =>
+            int.Parse(System.Text.RegularExpressions.Regex.Match(line, label + " (-?\\d+)").Groups[1].Value);
+
+        /// <summary>The lobby's chat as any member reads it: each message's sender and text.</summary>
+        public static System.Collections.Generic.List<(ulong From, string Text)> Chat(ulong lobby)
+        {
+            var got = new System.Collections.Generic.List<(ulong, string)>();
+            var buf = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte>(8192);
+            for (int i = 0; ; i++)
+            {
+                int n = SteamMatchmaking.GetLobbyChatEntry(new CSteamID(lobby), i, out var from, buf, 8192, out _);
+                if (n <= 0) return got;
+                got.Add((from.m_SteamID, System.Text.Encoding.UTF8.GetString(((byte[])buf)[..n])));
+            }
+        }
+
         public static void SetTime(int hhmm) => NetworkSingleton<TimeManager>.Instance.SetTime(hhmm);
+    }
+
+    /// <summary>Compares vectors to within a distance.</summary>
+    public sealed class Vec : System.Collections.Generic.IEqualityComparer<Vector3>
+    {
+        readonly float _d;
+        public Vec(float d) { _d = d; }
+        public bool Equals(Vector3 a, Vector3 b) => (a - b).magnitude <= _d;
+        public int GetHashCode(Vector3 v) => 0;
     }
 
     [CollectionDefinition("BattingCage")]
@@ -122,19 +151,219 @@ namespace BattingCage.Tests
         }
 
         [Fact]
-        public void AtThePlateTheUseKeyStartsASessionThatAsksForASideFirst()
+        public void ASessionPitchesAtTheChosenSpeedAndAPerfectSwingIsHitScoredAndLanded()
         {
             w.Fresh();
             var cage = w.PlaceCage(new Vector3(20f, 0f, 10f));
             w.StepUp(cage);
             Assert.True(Cage.Batting, Placement.Hint);
+            Assert.Contains("result 'Batter up!' detail 'Pick your side of the plate first.'", Cage.DevInfo());
             w.Host.Press(KeyCode.R);
             w.Host.Frames(1);
             Assert.Equal("R", CageCore.Bats.Value);
+            Assert.Contains("speed=High School", Cage.State());
+
             w.SwingAtNextPitch();
-            Console.WriteLine(Cage.LastLine + " / " + Cage.DevInfo());
-            w.Host.Frames(400);
-            Console.WriteLine(Cage.LastLine + " / " + Cage.DevInfo());
+            // Contact always lands PERFECT (the aim plays no part), so a PERFECT swing is a normal
+            // swing's top speed, 109 mph, less 5 to plus 2.
+            Assert.Contains("detail 'PERFECT - PERFECT'", Cage.DevInfo());
+            Assert.True(Cage.HitInPlay);
+            Assert.InRange(World.Num(Cage.LastLine, "exit"), 104, 111);
+            for (int i = 0; i < 900 && !Cage.BallLanded; i++) w.Host.Frames(1);
+            Assert.True(Cage.BallLanded);
+            Assert.True(World.Num(Cage.LastLine, "dist") > 0);
+            // The crack of the bat is made once, from its formula: 0.25 s of samples at 22050 Hz.
+            var data = new float[CageSound.Crack.samples];
+            CageSound.Crack.GetData(data, 0);
+            Assert.Contains(data, v => v != 0f);
+        }
+
+        [Fact]
+        public void TheDerbyTakesTenPitchesSavesTheBestAndItUnlocksTheBats()
+        {
+            w.Fresh();
+            CageCore.BestDerby.Value = 0;
+            int homers = CageCore.Homers.Value;
+            var cage = w.PlaceCage(new Vector3(20f, 0f, 10f));
+            w.StepUp(cage);
+            w.Host.Press(KeyCode.R);
+            w.Host.Frames(1);
+            w.Host.Press(KeyCode.Y);
+            w.Host.Frames(1);
+            Assert.True(Cage.InDerby);
+            Assert.Contains("result 'HOME RUN DERBY' detail '10 pitches. Every home run counts.'", Cage.DevInfo());
+
+            for (int pitch = 0; pitch < 10; pitch++)
+            {
+                Assert.True(Cage.InDerby);
+                w.SwingAtNextPitch();
+                for (int i = 0; i < 900 && Cage.DevPhase == "InPlay"; i++) w.Host.Frames(1);
+            }
+            Assert.False(Cage.InDerby);
+            var banner = System.Text.RegularExpressions.Regex.Match(Cage.DevInfo(), "result 'DERBY: (\\d+) HOME RUNS?'");
+            Assert.True(banner.Success, Cage.DevInfo());
+            int hr = int.Parse(banner.Groups[1].Value);
+            Assert.Equal(hr, CageCore.BestDerby.Value);
+            Assert.Equal(homers + hr, CageCore.Homers.Value);
+            Assert.Contains("BestDerby = " + hr, File.ReadAllText(Path.Combine(w.Root, "UserData", "MelonPreferences.cfg")));
+            Assert.Equal(hr >= 3, Cage.Unlocked("Neon"));
+            Assert.Equal(hr >= 6, Cage.Unlocked("Gold"));
+        }
+
+        [Fact]
+        public void LampsFollowTheClockTreesClearAroundTheCageAndABallOffACarSetsOffItsAlarm()
+        {
+            w.Fresh();
+            var cage = w.PlaceCage(new Vector3(20f, 0f, 10f));
+            var t = cage.Go.transform;
+            World.SetTime(2000);
+            w.Host.Frames(130);
+            Assert.True(t.Find("bc_Lamps").gameObject.activeSelf);
+            World.SetTime(1200);
+            w.Host.Frames(130);
+            Assert.False(t.Find("bc_Lamps").gameObject.activeSelf);
+            // The clearing is keyed by the point 6.5 m down the cage on a half-metre grid.
+            var clearing = GameObject.Find("WS_TreeClearings").transform;
+            Assert.Contains(clearing.Cast<Transform>(), c => c.name.EndsWith("|bc_40_33"));
+
+            var van = new GameObject("Van");
+            van.AddComponent<Il2CppScheduleOne.Vehicles.LandVehicle>();
+            van.AddComponent<BoxCollider>().size = new Vector3(80f, 30f, 2f);
+            van.transform.position = t.TransformPoint(new Vector3(0f, 15f, 30f));
+            w.StepUp(cage);
+            w.Host.Press(KeyCode.R);
+            w.Host.Frames(1);
+            for (int pitch = 0; pitch < 12 && !Cage.LastHit.EndsWith("CAR"); pitch++)
+            {
+                w.SwingAtNextPitch();
+                for (int i = 0; i < 300 && Cage.DevPhase == "InPlay" && !Cage.LastHit.EndsWith("CAR"); i++) w.Host.Frames(1);
+            }
+            Assert.StartsWith("Van @", Cage.LastHit);
+            Assert.Contains("result 'Car alarm!' detail 'You dented somebody's car. Run!'", Cage.DevInfo());
+            UnityEngine.Object.Destroy(van);
+
+            // Packing the cage up lets the trees grow back.
+            w.Host.Press(KeyCode.X);
+            w.Host.Frames(60);
+            Assert.False(Cage.Batting);
+            World.Camera.LookAt(t.TransformPoint(new Vector3(0f, 0f, 1.5f)));
+            w.Host.Press(KeyCode.Mouse1);
+            w.Host.Hold(KeyCode.Mouse1);
+            w.Host.Frames(45);
+            w.Host.Hold(KeyCode.Mouse1, false);
+            Assert.Empty(Placement.Items);
+            Assert.DoesNotContain(clearing.Cast<Transform>(), c => c.name.EndsWith("|bc_40_33"));
+        }
+
+        [Fact]
+        public void TheHostSharesTheBoardAndAGuestAtBatInACageKeepsOthersOut()
+        {
+            w.Fresh();
+            var cage = w.PlaceCage(new Vector3(20f, 0f, 10f));
+            try
+            {
+                w.Host.EnterLobby(1, true, 77, 1, 1, 2);
+                w.Host.LobbyData(77, 2, "req bc_play", "1|Slugger=20.0,10.0|4|12|420|380|101|2|20.00,3.00,30.00");
+                w.Host.Frames(90);
+                var board = SteamMatchmaking.GetLobbyMemberData(new CSteamID(77), new CSteamID(1), "bc_board").Split(';');
+                Assert.Contains("Slugger=20.0,10.0|4|12|420|380|101|2|20.00,3.00,30.00", board);
+                Assert.Contains($"You=-|{CageCore.BestDerby.Value}|{CageCore.Homers.Value}|{CageCore.LongestFt.Value}|-1|-1|{Cage.BoardHr}|-", board);
+                // The guest's ball flies over here too, closing 60% of the gap each quarter second.
+                Assert.Equal(new Vector3(20f, 3f, 30f), GameObject.Find("bc_Ball").transform.position, new Vec(0.2f));
+
+                w.StepUp(cage);
+                Assert.False(Cage.Batting);
+                Assert.Equal("Slugger is at bat - wait your turn", Placement.Hint);
+            }
+            finally { w.Host.LeaveLobby(); }
+        }
+
+        [Fact]
+        public void AGuestSendsItsLineAndReadsTheHostsBoard()
+        {
+            w.Fresh();
+            try
+            {
+                w.Host.EnterLobby(2, false, 77, 1, 1, 2);
+                w.Host.LobbyData(77, 1, "bc_board", "Ace=-|9|30|455|-1|-1|0|-");
+                w.Host.Frames(30);
+                var sent = SteamMatchmaking.GetLobbyMemberData(new CSteamID(77), new CSteamID(2), "req bc_play");
+                Assert.EndsWith($"|You=-|{CageCore.BestDerby.Value}|{CageCore.Homers.Value}|{CageCore.LongestFt.Value}|-1|-1|{Cage.BoardHr}|-", sent);
+            }
+            finally { w.Host.LeaveLobby(); }
+        }
+
+        [Fact]
+        public void PlacedCagesAreMirroredOverTheLobbyChat()
+        {
+            w.Fresh();
+            var cage = w.PlaceCage(new Vector3(20f, 0f, 10f));
+            try
+            {
+                w.Host.EnterLobby(1, true, 77, 1, 1, 2);
+                w.Host.Frames(100);
+                var mine = World.Chat(77).Where(m => m.From == 1).Select(m => m.Text).ToList();
+                Assert.Contains(mine, m => System.Text.RegularExpressions.Regex.IsMatch(m, "^wkm\\|bc_\\|\\w+\\|0\\|1\\|bc_cage;20,0,10;0,0,0,1;1,1,1\0$"));
+
+                w.Host.LobbyChat(77, 2, "wkm|bc_|x1|0|1|bc_cage;50,0,50;0,0.7071,0,0.7071;1,1,1");
+                w.Host.Frames(30);
+                var copy = GameObject.Find("bc_Mirror_bc_cage");
+                Assert.Equal(new Vector3(50f, 0f, 50f), copy.transform.position);
+            }
+            finally { w.Host.LeaveLobby(); }
+        }
+
+        [Fact]
+        public void FloodlightParkStandsOnTheMapWithItsPinAndFieldBattingAtHomePlate()
+        {
+            w.Fresh();
+            Assert.NotNull(Park.Root);
+            Assert.Equal(new Vector3(-285f, -4.8f, 72f), Park.Root.transform.position);
+            var pin = (S1API.Map.MapPOI)typeof(Park).GetField("_pin", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Equal("Floodlight Park", pin.Label);
+
+            // The park stands in the bay, off the land.
+            GameObject.Find("Terrain").SetActive(false);
+            try
+            {
+                World.Player.position = Park.HomeFrame.position;
+                w.Host.Frames(1);
+                w.Host.Press(KeyCode.E);
+                w.Host.Frames(1);
+                Assert.True(Cage.Batting);
+                Assert.Equal(Cage.Venue.Field, Cage.Where);
+                w.Host.Press(KeyCode.R);
+                w.Host.Frames(1);
+                int splashes = CageCore.Splashes.Value;
+                bool cam = false, sparks = false;
+                for (int pitch = 0; pitch < 20 && CageCore.Splashes.Value == splashes; pitch++)
+                {
+                    w.SwingAtNextPitch();
+                    for (int i = 0; i < 900 && Cage.DevPhase == "InPlay"; i++) { w.Host.Frames(1); cam |= Park.CamOn; sparks |= GameObject.Find("bc_Spark") != null; }
+                }
+                Assert.Equal(splashes + 1, CageCore.Splashes.Value);
+                Assert.True(cam);
+                Assert.True(sparks);
+            }
+            finally { GameObject.Find("Terrain")?.SetActive(true); }
+        }
+
+        [Fact]
+        public void TheBatterWearsAPosedCopyOfThePlayersCharacter()
+        {
+            w.Fresh();
+            var cage = w.PlaceCage(new Vector3(20f, 0f, 10f));
+            CageCore.Bats.Value = "L";
+            w.StepUp(cage);
+            var batter = cage.Go.transform.Find("bc_Batter");
+            var body = batter.Find("bc_BatterBody");
+            Assert.True(body.gameObject.activeSelf);
+            var hand = body.GetComponentsInChildren<Transform>().Single(b => b.name == "LeftHand");
+            Assert.Equal(Vector3.one * 0.02f, hand.localScale);
+            w.Host.Frames(5);
+            var hips = body.GetComponentsInChildren<Transform>().Single(b => b.name == "Hips");
+            // Crouched into the stance: the hips are lowered 13 cm.
+            Assert.Equal(0.87f, batter.InverseTransformPoint(hips.position).y, 2);
         }
     }
 }
