@@ -36,12 +36,15 @@ namespace BattingCage.Tests
         /// <summary>Leaves the scene and loads the save again.</summary>
         public void Reload() { Host.LeaveScene(); Host.LoadSave(); Host.Frames(150); }
 
-        /// <summary>The world as loaded, with nothing placed, nothing in hand and no side chosen.</summary>
+        /// <summary>The world as loaded, with nothing placed, nothing in hand, no side chosen and the default pitches.</summary>
         public void Fresh()
         {
+            CageCore.Bats.Value = ""; CageCore.SpeedName.Value = "High School"; CageCore.Mix.Value = false;
             Reload(); Placement.Reset(); Host.Equip(-1);
-            CageCore.Bats.Value = "";
         }
+
+        /// <summary>The cage last stepped up to.</summary>
+        public Transform LastCage;
 
         public static PlayerInventory Inventory => PlayerSingleton<PlayerInventory>.Instance;
         public static Transform Player => Il2CppScheduleOne.PlayerScripts.Player.Local.transform;
@@ -71,7 +74,7 @@ namespace BattingCage.Tests
         /// <summary>Stands at the cage's plate looking down the cage and presses the use key.</summary>
         internal void StepUp(Placement.Placed cage)
         {
-            var t = cage.Go.transform;
+            var t = LastCage = cage.Go.transform;
             Player.position = t.position;
             Camera.position = t.TransformPoint(new Vector3(0f, 1.6f, -0.2f));
             Camera.LookAt(t.TransformPoint(new Vector3(0f, 0f, 1.5f)));
