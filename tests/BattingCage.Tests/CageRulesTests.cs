@@ -36,9 +36,17 @@ namespace BattingCage.Tests
         }
 
         [Fact]
-        public void FStepsThePitchSpeedWhichSetsTheFlightAndTheSwingWindow()
+        public void FStepsThePitchSpeedWhichSetsTheFlightAndTheSwingWindowAndMSwitchesTheMix()
         {
             AtBat();
+            w.Host.Press(KeyCode.M);
+            w.Host.Frames(1);
+            Assert.True(Cage.PitchMix);
+            Assert.True(CageCore.Mix.Value);
+            Assert.Contains("result 'Pitch mix' detail 'Fastballs, changeups, curveballs and sliders.'", Cage.DevInfo());
+            w.Host.Press(KeyCode.M);
+            w.Host.Frames(1);
+            Assert.False(CageCore.Mix.Value);
             w.Host.Press(KeyCode.F);
             w.Host.Frames(1);
             Assert.Equal("Pro", CageCore.SpeedName.Value);
