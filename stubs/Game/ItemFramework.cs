@@ -7,6 +7,8 @@ using UnityEngine;
 
 namespace Il2CppScheduleOne.ItemFramework
 {
+    public enum EQuality { Trash, Poor, Standard, Premium, Heavenly }
+
     public class ItemDefinition : ScriptableObject
     {
         public string ID;
@@ -33,11 +35,22 @@ namespace Il2CppScheduleOne.ItemFramework
         public ItemDefinition Definition;
         public string ID;
         public int Quantity = 1;
+        public ItemInstance() { }
+        public ItemInstance(ItemDefinition definition, int quantity) { Definition = definition; ID = definition?.ID; Quantity = quantity; }
+        public string Name => Definition?.Name;
         public int StackLimit => Definition != null ? Definition.StackLimit : 10;
-        public ItemInstance GetCopy(int overrideQuantity = -1) =>
+        public virtual ItemInstance GetCopy(int overrideQuantity = -1) =>
             new ItemInstance { Definition = Definition, ID = ID, Quantity = overrideQuantity >= 0 ? overrideQuantity : Quantity };
-        public bool CanStackWith(ItemInstance other, bool checkQuantities = true) =>
+        public virtual bool CanStackWith(ItemInstance other, bool checkQuantities = true) =>
             other != null && other.ID == ID && (!checkQuantities || Quantity + other.Quantity <= StackLimit);
+    }
+
+    public class QualityItemInstance : ItemInstance
+    {
+        public EQuality Quality;
+        public QualityItemInstance(ItemDefinition definition, int quantity, EQuality quality) : base(definition, quantity) { Quality = quality; }
+        public override bool CanStackWith(ItemInstance other, bool checkQuantities = true) =>
+            base.CanStackWith(other, checkQuantities) && other is QualityItemInstance q && q.Quality == Quality;
     }
 
     public class ItemSlot : Il2CppSystem.Object
@@ -74,5 +87,7 @@ namespace Il2CppScheduleOne
         public static ItemFramework.ItemDefinition GetItem(string id) => GetItem<ItemFramework.ItemDefinition>(id);
         public static T GetItem<T>(string id) where T : ItemFramework.ItemDefinition =>
             Items.OfType<T>().LastOrDefault(d => d != null && string.Equals(d.ID, id, System.StringComparison.OrdinalIgnoreCase));
+        public void AddToRegistry(ItemFramework.ItemDefinition def) { if (!Items.Contains(def)) Items.Add(def); }
+        public Il2CppSystem.Collections.Generic.List<ItemFramework.ItemDefinition> GetAllItems() => new(Items);
     }
 }

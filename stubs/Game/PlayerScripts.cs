@@ -41,6 +41,8 @@ namespace Il2CppScheduleOne.PlayerScripts
             if (Camera != null) Camera.transform.SetPositionAndRotation(position, rotation);
         }
         public void StopTransformOverride(float lerpTime, bool reenableCameraLook = true, bool returnToOriginalRotation = true) { }
+        public void OverrideFOV(float fov, float lerpTime) { if (Camera != null) Camera.fieldOfView = fov; }
+        public void StopFOVOverride(float lerpTime) { }
     }
 
     /// <summary>The hotbar: nine slots that items stack into.</summary>
@@ -57,6 +59,25 @@ namespace Il2CppScheduleOne.PlayerScripts
         /// <summary>Whether the player may take items in hand.</summary>
         public bool EquippingEnabled { get; private set; } = true;
         public void SetEquippingEnabled(bool enabled) => EquippingEnabled = enabled;
+
+        public uint GetAmountOfItem(string id)
+        {
+            uint n = 0;
+            foreach (var s in hotbarSlots) if (s.ItemInstance != null && string.Equals(s.ItemInstance.ID, id, System.StringComparison.OrdinalIgnoreCase)) n += (uint)s.Quantity;
+            return n;
+        }
+
+        public void RemoveAmountOfItem(string id, uint amount = 1)
+        {
+            foreach (var s in hotbarSlots)
+            {
+                if (amount == 0) break;
+                if (s.ItemInstance == null || !string.Equals(s.ItemInstance.ID, id, System.StringComparison.OrdinalIgnoreCase)) continue;
+                int take = (int)System.Math.Min(amount, (uint)s.Quantity);
+                s.ChangeQuantity(-take);
+                amount -= (uint)take;
+            }
+        }
 
         public bool CanItemFitInInventory(Il2CppScheduleOne.ItemFramework.ItemInstance item, int quantity = 1)
         {
@@ -89,7 +110,9 @@ namespace Il2CppScheduleOne.PlayerScripts
         public bool ForceSprint;
         public bool CanMove = true;
         public void Teleport(Vector3 position, bool keepVelocity) { transform.position = position; }
-        public void Teleport(Vector3 position, Quaternion rotation, bool keepVelocity) { transform.SetPositionAndRotation(position, rotation); }
+        public void Teleport(Vector3 position, Quaternion rotation, bool keepVelocity) { transform.position = position; transform.rotation = rotation; }
+        public bool IsCrouched { get; private set; }
+        public void SetCrouched(bool c) => IsCrouched = c;
     }
 }
 

@@ -32,16 +32,19 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
-        public bool loop { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
-        public void Play() { }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
         public float volume { get; set; } = 1f;
         public float spatialBlend { get; set; }
         public bool playOnAwake { get; set; } = true;
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
+        public AudioClip clip { get; set; }
+        public bool loop { get; set; }
+        /// <summary>Playing from Play until Stop (nothing is heard).</summary>
+        public bool isPlaying { get; private set; }
+        public void Play() => isPlaying = clip != null;
+        public void Stop() => isPlaying = false;
     }
 }

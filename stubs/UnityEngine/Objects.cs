@@ -110,6 +110,7 @@ namespace UnityEngine
         bool _active = true;
 
         public GameObject() : this("New Game Object") { }
+        public SceneManagement.Scene scene => new() { Of = this };
         public GameObject(string name)
         {
             this.name = name;

@@ -1,11 +1,11 @@
 using System;
-using EvlaTo.ZenroLix;
+using ZenroLix;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.SpecialCustomers;
 using UnityEngine;
 
-namespace EvlaTo.DordeTia
+namespace DordeTia
 {
     /// <summary>Adds the lab's drug to every special customer group's preferences, once per
     /// manager instance, checked every 5 seconds.</summary>
@@ -23,7 +23,7 @@ namespace EvlaTo.DordeTia
             {
                 var def = LabHost.Def;
                 if (def == null) return;
-                var drug = def.Compat;
+                var drug = (EDrugType)def.Compat;
                 // Forgetting the id lets a new manager instance get the preferences again.
                 if (!NetworkSingleton<SpecialCustomerManager>.InstanceExists) { _doneFor = -1; return; } // gone: reread a fresh instance
                 var mgr = NetworkSingleton<SpecialCustomerManager>.Instance;
