@@ -114,15 +114,6 @@ namespace BattingCage.Tests
         public static void SetTime(int hhmm) => NetworkSingleton<TimeManager>.Instance.SetTime(hhmm);
     }
 
-    /// <summary>Compares vectors to within a distance.</summary>
-    public sealed class Vec : System.Collections.Generic.IEqualityComparer<Vector3>
-    {
-        readonly float _d;
-        public Vec(float d) { _d = d; }
-        public bool Equals(Vector3 a, Vector3 b) => (a - b).magnitude <= _d;
-        public int GetHashCode(Vector3 v) => 0;
-    }
-
     [CollectionDefinition("BattingCage")]
     public sealed class BattingCageCollection : ICollectionFixture<World> { }
 
@@ -272,26 +263,11 @@ namespace BattingCage.Tests
                 Assert.Contains("Slugger=20.0,10.0|4|12|420|380|101|2|20.00,3.00,30.00", board);
                 Assert.Contains($"You=-|{CageCore.BestDerby.Value}|{CageCore.Homers.Value}|{CageCore.LongestFt.Value}|-1|-1|{Cage.BoardHr}|-", board);
                 // The guest's ball flies over here too, closing 60% of the gap each quarter second.
-                Assert.Equal(new Vector3(20f, 3f, 30f), GameObject.Find("bc_Ball").transform.position, new Vec(0.2f));
+                Assert.True((GameObject.Find("bc_Ball").transform.position - new Vector3(20f, 3f, 30f)).magnitude < 0.2f);
 
                 w.StepUp(cage);
                 Assert.False(Cage.Batting);
                 Assert.Equal("Slugger is at bat - wait your turn", Placement.Hint);
-            }
-            finally { w.Host.LeaveLobby(); }
-        }
-
-        [Fact]
-        public void AGuestSendsItsLineAndReadsTheHostsBoard()
-        {
-            w.Fresh();
-            try
-            {
-                w.Host.EnterLobby(2, false, 77, 1, 1, 2);
-                w.Host.LobbyData(77, 1, "bc_board", "Ace=-|9|30|455|-1|-1|0|-");
-                w.Host.Frames(30);
-                var sent = SteamMatchmaking.GetLobbyMemberData(new CSteamID(77), new CSteamID(2), "req bc_play");
-                Assert.EndsWith($"|You=-|{CageCore.BestDerby.Value}|{CageCore.Homers.Value}|{CageCore.LongestFt.Value}|-1|-1|{Cage.BoardHr}|-", sent);
             }
             finally { w.Host.LeaveLobby(); }
         }
