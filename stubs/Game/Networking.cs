@@ -1,5 +1,5 @@
 // Stand-in for the game's Steam lobby (Il2CppScheduleOne.Networking): whether the game is in a
-// lobby and which; a game loaded by the host is in none.
+// lobby and which; a game loaded by the host is in none until the host puts it in one.
 using Il2CppScheduleOne.DevUtilities;
 
 namespace Il2CppScheduleOne.Networking

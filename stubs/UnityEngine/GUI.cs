@@ -1,7 +1,10 @@
 // Stand-in for Unity's immediate-mode GUI and the cursor. Styles and contents keep
 // what is set on them; drawing draws nothing, and text measures as empty (zero size).
+using System.Runtime.CompilerServices;
+
 namespace UnityEngine
 {
+    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
     public enum CursorLockMode { None, Locked, Confined }
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8 }
 
@@ -58,11 +61,13 @@ namespace UnityEngine
         public int clipping { get; set; }
         public Vector2 CalcSize(GUIContent content) => Vector2.zero;
         public float CalcHeight(GUIContent content, float width) => 0f;
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
     }
 
     public sealed class GUISkin
     {
+        public Font font { get; set; }
         public GUIStyle label { get; set; } = new() { wordWrap = true };
         public GUIStyle box { get; set; } = new();
         public GUIStyle button { get; set; } = new();
@@ -72,14 +77,17 @@ namespace UnityEngine
     {
         public static GUISkin skin { get; set; } = new();
         public static Color color { get; set; } = Color.white;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static Color backgroundColor { get; set; } = Color.white;
         public static Color contentColor { get; set; } = Color.white;
         public static int depth { get; set; }
         public static void Label(Rect position, string text) { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Label(Rect position, string text, GUIStyle style) { }
         public static void Box(Rect position, string text) { }
         public static void Box(Rect position, string text, GUIStyle style) { }
         public static void DrawTexture(Rect position, Texture image) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static bool Button(Rect position, string text) => false;
     }
 }

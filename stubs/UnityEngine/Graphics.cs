@@ -1,6 +1,6 @@
 // Stand-in for Unity's graphics objects: textures keep their pixels (the graphics card's copies
 // copy them), sprites their texture, and meshes, materials, renderers, lights and cameras their
-// settings; nothing is rendered and no image is decoded or encoded. Camera.main is the first active camera tagged
+// settings; nothing is rendered, and images are decoded (PNG, JPEG, through StbImageSharp) but not encoded. Camera.main is the first active camera tagged
 // "MainCamera". The screen is a fixed 1920x1080.
 using System;
 using System.Collections.Generic;
@@ -50,6 +50,13 @@ namespace UnityEngine
         {
             Color32[] c = colors;
             for (int i = 0; i < c.Length && i < Pixels.Length; i++) Pixels[i] = c[i];
+        }
+        /// <summary>Takes a decoded image's size and its RGBA rows, which run top to bottom (a texture's run bottom to top).</summary>
+        internal void Load(int w, int h, byte[] rgba)
+        {
+            width = w; height = h; Pixels = new Color[w * h];
+            for (int i = 0; i < Pixels.Length; i++)
+                Pixels[(h - 1 - i / w) * w + i % w] = new Color32(rgba[i * 4], rgba[i * 4 + 1], rgba[i * 4 + 2], rgba[i * 4 + 3]);
         }
         public Color GetPixel(int x, int y) => Pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) Pixels[y * width + x] = c; }
@@ -159,6 +166,7 @@ namespace UnityEngine
             _keywords.UnionWith(source._keywords);
         }
         public int renderQueue { get; set; } = -1;
+        public bool doubleSidedGI { get; set; }
         public void SetInt(string name, int v) => _props[name] = v;
         public void SetOverrideTag(string tag, string value) => _props["tag:" + tag] = value;
         public Shader shader { get; set; }
@@ -204,6 +212,8 @@ namespace UnityEngine
             normals = n;
         }
         public Rendering.IndexFormat indexFormat { get; set; }
+        /// <summary>Tangents serve only shading; none are kept.</summary>
+        public void RecalculateTangents() { }
         public Bounds bounds { get; set; }
         public void RecalculateBounds()
         {
@@ -211,6 +221,40 @@ namespace UnityEngine
             foreach (var v in vertices) b.Encapsulate(v);
             bounds = b;
         }
+        /// <summary>Merges the meshes' chosen sub-meshes, each carried by its matrix when useMatrices,
+        /// into one sub-mesh or one each; the bounds take in every mesh's box.</summary>
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
+        {
+            var v = new List<Vector3>(); var n = new List<Vector3>(); var uvs = new List<Vector2>(); var subs = new List<int[]>();
+            Bounds? b = null;
+            foreach (var c in combine)
+            {
+                var m = useMatrices ? c.transform : Matrix4x4.identity;
+                var src = c.mesh;
+                int at = v.Count;
+                foreach (var p in src.vertices) v.Add(m.MultiplyPoint3x4(p));
+                for (int i = 0; i < src.vertices.Length; i++) n.Add(i < src.normals.Length ? m.MultiplyVector(src.normals[i]).normalized : Vector3.zero);
+                for (int i = 0; i < src.vertices.Length; i++) uvs.Add(i < src.uv.Length ? src.uv[i] : Vector2.zero);
+                subs.Add(src._subs[Math.Clamp(c.subMeshIndex, 0, src._subs.Length - 1)].Select(i => i + at).ToArray());
+                for (int i = 0; i < 8; i++)
+                {
+                    var e = src.bounds.extents;
+                    var p = m.MultiplyPoint3x4(src.bounds.center + new Vector3((i & 1) != 0 ? e.x : -e.x, (i & 2) != 0 ? e.y : -e.y, (i & 4) != 0 ? e.z : -e.z));
+                    if (b is Bounds had) { had.Encapsulate(p); b = had; } else b = new Bounds(p, Vector3.zero);
+                }
+            }
+            vertices = v.ToArray(); normals = n.ToArray(); uv = uvs.ToArray();
+            _subs = mergeSubMeshes ? new[] { subs.SelectMany(t => t).ToArray() } : subs.Count > 0 ? subs.ToArray() : new[] { new int[0] };
+            bounds = b ?? default;
+        }
+    }
+
+    /// <summary>A mesh to merge, with its sub-mesh and pose.</summary>
+    public struct CombineInstance
+    {
+        public Mesh mesh { get; set; }
+        public int subMeshIndex { get; set; }
+        public Matrix4x4 transform { get; set; }
     }
 
     public sealed class MeshFilter : Component
@@ -222,6 +266,9 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public bool allowOcclusionWhenDynamic { get; set; } = true;
+        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         Material[] _mats = new Material[0];
         public Material sharedMaterial
         {
@@ -244,9 +291,33 @@ namespace UnityEngine
     {
     }
 
+    /// <summary>Levels of detail for a model; with nothing rendered, it only keeps whether it is on.</summary>
+    public sealed class LODGroup : Behaviour
+    {
+    }
+
+    /// <summary>A fading trail behind a moving object; nothing is drawn, so clearing it has nothing to clear.</summary>
+    public sealed class TrailRenderer : Renderer
+    {
+        public float time { get; set; } = 5f;
+        public float minVertexDistance { get; set; } = 0.1f;
+        public AnimationCurve widthCurve { get; set; }
+        public bool emitting { get; set; } = true;
+        public void Clear() { }
+    }
+
+    /// <summary>A curve through keys (time, value); it keeps its keys.</summary>
+    public sealed class AnimationCurve
+    {
+        readonly (float t, float v)[] _keys;
+        AnimationCurve(params (float, float)[] keys) { _keys = keys; }
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new((timeStart, valueStart), (timeEnd, valueEnd));
+    }
+
     public sealed class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
+        public bool updateWhenOffscreen { get; set; }
     }
 
     public sealed class ParticleSystemRenderer : Renderer
@@ -262,7 +333,11 @@ namespace UnityEngine
     /// <summary>A line through its points; baking it into a mesh draws nothing, so the mesh stays empty.</summary>
     public sealed class LineRenderer : Renderer
     {
-        public int positionCount { get; set; }
+        Vector3[] _points = new Vector3[0];
+        public int positionCount { get => _points.Length; set => Array.Resize(ref _points, Math.Max(0, value)); }
+        public void SetPosition(int index, Vector3 position) => _points[index] = position;
+        public int numCapVertices { get; set; }
+        public AnimationCurve widthCurve { get; set; }
         public float widthMultiplier { get; set; } = 1f;
         public bool useWorldSpace { get; set; } = true;
         public void BakeMesh(Mesh mesh, bool useTransform) { }
@@ -315,6 +390,14 @@ namespace UnityEngine
         }
         /// <summary>Draws nothing: the target keeps its pixels.</summary>
         public void Render() { }
+        /// <summary>Where a world point shows on the screen (pixels from the lower left; z is the depth ahead of the camera).</summary>
+        public Vector3 WorldToScreenPoint(Vector3 p)
+        {
+            var l = Quaternion.Inverse(transform.rotation) * (p - transform.position);
+            float tan = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad), aspect = (float)Screen.width / Screen.height;
+            if (Mathf.Abs(l.z) < 1e-6f) return new Vector3(0f, 0f, l.z);
+            return new Vector3((l.x / (l.z * tan * aspect) + 1f) * 0.5f * Screen.width, (l.y / (l.z * tan) + 1f) * 0.5f * Screen.height, l.z);
+        }
         /// <summary>The ray from the camera through a screen point (the screen's middle looks straight ahead).</summary>
         public Ray ScreenPointToRay(Vector3 p)
         {
@@ -327,10 +410,30 @@ namespace UnityEngine
     /// <summary>No image codec runs here: nothing decodes into a texture and encoding gives no bytes.</summary>
     public static class ImageConversion
     {
-        public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data) => false;
-        public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data, bool markNonReadable) => false;
+        public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data) => LoadImage(tex, data, false);
+        /// <summary>Decodes a PNG or JPEG (through StbImageSharp) into the texture, which takes its size.</summary>
+        public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data, bool markNonReadable)
+        {
+            try
+            {
+                var img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+                tex.Load(img.Width, img.Height, img.Data);
+                return true;
+            }
+            catch { return false; }
+        }
         public static Il2CppStructArray<byte> EncodeToJPG(Texture2D tex, int quality) => new byte[0];
         public static Il2CppStructArray<byte> EncodeToPNG(Texture2D tex) => new byte[0];
+    }
+
+    /// <summary>The scene's lighting and fog settings; they keep what is set on them.</summary>
+    public static class RenderSettings
+    {
+        public static Light sun { get; set; }
+        public static Rendering.SphericalHarmonicsL2 ambientProbe { get; set; }
+        public static Color fogColor { get; set; } = Color.gray;
+        public static bool fog { get; set; }
+        public static float fogDensity { get; set; } = 0.01f;
     }
 
     public static class Screen

@@ -1,5 +1,5 @@
 // Stand-in for TextMesh Pro (the Il2CppTMPro namespace): a text graphic that keeps its text, sizes,
-// alignment and wrapping; no mesh is built and nothing is drawn.
+// alignment, wrapping and font asset; no mesh is built and nothing is drawn.
 using UnityEngine;
 
 namespace Il2CppTMPro
@@ -20,7 +20,14 @@ namespace Il2CppTMPro
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         /// <summary>The older switch for the same wrapping.</summary>
         public bool enableWordWrapping { get => textWrappingMode != TextWrappingModes.NoWrap; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
+        public TMP_FontAsset font { get; set; }
         public void ForceMeshUpdate() { }
+    }
+
+    public sealed class TMP_FontAsset : Object
+    {
+        /// <summary>The font file the asset was made from.</summary>
+        public Font sourceFontFile { get; set; }
     }
 
     /// <summary>Text in the world, on its own RectTransform.</summary>
