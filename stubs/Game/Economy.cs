@@ -80,9 +80,16 @@ namespace Il2CppScheduleOne.Economy
         /// <summary>How much the customer likes each drug type, from -1 to 1.</summary>
         public CustomerAffinityData currentAffinityData = new();
 
-        /// <summary>Moves the customer's liking of a drug type; a type without an entry stays unliked.</summary>
+        /// <summary>Moves the customer's liking of a drug type, through the server's call (this
+        /// game is the server); a type without an entry stays unliked.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void AdjustAffinity(EDrugType drugType, float change)
+        public void AdjustAffinity(EDrugType drugType, float change) => RpcWriter___Server_AdjustAffinity_3036964899(drugType, change);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RpcWriter___Server_AdjustAffinity_3036964899(EDrugType drugType, float change) => RpcLogic___AdjustAffinity_3036964899(drugType, change);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RpcLogic___AdjustAffinity_3036964899(EDrugType drugType, float change)
         {
             foreach (var a in currentAffinityData.ProductAffinities)
                 if (a.DrugType == drugType) a.Affinity = Mathf.Clamp(a.Affinity + change, -1f, 1f);
