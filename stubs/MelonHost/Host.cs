@@ -31,6 +31,8 @@ namespace MelonHost
             Directory.CreateDirectory(Path.Combine(root, "UserData"));
             Directory.CreateDirectory(Path.Combine(root, "Mods"));
             MelonEnvironment.GameRootDirectory = Path.GetFullPath(root);
+            // MelonLoader has the game's and the libraries' assemblies loaded before any mod starts.
+            foreach (var a in typeof(Host).Assembly.GetReferencedAssemblies()) Assembly.Load(a);
         }
 
         /// <summary>Creates the mod an assembly names in its MelonInfo and registers it.</summary>
@@ -150,11 +152,16 @@ namespace MelonHost
             SteamMatchmaking.Data[(lobby, member, key)] = value;
         }
 
+        /// <summary>A lobby member posts a message to the lobby's chat.</summary>
+        public void LobbyChat(ulong lobby, ulong member, string text) =>
+            SteamMatchmaking.Post(lobby, member, System.Text.Encoding.UTF8.GetBytes(text));
+
         /// <summary>Leaves every lobby: the game runs alone again, as its own server.</summary>
         public void LeaveLobby()
         {
             SteamMatchmaking.Lobbies.Clear();
             SteamMatchmaking.Data.Clear();
+            SteamMatchmaking.Chat.Clear();
             var l = Singleton<Lobby>.Instance;
             if (l != null) { l.IsInLobby = false; l.LobbyID = 0; }
             InstanceFinder.IsServer = true;

@@ -28,8 +28,13 @@ namespace UnityEngine
         }
     }
 
+    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+
     public sealed class AudioSource : Behaviour
     {
+        public float minDistance { get; set; } = 1f;
+        public float maxDistance { get; set; } = 500f;
+        public AudioRolloffMode rolloffMode { get; set; }
         public float volume { get; set; } = 1f;
         public float spatialBlend { get; set; }
         public bool playOnAwake { get; set; } = true;
