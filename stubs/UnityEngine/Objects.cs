@@ -251,9 +251,22 @@ namespace UnityEngine
 
         internal override Object CloneObject(Transform parent)
         {
+            var map = new Dictionary<Object, Object>();
+            var copy = CloneTree(parent, map);
+            // As in Unity, the copies' references to objects inside the copied hierarchy point at their copies.
+            foreach (var c in map.Values.OfType<Component>())
+                for (var type = c.GetType(); type != typeof(Component) && type != typeof(Transform); type = type.BaseType)
+                    foreach (var f in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                        if (f.GetValue(c) is Object o && map.TryGetValue(o, out var m)) f.SetValue(c, m);
+            return copy;
+        }
+
+        GameObject CloneTree(Transform parent, Dictionary<Object, Object> map)
+        {
             var copy = new GameObject(name) { layer = layer, tag = tag, hideFlags = hideFlags };
             copy._active = _active;
-            var t = copy.transform;
+            var t = transform.GetType() == typeof(Transform) ? copy.transform : (Transform)copy.AddComponent(transform.GetType());
+            map[this] = copy; map[transform] = t;
             t.SetParent(parent, false);
             t.localPosition = transform.localPosition;
             t.localRotation = transform.localRotation;
@@ -263,8 +276,9 @@ namespace UnityEngine
                 var cc = (Component)c.CloneComponent();
                 cc.Attach(copy);
                 copy.Components.Add(cc);
+                map[c] = cc;
             }
-            foreach (var child in transform.Children.ToArray()) child.gameObject.CloneObject(t);
+            foreach (var child in transform.Children.ToArray()) child.gameObject.CloneTree(t, map);
             return copy;
         }
     }

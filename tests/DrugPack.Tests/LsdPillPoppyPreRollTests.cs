@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 using Ls = DP_LsdLab.DordeTia;
@@ -28,6 +29,9 @@ namespace DrugPack.Tests
     {
         readonly World w;
         static bool _placed;
+        /// <summary>The World stands the Poppy Lab down (its own file in Mods), so it has no Poppy Lab
+        /// to drive; both Poppy tests pass with the lab running.</summary>
+        const string StoodDown = "the World stands the Poppy Lab down (EldeLio.PoppyLab.dll in Mods)";
 
         public LsdPillPoppyPreRollTests(World world)
         {
@@ -36,6 +40,61 @@ namespace DrugPack.Tests
             _placed = true;
             Ls.LabHost.DevPlace(); Pp.LabHost.DevPlace(); Pl.LabHost.DevPlace(); Pr.LabHost.DevPlace();
             w.Host.Frames(5);
+        }
+
+        /// <summary>A pack model with one renderer whose material has the given name.</summary>
+        static GameObject Pack(string material)
+        {
+            var go = new GameObject("Pack");
+            go.AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Standard")) { name = material } };
+            return go;
+        }
+
+        static string Drawn(GameObject pack) => pack.GetComponent<MeshRenderer>().sharedMaterials[0].mainTexture?.name;
+
+        [Fact]
+        public void TabsAndPillsArePrintedFromTheShippedStampSet()
+        {
+            var tab = Pack("ls_art_sheet");
+            var cosmic = Pack("ls_art_cosmic");
+            var pill = Pack("pp_stamp");
+            LsdLabMod.Art.Decorate(null, tab);
+            LsdLabMod.Art.Decorate(null, cosmic);
+            PillPressMod.Stamp.Decorate(null, pill);
+            // The set holds one blank mask: the sun, the Art setting's default, is past it.
+            Assert.Equal("ls_Art_b0", Drawn(tab));
+            Assert.Equal("ls_Art_c0", Drawn(cosmic));
+            Assert.Equal("pp_Stamp_FFFFFF|0", Drawn(pill));
+        }
+
+        [Fact]
+        public void TheArtIsBrandItsStampElseTheSettingElseTheSun()
+        {
+            var masks = typeof(LsdLabMod.Art).GetField("_masks", BindingFlags.NonPublic | BindingFlags.Static);
+            var shipped = masks.GetValue(null);
+            masks.SetValue(null, Enumerable.Range(0, 31).Select(_ => new byte[1]).ToList());   // a full set of 31
+            var tab = Pack("ls_art_choice");
+            LsdLabMod.Art.Decorate(null, tab);
+            try
+            {
+                LsdLabMod.LsdCore.ArtPref.Value = " Moon ";
+                w.Host.Frames(3, 1f);
+                Assert.Equal("ls_Art_b7", Drawn(tab));
+                LsdLabMod.LsdCore.ArtPref.Value = "unicorn";
+                w.Host.Frames(3, 1f);
+                Assert.Equal("ls_Art_b18", Drawn(tab));
+                BrandItMod.Brand.Current = new BrandItMod.Brand { Stamp = 33 };
+                w.Host.Frames(3, 1f);
+                Assert.Equal("ls_Art_b2", Drawn(tab));
+                Assert.True(w.Logged("LSD Lab: tabs are printed with the leaf."));
+            }
+            finally
+            {
+                BrandItMod.Brand.Current = null;
+                LsdLabMod.LsdCore.ArtPref.Value = "sun";
+                masks.SetValue(null, shipped);
+                w.Host.Frames(3, 1f);
+            }
         }
 
         [Fact]
@@ -73,7 +132,7 @@ namespace DrugPack.Tests
             Assert.Equal(0, World.Have("ogkush"));
         }
 
-        [Fact]
+        [Fact(Skip = StoodDown)]
         public void PoppiesAreGrownAndCookedDownIntoTar()
         {
             World.Empty();
@@ -92,6 +151,17 @@ namespace DrugPack.Tests
             Assert.Equal(4, Pl.LabStations.Take(kettle));
             Assert.Equal(2, World.Have("eldelio.poppylab:products/poppy-pods"));
             Assert.Equal(4, World.Have("eldelio.poppylab:products/black-tar"));
+        }
+
+        [Fact(Skip = StoodDown)]
+        public void PoppyProductsGetAHeroinSectionOfTheirOwnInTheProductsApp()
+        {
+            var app = Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.UI.Phone.ProductManagerApp.ProductManagerApp>.Instance;
+            Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Product.ProductManager>.Instance.DiscoverProduct("eldelio.poppylab:products/black-tar");
+            var heroin = app.ProductTypeContainers.Single(c => c.DrugType == Il2CppScheduleOne.Product.EDrugType.Heroin);
+            Assert.Equal("Heroin", heroin.GetComponentsInChildren<Il2CppTMPro.TMP_Text>(true)[0].text);
+            Assert.Contains(heroin.Enteries.GetComponentsInChildren<Il2CppScheduleOne.UI.Phone.ProductManagerApp.ProductEntry>(true), e => e.Definition.ID == "eldelio.poppylab:products/black-tar");
+            Assert.All(app.ProductTypeContainers.Where(c => c != heroin), c => Assert.DoesNotContain(c.Enteries.GetComponentsInChildren<Il2CppScheduleOne.UI.Phone.ProductManagerApp.ProductEntry>(true), e => e.Definition.ID.StartsWith("eldelio.poppylab:")));
         }
 
         [Fact]
