@@ -1,4 +1,5 @@
 using CysaRia;
+using UnityEngine;
 using Xunit;
 
 namespace Look.Tests
@@ -9,9 +10,23 @@ namespace Look.Tests
         readonly LookHost _h;
         public HudStackTests(LookHost h) { _h = h; }
 
-        // HUD placement: a fresh claim of a lower order pushes a widget down below it, 10 px apart
-        // at 1080 rows; equal or higher orders, the widget's own claim and claims older than three
-        // frames don't.
+        // Job 5: the Batting Cage's own leaderboard, drawn where the cage puts it (top right, 18 px
+        // down), paints below NetWorth's fresh claim, 10 px apart, and claims its place in turn.
+        [Fact]
+        public void BattingCageBoardStacksBelowTheTopRightPieces()
+        {
+            _h.Host.Frames(20);                                 // the cage's board has this player's row
+            HudStack.Here("networth", HudStack.NetWorth, 70, 132);
+            Paint.Watch();
+            typeof(BattingCage.CageCore).Assembly.GetType("BattingCage.Board", true).GetMethod("DrawBoard")
+                .Invoke(null, new object[] { new Rect(1590, 18, 310, 0), 1f });
+            var box = Paint.Drawn[0].At;
+            Assert.Equal(new Rect(1590, 212, 310, 90), box);
+            Assert.Equal(422f, HudStack.Top("laps", HudStack.Laps, 18));
+        }
+
+        // HUD placement: equal or higher orders, the widget's own claim and claims older than three
+        // frames don't push a widget down.
         [Fact]
         public void LowerOrdersPushDownUntilTheirClaimGoesStale()
         {

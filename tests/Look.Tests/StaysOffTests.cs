@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Look.Tests
 {
-    /// <summary>One host for the whole assembly: Look and the Treehouse Hideout loaded as the host loads them, started, and a save loaded.</summary>
+    /// <summary>One host for the whole assembly: Look, the Treehouse Hideout and the Batting Cage loaded as the host loads them, started, and a save loaded.</summary>
     public sealed class LookHost
     {
         public readonly MelonHost.Host Host;
@@ -21,6 +21,7 @@ namespace Look.Tests
             Host = new MelonHost.Host(Path.Combine(Path.GetTempPath(), "look-tests-" + Guid.NewGuid().ToString("N")));
             Host.Load(typeof(GalreNex.Core).Assembly);
             Host.Load(typeof(TreehouseHideout.TreeCore).Assembly);
+            Host.Load(typeof(BattingCage.CageCore).Assembly);
             Host.Start();
             Host.LoadSave();
             Host.Frames(1);
