@@ -6,4 +6,9 @@ namespace Il2CppScheduleOne.EntityFramework
     public class BuildableItem : MonoBehaviour
     {
     }
+
+    /// <summary>An item built on a grid's tiles.</summary>
+    public class GridItem : BuildableItem
+    {
+    }
 }

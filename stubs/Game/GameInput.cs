@@ -1,5 +1,5 @@
 // Stand-in for the game's input (Il2CppScheduleOne.GameInput): no button goes down unless the host
-// presses it for a frame; the motion axis and typing flag keep what is set on them.
+// presses it for a frame or holds it; the motion axis and typing flag keep what is set on them.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -9,11 +9,12 @@ namespace Il2CppScheduleOne
     {
         public enum ButtonCode { Sprint, PrimaryClick }
 
-        /// <summary>Buttons pressed this frame; the host fills and clears it.</summary>
-        internal static readonly HashSet<ButtonCode> Pressed = new();
+        /// <summary>Buttons pressed this frame, and buttons held down; the host fills them.</summary>
+        internal static readonly HashSet<ButtonCode> Pressed = new(), Held = new();
 
         public static bool IsTyping;
         public static Vector2 MotionAxis;
         public static bool GetButtonDown(ButtonCode button) => Pressed.Contains(button);
+        public static bool GetButton(ButtonCode button) => Pressed.Contains(button) || Held.Contains(button);
     }
 }

@@ -3,8 +3,11 @@
 // an Il2CppScheduleOne.* namespace names that class in full.
 namespace Il2CppScheduleOne.Audio { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Combat { internal static class NamespaceOnly { } }
+namespace Il2CppScheduleOne.Core.Items.Framework { internal static class NamespaceOnly { } }
+namespace Il2CppScheduleOne.Core.Weather { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Customer { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Dialogue { internal static class NamespaceOnly { } }
+namespace Il2CppScheduleOne.Growing { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Packaging { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Product { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Quests { internal static class NamespaceOnly { } }
@@ -12,4 +15,3 @@ namespace Il2CppScheduleOne.Stealth { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.UI.Phone.Calls { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.UI.Phone.Messages { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.VoiceOver { internal static class NamespaceOnly { } }
-namespace Il2CppScheduleOne.Vehicles { internal static class NamespaceOnly { } }

@@ -102,7 +102,7 @@ namespace Il2CppScheduleOne.Persistence
             player.AddComponent<PlayerCamera>().Camera = cam.AddComponent<Camera>();
             cam.AddComponent<UniversalAdditionalCameraData>();
 
-            properties.LoadAll(folder);
+            new Loaders.PropertiesLoader().Load(Path.Combine(folder, "Properties"));
             // The save's workers (Employees/*.json), each through the loader of its kind.
             var staff = Path.Combine(folder, "Employees");
             if (Directory.Exists(staff))
@@ -153,6 +153,13 @@ namespace Il2CppScheduleOne.Persistence.Datas
 
 namespace Il2CppScheduleOne.Persistence.Loaders
 {
+    /// <summary>Loads the save's places: each file in the folder goes to the property manager.</summary>
+    public class PropertiesLoader : Il2CppSystem.Object
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void Load(string mainPath) => Singleton<Property.PropertyManager>.Instance.LoadAll(mainPath);
+    }
+
     /// <summary>Loads a saved worker into the world, at the place its data names; each kind of worker has its own loader.</summary>
     public class EmployeeLoader : Il2CppSystem.Object
     {

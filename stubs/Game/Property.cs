@@ -89,9 +89,8 @@ namespace Il2CppScheduleOne.Property
         }
 
         /// <summary>The save load's part: each file in the save's Properties folder goes through LoadProperty.</summary>
-        internal void LoadAll(string saveFolder)
+        internal void LoadAll(string dir)
         {
-            var dir = Path.Combine(saveFolder, "Properties");
             if (!Directory.Exists(dir)) return;
             foreach (var f in Directory.GetFiles(dir, "*.json"))
             {
@@ -113,8 +112,74 @@ namespace Il2CppScheduleOne.Property
 
 namespace Il2CppScheduleOne.Tiles
 {
-    /// <summary>A build grid: its transform gives the grid's origin and facing.</summary>
+    /// <summary>A build grid: its transform gives the grid's origin and facing; it keeps its size, id,
+    /// tiles and the coordinate of each, and its lookup from coordinate to tile is rebuilt from those pairs.</summary>
     public class Grid : MonoBehaviour
     {
+        public int _Width_k__BackingField, _Height_k__BackingField;
+        public int Width { get => _Width_k__BackingField; set => _Width_k__BackingField = value; }
+        public int Height { get => _Height_k__BackingField; set => _Height_k__BackingField = value; }
+        public string _guid;
+        public Il2CppSystem.Collections.Generic.List<Tile> Tiles = new();
+        public Il2CppSystem.Collections.Generic.List<CoordinateTilePair> CoordinateTilePairs = new();
+        public Il2CppSystem.Collections.Generic.Dictionary<Coordinate, Tile> _coordinateToTile = new();
+
+        public void SetGUID(Il2CppSystem.Guid guid) { _guid = guid.ToString(); GUIDManager.Register(guid, this); }
+        public void RegisterTile(Tile tile) { if (!Tiles.Contains(tile)) Tiles.Add(tile); }
+        public void DeregisterTile(Tile tile) => Tiles.Remove(tile);
+        public void ProcessCoordinateDataPairs()
+        {
+            foreach (var pair in CoordinateTilePairs) _coordinateToTile[pair.coord] = pair.tile;
+        }
+        public Tile GetTile(Coordinate coord) => _coordinateToTile.TryGetValue(coord, out var t) ? t : null;
+
+        /// <summary>A copy has its own lists.</summary>
+        internal override UnityEngine.Object CloneComponent()
+        {
+            var copy = (Grid)base.CloneComponent();
+            copy.Tiles = new(Tiles); copy.CoordinateTilePairs = new(CoordinateTilePairs); copy._coordinateToTile = new();
+            return copy;
+        }
+    }
+
+    /// <summary>One cell of a grid: its coordinate, its grid and the built items standing on it.</summary>
+    public class Tile : MonoBehaviour
+    {
+        public int x, y;
+        public Grid OwnerGrid;
+        public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.EntityFramework.BuildableItem> BuildableOccupants = new();
+
+        public void InitializePropertyTile(int _x, int _y, float _available_Offset, Grid _ownerGrid) { x = _x; y = _y; OwnerGrid = _ownerGrid; }
+
+        internal override UnityEngine.Object CloneComponent()
+        {
+            var copy = (Tile)base.CloneComponent();
+            copy.BuildableOccupants = new();
+            return copy;
+        }
+    }
+
+    public struct Coordinate
+    {
+        public int x, y;
+        public Coordinate(int _x, int _y) { x = _x; y = _y; }
+    }
+
+    public class CoordinateTilePair : Il2CppSystem.Object
+    {
+        public Coordinate coord;
+        public Tile tile;
+    }
+}
+
+namespace Il2CppScheduleOne
+{
+    /// <summary>The game's registry of objects by id (a type of the game's global namespace, reached as
+    /// Il2Cpp.GUIDManager through the alias the mods use).</summary>
+    public static class GUIDManager
+    {
+        static readonly System.Collections.Generic.Dictionary<string, object> Objects = new();
+        internal static void Register(Il2CppSystem.Guid guid, object o) => Objects[guid.ToString()] = o;
+        public static T GetObject<T>(Il2CppSystem.Guid guid) where T : class => Objects.TryGetValue(guid.ToString(), out var o) ? o as T : null;
     }
 }

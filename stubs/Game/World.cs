@@ -1,5 +1,5 @@
 // Stand-in for the game's world objects the mods look for: storage (Il2CppScheduleOne.Storage),
-// rain (.Weather), instanced scenery (.Instancing), rustling foliage and the regions (.Map). They
+// rain and the weather's enclosures (.Weather), instanced scenery (.Instancing), rustling foliage and the regions (.Map). They
 // keep what is set on them; the world made by the host's save load has none of them.
 using UnityEngine;
 
@@ -36,6 +36,56 @@ namespace Il2CppScheduleOne.Weather
 {
     public class RainController : MonoBehaviour
     {
+    }
+
+    /// <summary>One sheltered box: its centre and size in its object's frame.</summary>
+    public class BasicEnclosure : MonoBehaviour
+    {
+        public Vector3 _center, _size;
+        public float _frontRadius, _backRadius;
+        public bool _isBlendZone;
+        public LayerMask _collisionLayers;
+        public GameObject _openingObj;
+
+        public bool WithinEnclosure(Vector3 position)
+        {
+            var l = transform.InverseTransformPoint(position) - _center;
+            return Mathf.Abs(l.x) <= _size.x * 0.5f && Mathf.Abs(l.y) <= _size.y * 0.5f && Mathf.Abs(l.z) <= _size.z * 0.5f;
+        }
+
+        /// <summary>How open to the weather a point is: 0 inside, 1 outside.</summary>
+        public float GetExposure(Vector3 position) => WithinEnclosure(position) ? 0f : 1f;
+    }
+
+    /// <summary>A set of sheltered boxes the weather stays out of.</summary>
+    public class WeatherEnclosure : MonoBehaviour
+    {
+        public Il2CppSystem.Collections.Generic.List<BasicEnclosure> _enclosures = new();
+        public float _stereoPanLimit, _blendChangeSpeed;
+
+        public bool WithinEnclosure(Vector3 position, Vector3 direction, out float blend, out BasicEnclosure enclosure)
+        {
+            enclosure = null;
+            foreach (var e in _enclosures)
+                if (e != null && e.WithinEnclosure(position)) { enclosure = e; break; }
+            blend = enclosure != null ? 1f : 0f;
+            return enclosure != null;
+        }
+    }
+
+    /// <summary>The scene's weather: the enclosures registered with it, and the weather set by name.</summary>
+    public class EnvironmentManager : MonoBehaviour
+    {
+        readonly System.Collections.Generic.List<WeatherEnclosure> _registered = new();
+        public Il2CppSystem.Collections.Generic.List<ScriptableObject> _weatherProfiles = new();
+        public Il2CppSystem.Collections.Generic.List<ScriptableObject> _weatherSequences = new();
+        public string CurrentWeather { get; private set; }
+
+        public void RegisterWeatherEnclosure(WeatherEnclosure enclosure) { if (!_registered.Contains(enclosure)) _registered.Add(enclosure); }
+        public void SetWeather(string id) => CurrentWeather = id;
+        public bool IsPositionUnderCover(Vector3 position) =>
+            _registered.Exists(e => e != null && e.isActiveAndEnabled && e.WithinEnclosure(position, Vector3.up, out _, out _));
+        public float GetHeightFromPosition(Vector3 position) => position.y;
     }
 }
 

@@ -19,6 +19,14 @@ namespace Il2CppSystem
         public long Ticks { get; }
         public DateTimeKind Kind { get; }
     }
+
+    /// <summary>A GUID, like System.Guid.</summary>
+    public struct Guid
+    {
+        readonly System.Guid _g;
+        public Guid(string g) { _g = System.Guid.Parse(g); }
+        public override string ToString() => _g.ToString();
+    }
 }
 
 namespace Il2CppSystem.Collections.Generic
@@ -40,5 +48,14 @@ namespace Il2CppSystem.Collections.Generic
         public T[] ToArray() => _items.ToArray();
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public class Dictionary<TKey, TValue> : Il2CppSystem.Object
+    {
+        readonly System.Collections.Generic.Dictionary<TKey, TValue> _items = new();
+        public int Count => _items.Count;
+        public TValue this[TKey key] { get => _items[key]; set => _items[key] = value; }
+        public bool TryGetValue(TKey key, out TValue value) => _items.TryGetValue(key, out value);
+        public void Clear() => _items.Clear();
     }
 }

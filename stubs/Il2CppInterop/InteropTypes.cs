@@ -40,7 +40,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public static implicit operator T[](Il2CppArrayBase<T> a) => a?.Items;
     }
 
-    public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
+    public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
     {
         public Il2CppStructArray(long size) : base(new T[size]) { }
         public Il2CppStructArray(T[] items) : base(items) { }

@@ -9,6 +9,12 @@ namespace Il2CppInterop.Runtime
         public static T ConvertDelegate<T>(Delegate d) where T : Delegate =>
             d == null ? null : (T)Delegate.CreateDelegate(typeof(T), d.Target, d.Method);
     }
+
+    /// <summary>A type's native counterpart: the managed type stands for it, as GetIl2CppType gives.</summary>
+    public static class Il2CppType
+    {
+        public static Type Of<T>() => typeof(T);
+    }
 }
 
 namespace Il2CppInterop.Runtime.Injection

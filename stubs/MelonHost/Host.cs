@@ -76,6 +76,9 @@ namespace MelonHost
         /// <summary>Presses a key or mouse button (KeyCode.Mouse0 + n) for the next frame.</summary>
         public void Press(KeyCode key) => Input.Pressed.Add(key);
 
+        /// <summary>Holds a game button down, or lets it go, until told otherwise.</summary>
+        public void Hold(GameInput.ButtonCode button, bool down = true) { if (down) GameInput.Held.Add(button); else GameInput.Held.Remove(button); }
+
         /// <summary>Holds a key or mouse button down, or lets it go, until told otherwise.</summary>
         public void Hold(KeyCode key, bool down = true) { if (down) Input.Held.Add(key); else Input.Held.Remove(key); }
 

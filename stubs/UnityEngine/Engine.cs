@@ -1,11 +1,13 @@
 // Stand-in for the engine loop's own state: the coroutine waits, the scene list, and the clock
-// the host (stubs/MelonHost) advances a frame at a time.
+// the host (stubs/MelonHost) advances a frame at a time. One scene is loaded; its roots are the
+// root objects not kept by DontDestroyOnLoad.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("MelonLoader")]
 [assembly: InternalsVisibleTo("MelonHost")]
+[assembly: InternalsVisibleTo("Assembly-CSharp")]
 
 namespace UnityEngine
 {
@@ -44,5 +46,21 @@ namespace UnityEngine
             foreach (var go in Object.Live.OfType<GameObject>().Where(g => g.transform.parent == null && !g.KeepOnLoad).ToList())
                 Object.DestroyImmediate(go);
         }
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        public bool isLoaded => true;
+        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<GameObject> GetRootGameObjects() =>
+            Object.Live.OfType<GameObject>().Where(g => g.transform.parent == null && !g.KeepOnLoad).ToArray();
+    }
+
+    public static class SceneManager
+    {
+        public static int sceneCount => 1;
+        public static Scene GetSceneAt(int index) => new Scene();
     }
 }

@@ -17,6 +17,7 @@ namespace UnityEngine
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     public enum LightType { Spot, Directional, Point, Area }
     public enum LightShadows { None, Hard, Soft }
+    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
     [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
 
     public class Texture : Object
@@ -120,6 +121,8 @@ namespace UnityEngine
         public void Expand(Vector3 amount) => extents += amount * 0.5f;
         public bool Contains(Vector3 p) =>
             p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
+        public bool Intersects(Bounds b) =>
+            min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
 
         /// <summary>The world box around a local box seen through a transform.</summary>
         internal static Bounds Around(Transform t, Vector3 centre, Vector3 size)
@@ -153,6 +156,15 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
+        public Vector2 mainTextureScale { get; set; } = Vector2.one;
+        public int renderQueue { get; set; } = 2000;
+        readonly Dictionary<string, string> _tags = new();
+        readonly HashSet<string> _passesOff = new();
+        public void SetOverrideTag(string tag, string value) => _tags[tag] = value;
+        public string GetTag(string tag, bool searchFallbacks) => _tags.TryGetValue(tag, out var v) ? v : "";
+        public void SetShaderPassEnabled(string pass, bool enabled) { if (enabled) _passesOff.Remove(pass); else _passesOff.Add(pass); }
+        public bool GetShaderPassEnabled(string pass) => !_passesOff.Contains(pass);
+        public void SetTextureScale(string name, Vector2 scale) => _props[name + "_ST"] = scale;
         public void SetTexture(string name, Texture t) => _props[name] = t;
         public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
@@ -166,19 +178,34 @@ namespace UnityEngine
         public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
     }
 
+    /// <summary>A mesh keeps its vertex data; as in Unity, reading an array gives a copy of it.</summary>
     public sealed class Mesh : Object
     {
-        public Vector3[] vertices { get; set; } = new Vector3[0];
-        public Vector3[] normals { get; set; } = new Vector3[0];
-        public int[] triangles { get => _subs[0]; set => _subs[0] = value ?? new int[0]; }
-        public Vector2[] uv { get; set; } = new Vector2[0];
+        Vector3[] _vertices = new Vector3[0], _normals = new Vector3[0];
+        Vector2[] _uv = new Vector2[0];
+        Vector4[] _tangents = new Vector4[0];
+        public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])value?.Clone() ?? new Vector3[0]; }
+        public Vector3[] normals { get => (Vector3[])_normals.Clone(); set => _normals = (Vector3[])value?.Clone() ?? new Vector3[0]; }
+        public Vector4[] tangents { get => (Vector4[])_tangents.Clone(); set => _tangents = (Vector4[])value?.Clone() ?? new Vector4[0]; }
+        public int[] triangles { get => (int[])_subs[0].Clone(); set => _subs[0] = (int[])value?.Clone() ?? new int[0]; }
+        public Vector2[] uv { get => (Vector2[])_uv.Clone(); set => _uv = (Vector2[])value?.Clone() ?? new Vector2[0]; }
+        public bool isReadable => true;
         int[][] _subs = { new int[0] };
         public int subMeshCount { get => _subs.Length; set => Array.Resize(ref _subs, Math.Max(1, value)); }
-        public void SetTriangles(Il2CppStructArray<int> tris, int submesh) { if (submesh >= 0 && submesh < _subs.Length) _subs[submesh] = tris; }
+        public void SetTriangles(Il2CppStructArray<int> tris, int submesh) { if (submesh >= 0 && submesh < _subs.Length) _subs[submesh] = (int[])((int[])tris).Clone(); }
+        public Il2CppStructArray<int> GetTriangles(int submesh) => (int[])_subs[submesh].Clone();
+        /// <summary>A copy has its own arrays.</summary>
+        internal override Object CloneObject(Transform parent)
+        {
+            var copy = (Mesh)base.CloneObject(parent);
+            copy._subs = Array.ConvertAll(_subs, t => (int[])t.Clone());
+            return copy;
+        }
         /// <summary>Each vertex's normal: the sum of its triangles' face normals, normalised.</summary>
         public void RecalculateNormals()
         {
-            var n = new Vector3[vertices.Length];
+            var n = new Vector3[_vertices.Length];
+            var vertices = _vertices;
             foreach (var t in _subs)
                 for (int i = 0; i + 2 < t.Length; i += 3)
                 {
@@ -192,8 +219,8 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public void RecalculateBounds()
         {
-            var b = new Bounds(vertices.Length > 0 ? vertices[0] : Vector3.zero, Vector3.zero);
-            foreach (var v in vertices) b.Encapsulate(v);
+            var b = new Bounds(_vertices.Length > 0 ? _vertices[0] : Vector3.zero, Vector3.zero);
+            foreach (var v in _vertices) b.Encapsulate(v);
             bounds = b;
         }
     }
@@ -206,6 +233,8 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
+        public uint renderingLayerMask { get; set; } = 1;
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         Material[] _mats = new Material[0];
         public Material sharedMaterial
         {
@@ -243,7 +272,11 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
+        public LightRenderMode renderMode { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public uint renderingLayerMask { get; set; } = 1;
     }
 
     public sealed class Sprite : Object
@@ -289,6 +322,12 @@ namespace UnityEngine
         public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data, bool markNonReadable) => false;
         public static Il2CppStructArray<byte> EncodeToJPG(Texture2D tex, int quality) => new byte[0];
         public static Il2CppStructArray<byte> EncodeToPNG(Texture2D tex) => new byte[0];
+    }
+
+    /// <summary>Nothing is drawn, so no screenshot is written.</summary>
+    public static class ScreenCapture
+    {
+        public static void CaptureScreenshot(string filename) { }
     }
 
     public static class Screen

@@ -91,6 +91,8 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5;
         public static bool queriesHitTriggers = true;
+        /// <summary>The queries read the transforms as they are; nothing to bring up to date.</summary>
+        public static void SyncTransforms() { }
 
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction q) =>
             Boxes(layerMask, q).Select(b => (ok: Hit(b, ray, maxDistance, out var h), h)).Where(x => x.ok).Select(x => x.h).ToArray();

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     [Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
 
     public class RenderPipelineAsset : ScriptableObject
@@ -73,8 +74,12 @@ namespace UnityEngine.Rendering.Universal
         public List<ScriptableRendererFeature> rendererFeatures { get; } = new();
     }
 
+    public enum LightRenderingMode { Disabled = 0, PerVertex = 2, PerPixel = 1 }
+
     public sealed class UniversalRenderPipelineAsset : RenderPipelineAsset
     {
+        public LightRenderingMode additionalLightsRenderingMode { get; set; } = LightRenderingMode.PerPixel;
+        public int maxAdditionalLightsCount { get; set; } = 4;
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<ScriptableRendererData> m_RendererDataList { get; set; } = new ScriptableRendererData[0];
     }
 

@@ -8,9 +8,11 @@ static class Res
 {
     static readonly Assembly Asm = typeof(Res).Assembly;
 
-    public static Stream Open(string name)
+    public static Stream Open(string name) => Open(Asm, name);
+
+    public static Stream Open(Assembly asm, string name)
     {
-        var r = Asm.GetManifestResourceStream(name);
+        var r = asm.GetManifestResourceStream(name);
         if (r == null) return null;
         int b0 = r.ReadByte(), b1 = r.ReadByte();
         r.Position = 0;

@@ -1619,9 +1619,9 @@ namespace HouseBuilder
             }
             if (car == null) return "no car";
             var t = door.P.Go.transform;
-            var p = t.position + t.forward * (step == 1 ? 9f : 5f) + Vector3.up * 0.5f;
-            car.SetTransform(p, Quaternion.LookRotation(-t.forward));
-            return "car " + car.name + " at " + p + " door at " + t.position + " fwd " + t.forward;
+            var spot = t.position + t.forward * (step == 1 ? 9f : 5f) + Vector3.up * 0.5f;
+            car.SetTransform(spot, Quaternion.LookRotation(-t.forward));
+            return "car " + car.name + " at " + spot + " door at " + t.position + " fwd " + t.forward;
         }
 
         // Places a floor on the first foundation and a copy of the first wall, to test hiding doubles.

@@ -16,6 +16,7 @@ using Il2CppScheduleOne.Tiles;
 using MelonLoader.Utils;
 using UnityEngine;
 using Grid = Il2CppScheduleOne.Tiles.Grid;
+using Il2Cpp = Il2CppScheduleOne;
 using Object = UnityEngine.Object;
 using Time = UnityEngine.Time;
 

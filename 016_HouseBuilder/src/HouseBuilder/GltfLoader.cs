@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
+using WS_ResGz = Schedule2.Res;
 
 namespace HouseBuilder
 {

@@ -7,6 +7,8 @@ using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(HouseBuilder.HouseCore), "House Builder", "1.0.0", "EldeLio")]
+
 namespace HouseBuilder;
 
 public sealed class HouseCore : MelonMod

@@ -19,10 +19,11 @@ namespace HouseBuilder
 
         /// <summary>
         /// A tinted material dressed with its texture; with an emission it is the
-        /// plain emissive material instead.
+        /// plain emissive material instead, and with an alpha under 1 a see-through one.
         /// </summary>
-        public static Material Mat(string key, Color c, float metallic = 0f, float smoothness = 0.3f, Color? emission = null)
+        public static Material Mat(string key, Color c, float metallic = 0f, float smoothness = 0.3f, Color? emission = null, float alpha = 1f)
         {
+            if (alpha < 1f) { c.a = alpha; return Glass.Clear(FortifyApi.Mat("hb_" + key, c, metallic, smoothness)); }
             // Every key gets the "hb_" prefix. Only the non-emissive path is dressed with a
             // texture.
             if (emission == null)
