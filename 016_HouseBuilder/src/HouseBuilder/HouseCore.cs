@@ -41,6 +41,7 @@ public sealed class HouseCore : MelonMod
             _rotate = settings.CreateEntry("RotateKey", "R", "Rotate key", "Turns the piece in your hand.");
             _paint = settings.CreateEntry("PaintKey", "P", "Paint key", "Changes a wall's siding colour.");
             _price = settings.CreateEntry("PriceMultiplier", 1f, "Price multiplier", "Multiplies every piece's shop price (1 = normal, 0 = free). Applies after a game restart.");
+            Kit.PriceMultiplier = () => PriceMultiplier;
             RotateKey = Keys.Parse(_rotate.Value, KeyCode.R);
             PaintKey = Keys.Parse(_paint.Value, KeyCode.P);
             // The brightness entry keeps no field, so its key is only read here at startup.
