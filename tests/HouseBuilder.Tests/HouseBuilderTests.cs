@@ -128,7 +128,7 @@ namespace HouseBuilder.Tests
         {
             var at = p.Go.GetComponentsInChildren<Collider>().Select(c => c.bounds.center).First() + (offset ?? Vector3.zero);
             Look(at - Vector3.forward * 1.5f + Vector3.up * 0.3f, at);
-            Host.Frames(1);
+            Host.Frames(20);
         }
 
         public static void SetTime(int hhmm) => NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance.SetTime(hhmm);
@@ -198,6 +198,125 @@ namespace HouseBuilder.Tests
             World.Look(new Vector3(6.3f, 0f, 6.4f));
             w.Host.Frames(1);
             Assert.Equal(new Vector3(6f, 0.15f, 6f), Ghost.position);
+        }
+
+        [Fact]
+        public void TheRotateKeyTurnsAWallAndLeftAltSkipsTheSupportRules()
+        {
+            w.Fresh();
+            World.Put("hb_foundation", new Vector3(0f, 0.15f, 0f));
+            w.Give("hb_wall", 2);
+            World.Look(new Vector3(0.9f, 0.15f, 0f));
+            w.Host.Frames(2);
+            // On the foundation's edge, facing out from the deck.
+            Assert.Equal(new Vector3(1f, 0.15f, 0f), Ghost.position);
+            Assert.True(Vector3.right == Ghost.forward);
+            Assert.StartsWith("[Click] Build House Wall    [R] Rotate    [Hold Left Alt] Skip the support rules", Placement.Hint);
+            w.Host.Press(KeyCode.R);
+            w.Host.Frames(1);
+            Assert.True(Vector3.left == Ghost.forward);
+
+            // Out on the open ground a wall has nothing to stand on, unless Left Alt is held.
+            World.Look(new Vector3(5.1f, 0.15f, 8f));
+            w.Host.Frames(1);
+            Assert.StartsWith("Walls stand on a foundation, a floor, the wall below or between pillars    (hold Left Alt to build here anyway)", Placement.Hint);
+            w.Host.Press(GameInput.ButtonCode.PrimaryClick);
+            w.Host.Frames(1);
+            Assert.Single(Placement.All);
+            w.Host.Hold(KeyCode.LeftAlt);
+            w.Host.Frames(1);
+            Assert.StartsWith("[Click] Build House Wall    [R] Rotate    Free build (let go of Left Alt to follow the rules)", Placement.Hint);
+            w.Host.Press(GameInput.ButtonCode.PrimaryClick);
+            w.Host.Frames(1);
+            w.Host.Hold(KeyCode.LeftAlt, false);
+            Assert.Equal(2, Placement.All.Count);
+            Assert.Equal(new Vector3(5f, 0.15f, 8f), Placement.All[1].Go.transform.position);
+        }
+
+        [Fact]
+        public void HoldingTheClickAndSweepingBuildsARowThatUndoesAsOne()
+        {
+            w.Fresh();
+            for (int i = 0; i < 4; i++) World.Put("hb_foundation", new Vector3(2f * i, 0.15f, 0f));
+            w.Give("hb_wall", 5);
+            World.Look(new Vector3(0f, 0.15f, -0.9f));
+            w.Host.Frames(2);
+            w.Host.Press(GameInput.ButtonCode.PrimaryClick);
+            w.Host.Hold(GameInput.ButtonCode.PrimaryClick);
+            for (int i = 0; i < 4; i++)
+            {
+                World.Look(new Vector3(2f * i, 0.15f, -0.9f));
+                w.Host.Frames(5);
+            }
+            w.Host.Hold(GameInput.ButtonCode.PrimaryClick, false);
+            w.Host.Frames(1);
+            var walls = Placement.All.Where(p => p.Spec.Id == "hb_wall").Select(p => p.Go.transform.position).ToList();
+            Assert.Equal(new[] { 0f, 2f, 4f, 6f }, walls.Select(v => v.x));
+            Assert.All(walls, v => Assert.Equal(-1f, v.z));
+            Assert.Equal(1, World.Inventory.equippedSlot.Quantity);
+
+            w.Host.Hold(KeyCode.LeftControl);
+            w.Host.Press(KeyCode.Z);
+            w.Host.Frames(1);
+            w.Host.Hold(KeyCode.LeftControl, false);
+            Assert.Equal(4, Placement.All.Count);
+            Assert.Equal(5, World.Inventory.equippedSlot.Quantity);
+            Assert.Equal("House Builder: Undone: took back 4 piece(s).", World.Notes.Last());
+        }
+
+        [Fact]
+        public void ShiftAndADragLaysOutAnAreaOfFoundations()
+        {
+            w.Fresh();
+            w.Give("hb_foundation", 20);
+            World.Look(new Vector3(-4f, 0f, 4f));
+            w.Host.Frames(2);
+            w.Host.Hold(KeyCode.LeftShift);
+            w.Host.Press(GameInput.ButtonCode.PrimaryClick);
+            w.Host.Hold(GameInput.ButtonCode.PrimaryClick);
+            w.Host.Frames(1);
+            World.Look(new Vector3(-4f, 0.15f, 4f) + new Vector3(4.2f, 0f, 1.9f));
+            w.Host.Frames(2);
+            Assert.Equal("Let go to build 6 Foundation(s): 3 x 2    [Right click] Cancel", Placement.Hint);
+            Assert.Equal(6, GameObject.FindObjectsOfType<MeshRenderer>().Count(r => r.name == "HB_AreaMark"));
+            w.Host.Hold(GameInput.ButtonCode.PrimaryClick, false);
+            w.Host.Hold(KeyCode.LeftShift, false);
+            w.Host.Frames(1);
+            Assert.Equal(6, Placement.All.Count);
+            Assert.Equal(14, World.Inventory.equippedSlot.Quantity);
+            Assert.Equal("House Builder: Built 6 Foundation(s). Ctrl+Z takes them back.", World.Notes.Last());
+            Assert.Contains(Placement.All, p => p.Go.transform.position == new Vector3(0f, 0.15f, 6f));
+        }
+
+        [Fact]
+        public void HoldingRightClickPicksAPieceUpAndAnAreaIsSoldBackWhenThePocketsAreFull()
+        {
+            w.Fresh();
+            var f = World.Put("hb_foundation", new Vector3(0f, 0.15f, 3f));
+            var pillar = World.Put("hb_pillar", new Vector3(1f, 0.15f, 4f));
+            w.LookAt(pillar);
+            Assert.Equal("[Hold Right Click] Pick up    [Shift + Right drag] Pick up an area", Placement.Hint);
+            w.Host.Press(KeyCode.Mouse1);
+            w.Host.Hold(KeyCode.Mouse1);
+            w.Host.Frames(40);
+            w.Host.Hold(KeyCode.Mouse1, false);
+            Assert.DoesNotContain(pillar, Placement.All);
+            Assert.Equal("hb_pillar", World.Inventory.hotbarSlots[0].ItemInstance.ID);
+
+            foreach (var s in World.Inventory.hotbarSlots) s.SetStoredItem(Registry.GetItem("grandfatherclock").GetDefaultInstance(1));
+            float bank = NetworkSingleton<Il2CppScheduleOne.Money.MoneyManager>.Instance.onlineBalance;
+            w.LookAt(f);
+            w.Host.Hold(KeyCode.LeftShift);
+            w.Host.Press(KeyCode.Mouse1);
+            w.Host.Hold(KeyCode.Mouse1);
+            w.Host.Frames(2);
+            Assert.StartsWith("Let go to pick up 1 piece(s) on this storey", Placement.Hint);
+            w.Host.Hold(KeyCode.Mouse1, false);
+            w.Host.Hold(KeyCode.LeftShift, false);
+            w.Host.Frames(1);
+            Assert.Empty(Placement.All);
+            Assert.Equal(bank + 60f, NetworkSingleton<Il2CppScheduleOne.Money.MoneyManager>.Instance.onlineBalance);
+            Assert.Equal("House Builder: Picked up 0 piece(s), sold back 1 for $60 (no room in your pockets).", World.Notes.Last());
         }
     }
 }

@@ -837,6 +837,8 @@ internal static class Placement
     internal static void UndoTick()
     {
         if (!Keys.Held(KeyCode.LeftControl) || !Keys.Down(KeyCode.Z)) return;
+        // A row swept onto a taken spot is still open; with the click let go it is done.
+        if (!ClickHeld()) EndStep();
         Undo();
     }
 
