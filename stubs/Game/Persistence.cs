@@ -1,7 +1,7 @@
 // Stand-in for the game's save loading (Il2CppScheduleOne.Persistence). LoadManager knows the
 // loaded save's folder and its metadata, and Load plays the game's part of loading a save into the
 // "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
-// world (clock, sleep, the item registry with the game's items the mods look for), the hardware
+// world (clock, sleep, weather, the item registry with the game's items the mods look for), the hardware
 // stores, the land (flat), the world's places (the RV), the network host, the local player with
 // its movement, phone, hotbar and camera, then the save's property data and workers.
 // SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost) calls both; parts
@@ -42,8 +42,9 @@ namespace Il2CppScheduleOne.Persistence
         public SaveInfo ActiveSaveInfo { get; private set; }
         public bool IsGameLoaded { get; private set; }
 
-        /// <summary>Loads the save in folder (made when new) into a fresh "Main" scene.</summary>
-        internal static void Load(string folder)
+        /// <summary>Loads the save in folder (made when new) into a fresh "Main" scene; places adds the
+        /// world's places beyond the RV before the save's data loads into them.</summary>
+        internal static void Load(string folder, Action places = null)
         {
             Directory.CreateDirectory(folder);
             var meta = Path.Combine(folder, "Metadata.json");
@@ -71,6 +72,7 @@ namespace Il2CppScheduleOne.Persistence
             var properties = managers.AddComponent<PropertyManager>();
             managers.AddComponent<SleepController>();
             managers.AddComponent<SleepMenu>();
+            managers.AddComponent<Weather.EnvironmentManager>();
 
             // The item registry, holding the game's own items the mods look for.
             managers.AddComponent<Registry>();
@@ -91,6 +93,7 @@ namespace Il2CppScheduleOne.Persistence
             var rv = new GameObject("RV").AddComponent<Property.Property>();
             rv.PropertyName = "RV"; rv.PropertyCode = "rv"; rv.OwnedByDefault = true;
             rv.SetOwned();
+            places?.Invoke();
 
             var player = new GameObject("Player");
             Player.Local = player.AddComponent<Player>();

@@ -61,10 +61,11 @@ namespace MelonHost
         }
 
         /// <summary>The game's part of loading a save (UserData/Saves/SaveGame_1): the world's state and
-        /// the "Main" scene, then the load-complete events (S1API makes the mods' phone apps first).</summary>
-        public void LoadSave()
+        /// the "Main" scene, then the load-complete events (S1API makes the mods' phone apps first).
+        /// places adds more places to the world, made before the save's data loads into them.</summary>
+        public void LoadSave(Action places = null)
         {
-            LoadManager.Load(Path.Combine(MelonEnvironment.UserDataDirectory, "Saves", "SaveGame_1"));
+            LoadManager.Load(Path.Combine(MelonEnvironment.UserDataDirectory, "Saves", "SaveGame_1"), places);
             Each(m => m.OnSceneWasLoaded(1, "Main"));
             Each(m => m.OnSceneWasInitialized(1, "Main"));
             GameLifecycle.LoadComplete();

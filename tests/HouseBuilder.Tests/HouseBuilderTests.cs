@@ -37,13 +37,12 @@ namespace HouseBuilder.Tests
             Host = new Host(Root);
             Host.Load(typeof(HouseCore).Assembly);
             Host.Start();
-            Host.LoadSave();
-            MakeLot();
+            Host.LoadSave(MakeLot);
             Host.Frames(60);
         }
 
         /// <summary>Leaves the scene and loads the save again.</summary>
-        public void Reload() { Host.LeaveScene(); Host.LoadSave(); MakeLot(); Host.Frames(60); }
+        public void Reload(int frames = 60) { Host.LeaveScene(); Host.LoadSave(MakeLot); Host.Frames(frames); }
 
         /// <summary>The world as loaded, with nothing built and nothing in hand, the player at the origin.</summary>
         public void Fresh()
@@ -317,6 +316,164 @@ namespace HouseBuilder.Tests
             Assert.Empty(Placement.All);
             Assert.Equal(bank + 60f, NetworkSingleton<Il2CppScheduleOne.Money.MoneyManager>.Instance.onlineBalance);
             Assert.Equal("House Builder: Picked up 0 piece(s), sold back 1 for $60 (no room in your pockets).", World.Notes.Last());
+        }
+
+        static void Near(Vector3 expected, Vector3 actual) => Assert.True(expected == actual, expected + " != " + actual);
+
+        void Use(KeyCode key, params KeyCode[] held)
+        {
+            foreach (var k in held) w.Host.Hold(k);
+            w.Host.Press(key);
+            w.Host.Frames(1);
+            foreach (var k in held) w.Host.Hold(k, false);
+        }
+
+        [Fact]
+        public void DoorsSwingGaragesRollTogetherAndForACarAndShuttersCloseAtNight()
+        {
+            w.Fresh();
+            World.SetTime(1200);
+            World.Put("hb_foundation", new Vector3(0f, 0.15f, 3f));
+            var door = World.Put("hb_wall_door", new Vector3(0f, 0.15f, 2f), 180f);
+            w.LookAt(door);
+            Assert.StartsWith("[E] Open the door    [P/Shift+P] Paint (white)", Placement.Hint);
+            Use(KeyCode.E);
+            w.Host.Frames(30);
+            Assert.True(door.Closed);
+            Assert.Equal(260f, Mathf.Round(door.Go.transform.Find("DoorPivot").localEulerAngles.y));
+
+            var g1 = World.Put("hb_wall_garage", new Vector3(6f, 0.15f, 2f), 180f);
+            var g2 = World.Put("hb_wall_garage", new Vector3(8f, 0.15f, 2f), 180f);
+            w.LookAt(g1);
+            Assert.StartsWith("[E] Open the garage door", Placement.Hint);
+            Use(KeyCode.E);
+            w.Host.Frames(90);
+            Assert.True(g1.Closed && g2.Closed);
+            Assert.Equal(0.06f, g2.Go.transform.Find("GaragePivot/GarageDoor").localScale.y, 3);
+            Use(KeyCode.E);
+            w.Host.Frames(90);
+            Assert.Equal(1f, g1.Go.transform.Find("GaragePivot/GarageDoor").localScale.y, 3);
+            // A car someone sits in, in front of the opening, rolls it up.
+            var car = new GameObject("Car").AddComponent<Il2CppScheduleOne.Vehicles.LandVehicle>();
+            car.IsOccupied = true;
+            car.transform.position = new Vector3(6f, 0.5f, -2f);
+            w.Host.Frames(120);
+            Assert.Equal(0.06f, g1.Go.transform.Find("GaragePivot/GarageDoor").localScale.y, 3);
+            UnityEngine.Object.Destroy(car.gameObject);
+
+            var shutter = World.Put("hb_wall_glass_shutters", new Vector3(-6f, 0.15f, 2f), 180f);
+            w.Host.Frames(10);
+            Assert.False(shutter.Closed);
+            World.SetTime(1900);
+            w.Host.Frames(90);
+            Assert.True(shutter.Closed);
+            Assert.Equal(1f, shutter.Go.transform.Find("RollPivot/RollShutter").localScale.y, 3);
+            w.LookAt(shutter);
+            Assert.StartsWith("[E] Open the shutters", Placement.Hint);
+            Use(KeyCode.E);
+            w.Host.Frames(90);
+            Assert.False(shutter.Closed);
+            Assert.Equal(0.05f, shutter.Go.transform.Find("RollPivot/RollShutter").localScale.y, 3);
+            World.SetTime(700);
+            w.Host.Frames(5);
+        }
+
+        [Fact]
+        public void ThePaintKeyPaintsAWallOrEveryWallJoinedToIt()
+        {
+            w.Fresh();
+            World.Put("hb_foundation", new Vector3(0f, 0.15f, 3f));
+            var a = World.Put("hb_wall_glass", new Vector3(0f, 0.15f, 2f), 180f);
+            var b = World.Put("hb_wall_glass", new Vector3(2f, 0.15f, 2f), 180f);
+            var far = World.Put("hb_wall_glass", new Vector3(8f, 0.15f, 2f), 180f);
+            w.LookAt(a);
+            Assert.StartsWith("[P/Shift+P] Paint (white)    [Ctrl+P] Paint all connected walls", Placement.Hint);
+            Use(KeyCode.P);
+            Assert.Equal(1, a.Channel);
+            Assert.Equal(0, b.Channel);
+            Use(KeyCode.P, KeyCode.LeftShift);
+            Use(KeyCode.P, KeyCode.LeftShift);
+            Assert.Equal(17, a.Channel);
+            Use(KeyCode.P, KeyCode.LeftControl);
+            Assert.Equal(new[] { 0, 0, 0 }, new[] { a.Channel, b.Channel, far.Channel });
+            Use(KeyCode.P, KeyCode.LeftControl);
+            Assert.Equal(new[] { 1, 1, 0 }, new[] { a.Channel, b.Channel, far.Channel });
+            Assert.Equal("House Builder: Painted 2 connected wall(s) blue-grey.", World.Notes.Last());
+            Assert.Equal(1, a.Rec.Channel);
+        }
+
+        [Fact]
+        public void LampsSwitchAndChangeColourAndBrightnessDecorTakesPaintAndClocksKeepTime()
+        {
+            w.Fresh();
+            var lamp = World.Put("hb_light_floor", new Vector3(0f, 0f, 3f));
+            w.LookAt(lamp);
+            Assert.Equal("[E] Turn off    [P] Colour (warm white)    [B] Brightness (soft)    [Hold Right Click] Pick up    [Shift + Right drag] Pick up an area", Placement.Hint);
+            var light = lamp.Go.GetComponentInChildren<Light>(true);
+            Use(KeyCode.E);
+            w.Host.Frames(20);
+            Assert.True(lamp.Closed);
+            Assert.False(light.enabled);
+            Use(KeyCode.P);
+            Use(KeyCode.B);
+            w.Host.Frames(20);
+            Assert.False(lamp.Closed);
+            Assert.Equal(1 + 16, lamp.Channel);
+            Assert.True(light.enabled);
+            Assert.Equal(Decor.LightColors[1].Item2, light.color);
+            Assert.Equal(2.4f * 2.1f, light.intensity, 4);
+
+            var mailbox = World.Put("hb_mailbox", new Vector3(3f, 0f, 3f));
+            w.LookAt(mailbox);
+            Assert.StartsWith("[P] Colour (cream)", Placement.Hint);
+            Use(KeyCode.P);
+            w.Host.Frames(20);
+            Assert.Equal(1, mailbox.Channel);
+            Assert.All(mailbox.Go.GetComponentsInChildren<MeshRenderer>().Where(r => r.name == "dc_paint"),
+                r => Assert.Equal(Decor.Fabric[1].Item2, r.sharedMaterial.color));
+
+            var fountain = World.Put("hb_drinking_fountain", new Vector3(-3f, 0f, 3f));
+            w.LookAt(fountain);
+            Use(KeyCode.E);
+            Assert.Equal("Drinking Fountain: Ahh, nice and cold.", World.Notes.Last());
+
+            var clock = World.Put("hb_clock", new Vector3(6f, 1.5f, 3f));
+            World.SetTime(1430);
+            w.Host.Frames(20);
+            Assert.True(Quaternion.Euler(0f, 0f, -75f) == clock.Go.transform.Find("dc_hour").localRotation);
+            Assert.True(Quaternion.Euler(0f, 0f, -180f) == clock.Go.transform.Find("dc_minute").localRotation);
+        }
+
+        [Fact]
+        public void ThePiecesTidyThemselvesUp()
+        {
+            w.Fresh();
+            // Two walls in a row and one round the corner: no post where the row runs on, one at the corner.
+            var a = World.Put("hb_wall", new Vector3(0f, 0.15f, -1f), 180f);
+            var b = World.Put("hb_wall", new Vector3(2f, 0.15f, -1f), 180f);
+            var c = World.Put("hb_wall", new Vector3(3f, 0.15f, 0f), 90f);
+            // Two roofs sloping up to a ridge.
+            var r1 = World.Put("hb_roof", new Vector3(10f, 3.15f, 0f));
+            var r2 = World.Put("hb_roof", new Vector3(10f, 3.15f, 2f), 180f);
+            // A pillar on the ground and one a storey up, and two pillars in one spot.
+            var low = World.Put("hb_pillar", new Vector3(-9f, 0.15f, 9f));
+            var up = World.Put("hb_pillar", new Vector3(-9f, 3.15f, 9f));
+            var twin1 = World.Put("hb_pillar", new Vector3(-5f, 0.15f, 9f));
+            var twin2 = World.Put("hb_pillar", new Vector3(-5f, 0.15f, 9f));
+            World.Put("hb_foundation", new Vector3(-8f, 0.15f, 8f));
+            w.Host.Frames(2);
+
+            bool On(Placement.Placed p, string part) => p.Go.transform.Find(part).gameObject.activeSelf;
+            // a and b meet in the row with no post; b and c meet at the corner with one; the free ends show theirs.
+            Assert.Equal(new[] { false, true, true, false, true, false },
+                new[] { On(a, "PostL"), On(a, "PostR"), On(b, "PostL"), On(b, "PostR"), On(c, "PostL"), On(c, "PostR") });
+            Assert.True(On(r1, "Ridge") && !On(r2, "Ridge"));
+            Assert.True(On(r1, "Eave") && On(r2, "Eave"));
+            Assert.True(On(r1, "GableL0") && On(r1, "GableR0") && !On(r1, "GableL1"));
+            Assert.True(On(low, "Footing"));
+            Assert.False(On(up, "Footing"));
+            Assert.All(twin1.Go.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
+            Assert.Contains(twin2.Go.GetComponentsInChildren<Renderer>(true), r => r.enabled);
         }
     }
 }
