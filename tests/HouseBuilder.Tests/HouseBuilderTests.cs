@@ -16,7 +16,7 @@ using Host = MelonHost.Host;
 namespace HouseBuilder.Tests
 {
     /// <summary>House Builder started once by the host, as MelonLoader starts it, with its price setting at 2,
-    /// on a loaded save with an owned lot 60 m across round the origin.</summary>
+    /// on a loaded save with an owned lot 60 m across round the origin, and rain.</summary>
     public sealed class World
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "housebuilder-tests-" + Guid.NewGuid().ToString("N"));
@@ -73,6 +73,8 @@ namespace HouseBuilder.Tests
             grid.RegisterTile(tile);
             Lot.Grids.Add(grid);
             Lot.SetOwned();
+            var rain = new GameObject("Rain").AddComponent<Il2CppScheduleOne.Weather.RainController>();
+            new GameObject("Drops").AddComponent<MeshRenderer>().transform.SetParent(rain.transform, false);
         }
 
         public static PlayerInventory Inventory => PlayerSingleton<PlayerInventory>.Instance;
@@ -168,7 +170,7 @@ namespace HouseBuilder.Tests
             foreach (var name in Kit.Stores)
             {
                 var shop = ShopInterface.AllShops.Single(s => s != null && s.ShopName == name);
-                Assert.Equal(68, shop.Listings.Count);
+                Assert.Equal(68, shop.Listings.Count(l => l.Item.ID.StartsWith("hb_")));
                 Assert.Equal(120f, shop.Listings.Single(l => l.Item.ID == "hb_foundation").Price);
                 Assert.Equal(440f, shop.Listings.Single(l => l.Item.ID == "hb_light_chandelier").Price);
             }
@@ -474,6 +476,135 @@ namespace HouseBuilder.Tests
             Assert.False(On(up, "Footing"));
             Assert.All(twin1.Go.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
             Assert.Contains(twin2.Go.GetComponentsInChildren<Renderer>(true), r => r.enabled);
+        }
+
+        [Fact]
+        public void RainStaysOutUnderRoofsAndTreesAreClearedRoundFoundations()
+        {
+            w.Fresh();
+            var drops = UnityEngine.Object.FindObjectOfType<Il2CppScheduleOne.Weather.RainController>().GetComponentInChildren<MeshRenderer>();
+            var f = w.Build("hb_foundation", new Vector3(0f, 0f, 6f));
+            Assert.NotNull(f);
+            Assert.Contains(GameObject.Find("WS_TreeClearings").transform.Cast<Transform>(), t => t.name.EndsWith("|hb_0_12"));
+            World.Put("hb_floor", new Vector3(0f, 3.15f, 6f));
+            World.Look(new Vector3(0f, 1.75f, 5.5f), new Vector3(0f, 1.75f, 8f));
+            w.Host.Frames(150);
+            Assert.False(drops.enabled);
+            var weather = UnityEngine.Object.FindObjectOfType<Il2CppScheduleOne.Weather.EnvironmentManager>();
+            Assert.True(weather.IsPositionUnderCover(new Vector3(0.5f, 1.5f, 6.5f)));
+            Assert.False(weather.IsPositionUnderCover(new Vector3(0.5f, 1.5f, 9f)));
+            World.Look(new Vector3(0f, 1.75f, 12f), new Vector3(0f, 1.75f, 14f));
+            w.Host.Frames(20);
+            Assert.True(drops.enabled);
+
+            // Taking the foundation back lets the trees grow there again.
+            w.Host.Hold(KeyCode.LeftControl);
+            w.Host.Press(KeyCode.Z);
+            w.Host.Frames(1);
+            w.Host.Hold(KeyCode.LeftControl, false);
+            w.Host.Frames(1);
+            Assert.DoesNotContain(GameObject.Find("WS_TreeClearings").transform.Cast<Transform>(), t => t.name.EndsWith("|hb_0_12"));
+        }
+
+        /// <summary>The lot's build grids named for House Builder's floor layers.</summary>
+        Dictionary<string, Grid> Layers() => w.Lot.Grids.ToArray().Where(g => g.name.StartsWith("HB_FloorLayer")).ToDictionary(g => g.name);
+
+        [Fact]
+        public void DecksGetBuildGridsForTheGamesGridItemsThatComeBackBeforeThePlacesLoad()
+        {
+            w.Fresh();
+            World.Put("hb_foundation", new Vector3(0f, 0.15f, 0f));
+            World.Put("hb_floor", new Vector3(0f, 3.15f, 0f));
+            w.Host.Frames(70);
+            var layers = Layers();
+            Assert.Equal(new[] { "HB_FloorLayer_3", "HB_FloorLayer_63" }, layers.Keys.OrderBy(k => k.Length));
+            Assert.Equal(9, layers["HB_FloorLayer_63"].Tiles.Count);
+            Assert.Equal(3.162f, layers["HB_FloorLayer_63"].transform.position.y, 3);
+
+            w.Host.Frames(130);
+            var file = Directory.GetFiles(Path.Combine(w.Root, "UserData", "HouseBuilder", "FloorLayers")).Single();
+            var saved = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, List<string>>>>(File.ReadAllText(file));
+            Assert.Equal(9, saved["testlot"]["63"].Count);
+            Assert.Contains("60,60", saved["testlot"]["63"]);
+
+            // Loading the save again, the upper grid stands with its id before the game's places load their items onto it.
+            w.Host.Save();
+            w.Reload(0);
+            var back = Layers()["HB_FloorLayer_63"];
+            Assert.Equal(9, back.Tiles.Count);
+            var id = new Il2CppSystem.Guid(new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes("hb_floorlayer:testlot:63"))).ToString());
+            Assert.Same(back, GUIDManager.GetObject<Grid>(id));
+            w.Host.Frames(2);
+        }
+
+        [Fact]
+        public void PiecesGoOnlyOnOwnedGroundOrAPropKitLot()
+        {
+            w.Fresh();
+            w.Give("hb_foundation", 2);
+            World.Look(new Vector3(40f, 0f, 0f));
+            w.Host.Frames(2);
+            Assert.Equal("You can only build on a property you own", Placement.Hint);
+            w.Host.Press(GameInput.ButtonCode.PrimaryClick);
+            w.Host.Frames(1);
+            Assert.Empty(Placement.All);
+
+            // A lot a Prop Kit bought (the Treehouse Hideout's kit) counts while it is owned.
+            var kit = typeof(TreehouseHideout.TreeCore).Assembly.GetType("Schedule2.Game.PropKit");
+            var frame = new GameObject("KitLot").transform;
+            frame.position = new Vector3(60f, 0f, 0f);
+            bool owned = true;
+            kit.GetMethod("Register", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null,
+                new object[] { "hb_test_kit", "Kit Lot", (Func<Transform>)(() => frame), Vector3.zero, 10f, 10f, (Func<bool>)(() => owned), 3f, false });
+            try
+            {
+                World.Look(new Vector3(62f, 0f, 3f));
+                w.Host.Frames(70);
+                Assert.StartsWith("[Click] Build Foundation", Placement.Hint);
+                owned = false;
+                w.Host.Frames(70);
+                Assert.Equal("You can only build on a property you own", Placement.Hint);
+            }
+            finally { ((System.Collections.IDictionary)kit.GetField("Specs").GetValue(null)).Remove("hb_test_kit"); }
+        }
+
+        [Fact]
+        public void BuiltPiecesAreSavedWithTheSaveAndBuiltAgainOnLoad()
+        {
+            w.Fresh();
+            World.Put("hb_foundation", new Vector3(0f, 0.15f, 3f));
+            var door = World.Put("hb_wall_door", new Vector3(0f, 0.15f, 2f), 180f);
+            var wall = World.Put("hb_wall", new Vector3(1f, 0.15f, 3f), 90f);
+            w.LookAt(door);
+            Use(KeyCode.E);
+            w.LookAt(wall);
+            Use(KeyCode.P);
+            var was = Placement.All.Select(p => (p.Spec.Id, p.Go.transform.position, p.Go.transform.rotation)).ToList();
+
+            w.Host.Save();
+            Assert.Equal(3, System.Text.Json.JsonDocument.Parse(ElleFen.FortifyApi.GetData("Houses")).RootElement.GetArrayLength());
+            w.Reload();
+            Assert.Equal(was.Select(x => x.Id), Placement.All.Select(p => p.Spec.Id));
+            for (int i = 0; i < was.Count; i++)
+            {
+                Near(was[i].position, Placement.All[i].Go.transform.position);
+                Assert.True(was[i].rotation == Placement.All[i].Go.transform.rotation);
+            }
+            Assert.True(Placement.All[1].Closed);
+            Assert.Equal(1, Placement.All[2].Channel);
+            Assert.Equal("HB_Placed_hb_wall_door", Placement.All[1].Go.name);
+        }
+
+        [Fact]
+        public void TheCompanionsHouseKitIsKeptOutOfTheShops()
+        {
+            var shop = S1API.Shops.ShopManager.GetShopByName("Dan's Hardware");
+            S1API.Items.ItemDefinition Item(string id) => S1API.Items.Storable.ItemCreator.CreateBuilder()
+                .WithBasicInfo(id, id, "", S1API.Items.ItemCategory.Furniture).WithPricing(10f, 0.5f).Build();
+            Assert.False(shop.AddItem(Item("htf_house_wall")));
+            Assert.False(shop.HasItem("htf_house_wall"));
+            Assert.True(shop.AddItem(Item("htf_lockdown")));
+            Assert.True(shop.HasItem("htf_lockdown"));
         }
     }
 }
