@@ -1,6 +1,6 @@
-// Stand-in for the game's characters (Il2CppScheduleOne.NPCs, .AvatarFramework, .NPCs.Relation):
-// every NPC created is in NPCRegistry until the next save load; an NPC keeps its id, movement,
-// avatar and relation data. The movement and animation methods the mods patch are real methods.
+// Stand-in for the game's characters (Il2CppScheduleOne.NPCs, .AvatarFramework, .NPCs.Relation,
+// the supplier in .Economy): every NPC created is in NPCRegistry until the next save load; an NPC
+// keeps its id, names, conversation, movement, avatar and relation data; a supplier its unlock state. The movement and animation methods the mods patch are real methods.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -10,6 +10,11 @@ namespace Il2CppScheduleOne.NPCs
     {
         public string ID;
         public string FirstName;
+        public string LastName;
+        public string fullName => (FirstName + " " + LastName).Trim();
+        public string FullName => fullName;
+        public Messaging.MSGConversation MSGConversation = new();
+        public bool isVisible = true;
         public Il2CppScheduleOne.Map.EMapRegion Region;
         public NPCMovement Movement;
         public Il2CppScheduleOne.AvatarFramework.Avatar Avatar;
@@ -79,5 +84,26 @@ namespace Il2CppScheduleOne.AvatarFramework.Animation
         public void SetMotion(Vector3 motion, bool instant) { Motion = motion; }
         public void SetDirection(float direction) { Direction = direction; }
         public void SetStrafe(float strafe) { Strafe = strafe; }
+    }
+}
+
+namespace Il2CppScheduleOne.Economy
+{
+    public class Supplier : NPCs.NPC
+    {
+        public enum ESupplierStatus { Idle, PreparingDeliveries, Delivering }
+        public ESupplierStatus Status;
+        /// <summary>Unlocking a supplier makes them a contact: the relation is unlocked.</summary>
+        public void Unlock() { (RelationData ??= new NPCs.Relation.NPCRelationData()).Unlocked = true; }
+        public bool DeliveriesEnabled { get; private set; }
+        public void EnableDeliveries(object conn) { DeliveriesEnabled = true; }
+        public SupplierStash Stash;
+        public float GetDeadDropLimit() => 10000f;
+    }
+
+    /// <summary>Where a supplier's payments are left: a dead drop.</summary>
+    public class SupplierStash : MonoBehaviour
+    {
+        public string locationDescription;
     }
 }

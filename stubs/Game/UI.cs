@@ -8,6 +8,11 @@ using UnityEngine;
 
 namespace Il2CppScheduleOne.UI
 {
+    /// <summary>The game's text entry screen, with its own texts and buttons as children.</summary>
+    public class TextInputScreen : MonoBehaviour
+    {
+    }
+
     public sealed class NotificationsManager : Singleton<NotificationsManager>
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -53,6 +58,7 @@ namespace Il2CppScheduleOne.UI.Shop
         public ItemFramework.StorableItemDefinition Item;
         public bool OverridePrice;
         public float OverriddenPrice;
+        public bool CanBeDelivered;
         public float Price => OverridePrice ? OverriddenPrice : Item.BasePurchasePrice;
 
         /// <summary>A shop tab the item is listed under.</summary>

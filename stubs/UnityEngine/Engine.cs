@@ -62,5 +62,10 @@ namespace UnityEngine.SceneManagement
     {
         public static int sceneCount => 1;
         public static Scene GetSceneAt(int index) => new Scene();
+    /// <summary>The scene an object is in: valid while the object lives (not yet destroyed).</summary>
+    public struct Scene
+    {
+        internal GameObject Of;
+        public bool IsValid() => Of != null;
     }
 }

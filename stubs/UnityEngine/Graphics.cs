@@ -1,6 +1,6 @@
 // Stand-in for Unity's graphics objects: textures keep their pixels (the graphics card's copies
 // copy them), sprites their texture, and meshes, materials, renderers, lights and cameras their
-// settings; nothing is rendered and no image is decoded or encoded. Camera.main is the first active camera tagged
+// settings; nothing is rendered, and images are decoded (PNG, JPEG, through StbImageSharp) but not encoded. Camera.main is the first active camera tagged
 // "MainCamera". The screen is a fixed 1920x1080.
 using System;
 using System.Collections.Generic;
@@ -52,6 +52,13 @@ namespace UnityEngine
             Color32[] c = colors;
             for (int i = 0; i < c.Length && i < Pixels.Length; i++) Pixels[i] = c[i];
         }
+        /// <summary>Takes a decoded image's size and its RGBA rows, which run top to bottom (a texture's run bottom to top).</summary>
+        internal void Load(int w, int h, byte[] rgba)
+        {
+            width = w; height = h; Pixels = new Color[w * h];
+            for (int i = 0; i < Pixels.Length; i++)
+                Pixels[(h - 1 - i / w) * w + i % w] = new Color32(rgba[i * 4], rgba[i * 4 + 1], rgba[i * 4 + 2], rgba[i * 4 + 3]);
+        }
         public Color GetPixel(int x, int y) => Pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) Pixels[y * width + x] = c; }
         public void Apply() { }
@@ -77,6 +84,7 @@ namespace UnityEngine
         public int antiAliasing { get; set; } = 1;
         public override bool isReadable => false;
         public static RenderTexture active { get; set; }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) =>
             new RenderTexture(width, height, depthBuffer, format);
         public static void ReleaseTemporary(RenderTexture temp) => DestroyImmediate(temp);
@@ -153,6 +161,16 @@ namespace UnityEngine
         readonly Dictionary<string, object> _props = new();
         readonly HashSet<string> _keywords = new();
         public Material(Shader shader) { this.shader = shader; }
+        /// <summary>A copy of another material: its shader, colour, properties and keywords.</summary>
+        public Material(Material source)
+        {
+            shader = source.shader; color = source.color; mainTexture = source.mainTexture; renderQueue = source.renderQueue;
+            foreach (var kv in source._props) _props[kv.Key] = kv.Value;
+            _keywords.UnionWith(source._keywords);
+        }
+        public int renderQueue { get; set; } = -1;
+        public void SetInt(string name, int v) => _props[name] = v;
+        public void SetOverrideTag(string tag, string value) => _props["tag:" + tag] = value;
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
@@ -223,6 +241,40 @@ namespace UnityEngine
             foreach (var v in _vertices) b.Encapsulate(v);
             bounds = b;
         }
+        /// <summary>Merges the meshes' chosen sub-meshes, each carried by its matrix when useMatrices,
+        /// into one sub-mesh or one each; the bounds take in every mesh's box.</summary>
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
+        {
+            var v = new List<Vector3>(); var n = new List<Vector3>(); var uvs = new List<Vector2>(); var subs = new List<int[]>();
+            Bounds? b = null;
+            foreach (var c in combine)
+            {
+                var m = useMatrices ? c.transform : Matrix4x4.identity;
+                var src = c.mesh;
+                int at = v.Count;
+                foreach (var p in src.vertices) v.Add(m.MultiplyPoint3x4(p));
+                for (int i = 0; i < src.vertices.Length; i++) n.Add(i < src.normals.Length ? m.MultiplyVector(src.normals[i]).normalized : Vector3.zero);
+                for (int i = 0; i < src.vertices.Length; i++) uvs.Add(i < src.uv.Length ? src.uv[i] : Vector2.zero);
+                subs.Add(src._subs[Math.Clamp(c.subMeshIndex, 0, src._subs.Length - 1)].Select(i => i + at).ToArray());
+                for (int i = 0; i < 8; i++)
+                {
+                    var e = src.bounds.extents;
+                    var p = m.MultiplyPoint3x4(src.bounds.center + new Vector3((i & 1) != 0 ? e.x : -e.x, (i & 2) != 0 ? e.y : -e.y, (i & 4) != 0 ? e.z : -e.z));
+                    if (b is Bounds had) { had.Encapsulate(p); b = had; } else b = new Bounds(p, Vector3.zero);
+                }
+            }
+            vertices = v.ToArray(); normals = n.ToArray(); uv = uvs.ToArray();
+            _subs = mergeSubMeshes ? new[] { subs.SelectMany(t => t).ToArray() } : subs.Count > 0 ? subs.ToArray() : new[] { new int[0] };
+            bounds = b ?? default;
+        }
+    }
+
+    /// <summary>A mesh to merge, with its sub-mesh and pose.</summary>
+    public struct CombineInstance
+    {
+        public Mesh mesh { get; set; }
+        public int subMeshIndex { get; set; }
+        public Matrix4x4 transform { get; set; }
     }
 
     public sealed class MeshFilter : Component
@@ -257,6 +309,21 @@ namespace UnityEngine
     {
     }
 
+    public sealed class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+    }
+
+    public sealed class ParticleSystemRenderer : Renderer
+    {
+    }
+
+    public static class ColorUtility
+    {
+        public static string ToHtmlStringRGB(Color c) => ((Color32)c).r.ToString("X2") + ((Color32)c).g.ToString("X2") + ((Color32)c).b.ToString("X2");
+        public static string ToHtmlStringRGBA(Color c) => ToHtmlStringRGB(c) + ((Color32)c).a.ToString("X2");
+    }
+
     /// <summary>A line through its points; baking it into a mesh draws nothing, so the mesh stays empty.</summary>
     public sealed class LineRenderer : Renderer
     {
@@ -277,12 +344,16 @@ namespace UnityEngine
         public LightRenderMode renderMode { get; set; }
         public int cullingMask { get; set; } = -1;
         public uint renderingLayerMask { get; set; } = 1;
+        public float spotAngle { get; set; } = 30f;
+        public float innerSpotAngle { get; set; } = 21.8f;
     }
 
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture };
+        public Rect textureRect { get; private set; }
+        public float pixelsPerUnit { get; private set; } = 100f;
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, textureRect = rect, pixelsPerUnit = pixelsPerUnit };
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
     }
 
@@ -313,13 +384,30 @@ namespace UnityEngine
         }
         /// <summary>Draws nothing: the target keeps its pixels.</summary>
         public void Render() { }
+        /// <summary>The ray from the camera through a screen point (the screen's middle looks straight ahead).</summary>
+        public Ray ScreenPointToRay(Vector3 p)
+        {
+            float tan = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            var d = new Vector3((p.x / Screen.width * 2f - 1f) * tan * Screen.width / Screen.height, (p.y / Screen.height * 2f - 1f) * tan, 1f);
+            return new Ray(transform.position, transform.rotation * d);
+        }
     }
 
     /// <summary>No image codec runs here: nothing decodes into a texture and encoding gives no bytes.</summary>
     public static class ImageConversion
     {
-        public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data) => false;
-        public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data, bool markNonReadable) => false;
+        public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data) => LoadImage(tex, data, false);
+        /// <summary>Decodes a PNG or JPEG (through StbImageSharp) into the texture, which takes its size.</summary>
+        public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data, bool markNonReadable)
+        {
+            try
+            {
+                var img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+                tex.Load(img.Width, img.Height, img.Data);
+                return true;
+            }
+            catch { return false; }
+        }
         public static Il2CppStructArray<byte> EncodeToJPG(Texture2D tex, int quality) => new byte[0];
         public static Il2CppStructArray<byte> EncodeToPNG(Texture2D tex) => new byte[0];
     }
