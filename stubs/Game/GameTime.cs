@@ -1,5 +1,4 @@
 // Stand-in for the game's clock (Il2CppScheduleOne.GameTime): the days elapsed in the loaded world
-// and the time of day (HHMM, 0 after a load until set), night, and whether a sleep is under way.
 // and the time of day (HHMM, 0 after a load until set), and whether a sleep is under way. The host
 // runs the clock each frame, a game minute per second.
 using Il2CppScheduleOne.DevUtilities;
@@ -25,8 +24,6 @@ namespace Il2CppScheduleOne.GameTime
             }
         }
         public void SetTime(int time) => CurrentTime = time;
-        /// <summary>Night runs from 18:00 to 6:00.</summary>
-        public bool IsNight => CurrentTime >= 1800 || CurrentTime < 600;
     }
 
     public sealed class SleepController : NetworkSingleton<SleepController>

@@ -9,7 +9,6 @@ namespace Il2CppScheduleOne.Core.Items.Framework { internal static class Namespa
 // an Il2CppScheduleOne.* namespace names that class in full.
 namespace Il2CppScheduleOne.Audio { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Combat { internal static class NamespaceOnly { } }
-namespace Il2CppScheduleOne.Core.Items.Framework { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Core.Weather { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Customer { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Dialogue { internal static class NamespaceOnly { } }

@@ -1,8 +1,7 @@
 // Stand-in for the game's save loading (Il2CppScheduleOne.Persistence). LoadManager knows the
 // loaded save's folder and its metadata, and Load plays the game's part of loading a save into the
 // "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
-// world (clock, sleep, weather, the item registry with the game's items the mods look for), the hardware
-// world (clock, sleep, the item registry with the game's items the mods look for, the product
+// world (clock, sleep, weather, the item registry with the game's items the mods look for, the product
 // manager with the base packagings and first strain), the hardware
 // stores, the world's places (the RV), the network host, the local player with its movement, phone,
 // hotbar and camera, then the save's property data. SaveManager.Save plays the game's part of

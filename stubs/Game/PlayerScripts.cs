@@ -27,8 +27,6 @@ namespace Il2CppScheduleOne.PlayerScripts
         public void RemoveActiveUIElement(string name) => activeUIElements.Remove(name);
         public void SetCanLook(bool c) => CanLook = c;
         public int ActiveUIElementCount => activeUIElements.Count;
-        /// <summary>Puts the camera at a point and facing; the player's own view comes back with StopTransformOverride.</summary>
-        public void OverrideTransform(Vector3 worldPos, Quaternion rot, float lerpTime, bool keepParented = false) => Camera.transform.SetPositionAndRotation(worldPos, rot);
         /// <summary>Moves the camera to a point and angle (in at once here), until stopped.</summary>
         public void OverrideTransform(Vector3 position, Quaternion rotation, float lerpTime, bool keepParented = false)
         {
@@ -77,25 +75,6 @@ namespace Il2CppScheduleOne.PlayerScripts
             return room >= quantity;
         }
 
-        public int GetAmountOfItem(string id)
-        {
-            int n = 0;
-            foreach (var s in hotbarSlots) if (s.ItemInstance != null && s.ItemInstance.ID == id) n += s.Quantity;
-            return n;
-        }
-
-        /// <summary>Takes up to amount of the item from the slots, first to last.</summary>
-        public void RemoveAmountOfItem(string id, int amount = 1)
-        {
-            foreach (var s in hotbarSlots)
-            {
-                if (amount <= 0 || s.ItemInstance == null || s.ItemInstance.ID != id) continue;
-                int n = System.Math.Min(amount, s.Quantity);
-                s.ChangeQuantity(-n);
-                amount -= n;
-            }
-        }
-
         public void ClearInventory() { foreach (var s in hotbarSlots) s.SetStoredItem(null); }
 
         public void AddItemToInventory(Il2CppScheduleOne.ItemFramework.ItemInstance item)
@@ -122,7 +101,6 @@ namespace Il2CppScheduleOne.PlayerScripts
         public bool ForceSprint;
         public bool CanMove = true;
         public void Teleport(Vector3 position, bool keepVelocity) { transform.position = position; }
-        public void Teleport(Vector3 position, Quaternion rotation, bool keepVelocity) { transform.SetPositionAndRotation(position, rotation); }
         public void Teleport(Vector3 position, Quaternion rotation, bool keepVelocity) { transform.position = position; transform.rotation = rotation; }
         public bool IsCrouched { get; private set; }
         public void SetCrouched(bool c) => IsCrouched = c;

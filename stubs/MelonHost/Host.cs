@@ -70,7 +70,6 @@ namespace MelonHost
         public void LoadSave(Action places = null)
         {
             LoadManager.Load(Path.Combine(MelonEnvironment.UserDataDirectory, "Saves", "SaveGame_1"), places);
-            LoadManager.Load(Path.Combine(MelonEnvironment.UserDataDirectory, "Saves", "SaveGame_1"));
             S1API.Entities.NPC.CreateAll(Mods.Select(m => m.GetType().Assembly));
             GameLifecycle.PreLoad();
             Each(m => m.OnSceneWasLoaded(1, "Main"));

@@ -1,4 +1,3 @@
-// Stand-in for S1API's clock (S1API.GameTime): the game's time of day, days elapsed and night.
 // Stand-in for S1API's clock (S1API.GameTime): the game's time of day and days elapsed, and the
 // days of the week.
 using Il2CppScheduleOne.DevUtilities;
@@ -11,7 +10,6 @@ namespace S1API.GameTime
     {
         public static int CurrentTime => NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance?.CurrentTime ?? 0;
         public static int ElapsedDays => NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance?.ElapsedDays ?? 0;
-        public static bool IsNight => NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance?.IsNight ?? false;
         public static bool IsNight => CurrentTime >= 1800 || CurrentTime < 600;
         public static int GetMinutesFrom24HourTime(int hhmm) => hhmm / 100 * 60 + hhmm % 100;
     }

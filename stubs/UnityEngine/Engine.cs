@@ -51,8 +51,12 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
+    /// <summary>The scene an object is in: valid while the object lives (not yet destroyed). The one
+    /// scene loaded holds the root objects not kept by DontDestroyOnLoad.</summary>
     public struct Scene
     {
+        internal GameObject Of;
+        public bool IsValid() => Of != null;
         public bool isLoaded => true;
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<GameObject> GetRootGameObjects() =>
             Object.Live.OfType<GameObject>().Where(g => g.transform.parent == null && !g.KeepOnLoad).ToArray();
@@ -62,10 +66,5 @@ namespace UnityEngine.SceneManagement
     {
         public static int sceneCount => 1;
         public static Scene GetSceneAt(int index) => new Scene();
-    /// <summary>The scene an object is in: valid while the object lives (not yet destroyed).</summary>
-    public struct Scene
-    {
-        internal GameObject Of;
-        public bool IsValid() => Of != null;
     }
 }

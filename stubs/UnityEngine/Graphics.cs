@@ -175,13 +175,8 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
         public Vector2 mainTextureScale { get; set; } = Vector2.one;
-        public int renderQueue { get; set; } = 2000;
-        readonly Dictionary<string, string> _tags = new();
         readonly HashSet<string> _passesOff = new();
-        public void SetOverrideTag(string tag, string value) => _tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks) => _tags.TryGetValue(tag, out var v) ? v : "";
         public void SetShaderPassEnabled(string pass, bool enabled) { if (enabled) _passesOff.Remove(pass); else _passesOff.Add(pass); }
-        public bool GetShaderPassEnabled(string pass) => !_passesOff.Contains(pass);
         public void SetTextureScale(string name, Vector2 scale) => _props[name + "_ST"] = scale;
         public void SetTexture(string name, Texture t) => _props[name] = t;
         public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null;
@@ -339,7 +334,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
         public LightRenderMode renderMode { get; set; }
         public int cullingMask { get; set; } = -1;

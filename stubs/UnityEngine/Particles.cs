@@ -4,10 +4,6 @@ namespace UnityEngine
 {
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5 }
 
-    public sealed class ParticleSystemRenderer : Renderer
-    {
-    }
-
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
