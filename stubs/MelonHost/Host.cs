@@ -154,11 +154,15 @@ namespace MelonHost
             SteamMatchmaking.Data[(lobby, member, key)] = value;
         }
 
+        /// <summary>A lobby member sends a chat message into the lobby.</summary>
+        public void LobbyChat(ulong lobby, ulong member, byte[] body) => SteamMatchmaking.Post(lobby, member, body);
+
         /// <summary>Leaves every lobby: the game runs alone again, as its own server.</summary>
         public void LeaveLobby()
         {
             SteamMatchmaking.Lobbies.Clear();
             SteamMatchmaking.Data.Clear();
+            SteamMatchmaking.Chat.Clear();
             var l = Singleton<Lobby>.Instance;
             if (l != null) { l.IsInLobby = false; l.LobbyID = 0; }
             InstanceFinder.IsServer = true;

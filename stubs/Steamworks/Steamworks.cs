@@ -1,7 +1,7 @@
 // Stand-in for Steamworks.NET (Il2CppSteamworks): Steam ids, the signed-in user and the lobby data
 // and chat calls. No Steam client runs here: the user is id 0 and there is no lobby (no members, no
-// owner) until the host puts this machine in one; there is no chat, and lobby and member data keep
-// what is set on them.
+// owner) until the host puts this machine in one; lobby and member data keep what is set on them,
+// and a lobby's chat keeps each message sent in it, by this machine or (through the host) another member.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -41,12 +41,33 @@ namespace Il2CppSteamworks
         /// <summary>Sets the signed-in user's own data in the lobby.</summary>
         public static void SetLobbyMemberData(CSteamID lobby, string key, string value) =>
             Data[(lobby.m_SteamID, SteamUser.GetSteamID().m_SteamID, key)] = value;
-        /// <summary>Lobby chat: nothing is sent and no message arrives.</summary>
-        public static bool SendLobbyChatMsg(CSteamID lobby, Il2CppStructArray<byte> body, int size) => false;
+        /// <summary>Each lobby's chat, in the order sent: who sent each message and its bytes.</summary>
+        internal static readonly Dictionary<ulong, List<(ulong From, byte[] Body)>> Chat = new();
+
+        /// <summary>Adds a message from the signed-in user to the chat of a lobby this machine is in.</summary>
+        public static bool SendLobbyChatMsg(CSteamID lobby, Il2CppStructArray<byte> body, int size)
+        {
+            if (!Lobbies.ContainsKey(lobby.m_SteamID)) return false;
+            Post(lobby.m_SteamID, SteamUser.Me, ((byte[])body)[..size]);
+            return true;
+        }
+
+        internal static void Post(ulong lobby, ulong from, byte[] body)
+        {
+            if (!Chat.TryGetValue(lobby, out var chat)) Chat[lobby] = chat = new();
+            chat.Add((from, body));
+        }
+
+        /// <summary>A chat message by its index: its sender, and as many of its bytes as fit; 0 when there is none.</summary>
         public static int GetLobbyChatEntry(CSteamID lobby, int chatId, out CSteamID user, Il2CppStructArray<byte> data, int size, out EChatEntryType type)
         {
             user = default; type = EChatEntryType.Invalid;
-            return 0;
+            if (!Chat.TryGetValue(lobby.m_SteamID, out var chat) || chatId < 0 || chatId >= chat.Count) return 0;
+            var (from, body) = chat[chatId];
+            int n = System.Math.Min(System.Math.Min(size, data.Length), body.Length);
+            for (int i = 0; i < n; i++) data[i] = body[i];
+            user = new CSteamID(from); type = EChatEntryType.ChatMsg;
+            return n;
         }
     }
 }

@@ -606,5 +606,53 @@ namespace HouseBuilder.Tests
             Assert.True(shop.AddItem(Item("htf_lockdown")));
             Assert.True(shop.HasItem("htf_lockdown"));
         }
+
+        /// <summary>The chat messages a member sent in a lobby, as text without the closing NUL.</summary>
+        internal static List<string> ChatFrom(ulong lobby, ulong member)
+        {
+            var got = new List<string>();
+            var buf = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte>(8192);
+            for (int i = 0; ; i++)
+            {
+                int n = Il2CppSteamworks.SteamMatchmaking.GetLobbyChatEntry(new Il2CppSteamworks.CSteamID(lobby), i, out var from, buf, 8192, out _);
+                if (n <= 0) return got;
+                if (from.m_SteamID == member) got.Add(System.Text.Encoding.UTF8.GetString(((byte[])buf)[..n]).TrimEnd('\0'));
+            }
+        }
+
+        internal static byte[] Chat(string msg) => System.Text.Encoding.UTF8.GetBytes(msg + "\0");
+
+        [Fact]
+        public void InALobbyTheLayoutGoesOutOverTheChatAndOtherPlayersLayoutsShowHere()
+        {
+            w.Fresh();
+            World.Put("hb_foundation", new Vector3(0f, 0.15f, 3f));
+            w.Host.EnterLobby(100, true, 5, 100, 100, 200);
+            try
+            {
+                w.Host.Frames(10);
+                var sent = Assert.Single(ChatFrom(5, 100)).Split('|');
+                Assert.Equal(new[] { "wkm", "hbp", "0", "1", "hb_foundation;0,0.15,3;0,0,0,1;0;0" },
+                    new[] { sent[0], sent[1], sent[3], sent[4], sent[5] });
+
+                w.Host.LobbyChat(5, 200, Chat("wkm|hbp|ab12cd1|0|1|hb_foundation;10,0.15,10;0,0.7071,0,0.7071;0;0~hb_wall_door;10,0.15,9;0,0,0,1;1;4"));
+                w.Host.Frames(20);
+                Assert.Equal(2, CoopMirror.All.Count);
+                var m = CoopMirror.All[0];
+                Assert.True(m.Mirror);
+                Assert.Equal("HB_Mirror_hb_foundation", m.Go.name);
+                Near(new Vector3(10f, 0.15f, 10f), m.Go.transform.position);
+                Assert.True(Quaternion.Euler(0f, 90f, 0f) == m.Go.transform.rotation);
+                Assert.True(CoopMirror.All[1].Closed);
+                Assert.Equal(4, CoopMirror.All[1].Channel);
+                // Their pieces are none of ours to pick up.
+                World.Look(new Vector3(10f, 0.15f, 10f));
+                w.Host.Frames(20);
+                Assert.Null(Placement.Hint);
+            }
+            finally { w.Host.LeaveLobby(); }
+            w.Host.Frames(2);
+            Assert.Empty(CoopMirror.All);
+        }
     }
 }
