@@ -51,6 +51,8 @@ namespace HouseBuilder.Tests
             // A pillar snaps to the cell corners.
             w.Host.Equip(-1); w.Give("hb_pillar", 1);
             Near(G(1f, 0.15f, 1f), Aim(0f, G(0f, 1.75f, -0.5f), G(0.7f, 0.15f, 1.2f)).at);
+            // Without the game's ghost materials the ghost is drawn see-through.
+            Assert.All(Ghost.GetComponentsInChildren<Renderer>(), r => Assert.Equal(0.3f, r.sharedMaterial.color.a, 3));
             // A floor goes a storey up when looking up, and is refused when looking down.
             w.Host.Equip(-1); w.Give("hb_floor", 1);
             Assert.StartsWith("Look up to put in a ceiling", Aim(0f, G(2f, 1.75f, 2f), G(2f, 0.15f, 4f)).hint);
