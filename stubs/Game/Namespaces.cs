@@ -7,6 +7,7 @@ namespace Il2CppScheduleOne.PlayerTasks { internal static class NamespaceOnly { 
 namespace Il2CppScheduleOne.Core.Items.Framework { internal static class NamespaceOnly { } }
 // Il2CppScheduleOne.Customer is one of them, beside the Economy.Customer class: stand-in code inside
 // an Il2CppScheduleOne.* namespace names that class in full.
+namespace Il2CppScheduleOne.AvatarFramework.Equipping { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Audio { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Combat { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Core.Weather { internal static class NamespaceOnly { } }

@@ -1,6 +1,6 @@
-// Stand-in for the game's vehicles (Il2CppScheduleOne.Vehicles): a car keeps whether someone sits
-// in it and is moved where it is set; nothing drives by itself. The world made by the host's save
-// load has none.
+// Stand-in for the game's vehicles (Il2CppScheduleOne.Vehicles): a car is an object of its own; it
+// keeps whether someone sits in it and is moved where it is set; nothing drives by itself. None is
+// parked in the loaded world.
 using UnityEngine;
 
 namespace Il2CppScheduleOne.Vehicles

@@ -154,8 +154,9 @@ namespace MelonHost
             SteamMatchmaking.Data[(lobby, member, key)] = value;
         }
 
-        /// <summary>A lobby member sends a chat message into the lobby.</summary>
-        public void LobbyChat(ulong lobby, ulong member, byte[] body) => SteamMatchmaking.Post(lobby, member, body);
+        /// <summary>A lobby member posts a message to the lobby's chat.</summary>
+        public void LobbyChat(ulong lobby, ulong member, string text) =>
+            SteamMatchmaking.Post(lobby, member, System.Text.Encoding.UTF8.GetBytes(text));
 
         /// <summary>Leaves every lobby: the game runs alone again, as its own server.</summary>
         public void LeaveLobby()

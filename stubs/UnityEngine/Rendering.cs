@@ -11,6 +11,13 @@ namespace UnityEngine.Rendering
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
     [Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
 
+    /// <summary>Ambient light as spherical harmonics; only its constant term (light from every direction) is kept.</summary>
+    public struct SphericalHarmonicsL2
+    {
+        Color _ambient;
+        public void AddAmbientLight(Color color) => _ambient += color;
+    }
+
     public class RenderPipelineAsset : ScriptableObject
     {
     }

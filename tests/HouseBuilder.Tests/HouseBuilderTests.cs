@@ -620,8 +620,6 @@ namespace HouseBuilder.Tests
             }
         }
 
-        internal static byte[] Chat(string msg) => System.Text.Encoding.UTF8.GetBytes(msg + "\0");
-
         [Fact]
         public void InALobbyTheLayoutGoesOutOverTheChatAndOtherPlayersLayoutsShowHere()
         {
@@ -635,7 +633,7 @@ namespace HouseBuilder.Tests
                 Assert.Equal(new[] { "wkm", "hbp", "0", "1", "hb_foundation;0,0.15,3;0,0,0,1;0;0" },
                     new[] { sent[0], sent[1], sent[3], sent[4], sent[5] });
 
-                w.Host.LobbyChat(5, 200, Chat("wkm|hbp|ab12cd1|0|1|hb_foundation;10,0.15,10;0,0.7071,0,0.7071;0;0~hb_wall_door;10,0.15,9;0,0,0,1;1;4"));
+                w.Host.LobbyChat(5, 200, "wkm|hbp|ab12cd1|0|1|hb_foundation;10,0.15,10;0,0.7071,0,0.7071;0;0~hb_wall_door;10,0.15,9;0,0,0,1;1;4");
                 w.Host.Frames(20);
                 Assert.Equal(2, CoopMirror.All.Count);
                 var m = CoopMirror.All[0];

@@ -179,13 +179,13 @@ namespace HouseBuilder.Tests
                 string payload = string.Join("~", lines);
                 Assert.InRange(payload.Length, 3001, 6000);
                 string[] parts = { payload[..3000], payload[3000..] };
-                w.Host.LobbyChat(6, 200, HouseBuilderTests.Chat("wkm|hbp|zz9|1|2|" + parts[1]));
+                w.Host.LobbyChat(6, 200, "wkm|hbp|zz9|1|2|" + parts[1]);
                 // A part with a bad header or another key is passed over.
-                w.Host.LobbyChat(6, 200, HouseBuilderTests.Chat("wkm|hbp|zz9|2|99|x"));
-                w.Host.LobbyChat(6, 200, HouseBuilderTests.Chat("wkm|cgx|zz9|0|1|hb_pillar;0,0,0;0,0,0,1"));
+                w.Host.LobbyChat(6, 200, "wkm|hbp|zz9|2|99|x");
+                w.Host.LobbyChat(6, 200, "wkm|cgx|zz9|0|1|hb_pillar;0,0,0;0,0,0,1");
                 w.Host.Frames(20);
                 Assert.Empty(CoopMirror.All);
-                w.Host.LobbyChat(6, 200, HouseBuilderTests.Chat("wkm|hbp|zz9|0|2|" + parts[0]));
+                w.Host.LobbyChat(6, 200, "wkm|hbp|zz9|0|2|" + parts[0]);
                 w.Host.Frames(20);
                 Assert.Equal(120, CoopMirror.All.Count);
                 // Rotations are made whole again, and a piece without the closed and channel fields is open, on channel 0.
