@@ -1,12 +1,13 @@
 // Stand-in for the game's save loading (Il2CppScheduleOne.Persistence). LoadManager knows the
 // loaded save's folder and its metadata, and Load plays the game's part of loading a save into the
 // "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
-// world (clock, sleep, the item registry with the game's items the mods look for, the product
+// world (clock, sleep, weather, the item registry with the game's items the mods look for, the product
 // manager with the base packagings and first strain), the hardware stores, the land (flat), the
-// world's places (the RV), the network host, the local player with its movement, phone, hotbar,
-// camera and character (a humanoid skeleton), in first person with the cursor locked and hidden,
-// then the save's property data and workers. SaveManager.Save plays the game's part of saving. The
-// host (stubs/MelonHost) calls both; parts that need more of the world add it here.
+// world's places (the RV, and any the caller adds), the network host, the local player with its
+// movement, phone, hotbar, camera and character (a humanoid skeleton), in first person with the
+// cursor locked and hidden, then the save's property data (through the game's PropertiesLoader) and
+// workers. SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost) calls both;
+// parts that need more of the world add it here.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -43,8 +44,9 @@ namespace Il2CppScheduleOne.Persistence
         public SaveInfo ActiveSaveInfo { get; private set; }
         public bool IsGameLoaded { get; private set; }
 
-        /// <summary>Loads the save in folder (made when new) into a fresh "Main" scene.</summary>
-        internal static void Load(string folder)
+        /// <summary>Loads the save in folder (made when new) into a fresh "Main" scene; places adds the
+        /// world's places beyond the RV before the save's data loads into them.</summary>
+        internal static void Load(string folder, Action places = null)
         {
             Directory.CreateDirectory(folder);
             var meta = Path.Combine(folder, "Metadata.json");
@@ -72,6 +74,7 @@ namespace Il2CppScheduleOne.Persistence
             var properties = managers.AddComponent<PropertyManager>();
             managers.AddComponent<SleepController>();
             managers.AddComponent<SleepMenu>();
+            managers.AddComponent<Weather.EnvironmentManager>();
 
             // The item registry, holding the game's own items the mods look for.
             managers.AddComponent<Registry>();
@@ -97,6 +100,7 @@ namespace Il2CppScheduleOne.Persistence
             var rv = new GameObject("RV").AddComponent<Property.Property>();
             rv.PropertyName = "RV"; rv.PropertyCode = "rv"; rv.OwnedByDefault = true;
             rv.SetOwned();
+            places?.Invoke();
 
             var player = new GameObject("Player");
             Player.Local = player.AddComponent<Player>();
@@ -112,7 +116,7 @@ namespace Il2CppScheduleOne.Persistence
             Cursor.lockState = CursorLockMode.Locked;
             Cursor.visible = false;
 
-            properties.LoadAll(folder);
+            new Loaders.PropertiesLoader().Load(Path.Combine(folder, "Properties"));
             // The save's workers (Employees/*.json), each through the loader of its kind.
             var staff = Path.Combine(folder, "Employees");
             if (Directory.Exists(staff))
@@ -197,6 +201,13 @@ namespace Il2CppScheduleOne.Persistence.Datas
 
 namespace Il2CppScheduleOne.Persistence.Loaders
 {
+    /// <summary>Loads the save's places: each file in the folder goes to the property manager.</summary>
+    public class PropertiesLoader : Il2CppSystem.Object
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void Load(string mainPath) => Singleton<Property.PropertyManager>.Instance.LoadAll(mainPath);
+    }
+
     /// <summary>Loads a saved worker into the world, at the place its data names; each kind of worker has its own loader.</summary>
     public class EmployeeLoader : Il2CppSystem.Object
     {

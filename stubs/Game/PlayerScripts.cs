@@ -86,6 +86,8 @@ namespace Il2CppScheduleOne.PlayerScripts
             return room >= quantity;
         }
 
+        public void ClearInventory() { foreach (var s in hotbarSlots) s.SetStoredItem(null); }
+
         public void AddItemToInventory(Il2CppScheduleOne.ItemFramework.ItemInstance item)
         {
             int left = item.Quantity;

@@ -82,8 +82,12 @@ namespace UnityEngine.Rendering.Universal
         public List<ScriptableRendererFeature> rendererFeatures { get; } = new();
     }
 
+    public enum LightRenderingMode { Disabled = 0, PerVertex = 2, PerPixel = 1 }
+
     public sealed class UniversalRenderPipelineAsset : RenderPipelineAsset
     {
+        public LightRenderingMode additionalLightsRenderingMode { get; set; } = LightRenderingMode.PerPixel;
+        public int maxAdditionalLightsCount { get; set; } = 4;
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<ScriptableRendererData> m_RendererDataList { get; set; } = new ScriptableRendererData[0];
     }
 
