@@ -81,7 +81,14 @@ namespace Il2CppScheduleOne.Persistence
             foreach (var id in new[] { "grandfatherclock" })
                 if (!Registry.ItemExists(id)) ScriptableObject.CreateInstance<StorableItemDefinition>().ID = id;
             // The game's own packagings and first strain, which every world has.
-            Base<Product.Packaging.PackagingDefinition>("baggie", "Baggie", p => p.Quantity = 1);
+            Base<Product.Packaging.PackagingDefinition>("baggie", "Baggie", p =>
+            {
+                p.Quantity = 1;
+                // Its model on a storage rack, covering one tile.
+                p.StoredItem = new GameObject("Baggie_Stored").AddComponent<Storage.StoredItem>();
+                p.StoredItem._coordinateFootprintTilePairs.Add(new Il2CppSystem.Object());
+                UnityEngine.Object.DontDestroyOnLoad(p.StoredItem.gameObject);
+            });
             Base<Product.Packaging.PackagingDefinition>("jar", "Jar", p => p.Quantity = 5);
             var kush = Base<Product.ProductDefinition>("ogkush", "OG Kush", p => p.DrugTypes.Add(new Product.DrugTypeContainer { DrugType = Product.EDrugType.Marijuana }));
             managers.AddComponent<Product.ProductManager>().AllProducts.Add(kush);

@@ -1,10 +1,9 @@
 // Stand-in for the game's world objects the mods look for: storage (Il2CppScheduleOne.Storage),
 // rain and the weather's enclosures (.Weather), instanced scenery (.Instancing), rustling foliage and the map's regions (.Map),
 // contracts (.Quests) and special customer groups (.SpecialCustomers). They keep what is set on
-// them; the world made by the host's save load has none of them but the weather's manager.
+// them; the world made by the host's save load has none of them but the weather's manager and
+// the baggie's stored model.
 using Il2CppScheduleOne.DevUtilities;
-// rain (.Weather), instanced scenery (.Instancing), rustling foliage and the regions (.Map). They
-// keep what is set on them; the world made by the host's save load has none of them.
 using UnityEngine;
 
 namespace Il2CppScheduleOne.Storage
