@@ -182,4 +182,9 @@ namespace Il2CppScheduleOne
         internal static void Register(Il2CppSystem.Guid guid, object o) => Objects[guid.ToString()] = o;
         public static T GetObject<T>(Il2CppSystem.Guid guid) where T : class => Objects.TryGetValue(guid.ToString(), out var o) ? o as T : null;
     }
+
+    /// <summary>One tile of the ground an item stands on.</summary>
+    public class FootprintTile : MonoBehaviour
+    {
+    }
 }

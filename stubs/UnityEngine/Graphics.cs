@@ -175,12 +175,14 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
         readonly HashSet<string> _passesOff = new();
         public void SetShaderPassEnabled(string pass, bool enabled) { if (enabled) _passesOff.Remove(pass); else _passesOff.Add(pass); }
-        public void SetTextureScale(string name, Vector2 scale) => _props[name + "_ST"] = scale;
         public void SetTexture(string name, Texture t) => _props[name] = t;
         public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null;
+        public Vector2 mainTextureScale { get; set; } = Vector2.one;
+        public Vector2 mainTextureOffset { get; set; }
+        public void SetTextureScale(string name, Vector2 v) => _props[name + "_ST.scale"] = v;
+        public void SetTextureOffset(string name, Vector2 v) => _props[name + "_ST.offset"] = v;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
         public bool HasProperty(string name) => _props.ContainsKey(name);
         public void SetColor(string name, Color c) => _props[name] = c;
