@@ -150,7 +150,7 @@ namespace Il2CppScheduleOne.Product.Packaging
         /// <summary>How well it hides what is in it from a search; 0 hides nothing.</summary>
         public int StealthLevel;
         public Equipping.Equippable Equippable, Equippable_Filled;
-        public Storage.StoredItem StoredItem, StoredItem_Filled;
+        public Storage.StoredItem StoredItem_Filled;
         public Il2CppScheduleOne.Packaging.FunctionalPackaging FunctionalPackaging;
     }
 }
