@@ -1,6 +1,7 @@
 // Stand-in for the game's player (Il2CppScheduleOne.PlayerScripts): the local player and the list of
 // players, its movement, which keeps its flags and moves the player on a teleport, its camera and
-// its hotbar with the slot in hand.
+// its hotbar with the slot in hand. Taking a product is a real method, which mods patch.
+using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
 using UnityEngine;
 
@@ -15,6 +16,9 @@ namespace Il2CppScheduleOne.PlayerScripts
         public bool IsInVehicle { get; internal set; }
         public bool IsSleeping { get; internal set; }
         public bool IsArrested { get; internal set; }
+        /// <summary>The player takes a product; the game gives its effects, which rendering shows.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ConsumeProduct(Il2CppScheduleOne.Product.ProductItemInstance product) { }
     }
 
     /// <summary>The first-person camera: the camera it looks through and the menus holding it still.</summary>

@@ -9,6 +9,9 @@ namespace S1API.Items
 {
     public enum ItemCategory { Furniture }
 
+    /// <summary>An item; the Angel Dust Lab only names it in a using alias.</summary>
+    public class Item { }
+
     public class ItemDefinition
     {
         internal readonly Il2CppScheduleOne.ItemFramework.ItemDefinition S1ItemDefinition;

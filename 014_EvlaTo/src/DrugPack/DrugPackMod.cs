@@ -16,7 +16,7 @@ public sealed class DrugPackMod : MelonMod
     // the lab assemblies this build was taken from, and how each one makes its module.
     static readonly Lab[] Labs = new[]
     {
-        new Lab { Assembly = "EldeLio.AngelDustLab", Name = "Angel Dust Lab", Make = null }, // AngelDustLabMod.AngelCore: not built until its Visions exists
+        new Lab { Assembly = "EldeLio.AngelDustLab", Name = "Angel Dust Lab", Make = () => new AngelDustLabMod.AngelCore() },
         new Lab { Assembly = "EldeLio.DmtLab", Name = "DMT Lab", Make = () => new DmtLabMod.DmtCore() },
         new Lab { Assembly = "EldeLio.EdiblesKitchen", Name = "Edibles Kitchen", Make = () => new EdiblesKitchenMod.EdiblesCore() },
         new Lab { Assembly = "EldeLio.LsdLab", Name = "LSD Lab", Make = () => new LsdLabMod.LsdCore() },
