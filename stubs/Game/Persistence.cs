@@ -14,6 +14,12 @@
 // camera and character (a humanoid skeleton), in first person with the cursor locked and hidden,
 // then the save's property data and workers. SaveManager.Save plays the game's part of saving. The
 // host (stubs/MelonHost) calls both; parts that need more of the world add it here.
+// packagings, the first strain, the painkiller and its stored model; the products mixed in the
+// last session gone), the product manager, the hardware stores, the land (flat), the world's
+// places (the RV), the network host, the local player with its movement, phone (with the Delivery
+// app's store rows and the Products app's sections), hotbar and camera, then the save's property
+// data and workers. SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost)
+// calls both; parts that need more of the world add it here.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
