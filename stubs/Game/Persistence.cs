@@ -2,24 +2,13 @@
 // loaded save's folder and its metadata, and Load plays the game's part of loading a save into the
 // "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
 // world (clock, sleep, the item registry with the game's items the mods look for: the base
-// packagings, the painkiller and its stored model), the hardware stores, the land (flat), the
-// world's places (the RV), the network host, the local player with its movement, phone (with the
-// Delivery app's store rows and the Products app's sections), hotbar and camera, then the save's
-// property data and workers.
-// SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost) calls both; parts
-// that need more of the world add it here.
-// world (clock, sleep, the item registry with the game's items the mods look for, the product
-// manager with the base packagings and first strain), the hardware stores, the land (flat), the
-// world's places (the RV), the network host, the local player with its movement, phone, hotbar,
-// camera and character (a humanoid skeleton), in first person with the cursor locked and hidden,
-// then the save's property data and workers. SaveManager.Save plays the game's part of saving. The
-// host (stubs/MelonHost) calls both; parts that need more of the world add it here.
 // packagings, the first strain, the painkiller and its stored model; the products mixed in the
 // last session gone), the product manager, the hardware stores, the land (flat), the world's
 // places (the RV), the network host, the local player with its movement, phone (with the Delivery
-// app's store rows and the Products app's sections), hotbar and camera, then the save's property
-// data and workers. SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost)
-// calls both; parts that need more of the world add it here.
+// app's store rows and the Products app's sections), hotbar, camera and character (a humanoid
+// skeleton), in first person with the cursor locked and hidden, then the save's property data and
+// workers. SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost) calls both;
+// parts that need more of the world add it here.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
