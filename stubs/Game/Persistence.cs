@@ -14,6 +14,8 @@
 // world's places (the RV, and any the caller adds), the network host, the local player with its
 // movement, phone, hotbar, camera and character (a humanoid skeleton), in first person with the
 // cursor locked and hidden, then the save's property data (through the game's PropertiesLoader) and
+// app's store rows and the Products app's sections), hotbar, camera and character (a humanoid
+// skeleton), in first person with the cursor locked and hidden, then the save's property data and
 // workers. SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost) calls both;
 // parts that need more of the world add it here.
 using System;
