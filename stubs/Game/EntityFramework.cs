@@ -10,4 +10,9 @@ namespace Il2CppScheduleOne.EntityFramework
         public ItemFramework.ItemInstance ItemInstance;
         public bool IsDestroyed { get; private set; }
     }
+
+    /// <summary>An item built on a grid's tiles.</summary>
+    public class GridItem : BuildableItem
+    {
+    }
 }

@@ -10,8 +10,10 @@ namespace Il2CppScheduleOne.Core.Items.Framework { internal static class Namespa
 namespace Il2CppScheduleOne.AvatarFramework.Equipping { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Audio { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Combat { internal static class NamespaceOnly { } }
+namespace Il2CppScheduleOne.Core.Weather { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Customer { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Dialogue { internal static class NamespaceOnly { } }
+namespace Il2CppScheduleOne.Growing { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Packaging { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Product { internal static class NamespaceOnly { } }
 namespace Il2CppScheduleOne.Quests { internal static class NamespaceOnly { } }

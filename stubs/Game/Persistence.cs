@@ -1,6 +1,7 @@
 // Stand-in for the game's save loading (Il2CppScheduleOne.Persistence). LoadManager knows the
 // loaded save's folder and its metadata, and Load plays the game's part of loading a save into the
 // "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
+// world (clock, sleep, weather, the item registry with the game's items the mods look for, the product
 // world (clock, sleep, the item registry with the game's items the mods look for: the base
 // packagings, the first strain, the painkiller and its stored model; the products mixed in the
 // last session gone), the product manager, the hardware stores, the land (flat), the world's
@@ -10,10 +11,13 @@
 // calls both; parts that need more of the world add it here.
 // world (clock, sleep, the item registry with the game's items the mods look for, the product
 // manager with the base packagings and first strain), the hardware stores, the land (flat), the
-// world's places (the RV), the network host, the local player with its movement, phone, hotbar,
-// camera and character (a humanoid skeleton), in first person with the cursor locked and hidden,
-// then the save's property data and workers. SaveManager.Save plays the game's part of saving. The
-// host (stubs/MelonHost) calls both; parts that need more of the world add it here.
+// world's places (the RV, and any the caller adds), the network host, the local player with its
+// movement, phone, hotbar, camera and character (a humanoid skeleton), in first person with the
+// cursor locked and hidden, then the save's property data (through the game's PropertiesLoader) and
+// app's store rows and the Products app's sections), hotbar, camera and character (a humanoid
+// skeleton), in first person with the cursor locked and hidden, then the save's property data and
+// workers. SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost) calls both;
+// parts that need more of the world add it here.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -51,8 +55,9 @@ namespace Il2CppScheduleOne.Persistence
         public SaveInfo ActiveSaveInfo { get; private set; }
         public bool IsGameLoaded { get; private set; }
 
-        /// <summary>Loads the save in folder (made when new) into a fresh "Main" scene.</summary>
-        internal static void Load(string folder)
+        /// <summary>Loads the save in folder (made when new) into a fresh "Main" scene; places adds the
+        /// world's places beyond the RV before the save's data loads into them.</summary>
+        internal static void Load(string folder, Action places = null)
         {
             Directory.CreateDirectory(folder);
             var meta = Path.Combine(folder, "Metadata.json");
@@ -80,6 +85,7 @@ namespace Il2CppScheduleOne.Persistence
             var properties = managers.AddComponent<PropertyManager>();
             managers.AddComponent<SleepController>();
             managers.AddComponent<SleepMenu>();
+            managers.AddComponent<Weather.EnvironmentManager>();
 
             // The item registry, holding the game's own items the mods look for; the products mixed
             // in the last session are gone.
@@ -89,7 +95,14 @@ namespace Il2CppScheduleOne.Persistence
             foreach (var id in new[] { "grandfatherclock" })
                 if (!Registry.ItemExists(id)) ScriptableObject.CreateInstance<StorableItemDefinition>().ID = id;
             // The game's own packagings and first strain, which every world has.
-            Base<Product.Packaging.PackagingDefinition>("baggie", "Baggie", p => p.Quantity = 1);
+            Base<Product.Packaging.PackagingDefinition>("baggie", "Baggie", p =>
+            {
+                p.Quantity = 1;
+                // Its model on a storage rack, covering one tile.
+                p.StoredItem = new GameObject("Baggie_Stored").AddComponent<Storage.StoredItem>();
+                p.StoredItem._coordinateFootprintTilePairs.Add(new Il2CppSystem.Object());
+                UnityEngine.Object.DontDestroyOnLoad(p.StoredItem.gameObject);
+            });
             Base<Product.Packaging.PackagingDefinition>("jar", "Jar", p => p.Quantity = 5);
             Base<Product.Packaging.PackagingDefinition>("brick", "Brick", p => p.Quantity = 20);
             // The painkiller, whose stored model (one tile on a rack, kept like a prefab) stands on shelves.
@@ -117,6 +130,7 @@ namespace Il2CppScheduleOne.Persistence
             var rv = new GameObject("RV").AddComponent<Property.Property>();
             rv.PropertyName = "RV"; rv.PropertyCode = "rv"; rv.OwnedByDefault = true;
             rv.SetOwned();
+            places?.Invoke();
 
             var player = new GameObject("Player");
             Player.Local = player.AddComponent<Player>();
@@ -157,7 +171,7 @@ namespace Il2CppScheduleOne.Persistence
             Cursor.lockState = CursorLockMode.Locked;
             Cursor.visible = false;
 
-            properties.LoadAll(folder);
+            new Loaders.PropertiesLoader().Load(Path.Combine(folder, "Properties"));
             // The save's workers (Employees/*.json), each through the loader of its kind.
             var staff = Path.Combine(folder, "Employees");
             if (Directory.Exists(staff))
@@ -242,6 +256,13 @@ namespace Il2CppScheduleOne.Persistence.Datas
 
 namespace Il2CppScheduleOne.Persistence.Loaders
 {
+    /// <summary>Loads the save's places: each file in the folder goes to the property manager.</summary>
+    public class PropertiesLoader : Il2CppSystem.Object
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void Load(string mainPath) => Singleton<Property.PropertyManager>.Instance.LoadAll(mainPath);
+    }
+
     /// <summary>Loads a saved worker into the world, at the place its data names; each kind of worker has its own loader.</summary>
     public class EmployeeLoader : Il2CppSystem.Object
     {

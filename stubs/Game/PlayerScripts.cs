@@ -1,4 +1,7 @@
 // Stand-in for the game's player (Il2CppScheduleOne.PlayerScripts): the local player and the list of
+// players, its movement, which keeps its flags and moves the player on a teleport, its camera and
+// its hotbar with the slot in hand. Taking a product is a real method, which mods patch.
+using System.Runtime.CompilerServices;
 // players, its movement, which keeps its flags and moves the player on a teleport, its camera (turned and moved at once) and
 // its hotbar with the slot in hand.
 using Il2CppScheduleOne.DevUtilities;
@@ -15,6 +18,9 @@ namespace Il2CppScheduleOne.PlayerScripts
         public bool IsInVehicle { get; internal set; }
         public bool IsSleeping { get; internal set; }
         public bool IsArrested { get; internal set; }
+        /// <summary>The player takes a product; the game gives its effects, which rendering shows.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ConsumeProduct(Il2CppScheduleOne.Product.ProductItemInstance product) { }
         public string PlayerName { get; internal set; }
         /// <summary>The player's character model.</summary>
         public AvatarFramework.Avatar Avatar;
@@ -85,6 +91,8 @@ namespace Il2CppScheduleOne.PlayerScripts
             foreach (var s in hotbarSlots) if (!s.IsLocked && !s.IsAddLocked) room += s.GetCapacityForItem(item);
             return room >= quantity;
         }
+
+        public void ClearInventory() { foreach (var s in hotbarSlots) s.SetStoredItem(null); }
 
         public void AddItemToInventory(Il2CppScheduleOne.ItemFramework.ItemInstance item)
         {

@@ -15,6 +15,12 @@ namespace Il2CppInterop.Runtime
             return (T)(object)w;
         }
     }
+
+    /// <summary>A type's native counterpart: the managed type stands for it, as GetIl2CppType gives.</summary>
+    public static class Il2CppType
+    {
+        public static Type Of<T>() => typeof(T);
+    }
 }
 
 namespace Il2CppInterop.Runtime.Injection

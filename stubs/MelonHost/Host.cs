@@ -67,10 +67,11 @@ namespace MelonHost
         }
 
         /// <summary>The game's part of loading a save (UserData/Saves/SaveGame_1): the world's state and
-        /// the "Main" scene, then the load-complete events (S1API makes the mods' phone apps first).</summary>
-        public void LoadSave()
+        /// the "Main" scene, then the load-complete events (S1API makes the mods' phone apps first).
+        /// places adds more places to the world, made before the save's data loads into them.</summary>
+        public void LoadSave(Action places = null)
         {
-            LoadManager.Load(Path.Combine(MelonEnvironment.UserDataDirectory, "Saves", "SaveGame_1"));
+            LoadManager.Load(Path.Combine(MelonEnvironment.UserDataDirectory, "Saves", "SaveGame_1"), places);
             S1API.Entities.NPC.CreateAll(Mods.Select(m => m.GetType().Assembly));
             GameLifecycle.PreLoad();
             Each(m => m.OnSceneWasLoaded(1, "Main"));
@@ -85,6 +86,9 @@ namespace MelonHost
         /// <summary>Runs frames: coroutines, OnUpdate, OnFixedUpdate, OnLateUpdate and OnGUI per frame.</summary>
         /// <summary>Presses a key or mouse button (KeyCode.Mouse0 + n) for the next frame.</summary>
         public void Press(KeyCode key) => Input.Pressed.Add(key);
+
+        /// <summary>Holds a game button down, or lets it go, until told otherwise.</summary>
+        public void Hold(GameInput.ButtonCode button, bool down = true) { if (down) GameInput.Held.Add(button); else GameInput.Held.Remove(button); }
 
         /// <summary>Holds a key or mouse button down, or lets it go, until told otherwise.</summary>
         public void Hold(KeyCode key, bool down = true) { if (down) Input.Held.Add(key); else Input.Held.Remove(key); }

@@ -1,5 +1,6 @@
 // Stand-in for the engine loop's own state: the coroutine waits, the scene list, and the clock
-// the host (stubs/MelonHost) advances a frame at a time.
+// the host (stubs/MelonHost) advances a frame at a time. One scene is loaded; its roots are the
+// root objects not kept by DontDestroyOnLoad.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -50,10 +51,20 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    /// <summary>The scene an object is in: valid while the object lives (not yet destroyed).</summary>
+    /// <summary>The scene an object is in: valid while the object lives (not yet destroyed). The one
+    /// scene loaded holds the root objects not kept by DontDestroyOnLoad.</summary>
     public struct Scene
     {
         internal GameObject Of;
         public bool IsValid() => Of != null;
+        public bool isLoaded => true;
+        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<GameObject> GetRootGameObjects() =>
+            Object.Live.OfType<GameObject>().Where(g => g.transform.parent == null && !g.KeepOnLoad).ToArray();
+    }
+
+    public static class SceneManager
+    {
+        public static int sceneCount => 1;
+        public static Scene GetSceneAt(int index) => new Scene();
     }
 }
