@@ -1,7 +1,7 @@
 // Stand-in for the game's items (Il2CppScheduleOne.ItemFramework) and its item registry
 // (Il2CppScheduleOne.Registry): definitions keep their settings, an instance its id and quantity,
 // and a slot the instance stored in it. The registry finds the definitions that were created; its
-// instance is made by the save load.
+// instance is made by the game's boot.
 using System.Linq;
 using UnityEngine;
 

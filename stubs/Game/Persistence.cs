@@ -1,23 +1,16 @@
-// Stand-in for the game's save loading (Il2CppScheduleOne.Persistence). LoadManager knows the
-// loaded save's folder and its metadata, and Load plays the game's part of loading a save into the
-// "Main" scene: the save folder with its metadata, the managers with the plain state of a loaded
-// world (clock, sleep, weather, the item registry with the game's items the mods look for, the product
-// world (clock, sleep, the item registry with the game's items the mods look for: the base
-// packagings, the first strain, the painkiller and its stored model; the products mixed in the
-// last session gone), the product manager, the hardware stores, the land (flat), the world's
-// places (the RV), the network host, the local player with its movement, phone (with the Delivery
-// app's store rows and the Products app's sections), hotbar and camera, then the save's property
-// data and workers. SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost)
-// calls both; parts that need more of the world add it here.
-// world (clock, sleep, the item registry with the game's items the mods look for, the product
-// manager with the base packagings and first strain), the hardware stores, the land (flat), the
-// world's places (the RV, and any the caller adds), the network host, the local player with its
-// movement, phone, hotbar, camera and character (a humanoid skeleton), in first person with the
+// Stand-in for the game's boot and save loading (Il2CppScheduleOne.Persistence). LoadManager.Boot
+// plays what the game has from its boot, before any save: the item registry (kept across scenes)
+// with the game's items the mods look for: the base packagings, the first strain, the painkiller
+// with its stored model, the grandfather clock. LoadManager knows the loaded save's folder and its
+// metadata, and Load plays the game's part of loading a save into the "Main" scene: the save folder
+// with its metadata, the managers with the plain state of a loaded world (clock, sleep, weather, the
+// product manager with the first strain; the products mixed in the last session gone), the hardware
+// stores, the land (flat), the world's places (the RV, and any the caller adds), the network host,
+// the local player with its movement, phone (with the Delivery app's store rows and the Products
+// app's sections), hotbar, camera and character (a humanoid skeleton), in first person with the
 // cursor locked and hidden, then the save's property data (through the game's PropertiesLoader) and
-// app's store rows and the Products app's sections), hotbar, camera and character (a humanoid
-// skeleton), in first person with the cursor locked and hidden, then the save's property data and
-// workers. SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost) calls both;
-// parts that need more of the world add it here.
+// workers. SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost) calls all
+// three; parts that need more of the world add it here.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -55,6 +48,37 @@ namespace Il2CppScheduleOne.Persistence
         public SaveInfo ActiveSaveInfo { get; private set; }
         public bool IsGameLoaded { get; private set; }
 
+        /// <summary>The game's boot, once before any save: the item registry with the game's own items.</summary>
+        internal static void Boot()
+        {
+            if (Singleton<Registry>.InstanceExists) return;
+            var registry = new GameObject("Registry");
+            UnityEngine.Object.DontDestroyOnLoad(registry);
+            registry.AddComponent<Registry>();
+            foreach (var id in new[] { "grandfatherclock" })
+                if (!Registry.ItemExists(id)) ScriptableObject.CreateInstance<StorableItemDefinition>().ID = id;
+            // The game's own packagings and first strain, which every world has.
+            Base<Product.Packaging.PackagingDefinition>("baggie", "Baggie", p =>
+            {
+                p.Quantity = 1;
+                // Its model on a storage rack, covering one tile.
+                p.StoredItem = new GameObject("Baggie_Stored").AddComponent<Storage.StoredItem>();
+                p.StoredItem._coordinateFootprintTilePairs.Add(new Il2CppSystem.Object());
+                UnityEngine.Object.DontDestroyOnLoad(p.StoredItem.gameObject);
+            });
+            Base<Product.Packaging.PackagingDefinition>("jar", "Jar", p => p.Quantity = 5);
+            Base<Product.Packaging.PackagingDefinition>("brick", "Brick", p => p.Quantity = 20);
+            // The painkiller, whose stored model (one tile on a rack, kept like a prefab) stands on shelves.
+            Base<StorableItemDefinition>("paracetamol", "Paracetamol", p =>
+            {
+                var model = new GameObject("Paracetamol_Stored");
+                model.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(model);
+                (p.StoredItem = model.AddComponent<Storage.StoredItem>())._coordinateFootprintTilePairs.Add(new Il2CppSystem.Object());
+            });
+            Base<Product.ProductDefinition>("ogkush", "OG Kush", p => p.DrugTypes.Add(new Product.DrugTypeContainer { DrugType = Product.EDrugType.Marijuana }));
+        }
+
         /// <summary>Loads the save in folder (made when new) into a fresh "Main" scene; places adds the
         /// world's places beyond the RV before the save's data loads into them.</summary>
         internal static void Load(string folder, Action places = null)
@@ -87,34 +111,10 @@ namespace Il2CppScheduleOne.Persistence
             managers.AddComponent<SleepMenu>();
             managers.AddComponent<Weather.EnvironmentManager>();
 
-            // The item registry, holding the game's own items the mods look for; the products mixed
-            // in the last session are gone.
-            managers.AddComponent<Registry>();
+            // The products mixed in the last session are gone; the first strain is on sale.
             foreach (var mix in Product.ProductManager.Mixed) Registry.Items.Remove(mix);
             Product.ProductManager.Mixed.Clear();
-            foreach (var id in new[] { "grandfatherclock" })
-                if (!Registry.ItemExists(id)) ScriptableObject.CreateInstance<StorableItemDefinition>().ID = id;
-            // The game's own packagings and first strain, which every world has.
-            Base<Product.Packaging.PackagingDefinition>("baggie", "Baggie", p =>
-            {
-                p.Quantity = 1;
-                // Its model on a storage rack, covering one tile.
-                p.StoredItem = new GameObject("Baggie_Stored").AddComponent<Storage.StoredItem>();
-                p.StoredItem._coordinateFootprintTilePairs.Add(new Il2CppSystem.Object());
-                UnityEngine.Object.DontDestroyOnLoad(p.StoredItem.gameObject);
-            });
-            Base<Product.Packaging.PackagingDefinition>("jar", "Jar", p => p.Quantity = 5);
-            Base<Product.Packaging.PackagingDefinition>("brick", "Brick", p => p.Quantity = 20);
-            // The painkiller, whose stored model (one tile on a rack, kept like a prefab) stands on shelves.
-            Base<StorableItemDefinition>("paracetamol", "Paracetamol", p =>
-            {
-                var model = new GameObject("Paracetamol_Stored");
-                model.SetActive(false);
-                UnityEngine.Object.DontDestroyOnLoad(model);
-                (p.StoredItem = model.AddComponent<Storage.StoredItem>())._coordinateFootprintTilePairs.Add(new Il2CppSystem.Object());
-            });
-            var kush = Base<Product.ProductDefinition>("ogkush", "OG Kush", p => p.DrugTypes.Add(new Product.DrugTypeContainer { DrugType = Product.EDrugType.Marijuana }));
-            managers.AddComponent<Product.ProductManager>().AllProducts.Add(kush);
+            managers.AddComponent<Product.ProductManager>().AllProducts.Add(Registry.GetItem<Product.ProductDefinition>("ogkush"));
 
             // The shops the mods stock: the two hardware stores.
             ShopInterface.AllShops.Clear();

@@ -1,6 +1,7 @@
 // The start: MelonLoader's part for the mods. It loads mod assemblies, reads each one's MelonInfo,
-// creates the mod with its logger and Harmony instance, calls its start, then plays a session:
-// a save loaded into the "Main" scene, frames, a save, the scene left, and the quit.
+// creates the mod with its logger and Harmony instance, calls its start, boots the game into its
+// "Menu" scene for some frames, then plays a session: a save loaded into the "Main" scene, frames,
+// a save, the scene left, and the quit.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -49,11 +50,18 @@ namespace MelonHost
             return mod;
         }
 
-        /// <summary>OnInitializeMelon for every mod, then OnLateInitializeMelon; a throw is logged and kept.</summary>
-        public void Start()
+        /// <summary>OnInitializeMelon for every mod, then OnLateInitializeMelon; a throw is logged and kept.
+        /// Then the game boots into its "Menu" scene (the item registry with the game's own items) and
+        /// runs menuFrames frames there before any save loads.</summary>
+        public void Start(int menuFrames = 60)
         {
             foreach (var m in Mods) Call(m, "OnInitializeMelon", m.OnInitializeMelon);
             foreach (var m in Mods) Call(m, "OnLateInitializeMelon", m.OnLateInitializeMelon);
+            LoadManager.Boot();
+            Each(m => m.OnSceneWasLoaded(0, "Menu"));
+            MelonEvents.OnSceneWasLoaded.Invoke(0, "Menu");
+            Each(m => m.OnSceneWasInitialized(0, "Menu"));
+            Frames(menuFrames);
         }
 
         void Call(MelonMod m, string what, Action a)

@@ -158,6 +158,18 @@ namespace HomeBrew.Tests
         }
 
         [Fact]
+        public void TheFirstSessionsBrewsAlreadyGoInTheSixPackCarrier()
+        {
+            // The game has its jar from its boot, so the carrier is made in the menu, before the
+            // first save load builds the products with their packagings.
+            lock (w.Log)
+            {
+                int carrier = w.Log.FindIndex(l => l.EndsWith("Home Brew: the Six-Pack Carrier is ready (holds 5)."));
+                Assert.InRange(carrier, 0, w.Log.FindIndex(l => l.EndsWith("Home Brew: 12 products ready.")));
+            }
+        }
+
+        [Fact]
         public void EarlUnlocksTextsHisIntroAndStashAndDelivers()
         {
             w.Host.Frames(1200);
