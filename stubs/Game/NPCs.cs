@@ -115,12 +115,12 @@ namespace Il2CppScheduleOne.Economy
         }
     }
 
-    /// <summary>A dead drop: a hidden storage the suppliers deliver to.</summary>
+    /// <summary>A dead drop: a hidden storage the suppliers deliver to, with its guid, name and place in words.</summary>
     public class DeadDrop : MonoBehaviour
     {
         public static Il2CppSystem.Collections.Generic.List<DeadDrop> DeadDrops = new();
         public DeadDrop() { DeadDrops.Add(this); }
-        public string DeadDropName;
+        public string GUID, DeadDropName, DeadDropDescription;
         public Storage.StorageEntity Storage;
     }
 

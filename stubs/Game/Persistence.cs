@@ -6,11 +6,12 @@
 // with its metadata, the managers with the plain state of a loaded world (clock, sleep, weather, the
 // product manager with the first strain; the products mixed in the last session gone), the hardware
 // stores, the land (flat), the world's places (the RV, and any the caller adds), the network host,
-// the local player with its movement, phone (with the Delivery app's store rows and the Products
-// app's sections), hotbar, camera and character (a humanoid skeleton), in first person with the
-// cursor locked and hidden, then the save's property data (through the game's PropertiesLoader) and
-// workers. SaveManager.Save plays the game's part of saving. The host (stubs/MelonHost) calls all
-// three; parts that need more of the world add it here.
+// the world's dead drops that the mods' suppliers name, the local player with its movement, phone
+// (with the Delivery app's store rows, the Products app's sections and the known products), hotbar,
+// camera and character (a humanoid skeleton), in first person with the cursor locked and hidden, then
+// the save's property data (through the game's PropertiesLoader) and workers. SaveManager.Save plays
+// the game's part of saving. The host (stubs/MelonHost) calls all three; parts that need more of the
+// world add it here.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -112,7 +113,7 @@ namespace Il2CppScheduleOne.Persistence
             managers.AddComponent<Weather.EnvironmentManager>();
 
             // The products mixed in the last session are gone; the first strain is on sale.
-            foreach (var mix in Product.ProductManager.Mixed) Registry.Items.Remove(mix);
+            foreach (var mix in Product.ProductManager.Mixed) { Registry.Items.Remove(mix); Product.ProductManager.DiscoveredProducts.Remove(mix); }
             Product.ProductManager.Mixed.Clear();
             managers.AddComponent<Product.ProductManager>().AllProducts.Add(Registry.GetItem<Product.ProductDefinition>("ogkush"));
 
@@ -131,6 +132,22 @@ namespace Il2CppScheduleOne.Persistence
             rv.PropertyName = "RV"; rv.PropertyCode = "rv"; rv.OwnedByDefault = true;
             rv.SetOwned();
             places?.Invoke();
+            // The dead drops the mods' suppliers name as their stashes, each with its place in words.
+            Economy.DeadDrop.DeadDrops.Clear();
+            foreach (var (guid, name, where) in new[] {
+                ("86835825-f5f8-454d-9c74-c31e257f9cc2", "BehindFireStation", "behind the fire station."),
+                ("b77ed1a0-c729-41d5-b8a2-81b480ca971f", "BrownApartmentBlock", "by the brown apartment block."),
+                ("eff8fff2-0f89-4936-aef5-c4d383ea4f50", "GreyDocksBuilding", "by the grey docks building."),
+                ("555e565d-2f65-4882-9edb-7167168b2e00", "BehindLaundromat", "behind the laundromat."),
+                ("3ed706ba-458d-44b5-95cd-d65e4a699043", "BehindTopTattoo", "behind Top Tattoo."),
+                ("51e8f8ec-adcb-4800-8020-55cc24f9ba40", "BehindCrimsonCanary", "behind the Crimson Canary."),
+                ("683fa5b9-c55d-4b3f-8026-6f29857d09d1", "BehindMedicalPractice", "behind the medical practice."),
+                ("94eef741-d688-4380-ac64-cf190e812b10", "Gazebo", "at the gazebo."),
+                ("aaea12a7-ee38-47ba-aeb8-fb0d45a03957", "BehindAutoShop", "behind the auto shop.") })
+            {
+                var drop = new GameObject(name).AddComponent<Economy.DeadDrop>();
+                drop.GUID = guid; drop.DeadDropName = name; drop.DeadDropDescription = where;
+            }
 
             var player = new GameObject("Player");
             Player.Local = player.AddComponent<Player>();
@@ -162,6 +179,8 @@ namespace Il2CppScheduleOne.Persistence
                 c.Enteries.SetParent(section.transform, false);
                 products.ProductTypeContainers.Add(c);
             }
+            // An entry for each product the game already knows.
+            foreach (var p in Product.ProductManager.DiscoveredProducts) products.CreateEntry(p);
             var cam = new GameObject("Camera") { tag = "MainCamera" };
             cam.transform.SetParent(player.transform, false);
             player.AddComponent<PlayerCamera>().Camera = cam.AddComponent<Camera>();

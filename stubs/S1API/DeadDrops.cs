@@ -1,5 +1,5 @@
 // Stand-in for S1API's dead drops (S1API.DeadDrops): the drops the loaded world has, with their
-// guid, name, region and position.
+// guid, name, description, region and position.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -14,6 +14,17 @@ namespace S1API.DeadDrops
 
     public static class DeadDropManager
     {
-        public static readonly List<DeadDropInstance> All = new();
+        static readonly List<DeadDropInstance> Known = new();
+        /// <summary>The game's dead drops, each once, and any added here.</summary>
+        public static List<DeadDropInstance> All
+        {
+            get
+            {
+                foreach (var d in Il2CppScheduleOne.Economy.DeadDrop.DeadDrops)
+                    if (!Known.Exists(i => i.GUID == d.GUID))
+                        Known.Add(new DeadDropInstance { GUID = d.GUID, Name = d.DeadDropName, Description = d.DeadDropDescription, Position = d.transform.position });
+                return Known;
+            }
+        }
     }
 }

@@ -23,9 +23,8 @@ using Vl = DP_VapeLab.DordeTia;
 
 namespace DrugPack.Tests
 {
-    /// <summary>The Drug Pack started once by the host, as MelonLoader starts it, with the Poppy Lab's
-    /// own file also in Mods, a dead drop for the suppliers' stashes, and the Tobacco Barn's and the
-    /// Vape Lab's stations put down in front of the player.</summary>
+    /// <summary>The Drug Pack started once by the host, as MelonLoader starts it, with the Tobacco
+    /// Barn's and the Vape Lab's stations put down in front of the player.</summary>
     public sealed class World
     {
         public readonly Host Host;
@@ -34,12 +33,7 @@ namespace DrugPack.Tests
         public World()
         {
             MelonLogger.Logged += l => { lock (Log) Log.Add(l); };
-            S1API.DeadDrops.DeadDropManager.All.Add(new S1API.DeadDrops.DeadDropInstance
-                { GUID = "86835825-f5f8-454d-9c74-c31e257f9cc2", Name = "BehindFireStation", Description = "behind the fire station." });
-            var root = Path.Combine(Path.GetTempPath(), "drugpack-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(root, "Mods"));
-            File.WriteAllBytes(Path.Combine(root, "Mods", "EldeLio.PoppyLab.dll"), Array.Empty<byte>());
-            Host = new Host(root);
+            Host = new Host(Path.Combine(Path.GetTempPath(), "drugpack-tests-" + Guid.NewGuid().ToString("N")));
             Host.Load(typeof(DrugPackMod).Assembly);
             Host.Start();
             Host.LoadSave();
@@ -94,11 +88,26 @@ namespace DrugPack.Tests
         [Fact]
         public void TheLabsStartAsOneModAndStandDownForALabFileInMods()
         {
-            Assert.True(DrugPackMod.HasLab("EldeLio.TobaccoBarn"));
-            Assert.True(DrugPackMod.HasLab("EldeLio.VapeLab"));
-            Assert.False(DrugPackMod.HasLab("EldeLio.PoppyLab"));
-            Assert.True(w.Logged("Poppy Lab is also in Mods as its own file (EldeLio.PoppyLab.dll)"));
-            Assert.True(w.Logged("Tobacco Barn loaded. Vern Dooley texts you"));
+            Assert.True(DrugPackMod.HasLab("EldeLio.PoppyLab"));
+            Assert.True(w.Logged("Drug Pack ready: 9 lab(s) running as one mod."));
+            // The built host, run on its own with the Poppy Lab's own file beside the Drug Pack in Mods.
+            var root = Path.Combine(Path.GetTempPath(), "drugpack-standdown-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "Mods"));
+            var pack = typeof(DrugPackMod).Assembly.Location;
+            File.Copy(pack, Path.Combine(root, "Mods", Path.GetFileName(pack)));
+            File.WriteAllBytes(Path.Combine(root, "Mods", "EldeLio.PoppyLab.dll"), Array.Empty<byte>());
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var a in new[] { typeof(Host).Assembly.Location, "--root", root, "--frames", "1", "DrugPack" }) start.ArgumentList.Add(a);
+            using var run = System.Diagnostics.Process.Start(start);
+            var errors = run.StandardError.ReadToEndAsync();
+            string output = run.StandardOutput.ReadToEnd();
+            run.WaitForExit();
+            Assert.True(run.ExitCode == 0, errors.Result);
+            Assert.Contains("Poppy Lab is also in Mods as its own file (EldeLio.PoppyLab.dll)", output);
+            Assert.DoesNotContain("[Poppy Lab]", output);
+            foreach (var lab in new[] { "Angel Dust Lab", "DMT Lab", "Edibles Kitchen", "LSD Lab", "Pill Press", "Pre-Roll Shop", "Tobacco Barn", "Vape Lab" })
+                Assert.Contains("[" + lab + "] " + lab + " loaded.", output);
+            Assert.Contains("Drug Pack ready: 8 lab(s) running as one mod.", output);
         }
 
         [Fact]
@@ -183,7 +192,7 @@ namespace DrugPack.Tests
             NetworkSingleton<ProductManager>.Instance.DiscoverProduct("eldelio.pillpress:products/blue-diamonds");
             var pills = app.ProductTypeContainers.Single(c => c.DrugType == EDrugType.MDMA);
             Assert.Equal("Pills", pills.GetComponentsInChildren<Il2CppTMPro.TMP_Text>(true)[0].text);
-            Assert.Equal("eldelio.pillpress:products/blue-diamonds", pills.Enteries.GetChild(0).GetComponent<ProductEntry>().Definition.ID);
+            Assert.Equal("eldelio.pillpress:products/blue-diamonds", pills.Enteries.GetChild(pills.Enteries.childCount - 1).GetComponent<ProductEntry>().Definition.ID);
             Assert.Single(app.ProductTypeContainers, c => c.DrugType == EDrugType.Marijuana && c != app.FavouritesContainer);
         }
 

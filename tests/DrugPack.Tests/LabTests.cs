@@ -31,6 +31,7 @@ namespace DrugPack.Tests
             var juniper = DP_LsdLab.DordeTia.LabNpcs.SupplierNpc;
             Assert.True(juniper.Relationship.IsUnlocked);
             Assert.StartsWith("Hey, it's Juniper. I supply every lab in town now", juniper.Texts[0]);
+            Assert.Contains("Leave what you owe in my stash by the brown apartment block. It's marked on your map. Peace.", juniper.Texts[1]);
             Assert.True(juniper.gameObject.GetComponent<Supplier>().DeliveriesEnabled);
             foreach (var id in new[] { "tb_growbed", "tb_seeds", "tb_tin", "vl_press", "vl_terp_mint", "vl_box" })
                 Assert.True(juniper.Supplier.Shop.HasItem(id), id);

@@ -29,9 +29,6 @@ namespace DrugPack.Tests
     {
         readonly World w;
         static bool _placed;
-        /// <summary>The World stands the Poppy Lab down (its own file in Mods), so it has no Poppy Lab
-        /// to drive; both Poppy tests pass with the lab running.</summary>
-        const string StoodDown = "the World stands the Poppy Lab down (EldeLio.PoppyLab.dll in Mods)";
 
         public LsdPillPoppyPreRollTests(World world)
         {
@@ -132,7 +129,7 @@ namespace DrugPack.Tests
             Assert.Equal(0, World.Have("ogkush"));
         }
 
-        [Fact(Skip = StoodDown)]
+        [Fact]
         public void PoppiesAreGrownAndCookedDownIntoTar()
         {
             World.Empty();
@@ -153,7 +150,7 @@ namespace DrugPack.Tests
             Assert.Equal(4, World.Have("eldelio.poppylab:products/black-tar"));
         }
 
-        [Fact(Skip = StoodDown)]
+        [Fact]
         public void PoppyProductsGetAHeroinSectionOfTheirOwnInTheProductsApp()
         {
             var app = Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.UI.Phone.ProductManagerApp.ProductManagerApp>.Instance;
