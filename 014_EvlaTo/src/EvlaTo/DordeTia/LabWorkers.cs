@@ -299,10 +299,6 @@ namespace DordeTia
             return list;
         }
 
-        /// <summary>
-        /// Searches the staff of every owned property, so a worker is found even if housed
-        /// somewhere other than the station's property.
-        /// </summary>
         // Why the picked worker can't work this station now (null when they can): gone from your
         // staff, or working at another of your places.
         private static string Issue(Employee worker, Property prop, string who)
@@ -312,6 +308,10 @@ namespace DordeTia
             return null;
         }
 
+        /// <summary>
+        /// Searches the staff of every owned property, so a worker is found even if housed
+        /// somewhere other than the station's property.
+        /// </summary>
         public static Employee FindWorker(string id)
         {
             if (string.IsNullOrEmpty(id)) return null;
