@@ -11,6 +11,7 @@ using Il2CppScheduleOne.Police;
 using Il2CppScheduleOne.UI.Phone;
 using Il2CppTMPro;
 using MelonHost;
+using ModTests;
 using MelonLoader.Utils;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -27,9 +28,7 @@ namespace AccessibilityPack.Tests
 
         public Game()
         {
-            Host = new Host(Path.Combine(Path.GetTempPath(), "access-tests-" + Guid.NewGuid().ToString("N")));
-            Host.Load(typeof(AccessMod).Assembly);
-            Host.Start();
+            Host = Play.Start(Play.Root("access"), typeof(AccessMod).Assembly);
             Reload();
         }
 
@@ -186,8 +185,7 @@ namespace AccessibilityPack.Tests
             AccessMod.TapSprint.Value = true;
             var pm = PlayerSingleton<PlayerMovement>.Instance;
             GameInput.MotionAxis = new Vector2(0, 1);
-            g.Host.Press(GameInput.ButtonCode.Sprint);
-            g.Host.Frames(1);
+            g.Host.Tap(GameInput.ButtonCode.Sprint);
             g.Host.Frames(30);
             Assert.True(pm.ForceSprint);
 

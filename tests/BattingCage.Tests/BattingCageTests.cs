@@ -1,15 +1,10 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using BattingCage;
-using Il2CppScheduleOne;
-using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.GameTime;
-using Il2CppScheduleOne.PlayerScripts;
-using Il2CppScheduleOne.UI.Shop;
 using Il2CppSteamworks;
 using MelonLoader;
+using ModTests;
 using Host = MelonHost.Host;
 using UnityEngine;
 using Xunit;
@@ -25,10 +20,7 @@ namespace BattingCage.Tests
 
         public World()
         {
-            Root = Path.Combine(Path.GetTempPath(), "battingcage-tests-" + Guid.NewGuid().ToString("N"));
-            Host = new Host(Root);
-            Host.Load(typeof(CageCore).Assembly);
-            Host.Start();
+            Host = Play.Start(Root = Play.Root("battingcage"), typeof(CageCore).Assembly);
             Host.LoadSave();
             Host.Frames(150);
         }
@@ -46,28 +38,11 @@ namespace BattingCage.Tests
         /// <summary>The cage last stepped up to.</summary>
         public Transform LastCage;
 
-        public static PlayerInventory Inventory => PlayerSingleton<PlayerInventory>.Instance;
-        public static Transform Player => Il2CppScheduleOne.PlayerScripts.Player.Local.transform;
-        public static Transform Camera => PlayerSingleton<PlayerCamera>.Instance.Camera.transform;
-
-        /// <summary>The camera looks at a point from 1.6 m above and 1 m back, facing yaw.</summary>
-        public static void Look(Vector3 at, float yaw = 0f)
-        {
-            Camera.position = at + Vector3.up * 1.6f - Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
-            Camera.LookAt(at);
-        }
-
         /// <summary>Places a cage at a point facing yaw, from the kit in hand.</summary>
         internal Placement.Placed PlaceCage(Vector3 at, float yaw = 0f)
         {
-            Inventory.AddItemToInventory(Registry.GetItem(CageCore.CageId).GetDefaultInstance(1));
-            Host.Equip(Inventory.hotbarSlots.FindIndex(s => s.ItemInstance?.ID == CageCore.CageId));
-            Look(at, yaw);
-            Host.Frames(2);
             int before = Placement.Items.Count;
-            Host.Press(GameInput.ButtonCode.PrimaryClick);
-            Host.Frames(1);
-            Host.Equip(-1);
+            Host.PlaceFromHand(CageCore.CageId, at, yaw);
             return Placement.Items.Count > before ? Placement.Items[^1] : null;
         }
 
@@ -75,12 +50,10 @@ namespace BattingCage.Tests
         internal void StepUp(Placement.Placed cage)
         {
             var t = LastCage = cage.Go.transform;
-            Player.position = t.position;
-            Camera.position = t.TransformPoint(new Vector3(0f, 1.6f, -0.2f));
-            Camera.LookAt(t.TransformPoint(new Vector3(0f, 0f, 1.5f)));
+            Play.Me.position = t.position;
+            Play.Look(t.TransformPoint(new Vector3(0f, 1.6f, -0.2f)), t.TransformPoint(new Vector3(0f, 0f, 1.5f)));
             Host.Frames(1);
-            Host.Press(KeyCode.E);
-            Host.Frames(1);
+            Host.Tap(KeyCode.E);
         }
 
         /// <summary>Runs frames until the next pitch is on its way, then clicks so the swing meets it offset seconds late.</summary>
@@ -89,29 +62,13 @@ namespace BattingCage.Tests
             for (int i = 0; i < 600 && Cage.DevPhase != "Pitch"; i++) Host.Frames(1);
             // The swing is judged six frames (0.1 s) after the click: the click goes in the frame nearest plate time - 0.1 s + offset.
             while (Time.time + 1.5f * Time.deltaTime < Cage.DevPlateAt - 0.1f + offset) Host.Frames(1);
-            Host.Press(KeyCode.Mouse0);
-            Host.Frames(1);
+            Host.Tap(KeyCode.Mouse0);
             for (int i = 0; i < 12 && Cage.DevPhase == "Pitch"; i++) Host.Frames(1);
         }
 
         /// <summary>A number after a label in a line such as "exit 106 launch 15".</summary>
         public static int Num(string line, string label) =>
             int.Parse(System.Text.RegularExpressions.Regex.Match(line, label + " (-?\\d+)").Groups[1].Value);
-
-        /// <summary>The lobby's chat as any member reads it: each message's sender and text.</summary>
-        public static System.Collections.Generic.List<(ulong From, string Text)> Chat(ulong lobby)
-        {
-            var got = new System.Collections.Generic.List<(ulong, string)>();
-            var buf = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte>(8192);
-            for (int i = 0; ; i++)
-            {
-                int n = SteamMatchmaking.GetLobbyChatEntry(new CSteamID(lobby), i, out var from, buf, 8192, out _);
-                if (n <= 0) return got;
-                got.Add((from.m_SteamID, System.Text.Encoding.UTF8.GetString(((byte[])buf)[..n])));
-            }
-        }
-
-        public static void SetTime(int hhmm) => NetworkSingleton<TimeManager>.Instance.SetTime(hhmm);
     }
 
     [CollectionDefinition("BattingCage")]
@@ -127,11 +84,8 @@ namespace BattingCage.Tests
         public void TheCageIsSoldPlacedSavedAndBuiltAgainAndWhereToBuyIsToldOnce()
         {
             w.Fresh();
-            foreach (var name in new[] { "Dan's Hardware", "Handy Hank's Hardware" })
-            {
-                var shop = ShopInterface.AllShops.Single(s => s != null && s.ShopName == name);
-                Assert.Equal(2500f, shop.Listings.Single(l => l.Item.ID == "bc_cage").Price);
-            }
+            foreach (var name in Play.HardwareStores)
+                Assert.Equal(2500f, Play.Price(name, "bc_cage"));
             Assert.True(MelonPreferences.GetEntry<bool>("BattingCage", "WhereNoticeShown").Value);
 
             var cage = w.PlaceCage(new Vector3(20f, 0f, 10f), 90f);
@@ -152,8 +106,7 @@ namespace BattingCage.Tests
             w.StepUp(cage);
             Assert.True(Cage.Batting, Placement.Hint);
             Assert.Contains("result 'Batter up!' detail 'Pick your side of the plate first.'", Cage.DevInfo());
-            w.Host.Press(KeyCode.R);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.R);
             Assert.Equal("R", CageCore.Bats.Value);
             Assert.Contains("speed=High School", Cage.State());
 
@@ -180,10 +133,8 @@ namespace BattingCage.Tests
             int homers = CageCore.Homers.Value;
             var cage = w.PlaceCage(new Vector3(20f, 0f, 10f));
             w.StepUp(cage);
-            w.Host.Press(KeyCode.R);
-            w.Host.Frames(1);
-            w.Host.Press(KeyCode.Y);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.R);
+            w.Host.Tap(KeyCode.Y);
             Assert.True(Cage.InDerby);
             Assert.Contains("result 'HOME RUN DERBY' detail '10 pitches. Every home run counts.'", Cage.DevInfo());
 
@@ -210,10 +161,10 @@ namespace BattingCage.Tests
             w.Fresh();
             var cage = w.PlaceCage(new Vector3(20f, 0f, 10f));
             var t = cage.Go.transform;
-            World.SetTime(2000);
+            Play.SetTime(2000);
             w.Host.Frames(130);
             Assert.True(t.Find("bc_Lamps").gameObject.activeSelf);
-            World.SetTime(1200);
+            Play.SetTime(1200);
             w.Host.Frames(130);
             Assert.False(t.Find("bc_Lamps").gameObject.activeSelf);
             // The clearing is keyed by the point 6.5 m down the cage on a half-metre grid.
@@ -225,8 +176,7 @@ namespace BattingCage.Tests
             van.AddComponent<BoxCollider>().size = new Vector3(80f, 30f, 2f);
             van.transform.position = t.TransformPoint(new Vector3(0f, 15f, 30f));
             w.StepUp(cage);
-            w.Host.Press(KeyCode.R);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.R);
             for (int pitch = 0; pitch < 12 && !Cage.LastHit.EndsWith("CAR"); pitch++)
             {
                 w.SwingAtNextPitch();
@@ -240,7 +190,7 @@ namespace BattingCage.Tests
             w.Host.Press(KeyCode.X);
             w.Host.Frames(60);
             Assert.False(Cage.Batting);
-            World.Camera.LookAt(t.TransformPoint(new Vector3(0f, 0f, 1.5f)));
+            Play.Camera.LookAt(t.TransformPoint(new Vector3(0f, 0f, 1.5f)));
             w.Host.Press(KeyCode.Mouse1);
             w.Host.Hold(KeyCode.Mouse1);
             w.Host.Frames(45);
@@ -281,7 +231,7 @@ namespace BattingCage.Tests
             {
                 w.Host.EnterLobby(1, true, 77, 1, 1, 2);
                 w.Host.Frames(100);
-                var mine = World.Chat(77).Where(m => m.From == 1).Select(m => m.Text).ToList();
+                var mine = Play.Chat(77).Where(m => m.From == 1).Select(m => m.Text).ToList();
                 Assert.Contains(mine, m => System.Text.RegularExpressions.Regex.IsMatch(m, "^wkm\\|bc_\\|\\w+\\|0\\|1\\|bc_cage;20,0,10;0,0,0,1;1,1,1\0$"));
 
                 w.Host.LobbyChat(77, 2, "wkm|bc_|x1|0|1|bc_cage;50,0,50;0,0.7071,0,0.7071;1,1,1");
@@ -305,14 +255,12 @@ namespace BattingCage.Tests
             GameObject.Find("Terrain").SetActive(false);
             try
             {
-                World.Player.position = Park.HomeFrame.position;
+                Play.Me.position = Park.HomeFrame.position;
                 w.Host.Frames(1);
-                w.Host.Press(KeyCode.E);
-                w.Host.Frames(1);
+                w.Host.Tap(KeyCode.E);
                 Assert.True(Cage.Batting);
                 Assert.Equal(Cage.Venue.Field, Cage.Where);
-                w.Host.Press(KeyCode.R);
-                w.Host.Frames(1);
+                w.Host.Tap(KeyCode.R);
                 int splashes = CageCore.Splashes.Value;
                 bool cam = false, sparks = false;
                 for (int pitch = 0; pitch < 20 && CageCore.Splashes.Value == splashes; pitch++)

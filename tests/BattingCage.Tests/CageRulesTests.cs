@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 using Il2CppSteamworks;
+using ModTests;
 using UnityEngine;
 using Xunit;
 using ZenroLix;
@@ -22,8 +23,7 @@ namespace BattingCage.Tests
             CageCore.SpeedName.Value = speed;
             var cage = w.PlaceCage(new Vector3(20f, 0f, 10f));
             w.StepUp(cage);
-            w.Host.Press(KeyCode.R);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.R);
             return cage;
         }
 
@@ -39,16 +39,13 @@ namespace BattingCage.Tests
         public void FStepsThePitchSpeedWhichSetsTheFlightAndTheSwingWindowAndMSwitchesTheMix()
         {
             AtBat();
-            w.Host.Press(KeyCode.M);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.M);
             Assert.True(Cage.PitchMix);
             Assert.True(CageCore.Mix.Value);
             Assert.Contains("result 'Pitch mix' detail 'Fastballs, changeups, curveballs and sliders.'", Cage.DevInfo());
-            w.Host.Press(KeyCode.M);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.M);
             Assert.False(CageCore.Mix.Value);
-            w.Host.Press(KeyCode.F);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.F);
             Assert.Equal("Pro", CageCore.SpeedName.Value);
             // 90 mph nominal is released at 90% (36.2 m/s), varied 0.97 to 1.02, over the 12.95 m to the plate.
             float mps = 90f * 0.44704f * 0.9f;
@@ -57,8 +54,7 @@ namespace BattingCage.Tests
             foreach (var next in new[] { "Floodlight Heat", "Little League", "High School" })
             {
                 w.Host.Frames(60);
-                w.Host.Press(KeyCode.F);
-                w.Host.Frames(1);
+                w.Host.Tap(KeyCode.F);
                 Assert.Equal(next, CageCore.SpeedName.Value);
             }
         }
@@ -126,8 +122,7 @@ namespace BattingCage.Tests
         {
             AtBat();
             CageCore.BestDerby.Value = 4;
-            w.Host.Press(KeyCode.Y);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.Y);
             w.Host.Press(KeyCode.F);
             w.Host.Press(KeyCode.M);
             w.Host.Frames(1);
@@ -144,10 +139,8 @@ namespace BattingCage.Tests
             Assert.Equal(4, CageCore.BestDerby.Value);
 
             // Quitting a derby saves nothing and leaves the cage.
-            w.Host.Press(KeyCode.Y);
-            w.Host.Frames(1);
-            w.Host.Press(KeyCode.X);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.Y);
+            w.Host.Tap(KeyCode.X);
             Assert.False(Cage.Batting);
             Assert.False(Cage.InDerby);
             Assert.Contains("result 'Derby over' detail 'You quit with 0 home runs.'", Cage.DevInfo());
@@ -161,14 +154,11 @@ namespace BattingCage.Tests
             GameObject.Find("Terrain").SetActive(false);
             try
             {
-                World.Player.position = Park.HomeFrame.position;
+                Play.Me.position = Park.HomeFrame.position;
                 w.Host.Frames(1);
-                w.Host.Press(KeyCode.E);
-                w.Host.Frames(1);
-                w.Host.Press(KeyCode.R);
-                w.Host.Frames(1);
-                w.Host.Press(KeyCode.Y);
-                w.Host.Frames(1);
+                w.Host.Tap(KeyCode.E);
+                w.Host.Tap(KeyCode.R);
+                w.Host.Tap(KeyCode.Y);
                 Assert.True(Cage.FieldDerby);
                 Assert.Contains("detail '10 outs. Any swing that isn't a home run is an out. 440+ ft gives one back.'", Cage.DevInfo());
                 for (int pitch = 0; pitch < 2; pitch++)
@@ -219,8 +209,7 @@ namespace BattingCage.Tests
             }
             finally { w.Host.LeaveLobby(); }
 
-            w.Host.Press(KeyCode.X);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.X);
             try
             {
                 w.Host.EnterLobby(1, true, 77, 1, 1, 2, 3, 4);

@@ -1,13 +1,9 @@
-using System;
-using System.IO;
 using System.Linq;
 using Camping;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.GameTime;
-using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.UI;
-using Il2CppScheduleOne.UI.Shop;
+using ModTests;
 using Host = MelonHost.Host;
 using UnityEngine;
 using Xunit;
@@ -22,12 +18,7 @@ namespace Camping.Tests
 
         public World()
         {
-            var root = Path.Combine(Path.GetTempPath(), "camping-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(root, "UserData"));
-            File.WriteAllText(Path.Combine(root, "UserData", "MelonPreferences.cfg"), "[CampingGear]\nPriceMultiplier = 2\n");
-            Host = new Host(root);
-            Host.Load(typeof(CampCore).Assembly);
-            Host.Start();
+            Host = Play.Start(Play.Root("camping", "[CampingGear]\nPriceMultiplier = 2\n"), typeof(CampCore).Assembly);
             Host.LoadSave();
             Ground();
             Host.Frames(150);
@@ -50,33 +41,11 @@ namespace Camping.Tests
             g.transform.position = new Vector3(0f, -0.5f, 0f);
         }
 
-        public static PlayerInventory Inventory => PlayerSingleton<PlayerInventory>.Instance;
-
-        /// <summary>Puts n of an item in the first free slot and takes that slot in hand.</summary>
-        public void Give(string id, int n)
-        {
-            Inventory.AddItemToInventory(Registry.GetItem(id).GetDefaultInstance(n));
-            Host.Equip(Inventory.hotbarSlots.FindIndex(s => s.ItemInstance?.ID == id));
-        }
-
-        /// <summary>The camera looks at a point from 1.6 m above and 1 m back, facing yaw.</summary>
-        public static void Look(Vector3 at, float yaw = 0f)
-        {
-            var t = PlayerSingleton<PlayerCamera>.Instance.Camera.transform;
-            t.position = at + Vector3.up * 1.6f - Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
-            t.LookAt(at);
-        }
-
         /// <summary>Aims at a point with an item in hand and clicks; the item placed there, or null.</summary>
         internal Placement.Placed Place(string id, Vector3 at, float yaw = 0f)
         {
-            Give(id, 1);
-            Look(at, yaw);
-            Host.Frames(2);
             int before = Placement.Items.Count;
-            Host.Press(GameInput.ButtonCode.PrimaryClick);
-            Host.Frames(1);
-            Host.Equip(-1);
+            Host.PlaceFromHand(id, at, yaw);
             return Placement.Items.Count > before ? Placement.Items[^1] : null;
         }
 
@@ -85,13 +54,9 @@ namespace Camping.Tests
         {
             var box = p.Go.GetComponent<BoxCollider>();
             var at = p.Go.transform.TransformPoint(box.center);
-            var t = PlayerSingleton<PlayerCamera>.Instance.Camera.transform;
-            t.position = at - Vector3.forward * 1.5f + Vector3.up * 0.3f;
-            t.LookAt(at);
+            Play.Look(at - Vector3.forward * 1.5f + Vector3.up * 0.3f, at);
             Host.Frames(1);
         }
-
-        public static void SetTime(int hhmm) => NetworkSingleton<TimeManager>.Instance.SetTime(hhmm);
     }
 
     [CollectionDefinition("Camping")]
@@ -107,12 +72,11 @@ namespace Camping.Tests
         public void TentBagAndLanternAreSoldAtBothHardwareStoresAtTheSetPrice()
         {
             w.Fresh();
-            foreach (var name in new[] { "Dan's Hardware", "Handy Hank's Hardware" })
+            foreach (var name in Play.HardwareStores)
             {
-                var shop = ShopInterface.AllShops.Single(s => s != null && s.ShopName == name);
-                Assert.Equal(900f, shop.Listings.Single(l => l.Item.ID == "cg_tent").Price);
-                Assert.Equal(240f, shop.Listings.Single(l => l.Item.ID == "cg_sleepingbag").Price);
-                Assert.Equal(120f, shop.Listings.Single(l => l.Item.ID == "cg_lantern").Price);
+                Assert.Equal(900f, Play.Price(name, "cg_tent"));
+                Assert.Equal(240f, Play.Price(name, "cg_sleepingbag"));
+                Assert.Equal(120f, Play.Price(name, "cg_lantern"));
             }
         }
 
@@ -120,19 +84,18 @@ namespace Camping.Tests
         public void ClickingPlacesTheItemInHandOnTheGridAndUsesOneUp()
         {
             w.Fresh();
-            w.Give("cg_tent", 2);
-            World.Look(new Vector3(1.13f, 0f, 2.6f));
+            w.Host.Give("cg_tent", 2);
+            Play.Look(new Vector3(1.13f, 0f, 2.6f));
             w.Host.Frames(2);
             Assert.Equal("[Click] Place Camping Tent    [R] Rotate    [Hold Left Alt] Place freely", Placement.Hint);
             Assert.True(GameObject.Find("cg_Ghost").activeSelf);
 
-            w.Host.Press(GameInput.ButtonCode.PrimaryClick);
-            w.Host.Frames(1);
+            w.Host.Tap(GameInput.ButtonCode.PrimaryClick);
 
             var p = Assert.Single(Placement.Items);
             Assert.Equal("cg_tent", p.Spec.Id);
             Assert.Equal(new Vector3(1.25f, 0f, 2.5f), p.Go.transform.position);
-            Assert.Equal(1, World.Inventory.equippedSlot.Quantity);
+            Assert.Equal(1, Play.Inventory.equippedSlot.Quantity);
         }
 
         [Fact]
@@ -140,7 +103,7 @@ namespace Camping.Tests
         {
             w.Fresh();
             var bag = w.Place("cg_sleepingbag", new Vector3(-3f, 0f, 4f));
-            foreach (var s in World.Inventory.hotbarSlots) s.SetStoredItem(Registry.GetItem("grandfatherclock").GetDefaultInstance(1));
+            foreach (var s in Play.Inventory.hotbarSlots) s.SetStoredItem(Registry.GetItem("grandfatherclock").GetDefaultInstance(1));
             w.LookAtPlaced(bag);
             Assert.EndsWith("[Hold Right Click] Pack up", Placement.Hint);
 
@@ -151,12 +114,12 @@ namespace Camping.Tests
             Assert.True(told);
             Assert.Contains(bag, Placement.Items);
 
-            World.Inventory.hotbarSlots[8].SetStoredItem(null);
+            Play.Inventory.hotbarSlots[8].SetStoredItem(null);
             w.Host.Press(KeyCode.Mouse1);
             w.Host.Frames(45);
             w.Host.Hold(KeyCode.Mouse1, false);
             Assert.Empty(Placement.Items);
-            Assert.Equal("cg_sleepingbag", World.Inventory.hotbarSlots[8].ItemInstance.ID);
+            Assert.Equal("cg_sleepingbag", Play.Inventory.hotbarSlots[8].ItemInstance.ID);
         }
 
         [Fact]
@@ -168,8 +131,7 @@ namespace Camping.Tests
             w.LookAtPlaced(lantern);
             Assert.StartsWith("[E] Switch off the lantern", Placement.Hint);
 
-            w.Host.Press(KeyCode.E);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.E);
             Assert.False(lantern.Active);
             Assert.False(lantern.Go.GetComponentInChildren<Light>(true).enabled);
 
@@ -187,18 +149,16 @@ namespace Camping.Tests
             var tent = w.Place("cg_tent", new Vector3(5f, 0f, 5f));
             var menu = Singleton<SleepMenu>.Instance;
 
-            World.SetTime(1200);
+            Play.SetTime(1200);
             w.LookAtPlaced(tent);
             Assert.Equal("You can sleep from 6:00 PM    [Hold Right Click] Pack up", Placement.Hint);
-            w.Host.Press(KeyCode.E);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.E);
             Assert.False(menu.IsMenuOpen);
 
-            World.SetTime(2130);
+            Play.SetTime(2130);
             w.Host.Frames(1);
             Assert.Equal("[E] Sleep in the tent    [Hold Right Click] Pack up", Placement.Hint);
-            w.Host.Press(KeyCode.E);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.E);
             Assert.True(menu.IsMenuOpen);
         }
 

@@ -9,6 +9,7 @@ using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.Tiles;
+using ModTests;
 using UnityEngine;
 using Xunit;
 using ZenroLix;
@@ -23,31 +24,29 @@ namespace Camping.Tests
 
         static Transform Ghost => GameObject.Find("cg_Ghost").transform;
         static float Yaw => Mathf.Repeat(Mathf.Round(Ghost.eulerAngles.y), 360f);
-        static void Near(Vector3 expected, Vector3 actual) => Assert.True(expected == actual, expected + " != " + actual);
 
         [Fact]
         public void GhostSnapsToTheNearestLotsQuarterMetreGridAndTurnsInSteps()
         {
             w.Fresh();
-            w.Give("cg_lantern", 5);
-            World.Look(new Vector3(-1.13f, 0f, 3.87f));
+            w.Host.Give("cg_lantern", 5);
+            Play.Look(new Vector3(-1.13f, 0f, 3.87f));
             w.Host.Frames(2);
-            Near(new Vector3(-1.25f, 0f, 3.75f), Ghost.position);
+            Play.Near(new Vector3(-1.25f, 0f, 3.75f), Ghost.position);
 
             w.Host.Hold(KeyCode.LeftAlt);
             w.Host.Frames(1);
-            Near(new Vector3(-1.13f, 0f, 3.87f), Ghost.position);
+            Play.Near(new Vector3(-1.13f, 0f, 3.87f), Ghost.position);
             Assert.EndsWith("[R] Turn 15°    Free placement", Placement.Hint);
             w.Host.Hold(KeyCode.LeftAlt, false);
 
-            w.Host.Press(KeyCode.R);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.R);
             Assert.Equal(15f, Yaw);
-            for (int i = 0; i < 23; i++) { w.Host.Press(KeyCode.R); w.Host.Frames(1); }
+            for (int i = 0; i < 23; i++) { w.Host.Tap(KeyCode.R); }
             Assert.Equal(0f, Yaw);
 
             // The item faces the way the player looks, in quarter turns off the grid.
-            World.Look(new Vector3(-1.13f, 0f, 3.87f), 100f);
+            Play.Look(new Vector3(-1.13f, 0f, 3.87f), 100f);
             w.Host.Frames(1);
             Assert.Equal(90f, Yaw);
 
@@ -59,9 +58,9 @@ namespace Camping.Tests
             lot.Grids.Add(grid);
             lot.SetOwned();
             var turn = Quaternion.Euler(0f, 30f, 0f);
-            World.Look(lot.transform.position + turn * new Vector3(1.13f, 0f, 0.6f), 30f);
+            Play.Look(lot.transform.position + turn * new Vector3(1.13f, 0f, 0.6f), 30f);
             w.Host.Frames(1);
-            Near(lot.transform.position + turn * new Vector3(1.25f, 0f, 0.5f), Ghost.position);
+            Play.Near(lot.transform.position + turn * new Vector3(1.25f, 0f, 0.5f), Ghost.position);
             Assert.Equal(30f, Yaw);
         }
 
@@ -71,12 +70,11 @@ namespace Camping.Tests
             w.Fresh();
             var spot = new Vector3(12f, 0f, -12f);
             Assert.NotNull(w.Place("cg_tent", spot));
-            w.Give("cg_tent", 1);
-            World.Look(spot + new Vector3(1.5f, 0f, 0f));
+            w.Host.Give("cg_tent", 1);
+            Play.Look(spot + new Vector3(1.5f, 0f, 0f));
             w.Host.Frames(2);
             Assert.Equal("Doesn't fit here (hold Left Alt to fit it in closer)", Placement.Hint);
-            w.Host.Press(GameInput.ButtonCode.PrimaryClick);
-            w.Host.Frames(1);
+            w.Host.Tap(GameInput.ButtonCode.PrimaryClick);
             Assert.Single(Placement.Items);
 
             // A person, a trigger and a lot's boundary box are no obstacle.
@@ -91,7 +89,7 @@ namespace Camping.Tests
             bound.size = new Vector3(10f, 6f, 10f); bound.transform.position = free;
             lot.propertyBoundsColliders = new[] { bound };
             w.Host.Frames(320);
-            World.Look(free);
+            Play.Look(free);
             w.Host.Frames(2);
             Assert.StartsWith("[Click] Place Camping Tent", Placement.Hint);
 
@@ -112,11 +110,11 @@ namespace Camping.Tests
             w.Fresh();
             try
             {
-                foreach (int t in new[] { 1800, 2359, 0, 400 }) { World.SetTime(t); Assert.Null(Gear.SleepBlocked()); }
-                foreach (int t in new[] { 401, 1200, 1759 }) { World.SetTime(t); Assert.Equal("You can sleep from 6:00 PM", Gear.SleepBlocked()); }
+                foreach (int t in new[] { 1800, 2359, 0, 400 }) { Play.SetTime(t); Assert.Null(Gear.SleepBlocked()); }
+                foreach (int t in new[] { 401, 1200, 1759 }) { Play.SetTime(t); Assert.Equal("You can sleep from 6:00 PM", Gear.SleepBlocked()); }
 
                 Bed.MIN_SLEEP_TIME = 1230;
-                World.SetTime(1200);
+                Play.SetTime(1200);
                 Assert.Equal("You can sleep from 12:30 PM", Gear.SleepBlocked());
                 Bed.MIN_SLEEP_TIME = 2400;
                 Assert.Equal("You can sleep from 6:00 PM", Gear.SleepBlocked());
@@ -140,7 +138,7 @@ namespace Camping.Tests
             var (lantern, tent) = (Placement.Items[0], Placement.Items[1]);
             Assert.True(lantern.Active);
             Assert.True(lantern.Go.GetComponentInChildren<Light>(true).enabled);
-            Near(new Vector3(4f, 0f, 4f), tent.Go.transform.position);
+            Play.Near(new Vector3(4f, 0f, 4f), tent.Go.transform.position);
             Assert.Equal(90f, Mathf.Round(tent.Go.transform.eulerAngles.y));
             Assert.False(tent.Active);
             Assert.Equal((3, "north"), (tent.Channel, tent.Text));

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.PlayerScripts;
+using ModTests;
 using UnityEngine;
 using Xunit;
 using ZenroLix;
@@ -21,12 +22,11 @@ namespace CozyFurniture.Tests
         (Vector3 Seat, Vector3 Faces, Vector3 Stands) SitAndStand(Placement.Placed p, Vector3 local, Vector3 from)
         {
             w.Aim(p, local, from);
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             Assert.True(Cozy.Sitting);
             var (seat, faces) = (p.Go.transform.InverseTransformPoint(World.Mover.transform.position), Facing);
             w.Host.Frames(20);
-            w.Host.Press(KeyCode.Space);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.Space);
             Assert.False(Cozy.Sitting);
             return (seat, faces, p.Go.transform.InverseTransformPoint(World.Mover.transform.position));
         }
@@ -73,22 +73,22 @@ namespace CozyFurniture.Tests
 
             // Switched on by day, it stays on until dusk, then follows the night.
             Assert.StartsWith("[E] Switch on the lamp", Look());
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             w.Host.Frames(130);
             Assert.True(light.enabled);
-            World.SetTime(1900);
+            Play.SetTime(1900);
             w.Host.Frames(130);
             Assert.True(light.enabled);
 
             // Switched off at night, it stays off until dawn; the next dusk lights it again.
             Assert.StartsWith("[E] Switch off the lamp", Look());
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             w.Host.Frames(130);
             Assert.False(light.enabled);
-            World.SetTime(700);
+            Play.SetTime(700);
             w.Host.Frames(130);
             Assert.False(light.enabled);
-            World.SetTime(1900);
+            Play.SetTime(1900);
             w.Host.Frames(130);
             Assert.True(light.enabled);
         }
@@ -107,9 +107,9 @@ namespace CozyFurniture.Tests
             var front = new Vector3(0f, 0.3f, -1.5f);
 
             Assert.StartsWith("[E] Start a wash", w.Aim(laundry, washer, front));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             Assert.StartsWith("[E] Start the dryer", w.Aim(laundry, dryer, front));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             w.Host.Frames(204, 0.1f);
             Assert.StartsWith("[E] Stop the wash (0:25 left)", w.Aim(laundry, washer, front));
             Assert.Same(RoomSound.Wash, Playing(Loop(laundry)));
@@ -117,7 +117,7 @@ namespace CozyFurniture.Tests
 
             // The dryer stops when asked; the wash turns to its spin near the end.
             Assert.StartsWith("[E] Stop the dryer (0:25 left)", w.Aim(laundry, dryer, front));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             Assert.Null(Playing(Loop(laundry, "CF_Loop2")));
             w.Host.Frames(130, 0.1f);
             Assert.Same(RoomSound.Spin, Playing(Loop(laundry)));
@@ -135,7 +135,7 @@ namespace CozyFurniture.Tests
             string Tap() => w.Aim(tub, new Vector3(0.82f, 0.5f, 0f), new Vector3(1f, 1f, 0f));
 
             Assert.StartsWith("[E] Run a bath", Tap());
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             w.Host.Frames(130, 0.1f);
             Assert.StartsWith("[E] Turn off the tap", Tap());
             Assert.Same(RoomSound.Fill, Playing(Loop(tub)));
@@ -143,7 +143,7 @@ namespace CozyFurniture.Tests
             Assert.StartsWith("[E] Pull the plug", Tap());
             Assert.Null(Playing(Loop(tub)));
 
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             w.Host.Frames(70, 0.1f);
             Assert.StartsWith("The bath is draining...    [Hold Right Click] Pick up", Tap());
             Assert.Same(RoomSound.Drain, Playing(Loop(tub)));
@@ -170,7 +170,7 @@ namespace CozyFurniture.Tests
                 var poster = PosterWall.Hang(w, "cf_poster");
                 foreach (var p in pictures)
                 {
-                    while (poster.Text != p.File) { PosterWall.Look(w, poster); w.Use(); }
+                    while (poster.Text != p.File) { PosterWall.Look(w, poster); w.Host.Tap(KeyCode.E); }
                     w.Host.Frames(1);
                     Near(new Vector3(p.Size.x + 0.05f, p.Size.y + 0.05f, 0.025f), poster.Go.transform.Find("Frame").localScale);
                     Near(new Vector3(p.Size.x, p.Size.y, 1f), poster.Go.transform.Find("Picture").localScale);
@@ -194,7 +194,7 @@ namespace CozyFurniture.Tests
                 var seen = Enumerable.Range(0, 7).Select(_ =>
                 {
                     var hint = PosterWall.Look(w, poster);
-                    w.Use();
+                    w.Host.Tap(KeyCode.E);
                     return hint.Substring(0, hint.IndexOf("    "));
                 }).ToArray();
                 Assert.Equal(new[]
@@ -207,7 +207,7 @@ namespace CozyFurniture.Tests
                 // next press moves on from there.
                 poster.Text = "gone.png";
                 Assert.StartsWith("Poster: American Muscle (1 of 6)", PosterWall.Look(w, poster));
-                w.Use();
+                w.Host.Tap(KeyCode.E);
                 Assert.Equal("@rock", poster.Text);
             }
             finally { foreach (var f in files) File.Delete(Path.Combine(folder, f)); }
@@ -220,7 +220,7 @@ namespace CozyFurniture.Tests
             var stand = World.Put("cf_nightstand", new Vector3(0f, 0f, 4f));
             foreach (var (time, shown) in new[] { (0, "12:00 AM"), (5, "12:05 AM"), (959, "9:59 AM"), (1000, "10:00 AM"), (1200, "12:00 PM"), (1307, "1:07 PM"), (2359, "11:59 PM") })
             {
-                World.SetTime(time);
+                Play.SetTime(time);
                 w.Host.Frames(1);
                 Assert.Equal(shown, ClockRead.Of(stand));
             }

@@ -3,12 +3,10 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using CozyFurniture;
-using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.UI;
-using Il2CppScheduleOne.UI.Shop;
+using ModTests;
 using Host = MelonHost.Host;
 using UnityEngine;
 using Xunit;
@@ -24,12 +22,7 @@ namespace CozyFurniture.Tests
 
         public World()
         {
-            Root = Path.Combine(Path.GetTempPath(), "cozy-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(Root, "UserData"));
-            File.WriteAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg"), "[CozyFurniture]\nPriceMultiplier = 2\n");
-            Host = new Host(Root);
-            Host.Load(typeof(CozyCore).Assembly);
-            Host.Start();
+            Host = Play.Start(Root = Play.Root("cozy", "[CozyFurniture]\nPriceMultiplier = 2\n"), typeof(CozyCore).Assembly);
             Host.LoadSave();
             Host.Frames(150);
         }
@@ -40,38 +33,17 @@ namespace CozyFurniture.Tests
         /// <summary>The world as loaded at noon, with nothing placed and nothing in hand.</summary>
         public void Fresh()
         {
-            Reload(); Placement.Reset(); Host.Equip(-1); SetTime(1200);
+            Reload(); Placement.Reset(); Host.Equip(-1); Play.SetTime(1200);
             Host.Frames(130);
         }
 
-        public static PlayerInventory Inventory => PlayerSingleton<PlayerInventory>.Instance;
         public static PlayerMovement Mover => PlayerSingleton<PlayerMovement>.Instance;
-
-        /// <summary>Puts an item in the first free slot and takes that slot in hand.</summary>
-        public void Give(string id)
-        {
-            Inventory.AddItemToInventory(Registry.GetItem(id).GetDefaultInstance(1));
-            Host.Equip(Inventory.hotbarSlots.FindIndex(s => s.ItemInstance?.ID == id));
-        }
-
-        /// <summary>The camera looks at a point from 1.6 m above and 1 m back.</summary>
-        public static void Look(Vector3 at)
-        {
-            var t = PlayerSingleton<PlayerCamera>.Instance.Camera.transform;
-            t.position = at + Vector3.up * 1.6f - Vector3.forward;
-            t.LookAt(at);
-        }
 
         /// <summary>Aims at a point on the floor with the item in hand and clicks; the item placed there, or null.</summary>
         internal Placement.Placed Place(string id, Vector3 at)
         {
-            Give(id);
-            Look(at);
-            Host.Frames(2);
             int before = Placement.Items.Count;
-            Host.Press(GameInput.ButtonCode.PrimaryClick);
-            Host.Frames(1);
-            Host.Equip(-1);
+            Host.PlaceFromHand(id, at);
             return Placement.Items.Count > before ? Placement.Items[^1] : null;
         }
 
@@ -82,17 +54,10 @@ namespace CozyFurniture.Tests
         internal string Aim(Placement.Placed p, Vector3 local, Vector3 from)
         {
             var at = p.Go.transform.TransformPoint(local);
-            var t = PlayerSingleton<PlayerCamera>.Instance.Camera.transform;
-            t.position = at + from;
-            t.LookAt(at);
+            Play.Look(at + from, at);
             Host.Frames(1);
             return Placement.Hint;
         }
-
-        /// <summary>Presses the use key on what the camera looks at.</summary>
-        public void Use() { Host.Press(KeyCode.E); Host.Frames(1); }
-
-        public static void SetTime(int hhmm) => NetworkSingleton<TimeManager>.Instance.SetTime(hhmm);
     }
 
     /// <summary>Reads the time off a piece's clock face, as its seven-segment digits are drawn.</summary>
@@ -125,13 +90,7 @@ namespace CozyFurniture.Tests
                 var wall = new GameObject("Wall").AddComponent<BoxCollider>();
                 wall.size = new Vector3(12f, 3f, 0.2f); wall.transform.position = new Vector3(0f, 1.5f, 6f);
             }
-            w.Give(id);
-            var t = PlayerSingleton<PlayerCamera>.Instance.Camera.transform;
-            t.position = new Vector3(x, 1.6f, 4.5f); t.LookAt(new Vector3(x, 1.6f, 5.9f));
-            w.Host.Frames(2);
-            w.Host.Press(GameInput.ButtonCode.PrimaryClick);
-            w.Host.Frames(1);
-            w.Host.Equip(-1);
+            w.Host.PlaceFromHand(id, new Vector3(x, 1.6f, 4.5f), new Vector3(x, 1.6f, 5.9f));
             return Placement.Items[^1];
         }
 
@@ -179,10 +138,9 @@ namespace CozyFurniture.Tests
         public void EveryPieceIsSoldAtBothHardwareStoresAtTheSetPrice()
         {
             w.Fresh();
-            foreach (var name in new[] { "Dan's Hardware", "Handy Hank's Hardware" })
+            foreach (var name in Play.HardwareStores)
             {
-                var shop = ShopInterface.AllShops.Single(s => s != null && s.ShopName == name);
-                var price = shop.Listings.ToDictionary(l => l.Item.ID, l => l.Price);
+                var price = Play.Shop(name).Listings.ToDictionary(l => l.Item.ID, l => l.Price);
                 Assert.Equal(40, price.Keys.Count(k => k.StartsWith("cf_")));
                 Assert.Equal(900f, price["cf_sofa"]);
                 Assert.Equal(160f, price["cf_cozyrug"]);
@@ -198,16 +156,16 @@ namespace CozyFurniture.Tests
             w.Fresh();
             var sofa = w.Place("cf_sofa", new Vector3(3f, 0f, 3f));
             Assert.Equal("[E] Sit on the sofa    [Hold Right Click] Pick up", w.Aim(sofa, new Vector3(0.5f, 0.46f, -0.1f), new Vector3(0f, 1f, -1.5f)));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             Assert.True(Cozy.Sitting);
             Assert.Equal(new Vector3(3.575f, 0.51f, 2.92f), World.Mover.transform.position);
             Assert.True(!World.Mover.CanMove && World.Mover.IsCrouched);
 
             // The press that sat the player down doesn't count; after a moment, walking stands them up.
-            w.Host.Press(KeyCode.W); w.Host.Frames(1);
+            w.Host.Tap(KeyCode.W);
             Assert.True(Cozy.Sitting);
             w.Host.Frames(20);
-            w.Host.Press(KeyCode.W); w.Host.Frames(1);
+            w.Host.Tap(KeyCode.W);
             Assert.False(Cozy.Sitting);
             Assert.True(World.Mover.CanMove && !World.Mover.IsCrouched);
             Assert.Equal(new Vector3(3.575f, 0.05f, 2.05f), World.Mover.transform.position);
@@ -221,17 +179,17 @@ namespace CozyFurniture.Tests
             var twin = w.Place("cf_twinbed", new Vector3(3f, 0f, 6f));
             var menu = Singleton<SleepMenu>.Instance;
             Assert.Equal("Queen bed    You can sleep from 6:00 PM    [Hold Right Click] Pick up", w.Aim(bed, new Vector3(0f, 0.72f, 0f), new Vector3(0f, 1f, -1f)));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             Assert.False(menu.IsMenuOpen);
             Assert.Equal("Twin bed    You can sleep from 6:00 PM    [Hold Right Click] Pick up", w.Aim(twin, new Vector3(0f, 0.6f, 0f), new Vector3(0f, 1f, -1f)));
 
-            World.SetTime(2130);
+            Play.SetTime(2130);
             Assert.Equal("[E] Sleep    [Hold Right Click] Pick up", w.Aim(twin, new Vector3(0f, 0.6f, 0f), new Vector3(0f, 1f, -1f)));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             Assert.True(menu.IsMenuOpen);
             menu.CloseMenu();
             Assert.Equal("[E] Sleep    [Hold Right Click] Pick up", w.Aim(bed, new Vector3(0f, 0.72f, 0f), new Vector3(0f, 1f, -1f)));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             Assert.True(menu.IsMenuOpen);
             menu.CloseMenu();
         }
@@ -244,11 +202,11 @@ namespace CozyFurniture.Tests
             var light = lamp.Go.GetComponentInChildren<Light>(true);
             Assert.False(light.enabled);
 
-            World.SetTime(1900);
+            Play.SetTime(1900);
             w.Host.Frames(130);
             Assert.True(light.enabled);
             Assert.Equal("[E] Switch off the lamp    [Hold Right Click] Pick up", w.Aim(lamp, new Vector3(0f, 1f, 0f), new Vector3(0f, 0.5f, -1.5f)));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             Assert.False(light.enabled);
         }
 
@@ -261,7 +219,7 @@ namespace CozyFurniture.Tests
             var off = screen.sharedMaterial;
             var light = tv.Go.GetComponentInChildren<Light>(true);
             Assert.Equal("[E] Turn on the TV    [Hold Right Click] Pick up", w.Aim(tv, new Vector3(0f, 1f, 0.05f), new Vector3(0f, 0f, -1.5f)));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             w.Host.Frames(1);
 
             var shown = (Texture2D)screen.sharedMaterial.mainTexture;
@@ -276,7 +234,7 @@ namespace CozyFurniture.Tests
             Assert.NotSame(shown, screen.sharedMaterial.mainTexture);
 
             w.Aim(tv, new Vector3(0f, 1f, 0.05f), new Vector3(0f, 0f, -1.5f));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             Assert.Same(off, screen.sharedMaterial);
             Assert.False(light.enabled);
         }
@@ -296,15 +254,15 @@ namespace CozyFurniture.Tests
             var front = new Vector3(0f, 0.3f, -1.5f);
 
             Assert.StartsWith("[E] Turn on the shower", w.Aim(shower, new Vector3(-0.3f, 1f, -0.5f), front));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             Assert.StartsWith("[E] Turn on the tap", w.Aim(sink, new Vector3(0f, 0.9f, -0.3f), front));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             Assert.StartsWith("[E] Open the fridge", w.Aim(fridge, new Vector3(0f, 1f, -0.4f), front));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             Assert.StartsWith("[E] Turn on the stove", w.Aim(stove, new Vector3(0f, 0.6f, -0.34f), front));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             Assert.StartsWith("[E] Open the wardrobe", w.Aim(wardrobe, new Vector3(0f, 1f, -0.32f), front));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             w.Host.Frames(60);
 
             Assert.True(Loop(shower).isPlaying && Loop(shower).clip == RoomSound.Shower);
@@ -314,7 +272,7 @@ namespace CozyFurniture.Tests
             Assert.StartsWith("[E] Close the wardrobe", w.Aim(wardrobe, new Vector3(0f, 1f, -0.32f), front));
 
             Assert.StartsWith("[E] Turn off the shower", w.Aim(shower, new Vector3(-0.3f, 1f, -0.5f), front));
-            w.Use();
+            w.Host.Tap(KeyCode.E);
             Assert.False(Loop(shower).isPlaying);
         }
 
@@ -324,11 +282,11 @@ namespace CozyFurniture.Tests
             w.Fresh();
             var stand = World.Put("cf_nightstand", new Vector3(-1f, 0f, 3f));
             var stove = World.Put("cf_stove", new Vector3(1f, 0f, 3f));
-            World.SetTime(1345);
+            Play.SetTime(1345);
             w.Host.Frames(1);
             Assert.Equal("1:45 PM", ClockRead.Of(stand));
             Assert.Equal("1:45 PM", ClockRead.Of(stove));
-            World.SetTime(1346);
+            Play.SetTime(1346);
             w.Host.Frames(1);
             Assert.Equal("1:46 PM", ClockRead.Of(stand));
         }
@@ -346,7 +304,7 @@ namespace CozyFurniture.Tests
             try
             {
                 Assert.StartsWith("Poster: Rock and Roll (1 of 5)    [E] Next picture", PosterWall.Look(w, poster));
-                for (int i = 0; i < 4; i++) { w.Use(); PosterWall.Look(w, poster); }
+                for (int i = 0; i < 4; i++) { w.Host.Tap(KeyCode.E); PosterWall.Look(w, poster); }
                 Assert.StartsWith("Poster: Beach (5 of 5)", PosterWall.Look(w, poster));
                 Assert.Equal(new Vector3(0.95f, 0.65f, 0.025f), poster.Go.transform.Find("Frame").localScale);
 
@@ -378,7 +336,7 @@ namespace CozyFurniture.Tests
             Assert.Equal(new[] { "cf_sofa", "cf_stove", "cf_toolchest" }, Placement.Items.Select(p => p.Spec.Id));
             Assert.Equal(sofaAt, Placement.Items[0].Go.transform.position);
             Assert.Equal(stoveAt, Placement.Items[1].Go.transform.position);
-            World.SetTime(905);
+            Play.SetTime(905);
             w.Host.Frames(1);
             Assert.Equal("9:05 AM", ClockRead.Of(Placement.Items[1]));
         }

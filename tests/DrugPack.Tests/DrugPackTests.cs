@@ -15,7 +15,7 @@ using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone.ProductManagerApp;
 using Il2CppScheduleOne.UI.Shop;
 using MelonHost;
-using MelonLoader;
+using ModTests;
 using UnityEngine;
 using Xunit;
 using Tb = EvlaTo.DordeTia;
@@ -28,14 +28,10 @@ namespace DrugPack.Tests
     public sealed class World
     {
         public readonly Host Host;
-        public readonly System.Collections.Generic.List<string> Log = new();
 
         public World()
         {
-            MelonLogger.Logged += l => { lock (Log) Log.Add(l); };
-            Host = new Host(Path.Combine(Path.GetTempPath(), "drugpack-tests-" + Guid.NewGuid().ToString("N")));
-            Host.Load(typeof(DrugPackMod).Assembly);
-            Host.Start();
+            Host = Play.Start(Play.Root("drugpack"), typeof(DrugPackMod).Assembly);
             Host.LoadSave();
             Host.Frames(5);
             Tb.LabHost.DevPlace();
@@ -45,8 +41,6 @@ namespace DrugPack.Tests
 
         /// <summary>Game minutes pass, a minute a frame.</summary>
         public void Minutes(int n) => Host.Frames(n, 1f);
-
-        public bool Logged(string part) { lock (Log) return Log.Any(l => l.Contains(part)); }
 
         public static int Have(string id) => (int)Tb.LabInv.Inv.GetAmountOfItem(id);
 
@@ -89,7 +83,7 @@ namespace DrugPack.Tests
         public void TheLabsStartAsOneModAndStandDownForALabFileInMods()
         {
             Assert.True(DrugPackMod.HasLab("EldeLio.PoppyLab"));
-            Assert.True(w.Logged("Drug Pack ready: 9 lab(s) running as one mod."));
+            Assert.True(Play.Logged("Drug Pack ready: 9 lab(s) running as one mod."));
             // The built host, run on its own with the Poppy Lab's own file beside the Drug Pack in Mods.
             var root = Path.Combine(Path.GetTempPath(), "drugpack-standdown-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(root, "Mods"));
@@ -272,7 +266,7 @@ namespace DrugPack.Tests
                 w.Host.Frames(1);
             }
             finally { w.Host.Hold(KeyCode.Mouse0, false); w.Host.Equip(-1); Cursor.visible = true; }
-            Assert.True(w.Logged("Tobacco Barn: smoked one (5 -> 4)."));
+            Assert.True(Play.Logged("Tobacco Barn: smoked one (5 -> 4)."));
             Assert.NotNull(GameObject.Find("tb_SmokePuff"));
             World.Empty();
         }
@@ -283,11 +277,7 @@ namespace DrugPack.Tests
             var rack = World.Tobacco("tb_rack");
             var cure = rack.Spec.Recipes[0];
             float plain = Tb.LabStations.StMinutes(rack, cure);
-            var ac = new GameObject("AC").AddComponent<Il2CppScheduleOne.ObjectScripts.AirConditioner>();
-            ac.CurrentMode = Il2CppScheduleOne.ObjectScripts.AirConditioner.EMode.Heating;
-            ac.TemperatureEmitter = ac.gameObject.AddComponent<Il2CppScheduleOne.Temperature.TemperatureEmitter>();
-            ac.TemperatureEmitter.Temperature = 30f;
-            ac.transform.position = rack.P.Go.transform.position;
+            var ac = Play.Heater(rack.P.Go.transform.position, 30f);
             try
             {
                 w.Host.Frames(4, 1f);                  // the air conditioners are looked for every 3 s
@@ -325,7 +315,7 @@ namespace DrugPack.Tests
             Assert.NotNull(seeds.StoredItem.transform.Find("Picture"));
             var prefixes = new[] { "tb_", "vl_", "ek_", "pr_", "ad_", "dl_", "ls_", "pp_", "pl_" };
             int labItems = Registry.Instance.GetAllItems().Count(d => d is StorableItemDefinition && prefixes.Any(d.ID.StartsWith));
-            Assert.True(w.Logged("[Drug Pack] Shelf models: " + labItems + " modded item(s)"));
+            Assert.True(Play.Logged("[Drug Pack] Shelf models: " + labItems + " modded item(s)"));
         }
 
         [Fact]
@@ -405,8 +395,8 @@ namespace DrugPack.Tests
             w.Host.LoadSave();
             w.Host.Frames(3);
             Assert.Equal("Minty Reds", Registry.GetItem<ProductDefinition>("eldelio.tobaccobarn:mix/minty-reds")?.Name);
-            Assert.True(w.Logged("Restored 1 mixed product(s) from the save."));
-            Assert.False(w.Logged("asset-free fallback"));
+            Assert.True(Play.Logged("Restored 1 mixed product(s) from the save."));
+            Assert.False(Play.Logged("asset-free fallback"));
         }
     }
 }

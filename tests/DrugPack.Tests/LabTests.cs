@@ -3,10 +3,10 @@ using System.Linq;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Economy;
-using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Levelling;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.Product.Packaging;
+using ModTests;
 using UnityEngine;
 using Xunit;
 using Tb = EvlaTo.DordeTia;
@@ -24,10 +24,7 @@ namespace DrugPack.Tests
         [Fact]
         public void WithTheLsdLabInThePackJuniperSuppliesBothLabsAndVernAndSkyeStepBack()
         {
-            var lm = NetworkSingleton<LevelManager>.Instance;
-            lm.Rank = ERank.Hoodlum; lm.Tier = 1;                // the first labs open at Hoodlum
-            try { w.Host.Frames(1200); }
-            finally { lm.Rank = ERank.Street_Rat; lm.Tier = 1; }
+            using (Play.AtRank(ERank.Hoodlum, 1)) w.Host.Frames(1200);   // the first labs open at Hoodlum
             var juniper = DP_LsdLab.DordeTia.LabNpcs.SupplierNpc;
             Assert.True(juniper.Relationship.IsUnlocked);
             Assert.StartsWith("Hey, it's Juniper. I supply every lab in town now", juniper.Texts[0]);
@@ -72,34 +69,21 @@ namespace DrugPack.Tests
         [Fact]
         public void OscarStocksBothLabsGearOnceYouReachTheRank()
         {
-            var oscar = new GameObject("Oscar's").AddComponent<Il2CppScheduleOne.UI.Shop.ShopInterface>();
-            oscar.ShopName = "Oscar's";
-            var lm = NetworkSingleton<LevelManager>.Instance;
-            lm.Rank = ERank.Hoodlum; lm.Tier = 5;
-            try
+            var oscar = Play.Oscars();
+            using (Play.AtRank(ERank.Hoodlum, 5))
             {
                 w.Host.Frames(240);
                 Assert.Contains(oscar.Listings, l => l.Item.ID == "tb_growbed");
                 Assert.Contains(oscar.Listings, l => l.Item.ID == "vl_cart");
             }
-            finally { lm.Rank = ERank.Street_Rat; lm.Tier = 1; }
         }
 
         [Fact]
         public void AWorkerKeepsTheGrowBedLoadedFromTheShelf()
         {
             var bed = World.Tobacco("tb_growbed");
-            var rv = Il2CppScheduleOne.Property.Property.OwnedProperties[0];
-            bed.P.Go.transform.position = rv.transform.position;
-            var worker = new GameObject("Botanist").AddComponent<Il2CppScheduleOne.Employees.Employee>();
-            worker.ID = "botanist"; worker.FirstName = "Bo";
-            rv.Employees.Add(worker);
-            var shelf = new GameObject("Shelf").AddComponent<Il2CppScheduleOne.EntityFramework.BuildableItem>();
-            var storage = shelf.gameObject.AddComponent<Il2CppScheduleOne.Storage.StorageEntity>();
-            for (int i = 0; i < 8; i++) storage.ItemSlots.Add(new ItemSlot());
-            rv.BuildableItems.Add(shelf);
-            storage.InsertItem(Registry.GetItem("tb_seeds").GetDefaultInstance(2));
-            storage.InsertItem(Registry.GetItem("tb_food").GetDefaultInstance(2));
+            using var crew = new Play.Crew("botanist", "Bo", ("tb_seeds", 2), ("tb_food", 2));
+            bed.P.Go.transform.position = crew.Rv.transform.position;
             try
             {
                 Assert.StartsWith("Bo (Botanist) runs the Tobacco Grow Bed", Tb.LabWorkers.NextWorker(bed, 0));
@@ -107,7 +91,7 @@ namespace DrugPack.Tests
                 w.Host.Frames(200);
                 Assert.Equal(2, bed.Queue.Count);
             }
-            finally { bed.Job = null; bed.Queue.Clear(); rv.Employees.Remove(worker); rv.BuildableItems.Remove(shelf); }
+            finally { bed.Job = null; bed.Queue.Clear(); }
         }
 
         [Fact]

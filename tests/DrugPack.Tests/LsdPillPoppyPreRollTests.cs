@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using ModTests;
 using UnityEngine;
 using Xunit;
 using Ls = DP_LsdLab.DordeTia;
@@ -83,7 +84,7 @@ namespace DrugPack.Tests
                 BrandItMod.Brand.Current = new BrandItMod.Brand { Stamp = 33 };
                 w.Host.Frames(3, 1f);
                 Assert.Equal("ls_Art_b2", Drawn(tab));
-                Assert.True(w.Logged("LSD Lab: tabs are printed with the leaf."));
+                Assert.True(Play.Logged("LSD Lab: tabs are printed with the leaf."));
             }
             finally
             {

@@ -2,10 +2,10 @@ using System;
 using System.Linq;
 using DordeTia;
 using HomeBrewMod;
-using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Levelling;
 using Il2CppScheduleOne.Product;
+using ModTests;
 using Xunit;
 
 namespace HomeBrew.Tests
@@ -94,12 +94,9 @@ namespace HomeBrew.Tests
         [Fact]
         public void ALockedStationSaysWhereItUnlocks()
         {
-            var lm = NetworkSingleton<LevelManager>.Instance;
             Assert.Equal("Unlocks at Hustler I", WsRank.LockText("br_barrel"));
             Assert.Null(WsRank.LockText("br_jugrack"));
-            lm.Rank = ERank.Hustler; lm.Tier = 1;
-            try { Assert.Null(WsRank.LockText("br_barrel")); }
-            finally { lm.Rank = ERank.Street_Rat; }
+            using (Play.AtRank(ERank.Hustler, 1)) Assert.Null(WsRank.LockText("br_barrel"));
         }
 
         [Fact]

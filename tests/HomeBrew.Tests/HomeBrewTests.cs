@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using DordeTia;
 using HomeBrewMod;
@@ -9,27 +8,21 @@ using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Levelling;
 using Il2CppScheduleOne.Product;
 using MelonHost;
-using MelonLoader;
+using ModTests;
 using UnityEngine;
 using Xunit;
 
 namespace HomeBrew.Tests
 {
-    /// <summary>Home Brew started once by the host, as MelonLoader starts it, in a world with
-    /// Earl's dead drop, and its seven stations put down in front of the player.</summary>
+    /// <summary>Home Brew started once by the host, as MelonLoader starts it, and its seven
+    /// stations put down in front of the player.</summary>
     public sealed class World
     {
         public readonly Host Host;
-        public readonly System.Collections.Generic.List<string> Log = new();
 
         public World()
         {
-            MelonLogger.Logged += l => { lock (Log) Log.Add(l); };
-            S1API.DeadDrops.DeadDropManager.All.Add(new S1API.DeadDrops.DeadDropInstance
-                { GUID = "86835825-f5f8-454d-9c74-c31e257f9cc2", Name = "BehindFireStation", Description = "behind the fire station." });
-            Host = new Host(Path.Combine(Path.GetTempPath(), "homebrew-tests-" + Guid.NewGuid().ToString("N")));
-            Host.Load(typeof(BrewCore).Assembly);
-            Host.Start();
+            Host = Play.Start(Play.Root("homebrew"), typeof(BrewCore).Assembly);
             Host.LoadSave();
             Host.Frames(5);
             LabHost.DevPlace();
@@ -58,13 +51,6 @@ namespace HomeBrew.Tests
             .Select(s => s.ItemInstance as ProductItemInstance).FirstOrDefault(p => p != null && p.ID == productId);
 
         public static string Product(string key) => "eldelio.homebrew:products/" + key;
-
-        /// <summary>The phone notes the game was asked to show.</summary>
-        public static readonly System.Collections.Generic.List<string> Notes = new();
-        static void Noted(string title, string subtitle) => Notes.Add(title + ": " + subtitle);
-        static World() => new HarmonyLib.Harmony("HomeBrew.Tests").Patch(
-            HarmonyLib.AccessTools.Method(typeof(Il2CppScheduleOne.UI.NotificationsManager), "SendNotification"),
-            postfix: new HarmonyLib.HarmonyMethod(typeof(World), nameof(Noted)));
 
         /// <summary>Loads batches of a recipe from items handed to the player.</summary>
         internal static int Brew(LabStations.Station st, string recipe, int batches)
@@ -135,7 +121,7 @@ namespace HomeBrew.Tests
             var bucket = w.Station("br_bucket");
             Assert.Equal(1, World.Brew(bucket, "Sugar Wash", 1));
             w.Minutes((int)LabStations.StMinutes(bucket, bucket.Current) + 2);
-            Assert.Contains("Home Brew: The Fermenting Bucket is done: 2 ready to take.", World.Notes);
+            Assert.Contains("Home Brew: The Fermenting Bucket is done: 2 ready to take.", Play.Notes);
         }
 
         [Fact]
@@ -162,10 +148,10 @@ namespace HomeBrew.Tests
         {
             // The game has its jar from its boot, so the carrier is made in the menu, before the
             // first save load builds the products with their packagings.
-            lock (w.Log)
+            lock (Play.Log)
             {
-                int carrier = w.Log.FindIndex(l => l.EndsWith("Home Brew: the Six-Pack Carrier is ready (holds 5)."));
-                Assert.InRange(carrier, 0, w.Log.FindIndex(l => l.EndsWith("Home Brew: 12 products ready.")));
+                int carrier = Play.Log.FindIndex(l => l.EndsWith("Home Brew: the Six-Pack Carrier is ready (holds 5)."));
+                Assert.InRange(carrier, 0, Play.Log.FindIndex(l => l.EndsWith("Home Brew: 12 products ready.")));
             }
         }
 
@@ -196,11 +182,7 @@ namespace HomeBrew.Tests
         {
             World.Empty();
             var jug = w.Station("br_jugrack");
-            var ac = new GameObject("AC").AddComponent<Il2CppScheduleOne.ObjectScripts.AirConditioner>();
-            ac.CurrentMode = Il2CppScheduleOne.ObjectScripts.AirConditioner.EMode.Heating;
-            ac.TemperatureEmitter = ac.gameObject.AddComponent<Il2CppScheduleOne.Temperature.TemperatureEmitter>();
-            ac.TemperatureEmitter.Temperature = 24f;
-            ac.transform.position = jug.P.Go.transform.position;
+            var ac = Play.Heater(jug.P.Go.transform.position, 24f);
             try
             {
                 w.Minutes(4);                                   // the air conditioners are looked for every 3 s
@@ -262,34 +244,21 @@ namespace HomeBrew.Tests
         [Fact]
         public void OscarStocksTheGearOnceYouReachTheRank()
         {
-            var oscar = new GameObject("Oscar's").AddComponent<Il2CppScheduleOne.UI.Shop.ShopInterface>();
-            oscar.ShopName = "Oscar's";
-            var lm = NetworkSingleton<LevelManager>.Instance;
-            lm.Rank = ERank.Hoodlum; lm.Tier = 5;
-            try
+            var oscar = Play.Oscars();
+            using (Play.AtRank(ERank.Hoodlum, 5))
             {
                 w.Host.Frames(240);
                 Assert.Contains(oscar.Listings, l => l.Item.ID == "br_jugrack");
                 Assert.Contains(oscar.Listings, l => l.Item.ID == "br_sugar");
             }
-            finally { lm.Rank = ERank.Street_Rat; lm.Tier = 1; }
         }
 
         [Fact]
         public void AWorkerKeepsTheStationLoadedFromTheShelfAndUnloadsIt()
         {
             var bucket = w.Station("br_bucket");
-            var rv = Il2CppScheduleOne.Property.Property.OwnedProperties[0];
-            bucket.P.Go.transform.position = rv.transform.position;
-            var worker = new GameObject("Packer").AddComponent<Il2CppScheduleOne.Employees.Employee>();
-            worker.ID = "packer"; worker.FirstName = "Pat";
-            rv.Employees.Add(worker);
-            var shelf = new GameObject("Shelf").AddComponent<Il2CppScheduleOne.EntityFramework.BuildableItem>();
-            var storage = shelf.gameObject.AddComponent<Il2CppScheduleOne.Storage.StorageEntity>();
-            for (int i = 0; i < 8; i++) storage.ItemSlots.Add(new ItemSlot());
-            rv.BuildableItems.Add(shelf);
-            storage.InsertItem(Registry.GetItem("br_sugar").GetDefaultInstance(6));
-            storage.InsertItem(Registry.GetItem("br_turbo").GetDefaultInstance(2));
+            using var crew = new Play.Crew("packer", "Pat", ("br_sugar", 6), ("br_turbo", 2));
+            bucket.P.Go.transform.position = crew.Rv.transform.position;
             try
             {
                 int wash = Array.FindIndex(bucket.Spec.Recipes, r => r.Name == "Sugar Wash");
@@ -299,9 +268,9 @@ namespace HomeBrew.Tests
                 Assert.Equal(2, bucket.Queue.Count);                 // two batches' worth on the shelf
                 w.Minutes((int)LabStations.StMinutes(bucket, bucket.Current) * 2 + 10);
                 Assert.Empty(bucket.Tray);
-                Assert.Equal(4, Count(storage, "br_wash"));
+                Assert.Equal(4, Count(crew.Shelf, "br_wash"));
             }
-            finally { bucket.Job = null; rv.Employees.Remove(worker); rv.BuildableItems.Remove(shelf); }
+            finally { bucket.Job = null; }
         }
 
         static int Count(Il2CppScheduleOne.Storage.StorageEntity s, string id) =>

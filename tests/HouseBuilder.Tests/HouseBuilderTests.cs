@@ -5,10 +5,9 @@ using System.Linq;
 using HouseBuilder;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.Tiles;
-using Il2CppScheduleOne.UI.Shop;
+using ModTests;
 using UnityEngine;
 using Xunit;
 using Host = MelonHost.Host;
@@ -19,24 +18,13 @@ namespace HouseBuilder.Tests
     /// on a loaded save with an owned lot 60 m across round the origin, and rain.</summary>
     public sealed class World
     {
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "housebuilder-tests-" + Guid.NewGuid().ToString("N"));
+        public readonly string Root = Play.Root("housebuilder", "[HouseBuilder]\nPriceMultiplier = 2\n");
         public readonly Host Host;
         public Property Lot;
 
-        /// <summary>The notifications the game was asked to show, as "title: text".</summary>
-        public static readonly List<string> Notes = new();
-        static void Noted(string title, string subtitle) => Notes.Add(title + ": " + subtitle);
-        static World() => new HarmonyLib.Harmony("HouseBuilder.Tests").Patch(
-            HarmonyLib.AccessTools.Method(typeof(Il2CppScheduleOne.UI.NotificationsManager), "SendNotification"),
-            postfix: new HarmonyLib.HarmonyMethod(typeof(World), nameof(Noted)));
-
         public World()
         {
-            Directory.CreateDirectory(Path.Combine(Root, "UserData"));
-            File.WriteAllText(Path.Combine(Root, "UserData", "MelonPreferences.cfg"), "[HouseBuilder]\nPriceMultiplier = 2\n");
-            Host = new Host(Root);
-            Host.Load(typeof(HouseCore).Assembly);
-            Host.Start();
+            Host = Play.Start(Root, typeof(HouseCore).Assembly);
             Host.LoadSave(MakeLot);
             Host.Frames(60);
         }
@@ -50,8 +38,8 @@ namespace HouseBuilder.Tests
             Reload(); Placement.Reset(); Host.Equip(-1);
             foreach (var k in new[] { KeyCode.LeftAlt, KeyCode.LeftShift, KeyCode.LeftControl, KeyCode.Mouse1 }) Host.Hold(k, false);
             Host.Hold(GameInput.ButtonCode.PrimaryClick, false);
-            Me.position = Vector3.zero;
-            Notes.Clear();
+            Play.Me.position = Vector3.zero;
+            Play.Notes.Clear();
             Host.Frames(2);
         }
 
@@ -73,46 +61,14 @@ namespace HouseBuilder.Tests
             grid.RegisterTile(tile);
             Lot.Grids.Add(grid);
             Lot.SetOwned();
-            var rain = new GameObject("Rain").AddComponent<Il2CppScheduleOne.Weather.RainController>();
-            new GameObject("Drops").AddComponent<MeshRenderer>().transform.SetParent(rain.transform, false);
-        }
-
-        public static PlayerInventory Inventory => PlayerSingleton<PlayerInventory>.Instance;
-        public static Transform Me => Player.Local.transform;
-
-        /// <summary>Puts n of an item in the first free slot and takes that slot in hand.</summary>
-        public void Give(string id, int n)
-        {
-            Inventory.AddItemToInventory(Registry.GetItem(id).GetDefaultInstance(n));
-            Host.Equip(Inventory.hotbarSlots.FindIndex(s => s.ItemInstance?.ID == id));
-        }
-
-        /// <summary>The camera looks at a point from 1.6 m above and 1 m back, facing yaw.</summary>
-        public static void Look(Vector3 at, float yaw = 0f)
-        {
-            var t = PlayerSingleton<PlayerCamera>.Instance.Camera.transform;
-            t.position = at + Vector3.up * 1.6f - Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
-            t.LookAt(at);
-        }
-
-        /// <summary>The camera looks from a point at another.</summary>
-        public static void Look(Vector3 from, Vector3 at)
-        {
-            var t = PlayerSingleton<PlayerCamera>.Instance.Camera.transform;
-            t.position = from;
-            t.LookAt(at);
+            Play.Rain();
         }
 
         /// <summary>Aims at a point with a piece in hand and clicks; the piece built there, or null.</summary>
         internal Placement.Placed Build(string id, Vector3 at, float yaw = 0f)
         {
-            Give(id, 1);
-            Look(at, yaw);
-            Host.Frames(2);
             int before = Placement.All.Count;
-            Host.Press(GameInput.ButtonCode.PrimaryClick);
-            Host.Frames(1);
-            Host.Equip(-1);
+            Host.PlaceFromHand(id, at, yaw);
             Host.Frames(1);
             return Placement.All.Count > before ? Placement.All[^1] : null;
         }
@@ -128,11 +84,9 @@ namespace HouseBuilder.Tests
         internal void LookAt(Placement.Placed p, Vector3? offset = null)
         {
             var at = p.Go.GetComponentsInChildren<Collider>().Select(c => c.bounds.center).First() + (offset ?? Vector3.zero);
-            Look(at - Vector3.forward * 1.5f + Vector3.up * 0.3f, at);
+            Play.Look(at - Vector3.forward * 1.5f + Vector3.up * 0.3f, at);
             Host.Frames(20);
         }
-
-        public static void SetTime(int hhmm) => NetworkSingleton<Il2CppScheduleOne.GameTime.TimeManager>.Instance.SetTime(hhmm);
     }
 
     [CollectionDefinition("HouseBuilder")]
@@ -169,10 +123,9 @@ namespace HouseBuilder.Tests
         {
             foreach (var name in Kit.Stores)
             {
-                var shop = ShopInterface.AllShops.Single(s => s != null && s.ShopName == name);
-                Assert.Equal(68, shop.Listings.Count(l => l.Item.ID.StartsWith("hb_")));
-                Assert.Equal(120f, shop.Listings.Single(l => l.Item.ID == "hb_foundation").Price);
-                Assert.Equal(440f, shop.Listings.Single(l => l.Item.ID == "hb_light_chandelier").Price);
+                Assert.Equal(68, Play.Shop(name).Listings.Count(l => l.Item.ID.StartsWith("hb_")));
+                Assert.Equal(120f, Play.Price(name, "hb_foundation"));
+                Assert.Equal(440f, Play.Price(name, "hb_light_chandelier"));
             }
         }
 
@@ -180,23 +133,22 @@ namespace HouseBuilder.Tests
         public void ClickingBuildsTheHeldPieceWhereTheGhostShowsAndUsesOneUp()
         {
             w.Fresh();
-            w.Give("hb_foundation", 3);
-            World.Look(new Vector3(4f, 0f, 6f));
+            w.Host.Give("hb_foundation", 3);
+            Play.Look(new Vector3(4f, 0f, 6f));
             w.Host.Frames(2);
             Assert.True(Ghost.gameObject.activeSelf);
             Assert.Equal(new Vector3(4f, 0.15f, 6f), Ghost.position);
             Assert.StartsWith("[Click] Build Foundation    [Hold Left Alt] Skip the support rules    [Shift + drag] Lay out an area", Placement.Hint);
 
-            w.Host.Press(GameInput.ButtonCode.PrimaryClick);
-            w.Host.Frames(1);
+            w.Host.Tap(GameInput.ButtonCode.PrimaryClick);
             var p = Assert.Single(Placement.All);
             Assert.Equal("hb_foundation", p.Spec.Id);
             Assert.Equal(new Vector3(4f, 0.15f, 6f), p.Go.transform.position);
             Assert.Equal("HB_Placed_hb_foundation", p.Go.name);
-            Assert.Equal(2, World.Inventory.equippedSlot.Quantity);
+            Assert.Equal(2, Play.Inventory.equippedSlot.Quantity);
 
             // The next foundation snaps to the first one's grid, level with it.
-            World.Look(new Vector3(6.3f, 0f, 6.4f));
+            Play.Look(new Vector3(6.3f, 0f, 6.4f));
             w.Host.Frames(1);
             Assert.Equal(new Vector3(6f, 0.15f, 6f), Ghost.position);
         }
@@ -206,29 +158,26 @@ namespace HouseBuilder.Tests
         {
             w.Fresh();
             World.Put("hb_foundation", new Vector3(0f, 0.15f, 0f));
-            w.Give("hb_wall", 2);
-            World.Look(new Vector3(0.9f, 0.15f, 0f));
+            w.Host.Give("hb_wall", 2);
+            Play.Look(new Vector3(0.9f, 0.15f, 0f));
             w.Host.Frames(2);
             // On the foundation's edge, facing out from the deck.
             Assert.Equal(new Vector3(1f, 0.15f, 0f), Ghost.position);
             Assert.True(Vector3.right == Ghost.forward);
             Assert.StartsWith("[Click] Build House Wall    [R] Rotate    [Hold Left Alt] Skip the support rules", Placement.Hint);
-            w.Host.Press(KeyCode.R);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.R);
             Assert.True(Vector3.left == Ghost.forward);
 
             // Out on the open ground a wall has nothing to stand on, unless Left Alt is held.
-            World.Look(new Vector3(5.1f, 0.15f, 8f));
+            Play.Look(new Vector3(5.1f, 0.15f, 8f));
             w.Host.Frames(1);
             Assert.StartsWith("Walls stand on a foundation, a floor, the wall below or between pillars    (hold Left Alt to build here anyway)", Placement.Hint);
-            w.Host.Press(GameInput.ButtonCode.PrimaryClick);
-            w.Host.Frames(1);
+            w.Host.Tap(GameInput.ButtonCode.PrimaryClick);
             Assert.Single(Placement.All);
             w.Host.Hold(KeyCode.LeftAlt);
             w.Host.Frames(1);
             Assert.StartsWith("[Click] Build House Wall    [R] Rotate    Free build (let go of Left Alt to follow the rules)", Placement.Hint);
-            w.Host.Press(GameInput.ButtonCode.PrimaryClick);
-            w.Host.Frames(1);
+            w.Host.Tap(GameInput.ButtonCode.PrimaryClick);
             w.Host.Hold(KeyCode.LeftAlt, false);
             Assert.Equal(2, Placement.All.Count);
             Assert.Equal(new Vector3(5f, 0.15f, 8f), Placement.All[1].Go.transform.position);
@@ -239,14 +188,14 @@ namespace HouseBuilder.Tests
         {
             w.Fresh();
             for (int i = 0; i < 4; i++) World.Put("hb_foundation", new Vector3(2f * i, 0.15f, 0f));
-            w.Give("hb_wall", 5);
-            World.Look(new Vector3(0f, 0.15f, -0.9f));
+            w.Host.Give("hb_wall", 5);
+            Play.Look(new Vector3(0f, 0.15f, -0.9f));
             w.Host.Frames(2);
             w.Host.Press(GameInput.ButtonCode.PrimaryClick);
             w.Host.Hold(GameInput.ButtonCode.PrimaryClick);
             for (int i = 0; i < 4; i++)
             {
-                World.Look(new Vector3(2f * i, 0.15f, -0.9f));
+                Play.Look(new Vector3(2f * i, 0.15f, -0.9f));
                 w.Host.Frames(5);
             }
             w.Host.Hold(GameInput.ButtonCode.PrimaryClick, false);
@@ -254,29 +203,28 @@ namespace HouseBuilder.Tests
             var walls = Placement.All.Where(p => p.Spec.Id == "hb_wall").Select(p => p.Go.transform.position).ToList();
             Assert.Equal(new[] { 0f, 2f, 4f, 6f }, walls.Select(v => v.x));
             Assert.All(walls, v => Assert.Equal(-1f, v.z));
-            Assert.Equal(1, World.Inventory.equippedSlot.Quantity);
+            Assert.Equal(1, Play.Inventory.equippedSlot.Quantity);
 
             w.Host.Hold(KeyCode.LeftControl);
-            w.Host.Press(KeyCode.Z);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.Z);
             w.Host.Hold(KeyCode.LeftControl, false);
             Assert.Equal(4, Placement.All.Count);
-            Assert.Equal(5, World.Inventory.equippedSlot.Quantity);
-            Assert.Equal("House Builder: Undone: took back 4 piece(s).", World.Notes.Last());
+            Assert.Equal(5, Play.Inventory.equippedSlot.Quantity);
+            Assert.Equal("House Builder: Undone: took back 4 piece(s).", Play.Notes.Last());
         }
 
         [Fact]
         public void ShiftAndADragLaysOutAnAreaOfFoundations()
         {
             w.Fresh();
-            w.Give("hb_foundation", 20);
-            World.Look(new Vector3(-4f, 0f, 4f));
+            w.Host.Give("hb_foundation", 20);
+            Play.Look(new Vector3(-4f, 0f, 4f));
             w.Host.Frames(2);
             w.Host.Hold(KeyCode.LeftShift);
             w.Host.Press(GameInput.ButtonCode.PrimaryClick);
             w.Host.Hold(GameInput.ButtonCode.PrimaryClick);
             w.Host.Frames(1);
-            World.Look(new Vector3(-4f, 0.15f, 4f) + new Vector3(4.2f, 0f, 1.9f));
+            Play.Look(new Vector3(-4f, 0.15f, 4f) + new Vector3(4.2f, 0f, 1.9f));
             w.Host.Frames(2);
             Assert.Equal("Let go to build 6 Foundation(s): 3 x 2    [Right click] Cancel", Placement.Hint);
             Assert.Equal(6, GameObject.FindObjectsOfType<MeshRenderer>().Count(r => r.name == "HB_AreaMark"));
@@ -284,8 +232,8 @@ namespace HouseBuilder.Tests
             w.Host.Hold(KeyCode.LeftShift, false);
             w.Host.Frames(1);
             Assert.Equal(6, Placement.All.Count);
-            Assert.Equal(14, World.Inventory.equippedSlot.Quantity);
-            Assert.Equal("House Builder: Built 6 Foundation(s). Ctrl+Z takes them back.", World.Notes.Last());
+            Assert.Equal(14, Play.Inventory.equippedSlot.Quantity);
+            Assert.Equal("House Builder: Built 6 Foundation(s). Ctrl+Z takes them back.", Play.Notes.Last());
             Assert.Contains(Placement.All, p => p.Go.transform.position == new Vector3(0f, 0.15f, 6f));
         }
 
@@ -302,9 +250,9 @@ namespace HouseBuilder.Tests
             w.Host.Frames(40);
             w.Host.Hold(KeyCode.Mouse1, false);
             Assert.DoesNotContain(pillar, Placement.All);
-            Assert.Equal("hb_pillar", World.Inventory.hotbarSlots[0].ItemInstance.ID);
+            Assert.Equal("hb_pillar", Play.Inventory.hotbarSlots[0].ItemInstance.ID);
 
-            foreach (var s in World.Inventory.hotbarSlots) s.SetStoredItem(Registry.GetItem("grandfatherclock").GetDefaultInstance(1));
+            foreach (var s in Play.Inventory.hotbarSlots) s.SetStoredItem(Registry.GetItem("grandfatherclock").GetDefaultInstance(1));
             float bank = NetworkSingleton<Il2CppScheduleOne.Money.MoneyManager>.Instance.onlineBalance;
             w.LookAt(f);
             w.Host.Hold(KeyCode.LeftShift);
@@ -317,16 +265,13 @@ namespace HouseBuilder.Tests
             w.Host.Frames(1);
             Assert.Empty(Placement.All);
             Assert.Equal(bank + 60f, NetworkSingleton<Il2CppScheduleOne.Money.MoneyManager>.Instance.onlineBalance);
-            Assert.Equal("House Builder: Picked up 0 piece(s), sold back 1 for $60 (no room in your pockets).", World.Notes.Last());
+            Assert.Equal("House Builder: Picked up 0 piece(s), sold back 1 for $60 (no room in your pockets).", Play.Notes.Last());
         }
-
-        static void Near(Vector3 expected, Vector3 actual) => Assert.True(expected == actual, expected + " != " + actual);
 
         void Use(KeyCode key, params KeyCode[] held)
         {
             foreach (var k in held) w.Host.Hold(k);
-            w.Host.Press(key);
-            w.Host.Frames(1);
+            w.Host.Tap(key);
             foreach (var k in held) w.Host.Hold(k, false);
         }
 
@@ -334,7 +279,7 @@ namespace HouseBuilder.Tests
         public void DoorsSwingGaragesRollTogetherAndForACarAndShuttersCloseAtNight()
         {
             w.Fresh();
-            World.SetTime(1200);
+            Play.SetTime(1200);
             World.Put("hb_foundation", new Vector3(0f, 0.15f, 3f));
             var door = World.Put("hb_wall_door", new Vector3(0f, 0.15f, 2f), 180f);
             w.LookAt(door);
@@ -366,7 +311,7 @@ namespace HouseBuilder.Tests
             var shutter = World.Put("hb_wall_glass_shutters", new Vector3(-6f, 0.15f, 2f), 180f);
             w.Host.Frames(10);
             Assert.False(shutter.Closed);
-            World.SetTime(1900);
+            Play.SetTime(1900);
             w.Host.Frames(90);
             Assert.True(shutter.Closed);
             Assert.Equal(1f, shutter.Go.transform.Find("RollPivot/RollShutter").localScale.y, 3);
@@ -376,7 +321,7 @@ namespace HouseBuilder.Tests
             w.Host.Frames(90);
             Assert.False(shutter.Closed);
             Assert.Equal(0.05f, shutter.Go.transform.Find("RollPivot/RollShutter").localScale.y, 3);
-            World.SetTime(700);
+            Play.SetTime(700);
             w.Host.Frames(5);
         }
 
@@ -400,7 +345,7 @@ namespace HouseBuilder.Tests
             Assert.Equal(new[] { 0, 0, 0 }, new[] { a.Channel, b.Channel, far.Channel });
             Use(KeyCode.P, KeyCode.LeftControl);
             Assert.Equal(new[] { 1, 1, 0 }, new[] { a.Channel, b.Channel, far.Channel });
-            Assert.Equal("House Builder: Painted 2 connected wall(s) blue-grey.", World.Notes.Last());
+            Assert.Equal("House Builder: Painted 2 connected wall(s) blue-grey.", Play.Notes.Last());
             Assert.Equal(1, a.Rec.Channel);
         }
 
@@ -437,10 +382,10 @@ namespace HouseBuilder.Tests
             var fountain = World.Put("hb_drinking_fountain", new Vector3(-3f, 0f, 3f));
             w.LookAt(fountain);
             Use(KeyCode.E);
-            Assert.Equal("Drinking Fountain: Ahh, nice and cold.", World.Notes.Last());
+            Assert.Equal("Drinking Fountain: Ahh, nice and cold.", Play.Notes.Last());
 
             var clock = World.Put("hb_clock", new Vector3(6f, 1.5f, 3f));
-            World.SetTime(1430);
+            Play.SetTime(1430);
             w.Host.Frames(20);
             Assert.True(Quaternion.Euler(0f, 0f, -75f) == clock.Go.transform.Find("dc_hour").localRotation);
             Assert.True(Quaternion.Euler(0f, 0f, -180f) == clock.Go.transform.Find("dc_minute").localRotation);
@@ -487,20 +432,19 @@ namespace HouseBuilder.Tests
             Assert.NotNull(f);
             Assert.Contains(GameObject.Find("WS_TreeClearings").transform.Cast<Transform>(), t => t.name.EndsWith("|hb_0_12"));
             World.Put("hb_floor", new Vector3(0f, 3.15f, 6f));
-            World.Look(new Vector3(0f, 1.75f, 5.5f), new Vector3(0f, 1.75f, 8f));
+            Play.Look(new Vector3(0f, 1.75f, 5.5f), new Vector3(0f, 1.75f, 8f));
             w.Host.Frames(150);
             Assert.False(drops.enabled);
             var weather = UnityEngine.Object.FindObjectOfType<Il2CppScheduleOne.Weather.EnvironmentManager>();
             Assert.True(weather.IsPositionUnderCover(new Vector3(0.5f, 1.5f, 6.5f)));
             Assert.False(weather.IsPositionUnderCover(new Vector3(0.5f, 1.5f, 9f)));
-            World.Look(new Vector3(0f, 1.75f, 12f), new Vector3(0f, 1.75f, 14f));
+            Play.Look(new Vector3(0f, 1.75f, 12f), new Vector3(0f, 1.75f, 14f));
             w.Host.Frames(20);
             Assert.True(drops.enabled);
 
             // Taking the foundation back lets the trees grow there again.
             w.Host.Hold(KeyCode.LeftControl);
-            w.Host.Press(KeyCode.Z);
-            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.Z);
             w.Host.Hold(KeyCode.LeftControl, false);
             w.Host.Frames(1);
             Assert.DoesNotContain(GameObject.Find("WS_TreeClearings").transform.Cast<Transform>(), t => t.name.EndsWith("|hb_0_12"));
@@ -541,12 +485,11 @@ namespace HouseBuilder.Tests
         public void PiecesGoOnlyOnOwnedGroundOrAPropKitLot()
         {
             w.Fresh();
-            w.Give("hb_foundation", 2);
-            World.Look(new Vector3(40f, 0f, 0f));
+            w.Host.Give("hb_foundation", 2);
+            Play.Look(new Vector3(40f, 0f, 0f));
             w.Host.Frames(2);
             Assert.Equal("You can only build on a property you own", Placement.Hint);
-            w.Host.Press(GameInput.ButtonCode.PrimaryClick);
-            w.Host.Frames(1);
+            w.Host.Tap(GameInput.ButtonCode.PrimaryClick);
             Assert.Empty(Placement.All);
 
             // A lot a Prop Kit bought (the Treehouse Hideout's kit) counts while it is owned.
@@ -558,7 +501,7 @@ namespace HouseBuilder.Tests
                 new object[] { "hb_test_kit", "Kit Lot", (Func<Transform>)(() => frame), Vector3.zero, 10f, 10f, (Func<bool>)(() => owned), 3f, false });
             try
             {
-                World.Look(new Vector3(62f, 0f, 3f));
+                Play.Look(new Vector3(62f, 0f, 3f));
                 w.Host.Frames(70);
                 Assert.StartsWith("[Click] Build Foundation", Placement.Hint);
                 owned = false;
@@ -587,7 +530,7 @@ namespace HouseBuilder.Tests
             Assert.Equal(was.Select(x => x.Id), Placement.All.Select(p => p.Spec.Id));
             for (int i = 0; i < was.Count; i++)
             {
-                Near(was[i].position, Placement.All[i].Go.transform.position);
+                Play.Near(was[i].position, Placement.All[i].Go.transform.position);
                 Assert.True(was[i].rotation == Placement.All[i].Go.transform.rotation);
             }
             Assert.True(Placement.All[1].Closed);
@@ -607,19 +550,6 @@ namespace HouseBuilder.Tests
             Assert.True(shop.HasItem("htf_lockdown"));
         }
 
-        /// <summary>The chat messages a member sent in a lobby, as text without the closing NUL.</summary>
-        internal static List<string> ChatFrom(ulong lobby, ulong member)
-        {
-            var got = new List<string>();
-            var buf = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte>(8192);
-            for (int i = 0; ; i++)
-            {
-                int n = Il2CppSteamworks.SteamMatchmaking.GetLobbyChatEntry(new Il2CppSteamworks.CSteamID(lobby), i, out var from, buf, 8192, out _);
-                if (n <= 0) return got;
-                if (from.m_SteamID == member) got.Add(System.Text.Encoding.UTF8.GetString(((byte[])buf)[..n]).TrimEnd('\0'));
-            }
-        }
-
         [Fact]
         public void InALobbyTheLayoutGoesOutOverTheChatAndOtherPlayersLayoutsShowHere()
         {
@@ -629,7 +559,7 @@ namespace HouseBuilder.Tests
             try
             {
                 w.Host.Frames(10);
-                var sent = Assert.Single(ChatFrom(5, 100)).Split('|');
+                var sent = Assert.Single(Play.Chat(5), m => m.From == 100).Text.TrimEnd('\0').Split('|');
                 Assert.Equal(new[] { "wkm", "hbp", "0", "1", "hb_foundation;0,0.15,3;0,0,0,1;0;0" },
                     new[] { sent[0], sent[1], sent[3], sent[4], sent[5] });
 
@@ -639,12 +569,12 @@ namespace HouseBuilder.Tests
                 var m = CoopMirror.All[0];
                 Assert.True(m.Mirror);
                 Assert.Equal("HB_Mirror_hb_foundation", m.Go.name);
-                Near(new Vector3(10f, 0.15f, 10f), m.Go.transform.position);
+                Play.Near(new Vector3(10f, 0.15f, 10f), m.Go.transform.position);
                 Assert.True(Quaternion.Euler(0f, 90f, 0f) == m.Go.transform.rotation);
                 Assert.True(CoopMirror.All[1].Closed);
                 Assert.Equal(4, CoopMirror.All[1].Channel);
                 // Their pieces are none of ours to pick up.
-                World.Look(new Vector3(10f, 0.15f, 10f));
+                Play.Look(new Vector3(10f, 0.15f, 10f));
                 w.Host.Frames(20);
                 Assert.Null(Placement.Hint);
             }

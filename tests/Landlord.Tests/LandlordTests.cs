@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -10,6 +9,7 @@ using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.Property;
 using Landlord;
 using MelonHost;
+using ModTests;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -33,9 +33,7 @@ namespace Landlord.Tests
 
         public World()
         {
-            Host = new Host(Path.Combine(Path.GetTempPath(), "landlord-tests-" + Guid.NewGuid().ToString("N")));
-            Host.Load(typeof(LandlordMod).Assembly);
-            Host.Start();
+            Host = Play.Start(Play.Root("landlord"), typeof(LandlordMod).Assembly);
             Host.LoadSave();
         }
 

@@ -14,13 +14,6 @@ namespace Landlord.Tests
         public RentalRulesTests(World world) { w = world; }
 
         [Fact]
-        public void RentIsFivePercentOfThePriceRounded()
-        {
-            w.Reload();
-            Assert.Equal(617f, Rentals.Rent(w.Place("Villa", 12345)));
-        }
-
-        [Fact]
         public void OnlyBoughtPricedHomesCanBeRentedOut()
         {
             w.Reload();

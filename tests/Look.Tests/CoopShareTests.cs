@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Il2CppSteamworks;
+using ModTests;
 using Xunit;
 
 namespace Look.Tests
@@ -18,7 +19,7 @@ namespace Look.Tests
 
         static bool InLobby() => (bool)Shared.GetMethod("InLobby").Invoke(null, new object[] { default(CSteamID) });
         static string HostData(string key) => (string)Shared.GetMethod("HostMemberData").Invoke(null, new object[] { Lobby, key });
-        static int Said(LookHost h, string part) { lock (h.Log) return h.Log.Count(l => l.Contains(part)); }
+        static int Said(string part) { lock (Play.Log) return Play.Log.Count(l => l.Contains(part)); }
 
         [Fact]
         public void LobbyCountsWithSomeoneElseInItOrAsAGuest()
@@ -43,12 +44,12 @@ namespace Look.Tests
                 Assert.Null(HostData("bc_board"));
                 _h.Host.Frames(42, 0.5f);
                 Assert.Null(HostData("bc_board"));
-                Assert.True(_h.Logged("Co-op: still waiting for the host's shared state (bc_board) after 20 s; lobby owner 1, 2 member(s)."));
+                Assert.True(Play.Logged("Co-op: still waiting for the host's shared state (bc_board) after 20 s; lobby owner 1, 2 member(s)."));
                 _h.Host.LobbyData(77, 0, "bc_board", "lobby copy");
                 Assert.Equal("lobby copy", HostData("bc_board"));
                 _h.Host.LobbyData(77, 1, "bc_board", "host's");
                 Assert.Equal("host's", HostData("bc_board"));
-                Assert.True(_h.Logged("Co-op: got the host's shared state (bc_board)."));
+                Assert.True(Play.Logged("Co-op: got the host's shared state (bc_board)."));
 
                 _h.Host.EnterLobby(1, true, 77, 1, 1, 2);           // on the owner's machine, only the lobby's data
                 Assert.Equal("lobby copy", HostData("bc_board"));
@@ -68,11 +69,11 @@ namespace Look.Tests
 
                 _h.Host.EnterLobby(1, true, 77, 1, 1, 2);
                 _h.Host.Frames(2);
-                int said = Said(_h, "Co-op: sharing mod state with 1 other player(s)");
+                int said = Said("Co-op: sharing mod state with 1 other player(s)");
                 _h.Host.LoadSave();
                 Shared.GetMethod("Set").Invoke(null, new object[] { "tree_lot", "built" });
                 _h.Host.Frames(2);
-                Assert.Equal(said + 1, Said(_h, "Co-op: sharing mod state with 1 other player(s)"));
+                Assert.Equal(said + 1, Said("Co-op: sharing mod state with 1 other player(s)"));
             }
             finally { _h.Host.LeaveLobby(); }
         }

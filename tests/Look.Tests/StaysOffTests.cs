@@ -1,8 +1,7 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 using MelonLoader;
+using ModTests;
 using Xunit;
 
 [assembly: MelonInfo(typeof(Look.Tests.Schedule2Melon), "Schedule 2", "2.0.0", "another author")]
@@ -13,21 +12,13 @@ namespace Look.Tests
     public sealed class LookHost
     {
         public readonly MelonHost.Host Host;
-        public readonly List<string> Log = new List<string>();
 
         public LookHost()
         {
-            MelonLogger.Logged += l => { lock (Log) Log.Add(l); };
-            Host = new MelonHost.Host(Path.Combine(Path.GetTempPath(), "look-tests-" + Guid.NewGuid().ToString("N")));
-            Host.Load(typeof(GalreNex.Core).Assembly);
-            Host.Load(typeof(TreehouseHideout.TreeCore).Assembly);
-            Host.Load(typeof(BattingCage.CageCore).Assembly);
-            Host.Start();
+            Host = Play.Start(Play.Root("look"), typeof(GalreNex.Core).Assembly, typeof(TreehouseHideout.TreeCore).Assembly, typeof(BattingCage.CageCore).Assembly);
             Host.LoadSave();
             Host.Frames(1);
         }
-
-        public bool Logged(string part) { lock (Log) return Log.Exists(l => l.Contains(part)); }
     }
 
     [CollectionDefinition("Look")]
@@ -47,18 +38,15 @@ namespace Look.Tests
         public void StaysOffBesideSchedule2()
         {
             Assert.Empty(_h.Host.Failed);
-            Assert.True(_h.Logged("[Look] GalreNex on:"));
+            Assert.True(Play.Logged("[Look] GalreNex on:"));
             var off = typeof(GalreNex.Core).GetField("_off", BindingFlags.NonPublic | BindingFlags.Static);
             int before;
-            lock (_h.Log) before = _h.Log.Count;
-            var second = new MelonHost.Host(Path.Combine(Path.GetTempPath(), "look-tests-" + Guid.NewGuid().ToString("N")));
-            second.Load(typeof(Schedule2Melon).Assembly);
-            second.Load(typeof(GalreNex.Core).Assembly);
+            lock (Play.Log) before = Play.Log.Count;
             try
             {
-                second.Start();
+                Play.Start(Play.Root("look"), typeof(Schedule2Melon).Assembly, typeof(GalreNex.Core).Assembly);
                 List<string> said;
-                lock (_h.Log) said = _h.Log.GetRange(before, _h.Log.Count - before);
+                lock (Play.Log) said = Play.Log.GetRange(before, Play.Log.Count - before);
                 Assert.Contains(said, l => l.Contains("Schedule 2 is installed") && l.Contains("GalreNex stays off"));
                 Assert.DoesNotContain(said, l => l.Contains("GalreNex on:"));
                 Assert.True((bool)off.GetValue(null));

@@ -7,6 +7,7 @@ using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Interaction;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppSteamworks;
+using ModTests;
 using UnityEngine;
 using Xunit;
 
@@ -119,7 +120,7 @@ namespace Look.Tests
                 Call(Shared, "Set", "tree_lot", "built");
                 _h.Host.Frames(1);
                 Assert.Equal("built", SteamMatchmaking.GetLobbyMemberData(new CSteamID(77), new CSteamID(1), "tree_lot"));
-                Assert.True(_h.Logged("Co-op: sharing mod state with 1 other player(s) in the lobby."));
+                Assert.True(Play.Logged("Co-op: sharing mod state with 1 other player(s) in the lobby."));
             }
             finally { _h.Host.LeaveLobby(); }
         }

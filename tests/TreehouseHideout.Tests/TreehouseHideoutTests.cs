@@ -9,10 +9,9 @@ using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.Instancing;
 using Il2CppScheduleOne.Map;
 using Il2CppScheduleOne.NPCs;
-using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Property;
-using Il2CppScheduleOne.Weather;
 using MelonHost;
+using ModTests;
 using Schedule2.Game;
 using UnityEngine;
 using Xunit;
@@ -22,17 +21,12 @@ namespace TreehouseHideout.Tests
     /// <summary>The Treehouse Hideout started once by the host, as MelonLoader starts it.</summary>
     public sealed class Hideout
     {
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "treehouse-tests-" + Guid.NewGuid().ToString("N"));
+        public readonly string Root = Play.Root("treehouse");
         public readonly Host Host;
         /// <summary>A spot as the mod saves it: "x,y,z,yaw".</summary>
         public const string Spot = "12.50,3.25,-30.75,90.0";
 
-        public Hideout()
-        {
-            Host = new Host(Root);
-            Host.Load(typeof(TreeCore).Assembly);
-            Host.Start();
-        }
+        public Hideout() { Host = Play.Start(Root, typeof(TreeCore).Assembly); }
 
         public string SaveFolder => Path.Combine(Root, "UserData", "Saves", "SaveGame_1");
         public string ModSaves => Path.Combine(Root, "UserData", "TreehouseHideout", "Saves");
@@ -55,7 +49,6 @@ namespace TreehouseHideout.Tests
         }
 
         public static Vector3 At(float x, float y, float z) => TreeLot.Root.transform.TransformPoint(new Vector3(x, y, z));
-        public static Transform Me => Player.Local.transform;
         public static string Hint => (string)typeof(TreeLot).GetField("_hint", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
         /// <summary>Whether the spot this save keeps is at x, y, z facing yaw, to a hundredth.</summary>
@@ -69,13 +62,6 @@ namespace TreehouseHideout.Tests
         {
             S1API.Money.Money.CreateOnlineTransaction("test", bank - S1API.Money.Money.GetOnlineBalance(), 1f, "");
             S1API.Money.Money.ChangeCashBalance(cash - S1API.Money.Money.GetCashBalance());
-        }
-
-        /// <summary>The use key, pressed for one frame.</summary>
-        public void Use()
-        {
-            Host.Press(FortifyApi.UseKey);
-            Host.Frames(1);
         }
 
         public string ModFile() => Directory.GetFiles(ModSaves, "*.json").Single();
@@ -111,10 +97,10 @@ namespace TreehouseHideout.Tests
             g.NewGame();
             g.Load();
             Hideout.Money(20000f, 15000f);
-            Hideout.Me.position = TreeLot.Root.transform.Find("ForSale").position;
+            Play.Me.position = TreeLot.Root.transform.Find("ForSale").position;
             g.Host.Frames(1);
             Assert.Equal("[E] Buy the Treehouse Hideout ($30,000)", Hideout.Hint);
-            g.Use();
+            g.Host.Tap(FortifyApi.UseKey);
             Assert.True(TreeLot.Owned);
             Assert.Equal((0f, 5000f), (S1API.Money.Money.GetOnlineBalance(), S1API.Money.Money.GetCashBalance()));
             Assert.False(TreeLot.Root.transform.Find("ForSale").gameObject.activeSelf);
@@ -128,16 +114,16 @@ namespace TreehouseHideout.Tests
             g.NewGame();
             g.Load();
             TreeLot.Owned = true;
-            Hideout.Me.position = Hideout.At(0f, 0f, -1.5f);
+            Play.Me.position = Hideout.At(0f, 0f, -1.5f);
             g.Host.Frames(1);
             Assert.Equal("[E] Climb the ladder up to the treehouse", Hideout.Hint);
-            g.Use();
+            g.Host.Tap(FortifyApi.UseKey);
             g.Host.Frames(150);
-            Assert.True(Vector3.Distance(Hideout.At(0f, 15.1f, -1.6f), Hideout.Me.position) < 0.001f);
+            Assert.True(Vector3.Distance(Hideout.At(0f, 15.1f, -1.6f), Play.Me.position) < 0.001f);
             Assert.Equal("[E] Climb down the ladder", Hideout.Hint);
-            g.Use();
+            g.Host.Tap(FortifyApi.UseKey);
             g.Host.Frames(150);
-            Assert.True(Vector3.Distance(Hideout.At(0f, 0.08f, -1.5f), Hideout.Me.position) < 0.001f);
+            Assert.True(Vector3.Distance(Hideout.At(0f, 0.08f, -1.5f), Play.Me.position) < 0.001f);
         }
 
         [Fact]
@@ -145,13 +131,11 @@ namespace TreehouseHideout.Tests
         {
             g.NewGame();
             g.Load();
-            var rain = new GameObject("Rain").AddComponent<RainController>();
-            var drops = new GameObject("Drops").AddComponent<MeshRenderer>();
-            drops.transform.SetParent(rain.transform, false);
-            Hideout.Me.position = Hideout.At(0f, 15.5f, 1f);
+            var drops = Play.Rain();
+            Play.Me.position = Hideout.At(0f, 15.5f, 1f);
             g.Host.Frames(1, 0.3f);
             Assert.False(drops.enabled);
-            Hideout.Me.position = Hideout.At(0f, 0f, 20f);
+            Play.Me.position = Hideout.At(0f, 0f, 20f);
             g.Host.Frames(1, 0.3f);
             Assert.True(drops.enabled);
             g.Host.Save();
@@ -179,9 +163,7 @@ namespace TreehouseHideout.Tests
         public void StaysOffWhenScheduleTwoIsLoaded()
         {
             var other = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("EldeLio.Schedule2"), AssemblyBuilderAccess.RunAndCollect);
-            var host = new Host(g.Root);
-            host.Load(typeof(TreeCore).Assembly);
-            host.Start();
+            Play.Start(g.Root, typeof(TreeCore).Assembly);
             bool off = TreeCore.Off;
             TreeCore.Off = false;
             GC.KeepAlive(other);

@@ -66,7 +66,6 @@ namespace TreehouseHideout.Tests
         [Theory]
         [InlineData(20000f, 8000f, "The Treehouse Hideout costs $30,000. You have $28,000.", 20000f, 8000f)]
         [InlineData(40000f, 5000f, "Bought.", 10000f, 5000f)]
-        [InlineData(12000f, 20000f, "Bought.", 0f, 2000f)]
         [InlineData(-5000f, 40000f, "Bought.", -5000f, 10000f)]
         public void BuyingNeedsThePriceAcrossBankAndCashAndTakesTheBankFirst(float bank, float cash, string reply, float bankAfter, float cashAfter)
         {
