@@ -1,6 +1,6 @@
-// Stand-in for the game's building tools (Il2CppScheduleOne.Building) and beds
-// (Il2CppScheduleOne.ObjectScripts): the build manager's ghost materials, the build tool in hand,
-// grid items built on a grid's tile, and its build sound, which plays nothing; the bed's earliest sleep time, 0 unless set.
+// Stand-in for the game's building tools (Il2CppScheduleOne.Building): the build manager's ghost
+// materials, the build tool in hand, grid items built on a grid's tile, and its build sound, which
+// plays nothing.
 using Il2CppScheduleOne.DevUtilities;
 using UnityEngine;
 
@@ -28,14 +28,6 @@ namespace Il2CppScheduleOne.Building
     /// <summary>The grid build tool's per-frame part.</summary>
     public class BuildUpdate_Grid : MonoBehaviour
     {
-    }
-}
-
-namespace Il2CppScheduleOne.ObjectScripts
-{
-    public class Bed : MonoBehaviour
-    {
-        public static int MIN_SLEEP_TIME;
     }
 }
 

@@ -1,6 +1,7 @@
-// Stand-in for the game's customers (Il2CppScheduleOne.Economy): the deal and delivery methods the
-// mods patch; forcing a deal offer offers one and tells the player. A customer orders from the
-// listed products; a contract asks for the first one orderable, and an offered contract is kept.
+// Stand-in for the game's customers and dealers (Il2CppScheduleOne.Economy): the deal and delivery
+// methods the mods patch; forcing a deal offer goes through the offer and the player's notice. A
+// customer orders from the listed products; a contract asks for the first one orderable, and an
+// offered contract is kept. A dealer sells from the products in his slots.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.Product;
 using Il2CppScheduleOne.Quests;
@@ -118,10 +119,7 @@ namespace Il2CppScheduleOne.Economy
         public EDrugType DrugType;
         public float Affinity;
     }
-}
 
-namespace Il2CppScheduleOne.Economy
-{
     /// <summary>A dealer working for the player: he sells from the product in his slots.</summary>
     public class Dealer : NPCs.NPC
     {

@@ -1,6 +1,8 @@
 // Stand-in for the game's characters (Il2CppScheduleOne.NPCs, .AvatarFramework, .NPCs.Relation,
-// the supplier in .Economy): every NPC created is in NPCRegistry until the next save load; an NPC
-// keeps its id, names, conversation, movement, avatar and relation data; a supplier its unlock state. The movement and animation methods the mods patch are real methods.
+// .NPCs.Behaviour, the supplier, its stash and the dead drops in .Economy): every NPC created is in
+// NPCRegistry until the next save load; an NPC keeps its id, names, conversation, movement, avatar
+// and relation data; a supplier its unlock state. The movement and animation methods the mods
+// patch are real methods.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 

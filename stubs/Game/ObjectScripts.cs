@@ -1,6 +1,6 @@
 // Stand-in for the game's station objects (Il2CppScheduleOne.ObjectScripts, .Temperature,
-// .UI.Stations): the mixing station and its operation, the
-// packaging station, air conditioners and drying racks, and the temperature at a point.
+// .UI.Stations): the mixing station and its operation, the packaging station, air conditioners,
+// drying racks and beds (the earliest sleep time, 0 unless set), and the temperature at a point.
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.ItemFramework;
@@ -51,6 +51,11 @@ namespace Il2CppScheduleOne.ObjectScripts
         public enum EMode { Off, Cooling, Heating }
         public EMode CurrentMode;
         public Temperature.TemperatureEmitter TemperatureEmitter;
+    }
+
+    public class Bed : MonoBehaviour
+    {
+        public static int MIN_SLEEP_TIME;
     }
 
     public class DryingRack : MonoBehaviour

@@ -56,8 +56,7 @@ namespace Il2CppScheduleOne.Persistence
             var registry = new GameObject("Registry");
             UnityEngine.Object.DontDestroyOnLoad(registry);
             registry.AddComponent<Registry>();
-            foreach (var id in new[] { "grandfatherclock" })
-                if (!Registry.ItemExists(id)) ScriptableObject.CreateInstance<StorableItemDefinition>().ID = id;
+            Base<StorableItemDefinition>("grandfatherclock", null);
             // The game's own packagings and first strain, which every world has.
             Base<Product.Packaging.PackagingDefinition>("baggie", "Baggie", p =>
             {
@@ -227,14 +226,13 @@ namespace Il2CppScheduleOne.Persistence
             return av.AddComponent<AvatarFramework.Avatar>();
         }
 
-        static T Base<T>(string id, string name, Action<T> set) where T : ItemFramework.ItemDefinition
+        /// <summary>One of the game's own items, made once.</summary>
+        static void Base<T>(string id, string name, Action<T> set = null) where T : ItemFramework.ItemDefinition
         {
-            var d = Registry.GetItem<T>(id);
-            if (d != null) return d;
-            d = ScriptableObject.CreateInstance<T>();
+            if (Registry.GetItem<T>(id) != null) return;
+            var d = ScriptableObject.CreateInstance<T>();
             d.ID = id; d.Name = name;
-            set(d);
-            return d;
+            set?.Invoke(d);
         }
     }
 

@@ -1,9 +1,8 @@
 // Stand-in for the game's player (Il2CppScheduleOne.PlayerScripts): the local player and the list of
-// players, its movement, which keeps its flags and moves the player on a teleport, its camera and
-// its hotbar with the slot in hand. Taking a product is a real method, which mods patch.
+// players, its movement, which keeps its flags and moves the player on a teleport, its camera
+// (turned and moved at once) and its hotbar with the slot in hand. Taking a product is a real
+// method, which mods patch.
 using System.Runtime.CompilerServices;
-// players, its movement, which keeps its flags and moves the player on a teleport, its camera (turned and moved at once) and
-// its hotbar with the slot in hand.
 using Il2CppScheduleOne.DevUtilities;
 using UnityEngine;
 

@@ -1,8 +1,9 @@
 // Stand-in for the game's properties (Il2CppScheduleOne.Property): a place with its code, name and
 // price, the items built, the workers in it, its build grids and the boxes bounding its ground.
-// Properties lists every place in the world and OwnedProperties the places the player owns. PropertyManager finds a place by code, loads a
-// save's property data into it, and writes the places' data into a save, deleting the files of
-// places it no longer writes. The methods the mods patch are real methods.
+// Properties lists every place in the world and OwnedProperties the places the player owns.
+// PropertyManager finds a place by code, loads a save's property data into it, and writes the
+// places' data into a save, deleting the files of places it no longer writes. The methods the mods
+// patch are real methods. The grids (.Tiles) and the registry of objects by id are here too.
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;

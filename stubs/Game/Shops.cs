@@ -1,7 +1,8 @@
-// Stand-in for the game's phone screens (Il2CppScheduleOne.UI.Phone,
-// .UI.Phone.Delivery, .UI.Phone.Messages, .UI.Phone.ProductManagerApp, .UI.Relations): shops
-// with their listings, the delivery app's shop pages, the phone's order list, the product
-// manager's rows and the relation circles (the shops themselves are in UI.cs). Nothing is drawn.
+// Stand-in for the game's phone screens (Il2CppScheduleOne.UI.Phone, .UI.Phone.Delivery,
+// .UI.Phone.Messages, .UI.Phone.ProductManagerApp, .UI.Relations): a supplier's order screen with
+// its cart, the Delivery app with a row per shop and each shop's page of listings, the Products
+// app's sections and entries, and the relation circles (the shops themselves and the phone are in
+// UI.cs). Nothing is drawn.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;

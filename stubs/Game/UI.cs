@@ -1,7 +1,7 @@
-// Stand-in for the game's menus, loading screen, notifications, phone and shops (Il2CppScheduleOne.UI, .UI.Phone,
-// .UI.Shop). Nothing is shown: a notification goes nowhere, the phone and the sleep menu keep
-// whether they are open, and a shop keeps its name and the items it lists. AllShops lists every
-// shop made, until the next save load.
+// Stand-in for the game's menus, loading screen, notifications, deal popup, phone and shops
+// (Il2CppScheduleOne.UI, .UI.Phone, .UI.Shop). Nothing is shown: a notification goes nowhere, the
+// phone, the sleep menu and the loading screen keep whether they are open, and a shop keeps its
+// name and the items it lists. AllShops lists every shop made, until the next save load.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
 using UnityEngine;

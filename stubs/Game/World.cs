@@ -1,8 +1,9 @@
 // Stand-in for the game's world objects the mods look for: storage (Il2CppScheduleOne.Storage),
-// rain and the weather's enclosures (.Weather), instanced scenery (.Instancing), rustling foliage and the map's regions (.Map),
-// contracts (.Quests) and special customer groups (.SpecialCustomers). They keep what is set on
-// them; the world made by the host's save load has none of them but the weather's manager and
-// the baggie's stored model.
+// rain and the weather's enclosures (.Weather), instanced scenery (.Instancing), rustling foliage,
+// points of interest and the map's regions (.Map), contracts (.Quests) and special customer groups
+// (.SpecialCustomers). They keep what is set on them; the world made by the host's save load has
+// none of them but the weather's manager, and the game's boot gives the baggie and the painkiller
+// their stored models.
 using Il2CppScheduleOne.DevUtilities;
 using UnityEngine;
 
@@ -126,7 +127,7 @@ namespace Il2CppScheduleOne.Instancing
 
 namespace Il2CppScheduleOne.Map
 {
-    /// <summary>The map's regions; a character keeps the one it lives in.</summary>
+    /// <summary>Foliage that rustles as the player passes; nothing is heard.</summary>
     public class FoliageRustleSound : MonoBehaviour
     {
     }
@@ -136,6 +137,7 @@ namespace Il2CppScheduleOne.Map
     {
     }
 
+    /// <summary>The map's regions; a character keeps the one it lives in.</summary>
     public enum EMapRegion { Northtown, Westville, Downtown, Docks, Suburbia, Uptown }
 
     public class MapRegionData : Il2CppSystem.Object

@@ -1,7 +1,6 @@
-// Stand-in for Il2CppInterop's object base and arrays: managed objects play the part of the
-// native ones, so a cast is a managed cast and a pointer is a number unique to each object (a
-// struct array's is the address of its pinned items, behind a native array's header).
-// native ones, so a cast is a managed cast and a pointer is a number unique to each object; the
+// Stand-in for Il2CppInterop's object base, arrays and native runtime calls: managed objects play
+// the part of the native ones, so a cast is a managed cast and a pointer is a number unique to each
+// object (a struct array's is the address of its pinned items, behind a native array's header); the
 // native class and field lookups find nothing.
 using System;
 using System.Collections;

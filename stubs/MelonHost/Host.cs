@@ -88,10 +88,9 @@ namespace MelonHost
             GameLifecycle.LoadComplete();
         }
 
-        /// <summary>Holds a game button down for the next frame.</summary>
+        /// <summary>Presses a game button for the next frame.</summary>
         public void Press(GameInput.ButtonCode button) => GameInput.Pressed.Add(button);
 
-        /// <summary>Runs frames: coroutines, OnUpdate, OnFixedUpdate, OnLateUpdate and OnGUI per frame.</summary>
         /// <summary>Presses a key or mouse button (KeyCode.Mouse0 + n) for the next frame.</summary>
         public void Press(KeyCode key) => Input.Pressed.Add(key);
 

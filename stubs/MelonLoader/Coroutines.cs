@@ -1,7 +1,7 @@
 // Stand-in for MelonCoroutines: the host steps every running coroutine once a frame. A yielded
-// null waits a frame, WaitForSeconds and WaitForSecondsRealtime wait their seconds, and a yielded IEnumerator runs to its end
-// before its caller goes on.
-// A wait counts seconds of the unscaled clock, which the host advances with game time.
+// null waits a frame, WaitForSeconds and WaitForSecondsRealtime wait their seconds (of the unscaled
+// clock, which the host advances with game time), and a yielded IEnumerator runs to its end before
+// its caller goes on.
 using System;
 using System.Collections;
 using System.Collections.Generic;

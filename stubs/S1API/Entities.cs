@@ -1,7 +1,8 @@
 // Stand-in for S1API's NPCs (S1API.Entities, .Map, .Economy): custom NPCs are the NPC
 // subclasses of the loaded mods, created (ConfigurePrefab, then OnCreated) when a save loads;
 // the prefab builder keeps what it is given. A supplier gets its shop, with an unmatched row in the
-// Delivery app, and, where the world has its dead drop, its stash there. NPCs gone with a scene are made again at the next load.
+// Delivery app, and, where the world has its dead drop, its stash there. NPCs gone with a scene
+// are made again at the next load.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

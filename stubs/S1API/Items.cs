@@ -1,7 +1,7 @@
 // Stand-in for S1API's items (S1API.Items, .Items.Storable): a definition wraps the game's item
-// definition (a product or packaging as its own wrapper), ItemManager finds one by id, and ItemCreator's builders make a new storable item in the game's item registry and
-// hand back its wrapper. An equippable made by its builder keeps its name and what the
-// player may do with it.
+// definition (a product or packaging as its own wrapper), ItemManager finds one by id, and
+// ItemCreator's builders make a new storable item in the game's item registry and hand back its
+// wrapper. An equippable made by its builder keeps its name and what the player may do with it.
 using Il2CppScheduleOne.ItemFramework;
 using UnityEngine;
 

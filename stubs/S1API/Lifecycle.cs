@@ -1,8 +1,8 @@
 // Stand-in for S1API's game lifecycle events (S1API.Lifecycle). The host raises them where the game
 // would: pre-load once the loaded world is there, load complete after a save loads (with the phone
 // apps made and the saved custom products restored first), save start before a save (then the
-// custom products are saved), pre-scene-change before leaving the scene. A handler that throws is logged and the others
-// still run.
+// custom products are saved), pre-scene-change before leaving the scene. A handler that throws is
+// logged and the others still run.
 using System;
 using System.Runtime.CompilerServices;
 using MelonLoader;

@@ -44,7 +44,7 @@ namespace S1API.Products
 
     public class ProductDefinition : S1API.Items.ItemDefinition
     {
-        internal new readonly G.ProductDefinition S1;
+        internal readonly G.ProductDefinition S1;
         internal ProductDefinition(G.ProductDefinition d) : base(d) { S1 = d; }
         public float Price => S1.Price;
     }

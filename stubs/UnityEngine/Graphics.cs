@@ -1,7 +1,8 @@
 // Stand-in for Unity's graphics objects: textures keep their pixels (the graphics card's copies
 // copy them), sprites their texture, and meshes, materials, renderers, lights and cameras their
-// settings; nothing is rendered, and images are decoded (PNG, JPEG, through StbImageSharp) but not encoded. Camera.main is the first active camera tagged
-// "MainCamera". The screen is a fixed 1920x1080.
+// settings; nothing is rendered, and images are decoded (PNG, JPEG, through StbImageSharp) but not
+// encoded. Camera.main is the first active camera tagged "MainCamera". The screen is a fixed
+// 1920x1080.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -431,7 +432,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>No image codec runs here: nothing decodes into a texture and encoding gives no bytes.</summary>
+    /// <summary>Images decode through StbImageSharp; nothing is encoded, so encoding gives no bytes.</summary>
     public static class ImageConversion
     {
         public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data) => LoadImage(tex, data, false);

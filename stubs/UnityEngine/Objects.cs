@@ -18,7 +18,7 @@ namespace UnityEngine
         static int _nextId;
         internal static readonly List<Object> Live = new();
 
-        readonly int _id = ++_nextId;
+        int _id = ++_nextId;
         internal bool Destroyed;
         internal bool KeepOnLoad;
 
@@ -82,10 +82,10 @@ namespace UnityEngine
             return copy;
         }
 
+        /// <summary>A copy made field by field gets its own id and joins the live objects.</summary>
         internal void Register()
         {
-            typeof(Object).GetField("_id", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .SetValue(this, ++_nextId);
+            _id = ++_nextId;
             Destroyed = false;
             Live.Add(this);
         }

@@ -1,6 +1,7 @@
 // Stand-in for the Scriptable Render Pipeline's volumes and settings (UnityEngine.Rendering) and the
-// Universal Render Pipeline's effects, renderer features and camera data (UnityEngine.Rendering.Universal). Profiles and
-// parameters keep what is set on them; nothing is rendered.
+// Universal Render Pipeline's effects, renderer features and camera data
+// (UnityEngine.Rendering.Universal). Profiles and parameters keep what is set on them; nothing is
+// rendered.
 using System;
 using System.Collections.Generic;
 
