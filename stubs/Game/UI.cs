@@ -86,7 +86,6 @@ namespace Il2CppScheduleOne.UI.Shop
         /// <summary>A shop tab the item is listed under.</summary>
         public sealed class CategoryInstance : Il2CppSystem.Object
         {
-            public string Category;
         }
     }
 }

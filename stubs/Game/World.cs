@@ -181,7 +181,6 @@ namespace Il2CppScheduleOne.Quests
     /// <summary>A deal the player has taken on: what the customer is paid for on handover.</summary>
     public class Contract : Il2CppSystem.Object
     {
-        public ProductList ProductList = new();
         public float Payment;
     }
 }

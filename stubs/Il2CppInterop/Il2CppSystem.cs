@@ -25,7 +25,6 @@ namespace Il2CppSystem
 
     public class Action<T> : Delegate
     {
-        public void Invoke(T arg) => ((System.Action<T>)Managed)?.Invoke(arg);
     }
 
     public class Tuple<T1, T2> : Object
@@ -67,8 +66,6 @@ namespace Il2CppSystem.Collections.Generic
         public bool Remove(T item) => _items.Remove(item);
         public void RemoveAt(int i) => _items.RemoveAt(i);
         public bool Contains(T item) => _items.Contains(item);
-        public int IndexOf(T item) => _items.IndexOf(item);
-        public void Insert(int i, T item) => _items.Insert(i, item);
         public void Clear() => _items.Clear();
         public T[] ToArray() => _items.ToArray();
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
@@ -78,7 +75,6 @@ namespace Il2CppSystem.Collections.Generic
     public class Dictionary<TKey, TValue> : Il2CppSystem.Object
     {
         readonly System.Collections.Generic.Dictionary<TKey, TValue> _items = new();
-        public int Count => _items.Count;
         public TValue this[TKey key] { get => _items[key]; set => _items[key] = value; }
         public bool TryGetValue(TKey key, out TValue value) => _items.TryGetValue(key, out value);
         public void Clear() => _items.Clear();

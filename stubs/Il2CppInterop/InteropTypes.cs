@@ -36,7 +36,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected readonly T[] Items;
         protected Il2CppArrayBase(T[] items) { Items = items ?? Array.Empty<T>(); }
         public int Length => Items.Length;
-        public int Count => Items.Length;
         public T this[int i] { get => Items[i]; set => Items[i] = value; }
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();

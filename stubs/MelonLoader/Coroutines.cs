@@ -27,11 +27,6 @@ namespace MelonLoader
             return r;
         }
 
-        public static void Stop(object token)
-        {
-            if (token is Routine r) Running.Remove(r);
-        }
-
         /// <summary>Runs each coroutine up to its next wait. The host calls it once a frame.</summary>
         internal static void Process(float now)
         {
@@ -49,7 +44,5 @@ namespace MelonLoader
                 if (r.Frames.Count == 0) Running.Remove(r);
             }
         }
-
-        internal static void Clear() => Running.Clear();
     }
 }

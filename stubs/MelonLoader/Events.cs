@@ -10,7 +10,6 @@ namespace MelonLoader
     {
         readonly List<LemonAction<T1, T2>> _handlers = new();
         public void Subscribe(LemonAction<T1, T2> action, int priority = 0, bool unsubscribeOnFirstInvocation = false) => _handlers.Add(action);
-        public void Unsubscribe(LemonAction<T1, T2> action) => _handlers.Remove(action);
 
         internal void Invoke(T1 arg1, T2 arg2)
         {

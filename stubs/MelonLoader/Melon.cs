@@ -36,7 +36,6 @@ namespace MelonLoader
         /// <summary>The mods the host has loaded, in load order.</summary>
         public static IReadOnlyList<MelonMod> RegisteredMelons => Registered;
         internal static void Register(MelonMod m) => Registered.Add(m);
-        internal static void ClearRegistered() => Registered.Clear();
 
         public virtual void OnInitializeMelon() { }
         public virtual void OnLateInitializeMelon() { }
@@ -64,23 +63,16 @@ namespace MelonLoader
         }
 
         public static void Msg(string text) => Write(null, null, text);
-        public static void Msg(object o) => Write(null, null, o?.ToString());
         public static void Warning(string text) => Write(null, "Warning", text);
-        public static void Warning(object o) => Write(null, "Warning", o?.ToString());
         public static void Error(string text) => Write(null, "Error", text);
-        public static void Error(object o) => Write(null, "Error", o?.ToString());
 
         public class Instance
         {
             readonly string _name;
             public Instance(string name) { _name = name; }
             public void Msg(string text) => Write(_name, null, text);
-            public void Msg(object o) => Write(_name, null, o?.ToString());
             public void Warning(string text) => Write(_name, "Warning", text);
-            public void Warning(object o) => Write(_name, "Warning", o?.ToString());
             public void Error(string text) => Write(_name, "Error", text);
-            public void Error(object o) => Write(_name, "Error", o?.ToString());
-            public void Error(string text, Exception e) => Write(_name, "Error", text + "\n" + e);
         }
     }
 }

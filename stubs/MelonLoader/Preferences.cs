@@ -41,9 +41,6 @@ namespace MelonLoader
             return _file.TryGetValue(category, out var c) && c.TryGetValue(entry, out var v) ? v : null;
         }
 
-        /// <summary>Forgets every category and the file's cache; the host calls it between runs.</summary>
-        internal static void Reset() { Categories.Clear(); _file = null; }
-
         public static MelonPreferences_Category CreateCategory(string identifier) => CreateCategory(identifier, identifier);
         public static MelonPreferences_Category CreateCategory(string identifier, string displayName)
         {
@@ -166,9 +163,8 @@ namespace MelonLoader
 
 namespace MelonLoader.Preferences
 {
-    /// <summary>Checks a value given to an entry; the entries here take every value.</summary>
+    /// <summary>Checks a value given to an entry; the entries here take every value, so none is asked.</summary>
     public abstract class ValueValidator
     {
-        public abstract bool IsValid(object value);
     }
 }

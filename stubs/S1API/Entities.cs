@@ -42,7 +42,6 @@ namespace S1API.Entities
         public string LastName => Prefab?.Last;
         public string FullName => (FirstName + " " + LastName).Trim();
         public GameObject gameObject { get; protected set; }
-        public Transform transform => gameObject?.transform;
         public NPCAppearance Appearance { get; } = new();
         public NPCSchedule Schedule { get; } = new();
         public Il2CppScheduleOne.NPCs.NPC S1NPC { get; private set; }
@@ -101,8 +100,6 @@ namespace S1API.Entities
                         catch (Exception e) { MelonLoader.MelonLogger.Error("NPC " + t.Name + " couldn't be created: " + e); }
                     }
         }
-
-        internal static void ClearAll() => Made.Clear();
     }
 
     /// <summary>The player's standing with an NPC, kept in the game NPC's relation data.</summary>

@@ -17,7 +17,6 @@ namespace S1API.Items
         internal readonly Il2CppScheduleOne.ItemFramework.ItemDefinition S1ItemDefinition;
         internal ItemDefinition(Il2CppScheduleOne.ItemFramework.ItemDefinition definition) { S1ItemDefinition = definition; }
         public string ID => S1ItemDefinition.ID;
-        public string Name => S1ItemDefinition.Name;
     }
 
     public static class ItemManager
@@ -59,7 +58,6 @@ namespace S1API.Items.Storable
     public sealed class StorableItemDefinition : ItemDefinition
     {
         internal StorableItemDefinition(Il2CppScheduleOne.ItemFramework.StorableItemDefinition definition) : base(definition) { }
-        public float BasePurchasePrice => ((Il2CppScheduleOne.ItemFramework.StorableItemDefinition)S1ItemDefinition).BasePurchasePrice;
     }
 
     public sealed class StorableItemDefinitionBuilder

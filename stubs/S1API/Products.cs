@@ -46,7 +46,6 @@ namespace S1API.Products
     {
         internal readonly G.ProductDefinition S1;
         internal ProductDefinition(G.ProductDefinition d) : base(d) { S1 = d; }
-        public float Price => S1.Price;
     }
 
     public sealed class CustomProductDefinition : ProductDefinition
@@ -146,7 +145,7 @@ namespace S1API.Products
 
     public sealed class ProductPresentationProfile
     {
-        public Func<GameObject> Loose, Functional, Icon3D;
+        public Func<GameObject> Loose, Functional;
         public Func<Sprite> Icon;
         public ProductPresentationTransform LoosePose, IconPose;
     }
@@ -195,10 +194,10 @@ namespace S1API.Products
         public ProductMixingOutputDefinition(string name, ProductKind kind, float price) { Name = name; Kind = kind; Price = price; }
     }
 
-    /// <summary>What a mix's output is made from: the source product, its price and the new mix's name.</summary>
+    /// <summary>What a mix's output is made from: the source product's price and the new mix's name.</summary>
     public sealed class ProductMixingOutputRequest
     {
-        public string SourceProductId, MixName;
+        public string MixName;
         public float SourcePrice;
     }
 

@@ -35,7 +35,6 @@ namespace Il2CppSteamworks
             Lobbies.TryGetValue(lobby.m_SteamID, out var l) && index >= 0 && index < l.Members.Count ? new CSteamID(l.Members[index]) : default;
         public static CSteamID GetLobbyOwner(CSteamID lobby) => Lobbies.TryGetValue(lobby.m_SteamID, out var l) ? new CSteamID(l.Owner) : default;
         public static string GetLobbyData(CSteamID lobby, string key) => Data.TryGetValue((lobby.m_SteamID, 0, key), out var v) ? v : "";
-        public static bool SetLobbyData(CSteamID lobby, string key, string value) { Data[(lobby.m_SteamID, 0, key)] = value; return true; }
         public static string GetLobbyMemberData(CSteamID lobby, CSteamID member, string key) =>
             Data.TryGetValue((lobby.m_SteamID, member.m_SteamID, key), out var v) ? v : "";
         /// <summary>Sets the signed-in user's own data in the lobby.</summary>

@@ -21,7 +21,6 @@ namespace UnityEngine
         public EventType type { get; set; }
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
-        public KeyCode keyCode { get; set; }
         public void Use() => type = EventType.Layout;
     }
 
@@ -33,7 +32,6 @@ namespace UnityEngine
 
     public sealed class GUIContent
     {
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
         public string text { get; set; }
     }
@@ -48,8 +46,6 @@ namespace UnityEngine
             richText = other.richText; border = other.border; padding = other.padding; margin = other.margin; clipping = other.clipping;
         }
         public GUIStyleState normal { get; set; } = new();
-        public GUIStyleState hover { get; set; } = new();
-        public GUIStyleState active { get; set; } = new();
         public RectOffset border { get; set; } = new();
         public RectOffset padding { get; set; } = new();
         public RectOffset margin { get; set; } = new();
@@ -69,8 +65,6 @@ namespace UnityEngine
     {
         public Font font { get; set; }
         public GUIStyle label { get; set; } = new() { wordWrap = true };
-        public GUIStyle box { get; set; } = new();
-        public GUIStyle button { get; set; } = new();
     }
 
     public static class GUI
@@ -78,16 +72,9 @@ namespace UnityEngine
         public static GUISkin skin { get; set; } = new();
         public static Color color { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
-        public static int depth { get; set; }
-        public static void Label(Rect position, string text) { }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Box(Rect position, string text) { }
-        public static void Box(Rect position, string text, GUIStyle style) { }
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
-        public static bool Button(Rect position, string text) => false;
     }
 }

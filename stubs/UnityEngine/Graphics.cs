@@ -36,7 +36,6 @@ namespace UnityEngine
     /// <summary>A texture keeping its pixels, so reads and writes of them work.</summary>
     public sealed class Texture2D : Texture
     {
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height, format, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear)
         {
@@ -179,7 +178,6 @@ namespace UnityEngine
         readonly HashSet<string> _passesOff = new();
         public void SetShaderPassEnabled(string pass, bool enabled) { if (enabled) _passesOff.Remove(pass); else _passesOff.Add(pass); }
         public void SetTexture(string name, Texture t) => _props[name] = t;
-        public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null;
         public Vector2 mainTextureScale { get; set; } = Vector2.one;
         public Vector2 mainTextureOffset { get; set; }
         public void SetTextureScale(string name, Vector2 v) => _props[name + "_ST.scale"] = v;
@@ -189,7 +187,6 @@ namespace UnityEngine
         public void SetColor(string name, Color c) => _props[name] = c;
         public Color GetColor(string name) => _props.TryGetValue(name, out var v) && v is Color c ? c : default;
         public void SetFloat(string name, float f) => _props[name] = f;
-        public float GetFloat(string name) => _props.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
@@ -477,7 +474,6 @@ namespace UnityEngine
     {
         /// <summary>Every object of the type that exists, active or not.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().ToArray();
-        public static void UnloadUnusedAssets() { }
 
         static readonly Dictionary<string, Object> Builtin = new();
 

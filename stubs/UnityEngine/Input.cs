@@ -35,12 +35,9 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => Pressed.Contains(key);
         public static bool GetKey(KeyCode key) => Pressed.Contains(key) || Held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => false;
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => false;
         public static bool anyKeyDown => false;
-        public static bool anyKey => false;
         public static string inputString => "";
         public static Vector3 mousePosition => Vector3.zero;
     }
@@ -89,7 +86,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         public bool isPressed => false;
         public bool wasPressedThisFrame => false;
-        public bool wasReleasedThisFrame => false;
     }
 
     public class KeyControl : ButtonControl

@@ -11,7 +11,6 @@ namespace UnityEngine
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
 
     public class Object : Il2CppSystem.Object
     {
@@ -66,14 +65,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)original.CloneObject(null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.CloneObject(parent);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var c = (T)original.CloneObject(null);
-            var t = (c as GameObject)?.transform ?? (c as Component)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
-            return c;
-        }
-
         /// <summary>Copies this object; a GameObject copies its components and children.</summary>
         internal virtual Object CloneObject(Transform parent)
         {
@@ -99,9 +90,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             Live.OfType<T>().Where(o => includeInactive || Active(o)).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sort) where T : Object => FindObjectsOfType<T>();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sort) where T : Object =>
-            FindObjectsOfType<T>(inactive == FindObjectsInactive.Include);
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
     }
 
     public sealed class GameObject : Object
@@ -109,7 +97,6 @@ namespace UnityEngine
         internal readonly List<Component> Components = new();
         bool _active = true;
 
-        public GameObject() : this("New Game Object") { }
         public SceneManagement.Scene scene => new() { Of = this };
         public GameObject(string name)
         {
@@ -118,13 +105,7 @@ namespace UnityEngine
             t.Attach(this);
             Components.Add(t);
         }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var c in components) AddComponent(c);
-        }
-
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
@@ -214,15 +195,6 @@ namespace UnityEngine
                 }
             return default;
         }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var found = new List<T>();
-            for (var t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) found.AddRange(t.gameObject.GetComponents<T>());
-            return found.ToArray();
-        }
-
         /// <summary>An active object by name, or by a path of names from a root.</summary>
         public static GameObject Find(string name)
         {
@@ -291,20 +263,15 @@ namespace UnityEngine
 
         public GameObject gameObject => _go;
         public Transform transform => _go?.transform;
-        public string tag { get => _go.tag; set => _go.tag = value; }
         public bool CompareTag(string t) => _go.CompareTag(t);
 
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public Component GetComponent(Type type) => _go.GetComponent(type);
         public T[] GetComponents<T>() => _go.GetComponents<T>();
         public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => _go.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => _go.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => _go.GetComponentsInParent<T>(includeInactive);
 
         internal override Object CloneObject(Transform parent)
         {
@@ -327,7 +294,6 @@ namespace UnityEngine
     {
         public readonly Type[] Types;
         public RequireComponent(Type type) { Types = new[] { type }; }
-        public RequireComponent(Type type, Type type2) { Types = new[] { type, type2 }; }
     }
 
     public class Behaviour : Component
@@ -384,8 +350,6 @@ namespace UnityEngine
             _parent.Children.Remove(this);
             _parent.Children.Insert(Math.Clamp(i, 0, _parent.Children.Count), this);
         }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
 
         /// <summary>A child by name, or by a path of names.</summary>
@@ -425,14 +389,12 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { _pos = p; localRotation = r; }
 
         public Vector3 TransformPoint(Vector3 p)
         {
             var v = rotation * Vector3.Scale(lossyScale, p);
             return position + v;
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             var v = Quaternion.Inverse(rotation) * (p - position);
@@ -442,7 +404,6 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
-        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(position + v) ;
 
         public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
         public void LookAt(Vector3 target, Vector3 up)
@@ -450,15 +411,6 @@ namespace UnityEngine
             var d = target - position;
             if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, up);
         }
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void Rotate(Vector3 euler) => Rotate(euler, Space.Self);
-        public void Rotate(Vector3 euler, Space space)
-        {
-            var q = Quaternion.Euler(euler);
-            if (space == Space.Self) localRotation = _rot * q;
-            else rotation = q * rotation;
-        }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle) => localRotation = _rot * Quaternion.AngleAxis(angle, axis);
         public void Rotate(Vector3 axis, float angle, Space space)
         {
@@ -471,9 +423,6 @@ namespace UnityEngine
             position = point + q * (position - point);
             rotation = q * rotation;
         }
-        public void Translate(Vector3 d) => position += rotation * d;
-        public void Translate(Vector3 d, Space space) => position += space == Space.Self ? rotation * d : d;
-        public void DetachChildren() { foreach (var c in Children.ToArray()) c.SetParent(null); }
 
         public IEnumerator<Transform> GetEnumerator() => Children.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

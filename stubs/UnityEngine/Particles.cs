@@ -12,14 +12,12 @@ namespace UnityEngine
             public float constantMin, constantMax;
             public MinMaxCurve(float constant) { constantMin = constantMax = constant; }
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; }
-            public static implicit operator MinMaxCurve(float constant) => new(constant);
         }
 
         public struct MinMaxGradient
         {
             public Color color;
             public MinMaxGradient(Color color) { this.color = color; }
-            public static implicit operator MinMaxGradient(Color color) => new(color);
         }
 
         public sealed class MainModule
@@ -48,7 +46,6 @@ namespace UnityEngine
         public ShapeModule shape { get; private set; } = new();
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
 
         internal override Object CloneComponent()
         {

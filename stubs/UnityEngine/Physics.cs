@@ -1,7 +1,7 @@
 // Stand-in for Unity's physics: colliders keep their shape and report the world box it covers.
 // Nothing moves or collides by itself; the scene queries look at the colliders that exist, enabled
 // on active objects, each taken as its box (a sphere or capsule as the box around it): a ray hits a
-// box it starts outside of, and a box or sphere overlaps the boxes it touches.
+// box it starts outside of, and a box overlaps the boxes it touches.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,14 +39,12 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
         internal override (Vector3, Vector3) LocalBox() => (center, new Vector3(radius * 2f, height, radius * 2f));
     }
 
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         internal override (Vector3, Vector3) LocalBox() => sharedMesh == null ? (Vector3.zero, Vector3.zero) : (sharedMesh.bounds.center, sharedMesh.bounds.size);
     }
 
@@ -91,9 +89,6 @@ namespace UnityEngine
     {
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public float maxDepenetrationVelocity { get; set; } = 1e10f;
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public Vector3 velocity { get; set; }
     }
 
     /// <summary>A plane through a point, facing its normal.</summary>
@@ -130,10 +125,6 @@ namespace UnityEngine
             Boxes(layerMask, q).Select(b => (ok: Hit(b, ray, maxDistance, out var h), h)).Where(x => x.ok).Select(x => x.h).ToArray();
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) =>
             RaycastAll(new Ray(origin, direction), maxDistance, layerMask, q);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) =>
-            RaycastAll(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance) =>
-            RaycastAll(origin, direction, maxDistance, DefaultRaycastLayers);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
             var all = RaycastAll(origin, direction, maxDistance, layerMask, q);
@@ -146,9 +137,6 @@ namespace UnityEngine
             Raycast(origin, direction, out hit, maxDistance, DefaultRaycastLayers);
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction q) =>
             Boxes(layerMask, q).Where(b => Overlap(center, halfExtents, orientation, b)).ToArray();
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) =>
-            Boxes(layerMask, q).Where(b => { var (c, h, r) = Box(b); var l = Quaternion.Inverse(r) * (position - c);
-                return (l - Vector3.Max(-h, Vector3.Min(h, l))).sqrMagnitude <= radius * radius; }).ToArray();
 
         static List<Collider> Boxes(int mask, QueryTriggerInteraction q) =>
             Object.Live.OfType<Collider>().Where(c => c.enabled && c.gameObject != null && c.gameObject.activeInHierarchy

@@ -104,8 +104,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> _listeners = new();
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke() { foreach (var l in _listeners.ToArray()) l(); }
     }
 }
@@ -225,8 +223,6 @@ namespace UnityEngine.UI
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         public Direction direction { get; set; }
         public RectTransform handleRect { get; set; }
-        public float value { get; set; }
-        public float size { get; set; } = 0.2f;
     }
 
     public class ContentSizeFitter : UIBehaviour
