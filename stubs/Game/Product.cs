@@ -1,6 +1,7 @@
 // Stand-in for the game's products (Il2CppScheduleOne.Product, .Product.Packaging,
-// Il2CppScheduleOne.Effects): product definitions with their drug type and effects, packaging,
-// the product manager's lists (discovered, listed, all), mixer maps and known mix recipes.
+// Il2CppScheduleOne.Effects): product definitions with their drug type, effects and valid
+// packagings, packaging, the product manager's lists (discovered, listed, all), mixer maps and known
+// mix recipes.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
@@ -44,6 +45,8 @@ namespace Il2CppScheduleOne.Product
         public Il2CppSystem.Collections.Generic.List<DrugTypeContainer> DrugTypes = new();
         public float MarketValue;
         public float Price;
+        /// <summary>The packagings the product may be packed in.</summary>
+        public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Packaging.PackagingDefinition> ValidPackaging = new(0);
         public EDrugType DrugType => DrugTypes.Count > 0 ? DrugTypes[0].DrugType : EDrugType.Marijuana;
         public override ItemInstance GetDefaultInstance(int quantity = 1) => new ProductItemInstance(this, quantity, EQuality.Standard, null);
     }

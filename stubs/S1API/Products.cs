@@ -1,6 +1,6 @@
-// Stand-in for S1API's products (S1API.Products, S1API.Properties): product kinds,
-// custom products built into game product definitions and registered by id, their presentation,
-// packaging-content and mixing profiles kept in registries, and the effect properties.
+// Stand-in for S1API's products (S1API.Products, S1API.Properties): product kinds, custom products
+// built into game product definitions (with their valid packagings) and registered by id, their
+// presentation, packaging-content and mixing profiles kept in registries, and the effect properties.
 using System;
 using System.Collections.Generic;
 using Il2CppScheduleOne;
@@ -111,7 +111,12 @@ namespace S1API.Products
         public CustomProductItemCreator WithLegalStatus(LegalStatus s) => this;
         public CustomProductItemCreator WithBaseAddictiveness(float a) => this;
         public CustomProductItemCreator WithDefaultQuality(Quality q) => this;
-        public CustomProductItemCreator WithValidPackaging(params PackagingDefinition[] packs) => this;
+        /// <summary>The game's packagings the product may go in, handed to its definition.</summary>
+        public CustomProductItemCreator WithValidPackaging(params PackagingDefinition[] packs)
+        {
+            _d.ValidPackaging = Array.ConvertAll(packs, p => (G.Packaging.PackagingDefinition)p.S1ItemDefinition);
+            return this;
+        }
         public CustomProductItemCreator WithRepresentationsFrom(ProductDefinition template)
         {
             if (template?.S1 != null) _d.Icon = template.S1.Icon;

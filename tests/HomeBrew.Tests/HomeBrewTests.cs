@@ -162,11 +162,9 @@ namespace HomeBrew.Tests
         {
             // The game has its jar from its boot, so the carrier is made in the menu, before the
             // first save load builds the products with their packagings.
-            lock (w.Log)
-            {
-                int carrier = w.Log.FindIndex(l => l.EndsWith("Home Brew: the Six-Pack Carrier is ready (holds 5)."));
-                Assert.InRange(carrier, 0, w.Log.FindIndex(l => l.EndsWith("Home Brew: 12 products ready.")));
-            }
+            Assert.NotNull(LabPack.Def);
+            foreach (var brew in LabHost.Def.Products)
+                Assert.Contains(LabPack.Def, Registry.GetItem<ProductDefinition>(brew.Id).ValidPackaging);
         }
 
         [Fact]
