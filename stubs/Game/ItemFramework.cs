@@ -25,7 +25,6 @@ namespace Il2CppScheduleOne.ItemFramework
     public class StorableItemDefinition : ItemDefinition
     {
         public float BasePurchasePrice;
-        public float ResellMultiplier = 0.5f;
         public bool RequiresLevelToPurchase;
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.UI.Shop.ShopListing.CategoryInstance> ShopCategories = new();
         public Il2CppScheduleOne.Storage.StoredItem StoredItem;

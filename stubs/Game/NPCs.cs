@@ -80,12 +80,9 @@ namespace Il2CppScheduleOne.AvatarFramework.Animation
 {
     public class AvatarAnimation : MonoBehaviour
     {
-        public Vector3 Motion { get; private set; }
-        public float Direction { get; private set; }
-        public float Strafe { get; private set; }
-        public void SetMotion(Vector3 motion, bool instant) { Motion = motion; }
-        public void SetDirection(float direction) { Direction = direction; }
-        public void SetStrafe(float strafe) { Strafe = strafe; }
+        public void SetMotion(Vector3 motion, bool instant) { }
+        public void SetDirection(float direction) { }
+        public void SetStrafe(float strafe) { }
     }
 }
 

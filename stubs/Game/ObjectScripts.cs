@@ -72,10 +72,8 @@ namespace Il2CppScheduleOne.ObjectScripts
     public class MixOperation : Il2CppSystem.Object
     {
         public string ProductID;
-        public EQuality ProductQuality;
         public string IngredientID;
-        public int Quantity;
-        public MixOperation(string productID, EQuality quality, string ingredientID, int quantity) { ProductID = productID; ProductQuality = quality; IngredientID = ingredientID; Quantity = quantity; }
+        public MixOperation(string productID, EQuality quality, string ingredientID, int quantity) { ProductID = productID; IngredientID = ingredientID; }
 
         /// <summary>The product with the output's effects, if the game knows one.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

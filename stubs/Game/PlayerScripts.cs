@@ -30,10 +30,9 @@ namespace Il2CppScheduleOne.PlayerScripts
     {
         public Camera Camera;
         public readonly System.Collections.Generic.List<string> activeUIElements = new();
-        public bool CanLook { get; private set; } = true;
         public void AddActiveUIElement(string name) => activeUIElements.Add(name);
         public void RemoveActiveUIElement(string name) => activeUIElements.Remove(name);
-        public void SetCanLook(bool c) => CanLook = c;
+        public void SetCanLook(bool c) { }
         public int ActiveUIElementCount => activeUIElements.Count;
         /// <summary>Turns the camera to face a point (at once here).</summary>
         public void LookAt(Vector3 target, float duration = 0.2f)
@@ -62,8 +61,7 @@ namespace Il2CppScheduleOne.PlayerScripts
         public Il2CppScheduleOne.Equipping.Equippable Equippable { get; private set; }
         internal void Equip(int slot) => equippedSlot = slot < 0 ? null : (HotbarSlot)hotbarSlots[slot];
         /// <summary>Whether the player may take items in hand.</summary>
-        public bool EquippingEnabled { get; private set; } = true;
-        public void SetEquippingEnabled(bool enabled) => EquippingEnabled = enabled;
+        public void SetEquippingEnabled(bool enabled) { }
 
         public uint GetAmountOfItem(string id)
         {

@@ -22,7 +22,6 @@ namespace Il2CppScheduleOne.Effects
     public class Effect : ScriptableObject
     {
         public string ID;
-        public string Name;
     }
 }
 

@@ -143,14 +143,12 @@ namespace Il2CppScheduleOne.Tiles
         }
     }
 
-    /// <summary>One cell of a grid: its coordinate, its grid and the built items standing on it.</summary>
+    /// <summary>One cell of a grid: the built items standing on it.</summary>
     public class Tile : MonoBehaviour
     {
-        public int x, y;
-        public Grid OwnerGrid;
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.EntityFramework.BuildableItem> BuildableOccupants = new();
 
-        public void InitializePropertyTile(int _x, int _y, float _available_Offset, Grid _ownerGrid) { x = _x; y = _y; OwnerGrid = _ownerGrid; }
+        public void InitializePropertyTile(int _x, int _y, float _available_Offset, Grid _ownerGrid) { }
 
         internal override UnityEngine.Object CloneComponent()
         {

@@ -21,7 +21,6 @@ namespace Il2CppScheduleOne.UI.Phone
         public Il2CppTMPro.TMP_Text ItemLimitLabel;
         public Color ValidAmountColor = Color.white, InvalidAmountColor = Color.red;
         public float orderLimit;
-        public bool IsOpen { get; private set; }
 
         public sealed class CartEntry : Il2CppSystem.Object
         {
@@ -31,10 +30,10 @@ namespace Il2CppScheduleOne.UI.Phone
         public Il2CppSystem.Collections.Generic.List<CartEntry> _cart = new();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Open() { IsOpen = true; UpdateOrderTotal(); }
+        public void Open() => UpdateOrderTotal();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Close() { IsOpen = false; _cart.Clear(); }
+        public void Close() => _cart.Clear();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ChangeListingQuantity(Shop.ShopListing listing, int change)

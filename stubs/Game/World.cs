@@ -1,9 +1,10 @@
 // Stand-in for the game's world objects the mods look for: storage (Il2CppScheduleOne.Storage),
 // rain and the weather's enclosures (.Weather), instanced scenery (.Instancing), rustling foliage,
 // points of interest and the map's regions (.Map), contracts (.Quests) and special customer groups
-// (.SpecialCustomers). They keep what is set on them; the world made by the host's save load has
-// none of them but the weather's manager, and the game's boot gives the baggie and the painkiller
-// their stored models.
+// (.SpecialCustomers). They keep what is set on them (setting the weather or switching instancing
+// changes nothing here, where nothing is drawn); the world made by the host's save load has none
+// of them but the weather's manager, and the game's boot gives the baggie and the painkiller their
+// stored models.
 using Il2CppScheduleOne.DevUtilities;
 using UnityEngine;
 
@@ -95,10 +96,9 @@ namespace Il2CppScheduleOne.Weather
         readonly System.Collections.Generic.List<WeatherEnclosure> _registered = new();
         public Il2CppSystem.Collections.Generic.List<ScriptableObject> _weatherProfiles = new();
         public Il2CppSystem.Collections.Generic.List<ScriptableObject> _weatherSequences = new();
-        public string CurrentWeather { get; private set; }
 
         public void RegisterWeatherEnclosure(WeatherEnclosure enclosure) { if (!_registered.Contains(enclosure)) _registered.Add(enclosure); }
-        public void SetWeather(string id) => CurrentWeather = id;
+        public void SetWeather(string id) { }
         public bool IsPositionUnderCover(Vector3 position) =>
             _registered.Exists(e => e != null && e.isActiveAndEnabled && e.WithinEnclosure(position, Vector3.up, out _, out _));
         public float GetHeightFromPosition(Vector3 position) => position.y;
@@ -119,9 +119,8 @@ namespace Il2CppScheduleOne.Instancing
     public class InstancingManager : Il2CppScheduleOne.DevUtilities.Singleton<InstancingManager>
     {
         public Il2CppSystem.Collections.Generic.List<InstanceObjectData> BackedInstanceObjects = new();
-        public bool InstancingEnabled { get; private set; } = true;
-        public void DisableInstancing() => InstancingEnabled = false;
-        public void EnableInstancing() => InstancingEnabled = true;
+        public void DisableInstancing() { }
+        public void EnableInstancing() { }
     }
 }
 

@@ -14,13 +14,12 @@ namespace MelonLoader
     {
         public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
         {
-            SystemType = type; Name = name; Version = version; Author = author; DownloadLink = downloadLink;
+            SystemType = type; Name = name; Version = version; Author = author;
         }
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
         public string Author { get; }
-        public string DownloadLink { get; }
     }
 
     public abstract class MelonBase

@@ -46,7 +46,7 @@ namespace MelonLoader
         {
             var c = GetCategory(identifier);
             if (c != null) return c;
-            c = new MelonPreferences_Category(identifier, displayName);
+            c = new MelonPreferences_Category(identifier);
             Categories.Add(c);
             return c;
         }
@@ -89,9 +89,8 @@ namespace MelonLoader
     public sealed class MelonPreferences_Category
     {
         internal readonly List<MelonPreferences_Entry> Entries = new();
-        internal MelonPreferences_Category(string identifier, string displayName) { Identifier = identifier; DisplayName = displayName; }
+        internal MelonPreferences_Category(string identifier) { Identifier = identifier; }
         public string Identifier { get; }
-        public string DisplayName { get; }
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null,
             string description = null, bool is_hidden = false, bool dont_save_default = false,
@@ -99,7 +98,7 @@ namespace MelonLoader
         {
             var e = GetEntry<T>(identifier);
             if (e != null) return e;
-            e = new MelonPreferences_Entry<T>(identifier, default_value, display_name ?? identifier, description, is_hidden);
+            e = new MelonPreferences_Entry<T>(identifier, default_value, description);
             var saved = MelonPreferences.Saved(Identifier, identifier);
             if (saved != null && MelonPreferences_Entry<T>.TryParse(saved, out var v)) e.Value = v;
             Entries.Add(e);
@@ -116,21 +115,17 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; protected set; }
-        public string DisplayName { get; protected set; }
         public string Description { get; protected set; }
-        public bool IsHidden { get; protected set; }
         internal abstract string Text { get; }
     }
 
     public sealed class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
-        internal MelonPreferences_Entry(string identifier, T value, string displayName, string description, bool hidden)
+        internal MelonPreferences_Entry(string identifier, T value, string description)
         {
-            Identifier = identifier; DefaultValue = value; Value = value;
-            DisplayName = displayName; Description = description; IsHidden = hidden;
+            Identifier = identifier; Value = value; Description = description;
         }
         public T Value { get; set; }
-        public T DefaultValue { get; }
 
         internal override string Text => Value switch
         {

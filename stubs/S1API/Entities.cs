@@ -1,8 +1,9 @@
 // Stand-in for S1API's NPCs (S1API.Entities, .Map, .Economy): custom NPCs are the NPC
 // subclasses of the loaded mods, created (ConfigurePrefab, then OnCreated) when a save loads;
-// the prefab builder keeps what it is given. A supplier gets its shop, with an unmatched row in the
-// Delivery app, and, where the world has its dead drop, its stash there. NPCs gone with a scene
-// are made again at the next load.
+// the prefab builder keeps what the NPC is made from (identity, spawn, supplier and customer parts)
+// and the avatar settings the mods set, and takes the rest without keeping it, as nothing reads it.
+// A supplier gets its shop, with an unmatched row in the Delivery app, and, where the world has its
+// dead drop, its stash there. NPCs gone with a scene are made again at the next load.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -161,49 +162,44 @@ namespace S1API.Entities
         }
     }
 
+    /// <summary>The NPC's looks; nothing is drawn, so building them does nothing.</summary>
     public sealed class NPCAppearance
     {
-        public bool Built { get; private set; }
-        public void Build() { Built = true; }
+        public void Build() { }
     }
 
+    /// <summary>The NPC's day plan; nobody walks here, so enabling it does nothing.</summary>
     public sealed class NPCSchedule
     {
-        public bool Enabled { get; private set; }
-        public void Enable() { Enabled = true; }
+        public void Enable() { }
     }
 
     public sealed class NPCPrefabBuilder
     {
         public string Id, First, Last;
         public Vector3 Spawn;
-        public S1API.Map.Region Region;
         public bool Customer;
         public readonly AvatarDefaultsBuilder Avatar = new();
         public SupplierDataBuilder Supplier;
-        public CustomerDataBuilder CustomerData;
-        public RelationshipBuilder Relationship;
-        public SchedulePlanBuilder SchedulePlan;
 
         public NPCPrefabBuilder WithIdentity(string id, string first, string last) { Id = id; First = first; Last = last; return this; }
         public NPCPrefabBuilder WithAppearanceDefaults(Action<AvatarDefaultsBuilder> f) { f(Avatar); return this; }
         public NPCPrefabBuilder WithSpawnPosition(Vector3 p) { Spawn = p; return this; }
-        public NPCPrefabBuilder WithRegion(S1API.Map.Region r) { Region = r; return this; }
+        public NPCPrefabBuilder WithRegion(S1API.Map.Region r) => this;
         public NPCPrefabBuilder WithSupplierDefaults(Action<SupplierDataBuilder> f) { f(Supplier = new SupplierDataBuilder()); return this; }
         public NPCPrefabBuilder EnsureCustomer() { Customer = true; return this; }
-        public NPCPrefabBuilder WithCustomerDefaults(Action<CustomerDataBuilder> f) { f(CustomerData = new CustomerDataBuilder()); return this; }
-        public NPCPrefabBuilder WithRelationshipDefaults(Action<RelationshipBuilder> f) { f(Relationship = new RelationshipBuilder()); return this; }
-        public NPCPrefabBuilder WithSchedule(Action<SchedulePlanBuilder> f) { f(SchedulePlan = new SchedulePlanBuilder()); return this; }
+        public NPCPrefabBuilder WithCustomerDefaults(Action<CustomerDataBuilder> f) { f(new CustomerDataBuilder()); return this; }
+        public NPCPrefabBuilder WithRelationshipDefaults(Action<RelationshipBuilder> f) { f(new RelationshipBuilder()); return this; }
+        public NPCPrefabBuilder WithSchedule(Action<SchedulePlanBuilder> f) { f(new SchedulePlanBuilder()); return this; }
 
         public sealed class AvatarDefaultsBuilder
         {
             public float Gender, Height, Weight, PupilDilation, EyebrowScale, EyebrowThickness;
             public Color SkinColor, LeftEyeLidColor, RightEyeLidColor, EyeBallTint, HairColor;
             public string HairPath;
-            public readonly List<(string path, Color color)> Layers = new();
-            public AvatarDefaultsBuilder WithFaceLayer(string path, Color c) { Layers.Add((path, c)); return this; }
-            public AvatarDefaultsBuilder WithBodyLayer(string path, Color c) { Layers.Add((path, c)); return this; }
-            public AvatarDefaultsBuilder WithAccessoryLayer(string path, Color c) { Layers.Add((path, c)); return this; }
+            public AvatarDefaultsBuilder WithFaceLayer(string path, Color c) => this;
+            public AvatarDefaultsBuilder WithBodyLayer(string path, Color c) => this;
+            public AvatarDefaultsBuilder WithAccessoryLayer(string path, Color c) => this;
         }
     }
 }
@@ -212,14 +208,13 @@ namespace S1API.Entities.Supplier
 {
     public sealed class SupplierDataBuilder
     {
-        public float MinOrder, MaxOrder;
         public readonly List<string> DeliveryItems = new();
-        public string StashDeadDrop, RecommendationMessage, UnlockHint;
-        public SupplierDataBuilder WithOrderLimits(float min, float max) { MinOrder = min; MaxOrder = max; return this; }
+        public string StashDeadDrop;
+        public SupplierDataBuilder WithOrderLimits(float min, float max) => this;
         public SupplierDataBuilder WithDeliveryItem(string id) { DeliveryItems.Add(id); return this; }
         public SupplierDataBuilder WithStashDeadDrop(string guid) { StashDeadDrop = guid; return this; }
-        public SupplierDataBuilder WithRecommendationMessage(string m) { RecommendationMessage = m; return this; }
-        public SupplierDataBuilder WithUnlockHint(string m) { UnlockHint = m; return this; }
+        public SupplierDataBuilder WithRecommendationMessage(string m) => this;
+        public SupplierDataBuilder WithUnlockHint(string m) => this;
     }
 }
 
@@ -227,15 +222,11 @@ namespace S1API.Entities.Customer
 {
     public sealed class CustomerDataBuilder
     {
-        public float MinSpend, MaxSpend;
-        public int MinOrders, MaxOrders, OrderTime;
-        public S1API.GameTime.Day OrderDay;
-        public S1API.Economy.CustomerStandard Standards;
-        public CustomerDataBuilder WithSpending(float min, float max) { MinSpend = min; MaxSpend = max; return this; }
-        public CustomerDataBuilder WithOrdersPerWeek(int min, int max) { MinOrders = min; MaxOrders = max; return this; }
-        public CustomerDataBuilder WithPreferredOrderDay(S1API.GameTime.Day d) { OrderDay = d; return this; }
-        public CustomerDataBuilder WithOrderTime(int t) { OrderTime = t; return this; }
-        public CustomerDataBuilder WithStandards(S1API.Economy.CustomerStandard s) { Standards = s; return this; }
+        public CustomerDataBuilder WithSpending(float min, float max) => this;
+        public CustomerDataBuilder WithOrdersPerWeek(int min, int max) => this;
+        public CustomerDataBuilder WithPreferredOrderDay(S1API.GameTime.Day d) => this;
+        public CustomerDataBuilder WithOrderTime(int t) => this;
+        public CustomerDataBuilder WithStandards(S1API.Economy.CustomerStandard s) => this;
         public CustomerDataBuilder AllowDirectApproach(bool b) => this;
         public CustomerDataBuilder GuaranteeFirstSample(bool b) => this;
         public CustomerDataBuilder WithMutualRelationRequirement(float min, float max) => this;
@@ -250,11 +241,10 @@ namespace S1API.Entities.Relation
 {
     public sealed class RelationshipBuilder
     {
-        public float Delta; public bool Unlocked; public readonly List<string> Connections = new();
-        public RelationshipBuilder WithDelta(float d) { Delta = d; return this; }
-        public RelationshipBuilder SetUnlocked(bool u) { Unlocked = u; return this; }
+        public RelationshipBuilder WithDelta(float d) => this;
+        public RelationshipBuilder SetUnlocked(bool u) => this;
         public RelationshipBuilder SetUnlockType(S1API.Entities.NPCRelationship.UnlockType t) => this;
-        public RelationshipBuilder WithConnectionsById(IEnumerable<string> ids) { Connections.AddRange(ids); return this; }
+        public RelationshipBuilder WithConnectionsById(IEnumerable<string> ids) => this;
     }
 }
 
@@ -262,8 +252,7 @@ namespace S1API.Entities.Schedule
 {
     public sealed class SchedulePlanBuilder
     {
-        public readonly List<(Vector3 at, int time)> Walks = new();
         public SchedulePlanBuilder EnsureDealSignal() => this;
-        public SchedulePlanBuilder WalkTo(Vector3 at, int time) { Walks.Add((at, time)); return this; }
+        public SchedulePlanBuilder WalkTo(Vector3 at, int time) => this;
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for S1API's items (S1API.Items, .Items.Storable): a definition wraps the game's item
 // definition (a product or packaging as its own wrapper), ItemManager finds one by id, and
 // ItemCreator's builders make a new storable item in the game's item registry and hand back its
-// wrapper. An equippable made by its builder keeps its name and what the player may do with it.
+// wrapper; the item's category and equippable are taken without being kept, as nothing reads them.
 using Il2CppScheduleOne.ItemFramework;
 using UnityEngine;
 
@@ -37,19 +37,16 @@ namespace S1API.Items
         public static ItemDefinition GetDefinition(string id) => GetItemDefinition(id);
     }
 
+    /// <summary>What an item does in the player's hand; nothing reads its settings here.</summary>
     public sealed class Equippable
     {
-        public string Name { get; internal set; }
-        public bool CanInteract { get; internal set; }
-        public bool CanPickUp { get; internal set; }
     }
 
     public sealed class EquippableBuilder
     {
-        readonly Equippable _made = new();
-        public EquippableBuilder CreateBasicEquippable(string name) { _made.Name = name; return this; }
-        public EquippableBuilder WithInteraction(bool canInteract, bool canPickUp) { _made.CanInteract = canInteract; _made.CanPickUp = canPickUp; return this; }
-        public Equippable Build() => _made;
+        public EquippableBuilder CreateBasicEquippable(string name) => this;
+        public EquippableBuilder WithInteraction(bool canInteract, bool canPickUp) => this;
+        public Equippable Build() => new();
     }
 }
 
@@ -63,22 +60,20 @@ namespace S1API.Items.Storable
     public sealed class StorableItemDefinitionBuilder
     {
         readonly Il2CppScheduleOne.ItemFramework.StorableItemDefinition _def = ScriptableObject.CreateInstance<Il2CppScheduleOne.ItemFramework.StorableItemDefinition>();
-        ItemCategory _category;
-        Equippable _equippable;
 
         public StorableItemDefinitionBuilder WithBasicInfo(string id, string name, string description, ItemCategory category)
         {
-            _def.ID = id; _def.Name = name; _def.Description = description; _category = category;
+            _def.ID = id; _def.Name = name; _def.Description = description;
             return this;
         }
         public StorableItemDefinitionBuilder WithPricing(float basePurchasePrice, float resellMultiplier)
         {
-            _def.BasePurchasePrice = basePurchasePrice; _def.ResellMultiplier = resellMultiplier;
+            _def.BasePurchasePrice = basePurchasePrice;
             return this;
         }
         public StorableItemDefinitionBuilder WithStackLimit(int limit) { _def.StackLimit = limit; return this; }
         public StorableItemDefinitionBuilder WithIcon(Sprite icon) { _def.Icon = icon; return this; }
-        public StorableItemDefinitionBuilder WithEquippable(Equippable equippable) { _equippable = equippable; return this; }
+        public StorableItemDefinitionBuilder WithEquippable(Equippable equippable) => this;
 
         /// <summary>The item, in the game's registry since the builder made it, as its wrapper.</summary>
         public StorableItemDefinition Build() => new(_def);

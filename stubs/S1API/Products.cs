@@ -1,6 +1,7 @@
 // Stand-in for S1API's products (S1API.Products, S1API.Properties): product kinds, custom products
 // built into game product definitions (with their valid packagings) and registered by id, their
-// presentation, packaging-content and mixing profiles kept in registries, and the effect properties.
+// presentation profiles and mixing profiles kept in registries (a product's looks and its kind's
+// list entry are taken without being kept: nothing is shown), and the effect properties.
 using System;
 using System.Collections.Generic;
 using Il2CppScheduleOne;
@@ -12,8 +13,7 @@ namespace S1API.Properties.Interfaces
     public class PropertyBase
     {
         public string ID;
-        public string Name;
-        internal PropertyBase(string id) { ID = id; Name = id; }
+        internal PropertyBase(string id) { ID = id; }
     }
 }
 
@@ -50,51 +50,45 @@ namespace S1API.Products
 
     public sealed class CustomProductDefinition : ProductDefinition
     {
-        public readonly ProductKind Kind;
-        internal CustomProductDefinition(G.ProductDefinition d, ProductKind kind) : base(d) { Kind = kind; }
+        internal CustomProductDefinition(G.ProductDefinition d) : base(d) { }
     }
 
     public sealed class ProductKind
     {
-        public readonly string Id;
         public readonly DrugType Compatibility;
-        internal ProductKind(string id, DrugType compat) { Id = id; Compatibility = compat; }
+        internal ProductKind(DrugType compat) { Compatibility = compat; }
     }
 
     public sealed class ProductKindBuilder
     {
-        readonly string _id; DrugType _compat;
-        public ProductKindBuilder(string id) { _id = id; }
+        DrugType _compat;
+        public ProductKindBuilder(string id) { }
         public ProductKindBuilder WithCompatibilityDrugType(DrugType t) { _compat = t; return this; }
-        public ProductKind Build() => new ProductKind(_id, _compat);
+        public ProductKind Build() => new ProductKind(_compat);
     }
 
+    /// <summary>How a product kind shows in the game's lists; nothing is shown, so none of it is kept.</summary>
     public sealed class ProductKindMetadata
     {
-        public string DisplayName; public Color Color; public Sprite Icon; public int SortOrder; public bool Visible;
     }
 
     public sealed class ProductKindMetadataBuilder
     {
-        readonly ProductKind _kind; readonly ProductKindMetadata _m = new();
-        public static readonly Dictionary<ProductKind, ProductKindMetadata> Registered = new();
-        public ProductKindMetadataBuilder(ProductKind kind) { _kind = kind; }
-        public ProductKindMetadataBuilder WithDisplayName(string n) { _m.DisplayName = n; return this; }
-        public ProductKindMetadataBuilder WithColor(Color c) { _m.Color = c; return this; }
-        public ProductKindMetadataBuilder WithIcon(Sprite s) { _m.Icon = s; return this; }
-        public ProductKindMetadataBuilder WithSortOrder(int o) { _m.SortOrder = o; return this; }
-        public ProductKindMetadataBuilder WithProductManagerVisibility(bool v) { _m.Visible = v; return this; }
-        public ProductKindMetadata Build() { Registered[_kind] = _m; return _m; }
+        public ProductKindMetadataBuilder(ProductKind kind) { }
+        public ProductKindMetadataBuilder WithDisplayName(string n) => this;
+        public ProductKindMetadataBuilder WithColor(Color c) => this;
+        public ProductKindMetadataBuilder WithIcon(Sprite s) => this;
+        public ProductKindMetadataBuilder WithSortOrder(int o) => this;
+        public ProductKindMetadataBuilder WithProductManagerVisibility(bool v) => this;
+        public ProductKindMetadata Build() => new();
     }
 
     /// <summary>Builds a custom product as a game product definition and registers it by id.</summary>
     public sealed class CustomProductItemCreator
     {
         readonly G.ProductDefinition _d;
-        readonly ProductKind _kind;
         CustomProductItemCreator(string id, ProductKind kind)
         {
-            _kind = kind;
             _d = ScriptableObject.CreateInstance<G.ProductDefinition>();
             _d.ID = id;
             _d.DrugTypes.Add(new G.DrugTypeContainer { DrugType = (G.EDrugType)(int)kind.Compatibility });
@@ -126,7 +120,7 @@ namespace S1API.Products
         {
             var pm = Il2CppScheduleOne.DevUtilities.NetworkSingleton<G.ProductManager>.Instance;
             if (pm != null && !pm.AllProducts.Contains(_d)) pm.AllProducts.Add(_d);
-            return new CustomProductDefinition(_d, _kind);
+            return new CustomProductDefinition(_d);
         }
 
         static readonly Dictionary<string, Il2CppScheduleOne.Effects.Effect> Effects = new();
@@ -135,7 +129,7 @@ namespace S1API.Products
             if (!Effects.TryGetValue(p.ID, out var e))
             {
                 e = ScriptableObject.CreateInstance<Il2CppScheduleOne.Effects.Effect>();
-                e.ID = p.ID; e.Name = p.Name;
+                e.ID = p.ID;
                 Effects[p.ID] = e;
             }
             return e;
@@ -148,23 +142,20 @@ namespace S1API.Products
         public ProductPresentationTransform(Vector3 position, Vector3 euler, Vector3 scale) { Position = position; Euler = euler; Scale = scale; }
     }
 
+    /// <summary>How a product is shown (its models and icon); nothing is shown, so none of it is kept.</summary>
     public sealed class ProductPresentationProfile
     {
-        public Func<GameObject> Loose, Functional;
-        public Func<Sprite> Icon;
-        public ProductPresentationTransform LoosePose, IconPose;
     }
 
     public sealed class ProductPresentationProfileBuilder
     {
-        readonly ProductPresentationProfile _p = new();
-        public ProductPresentationProfileBuilder WithLooseVisual(Func<GameObject> build, ProductPresentationTransform pose) { _p.Loose = build; _p.LoosePose = pose; return this; }
-        public ProductPresentationProfileBuilder WithFunctionalProductVisual(Func<GameObject> build, ProductPresentationTransform pose) { _p.Functional = build; return this; }
+        public ProductPresentationProfileBuilder WithLooseVisual(Func<GameObject> build, ProductPresentationTransform pose) => this;
+        public ProductPresentationProfileBuilder WithFunctionalProductVisual(Func<GameObject> build, ProductPresentationTransform pose) => this;
         public ProductPresentationProfileBuilder WithFunctionalProductConvexMeshColliders() => this;
-        public ProductPresentationProfileBuilder WithIcon(Func<Sprite> icon) { _p.Icon = icon; return this; }
+        public ProductPresentationProfileBuilder WithIcon(Func<Sprite> icon) => this;
         public ProductPresentationProfileBuilder WithGeneratedIconFromLooseVisual(int size, bool transparent, float padding) => this;
-        public ProductPresentationProfileBuilder WithGeneratedIconTransform(ProductPresentationTransform pose) { _p.IconPose = pose; return this; }
-        public ProductPresentationProfile Build() => _p;
+        public ProductPresentationProfileBuilder WithGeneratedIconTransform(ProductPresentationTransform pose) => this;
+        public ProductPresentationProfile Build() => new();
     }
 
     public static class ProductPresentationProfileRegistry
@@ -173,30 +164,27 @@ namespace S1API.Products
         public static void RegisterForProduct(string ns, string productId, ProductPresentationProfile profile) => Profiles[productId] = profile;
     }
 
+    /// <summary>How a product shows inside a packaging; nothing is shown, so none of it is kept.</summary>
     public sealed class ProductPackagingContentProfile
     {
-        public Func<GameObject> Content;
-        public readonly List<ProductPresentationTransform> Slots = new();
     }
 
     public sealed class ProductPackagingContentProfileBuilder
     {
-        readonly ProductPackagingContentProfile _p = new();
-        public ProductPackagingContentProfileBuilder WithContent(Func<GameObject> content) { _p.Content = content; return this; }
-        public ProductPackagingContentProfileBuilder AddPlacement(ProductPresentationTransform t) { _p.Slots.Add(t); return this; }
-        public ProductPackagingContentProfile Build() => _p;
+        public ProductPackagingContentProfileBuilder WithContent(Func<GameObject> content) => this;
+        public ProductPackagingContentProfileBuilder AddPlacement(ProductPresentationTransform t) => this;
+        public ProductPackagingContentProfile Build() => new();
     }
 
     public static class ProductPackagingContentProfileRegistry
     {
-        public static readonly Dictionary<string, ProductPackagingContentProfile> Profiles = new();
-        public static void Register(string ns, string productId, string packagingId, ProductPackagingContentProfile profile) => Profiles[productId + "|" + packagingId] = profile;
+        public static void Register(string ns, string productId, string packagingId, ProductPackagingContentProfile profile) { }
     }
 
     public sealed class ProductMixingOutputDefinition
     {
-        public readonly string Name; public readonly ProductKind Kind; public readonly float Price;
-        public ProductMixingOutputDefinition(string name, ProductKind kind, float price) { Name = name; Kind = kind; Price = price; }
+        public readonly string Name; public readonly float Price;
+        public ProductMixingOutputDefinition(string name, ProductKind kind, float price) { Name = name; Price = price; }
     }
 
     /// <summary>What a mix's output is made from: the source product's price and the new mix's name.</summary>

@@ -1,5 +1,5 @@
-// Stand-in for Unity's immediate-mode GUI and the cursor. Styles and contents keep
-// what is set on them; drawing draws nothing, and text measures as empty (zero size).
+// Stand-in for Unity's immediate-mode GUI and the cursor. Styles keep what is set on them; drawing
+// draws nothing, and text measures as empty (zero size).
 using System.Runtime.CompilerServices;
 
 namespace UnityEngine
@@ -32,8 +32,7 @@ namespace UnityEngine
 
     public sealed class GUIContent
     {
-        public GUIContent(string text) { this.text = text; }
-        public string text { get; set; }
+        public GUIContent(string text) { }
     }
 
     public sealed class GUIStyle

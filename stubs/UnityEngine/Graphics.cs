@@ -175,8 +175,7 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
-        readonly HashSet<string> _passesOff = new();
-        public void SetShaderPassEnabled(string pass, bool enabled) { if (enabled) _passesOff.Remove(pass); else _passesOff.Add(pass); }
+        public void SetShaderPassEnabled(string pass, bool enabled) { }
         public void SetTexture(string name, Texture t) => _props[name] = t;
         public Vector2 mainTextureScale { get; set; } = Vector2.one;
         public Vector2 mainTextureOffset { get; set; }
@@ -325,12 +324,10 @@ namespace UnityEngine
         public void Clear() { }
     }
 
-    /// <summary>A curve through keys (time, value); it keeps its keys.</summary>
+    /// <summary>A curve through keys (time, value); nothing draws with it, so its keys are not kept.</summary>
     public sealed class AnimationCurve
     {
-        readonly (float t, float v)[] _keys;
-        AnimationCurve(params (float, float)[] keys) { _keys = keys; }
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new((timeStart, valueStart), (timeEnd, valueEnd));
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new();
     }
 
     public sealed class SkinnedMeshRenderer : Renderer

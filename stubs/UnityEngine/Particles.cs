@@ -1,5 +1,5 @@
-// Stand-in for Unity's particle systems: a system keeps its settings (its modules write into it)
-// and whether it plays; no particle is ever made or drawn. Its renderer comes with it.
+// Stand-in for Unity's particle systems: a system keeps its settings (its modules write into it);
+// no particle is ever made or drawn, so playing does nothing. Its renderer comes with it.
 namespace UnityEngine
 {
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5 }
@@ -44,8 +44,7 @@ namespace UnityEngine
         public MainModule main { get; private set; } = new();
         public EmissionModule emission { get; private set; } = new();
         public ShapeModule shape { get; private set; } = new();
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
+        public void Play() { }
 
         internal override Object CloneComponent()
         {
