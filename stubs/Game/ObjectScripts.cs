@@ -1,6 +1,6 @@
 // Stand-in for the game's station objects (Il2CppScheduleOne.ObjectScripts, .Temperature,
-// .UI.Stations): the mixing station and its operation, the
-// packaging station, air conditioners and drying racks, and the temperature at a point.
+// .UI.Stations): the mixing station and its operation, the packaging station, air conditioners,
+// drying racks and beds (the earliest sleep time, 0 unless set), and the temperature at a point.
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.ItemFramework;
@@ -53,6 +53,11 @@ namespace Il2CppScheduleOne.ObjectScripts
         public Temperature.TemperatureEmitter TemperatureEmitter;
     }
 
+    public class Bed : MonoBehaviour
+    {
+        public static int MIN_SLEEP_TIME;
+    }
+
     public class DryingRack : MonoBehaviour
     {
         public const float WARMTH_MIN_THRESHOLD = 20f;
@@ -67,10 +72,8 @@ namespace Il2CppScheduleOne.ObjectScripts
     public class MixOperation : Il2CppSystem.Object
     {
         public string ProductID;
-        public EQuality ProductQuality;
         public string IngredientID;
-        public int Quantity;
-        public MixOperation(string productID, EQuality quality, string ingredientID, int quantity) { ProductID = productID; ProductQuality = quality; IngredientID = ingredientID; Quantity = quantity; }
+        public MixOperation(string productID, EQuality quality, string ingredientID, int quantity) { ProductID = productID; IngredientID = ingredientID; }
 
         /// <summary>The product with the output's effects, if the game knows one.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

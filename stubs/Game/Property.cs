@@ -1,8 +1,9 @@
 // Stand-in for the game's properties (Il2CppScheduleOne.Property): a place with its code, name and
 // price, the items built, the workers in it, its build grids and the boxes bounding its ground.
-// Properties lists every place in the world and OwnedProperties the places the player owns. PropertyManager finds a place by code, loads a
-// save's property data into it, and writes the places' data into a save, deleting the files of
-// places it no longer writes. The methods the mods patch are real methods.
+// Properties lists every place in the world and OwnedProperties the places the player owns.
+// PropertyManager finds a place by code, loads a save's property data into it, and writes the
+// places' data into a save, deleting the files of places it no longer writes. The methods the mods
+// patch are real methods. The grids (.Tiles) and the registry of objects by id are here too.
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -142,14 +143,12 @@ namespace Il2CppScheduleOne.Tiles
         }
     }
 
-    /// <summary>One cell of a grid: its coordinate, its grid and the built items standing on it.</summary>
+    /// <summary>One cell of a grid: the built items standing on it.</summary>
     public class Tile : MonoBehaviour
     {
-        public int x, y;
-        public Grid OwnerGrid;
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.EntityFramework.BuildableItem> BuildableOccupants = new();
 
-        public void InitializePropertyTile(int _x, int _y, float _available_Offset, Grid _ownerGrid) { x = _x; y = _y; OwnerGrid = _ownerGrid; }
+        public void InitializePropertyTile(int _x, int _y, float _available_Offset, Grid _ownerGrid) { }
 
         internal override UnityEngine.Object CloneComponent()
         {

@@ -1,7 +1,8 @@
-// Stand-in for the game's phone screens (Il2CppScheduleOne.UI.Phone,
-// .UI.Phone.Delivery, .UI.Phone.Messages, .UI.Phone.ProductManagerApp, .UI.Relations): shops
-// with their listings, the delivery app's shop pages, the phone's order list, the product
-// manager's rows and the relation circles (the shops themselves are in UI.cs). Nothing is drawn.
+// Stand-in for the game's phone screens (Il2CppScheduleOne.UI.Phone, .UI.Phone.Delivery,
+// .UI.Phone.Messages, .UI.Phone.ProductManagerApp, .UI.Relations): a supplier's order screen with
+// its cart, the Delivery app with a row per shop and each shop's page of listings, the Products
+// app's sections and entries, and the relation circles (the shops themselves and the phone are in
+// UI.cs). Nothing is drawn.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
@@ -20,7 +21,6 @@ namespace Il2CppScheduleOne.UI.Phone
         public Il2CppTMPro.TMP_Text ItemLimitLabel;
         public Color ValidAmountColor = Color.white, InvalidAmountColor = Color.red;
         public float orderLimit;
-        public bool IsOpen { get; private set; }
 
         public sealed class CartEntry : Il2CppSystem.Object
         {
@@ -30,10 +30,10 @@ namespace Il2CppScheduleOne.UI.Phone
         public Il2CppSystem.Collections.Generic.List<CartEntry> _cart = new();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Open() { IsOpen = true; UpdateOrderTotal(); }
+        public void Open() => UpdateOrderTotal();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Close() { IsOpen = false; _cart.Clear(); }
+        public void Close() => _cart.Clear();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ChangeListingQuantity(Shop.ShopListing listing, int change)

@@ -1,7 +1,7 @@
 // Stand-in for MelonCoroutines: the host steps every running coroutine once a frame. A yielded
-// null waits a frame, WaitForSeconds and WaitForSecondsRealtime wait their seconds, and a yielded IEnumerator runs to its end
-// before its caller goes on.
-// A wait counts seconds of the unscaled clock, which the host advances with game time.
+// null waits a frame, WaitForSeconds and WaitForSecondsRealtime wait their seconds (of the unscaled
+// clock, which the host advances with game time), and a yielded IEnumerator runs to its end before
+// its caller goes on.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -27,11 +27,6 @@ namespace MelonLoader
             return r;
         }
 
-        public static void Stop(object token)
-        {
-            if (token is Routine r) Running.Remove(r);
-        }
-
         /// <summary>Runs each coroutine up to its next wait. The host calls it once a frame.</summary>
         internal static void Process(float now)
         {
@@ -49,7 +44,5 @@ namespace MelonLoader
                 if (r.Frames.Count == 0) Running.Remove(r);
             }
         }
-
-        internal static void Clear() => Running.Clear();
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for Unity's graphics objects: textures keep their pixels (the graphics card's copies
 // copy them), sprites their texture, and meshes, materials, renderers, lights and cameras their
-// settings; nothing is rendered, and images are decoded (PNG, JPEG, through StbImageSharp) but not encoded. Camera.main is the first active camera tagged
-// "MainCamera". The screen is a fixed 1920x1080.
+// settings; nothing is rendered, and images are decoded (PNG, JPEG, through StbImageSharp) but not
+// encoded. Camera.main is the first active camera tagged "MainCamera". The screen is a fixed
+// 1920x1080.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,7 +36,6 @@ namespace UnityEngine
     /// <summary>A texture keeping its pixels, so reads and writes of them work.</summary>
     public sealed class Texture2D : Texture
     {
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height, format, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear)
         {
@@ -175,10 +175,8 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
-        readonly HashSet<string> _passesOff = new();
-        public void SetShaderPassEnabled(string pass, bool enabled) { if (enabled) _passesOff.Remove(pass); else _passesOff.Add(pass); }
+        public void SetShaderPassEnabled(string pass, bool enabled) { }
         public void SetTexture(string name, Texture t) => _props[name] = t;
-        public Texture GetTexture(string name) => _props.TryGetValue(name, out var v) ? v as Texture : null;
         public Vector2 mainTextureScale { get; set; } = Vector2.one;
         public Vector2 mainTextureOffset { get; set; }
         public void SetTextureScale(string name, Vector2 v) => _props[name + "_ST.scale"] = v;
@@ -188,7 +186,6 @@ namespace UnityEngine
         public void SetColor(string name, Color c) => _props[name] = c;
         public Color GetColor(string name) => _props.TryGetValue(name, out var v) && v is Color c ? c : default;
         public void SetFloat(string name, float f) => _props[name] = f;
-        public float GetFloat(string name) => _props.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
@@ -327,12 +324,10 @@ namespace UnityEngine
         public void Clear() { }
     }
 
-    /// <summary>A curve through keys (time, value); it keeps its keys.</summary>
+    /// <summary>A curve through keys (time, value); nothing draws with it, so its keys are not kept.</summary>
     public sealed class AnimationCurve
     {
-        readonly (float t, float v)[] _keys;
-        AnimationCurve(params (float, float)[] keys) { _keys = keys; }
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new((timeStart, valueStart), (timeEnd, valueEnd));
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) => new();
     }
 
     public sealed class SkinnedMeshRenderer : Renderer
@@ -431,7 +426,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>No image codec runs here: nothing decodes into a texture and encoding gives no bytes.</summary>
+    /// <summary>Images decode through StbImageSharp; nothing is encoded, so encoding gives no bytes.</summary>
     public static class ImageConversion
     {
         public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data) => LoadImage(tex, data, false);
@@ -476,7 +471,6 @@ namespace UnityEngine
     {
         /// <summary>Every object of the type that exists, active or not.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().ToArray();
-        public static void UnloadUnusedAssets() { }
 
         static readonly Dictionary<string, Object> Builtin = new();
 

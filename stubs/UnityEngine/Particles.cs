@@ -1,5 +1,5 @@
-// Stand-in for Unity's particle systems: a system keeps its settings (its modules write into it)
-// and whether it plays; no particle is ever made or drawn. Its renderer comes with it.
+// Stand-in for Unity's particle systems: a system keeps its settings (its modules write into it);
+// no particle is ever made or drawn, so playing does nothing. Its renderer comes with it.
 namespace UnityEngine
 {
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5 }
@@ -12,14 +12,12 @@ namespace UnityEngine
             public float constantMin, constantMax;
             public MinMaxCurve(float constant) { constantMin = constantMax = constant; }
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; }
-            public static implicit operator MinMaxCurve(float constant) => new(constant);
         }
 
         public struct MinMaxGradient
         {
             public Color color;
             public MinMaxGradient(Color color) { this.color = color; }
-            public static implicit operator MinMaxGradient(Color color) => new(color);
         }
 
         public sealed class MainModule
@@ -46,9 +44,7 @@ namespace UnityEngine
         public MainModule main { get; private set; } = new();
         public EmissionModule emission { get; private set; } = new();
         public ShapeModule shape { get; private set; } = new();
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
+        public void Play() { }
 
         internal override Object CloneComponent()
         {

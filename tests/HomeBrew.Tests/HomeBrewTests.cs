@@ -148,11 +148,9 @@ namespace HomeBrew.Tests
         {
             // The game has its jar from its boot, so the carrier is made in the menu, before the
             // first save load builds the products with their packagings.
-            lock (Play.Log)
-            {
-                int carrier = Play.Log.FindIndex(l => l.EndsWith("Home Brew: the Six-Pack Carrier is ready (holds 5)."));
-                Assert.InRange(carrier, 0, Play.Log.FindIndex(l => l.EndsWith("Home Brew: 12 products ready.")));
-            }
+            Assert.NotNull(LabPack.Def);
+            foreach (var brew in LabHost.Def.Products)
+                Assert.Contains(LabPack.Def, Registry.GetItem<ProductDefinition>(brew.Id).ValidPackaging);
         }
 
         [Fact]
