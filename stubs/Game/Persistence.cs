@@ -1,13 +1,15 @@
 // Stand-in for the game's boot and save loading (Il2CppScheduleOne.Persistence). LoadManager.Boot
 // plays what the game has from its boot, before any save: the item registry (kept across scenes)
 // with the game's items the mods look for: the base packagings, the first strain, the painkiller
-// with its stored model, the grandfather clock. LoadManager knows the loaded save's folder and its
+// with its stored model, the grandfather clock, the watering can. LoadManager knows the save's folder and its
 // metadata, and Load plays the game's part of loading a save into the "Main" scene: the save folder
 // with its metadata, the managers with the plain state of a loaded world (clock, sleep, weather, the
 // product manager with the first strain; the products mixed in the last session gone), the hardware
-// stores, the land (flat), the world's places (the RV, and any the caller adds), the network host,
-// the world's dead drops that the mods' suppliers name, the local player with its movement, phone
-// (with the Delivery app's store rows, the Products app's sections and the known products), hotbar,
+// stores and Oscar's, the land (flat), the world's places (the RV, and any the caller adds) each with
+// its exterior door, the network host, the world's dead drops that the mods' suppliers name, each with
+// its storage, the game's text input screen (its text in the game's font), the local player with its
+// movement, phone (with the Delivery app's store rows, the suppliers' order screen with its item-limit
+// label and confirm button, the Products app's sections and the known products), hotbar,
 // camera and character (a humanoid skeleton), in first person with the cursor locked and hidden, then
 // the save's property data (through the game's PropertiesLoader) and workers. SaveManager.Save plays
 // the game's part of saving. The host (stubs/MelonHost) calls all three; parts that need more of the
@@ -57,6 +59,7 @@ namespace Il2CppScheduleOne.Persistence
             UnityEngine.Object.DontDestroyOnLoad(registry);
             registry.AddComponent<Registry>();
             Base<StorableItemDefinition>("grandfatherclock", null);
+            Base<StorableItemDefinition>("wateringcan", "Watering Can");
             // The game's own packagings and first strain, which every world has.
             Base<Product.Packaging.PackagingDefinition>("baggie", "Baggie", p =>
             {
@@ -116,9 +119,9 @@ namespace Il2CppScheduleOne.Persistence
             Product.ProductManager.Mixed.Clear();
             managers.AddComponent<Product.ProductManager>().AllProducts.Add(Registry.GetItem<Product.ProductDefinition>("ogkush"));
 
-            // The shops the mods stock: the two hardware stores.
+            // The shops the mods stock: the two hardware stores and Oscar's.
             ShopInterface.AllShops.Clear();
-            foreach (var name in new[] { "Dan's Hardware", "Handy Hank's Hardware" })
+            foreach (var name in new[] { "Dan's Hardware", "Handy Hank's Hardware", "Oscar's" })
                 new GameObject(name).AddComponent<ShopInterface>().ShopName = name;
 
             // The land: flat ground a kilometre across, the RV in its middle.
@@ -131,6 +134,9 @@ namespace Il2CppScheduleOne.Persistence
             rv.PropertyName = "RV"; rv.PropertyCode = "rv"; rv.OwnedByDefault = true;
             rv.SetOwned();
             places?.Invoke();
+            // Each place's exterior door.
+            foreach (var place in Property.Property.Properties)
+                new GameObject("Door").AddComponent<Building.Doors.PropertyDoorController>().transform.SetParent(place.transform, false);
             // The dead drops the mods' suppliers name as their stashes, each with its place in words.
             Economy.DeadDrop.DeadDrops.Clear();
             foreach (var (guid, name, where) in new[] {
@@ -146,7 +152,15 @@ namespace Il2CppScheduleOne.Persistence
             {
                 var drop = new GameObject(name).AddComponent<Economy.DeadDrop>();
                 drop.GUID = guid; drop.DeadDropName = name; drop.DeadDropDescription = where;
+                // Its storage: three slots.
+                drop.Storage = drop.gameObject.AddComponent<Storage.StorageEntity>();
+                for (int i = 0; i < 3; i++) drop.Storage.ItemSlots.Add(new ItemSlot());
             }
+            // The game's text input screen, its text in the game's font.
+            var input = new GameObject("TextInputScreen").AddComponent<TextInputScreen>();
+            var text = new GameObject("Title").AddComponent<Il2CppTMPro.TMP_Text>();
+            text.transform.SetParent(input.transform, false);
+            text.font = GameFont;
 
             var player = new GameObject("Player");
             Player.Local = player.AddComponent<Player>();
@@ -162,6 +176,11 @@ namespace Il2CppScheduleOne.Persistence
                 row._MatchingShop_k__BackingField = store;
                 delivery.AddShop(row);
             }
+            // The suppliers' order screen, with its item-limit label and confirm button.
+            var order = new GameObject("OrderScreen").AddComponent<UI.Phone.PhoneShopInterface>();
+            order.transform.SetParent(player.transform, false);
+            (order.ItemLimitLabel = new GameObject("ItemLimit").AddComponent<Il2CppTMPro.TMP_Text>()).transform.SetParent(order.transform, false);
+            (order.ConfirmButton = new GameObject("Confirm").AddComponent<UnityEngine.UI.Button>()).transform.SetParent(order.transform, false);
             // The phone's Products app: a section for each drug type the game sells, and the favourites.
             var products = player.AddComponent<UI.Phone.ProductManagerApp.ProductManagerApp>();
             foreach (var type in new[] { "Favourites", "Marijuana", "Methamphetamine", "Cocaine", "Shrooms" })
@@ -201,6 +220,9 @@ namespace Il2CppScheduleOne.Persistence
                 }
             lm.IsGameLoaded = true;
         }
+
+        /// <summary>The game's own font (made from its font file), which its screens' texts are set in.</summary>
+        static readonly Il2CppTMPro.TMP_FontAsset GameFont = new() { name = "Game SDF", sourceFontFile = new Font { name = "Game" } };
 
         /// <summary>The player's character: a humanoid skeleton under an animator.</summary>
         static AvatarFramework.Avatar Avatar(Transform player)

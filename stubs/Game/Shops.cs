@@ -94,9 +94,12 @@ namespace Il2CppScheduleOne.UI.Phone.Delivery
         public bool isOpen;
         public MonoBehaviour _deliveryScreen;
 
-        /// <summary>Adds a row for a delivery shop, its button opening the shop.</summary>
+        /// <summary>Adds a row for a delivery shop, its button opening the shop; the row gets its listing
+        /// template and the container its listings go in.</summary>
         public ShopElement AddShop(DeliveryShop shop)
         {
+            (shop.ListingEntryPrefab = new GameObject("ListingEntry").AddComponent<ListingEntry>()).transform.SetParent(shop.transform, false);
+            (shop.ListingContainer = new GameObject("Listings").AddComponent<RectTransform>()).SetParent(shop.transform, false);
             var e = new ShopElement { Shop = shop, Button = new GameObject(shop.name + " row").AddComponent<Button>() };
             e.Button.onClick.AddListener(new System.Action(() => OpenShop(shop)));
             _shopElements.Add(e);

@@ -321,14 +321,10 @@ namespace DrugPack.Tests
         [Fact]
         public void LabSuppliersTakeFourTimesTheItemsWhileTheStacksFitTheSmallestDrop()
         {
-            var drop = new GameObject("Drop").AddComponent<DeadDrop>();
-            drop.Storage = drop.gameObject.AddComponent<Il2CppScheduleOne.Storage.StorageEntity>();
-            for (int i = 0; i < 3; i++) drop.Storage.ItemSlots.Add(new ItemSlot());
             var vern = Tb.LabNpcs.SupplierNpc.gameObject.GetComponent<Supplier>();
             vern.DeaddropRequested();
             Assert.Equal(40, Supplier.DeaddropItemLimit);
             var screen = vern.OrderScreen;
-            screen.ItemLimitLabel = new GameObject("Limit").AddComponent<Il2CppTMPro.TextMeshPro>();
             var seeds = new ShopListing { Item = Registry.GetItem<StorableItemDefinition>("tb_seeds") };   // 20 a stack
             var food = new ShopListing { Item = Registry.GetItem<StorableItemDefinition>("tb_food") };     // 10 a stack
             screen.ChangeListingQuantity(seeds, 40);

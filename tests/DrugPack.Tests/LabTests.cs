@@ -69,7 +69,7 @@ namespace DrugPack.Tests
         [Fact]
         public void OscarStocksBothLabsGearOnceYouReachTheRank()
         {
-            var oscar = Play.Oscars();
+            var oscar = Play.Shop("Oscar's");
             using (Play.AtRank(ERank.Hoodlum, 5))
             {
                 w.Host.Frames(240);

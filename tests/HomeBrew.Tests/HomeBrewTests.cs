@@ -242,13 +242,15 @@ namespace HomeBrew.Tests
         [Fact]
         public void OscarStocksTheGearOnceYouReachTheRank()
         {
-            var oscar = Play.Oscars();
+            var oscar = Play.Shop("Oscar's");
             using (Play.AtRank(ERank.Hoodlum, 5))
             {
                 w.Host.Frames(240);
                 Assert.Contains(oscar.Listings, l => l.Item.ID == "br_jugrack");
                 Assert.Contains(oscar.Listings, l => l.Item.ID == "br_sugar");
             }
+            var row = PlayerSingleton<Il2CppScheduleOne.UI.Phone.Delivery.DeliveryApp>.Instance._shopElements.Single(e => e.Shop.MatchingShop == oscar).Shop;
+            Assert.Contains(row.listingEntries, e => e.MatchingListing.Item.ID == "br_jugrack");   // and in the Delivery app
         }
 
         [Fact]

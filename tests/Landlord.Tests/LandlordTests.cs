@@ -38,7 +38,7 @@ namespace Landlord.Tests
         }
 
         /// <summary>Leaves the scene and loads the save again: a fresh world with this save's leases.</summary>
-        public void Reload() { Host.LeaveScene(); Host.LoadSave(); }
+        public void Reload(System.Action places = null) { Host.LeaveScene(); Host.LoadSave(places); }
 
         public Property Place(string name, float price) => Place<Property>(name, price);
         public T Place<T>(string name, float price) where T : Property
@@ -139,10 +139,9 @@ namespace Landlord.Tests
         [Fact]
         public void ExteriorDoorsOfALeasedPlaceRefuseThePlayer()
         {
-            w.Reload();
-            var p = w.Place("Motel", 5000);
-            var door = new GameObject("Door").AddComponent<PropertyDoorController>();
-            door.transform.SetParent(p.transform);
+            Property p = null;
+            w.Reload(() => p = w.Place("Motel", 5000));
+            var door = p.GetComponentInChildren<PropertyDoorController>();
             string reason = null;
             Assert.True(door.CanPlayerAccess(EDoorSide.Exterior, ref reason));
 

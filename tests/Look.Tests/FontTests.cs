@@ -25,15 +25,9 @@ namespace Look.Tests
         [Fact]
         public void GameFontReachesImguiAndDefaultTextsInThreePasses()
         {
-            var legacy = new Font { name = "GameSans" };
-            var game = new TMP_FontAsset { name = "GameSans SDF", sourceFontFile = legacy };
-            var screen = new GameObject("TextInputScreen");
-            screen.AddComponent<TextInputScreen>();
-            var label = new GameObject("Title");
-            label.transform.SetParent(screen.transform);
-            label.AddComponent<TMP_Text>().font = game;
-
             _h.Host.LoadSave();
+            var game = Object.FindObjectOfType<TextInputScreen>(true).GetComponentInChildren<TMP_Text>(true).font;
+            var legacy = game.sourceFontFile;
             var liberation = Tmp(Asset("LiberationSans SDF"));
             var chosen = Tmp(Asset("Bangers SDF"));
             var none = Tmp(null);

@@ -122,14 +122,6 @@ namespace ModTests
         /// <summary>What a shop asks for an item it lists.</summary>
         public static float Price(string shop, string id) => Shop(shop).Listings.Single(l => l.Item.ID == id).Price;
 
-        /// <summary>Oscar's shop, which the loaded world lacks, made as the game has it.</summary>
-        public static ShopInterface Oscars()
-        {
-            var oscar = new GameObject("Oscar's").AddComponent<ShopInterface>();
-            oscar.ShopName = "Oscar's";
-            return oscar;
-        }
-
         /// <summary>An air conditioner heating to a temperature at a point.</summary>
         public static AirConditioner Heater(Vector3 at, float temperature)
         {
