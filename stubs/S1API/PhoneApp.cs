@@ -1,7 +1,7 @@
 // Stand-in for S1API's phone apps (S1API.PhoneApp). At each save load S1API makes one instance of
 // every PhoneApp subclass in the loaded mods, calls OnCreated, puts its icon (IconSprite, IconLabel)
-// and an empty screen "App_<AppName>" on the local player's phone, and calls OnCreatedUI with
-// that screen. Nothing is drawn.
+// and an empty screen "App_<AppName>", the size of the phone's app area, on the local player's phone,
+// and calls OnCreatedUI with that screen. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,6 +17,9 @@ namespace S1API.PhoneApp
     {
         /// <summary>The apps made at the last save load.</summary>
         internal static readonly List<PhoneApp> Apps = new();
+
+        /// <summary>The phone's app area, which an app's screen fills, in the phone canvas's pixels.</summary>
+        static readonly Vector2 AppArea = new(1200f, 800f);
 
         GameObject _screen;
 
@@ -66,7 +69,7 @@ namespace S1API.PhoneApp
 
             _screen = new GameObject("App_" + AppName);
             _screen.transform.SetParent(parent, false);
-            _screen.AddComponent<RectTransform>();
+            _screen.AddComponent<RectTransform>().sizeDelta = AppArea;
             OnCreatedUI(_screen);
         }
     }
