@@ -276,6 +276,34 @@ namespace BattingCage.Tests
         }
 
         [Fact]
+        public void FloodlightParkIsBuiltWithItsFloodlightsBoardsCageAndStands()
+        {
+            w.Fresh();
+            var root = Park.Root.transform;
+            var spots = root.GetComponentsInChildren<Light>(true).Where(l => l.name.StartsWith("bc_ParkSpot")).ToList();
+            Assert.Equal(8, spots.Count);
+            // The floodlights burn from 18:00 to 06:30.
+            Play.SetTime(2000);
+            w.Host.Frames(70);
+            Assert.All(spots, l => Assert.True(l.enabled));
+            Play.SetTime(1200);
+            w.Host.Frames(70);
+            Assert.All(spots, l => Assert.False(l.enabled));
+
+            var splash = Park.HomeFrame.GetComponentsInChildren<Il2CppTMPro.TextMeshPro>().Single(t => t.name == "bc_Score_SPLASH");
+            Assert.Equal(CageCore.Splashes.Value.ToString(), splash.text);
+            // The stands along both lines bend back around the park's cage.
+            Assert.NotNull(root.Find("bc_FoulStands"));
+            Assert.Matches("^[1-9]\\d* seats, .*; batting cage .*; R: .*; L: ", ParkStands.Last);
+
+            Play.Me.position = root.Find("bc_ParkCage").position;
+            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.E);
+            Assert.True(Cage.Batting);
+            Assert.Equal(Cage.Venue.ParkCage, Cage.Where);
+        }
+
+        [Fact]
         public void TheBatterWearsAPosedCopyOfThePlayersCharacter()
         {
             w.Fresh();
