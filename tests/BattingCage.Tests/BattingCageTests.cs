@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -71,6 +72,19 @@ namespace BattingCage.Tests
             int.Parse(System.Text.RegularExpressions.Regex.Match(line, label + " (-?\\d+)").Groups[1].Value);
     }
 
+    /// <summary>The texts IMGUI paints, seen from a postfix on GUI.Label.</summary>
+    static class Hud
+    {
+        static readonly List<string> Painted = new();
+        static Hud() => new HarmonyLib.Harmony("BattingCage.Tests.Hud").Patch(
+            HarmonyLib.AccessTools.Method(typeof(GUI), "Label", new[] { typeof(Rect), typeof(string), typeof(GUIStyle) }),
+            postfix: new HarmonyLib.HarmonyMethod(typeof(Hud), nameof(Paint)));
+        static void Paint(string text) => Painted.Add(text);
+
+        /// <summary>What one frame paints.</summary>
+        public static List<string> Frame(Host host) { Painted.Clear(); host.Frames(1); return new List<string>(Painted); }
+    }
+
     [CollectionDefinition("BattingCage")]
     public sealed class BattingCageCollection : ICollectionFixture<World> { }
 
@@ -123,6 +137,38 @@ namespace BattingCage.Tests
             var data = new float[CageSound.Crack.samples];
             CageSound.Crack.GetData(data, 0);
             Assert.Contains(data, v => v != 0f);
+        }
+
+        [Fact]
+        public void ASecondSessionAtThePlateStartsAtHrZero()
+        {
+            w.Fresh();
+            var cage = w.PlaceCage(new Vector3(20f, 0f, 10f));
+            w.StepUp(cage);
+            w.Host.Tap(KeyCode.R);
+            void HitAHomer()
+            {
+                for (int pitch = 0; pitch < 30 && Cage.BoardHr == 0; pitch++)
+                {
+                    w.SwingAtNextPitch();
+                    for (int i = 0; i < 900 && Cage.DevPhase == "InPlay"; i++) w.Host.Frames(1);
+                }
+            }
+            HitAHomer();
+            Assert.True(Cage.BoardHr > 0);
+            w.Host.Press(KeyCode.X);
+            w.Host.Frames(60);
+            Assert.False(Cage.Batting);
+
+            // Stepping back in starts at 0 on the HUD, the co-op line and the cage's board.
+            w.StepUp(cage);
+            Assert.True(Cage.Batting);
+            Assert.Equal(0, Cage.BoardHr);
+            Assert.Contains(Hud.Frame(w.Host), t => t.EndsWith("MPH   HR 0"));
+            var board = cage.Go.transform.GetComponentsInChildren<Il2CppTMPro.TextMeshPro>().Single(t => t.name == "bc_Score_HR");
+            HitAHomer();
+            Assert.Equal(1, Cage.BoardHr);
+            Assert.Equal("1", board.text);
         }
 
         [Fact]

@@ -395,6 +395,7 @@ internal static class Cage
         // The windup starts in 2.2 s, and the countdown reads this time.
         _phAt = Time.time + 2.2f;
         _derbyPitch = - 1;
+        _sessionHr = 0;
         _result = where == Venue.Field ? "Floodlight Park" : "Batter up!";
         _detail = _choosing
             ? "Pick your side of the plate first."
