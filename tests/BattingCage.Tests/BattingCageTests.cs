@@ -269,6 +269,31 @@ namespace BattingCage.Tests
         }
 
         [Fact]
+        public void ABatterTheHostNoLongerHearsGoesStaleOnAGuest()
+        {
+            w.Fresh();
+            var cage = w.PlaceCage(new Vector3(20f, 0f, 10f));
+            try
+            {
+                // Hosting, this game hears Slugger at bat in the cage once, then nothing for 7 s:
+                // the board it relays keeps Slugger's eight fields, no longer at bat, with no ball.
+                w.Host.EnterLobby(1, true, 77, 1, 1, 2, 3);
+                w.Host.LobbyData(77, 2, "req bc_play", "2|Slugger=20.0,10.0|4|12|420|380|101|2|20.00,3.00,30.00");
+                w.Host.Frames(420);
+                var board = SteamMatchmaking.GetLobbyMemberData(new CSteamID(77), new CSteamID(1), "bc_board").Split(';');
+                Assert.Contains("Slugger=-|4|12|420|380|101|2|-", board);
+
+                // A guest reading that board sees no ball in the air and may step up.
+                w.Host.EnterLobby(3, false, 77, 1, 1, 2, 3);
+                w.Host.Frames(30);
+                Assert.Null(GameObject.Find("bc_Ball"));
+                w.StepUp(cage);
+                Assert.True(Cage.Batting, Placement.Hint);
+            }
+            finally { w.Host.LeaveLobby(); }
+        }
+
+        [Fact]
         public void PlacedCagesAreMirroredOverTheLobbyChat()
         {
             w.Fresh();

@@ -127,9 +127,12 @@ static class Board
 
     static string Line(Row r)
     {
+        // Relayed with the host's own staleness, as the guests stamp Seen on every read: at bat
+        // for 6 s after the row's last line, its ball for 2 s.
+        float age = Time.unscaledTime - r.Seen;
         // Cage holds world x and z, so its y component is the world z here.
-        string cage = r.AtBat ? r.Cage.x.ToString("0.0", Inv) + "," + r.Cage.y.ToString("0.0", Inv) : "-";
-        string b = r.HasBall ? r.Ball.x.ToString("0.00", Inv) + "," + r.Ball.y.ToString("0.00", Inv) + "," + r.Ball.z.ToString("0.00", Inv) : "-";
+        string cage = r.AtBat && age < 6f ? r.Cage.x.ToString("0.0", Inv) + "," + r.Cage.y.ToString("0.0", Inv) : "-";
+        string b = r.HasBall && age < 2f ? r.Ball.x.ToString("0.00", Inv) + "," + r.Ball.y.ToString("0.00", Inv) + "," + r.Ball.z.ToString("0.00", Inv) : "-";
         return r.Name + "=" + cage + "|" + r.Best + "|" + r.Homers + "|" + r.Longest + "|" + r.Dist + "|" + r.Mph + "|" + r.Hr + "|" + b;
     }
 
