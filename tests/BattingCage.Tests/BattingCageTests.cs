@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -71,6 +72,19 @@ namespace BattingCage.Tests
             int.Parse(System.Text.RegularExpressions.Regex.Match(line, label + " (-?\\d+)").Groups[1].Value);
     }
 
+    /// <summary>The texts IMGUI paints, seen from a postfix on GUI.Label.</summary>
+    static class Hud
+    {
+        static readonly List<string> Painted = new();
+        static Hud() => new HarmonyLib.Harmony("BattingCage.Tests.Hud").Patch(
+            HarmonyLib.AccessTools.Method(typeof(GUI), "Label", new[] { typeof(Rect), typeof(string), typeof(GUIStyle) }),
+            postfix: new HarmonyLib.HarmonyMethod(typeof(Hud), nameof(Paint)));
+        static void Paint(string text) => Painted.Add(text);
+
+        /// <summary>What one frame paints.</summary>
+        public static List<string> Frame(Host host) { Painted.Clear(); host.Frames(1); return new List<string>(Painted); }
+    }
+
     [CollectionDefinition("BattingCage")]
     public sealed class BattingCageCollection : ICollectionFixture<World> { }
 
@@ -123,6 +137,38 @@ namespace BattingCage.Tests
             var data = new float[CageSound.Crack.samples];
             CageSound.Crack.GetData(data, 0);
             Assert.Contains(data, v => v != 0f);
+        }
+
+        [Fact]
+        public void ASecondSessionAtThePlateStartsAtHrZero()
+        {
+            w.Fresh();
+            var cage = w.PlaceCage(new Vector3(20f, 0f, 10f));
+            w.StepUp(cage);
+            w.Host.Tap(KeyCode.R);
+            void HitAHomer()
+            {
+                for (int pitch = 0; pitch < 30 && Cage.BoardHr == 0; pitch++)
+                {
+                    w.SwingAtNextPitch();
+                    for (int i = 0; i < 900 && Cage.DevPhase == "InPlay"; i++) w.Host.Frames(1);
+                }
+            }
+            HitAHomer();
+            Assert.True(Cage.BoardHr > 0);
+            w.Host.Press(KeyCode.X);
+            w.Host.Frames(60);
+            Assert.False(Cage.Batting);
+
+            // Stepping back in starts at 0 on the HUD, the co-op line and the cage's board.
+            w.StepUp(cage);
+            Assert.True(Cage.Batting);
+            Assert.Equal(0, Cage.BoardHr);
+            Assert.Contains(Hud.Frame(w.Host), t => t.EndsWith("MPH   HR 0"));
+            var board = cage.Go.transform.GetComponentsInChildren<Il2CppTMPro.TextMeshPro>().Single(t => t.name == "bc_Score_HR");
+            HitAHomer();
+            Assert.Equal(1, Cage.BoardHr);
+            Assert.Equal("1", board.text);
         }
 
         [Fact]
@@ -223,6 +269,31 @@ namespace BattingCage.Tests
         }
 
         [Fact]
+        public void ABatterTheHostNoLongerHearsGoesStaleOnAGuest()
+        {
+            w.Fresh();
+            var cage = w.PlaceCage(new Vector3(20f, 0f, 10f));
+            try
+            {
+                // Hosting, this game hears Slugger at bat in the cage once, then nothing for 7 s:
+                // the board it relays keeps Slugger's eight fields, no longer at bat, with no ball.
+                w.Host.EnterLobby(1, true, 77, 1, 1, 2, 3);
+                w.Host.LobbyData(77, 2, "req bc_play", "2|Slugger=20.0,10.0|4|12|420|380|101|2|20.00,3.00,30.00");
+                w.Host.Frames(420);
+                var board = SteamMatchmaking.GetLobbyMemberData(new CSteamID(77), new CSteamID(1), "bc_board").Split(';');
+                Assert.Contains("Slugger=-|4|12|420|380|101|2|-", board);
+
+                // A guest reading that board sees no ball in the air and may step up.
+                w.Host.EnterLobby(3, false, 77, 1, 1, 2, 3);
+                w.Host.Frames(30);
+                Assert.Null(GameObject.Find("bc_Ball"));
+                w.StepUp(cage);
+                Assert.True(Cage.Batting, Placement.Hint);
+            }
+            finally { w.Host.LeaveLobby(); }
+        }
+
+        [Fact]
         public void PlacedCagesAreMirroredOverTheLobbyChat()
         {
             w.Fresh();
@@ -273,6 +344,34 @@ namespace BattingCage.Tests
                 Assert.True(sparks);
             }
             finally { GameObject.Find("Terrain")?.SetActive(true); }
+        }
+
+        [Fact]
+        public void FloodlightParkIsBuiltWithItsFloodlightsBoardsCageAndStands()
+        {
+            w.Fresh();
+            var root = Park.Root.transform;
+            var spots = root.GetComponentsInChildren<Light>(true).Where(l => l.name.StartsWith("bc_ParkSpot")).ToList();
+            Assert.Equal(8, spots.Count);
+            // The floodlights burn from 18:00 to 06:30.
+            Play.SetTime(2000);
+            w.Host.Frames(70);
+            Assert.All(spots, l => Assert.True(l.enabled));
+            Play.SetTime(1200);
+            w.Host.Frames(70);
+            Assert.All(spots, l => Assert.False(l.enabled));
+
+            var splash = Park.HomeFrame.GetComponentsInChildren<Il2CppTMPro.TextMeshPro>().Single(t => t.name == "bc_Score_SPLASH");
+            Assert.Equal(CageCore.Splashes.Value.ToString(), splash.text);
+            // The stands along both lines bend back around the park's cage.
+            Assert.NotNull(root.Find("bc_FoulStands"));
+            Assert.Matches("^[1-9]\\d* seats, .*; batting cage .*; R: .*; L: ", ParkStands.Last);
+
+            Play.Me.position = root.Find("bc_ParkCage").position;
+            w.Host.Frames(1);
+            w.Host.Tap(KeyCode.E);
+            Assert.True(Cage.Batting);
+            Assert.Equal(Cage.Venue.ParkCage, Cage.Where);
         }
 
         [Fact]
