@@ -1,7 +1,7 @@
 /*
  * Shows every owned place in a phone app and offers to rent it out, take it back or evict. A
- * once-a-second coroutine redraws the list whenever Rentals.Version differs from the last drawn
- * value or the text scale changed, and buttons redraw it at once. All data (stage, lease, rent,
+ * once-a-second coroutine redraws the list whenever Rentals.Version or the day differs from the
+ * last drawn value or the text scale changed, and buttons redraw it at once. All data (stage, lease, rent,
  * items, workers, host or guest) comes from Rentals, and all layout goes through PhoneUi, scaled
  * by PhoneUi.K. Button actions call Rentals.List or Rentals.Cancel, and the returned message
  * replaces the help line until the next action.
@@ -53,6 +53,8 @@ namespace Landlord
         /// Last drawn Rentals.Version; -1 forces the next loop tick or click to redraw.
         /// </summary>
         int _shown = -1;
+        // The day last drawn, as the rows count days from it.
+        int _day;
         /// <summary>
         /// Text scale used for the last layout. It starts at -1, below any clamped K (1 to 1.5), so
         /// the first check always redraws.
@@ -113,7 +115,7 @@ namespace Landlord
             {
                 // The try sits inside the loop so that one failed redraw goes to WarnOnce and the
                 // next tick still runs.
-                try { if (_list != null && (_shown != Rentals.Version || !Mathf.Approximately(_k, PhoneUi.K))) Fill(); }
+                try { if (_list != null && (_shown != Rentals.Version || _day != Rentals.Today || !Mathf.Approximately(_k, PhoneUi.K))) Fill(); }
                 catch (Exception e) { Rentals.WarnOnce("app list", e); }
                 yield return new WaitForSeconds(1f);
             }
@@ -140,7 +142,7 @@ namespace Landlord
         {
             // Recorded before drawing, so a Version bump during the redraw still triggers another
             // one on the next tick.
-            _shown = Rentals.Version;
+            _shown = Rentals.Version; _day = Rentals.Today;
             Header();
             PhoneUi.Clear(_list);
 

@@ -89,6 +89,11 @@ namespace Landlord.Tests
             w.Host.Frames(2, 0.6f);
             Assert.Equal("Rented. Next rent in 7 days.  Collected $300", World.Status("Bungalow"));
             Assert.Contains("$300 a week", World.Texts);
+
+            // A day on, nothing changed but the day: the row counts it down.
+            w.Days(1);
+            w.Host.Frames(2, 0.6f);
+            Assert.Equal("Rented. Next rent in 6 days.  Collected $300", World.Status("Bungalow"));
         }
 
         [Fact]
