@@ -47,13 +47,15 @@ namespace TreehouseHideout.Tests
             Assert.True(Hideout.SpotIs(0f, 0f, -16f, 180f));
         }
 
-        [Fact]
-        public void TheSearchKeepsOffRoadsAndLeansAwayFromThemAndSkipsGroundWithSomethingStanding()
+        [Theory]
+        [InlineData("Road_South")]
+        [InlineData("Street_South")]
+        public void TheSearchKeepsOffRoadsAndLeansAwayFromThemAndSkipsGroundWithSomethingStanding(string roadName)
         {
             g.NewGame();
             g.Host.LeaveScene();
             g.Host.LoadSave();
-            var road = new GameObject("Road_South").AddComponent<BoxCollider>();
+            var road = new GameObject(roadName).AddComponent<BoxCollider>();
             road.size = new Vector3(200f, 0.1f, 10f);
             road.transform.position = new Vector3(0f, 0f, -25f);
             var shed = new GameObject("Shed").AddComponent<BoxCollider>();

@@ -161,6 +161,8 @@ namespace TreehouseHideout
         {
             // A null collider counts as scenery, so Ground and Find skip it.
             if (c == null) return true;
+            // A road is never scenery, though "street" holds "tree".
+            if (IsRoad(c)) return false;
             Transform p = c.transform.parent, r = c.transform.root;
             // The root name is included too, so a collider nested deep inside a tree prefab still
             // matches.
