@@ -69,6 +69,7 @@ namespace TreehouseHideout.Tests
         [InlineData(20000f, 8000f, "The Treehouse Hideout costs $30,000. You have $28,000.", 20000f, 8000f)]
         [InlineData(40000f, 5000f, "Bought.", 10000f, 5000f)]
         [InlineData(-5000f, 40000f, "Bought.", -5000f, 10000f)]
+        [InlineData(-2000f, 31000f, "Bought.", -2000f, 1000f)]
         public void BuyingNeedsThePriceAcrossBankAndCashAndTakesTheBankFirst(float bank, float cash, string reply, float bankAfter, float cashAfter)
         {
             g.NewGame();

@@ -73,9 +73,10 @@ namespace TreehouseHideout
 
         /// <summary>
         /// Any exception while reading a balance counts as zero, so a failing money call makes the
-        /// house look unaffordable instead of throwing.
+        /// house look unaffordable instead of throwing. A negative bank counts as zero too, as the
+        /// payment takes nothing from it.
         /// </summary>
-        private static float Bank { get { try { return S1API.Money.Money.GetOnlineBalance(); } catch { return 0f; } } }
+        private static float Bank { get { try { return Mathf.Max(S1API.Money.Money.GetOnlineBalance(), 0f); } catch { return 0f; } } }
         private static float Cash { get { try { return S1API.Money.Money.GetCashBalance(); } catch { return 0f; } } }
 
         public static void Load()
