@@ -51,6 +51,7 @@ public sealed class HouseCore : MelonMod
             FortifyApi.Unloaded += OnUnloaded;
             FloorGrids.Patch(HarmonyInstance);
             FybKit.Patch(HarmonyInstance);
+            LookThrough.Patch(HarmonyInstance);
             // This is set only once every hook and patch above has succeeded. OnUpdate and OnGUI
             // do nothing until then.
             _ok = true;
