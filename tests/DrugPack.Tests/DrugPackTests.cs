@@ -377,7 +377,9 @@ namespace DrugPack.Tests
             try
             {
                 Assert.True(S1API.Internal.Deliveries.SupplierDeliveryVehicleRuntime.PrefabsReadyForLocalProcess);
-                w.Host.Frames(6, 1f);
+                w.Host.Frames(3, 1f);
+                Assert.True(S1API.Internal.Deliveries.SupplierDeliveryVehicleRuntime.PrefabsReadyForLocalProcess);   // the cached answer extends nothing
+                w.Host.Frames(3, 1f);
                 Assert.False(S1API.Internal.Deliveries.SupplierDeliveryVehicleRuntime.PrefabsReadyForLocalProcess);
             }
             finally { w.Host.LoadSave(); w.Host.Frames(3); }

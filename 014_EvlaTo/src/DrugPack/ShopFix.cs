@@ -361,10 +361,10 @@ namespace DrugPack
             return true;
         }
 
-        private static void Postfix(bool __result)
+        private static void Postfix(bool __result, bool __runOriginal)
         {
-            // a true answer is trusted for five seconds
-            if (__result) { _okUntil = Time.unscaledTime + 5f; }
+            // a true answer the original computed is trusted for five seconds
+            if (__result && __runOriginal) { _okUntil = Time.unscaledTime + 5f; }
         }
     }
 }
