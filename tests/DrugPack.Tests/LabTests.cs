@@ -105,6 +105,21 @@ namespace DrugPack.Tests
         }
 
         [Fact]
+        public void WeedOfAnyStrainIsTheGamesWeedNotALabsProduct()
+        {
+            World.Empty();
+            var press = World.Vape("vl_press");
+            Vl.LabInv.Give("eldelio.vapelab:products/blue-razz", 2, 5);
+            Vl.LabInv.Give("eldelio.prerollshop:products/king-cone", 2, 5);
+            Vl.LabInv.Give("vl_filterbags", -1, 1);
+            Assert.Equal(0, Vl.LabStations.Load(press, 0, 1));
+            Vl.LabInv.Give("ogkush", 3, 5);
+            Assert.Equal(1, Vl.LabStations.Load(press, 0, 1));
+            Assert.Equal((5, 5, 0), (World.Have("eldelio.vapelab:products/blue-razz"), World.Have("eldelio.prerollshop:products/king-cone"), World.Have("ogkush")));
+            press.Queue.Clear();
+        }
+
+        [Fact]
         public void BothLabsStationsComeBackWithTheSave()
         {
             World.Empty();

@@ -30,13 +30,14 @@ internal static class LabInv
         return list;
     }
 
-    /// <summary>A product input matches its named product, or any product of its drug type.</summary>
+    /// <summary>A product input matches its named product, or any of the game's own products of its
+    /// drug type ("your weed, any strain"): a lab's products, whose ids carry their family, are not.</summary>
     public static bool Matches(InputSpec i, ProductItemInstance p)
     {
         if (i == null || p == null) return false;
         if (i.Product != null) return string.Equals(p.ID, LabHost.Def.Product(i.Product)?.Id, StringComparison.OrdinalIgnoreCase);
         var d = p.Definition?.TryCast<ProductDefinition>();
-        return i.AnyOfType && d != null && (int)d.DrugType == (int)(i.Type ?? LabHost.Def.InputType);
+        return i.AnyOfType && d != null && MixGuard.Family(p.ID) == "game" && (int)d.DrugType == (int)(i.Type ?? LabHost.Def.InputType);
     }
 
     /// <summary>Units in one item: a pack holds its packaging's quantity, a loose one is one.</summary>
