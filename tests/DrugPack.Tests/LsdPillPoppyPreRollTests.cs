@@ -48,21 +48,16 @@ namespace DrugPack.Tests
             return go;
         }
 
-        static string Drawn(GameObject pack) => pack.GetComponent<MeshRenderer>().sharedMaterials[0].mainTexture?.name;
+        static string Drawn(GameObject pack) => pack.GetComponentInChildren<MeshRenderer>().sharedMaterials[0].mainTexture?.name;
 
         [Fact]
-        public void TabsAndPillsArePrintedFromTheShippedStampSet()
+        public void TabsAndPillsArePrintedOnTheShippedModelsFromTheShippedStampSet()
         {
-            var tab = Pack("ls_art_sheet");
-            var cosmic = Pack("ls_art_cosmic");
-            var pill = Pack("pp_stamp");
-            LsdLabMod.Art.Decorate(null, tab);
-            LsdLabMod.Art.Decorate(null, cosmic);
-            PillPressMod.Stamp.Decorate(null, pill);
+            var tab = Ls.LabModels.ProductSource(Ls.LabHost.Def.Product("blotter-tabs"));
+            var cosmic = Ls.LabModels.ProductSource(Ls.LabHost.Def.Product("cosmic-tabs"));
+            var pill = Pp.LabModels.ProductSource(Pp.LabHost.Def.Product("blue-diamonds"));
             // The set holds one blank mask: the sun, the Art setting's default, is past it.
-            Assert.Equal("ls_Art_b0", Drawn(tab));
-            Assert.Equal("ls_Art_c0", Drawn(cosmic));
-            Assert.Equal("pp_Stamp_FFFFFF|0", Drawn(pill));
+            Assert.Equal(("ls_Art_b0", "ls_Art_c0", "pp_Stamp_FFFFFF|0"), (Drawn(tab), Drawn(cosmic), Drawn(pill)));
         }
 
         [Fact]
