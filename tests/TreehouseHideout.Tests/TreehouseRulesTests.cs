@@ -47,13 +47,15 @@ namespace TreehouseHideout.Tests
             Assert.True(Hideout.SpotIs(0f, 0f, -16f, 180f));
         }
 
-        [Fact]
-        public void TheSearchKeepsOffRoadsAndLeansAwayFromThemAndSkipsGroundWithSomethingStanding()
+        [Theory]
+        [InlineData("Road_South")]
+        [InlineData("Street_South")]
+        public void TheSearchKeepsOffRoadsAndLeansAwayFromThemAndSkipsGroundWithSomethingStanding(string roadName)
         {
             g.NewGame();
             g.Host.LeaveScene();
             g.Host.LoadSave();
-            var road = new GameObject("Road_South").AddComponent<BoxCollider>();
+            var road = new GameObject(roadName).AddComponent<BoxCollider>();
             road.size = new Vector3(200f, 0.1f, 10f);
             road.transform.position = new Vector3(0f, 0f, -25f);
             var shed = new GameObject("Shed").AddComponent<BoxCollider>();
@@ -67,6 +69,7 @@ namespace TreehouseHideout.Tests
         [InlineData(20000f, 8000f, "The Treehouse Hideout costs $30,000. You have $28,000.", 20000f, 8000f)]
         [InlineData(40000f, 5000f, "Bought.", 10000f, 5000f)]
         [InlineData(-5000f, 40000f, "Bought.", -5000f, 10000f)]
+        [InlineData(-2000f, 31000f, "Bought.", -2000f, 1000f)]
         public void BuyingNeedsThePriceAcrossBankAndCashAndTakesTheBankFirst(float bank, float cash, string reply, float bankAfter, float cashAfter)
         {
             g.NewGame();
