@@ -88,17 +88,30 @@ namespace MelonHost
             GameLifecycle.LoadComplete();
         }
 
-        /// <summary>Presses a game button for the next frame.</summary>
-        public void Press(GameInput.ButtonCode button) => GameInput.Pressed.Add(button);
+        /// <summary>Presses a game button for the next frame; the primary click is the left mouse button (Mouse0).</summary>
+        public void Press(GameInput.ButtonCode button) { GameInput.Pressed.Add(button); if (button == GameInput.ButtonCode.PrimaryClick) Press(KeyCode.Mouse0); }
 
         /// <summary>Presses a key or mouse button (KeyCode.Mouse0 + n) for the next frame.</summary>
         public void Press(KeyCode key) => Input.Pressed.Add(key);
 
         /// <summary>Holds a game button down, or lets it go, until told otherwise.</summary>
-        public void Hold(GameInput.ButtonCode button, bool down = true) { if (down) GameInput.Held.Add(button); else GameInput.Held.Remove(button); }
+        public void Hold(GameInput.ButtonCode button, bool down = true)
+        {
+            if (down) GameInput.Held.Add(button); else GameInput.Held.Remove(button);
+            if (button == GameInput.ButtonCode.PrimaryClick) Hold(KeyCode.Mouse0, down);
+        }
 
         /// <summary>Holds a key or mouse button down, or lets it go, until told otherwise.</summary>
         public void Hold(KeyCode key, bool down = true) { if (down) Input.Held.Add(key); else Input.Held.Remove(key); }
+
+        /// <summary>Puts the pointer at a screen point (x from the left, y up from the bottom), where
+        /// Input.mousePosition, the mouse and the GUI's events read it; the mouse's delta is the move.</summary>
+        public void Point(Vector2 screen)
+        {
+            Input.Moved += screen - (Vector2)Input.mousePosition;
+            Input.mousePosition = screen;
+            Event.current.mousePosition = new Vector2(screen.x, Screen.height - screen.y);
+        }
 
         /// <summary>The player takes a hotbar slot in hand (0-8), or none (-1).</summary>
         public void Equip(int slot) => Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerInventory>.Instance.Equip(slot);
@@ -117,6 +130,7 @@ namespace MelonHost
                 Each(m => m.OnGUI());
                 GameInput.Pressed.Clear();
                 Input.Pressed.Clear();
+                Input.Moved = Vector2.zero;
             }
         }
 

@@ -1,9 +1,11 @@
 // Stand-in for Unity's input: the legacy Input class and the Input System package
-// (UnityEngine.InputSystem). No device is attached: a key or mouse button (Mouse0, Mouse1, ...)
-// reads up unless the host presses it for a frame or holds it down, the mouse sits at zero and
-// Keyboard.current / Mouse.current are null.
+// (UnityEngine.InputSystem) with one keyboard and one mouse attached. A key or mouse button
+// (Mouse0, Mouse1, ...) reads up unless the host presses it for a frame or holds it down; the
+// pointer sits where the host puts it (a screen point, y up from the bottom), and the mouse's
+// delta is how far it was moved since the last frame. Both input paths read the same keys.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -32,6 +34,8 @@ namespace UnityEngine
     {
         /// <summary>Keys pressed this frame and keys held down; the host fills them.</summary>
         internal static readonly HashSet<KeyCode> Pressed = new(), Held = new();
+        /// <summary>How far the host moved the pointer since the last frame.</summary>
+        internal static Vector2 Moved;
 
         public static bool GetKeyDown(KeyCode key) => Pressed.Contains(key);
         public static bool GetKey(KeyCode key) => Pressed.Contains(key) || Held.Contains(key);
@@ -39,7 +43,7 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool anyKeyDown => false;
         public static string inputString => "";
-        public static Vector3 mousePosition => Vector3.zero;
+        public static Vector3 mousePosition { get; internal set; }
     }
 }
 
@@ -61,39 +65,56 @@ namespace UnityEngine.InputSystem
     {
     }
 
-    /// <summary>No keyboard is attached: current is null.</summary>
+    /// <summary>The keyboard: each key reads the legacy key of the same name (Digit1 is Alpha1,
+    /// Enter is Return, Numpad5 is Keypad5, LeftCtrl is LeftControl); anyKey reads every key but
+    /// the mouse buttons.</summary>
     public sealed class Keyboard : InputDevice
     {
-        public static Keyboard current => null;
-        public Controls.ButtonControl anyKey { get; } = new();
-        public Controls.KeyControl this[Key key] => new();
+        public static Keyboard current { get; } = new();
+        public Controls.ButtonControl anyKey { get; } = new(k => k != KeyCode.None && k < KeyCode.Mouse0);
+        public Controls.KeyControl this[Key key] => new(KeyCodeOf(key));
+
+        static KeyCode KeyCodeOf(Key key)
+        {
+            string n = key == Key.Enter ? "Return" : key.ToString();
+            if (n.StartsWith("Digit")) n = "Alpha" + n.Substring(5);
+            else if (n.StartsWith("Numpad")) n = "Keypad" + n.Substring(6);
+            else if (n.EndsWith("Ctrl")) n = n.Substring(0, n.Length - 4) + "Control";
+            return Enum.TryParse(n, true, out KeyCode k) ? k : KeyCode.None;
+        }
     }
 
-    /// <summary>No mouse is attached: current is null.</summary>
+    /// <summary>The mouse: its buttons are Mouse0 and Mouse1, its position the pointer.</summary>
     public sealed class Mouse : InputDevice
     {
-        public static Mouse current => null;
-        public Controls.Vector2Control position { get; } = new();
-        public Controls.ButtonControl leftButton { get; } = new();
-        public Controls.ButtonControl rightButton { get; } = new();
-        public Controls.Vector2Control delta { get; } = new();
+        public static Mouse current { get; } = new();
+        public Controls.Vector2Control position { get; } = new(() => Input.mousePosition);
+        public Controls.ButtonControl leftButton { get; } = new(k => k == KeyCode.Mouse0);
+        public Controls.ButtonControl rightButton { get; } = new(k => k == KeyCode.Mouse1);
+        public Controls.Vector2Control delta { get; } = new(() => Input.Moved);
     }
 }
 
 namespace UnityEngine.InputSystem.Controls
 {
+    /// <summary>A button that reads the keys it is given, as the host presses and holds them.</summary>
     public class ButtonControl
     {
-        public bool isPressed => false;
-        public bool wasPressedThisFrame => false;
+        readonly Func<KeyCode, bool> _reads;
+        internal ButtonControl(Func<KeyCode, bool> reads) { _reads = reads; }
+        public bool isPressed => Input.Pressed.Any(_reads) || Input.Held.Any(_reads);
+        public bool wasPressedThisFrame => Input.Pressed.Any(_reads);
     }
 
     public class KeyControl : ButtonControl
     {
+        internal KeyControl(KeyCode key) : base(k => k == key && key != KeyCode.None) { }
     }
 
     public class Vector2Control
     {
-        public Vector2 ReadValue() => Vector2.zero;
+        readonly Func<Vector2> _read;
+        internal Vector2Control(Func<Vector2> read) { _read = read; }
+        public Vector2 ReadValue() => _read();
     }
 }

@@ -115,6 +115,30 @@ namespace HomeBrew.Tests
         }
     
         [Fact]
+        public void TheStationScreensButtonsAreClickedWhereTheyAreDrawn()
+        {
+            World.Empty();
+            var jug = w.Station("br_jugrack");
+            LabInv.Give("br_honey", -1, 1);
+            LabInv.Give("br_yeast", -1, 1);
+            Play.Look(jug.P.Go.transform.position);
+            w.Host.Frames(2);
+            w.Host.Tap(KeyCode.E);
+            Assert.True(LabScreen.Open);
+            // The panel is drawn 1.1 times its 1240x900 layout, from (278, 45) on the 1920x1080 screen:
+            // the fourth recipe's row (Mead) and, for a recipe of two inputs, "Load 1 batch".
+            w.Host.Point(new Vector2(490f, 1080f - 470f));
+            w.Host.Tap(KeyCode.Mouse0);
+            w.Host.Point(new Vector2(838f, 1080f - 504f));
+            w.Host.Tap(KeyCode.Mouse0);
+            Assert.True(LabScreen.StepsActive);
+            LabScreen.DevComplete(0.95f);
+            Assert.Equal(3, jug.Recipe);
+            Assert.Single(jug.Queue);
+            LabScreen.Close();
+        }
+
+        [Fact]
         public void AFinishedBatchChimesAndTextsThePhone()
         {
             World.Empty();

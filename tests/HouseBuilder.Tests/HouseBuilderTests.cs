@@ -218,16 +218,27 @@ namespace HouseBuilder.Tests
         {
             w.Fresh();
             w.Host.Give("hb_foundation", 20);
-            Play.Look(new Vector3(-4f, 0f, 4f));
-            w.Host.Frames(2);
             w.Host.Hold(KeyCode.LeftShift);
-            w.Host.Press(GameInput.ButtonCode.PrimaryClick);
-            w.Host.Hold(GameInput.ButtonCode.PrimaryClick);
-            w.Host.Frames(1);
-            Play.Look(new Vector3(-4f, 0.15f, 4f) + new Vector3(4.2f, 0f, 1.9f));
-            w.Host.Frames(2);
+            void Drag()
+            {
+                Play.Look(new Vector3(-4f, 0f, 4f));
+                w.Host.Frames(2);
+                w.Host.Press(GameInput.ButtonCode.PrimaryClick);
+                w.Host.Hold(GameInput.ButtonCode.PrimaryClick);
+                w.Host.Frames(1);
+                Play.Look(new Vector3(-4f, 0.15f, 4f) + new Vector3(4.2f, 0f, 1.9f));
+                w.Host.Frames(2);
+            }
+            Drag();
             Assert.Equal("Let go to build 6 Foundation(s): 3 x 2    [Right click] Cancel", Placement.Hint);
             Assert.Equal(6, GameObject.FindObjectsOfType<MeshRenderer>().Count(r => r.name == "HB_AreaMark"));
+            w.Host.Tap(KeyCode.Mouse1);
+            w.Host.Hold(GameInput.ButtonCode.PrimaryClick, false);
+            w.Host.Frames(1);
+            Assert.DoesNotContain(GameObject.FindObjectsOfType<MeshRenderer>(), r => r.name == "HB_AreaMark");
+            Assert.Empty(Placement.All);
+
+            Drag();
             w.Host.Hold(GameInput.ButtonCode.PrimaryClick, false);
             w.Host.Hold(KeyCode.LeftShift, false);
             w.Host.Frames(1);
