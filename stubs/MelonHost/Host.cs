@@ -32,8 +32,10 @@ namespace MelonHost
             Directory.CreateDirectory(Path.Combine(root, "UserData"));
             Directory.CreateDirectory(Path.Combine(root, "Mods"));
             MelonEnvironment.GameRootDirectory = Path.GetFullPath(root);
-            // MelonLoader has the game's and the libraries' assemblies loaded before any mod starts.
+            // MelonLoader has the game's and the libraries' assemblies loaded before any mod starts, and
+            // the outside mods here (Sell Property, the Greenhouse mod), which the mods find by type name.
             foreach (var a in typeof(Host).Assembly.GetReferencedAssemblies()) Assembly.Load(a);
+            foreach (var a in new[] { "SellProperty", "GreenhouseMod" }) Assembly.Load(a);
         }
 
         /// <summary>Creates the mod an assembly names in its MelonInfo and registers it.</summary>

@@ -287,14 +287,24 @@ namespace DrugPack.Tests
         }
 
         [Fact]
-        public void GrowBedsGrowFasterInAGreenhouse()
+        public void GrowBedsGrowFasterInsideAGreenhouseOnly()
         {
             var bed = World.Tobacco("tb_growbed");
             var grow = bed.Spec.Recipes[0];
             float plain = Tb.LabStations.StMinutes(bed, grow);
-            AppDomain.CurrentDomain.SetData("EldeLio.GreenhouseBoost", (Func<Vector3, float>)(p => 1.5f));
-            try { Assert.Equal(plain / 1.5f, Tb.LabStations.StMinutes(bed, grow), 3); }
-            finally { AppDomain.CurrentDomain.SetData("EldeLio.GreenhouseBoost", null); }
+            var at = bed.P.Go.transform.position;
+            GreenhouseMod.Greenhouses.Place(at + new Vector3(0f, 0f, 8f), new Vector3(4f, 3f, 4f), 50f);
+            try
+            {
+                Assert.Equal(plain, Tb.LabStations.StMinutes(bed, grow));
+                GreenhouseMod.Greenhouses.Place(at, new Vector3(4f, 3f, 4f), 50f);
+                Assert.Equal(plain / 1.5f, Tb.LabStations.StMinutes(bed, grow), 3);
+            }
+            finally
+            {
+                foreach (var g in GreenhouseMod.Greenhouses.All) UnityEngine.Object.DestroyImmediate(g.P.Go);
+                GreenhouseMod.Greenhouses.All.Clear();
+            }
         }
 
         [Fact]

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.Building.Doors;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Doors;
@@ -13,16 +12,6 @@ using ModTests;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-
-namespace SellProperty
-{
-    // The outside Sell Property mod, which Landlord finds by this type name.
-    public static class Realty
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static string Sell(Property p) => "Sold " + p.PropertyName;
-    }
-}
 
 namespace Landlord.Tests
 {
@@ -155,13 +144,18 @@ namespace Landlord.Tests
         }
 
         [Fact]
-        public void SellingALeasedPlaceIsRefused()
+        public void SellPropertyRefusesALeasedPlaceAndSellsAFreeOne()
         {
             w.Reload();
-            var p = w.Place("Warehouse", 9000);
-            Assert.Equal("Sold Warehouse", SellProperty.Realty.Sell(p));
-            Rentals.List(p);
-            Assert.Equal("Warehouse has a tenant. Evict them in the Landlord app first.", SellProperty.Realty.Sell(p));
+            var leased = w.Place("Warehouse", 9000);
+            var free = w.Place("Garage", 4000);
+            Rentals.List(leased);
+            float before = World.Balance;
+            Assert.Equal("Warehouse has a tenant. Evict them in the Landlord app first.", SellProperty.Realty.Sell(leased));
+            Assert.Contains(leased, Property.OwnedProperties);
+            Assert.Equal("Sold Garage for $4000.", SellProperty.Realty.Sell(free));
+            Assert.DoesNotContain(free, Property.OwnedProperties);
+            Assert.Equal(before + 4000, World.Balance);
         }
 
         [Fact]
