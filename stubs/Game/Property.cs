@@ -29,7 +29,7 @@ namespace Il2CppScheduleOne.Property
         /// <summary>The place's build grids and the boxes marking out its ground.</summary>
         public Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Tiles.Grid> Grids = new();
         public Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<BoxCollider> propertyBoundsColliders = new(0);
-        public bool IsOwned { get; private set; }
+        public bool IsOwned { get; set; }
 
         public void SetOwned()
         {

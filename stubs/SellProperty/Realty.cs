@@ -14,8 +14,7 @@ namespace SellProperty
         public static string Sell(Property p)
         {
             if (!Property.OwnedProperties.Remove(p)) return p.PropertyName + " isn't yours to sell.";
-            // The game's IsOwned has no public setter: cleared by reflection, so the save writes the place unowned.
-            typeof(Property).GetProperty(nameof(Property.IsOwned)).SetValue(p, false);
+            p.IsOwned = false;
             NetworkSingleton<MoneyManager>.Instance.CreateOnlineTransaction("Sold " + p.PropertyName, p.Price, 1f, "Property sale");
             return "Sold " + p.PropertyName + " for $" + p.Price + ".";
         }
