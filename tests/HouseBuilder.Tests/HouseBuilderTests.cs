@@ -238,7 +238,12 @@ namespace HouseBuilder.Tests
             Assert.DoesNotContain(GameObject.FindObjectsOfType<MeshRenderer>(), r => r.name == "HB_AreaMark");
             Assert.Empty(Placement.All);
 
+            // In a world loaded again the marks show as before.
+            w.Fresh();
+            w.Host.Give("hb_foundation", 20);
+            w.Host.Hold(KeyCode.LeftShift);
             Drag();
+            Assert.Equal(6, GameObject.FindObjectsOfType<MeshRenderer>().Count(r => r.name == "HB_AreaMark"));
             w.Host.Hold(GameInput.ButtonCode.PrimaryClick, false);
             w.Host.Hold(KeyCode.LeftShift, false);
             w.Host.Frames(1);

@@ -419,6 +419,8 @@ internal static class Placement
     {
         // A null list hides every mark. The pool only grows, and extra marks are hidden.
         int want = cells?.Count ?? 0;
+        // Marks left over from a scene that has closed are gone; new ones take their place.
+        _areaMarks.RemoveAll(m => m == null);
         if (want > 0 && _areaOk == null) { _areaOk = FortifyApi.Glow("hb_area_ok", new Color(0.3f, 0.85f, 0.4f)); _areaBad = FortifyApi.Glow("hb_area_bad", new Color(0.9f, 0.25f, 0.2f)); }
         while (_areaMarks.Count < want)
         {
