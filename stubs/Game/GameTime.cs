@@ -1,5 +1,5 @@
 // Stand-in for the game's clock (Il2CppScheduleOne.GameTime): the days elapsed in the loaded world
-// and the time of day (HHMM, 0 after a load until set), and whether a sleep is under way. The host
+// and the time of day (HHMM), as the save left them, and whether a sleep is under way. The host
 // runs the clock each frame, a game minute per second.
 using Il2CppScheduleOne.DevUtilities;
 

@@ -101,7 +101,14 @@ namespace Il2CppScheduleOne.Persistence
             var lm = managers.AddComponent<LoadManager>();
             lm.LoadedGameFolderPath = folder;
             lm.ActiveSaveInfo = new SaveInfo { SavePath = folder, DateCreated = new Il2CppSystem.DateTime(created.Ticks, (Il2CppSystem.DateTimeKind)created.Kind) };
-            managers.AddComponent<TimeManager>();
+            var time = managers.AddComponent<TimeManager>();
+            // The clock as the save left it (Time.json), else the first day at midnight.
+            var clock = Path.Combine(folder, "Time.json");
+            if (File.Exists(clock))
+            {
+                var t = System.Text.Json.JsonSerializer.Deserialize<Datas.TimeData>(File.ReadAllText(clock));
+                time.ElapsedDays = t.ElapsedDays; time.SetTime(t.TimeOfDay);
+            }
             managers.AddComponent<MoneyManager>();
             managers.AddComponent<NotificationsManager>();
             managers.AddComponent<LevelManager>();
@@ -236,7 +243,7 @@ namespace Il2CppScheduleOne.Persistence
         }
     }
 
-    /// <summary>The game's saving: each manager writes its data into the save folder, then onSaveComplete.</summary>
+    /// <summary>The game's saving: the places, the clock and the workers are written into the save folder, then onSaveComplete.</summary>
     public sealed class SaveManager : Singleton<SaveManager>
     {
         public UnityEngine.Events.UnityEvent onSaveComplete = new();
@@ -246,6 +253,16 @@ namespace Il2CppScheduleOne.Persistence
             var folder = Singleton<LoadManager>.Instance.LoadedGameFolderPath;
             Singleton<PropertyManager>.Instance.WriteData(folder);
             Singleton<PropertyManager>.Instance.DeleteUnapprovedFiles(folder);
+            var time = NetworkSingleton<TimeManager>.Instance;
+            File.WriteAllText(Path.Combine(folder, "Time.json"), System.Text.Json.JsonSerializer.Serialize(new Datas.TimeData { ElapsedDays = time.ElapsedDays, TimeOfDay = time.CurrentTime }));
+            // Each place's workers as Employees/<id>.json; the files of workers no longer there go.
+            var staff = Directory.CreateDirectory(Path.Combine(folder, "Employees")).FullName;
+            foreach (var f in Directory.GetFiles(staff, "*.json")) File.Delete(f);
+            foreach (var place in Property.Property.Properties)
+                if (place != null)
+                    foreach (var e in place.Employees)
+                        File.WriteAllText(Path.Combine(staff, e.GUID + ".json"), System.Text.Json.JsonSerializer.Serialize(new Datas.EmployeeData
+                            { DataType = e.EmployeeType + "Data", GUID = e.GUID.ToString(), FirstName = e.FirstName, LastName = e.LastName, AssignedProperty = place.PropertyCode }));
             onSaveComplete.Invoke();
         }
     }
@@ -262,6 +279,22 @@ namespace Il2CppScheduleOne.Persistence.Datas
     {
         public string PropertyCode { get; set; }
         public bool IsOwned { get; set; }
+    }
+
+    /// <summary>The clock: the days elapsed and the time of day (HHMM).</summary>
+    public class TimeData : SaveData
+    {
+        public int ElapsedDays { get; set; }
+        public int TimeOfDay { get; set; }
+    }
+
+    /// <summary>A worker: its kind (DataType), id, names and the place it works at.</summary>
+    public class EmployeeData : SaveData
+    {
+        public string GUID { get; set; }
+        public string FirstName { get; set; }
+        public string LastName { get; set; }
+        public string AssignedProperty { get; set; }
     }
 
     /// <summary>A saved object's data: its base JSON.</summary>
@@ -286,11 +319,13 @@ namespace Il2CppScheduleOne.Persistence.Loaders
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void Load(Datas.DynamicSaveData saveData)
         {
-            string code = null;
-            using (var doc = System.Text.Json.JsonDocument.Parse(saveData.BaseData))
-                if (doc.RootElement.TryGetProperty("AssignedProperty", out var a) && a.ValueKind == System.Text.Json.JsonValueKind.String) code = a.GetString();
+            var data = System.Text.Json.JsonSerializer.Deserialize<Datas.EmployeeData>(saveData.BaseData);
             var worker = new GameObject(saveData.DataType ?? "Employee").AddComponent<Employees.Employee>();
-            var place = code == null ? null : Singleton<Property.PropertyManager>.Instance.GetProperty(code);
+            // The worker as saved: its kind, id and names.
+            Enum.TryParse(saveData.DataType?.Replace("Data", ""), out worker.EmployeeType);
+            if (Guid.TryParse(data.GUID, out var id)) worker.GUID = id;
+            worker.FirstName = data.FirstName; worker.LastName = data.LastName;
+            var place = data.AssignedProperty == null ? null : Singleton<Property.PropertyManager>.Instance.GetProperty(data.AssignedProperty);
             if (place != null) place.Employees.Add(worker);
         }
 

@@ -38,9 +38,9 @@ namespace Il2CppScheduleOne.Property
             OwnedProperties.Add(this);
         }
 
-        /// <summary>Takes the saved state of the place's contents; ownership comes through SetOwned.</summary>
+        /// <summary>Takes the saved state of the place: owned when saved owned.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Load(PropertyData propertyData) { }
+        public void Load(PropertyData propertyData) { if (propertyData.IsOwned) SetOwned(); }
 
         internal PropertyData GetSaveData() => new PropertyData { PropertyCode = PropertyCode, IsOwned = IsOwned };
     }

@@ -229,6 +229,13 @@ namespace HomeBrew.Tests
             World.Empty();
             var barrel = w.Station("br_barrel");
             Assert.Equal(1, World.Brew(barrel, "Barrel-Aged Whiskey", 1));
+            // Its worker, hired at the RV where it stands, comes back too.
+            var rv = Il2CppScheduleOne.Property.Property.OwnedProperties[0];
+            barrel.P.Go.transform.position = rv.transform.position;
+            var pat = new GameObject("Pat").AddComponent<Il2CppScheduleOne.Employees.Employee>();
+            pat.FirstName = "Pat"; pat.LastName = "Reyes"; pat.EmployeeType = Il2CppScheduleOne.Employees.EEmployeeType.Chemist;
+            rv.Employees.Add(pat);
+            LabWorkers.NextWorker(barrel, barrel.Recipe);
             w.Host.Save();
             w.Host.LeaveScene();
             Assert.Empty(LabStations.All.Where(s => s.P?.Go != null));
@@ -237,6 +244,8 @@ namespace HomeBrew.Tests
             var back = LabStations.All.Single(s => s.Spec.Id == "br_barrel" && s.P?.Go != null);
             Assert.Equal(1, back.Queue.Count);
             Assert.Equal(Array.FindIndex(back.Spec.Recipes, r => r.Name == "Barrel-Aged Whiskey"), back.Recipe);
+            Assert.Equal("Worker: Pat Reyes (Chemist)", LabWorkers.WorkerLabel(back));
+            back.Job = null; Il2CppScheduleOne.Property.Property.OwnedProperties[0].Employees.Clear();
         }
     
         [Fact]

@@ -182,5 +182,30 @@ namespace Landlord.Tests
             Assert.Equal(Stage.Listed, Rentals.StageOf(again));
             Assert.Equal(day, Rentals.LeaseOf(again).Day);
         }
+
+        [Fact]
+        public void TheClockAndABoughtPlaceComeBackWithTheSave()
+        {
+            // A place of the world, bought and rented out, its next rent due at midnight when the game is saved.
+            static void Chalet() { var c = new GameObject("Chalet").AddComponent<Property>(); c.PropertyName = "Chalet"; c.PropertyCode = "chalet"; c.Price = 7000; }
+            w.Host.LeaveScene();
+            w.Host.LoadSave(Chalet);
+            Property.Properties.Single(p => p.PropertyCode == "chalet").SetOwned();
+            w.Host.Frames(1);
+            World.Tap("Chalet");
+            w.Days(3);
+            w.Days(6);
+            Play.SetTime(2359);
+            w.Host.Save();
+
+            w.Host.LeaveScene();
+            w.Host.LoadSave(Chalet);
+            try
+            {
+                w.Host.Frames(3, 0.6f);                     // midnight passes: the second week is paid
+                Assert.Equal("Rented. Next rent in 7 days.  Collected $700", World.Status("Chalet"));
+            }
+            finally { w.Host.Save(); }                      // the next loads start after midnight
+        }
     }
 }
