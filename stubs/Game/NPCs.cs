@@ -1,8 +1,8 @@
 // Stand-in for the game's characters (Il2CppScheduleOne.NPCs, .AvatarFramework, .NPCs.Relation,
 // .NPCs.Behaviour, the supplier, its stash and the dead drops in .Economy): every NPC created is in
 // NPCRegistry until the next save load; an NPC keeps its id, names, conversation, movement, avatar
-// and relation data; a supplier its unlock state. The movement and animation methods the mods
-// patch are real methods.
+// and relation data; a supplier its unlock state and order limit. The movement and animation
+// methods the mods patch are real methods.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -97,7 +97,10 @@ namespace Il2CppScheduleOne.Economy
         public bool DeliveriesEnabled { get; private set; }
         public void EnableDeliveries(object conn) { DeliveriesEnabled = true; }
         public SupplierStash Stash;
-        public float GetDeadDropLimit() => 10000f;
+        /// <summary>The most a dead drop order may cost: the lower of the limits the supplier was made
+        /// with (the player's standing, which would raise it, is not kept here).</summary>
+        public float MinOrderLimit;
+        public float GetDeadDropLimit() => MinOrderLimit;
 
         /// <summary>Most items one dead drop order may hold, for every supplier.</summary>
         public static int DeaddropItemLimit = 10;

@@ -10,8 +10,8 @@ using UnityEngine.UI;
 namespace Il2CppScheduleOne.UI.Phone
 {
     /// <summary>A supplier's order screen on the phone: a cart of listings, confirmed when it
-    /// holds something, no more items than the dead drop limit and costs no more than the order
-    /// limit.</summary>
+    /// holds something, no more items than the dead drop limit, costs no more than the order
+    /// limit and holds nothing above the player's rank.</summary>
     public class PhoneShopInterface : MonoBehaviour
     {
         public RectTransform EntryContainer;
@@ -59,7 +59,9 @@ namespace Il2CppScheduleOne.UI.Phone
         {
             int n = 0;
             float total = GetOrderTotal(ref n);
-            return n > 0 && n <= Economy.Supplier.DeaddropItemLimit && total <= orderLimit;
+            var rank = DevUtilities.NetworkSingleton<Levelling.LevelManager>.Instance.GetFullRank();
+            return n > 0 && n <= Economy.Supplier.DeaddropItemLimit && total <= orderLimit
+                && System.Linq.Enumerable.All(_cart, e => e.Quantity == 0 || !e.Listing.Item.RequiresLevelToPurchase || e.Listing.Item.RequiredRank <= rank);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -121,6 +121,7 @@ namespace S1API.Entities
         internal SupplierInfo(Il2CppScheduleOne.Economy.Supplier s, SupplierDataBuilder data)
         {
             _s = s; _data = data;
+            s.MinOrderLimit = data.MinOrderLimit;
             _shop = s.gameObject.AddComponent<Il2CppScheduleOne.UI.Shop.ShopInterface>();
             _shop.ShopName = s.fullName;
             _shop.ShopCode = "s1api_supplier_" + s.ID;
@@ -210,7 +211,9 @@ namespace S1API.Entities.Supplier
     {
         public readonly List<string> DeliveryItems = new();
         public string StashDeadDrop;
-        public SupplierDataBuilder WithOrderLimits(float min, float max) => this;
+        /// <summary>The order limit the supplier starts at (the top one is not kept: nothing raises it here).</summary>
+        public float MinOrderLimit;
+        public SupplierDataBuilder WithOrderLimits(float min, float max) { MinOrderLimit = min; return this; }
         public SupplierDataBuilder WithDeliveryItem(string id) { DeliveryItems.Add(id); return this; }
         public SupplierDataBuilder WithStashDeadDrop(string guid) { StashDeadDrop = guid; return this; }
         public SupplierDataBuilder WithRecommendationMessage(string m) => this;

@@ -331,6 +331,7 @@ namespace DrugPack.Tests
             screen.ItemLimitLabel = new GameObject("Limit").AddComponent<Il2CppTMPro.TextMeshPro>();
             var seeds = new ShopListing { Item = Registry.GetItem<StorableItemDefinition>("tb_seeds") };   // 20 a stack
             var food = new ShopListing { Item = Registry.GetItem<StorableItemDefinition>("tb_food") };     // 10 a stack
+            using var rank = Play.AtRank(Il2CppScheduleOne.Levelling.ERank.Hoodlum, 1);   // the Tobacco Barn's gear
             screen.ChangeListingQuantity(seeds, 40);
             Assert.True(screen.CanConfirmOrder());
             screen.ChangeListingQuantity(food, 1);                // 41 items

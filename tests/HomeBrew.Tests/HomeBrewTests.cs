@@ -165,6 +165,27 @@ namespace HomeBrew.Tests
         }
 
         [Fact]
+        public void EarlTakesOrdersUpToHisOwnLimitOfWhatYourRankReaches()
+        {
+            w.Host.Frames(2);
+            var gear = Play.Shop(LabNpcs.SupplierNpc.Supplier.Shop.Name).Listings;
+            var earl = LabNpcs.SupplierNpc.gameObject.GetComponent<Il2CppScheduleOne.Economy.Supplier>();
+            earl.DeaddropRequested();
+            var screen = earl.OrderScreen;
+            var reflux = gear.Single(l => l.Item.ID == "br_reflux");
+            try
+            {
+                screen.ChangeListingQuantity(reflux, 1);
+                screen.ChangeListingQuantity(gear.Single(l => l.Item.ID == "br_potstill"), 1);
+                using (Play.AtRank(ERank.Bagman, 1)) Assert.True(screen.CanConfirmOrder());   // $13,000 of his $25,000
+                using (Play.AtRank(ERank.Hustler, 5)) Assert.False(screen.CanConfirmOrder()); // the column still needs Bagman I
+                screen.ChangeListingQuantity(reflux, 2);
+                using (Play.AtRank(ERank.Bagman, 1)) Assert.False(screen.CanConfirmOrder());  // $30,000
+            }
+            finally { screen.Close(); }
+        }
+
+        [Fact]
         public void StationsUnlockAtTheirRanks()
         {
             w.Host.Frames(2);
