@@ -128,8 +128,12 @@ namespace Il2CppScheduleOne.Product
         /// <summary>The products mixed in this session; a new session starts without them.</summary>
         internal static readonly List<ProductDefinition> Mixed = new();
 
-        /// <summary>A new mix gets its name: a product with the source's effects and the mixer's,
-        /// recorded as a recipe and known.</summary>
+        /// <summary>Names and prices a new mix (given its source, and the mix with the player's name and
+        /// the source's price) where the source has a mixing profile: S1API's custom products.</summary>
+        internal static System.Action<ProductDefinition, ProductDefinition> FromMixingProfile;
+
+        /// <summary>A new mix gets its name and price, the source's unless its mixing profile gives
+        /// them: a product with the source's effects and the mixer's, recorded as a recipe and known.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RpcLogic___FinishAndNameMix_4237212381(string productID, string ingredientID, string mixName, string mixID)
         {
@@ -137,6 +141,7 @@ namespace Il2CppScheduleOne.Product
             if (source == null || Registry.ItemExists(mixID)) return;
             var mix = ScriptableObject.CreateInstance<ProductDefinition>();
             mix.ID = mixID; mix.Name = mixName; mix.Price = source.Price; mix.MarketValue = source.MarketValue;
+            FromMixingProfile?.Invoke(source, mix);
             foreach (var t in source.DrugTypes) mix.DrugTypes.Add(t);
             new ObjectScripts.MixOperation(productID, EQuality.Standard, ingredientID, 1).GetOutput(out var effects);
             foreach (var e in effects) mix.Properties.Add(e);

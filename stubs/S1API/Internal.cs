@@ -69,6 +69,7 @@ namespace S1API.Internal.Products
             mix.ID = id; mix.Name = name; mix.Price = source.Price; mix.MarketValue = source.MarketValue;
             foreach (var t in source.DrugTypes) mix.DrugTypes.Add(t);
             foreach (var e in source.Properties) mix.Properties.Add(e);
+            S1API.Products.ProductMixingProfiles.Mix(source, mix);
             NetworkSingleton<G.ProductManager>.Instance?.AllProducts.Add(mix);
             G.ProductManager.Mixed.Add(mix);
             Warn("Restored '" + id + "' with the asset-free fallback.");

@@ -1,7 +1,8 @@
 // Stand-in for S1API's products (S1API.Products, S1API.Properties): product kinds, custom products
 // built into game product definitions (with their valid packagings) and registered by id, their
 // presentation profiles and mixing profiles kept in registries (a product's looks and its kind's
-// list entry are taken without being kept: nothing is shown), and the effect properties.
+// list entry are taken without being kept: nothing is shown), a mix of a custom product named and
+// priced by its kind's mixing profile, and the effect properties.
 using System;
 using System.Collections.Generic;
 using Il2CppScheduleOne;
@@ -92,6 +93,7 @@ namespace S1API.Products
             _d = ScriptableObject.CreateInstance<G.ProductDefinition>();
             _d.ID = id;
             _d.DrugTypes.Add(new G.DrugTypeContainer { DrugType = (G.EDrugType)(int)kind.Compatibility });
+            ProductMixingProfiles.Kinds[_d] = kind;
         }
         public static CustomProductItemCreator CreateBuilder(string id, ProductKind kind) => new(id, kind);
         public CustomProductItemCreator WithName(string n) { _d.Name = n; return this; }
@@ -207,13 +209,30 @@ namespace S1API.Products
         public ProductMixingProfileBuilder WithMixerMap(ProductMixingMap map) { _p.Map = map; return this; }
         public ProductMixingProfileBuilder WithOutputFactory(Func<ProductMixingOutputRequest, ProductMixingOutputDefinition> f) { _p.Output = f; return this; }
         public ProductMixingProfileBuilder WithOutputFactoryCompatibility(string id, int version) => this;
-        public ProductMixingProfile Build() { ProductMixingProfiles.All[_p.Kind] = _p; return _p; }
+        public ProductMixingProfile Build()
+        {
+            ProductMixingProfiles.All[_p.Kind] = _p;
+            G.ProductManager.FromMixingProfile ??= ProductMixingProfiles.Mix;
+            return _p;
+        }
     }
 
     public static class ProductMixingProfiles
     {
         internal static readonly Dictionary<ProductKind, ProductMixingProfile> All = new();
+        /// <summary>The kind of each custom product and of each mix of one.</summary>
+        internal static readonly Dictionary<G.ProductDefinition, ProductKind> Kinds = new();
         public static ProductMixingProfile Get(ProductKind kind) => kind != null && All.TryGetValue(kind, out var p) ? p : null;
+
+        /// <summary>A mix of a custom product: its kind's profile gives its name and price from the
+        /// player's name and the source's price.</summary>
+        internal static void Mix(G.ProductDefinition source, G.ProductDefinition mix)
+        {
+            if (!Kinds.TryGetValue(source, out var kind) || Get(kind)?.Output is not { } output) return;
+            var o = output(new ProductMixingOutputRequest { MixName = mix.Name, SourcePrice = source.Price });
+            mix.Name = o.Name; mix.Price = mix.MarketValue = o.Price;
+            Kinds[mix] = kind;
+        }
     }
 }
 

@@ -391,11 +391,13 @@ namespace DrugPack.Tests
             mixer.ID = "testmint";
             NetworkSingleton<ProductManager>.Instance.RpcLogic___FinishAndNameMix_4237212381(
                 "eldelio.tobaccobarn:products/classic-reds", "testmint", "Minty Reds", "eldelio.tobaccobarn:mix/minty-reds");
+            Assert.Equal(32f, Registry.GetItem<ProductDefinition>("eldelio.tobaccobarn:mix/minty-reds").Price);   // Classic Reds' $28 and 15%
             w.Host.Save();
             w.Host.LeaveScene();
             w.Host.LoadSave();
             w.Host.Frames(3);
             Assert.Equal("Minty Reds", Registry.GetItem<ProductDefinition>("eldelio.tobaccobarn:mix/minty-reds")?.Name);
+            Assert.Equal(32f, Registry.GetItem<ProductDefinition>("eldelio.tobaccobarn:mix/minty-reds").Price);
             Assert.True(Play.Logged("Restored 1 mixed product(s) from the save."));
             Assert.False(Play.Logged("asset-free fallback"));
         }
