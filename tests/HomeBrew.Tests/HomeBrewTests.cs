@@ -189,6 +189,27 @@ namespace HomeBrew.Tests
         }
 
         [Fact]
+        public void EarlTakesOrdersUpToHisOwnLimitOfWhatYourRankReaches()
+        {
+            w.Host.Frames(2);
+            var gear = Play.Shop(LabNpcs.SupplierNpc.Supplier.Shop.Name).Listings;
+            var earl = LabNpcs.SupplierNpc.gameObject.GetComponent<Il2CppScheduleOne.Economy.Supplier>();
+            earl.DeaddropRequested();
+            var screen = earl.OrderScreen;
+            var reflux = gear.Single(l => l.Item.ID == "br_reflux");
+            try
+            {
+                screen.ChangeListingQuantity(reflux, 1);
+                screen.ChangeListingQuantity(gear.Single(l => l.Item.ID == "br_potstill"), 1);
+                using (Play.AtRank(ERank.Bagman, 1)) Assert.True(screen.CanConfirmOrder());   // $13,000 of his $25,000
+                using (Play.AtRank(ERank.Hustler, 5)) Assert.False(screen.CanConfirmOrder()); // the column still needs Bagman I
+                screen.ChangeListingQuantity(reflux, 2);
+                using (Play.AtRank(ERank.Bagman, 1)) Assert.False(screen.CanConfirmOrder());  // $30,000
+            }
+            finally { screen.Close(); }
+        }
+
+        [Fact]
         public void StationsUnlockAtTheirRanks()
         {
             w.Host.Frames(2);
@@ -253,6 +274,13 @@ namespace HomeBrew.Tests
             World.Empty();
             var barrel = w.Station("br_barrel");
             Assert.Equal(1, World.Brew(barrel, "Barrel-Aged Whiskey", 1));
+            // Its worker, hired at the RV where it stands, comes back too.
+            var rv = Il2CppScheduleOne.Property.Property.OwnedProperties[0];
+            barrel.P.Go.transform.position = rv.transform.position;
+            var pat = new GameObject("Pat").AddComponent<Il2CppScheduleOne.Employees.Employee>();
+            pat.FirstName = "Pat"; pat.LastName = "Reyes"; pat.EmployeeType = Il2CppScheduleOne.Employees.EEmployeeType.Chemist;
+            rv.Employees.Add(pat);
+            LabWorkers.NextWorker(barrel, barrel.Recipe);
             w.Host.Save();
             w.Host.LeaveScene();
             Assert.Empty(LabStations.All.Where(s => s.P?.Go != null));
@@ -261,6 +289,8 @@ namespace HomeBrew.Tests
             var back = LabStations.All.Single(s => s.Spec.Id == "br_barrel" && s.P?.Go != null);
             Assert.Equal(1, back.Queue.Count);
             Assert.Equal(Array.FindIndex(back.Spec.Recipes, r => r.Name == "Barrel-Aged Whiskey"), back.Recipe);
+            Assert.Equal("Worker: Pat Reyes (Chemist)", LabWorkers.WorkerLabel(back));
+            back.Job = null; Il2CppScheduleOne.Property.Property.OwnedProperties[0].Employees.Clear();
         }
     
         [Fact]
