@@ -105,7 +105,7 @@ namespace Il2CppScheduleOne.Economy
         /// <summary>Most items one dead drop order may hold, for every supplier.</summary>
         public static int DeaddropItemLimit = 10;
         public static float DeaddropWaitPerItem = 1f, DeaddropMaxWait = 60f;
-        /// <summary>The phone's order screen, opened for this supplier when the player asks for a dead drop delivery.</summary>
+        /// <summary>The phone's order screen, opened on this supplier's shop when the player asks for a dead drop delivery.</summary>
         public UI.Phone.PhoneShopInterface OrderScreen;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -113,7 +113,7 @@ namespace Il2CppScheduleOne.Economy
         {
             OrderScreen ??= FindObjectOfType<UI.Phone.PhoneShopInterface>(true);
             OrderScreen.orderLimit = GetDeadDropLimit();
-            OrderScreen.Open();
+            OrderScreen.Open(GetComponent<UI.Shop.ShopInterface>());
         }
     }
 

@@ -183,9 +183,12 @@ namespace Il2CppScheduleOne.Persistence
                 row._MatchingShop_k__BackingField = store;
                 delivery.AddShop(row);
             }
-            // The suppliers' order screen, with its item-limit label and confirm button.
+            // The suppliers' order screen, with its list of rows (a view 500 tall), item-limit label and confirm button.
             var order = new GameObject("OrderScreen").AddComponent<UI.Phone.PhoneShopInterface>();
             order.transform.SetParent(player.transform, false);
+            (order.EntryContainer = new GameObject("Entries").AddComponent<RectTransform>()).SetParent(order.transform, false);
+            order.EntryContainer.sizeDelta = new Vector2(600f, 500f);
+            order.EntryContainer.gameObject.AddComponent<UnityEngine.UI.VerticalLayoutGroup>();
             (order.ItemLimitLabel = new GameObject("ItemLimit").AddComponent<Il2CppTMPro.TMP_Text>()).transform.SetParent(order.transform, false);
             (order.ConfirmButton = new GameObject("Confirm").AddComponent<UnityEngine.UI.Button>()).transform.SetParent(order.transform, false);
             // The phone's Products app: a section for each drug type the game sells, and the favourites.

@@ -1,6 +1,6 @@
 // Stand-in for the game's phone screens (Il2CppScheduleOne.UI.Phone, .UI.Phone.Delivery,
 // .UI.Phone.Messages, .UI.Phone.ProductManagerApp, .UI.Relations): a supplier's order screen with
-// its cart, the Delivery app with a row per shop and each shop's page of listings, the Products
+// a row per listing and its cart, the Delivery app with a row per shop and each shop's page of listings, the Products
 // app's sections and entries, and the relation circles (the shops themselves and the phone are in
 // UI.cs). Nothing is drawn.
 using System.Runtime.CompilerServices;
@@ -9,7 +9,7 @@ using UnityEngine.UI;
 
 namespace Il2CppScheduleOne.UI.Phone
 {
-    /// <summary>A supplier's order screen on the phone: a cart of listings, confirmed when it
+    /// <summary>A supplier's order screen on the phone: its shop's listings and a cart of them, confirmed when it
     /// holds something, no more items than the dead drop limit, costs no more than the order
     /// limit and holds nothing above the player's rank.</summary>
     public class PhoneShopInterface : MonoBehaviour
@@ -29,8 +29,20 @@ namespace Il2CppScheduleOne.UI.Phone
         }
         public Il2CppSystem.Collections.Generic.List<CartEntry> _cart = new();
 
+        /// <summary>Opens the screen on a shop: a row of 50 for each of its listings in the entry container.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Open() => UpdateOrderTotal();
+        public void Open(Shop.ShopInterface shop)
+        {
+            while (EntryContainer.childCount > 0) Destroy(EntryContainer.GetChild(0).gameObject);
+            if (shop != null)
+                foreach (var l in shop.Listings)
+                {
+                    var row = new GameObject(l.Item.Name).AddComponent<RectTransform>();
+                    row.sizeDelta = new Vector2(EntryContainer.sizeDelta.x, 50f);
+                    row.SetParent(EntryContainer, false);
+                }
+            UpdateOrderTotal();
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Close() => _cart.Clear();

@@ -361,6 +361,32 @@ namespace DrugPack.Tests
         }
 
         [Fact]
+        public void AnOrderListLongerThanItsViewScrollsWithEveryRowInIt()
+        {
+            using (Play.AtRank(Il2CppScheduleOne.Levelling.ERank.Hoodlum, 1)) w.Host.Frames(1200);   // Juniper becomes a contact
+            var juniper = DP_LsdLab.DordeTia.LabNpcs.SupplierNpc;
+            // S1API stocks a supplier's shop with their delivery items when the shop is asked for.
+            int all = juniper.Supplier.Shop.GetItemIds().Length, few = Vl.LabNpcs.SupplierNpc.Supplier.Shop.GetItemIds().Length;
+            var skye = Vl.LabNpcs.SupplierNpc.gameObject.GetComponent<Supplier>();
+            skye.DeaddropRequested();                              // 9 rows of 50 fit the view of 500
+            w.Host.Frames(2);
+            var view = skye.OrderScreen.EntryContainer;
+            Assert.Equal(few, view.childCount);
+            Assert.Null(view.GetComponent<UnityEngine.UI.ScrollRect>());
+            skye.OrderScreen.Close();
+            var supplier = juniper.gameObject.GetComponent<Supplier>();
+            supplier.DeaddropRequested();                          // every lab's gear
+            w.Host.Frames(2);
+            var rows = supplier.OrderScreen.EntryContainer;
+            var scroll = view.GetComponent<UnityEngine.UI.ScrollRect>();
+            Assert.Equal("WS_OrderRows", rows.name);
+            Assert.Same(rows, scroll.content);
+            Assert.True(scroll.vertical);
+            Assert.Equal(all, rows.childCount);
+            supplier.OrderScreen.Close();
+        }
+
+        [Fact]
         public void TheDeliveryAppFindsTheLabSuppliersShops()
         {
             var app = PlayerSingleton<Il2CppScheduleOne.UI.Phone.Delivery.DeliveryApp>.Instance;
