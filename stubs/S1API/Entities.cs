@@ -116,15 +116,17 @@ namespace S1API.Entities
     public sealed class SupplierInfo
     {
         readonly Il2CppScheduleOne.Economy.Supplier _s;
-        readonly SupplierDataBuilder _data;
         readonly Il2CppScheduleOne.UI.Shop.ShopInterface _shop;
         internal SupplierInfo(Il2CppScheduleOne.Economy.Supplier s, SupplierDataBuilder data)
         {
-            _s = s; _data = data;
+            _s = s;
             s.MinOrderLimit = data.MinOrderLimit;
             _shop = s.gameObject.AddComponent<Il2CppScheduleOne.UI.Shop.ShopInterface>();
             _shop.ShopName = s.fullName;
             _shop.ShopCode = "s1api_supplier_" + s.ID;
+            // It sells the supplier's delivery items that the game has.
+            var shop = Shop;
+            foreach (var id in data.DeliveryItems) shop.AddItem(S1API.Items.ItemManager.GetItemDefinition(id));
             // A row in the phone's Delivery app; the app matched its rows when it was made, so this
             // one names its shop but is not matched to it.
             var app = Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.UI.Phone.Delivery.DeliveryApp>.Instance;
@@ -136,16 +138,8 @@ namespace S1API.Entities
             }
         }
         public Il2CppScheduleOne.Economy.Supplier.ESupplierStatus Status => _s.Status;
-        /// <summary>The supplier's shop, named after them: it sells their delivery items that the game has.</summary>
-        public S1API.Shops.Shop Shop
-        {
-            get
-            {
-                var shop = S1API.Shops.ShopManager.GetShopByName(_shop.ShopName);
-                foreach (var id in _data.DeliveryItems) shop.AddItem(S1API.Items.ItemManager.GetItemDefinition(id));
-                return shop;
-            }
-        }
+        /// <summary>The supplier's shop, named after them.</summary>
+        public S1API.Shops.Shop Shop => S1API.Shops.ShopManager.GetShopByName(_shop.ShopName);
         public void Unlock() => _s.Unlock();
     }
 

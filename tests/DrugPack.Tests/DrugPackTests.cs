@@ -365,7 +365,6 @@ namespace DrugPack.Tests
         {
             using (Play.AtRank(Il2CppScheduleOne.Levelling.ERank.Hoodlum, 1)) w.Host.Frames(1200);   // Juniper becomes a contact
             var juniper = DP_LsdLab.DordeTia.LabNpcs.SupplierNpc;
-            // S1API stocks a supplier's shop with their delivery items when the shop is asked for.
             int all = juniper.Supplier.Shop.GetItemIds().Length, few = Vl.LabNpcs.SupplierNpc.Supplier.Shop.GetItemIds().Length;
             var skye = Vl.LabNpcs.SupplierNpc.gameObject.GetComponent<Supplier>();
             skye.DeaddropRequested();                              // 9 rows of 50 fit the view of 500
