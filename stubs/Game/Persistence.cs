@@ -5,7 +5,8 @@
 // metadata, and Load plays the game's part of loading a save into the "Main" scene: the save folder
 // with its metadata, the managers with the plain state of a loaded world (clock, sleep, weather, the
 // product manager with the first strain; the products mixed in the last session gone), the hardware
-// stores and Oscar's, the land (flat), the world's places (the RV, and any the caller adds) each with
+// stores (Dan's selling the watering can) and Oscar's, the land (flat), the world's places (the RV,
+// and any the caller adds) each with
 // its exterior door, the network host, the world's dead drops that the mods' suppliers name, each with
 // its storage, the game's text input screen (its text in the game's font), the local player with its
 // movement, phone (with the Delivery app's store rows, the suppliers' order screen with its item-limit
@@ -59,7 +60,7 @@ namespace Il2CppScheduleOne.Persistence
             UnityEngine.Object.DontDestroyOnLoad(registry);
             registry.AddComponent<Registry>();
             Base<StorableItemDefinition>("grandfatherclock", null);
-            Base<StorableItemDefinition>("wateringcan", "Watering Can");
+            Base<StorableItemDefinition>("wateringcan", "Watering Can", c => c.BasePurchasePrice = 20f);
             // The game's own packagings and first strain, which every world has.
             Base<Product.Packaging.PackagingDefinition>("baggie", "Baggie", p =>
             {
@@ -126,10 +127,11 @@ namespace Il2CppScheduleOne.Persistence
             Product.ProductManager.Mixed.Clear();
             managers.AddComponent<Product.ProductManager>().AllProducts.Add(Registry.GetItem<Product.ProductDefinition>("ogkush"));
 
-            // The shops the mods stock: the two hardware stores and Oscar's.
+            // The shops the mods stock: the two hardware stores and Oscar's. Dan's sells the watering can.
             ShopInterface.AllShops.Clear();
             foreach (var name in new[] { "Dan's Hardware", "Handy Hank's Hardware", "Oscar's" })
                 new GameObject(name).AddComponent<ShopInterface>().ShopName = name;
+            ShopInterface.AllShops[0].Listings.Add(new ShopListing { Item = Registry.GetItem<StorableItemDefinition>("wateringcan") });
 
             // The land: flat ground a kilometre across, the RV in its middle.
             var land = new GameObject("Terrain");

@@ -1,7 +1,8 @@
 // Stand-in for the game's menus, loading screen, notifications, deal popup, phone and shops
 // (Il2CppScheduleOne.UI, .UI.Phone, .UI.Shop). Nothing is shown: a notification goes nowhere, the
 // phone, the sleep menu and the loading screen keep whether they are open, and a shop keeps its
-// name and the items it lists. AllShops lists every shop made, until the next save load.
+// name and the items it lists, which it sells to the player at its counter for cash. AllShops lists
+// every shop made, until the next save load.
 using System.Runtime.CompilerServices;
 using Il2CppScheduleOne.DevUtilities;
 using UnityEngine;
@@ -72,6 +73,19 @@ namespace Il2CppScheduleOne.UI.Shop
         public string ShopName;
         public string ShopCode;
         public Il2CppSystem.Collections.Generic.List<ShopListing> Listings = new();
+
+        /// <summary>The player buys a quantity of a listing at the counter: paid in cash, into the
+        /// pockets; false, and nothing changes hands, when the cash or the pockets fall short.</summary>
+        public bool Buy(ShopListing listing, int quantity = 1)
+        {
+            var money = NetworkSingleton<Money.MoneyManager>.Instance;
+            var pockets = PlayerSingleton<PlayerScripts.PlayerInventory>.Instance;
+            var item = listing.Item.GetDefaultInstance(quantity);
+            if (money.cashBalance < listing.Price * quantity || !pockets.CanItemFitInInventory(item, quantity)) return false;
+            money.ChangeCashBalance(-listing.Price * quantity);
+            pockets.AddItemToInventory(item);
+            return true;
+        }
     }
 
     /// <summary>One item a shop sells, at the item's price unless the listing overrides it.</summary>

@@ -8,6 +8,7 @@ using Ls = DP_LsdLab.DordeTia;
 using Pl = DP_PoppyLab.DordeTia;
 using Pp = DP_PillPress.DordeTia;
 using Pr = DP_PreRollShop.DordeTia;
+using Tb = EvlaTo.DordeTia;
 
 namespace BrandItMod
 {
@@ -144,6 +145,47 @@ namespace DrugPack.Tests
             Assert.Equal(4, Pl.LabStations.Take(kettle));
             Assert.Equal(2, World.Have("eldelio.poppylab:products/poppy-pods"));
             Assert.Equal(4, World.Have("eldelio.poppylab:products/black-tar"));
+        }
+
+        [Fact]
+        public void TheGrowStationsAreLoadedByHandWithAWateringCanBoughtAtDansHardware()
+        {
+            World.Empty();
+            var dans = Play.Shop("Dan's Hardware");
+            var can = dans.Listings.Single(l => l.Item.ID == "wateringcan");
+            var money = Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Money.MoneyManager>.Instance;
+            money.ChangeCashBalance(can.Price - money.cashBalance);
+            Assert.True(dans.Buy(can));
+            Assert.Equal(0f, money.cashBalance);
+            w.Host.Equip(Play.Inventory.hotbarSlots.FindIndex(s => s.ItemInstance?.ID == "wateringcan"));
+            // At each station: open its screen and press "Load 1 batch" (the first recipe, of two inputs).
+            void LoadOne(GameObject station)
+            {
+                Play.Look(station.transform.position);
+                w.Host.Frames(20);
+                w.Host.Tap(KeyCode.E);
+                w.Host.Point(new Vector2(838f, 1080f - 504f));
+                w.Host.Tap(KeyCode.Mouse0);
+            }
+            var bed = World.Tobacco("tb_growbed");
+            Tb.LabInv.Give("tb_seeds", -1, 1);
+            Tb.LabInv.Give("tb_food", -1, 1);
+            LoadOne(bed.P.Go);
+            Assert.True(Tb.LabScreen.StepsActive);
+            Tb.LabScreen.DevComplete(0.95f);
+            Tb.LabScreen.Close();
+            Assert.Single(bed.Queue);
+            var planter = Pl.LabStations.All.First(s => s.Spec.Id == "pl_planter" && s.P?.Go != null);
+            planter.Queue.Clear(); planter.Tray.Clear(); planter.Start = -1d;
+            Pl.LabInv.Give("pl_seeds", -1, 1);
+            Pl.LabInv.Give("pl_soil", -1, 1);
+            LoadOne(planter.P.Go);
+            Assert.True(Pl.LabScreen.StepsActive);
+            Pl.LabScreen.DevComplete(0.95f);
+            Pl.LabScreen.Close();
+            Assert.Single(planter.Queue);
+            Assert.Equal(1, World.Have("wateringcan"));
+            bed.Queue.Clear(); planter.Queue.Clear();
         }
 
         [Fact]
