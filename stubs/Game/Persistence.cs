@@ -1,20 +1,20 @@
 // Stand-in for the game's boot and save loading (Il2CppScheduleOne.Persistence). LoadManager.Boot
 // plays what the game has from its boot, before any save: the item registry (kept across scenes)
 // with the game's items the mods look for: the base packagings, the first strain, the painkiller
-// with its stored model, the grandfather clock, the watering can. LoadManager knows the save's folder and its
-// metadata, and Load plays the game's part of loading a save into the "Main" scene: the save folder
-// with its metadata, the managers with the plain state of a loaded world (clock, sleep, weather, the
-// product manager with the first strain; the products mixed in the last session gone), the hardware
-// stores (Dan's selling the watering can) and Oscar's, the land (flat), the world's places (the RV,
-// and any the caller adds) each with
-// its exterior door, the network host, the world's dead drops that the mods' suppliers name, each with
-// its storage, the game's text input screen (its text in the game's font), the local player with its
-// movement, phone (with the Delivery app's store rows, the suppliers' order screen with its item-limit
-// label and confirm button, the Products app's sections and the known products), hotbar,
-// camera and character (a humanoid skeleton), in first person with the cursor locked and hidden, then
-// the save's property data (through the game's PropertiesLoader) and workers. SaveManager.Save plays
-// the game's part of saving. The host (stubs/MelonHost) calls all three; parts that need more of the
-// world add it here.
+// with its stored model, the grandfather clock, the watering can. LoadManager knows the save's
+// folder and its metadata, and Load plays the game's part of loading a save into the "Main" scene:
+// the save folder with its metadata, the managers with the plain state of a loaded world (clock,
+// sleep, weather, the product manager with the first strain; the products mixed in the last session
+// gone), the hardware stores (Dan's selling the watering can) and Oscar's, the land (flat), the
+// world's places (the RV, and any the caller adds) each with its exterior door, the network host,
+// the world's dead drops that the mods' suppliers name, each with its storage, the game's text
+// input screen (its text in the game's font), the local player with its movement, phone (with the
+// Delivery app's store rows, the suppliers' order screen with its item-limit label and confirm
+// button, the Products app's sections and the known products), hotbar, camera and character (a
+// humanoid skeleton), in first person with the cursor locked and hidden, then the save's property
+// data (through the game's PropertiesLoader) and workers. SaveManager.Save plays the game's part of
+// saving. The host (stubs/MelonHost) calls all three; parts that need more of the world add it
+// here.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
