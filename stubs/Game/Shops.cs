@@ -1,17 +1,17 @@
 // Stand-in for the game's phone screens (Il2CppScheduleOne.UI.Phone, .UI.Phone.Delivery,
-// .UI.Phone.Messages, .UI.Phone.ProductManagerApp, .UI.Relations): a supplier's order screen with
-// a row per listing and its cart, the Delivery app with a row per shop and each shop's page of listings, the Products
-// app's sections and entries, and the relation circles (the shops themselves and the phone are in
-// UI.cs). Nothing is drawn.
+// .UI.Phone.Messages, .UI.Phone.ProductManagerApp, .UI.Relations): a supplier's order screen with a
+// row per listing and its cart, the Delivery app with a row per shop and each shop's page of
+// listings, the Products app's sections and entries, and the relation circles (the shops themselves
+// and the phone are in UI.cs). Nothing is drawn.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace Il2CppScheduleOne.UI.Phone
 {
-    /// <summary>A supplier's order screen on the phone: its shop's listings and a cart of them, confirmed when it
-    /// holds something, no more items than the dead drop limit, costs no more than the order
-    /// limit and holds nothing above the player's rank.</summary>
+    /// <summary>A supplier's order screen on the phone: its shop's listings and a cart of them,
+    /// confirmed when it holds something, no more items than the dead drop limit, costs no more
+    /// than the order limit and holds nothing above the player's rank.</summary>
     public class PhoneShopInterface : MonoBehaviour
     {
         public RectTransform EntryContainer;
