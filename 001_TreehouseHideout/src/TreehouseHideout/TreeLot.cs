@@ -511,7 +511,7 @@ namespace TreehouseHideout
             {
                 // Take it from the bank first, then the pocket.
                 if (bank >= Price) S1API.Money.Money.CreateOnlineTransaction("Treehouse Hideout", -Price, 1f, "Bought the Treehouse Hideout");
-                else { if (bank > 0f) S1API.Money.Money.CreateOnlineTransaction("Treehouse Hideout", -bank, 1f, "Bought the Treehouse Hideout"); S1API.Money.Money.ChangeCashBalance(-(Price - Mathf.Max(bank, 0f)), true, true); }
+                else { if (bank > 0f) S1API.Money.Money.CreateOnlineTransaction("Treehouse Hideout", -bank, 1f, "Bought the Treehouse Hideout"); S1API.Money.Money.ChangeCashBalance(-(Price - bank), true, true); }
             }
             catch (System.Exception ex) { TreeCore.Log.Warning("Treehouse Hideout: payment failed: " + ex.Message); return "Payment failed."; }
             // Ownership is set only after the payment calls return, so a thrown payment leaves the
