@@ -168,6 +168,7 @@ namespace TreehouseHideout
             // The root name is included too, so a collider nested deep inside a tree prefab still
             // matches.
             string nm = (c.name + "/" + (p != null ? p.name : "") + "/" + (r != null ? r.name : "")).ToLowerInvariant();
+            nm = nm.Replace("street", "");
             return nm.Contains("tree") || nm.Contains("pine") || nm.Contains("oak") || nm.Contains("bush")
                 || nm.Contains("shrub") || nm.Contains("leaf") || nm.Contains("foliage") || nm.Contains("grass")
                 || nm.Contains("rock") || nm.Contains("fern") || nm.Contains("plant");
