@@ -281,5 +281,6 @@ static class Board
         foreach (var r in Rows.Values) if (r.Ghost != null) UnityEngine.Object.Destroy(r.Ghost);
         Rows.Clear();
         _atBat = null;
+        _sent = "";
     }
 }
