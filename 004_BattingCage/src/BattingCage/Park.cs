@@ -1265,7 +1265,7 @@ namespace BattingCage
             var o = new StringBuilder();
             try
             {
-                Avatar av = Player.Local.Avatar;
+                Il2CppScheduleOne.AvatarFramework.Avatar av = Player.Local.Avatar;
                 o.Append("avatar ").Append(av != null ? av.gameObject.name : "null");
                 if (av == null) return o.ToString();
                 Animator anim = av.GetComponentInChildren<Animator>(true);
