@@ -105,7 +105,7 @@ internal static partial class AnyListed
     struct Option { public Il2CppSystem.Tuple<ProductDefinition, int> E; public float Appeal; }
 
     // Picks one of the top four (1/2, 1/4, 1/8, 1/8); one below the minimum appeal is returned as it is, otherwise the pick is drawn from everything above the minimum, weighted 1/rank.
-    static Il2CppSystem.Tuple<ProductDefinition, int> Choose(Customer c, List<Il2CppSystem.Tuple<ProductDefinition, int>> list, out int rank, out int buyable)
+    static Il2CppSystem.Tuple<ProductDefinition, int> Choose(Customer c, Il2CppSystem.Collections.Generic.List<Il2CppSystem.Tuple<ProductDefinition, int>> list, out int rank, out int buyable)
     {
         rank = -1; buyable = 0;
         Sorted.Clear(); Appeals.Clear();
