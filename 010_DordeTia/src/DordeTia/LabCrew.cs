@@ -173,14 +173,14 @@ internal static partial class LabCrew
     /// <summary>
     /// Removes the entry before destroying the marker, so a failing Destroy cannot leave a stale
     /// entry behind. A null, empty or unknown id does nothing. Unity destroys objects at the end of
-    /// the frame, so IdlePrefix can still see the marker for the rest of the current frame.
+    /// the frame, so the marker is detached first and neither Find nor IdlePrefix sees it after this.
     /// </summary>
     internal static void Release(string id)
     {
         Hold h;
         if (string.IsNullOrEmpty(id) || !Holds.TryGetValue(id, out h)) return;
         Holds.Remove(id);
-        try { if (h.Mark != null) UnityEngine.Object.Destroy(h.Mark); } catch { }
+        try { if (h.Mark != null) { h.Mark.transform.SetParent(null, false); UnityEngine.Object.Destroy(h.Mark); } } catch { }
     }
 
     /// <summary>
@@ -210,7 +210,7 @@ internal static partial class LabCrew
         try
         {
             Transform mark = e.transform.Find(MarkName);
-            if (mark != null) Object.Destroy(mark.gameObject);
+            if (mark != null) { mark.SetParent(null, false); Object.Destroy(mark.gameObject); }
         }
         catch { }
     }
