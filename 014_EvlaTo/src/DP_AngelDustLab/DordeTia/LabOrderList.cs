@@ -131,6 +131,7 @@ namespace DP_AngelDustLab.DordeTia
             foreach (var r in rows) r.SetParent(cr, false);
 
             var sr = view.gameObject.AddComponent<ScrollRect>();
+            if (view.GetComponent<RectMask2D>() == null) view.gameObject.AddComponent<RectMask2D>();
             sr.content = cr;
             sr.viewport = view;
             sr.horizontal = false;
