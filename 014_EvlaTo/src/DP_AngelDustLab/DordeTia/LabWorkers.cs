@@ -632,9 +632,17 @@ internal static partial class LabWorkers
       if (CanMake(r, s) < 1) break;
       int qsum = 0, qn = 0;
       bool ok = true;
+      // What the shelf held before this batch, so a batch that can't be completed leaves it as it was.
+      List<(ItemSlot sl, ItemInstance it)> before = SlotsOf(s).ConvertAll(x => (x, x.ItemInstance?.GetCopy(-1)));
       foreach (InputSpec i in r.Inputs)
         if (!TakeFrom(i, i.Qty, ref qsum, ref qn, s)) { ok = false; break; }
-      if (!ok) { Warn("take" + st.Spec.Id, $"a worker couldn't take everything for a batch of {r.Name}"); break; }
+      if (!ok)
+      {
+        foreach ((ItemSlot sl, ItemInstance it) in before)
+          try { if (it != null) sl.SetStoredItem(it, false); else sl.ClearStoredInstance(false); } catch { }
+        Warn("take" + st.Spec.Id, $"a worker couldn't take everything for a batch of {r.Name}");
+        break;
+      }
       // Average input quality, rounded, plus the recipe's boost, clamped to 0..4. Example: units
       // at 2, 2, 3 and 4 give 11/4 = 2.75, which rounds to 3. With no product inputs, qn is 0 and
       // the recipe's own quality is used.
