@@ -340,7 +340,7 @@ namespace DP_AngelDustLab.ElleFen
 			try
 			{
 			// Whatever was applied last time is undone first.
-			Restore(Live.Count == 0);
+			Restore(true);
 			if (Live.Count == 0) return;
 			Il2CppScheduleOne.Instancing.InstancingManager im = null;
 			try { im = Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Instancing.InstancingManager>.Instance; }
