@@ -130,6 +130,8 @@ namespace DP_DmtLab.DordeTia
             }
             foreach (Transform child in kept) child.SetParent(contentRt, false);
 
+            // The viewport clips the rows so those outside it are not drawn over the rest of the screen.
+            view.gameObject.AddComponent<RectMask2D>();
             ScrollRect sr = view.gameObject.AddComponent<ScrollRect>();
             sr.content = contentRt;
             sr.viewport = view;
