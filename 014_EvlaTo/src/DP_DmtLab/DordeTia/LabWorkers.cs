@@ -652,12 +652,20 @@ namespace DP_DmtLab.DordeTia
                 if (CanMake(r, s) < 1) break;
                 int qsum = 0, qn = 0;
                 bool took = true;
+                var before = new List<(ItemSlot slot, ItemInstance item)>();
+                foreach (var slot in SlotsOf(s)) before.Add((slot, slot.ItemInstance?.GetCopy(-1)));
                 foreach (var i in r.Inputs)
                 {
                     if (!TakeFrom(i, i.Qty, ref qsum, ref qn, s)) { took = false; break; }
                 }
                 if (!took)
                 {
+                    // Put the shelf back as it was, so the ingredients already taken aren't lost.
+                    foreach (var (slot, item) in before)
+                    {
+                        try { if (item != null) slot.SetStoredItem(item, false); else slot.ClearStoredInstance(false); }
+                        catch { }
+                    }
                     Warn("take" + st.Spec.Id, "a worker couldn't take everything for a batch of " + r.Name);
                     break;
                 }
