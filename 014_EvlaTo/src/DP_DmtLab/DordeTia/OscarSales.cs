@@ -32,7 +32,7 @@ internal static class OscarSales
         var want = new HashSet<string>(LabNpcs.SupplierItems(), StringComparer.OrdinalIgnoreCase);
         ShopInterface si = null;
         foreach (var x in Resources.FindObjectsOfTypeAll<ShopInterface>())
-            if (x != null && x.ShopName == shop.Name) { si = x; break; }
+            if (x != null && x.gameObject.scene.IsValid() && x.ShopName == shop.Name) { si = x; break; }
         if (si == null || si.Listings == null) return 0;
 
         var mine = new List<ShopListing>();
