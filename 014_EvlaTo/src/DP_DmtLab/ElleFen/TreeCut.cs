@@ -192,7 +192,7 @@ internal static class TreeCut
             if (!_leader)
             {
                 // Forget also resets _seenVersion, so regaining the lead later forces a full pass.
-                if (wasLeader) Forget();
+                if (wasLeader) { Restore(true); Forget(); Bump(); }
                 return;
             }
 
@@ -386,6 +386,7 @@ internal static class TreeCut
         {
             // Each pass starts from the game's own data. Instancing is restarted here only when no
             // marks remain.
+            var restored = Sets.Count > 0;
             Restore(Live.Count == 0);
 
             if (Live.Count == 0) return;
@@ -466,11 +467,11 @@ internal static class TreeCut
                     cleared += dirty;
                 }
 
-                if (cleared > 0)
+                if (cleared > 0 || restored)
                 {
                     try
                     {
-                        // Instancing is restarted only when at least one tree was moved.
+                        // Instancing is restarted only when at least one tree was moved or put back.
                         im.DisableInstancing();
                         im.EnableInstancing();
                     }
