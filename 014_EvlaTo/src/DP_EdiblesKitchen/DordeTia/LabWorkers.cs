@@ -695,11 +695,23 @@ namespace DP_EdiblesKitchen.DordeTia
                 if (CanMake(r, s) < 1) break;
                 int qsum = 0, qn = 0;
                 bool ok = true;
+                // what the shelf held before this batch, put back if an input can't be taken
+                var before = new List<(Il2CppScheduleOne.ItemFramework.ItemSlot sl, Il2CppScheduleOne.ItemFramework.ItemInstance it)>();
+                foreach (Il2CppScheduleOne.ItemFramework.ItemSlot sl in SlotsOf(s)) before.Add((sl, sl.ItemInstance?.GetCopy(-1)));
                 foreach (InputSpec inp in r.Inputs)
                 {
                     if (!TakeFrom(inp, inp.Qty, ref qsum, ref qn, s)) { ok = false; break; }
                 }
-                if (!ok) { Warn("take" + st.Spec.Id, "a worker couldn't take everything for a batch of " + r.Name); break; }
+                if (!ok)
+                {
+                    foreach (var b in before)
+                    {
+                        try { if (b.it != null) b.sl.SetStoredItem(b.it, false); else b.sl.ClearStoredInstance(false); }
+                        catch { }
+                    }
+                    Warn("take" + st.Spec.Id, "a worker couldn't take everything for a batch of " + r.Name);
+                    break;
+                }
                 // Average grade of the product pieces plus the recipe's boost, kept within 0 to 4.
                 // Example: 4 pieces at grade 2 and 4 at grade 3 average 2.5, which
                 // Mathf.RoundToInt takes to the even 2; with Boost 1 that gives 3. With no product
