@@ -313,6 +313,7 @@ namespace DP_EdiblesKitchen.ElleFen
 			{
 				// Each pass starts from the game's own tables. Instancing is rebuilt here only
 				// when no circles remain, because otherwise the pass below rebuilds it.
+				var had = Sets.Count > 0;
 				Restore(Live.Count == 0);
 				if (Live.Count == 0) return;
 				InstancingManager im = null;
@@ -363,9 +364,9 @@ namespace DP_EdiblesKitchen.ElleFen
 						}
 						cut += cleared;
 					}
-					if (cut > 0)
+					if (cut > 0 || had)
 					{
-						// Instancing is rebuilt so the edited tables are drawn.
+						// Instancing is rebuilt so the edited or restored tables are drawn.
 						try { im.DisableInstancing(); im.EnableInstancing(); } catch { }
 					}
 				}
