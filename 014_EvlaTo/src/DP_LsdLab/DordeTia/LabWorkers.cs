@@ -132,7 +132,7 @@ internal static partial class LabWorkers
         string[] a = s.Split(';');
         // Fewer than five fields is not a job record.
         if (a.Length < 5) return null;
-        var j = new Job { Worker = a[1], Supply = a[2], Output = a[3], Restock = a[4] != "0" };
+        var j = new Job { Worker = a[1], Supply = a[2], Output = a[3], Restock = a[4] != "0" && !string.Equals(a[4], "False", StringComparison.OrdinalIgnoreCase) };
         // The recipe field is optional and stays 0 when missing or unreadable.
         if (a.Length > 5) int.TryParse(a[5], out j.Recipe);
         return j;
