@@ -334,6 +334,7 @@ namespace DP_PillPress.ElleFen
             {
                 // First put back whatever was changed before. With no clearings
                 // left, that is all there is to do.
+                var had = Sets.Count > 0;
                 Restore(Live.Count == 0);
                 if (Live.Count == 0) return;
                 Il2CppScheduleOne.Instancing.InstancingManager mgr = null;
@@ -382,8 +383,8 @@ namespace DP_PillPress.ElleFen
                         if (_logged++ < 3) FortifyApi.Log("Trees: set " + (d.Id ?? "?") + " " + orig.format + (orig.isReadable ? " readable" : "") + " edited by " + (mode == 2 ? "copying on the graphics card" : mode == 1 ? "writing in place" : "a same-format copy") + ".");
                         n += hit;
                     }
-                    // Restart instancing so the edited positions are picked up.
-                    if (n > 0) { try { mgr.DisableInstancing(); mgr.EnableInstancing(); } catch { } }
+                    // Restart instancing so the edited or restored positions are picked up.
+                    if (n > 0 || had) { try { mgr.DisableInstancing(); mgr.EnableInstancing(); } catch { } }
                 }
                 // Also hide tree objects with a rustle sound that stand inside a clearing.
                 var rust = UnityEngine.Object.FindObjectsOfType<Il2CppScheduleOne.Map.FoliageRustleSound>();
