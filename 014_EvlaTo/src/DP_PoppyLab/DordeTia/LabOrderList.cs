@@ -180,6 +180,8 @@ namespace DP_PoppyLab.DordeTia
             var sr = view.gameObject.AddComponent<ScrollRect>();
             sr.content = content;
             sr.viewport = view;
+            // The viewport clips the rows to the panel, so rows past its edge aren't drawn.
+            if (view.GetComponent<RectMask2D>() == null) view.gameObject.AddComponent<RectMask2D>();
             sr.horizontal = false;
             sr.vertical = true;
             // Clamped keeps the content from being pulled past either end.
