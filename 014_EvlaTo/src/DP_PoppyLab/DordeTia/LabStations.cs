@@ -447,7 +447,7 @@ namespace DP_PoppyLab.DordeTia
                 if (s.P?.Go == null || !s.Working) continue;
                 // Only stations within 40m of the camera animate; the batch runs either way.
                 if (havePcam && (s.P.Go.transform.position - pcam).sqrMagnitude > 40f * 40f) continue;
-                float now = Time.time;
+                float tnow = Time.time;
                 foreach (Anim an in s.Anims)
                 {
                     if (an.T == null) continue;
@@ -462,7 +462,7 @@ namespace DP_PoppyLab.DordeTia
                     {
                         // For example, A 0.05 and B 2 move a part 0.05 along its axis and back
                         // every two seconds. B is held to at least 0.1.
-                        float t = Mathf.Sin(now * Mathf.PI * 2f / Mathf.Max(0.1f, an.B)) * 0.5f + 0.5f; // 0..1
+                        float t = Mathf.Sin(tnow * Mathf.PI * 2f / Mathf.Max(0.1f, an.B)) * 0.5f + 0.5f; // 0..1
                         an.T.localPosition = an.Home + (an.Kind == 1 ? Vector3.down : Vector3.right) * (an.A * t);
                     }
                 }
