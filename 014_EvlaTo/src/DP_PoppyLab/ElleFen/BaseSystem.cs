@@ -321,6 +321,7 @@ namespace DP_PoppyLab.ElleFen
             try
             {
                 // Put everything back first, then cut again from the raw data.
+                var had = Sets.Count > 0;
                 Restore(restart: Live.Count == 0);
                 if (Live.Count == 0) return; // nothing cleared: rendering untouched
 
@@ -377,9 +378,9 @@ namespace DP_PoppyLab.ElleFen
                         cut += erased;
                     }
 
-                    if (cut > 0)
+                    if (cut > 0 || had)
                     {
-                        // Restarting makes the manager rebuild from the edited position data.
+                        // Restarting makes the manager rebuild from the edited or restored position data.
                         try { m.DisableInstancing(); m.EnableInstancing(); } catch { }
                     }
                 }
