@@ -150,6 +150,7 @@ namespace DP_PreRollShop.DordeTia
 
             // The old list itself becomes the viewport, and the new rows object scrolls inside it.
             ScrollRect scroller = view.gameObject.AddComponent<ScrollRect>();
+            view.gameObject.AddComponent<RectMask2D>();
             scroller.content = rows;
             scroller.viewport = view;
             scroller.horizontal = false;
