@@ -808,6 +808,8 @@ internal static partial class LabWorkers
                 break;
             int qsum = 0, qn = 0;
             bool ok = true;
+            // The shelf as it was before this batch, put back when a later input can't be taken.
+            var before = SlotsOf(s).Select(x => (slot: x, item: x.ItemInstance?.GetCopy(-1))).ToList();
             foreach (var i in r.Inputs)
                 if (!TakeFrom(i, i.Qty, ref qsum, ref qn, s))
                 {
@@ -816,6 +818,15 @@ internal static partial class LabWorkers
                 }
             if (!ok)
             {
+                foreach (var (slot, item) in before)
+                    try
+                    {
+                        if (item != null)
+                            slot.SetStoredItem(item, false);
+                        else
+                            slot.ClearStoredInstance(false);
+                    }
+                    catch { }
                 Warn("take" + st.Spec.Id, "a worker couldn't take everything for a batch of " + r.Name);
                 break;
             }
