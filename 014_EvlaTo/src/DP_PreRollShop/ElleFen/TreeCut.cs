@@ -349,6 +349,7 @@ internal static class TreeCut
         {
             // Instancing is restarted here only when nothing is left to clear. Otherwise the
             // restart after editing covers it.
+            var had = Live.Count > 0 && Sets.Count > 0;
             Restore(Live.Count == 0);
             if (Live.Count == 0) return;
             InstancingManager m = null;
@@ -409,7 +410,7 @@ internal static class TreeCut
                     if (_logged++ < 3) FortifyApi.Log("Trees: set " + (d.Id ?? "?") + " " + orig.format + (orig.isReadable ? " readable" : "") + " edited by " + (mode == 2 ? "copying on the graphics card" : mode == 1 ? "writing in place" : "a same-format copy") + ".");
                     trees += hits;
                 }
-                if (trees > 0)
+                if (trees > 0 || had)
                 {
                     // The manager is restarted so it picks up the changed position data.
                     try { m.DisableInstancing(); m.EnableInstancing(); } catch { }
