@@ -187,6 +187,7 @@ internal static class LabOrderList
 
         // The ScrollRect goes onto the container itself, which stays where it is in the screen.
         var sr = view.gameObject.AddComponent<ScrollRect>();
+        if (view.GetComponent<RectMask2D>() == null) view.gameObject.AddComponent<RectMask2D>();
         sr.content               = rows;
         sr.viewport              = view;
         sr.horizontal            = false;
