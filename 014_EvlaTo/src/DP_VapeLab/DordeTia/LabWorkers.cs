@@ -595,8 +595,16 @@ namespace DP_VapeLab.DordeTia
                 if (CanMake(r, s) < 1) break;
                 int qsum = 0, qn = 0;
                 bool ok = true;
+                // The shelf as it was, put back when a later input can't be taken, so the earlier ones aren't lost.
+                var before = SlotsOf(s).Select(x => (slot: x, item: x.ItemInstance?.GetCopy(-1))).ToList();
                 foreach (var i in r.Inputs) if (!TakeFrom(i, i.Qty, ref qsum, ref qn, s)) { ok = false; break; }
-                if (!ok) { Warn("take" + st.Spec.Id, "a worker couldn't take everything for a batch of " + r.Name); break; }
+                if (!ok)
+                {
+                    foreach (var (slot, item) in before)
+                        try { if (item != null) slot.SetStoredItem(item, false); else slot.ClearStoredInstance(false); } catch { }
+                    Warn("take" + st.Spec.Id, "a worker couldn't take everything for a batch of " + r.Name);
+                    break;
+                }
                 // Quality is the unit-weighted average of the product inputs plus the recipe's
                 // Boost, kept in 0..4. For example, 3 units at quality 2 and 2 at quality 4 give
                 // 14/5 = 2.8, which rounds to 3, and a Boost of 1 makes 4. Mathf.RoundToInt rounds
