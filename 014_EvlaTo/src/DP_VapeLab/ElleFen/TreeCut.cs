@@ -254,6 +254,7 @@ namespace DP_VapeLab.ElleFen
             try
             {
                 // Put back what was changed last time before changing it again
+                var had = Sets.Count > 0;
                 Restore(Live.Count == 0);
                 if (Live.Count == 0) return;
                 InstancingManager m = null;
@@ -299,7 +300,7 @@ namespace DP_VapeLab.ElleFen
                         cut += edited;
                     }
                     // Restart instancing so the edited positions are picked up
-                    if (cut > 0) { try { m.DisableInstancing(); m.EnableInstancing(); } catch { } }
+                    if (cut > 0 || had) { try { m.DisableInstancing(); m.EnableInstancing(); } catch { } }
                 }
                 // Tree objects are found by their rustle sound and a name starting with "Tree".
                 // They are recorded so Restore can switch them back on.
