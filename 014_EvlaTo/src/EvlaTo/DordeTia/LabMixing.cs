@@ -94,7 +94,7 @@ namespace EvlaTo.DordeTia
         {
             try
             {
-                _ownNs = def.Ns + ":"; _own = def.Compat; _borrowed = borrowed;
+                _ownNs = def.Ns + ":"; _own = (EDrugType)Enum.Parse(typeof(EDrugType), def.Compat.ToString()); _borrowed = borrowed;
                 var h = new Harmony(def.Ns + ".mixborrow");
                 h.Patch(AccessTools.Method(typeof(ProductManager), "RpcLogic___FinishAndNameMix_4237212381"),
                     prefix: new HarmonyMethod(typeof(LabMixing), nameof(MixPrefix)) { priority = Priority.First },
