@@ -70,6 +70,7 @@ namespace Il2CppScheduleOne.ItemFramework
         }
 
         public void SetStoredItem(ItemInstance instance, bool _internal = false) => ItemInstance = instance;
+        public void ClearStoredInstance(bool _internal = false) => ItemInstance = null;
         /// <summary>Sends the slot's item to the other players; no one else plays here.</summary>
         public void ReplicateStoredInstance() { }
         public void ChangeQuantity(int change, bool _internal = false)

@@ -827,12 +827,13 @@ namespace DordeTia
                 if (CanMake(r, s) < 1) break;
                 int qsum = 0, qn = 0;               // the ingredients' qualities, to set the output's
                 bool ok = true;
+                var snap = Snap(s);
                 // Each input is taken in turn and the quality sum builds up. For example, 2 units
                 // at quality 3 and 1 at quality 1 give 7 over 3, rounding to 2; with a boost of 1
                 // the batch gets 3, clamped to 0..4. Without product inputs the recipe's quality
                 // is used instead.
                 foreach (var i in r.Inputs) if (!TakeFrom(i, i.Qty, ref qsum, ref qn, s)) { ok = false; break; }
-                if (!ok) { Warn("take" + st.Spec.Id, "a worker couldn't take everything for a batch of " + r.Name); break; }
+                if (!ok) { Restore(snap); Warn("take" + st.Spec.Id, "a worker couldn't take everything for a batch of " + r.Name); break; }
                 // Output stands by input quality (mean of the pieces you put in), plus the recipe's
                 // boost, clamped. Without product inputs the recipe's own quality is used.
                 int q = qn > 0 ? UnityEngine.Mathf.Clamp(UnityEngine.Mathf.RoundToInt(qsum / (float)qn) + r.Boost, 0, 4) : r.Quality;
@@ -847,6 +848,27 @@ namespace DordeTia
             // batch.
             if (made > 0) { LabStations.Store(st); LabStations.Show(st); LabHost.Sound(st.P, true); }
             return made;
+        }
+
+        // What each slot of a shelf holds right now, so a batch that can't be completed leaves it as it was.
+        private static List<(ItemSlot slot, ItemInstance copy)> Snap(StorageEntity s)
+        {
+            var list = new List<(ItemSlot slot, ItemInstance copy)>();
+            foreach (var slot in SlotsOf(s))
+            {
+                ItemInstance copy = null;
+                try { copy = slot.ItemInstance?.GetCopy(-1); } catch { }
+                list.Add((slot, copy));
+            }
+            return list;
+        }
+
+        private static void Restore(List<(ItemSlot slot, ItemInstance copy)> snap)
+        {
+            foreach (var e in snap)
+            {
+                try { if (e.copy != null) e.slot.SetStoredItem(e.copy, false); else e.slot.ClearStoredInstance(false); } catch { }
+            }
         }
 
         // Puts the finished batches on the shelf a stack at a time, as far as there is room.
