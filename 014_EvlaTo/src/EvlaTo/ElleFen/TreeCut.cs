@@ -299,6 +299,7 @@ internal static class TreeCut
         {
             // Each pass starts from the untouched maps. Instancing is restarted here only when
             // nothing is left to cut.
+            bool hadSets = Sets.Count > 0;
             Restore(Live.Count == 0);
             if (Live.Count == 0) { return; }
 
@@ -358,7 +359,7 @@ internal static class TreeCut
                     cut += done;
                 }
                 // The manager is restarted so it picks up the changed positions.
-                if (cut > 0) { try { mgr.DisableInstancing(); mgr.EnableInstancing(); } catch { } }
+                if (cut > 0 || hadSets) { try { mgr.DisableInstancing(); mgr.EnableInstancing(); } catch { } }
             }
 
             FoliageRustleSound[] sounds = UnityEngine.Object.FindObjectsOfType<FoliageRustleSound>();
