@@ -298,6 +298,7 @@ namespace ZALLATRA.ElleFen
             {
                 // Each pass starts from the original textures. Instancing is restarted here only
                 // when no places remain.
+                bool had = _sets.Count > 0;
                 Restore(_live.Count == 0);
                 if (_live.Count == 0)
                 {
@@ -374,8 +375,8 @@ namespace ZALLATRA.ElleFen
                     }
 
                     // The restart happens once after every batch is swapped, and only if some tree
-                    // moved.
-                    if (total > 0)
+                    // moved or an earlier swap was undone.
+                    if (total > 0 || had)
                     {
                         try
                         {
