@@ -1948,8 +1948,8 @@ namespace HouseBuilder
             {
                 var map = new Dictionary<long, List<End>>();
                 foreach (var p in Pieces)
-                    if (p.Kind == Part.Wall && p.P != null && !Interior.Is(p.P.Spec.Id))
-                        Add(map, p.Pos, p.Right, p.P.Foreign ? null : p.P.Go, true);
+                    if (p.Kind == Part.Wall && p.P != null && !p.P.Foreign && !Interior.Is(p.P.Spec.Id))
+                        Add(map, p.Pos, p.Right, p.P.Go, true);
 
                 int theirs = 0;
                 if (_fPieces.GetValue(null) is System.Collections.IEnumerable list)
@@ -1965,7 +1965,8 @@ namespace HouseBuilder
                             go = _fGo.GetValue(placed) as GameObject;
                             if (_fForeign != null) foreign = (bool)_fForeign.GetValue(placed);
                         }
-                        Add(map, (Vector3)_fPos.GetValue(piece), (Vector3)_fRight.GetValue(piece), foreign ? null : go, false);
+                        if (foreign) continue;
+                        Add(map, (Vector3)_fPos.GetValue(piece), (Vector3)_fRight.GetValue(piece), go, false);
                         theirs++;
                     }
                 }
