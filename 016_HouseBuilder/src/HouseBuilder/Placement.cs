@@ -152,13 +152,14 @@ internal static class Placement
     {
         // Load starts from nothing, so a second load doesn't double up the pieces.
         Reset();
+        _loadFailed = false;
         List<PieceRecord> recs = null;
         try
         {
             string raw = FortifyApi.GetData(SaveKey);
             if (!string.IsNullOrEmpty(raw)) recs = JsonSerializer.Deserialize<List<PieceRecord>>(raw);
         }
-        catch (Exception e) { HouseCore.Log.Warning("Couldn't read the saved houses (" + e.Message + ")."); return; }
+        catch (Exception e) { HouseCore.Log.Warning("Couldn't read the saved houses (" + e.Message + ")."); _loadFailed = true; return; }
         if (recs == null) return;
         int n = 0;
         foreach (PieceRecord r in recs)
@@ -181,9 +182,13 @@ internal static class Placement
     // Anything that doesn't come back this time is written back untouched, so a save isn't thinned
     // out by one session.
     private static readonly List<PieceRecord> Kept = new();
+    // Set when the stored houses couldn't be read, so Save leaves them as they are until a piece is
+    // built.
+    private static bool _loadFailed;
 
     public static void Save()
     {
+        if (_loadFailed && Items.Count == 0) { HouseCore.Log.Warning("The saved houses couldn't be read, so they are left as they are."); return; }
         try
         {
             var recs = new List<PieceRecord>();
