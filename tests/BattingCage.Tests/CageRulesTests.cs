@@ -228,6 +228,19 @@ namespace BattingCage.Tests
                 Assert.DoesNotContain(board, l => l.StartsWith("Gone="));
             }
             finally { w.Host.LeaveLobby(); }
+
+            // After leaving the save and joining again, a guest sends its unchanged line again.
+            for (int join = 1; join <= 2; join++)
+            {
+                if (join == 2) w.Reload();
+                try
+                {
+                    w.Host.EnterLobby(2, false, 77, 1, 1, 2);
+                    w.Host.Frames(30);
+                    Assert.NotEmpty(SteamMatchmaking.GetLobbyMemberData(new CSteamID(77), new CSteamID(2), "req bc_play"));
+                }
+                finally { w.Host.LeaveLobby(); }
+            }
         }
 
         [Fact]
