@@ -108,6 +108,16 @@ namespace HouseBuilder.Tests
             w.Host.Save();
             var saved = JsonDocument.Parse(FortifyApi.GetData("Houses")).RootElement.EnumerateArray().Select(e => e.GetProperty("Id").GetString());
             Assert.Equal(new[] { "hb_wall", "hb_pillar", "hb_gone" }, saved);
+
+            // A save cut short can't be read; saving leaves it as it was until a piece is built.
+            string cut = FortifyApi.GetData("Houses")[..40];
+            FortifyApi.SetData("Houses", cut);
+            Placement.Load();
+            w.Host.Save();
+            Assert.Equal(cut, FortifyApi.GetData("Houses"));
+            World.Put("hb_foundation", new Vector3(0f, 0.15f, 3f));
+            w.Host.Save();
+            Assert.Equal("hb_foundation", JsonDocument.Parse(FortifyApi.GetData("Houses")).RootElement[0].GetProperty("Id").GetString());
         }
 
         [Fact]
