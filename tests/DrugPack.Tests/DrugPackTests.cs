@@ -381,6 +381,7 @@ namespace DrugPack.Tests
             Assert.Equal("WS_OrderRows", rows.name);
             Assert.Same(rows, scroll.content);
             Assert.True(scroll.vertical);
+            Assert.NotNull(view.GetComponent<UnityEngine.UI.RectMask2D>());   // rows scrolled out of the view are clipped
             Assert.Equal(all, rows.childCount);
             supplier.OrderScreen.Close();
         }

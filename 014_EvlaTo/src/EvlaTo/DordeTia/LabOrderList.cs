@@ -142,6 +142,8 @@ namespace DordeTia
             foreach (Transform c in kids) c.SetParent(rt, false);
 
             ScrollRect sr = view.gameObject.AddComponent<ScrollRect>();
+            // The viewport clips the rows, so those scrolled outside it aren't drawn over the screen.
+            view.gameObject.AddComponent<RectMask2D>();
             sr.content = rt;
             sr.viewport = view;
             sr.horizontal = false;
