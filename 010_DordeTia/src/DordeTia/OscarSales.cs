@@ -44,7 +44,7 @@ static class OscarSales
         var mine = new HashSet<string>(LabNpcs.SupplierItems(), StringComparer.OrdinalIgnoreCase);
         Il2CppScheduleOne.UI.Shop.ShopInterface si = null;
         foreach (var s in UnityEngine.Resources.FindObjectsOfTypeAll<Il2CppScheduleOne.UI.Shop.ShopInterface>())
-            if (s != null && s.ShopName == shop.Name) { si = s; break; }
+            if (s != null && s.gameObject.scene.IsValid() && s.ShopName == shop.Name) { si = s; break; }
         if (si == null || si.Listings == null) return 0;
         var growing = new System.Collections.Generic.List<Il2CppScheduleOne.UI.Shop.ShopListing>();
         foreach (var l in si.Listings)
