@@ -26,7 +26,18 @@ namespace TreehouseHideout.Tests
         /// <summary>A spot as the mod saves it: "x,y,z,yaw".</summary>
         public const string Spot = "12.50,3.25,-30.75,90.0";
 
-        public Hideout() { Host = Play.Start(Root, typeof(TreeCore).Assembly); }
+        /// <summary>How often the game's instancing was started again, as it is after its position maps change.</summary>
+        public static int Restarts;
+
+        public Hideout()
+        {
+            Host = Play.Start(Root, typeof(TreeCore).Assembly);
+            new HarmonyLib.Harmony("TreehouseHideout.Tests.Instancing").Patch(
+                HarmonyLib.AccessTools.Method(typeof(InstancingManager), nameof(InstancingManager.EnableInstancing)),
+                postfix: new HarmonyLib.HarmonyMethod(typeof(Hideout), nameof(Restarted)));
+        }
+
+        static void Restarted() => Restarts++;
 
         public string SaveFolder => Path.Combine(Root, "UserData", "Saves", "SaveGame_1");
         public string ModSaves => Path.Combine(Root, "UserData", "TreehouseHideout", "Saves");
@@ -227,6 +238,16 @@ namespace TreehouseHideout.Tests
             new GameObject("Instancing").AddComponent<InstancingManager>().BackedInstanceObjects.Add(trees);
             var trunk = new GameObject("Tree_Pine").AddComponent<FoliageRustleSound>();
             trunk.transform.position = spot + Vector3.forward * 2f;
+            // Of two clearings, the one over a tree goes: the tree comes back, and instancing starts
+            // again to show it although the other clearing sinks none.
+            FortifyApi.AddTreeClearing("th_far", spot + Vector3.right * 40f, 1f);
+            FortifyApi.AddTreeClearing("th_bare", spot + Vector3.back * 100f, 1f);
+            g.Host.Frames(2, 0.5f);
+            Assert.Equal(-5000f, forest.GetPixels()[1].g);
+            int restarts = Hideout.Restarts;
+            FortifyApi.RemoveTreeClearing("th_far");
+            g.Host.Frames(2, 0.5f);
+            Assert.Equal((spot.y, restarts + 1), (forest.GetPixels()[1].g, Hideout.Restarts));
             FortifyApi.SetData("TreehouseHideoutSpot", Hideout.Spot);
             g.Host.Frames(1, 13f);
             g.Host.Frames(2, 0.5f);
