@@ -133,8 +133,9 @@ internal static class TreeCut
             _leader = lead.name == LeadName;
             if (!_leader)
             {
-                // Losing the lead drops our records but leaves the maps as they are.
-                if (was) { Forget(); }
+                // Losing the lead gives back what we changed, trunks included, which the new leader
+                // can't find while they are off, and the bump has it cut again from there.
+                if (was) { Restore(true); Forget(); Bump(); }
                 return;
             }
             lead.localPosition = new Vector3(now, 0f, 0f);   // heartbeat: never look stale to a newcomer
