@@ -622,8 +622,16 @@ internal static partial class LabWorkers
             if (CanMake(r, s) < 1) break;
             int qsum = 0, qn = 0;
             bool ok = true;
+            // The shelf as it was, put back when a later input can't be taken, so the earlier ones aren't lost.
+            List<(Si sl, ItemInstance it)> before = SlotsOf(s).ConvertAll(x => (x, x.ItemInstance?.GetCopy(-1)));
             foreach (InputSpec i in r.Inputs) if (!TakeFrom(i, i.Qty, ref qsum, ref qn, s)) { ok = false; break; }
-            if (!ok) { Warn("take" + st.Spec.Id, "a worker couldn't take everything for a batch of " + r.Name); break; }
+            if (!ok)
+            {
+                foreach ((Si sl, ItemInstance it) in before)
+                    try { if (it != null) sl.SetStoredItem(it, false); else sl.ClearStoredInstance(false); } catch { }
+                Warn("take" + st.Spec.Id, "a worker couldn't take everything for a batch of " + r.Name);
+                break;
+            }
             // Batch quality is the unit-weighted mean of the taken products' quality, plus the
             // recipe's boost, kept in 0..4. For example, units of 2, 2 and 3 give 7/3, which
             // rounds to 2, and a boost of 1 makes 3. RoundToInt sends .5 to the even neighbour, so

@@ -734,10 +734,14 @@ namespace DP_PillPress.DordeTia
                 if (CanMake(rec, s) < 1) break;   // an input has run out
                 int sum = 0, cnt = 0;
                 bool got = true;
+                // The shelf as it was, put back when a later input can't be taken, so the earlier ones aren't lost.
+                var before = SlotsOf(s).ConvertAll(x => (slot: x, item: x.ItemInstance?.GetCopy(-1)));
                 foreach (var input in rec.Inputs)
                     if (!TakeFrom(input, input.Qty, ref sum, ref cnt, s)) { got = false; break; }
                 if (!got)
                 {
+                    foreach (var (slot, item) in before)
+                        try { if (item != null) slot.SetStoredItem(item, false); else slot.ClearStoredInstance(false); } catch { }
                     Warn("take" + st.Spec.Id, "a worker couldn't take everything for a batch of " + rec.Name);
                     break;   // a worker who looks twice: the next tick sees what is actually there
                 }

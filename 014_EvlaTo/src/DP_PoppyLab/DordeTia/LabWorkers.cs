@@ -818,6 +818,11 @@ namespace DP_PoppyLab.DordeTia
                 int qsum = 0;
                 int qn = 0;
                 bool ok = true;
+                // The shelf as it was, put back when a later input can't be taken, so the earlier ones aren't lost.
+                var before = new List<(ItemSlot slot, ItemInstance item)>();
+                foreach (ItemSlot slot in SlotsOf(s)) {
+                    before.Add((slot, slot.ItemInstance?.GetCopy(-1)));
+                }
                 foreach (InputSpec i in rec.Inputs) {
                     if (!TakeFrom(i, i.Qty, ref qsum, ref qn, s)) {
                         ok = false;
@@ -825,6 +830,16 @@ namespace DP_PoppyLab.DordeTia
                     }
                 }
                 if (!ok) {
+                    foreach (var (slot, item) in before) {
+                        try {
+                            if (item != null) {
+                                slot.SetStoredItem(item, false);
+                            } else {
+                                slot.ClearStoredInstance(false);
+                            }
+                        }
+                        catch { }
+                    }
                     Warn("take" + st.Spec.Id, "a worker couldn't take everything for a batch of " + rec.Name);
                     break;
                 }
