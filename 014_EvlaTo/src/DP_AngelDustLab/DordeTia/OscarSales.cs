@@ -107,7 +107,7 @@ namespace DP_AngelDustLab.DordeTia
             ShopInterface iface = null;
             foreach (var s in Resources.FindObjectsOfTypeAll<ShopInterface>())
             {
-                if (s != null && s.ShopName == shop.Name) { iface = s; break; }
+                if (s != null && s.gameObject.scene.IsValid() && s.ShopName == shop.Name) { iface = s; break; }
             }
             if (iface == null || iface.Listings == null) { return 0; }
             var mine = new System.Collections.Generic.List<Il2CppScheduleOne.UI.Shop.ShopListing>();

@@ -42,7 +42,7 @@ namespace DP_EdiblesKitchen.DordeTia
             // Matched by exact ShopName against the S1API shop name.
             ShopInterface shopInterface = null;
             foreach (var si in Resources.FindObjectsOfTypeAll<ShopInterface>()) {
-                if (si != null && si.ShopName == shop.Name) { shopInterface = si; break; }
+                if (si != null && si.gameObject.scene.IsValid() && si.ShopName == shop.Name) { shopInterface = si; break; }
             }
             if (shopInterface == null || shopInterface.Listings == null) return 0;
 

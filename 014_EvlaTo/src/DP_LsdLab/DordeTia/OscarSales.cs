@@ -34,7 +34,7 @@ namespace DP_LsdLab.DordeTia
             // Matches the interface whose ShopName equals the shop's Name exactly.
             foreach (var si in Resources.FindObjectsOfTypeAll<ShopInterface>())
             {
-                if (si != null && si.ShopName == shop.Name)
+                if (si != null && si.gameObject.scene.IsValid() && si.ShopName == shop.Name)
                 {
                     iface = si;
                     break;

@@ -37,8 +37,8 @@ namespace DP_PillPress.DordeTia
             ShopInterface shopUi = null;
             foreach (ShopInterface ui in Resources.FindObjectsOfTypeAll<ShopInterface>())
             {
-                // The first interface whose name equals the shop's name exactly is used.
-                if (ui != null && ui.ShopName == shop.Name) { shopUi = ui; break; }
+                // The first live interface whose name equals the shop's name exactly is used.
+                if (ui != null && ui.gameObject.scene.IsValid() && ui.ShopName == shop.Name) { shopUi = ui; break; }
             }
             // With no interface, nothing is delivered and 0 is reported. This is not treated as an
             // error.

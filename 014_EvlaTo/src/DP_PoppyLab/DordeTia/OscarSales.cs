@@ -29,7 +29,7 @@ internal static class OscarSales
         ShopInterface si = null;
         foreach (var o in UnityEngine.Resources.FindObjectsOfTypeAll<ShopInterface>())
         {
-            if (o != null && o.ShopName == shop.Name) { si = o; break; }
+            if (o != null && o.gameObject.scene.IsValid() && o.ShopName == shop.Name) { si = o; break; }
         }
         if (si == null || si.Listings == null) return 0;
         var mine = new List<ShopListing>();

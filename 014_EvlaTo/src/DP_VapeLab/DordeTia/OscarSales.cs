@@ -105,7 +105,7 @@ namespace DP_VapeLab.DordeTia
             ShopInterface si = null;
             // The shop interface is matched to the shop by exact name.
             foreach (var s in Resources.FindObjectsOfTypeAll<ShopInterface>())
-                if (s != null && s.ShopName == shop.Name) { si = s; break; }
+                if (s != null && s.gameObject.scene.IsValid() && s.ShopName == shop.Name) { si = s; break; }
 
             if (si == null || si.Listings == null) return 0;
             var added0 = new List<ShopListing>();

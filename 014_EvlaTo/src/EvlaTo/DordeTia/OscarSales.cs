@@ -40,7 +40,7 @@ namespace EvlaTo.DordeTia
             Il2CppScheduleOne.UI.Shop.ShopInterface iface = null;
             // The interface is matched by exact name against the S1API shop's name.
             foreach (var si in UnityEngine.Resources.FindObjectsOfTypeAll<Il2CppScheduleOne.UI.Shop.ShopInterface>())
-                if (si != null && si.ShopName == shop.Name) { iface = si; break; }
+                if (si != null && si.gameObject.scene.IsValid() && si.ShopName == shop.Name) { iface = si; break; }
             if (iface == null || iface.Listings == null) return 0;
             // Orderable listings (their ware is one of this lab's); entries that already
             // exist keep their own order.
