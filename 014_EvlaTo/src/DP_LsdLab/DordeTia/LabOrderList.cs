@@ -140,6 +140,8 @@ internal static class LabOrderList
         foreach (var r in rows) r.SetParent(content, false);
 
         var sr = view.gameObject.AddComponent<ScrollRect>();
+        // The viewport clips the rows, so those scrolled outside it aren't drawn over the screen.
+        view.gameObject.AddComponent<RectMask2D>();
         sr.content = content;
         sr.viewport = view;
         sr.horizontal = false;

@@ -206,6 +206,8 @@ namespace DP_PillPress.DordeTia
             }
 
             ScrollRect sr = view.gameObject.AddComponent<ScrollRect>();
+            // The viewport clips the rows, so those scrolled outside it aren't drawn over the screen.
+            view.gameObject.AddComponent<RectMask2D>();
             sr.content = content;
             sr.viewport = view;
             sr.horizontal = false;
