@@ -201,8 +201,9 @@ namespace DP_AngelDustLab.ElleFen
 				_leader = lead.name == LeadName;
 				if (!_leader)
 				{
-					// Edits made while leading are left in place.
-					if (had) Forget();
+					// Losing the lead gives back what was changed, trunks included, which the new
+					// leader can't find while they are off, and the bump has it cut again from there.
+					if (had) { Restore(true); Forget(); Bump(); }
 					return;
 				}
 				// Restamped every half second, well inside the three seconds after which another

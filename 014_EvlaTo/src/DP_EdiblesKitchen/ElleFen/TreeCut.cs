@@ -164,9 +164,10 @@ namespace DP_EdiblesKitchen.ElleFen
 				_leader = leader.name == LeadName;
 				if (!_leader)
 				{
-					// Stepping down drops the records without touching the tables. The version is
-					// reset, so regaining leadership applies everything again.
-					if (wasLeader) Forget();
+					// Stepping down puts the tables and trees back, since the new leader can't find
+					// trees switched off here, and the bump has it cut again from there. The version
+					// is reset, so regaining leadership applies everything again.
+					if (wasLeader) { Restore(true); Forget(); Bump(); }
 					return;
 				}
 				leader.localPosition = new Vector3(now, 0, 0);

@@ -138,9 +138,10 @@ internal static class TreeCut
             else if (lead.name != LeadName && (now - lead.localPosition.x > 3f || !lead.name.Contains("#safe3"))) lead.name = LeadName;
             bool was = _leader;
             _leader = lead.name == LeadName;
-            // A copy that loses the lead drops its records of edited sets and hidden trunks
-            // without undoing them. _seenVersion is reset, so it re-cuts if it leads again.
-            if (!_leader) { if (was) Forget(); return; }
+            // A copy that loses the lead undoes its edited sets and hidden trunks, which the new
+            // leader can't find while they are off, and bumps so it cuts again from there.
+            // _seenVersion is reset, so it re-cuts if it leads again.
+            if (!_leader) { if (was) { Restore(true); Forget(); Bump(); } return; }
             lead.localPosition = new Vector3(now, 0f, 0f);
             float ver = root.localPosition.x;
             bool changed = ver != _seenVersion;

@@ -172,8 +172,9 @@ namespace DP_PillPress.ElleFen
                 _leader = lead.name == LeadName;
                 if (!_leader)
                 {
-                    // Losing the lead drops the tracked sets and trunks without putting them back.
-                    if (was) Forget();
+                    // Losing the lead puts the tracked sets and trunks back, which the new leader
+                    // can't find while they are off, and the bump has it cut again from there.
+                    if (was) { Restore(true); Forget(); Bump(); }
                     return;
                 }
                 // Refresh the lead's timestamp.

@@ -158,8 +158,10 @@ namespace DP_PoppyLab.ElleFen
                 _leader = lead.name == LeadName;
                 if (!_leader)
                 {
-                    // A copy that lost the lead forgets its own changes once.
-                    if (was) Forget();
+                    // A copy that lost the lead gives its own changes back once, trunks included,
+                    // which the new leader can't find while they are off, and the bump has it cut
+                    // again from there.
+                    if (was) { Restore(true); Forget(); Bump(); }
                     return;
                 }
 

@@ -186,9 +186,10 @@ internal static class TreeCut
             _leader = owner.name == LeadName;
             if (!_leader)
             {
-                // Losing the lead drops the tracked edits and trunks without restoring them, and
-                // resets the version so a later lead reapplies.
-                if (wasLeader) Forget();
+                // Losing the lead restores the tracked edits and trunks, which the new leader can't
+                // find while they are off, bumps so it cuts again from there, and resets the
+                // version so a later lead reapplies.
+                if (wasLeader) { Restore(true); Forget(); Bump(); }
                 return;
             }
             owner.localPosition = new Vector3(now, 0f, 0f);

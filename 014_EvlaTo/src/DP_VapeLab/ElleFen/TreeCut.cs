@@ -134,9 +134,10 @@ namespace DP_VapeLab.ElleFen
                 }
                 var wasLead = _leader;
                 _leader = lead.name == LeadName;
-                // A copy that loses the lead drops its records without putting anything back, and
-                // only the leader goes past this point.
-                if (!_leader) { if (wasLead) Forget(); return; }
+                // A copy that loses the lead puts back what it changed, trunks included, which the
+                // new leader can't find while they are off, and bumps so it cuts again from there.
+                // Only the leader goes past this point.
+                if (!_leader) { if (wasLead) { Restore(true); Forget(); Bump(); } return; }
                 // Heartbeat: the time of the leader's last update
                 lead.localPosition = new Vector3(now, 0, 0);
                 // Add, Remove and Reset in any copy bump this value, so the leader also sees

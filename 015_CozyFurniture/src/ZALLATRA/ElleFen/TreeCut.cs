@@ -180,15 +180,17 @@ namespace ZALLATRA.ElleFen
                     claimed.name = "L|" + Me;
                 }
 
-                // Losing the lead drops the bookkeeping without undoing it, so the sunk trees and
-                // hidden trunks stay as they are.
+                // Losing the lead gives back the sunk trees and hidden trunks, which the new leader
+                // can't find while they are off, and the bump has it cut again from there.
                 bool was = _leader;
                 _leader = claimed.name == "L|" + Me;
                 if (!_leader)
                 {
                     if (was)
                     {
+                        Restore(true);
                         Forget();
+                        Bump();
                     }
 
                     return;
