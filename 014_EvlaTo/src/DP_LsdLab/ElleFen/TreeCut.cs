@@ -280,6 +280,7 @@ internal static class TreeCut
             // Every edit is undone before cutting, so each pass starts from the original
             // positions. Instancing is restarted here only when nothing will be cut afterwards;
             // otherwise the restart further on covers it.
+            var had = Sets.Count > 0;
             Restore(Live.Count == 0);
             if (Live.Count == 0) return;
             InstancingManager im = null;
@@ -325,8 +326,8 @@ internal static class TreeCut
                     if (_logged++ < 3) FortifyApi.Log("Trees: set " + (d.Id ?? "?") + " " + orig.format + (orig.isReadable ? " readable" : "") + " edited by " + (mode == 2 ? "copying on the graphics card" : (mode == 1 ? "writing in place" : "a same-format copy")) + ".");
                     trees += cut;
                 }
-                // Instancing is restarted so the game picks up the edited data.
-                if (trees > 0) { try { im.DisableInstancing(); im.EnableInstancing(); } catch { } }
+                // Instancing is restarted so the game picks up the edited or restored data.
+                if (trees > 0 || had) { try { im.DisableInstancing(); im.EnableInstancing(); } catch { } }
             }
             // The object rustling each tree is separate and keeps making
             // sound where the tree was cut.
