@@ -150,6 +150,13 @@ namespace Camping.Tests
             Assert.Equal(new float[] { 1, 2, 3, 4, 5, 6 }, saved[1].Extra);
             Assert.Equal(new float[] { 4, 0, 4 }, saved[1].Pos);
             Assert.Equal((false, 3, "north"), (saved[1].Active, saved[1].Channel, saved[1].Text));
+
+            // A save cut short can't be read; saving leaves it as it was.
+            string cut = FortifyApi.GetData("Items")[..40];
+            FortifyApi.SetData("Items", cut);
+            Placement.Load();
+            Placement.Save();
+            Assert.Equal(cut, FortifyApi.GetData("Items"));
         }
     }
 }

@@ -163,6 +163,7 @@ namespace ZenroLix
         public static void Load()
         {
             Reset();
+            _loadFailed = false;
             List<PlacedRecord> records = null;
             try
             {
@@ -170,7 +171,7 @@ namespace ZenroLix
                 if (!string.IsNullOrEmpty(json))
                     records = JsonSerializer.Deserialize<List<PlacedRecord>>(json);
             }
-            catch (Exception ex) { Kit.Log?.Warning("Couldn't read the saved items (" + ex.Message + ")."); }
+            catch (Exception ex) { Kit.Log?.Warning("Couldn't read the saved items (" + ex.Message + ")."); _loadFailed = true; }
 
             // No save data, an empty string or a failed read all end here with Items empty, and
             // Version has already been bumped by Reset.
@@ -199,12 +200,17 @@ namespace ZenroLix
                 Kit.Log?.Msg($"Put back {restored} placed item(s).");
         }
 
+        // Set when the saved items couldn't be read, so Save leaves them as they are until an item
+        // is placed.
+        private static bool _loadFailed;
+
         /// <summary>
         /// Writes every live item as one JSON list under Kit.SaveKey, refreshing each record from
         /// its current transform and state first; any failure is logged and nothing else happens.
         /// </summary>
         public static void Save()
         {
+            if (_loadFailed && Items.Count == 0) { Kit.Log?.Warning("The saved items couldn't be read, so they are left as they are."); return; }
             try
             {
                 var list = new List<PlacedRecord>();
