@@ -1,7 +1,7 @@
 /*
  * Puts items into a player's inventory or a storage entity. WsInvPut uses the inventory when the
  * whole quantity fits there. Otherwise it tries a worn backpack found by reflection and falls back
- * to the inventory's own add. PelveVex fills storage slots in two passes and counts items by ID.
+ * to the inventory's own add. StoragePut fills storage slots in two passes and counts items by ID.
  * DevPut finds a property by code and feeds one of its buildables through either path, reporting
  * the resulting count.
  */
@@ -100,7 +100,7 @@ internal static class WsInvPut {
     }
 }
 
-internal static class PelveVex {
+internal static class StoragePut {
     // Stacks onto matching slots first, then fills empty ones. Returns how many went in.
     public static int Put(StorageEntity s, ItemInstance it) {
         if (s == null || it == null) return 0;

@@ -599,12 +599,12 @@ internal static partial class LabWorkers
       // qsum and qn add up quality per unit used, for the batch's average in LoadFrom.
       qsum += c.Q * c.Used;
       qn += c.Used;
-      if (c.Left > 0 && c.Def != null) try { PelveVex.Put(s, new ProductItemInstance(c.Def, c.Left, (EQuality)c.Q, null)); } catch { }
+      if (c.Left > 0 && c.Def != null) try { StoragePut.Put(s, new ProductItemInstance(c.Def, c.Left, (EQuality)c.Q, null)); } catch { }
       // the packaging goes back on the shelf
       if (c.Pack != null) try
         {
           ItemInstance pk = c.Pack.GetDefaultInstance(c.Items);
-          if (pk != null && s.CanItemFit(pk, c.Items)) PelveVex.Put(s, pk);
+          if (pk != null && s.CanItemFit(pk, c.Items)) StoragePut.Put(s, pk);
         }
         catch { }
     }
@@ -681,7 +681,7 @@ internal static partial class LabWorkers
         // On a partial fit the instance is built again at the size that fits.
         if (fit < q) { q = fit; it = Make(def, pd, g.Q, q); }
         if (it == null) break;
-        int put = PelveVex.Put(s, it);
+        int put = StoragePut.Put(s, it);
         g.N -= put;
         total += put;
         if (put < q) break;
@@ -746,7 +746,7 @@ internal static partial class LabWorkers
         int q = Math.Min(stack, bought);
         ItemInstance it = idef.GetDefaultInstance(q);
         if (it == null) break;
-        PelveVex.Put(supply.S, it);
+        StoragePut.Put(supply.S, it);
         bought -= q;
         made += q;
       }
@@ -810,7 +810,7 @@ internal static partial class LabWorkers
         int q = Math.Min(stack, left);
         ItemInstance it = Make(def, pd, (int)EQuality.Premium, q);
         if (it == null || !supply.S.CanItemFit(it, q)) break;
-        PelveVex.Put(supply.S, it);
+        StoragePut.Put(supply.S, it);
         left -= q;
       }
       Kit.Log?.Msg($"Dev stock: {want - left}x {def.Name} on the {supply.Name}.");

@@ -616,7 +616,7 @@ namespace DP_DmtLab.DordeTia
                 {
                     // The unused part of a split pack goes back as a loose product at that pack's
                     // quality.
-                    try { PelveVex.Put(s, new ProductItemInstance(c.Def, c.Left, (EQuality)c.Q, null)); }
+                    try { StoragePut.Put(s, new ProductItemInstance(c.Def, c.Left, (EQuality)c.Q, null)); }
                     catch { }
                 }
                 // The emptied packaging goes back on the shelf when it fits.
@@ -627,7 +627,7 @@ namespace DP_DmtLab.DordeTia
                         var jar = c.Pack.GetDefaultInstance(c.Items);
                         // The emptied packaging goes back only when the shelf has room for it;
                         // otherwise it is dropped.
-                        if (jar != null && s.CanItemFit(jar, c.Items)) PelveVex.Put(s, jar);
+                        if (jar != null && s.CanItemFit(jar, c.Items)) StoragePut.Put(s, jar);
                     }
                     catch { }
                 }
@@ -698,7 +698,7 @@ namespace DP_DmtLab.DordeTia
                 var pd = def.TryCast<ProductDefinition>();
                 int stack = System.Math.Max(1, def.StackLimit);
                 int guard = 0;
-                // The guard caps one tray entry at 64 puts per tick, even if PelveVex.Put keeps
+                // The guard caps one tray entry at 64 puts per tick, even if StoragePut.Put keeps
                 // accepting.
                 while (r.N > 0 && guard++ < 64)
                 {
@@ -711,7 +711,7 @@ namespace DP_DmtLab.DordeTia
                     // shelf would refuse.
                     if (fit < q) { q = fit; item = Make(def, pd, r.Q, q); }
                     if (item == null) break;
-                    int net = PelveVex.Put(s, item);
+                    int net = StoragePut.Put(s, item);
                     r.N -= net; n += net;
                     // Whatever wasn't put stays in r.N on the tray. Only fully emptied entries are
                     // removed below.
@@ -791,7 +791,7 @@ namespace DP_DmtLab.DordeTia
                     int q = System.Math.Min(stack, left);
                     var item = idef.GetDefaultInstance(q);
                     if (item == null) break;
-                    PelveVex.Put(supply.S, item);
+                    StoragePut.Put(supply.S, item);
                     left -= q; got += q;
                 }
                 if (got > 0)
@@ -870,7 +870,7 @@ namespace DP_DmtLab.DordeTia
                     int q = System.Math.Min(stack, left);
                     var item = Make(def, pd, 3, q);
                     if (item == null || !supply.S.CanItemFit(item, q)) break;
-                    PelveVex.Put(supply.S, item);
+                    StoragePut.Put(supply.S, item);
                     left -= q;
                 }
                 Kit.Log?.Msg($"Dev stock: {want - left}x {def.Name} on the {supply.Name}.");

@@ -653,7 +653,7 @@ namespace DP_EdiblesKitchen.DordeTia
                 // the leftover goes back as singles of that grade
                 if (c.Left > 0 && c.Def != null)
                 {
-                    try { Schedule2.PelveVex.Put(s, new Il2CppScheduleOne.Product.ProductItemInstance(c.Def, c.Left, (Il2CppScheduleOne.ItemFramework.EQuality)c.Q, null)); }
+                    try { Schedule2.StoragePut.Put(s, new Il2CppScheduleOne.Product.ProductItemInstance(c.Def, c.Left, (Il2CppScheduleOne.ItemFramework.EQuality)c.Q, null)); }
                     catch { }
                 }
                 // the packaging back off, so it's still there for the next batch
@@ -662,7 +662,7 @@ namespace DP_EdiblesKitchen.DordeTia
                     try
                     {
                         Il2CppScheduleOne.ItemFramework.ItemInstance pk = c.Pack.GetDefaultInstance(c.Items);
-                        if (pk != null && s.CanItemFit(pk, c.Items)) Schedule2.PelveVex.Put(s, pk);
+                        if (pk != null && s.CanItemFit(pk, c.Items)) Schedule2.StoragePut.Put(s, pk);
                     }
                     catch { }
                 }
@@ -756,7 +756,7 @@ namespace DP_EdiblesKitchen.DordeTia
                     // The stack shrinks to what fits. Example: 20 ready with room for 7 puts 7.
                     if (room < q) { q = room; item = Make(def, pd, rq.Q, q); }
                     if (item == null) break;
-                    int put = Schedule2.PelveVex.Put(s, item);
+                    int put = Schedule2.StoragePut.Put(s, item);
                     rq.N -= put;
                     done += put;
                     // A put that falls short stops this entry.
@@ -837,7 +837,7 @@ namespace DP_EdiblesKitchen.DordeTia
                     int q = Math.Min(stack, left);
                     Il2CppScheduleOne.ItemFramework.ItemInstance inst = idef.GetDefaultInstance(q);
                     if (inst == null) break;
-                    Schedule2.PelveVex.Put(supply.S, inst);
+                    Schedule2.StoragePut.Put(supply.S, inst);
                     left -= q;
                     bought += q;
                 }
@@ -1013,7 +1013,7 @@ namespace DP_EdiblesKitchen.DordeTia
                     // Made at grade 3; stops at the first stack that won't fit.
                     Il2CppScheduleOne.ItemFramework.ItemInstance item = Make(def, pd, 3, q);
                     if (item == null || !shelf.S.CanItemFit(item, q)) break;
-                    Schedule2.PelveVex.Put(shelf.S, item);
+                    Schedule2.StoragePut.Put(shelf.S, item);
                     want -= q;
                 }
                 Kit.Log?.Msg($"Dev stock: {i.Qty * 3 * 2 - want}x {def.Name} on the {shelf.Name}.");

@@ -594,7 +594,7 @@ internal static partial class LabWorkers
             qn += cut.Used;
             if (cut.Left > 0 && cut.Def != null)
             {
-                try { PelveVex.Put(s, new ProductItemInstance(cut.Def, cut.Left, (EQuality)cut.Q, null)); } catch { }
+                try { StoragePut.Put(s, new ProductItemInstance(cut.Def, cut.Left, (EQuality)cut.Q, null)); } catch { }
             }
             if (cut.Pack != null)                             // the emptied packaging goes back on the shelf
             {
@@ -602,7 +602,7 @@ internal static partial class LabWorkers
                 {
                     ItemInstance box = cut.Pack.GetDefaultInstance(cut.Items);
                     // The emptied packaging goes back only if all of it fits.
-                    if (box != null && s.CanItemFit(box, cut.Items)) PelveVex.Put(s, box);
+                    if (box != null && s.CanItemFit(box, cut.Items)) StoragePut.Put(s, box);
                 }
                 catch { }
             }
@@ -673,7 +673,7 @@ internal static partial class LabWorkers
                 // Rebuilds the stack with only what fits.
                 if (fit < q) { q = fit; ii = Make(def, pd, x.Q, q); }
                 if (ii == null) break;
-                int g = PelveVex.Put(s, ii);
+                int g = StoragePut.Put(s, ii);
                 x.N -= g; put += g;
                 if (g < q) break;                             // the shelf filled up
             }
@@ -743,7 +743,7 @@ internal static partial class LabWorkers
                 int q = Math.Min(stack, left0);
                 ItemInstance ii = def.GetDefaultInstance(q);
                 if (ii == null) break;
-                PelveVex.Put(supply.S, ii);
+                StoragePut.Put(supply.S, ii);
                 left0 -= q; done += q;
             }
             if (done > 0)
@@ -822,7 +822,7 @@ internal static partial class LabWorkers
                 ItemInstance ii = Make(def, pd, 3, q);
                 // Stops at the first stack that doesn't fit. The log shows how many went on.
                 if (ii == null || !supply.S.CanItemFit(ii, q)) break;
-                PelveVex.Put(supply.S, ii);
+                StoragePut.Put(supply.S, ii);
                 rem0 -= q;
             }
             Kit.Log?.Msg($"Dev stock: {left - rem0}x {def.Name} on the {supply.Name}.");

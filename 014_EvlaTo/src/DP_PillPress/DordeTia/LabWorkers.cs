@@ -707,13 +707,13 @@ namespace DP_PillPress.DordeTia
                 // The leftover goes back onto the shelf as a real bag (not a quantity change on
                 // whatever the slot holds).
                 if (c.Left > 0 && c.Def != null)
-                    try { Schedule2.PelveVex.Put(s, new ProductItemInstance(c.Def, c.Left, (EQuality)c.Q, null)); } catch { }
+                    try { Schedule2.StoragePut.Put(s, new ProductItemInstance(c.Def, c.Left, (EQuality)c.Q, null)); } catch { }
                 // The packaging of what left the shelf goes back with it.
                 if (c.Pack != null)
                     try
                     {
                         var back = c.Pack.GetDefaultInstance(c.Items);
-                        if (back != null && s.CanItemFit(back, c.Items)) Schedule2.PelveVex.Put(s, back);
+                        if (back != null && s.CanItemFit(back, c.Items)) Schedule2.StoragePut.Put(s, back);
                     }
                     catch { }
             }
@@ -793,7 +793,7 @@ namespace DP_PillPress.DordeTia
                     if (fit < q) { q = fit; inst = Make(def, pd, b.Q, q); }
                     if (inst == null) break;
 
-                    int put = Schedule2.PelveVex.Put(s, inst);
+                    int put = Schedule2.StoragePut.Put(s, inst);
                     b.N -= put;
                     unloaded += put;
                     if (put < q) break;                   // the shelf took less than it was given
@@ -877,7 +877,7 @@ namespace DP_PillPress.DordeTia
                     int q = Math.Min(stack, left);
                     var inst = def.GetDefaultInstance(q);
                     if (inst == null) break;
-                    Schedule2.PelveVex.Put(supply.S, inst);
+                    Schedule2.StoragePut.Put(supply.S, inst);
                     left -= q; placed += q;
                 }
                 if (placed <= 0) continue;
@@ -964,7 +964,7 @@ namespace DP_PillPress.DordeTia
                     // Stops at the first stack that doesn't fit whole; what was placed is logged
                     // below.
                     if (inst == null || !supply.S.CanItemFit(inst, q)) break;
-                    Schedule2.PelveVex.Put(supply.S, inst);
+                    Schedule2.StoragePut.Put(supply.S, inst);
                     need -= q;
                 }
                 Kit.Log?.Msg($"Dev stock: {input.Qty * 3 * 2 - need}x {def.Name} on the {supply.Name}.");

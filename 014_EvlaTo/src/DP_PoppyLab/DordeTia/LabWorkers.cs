@@ -780,7 +780,7 @@ namespace DP_PoppyLab.DordeTia
                 qn += c.Used;
                 if (c.Left > 0 && c.Def != null) {
                     try {
-                        Schedule2.PelveVex.Put(s, new ProductItemInstance(c.Def, c.Left, (EQuality)c.Q, null));
+                        Schedule2.StoragePut.Put(s, new ProductItemInstance(c.Def, c.Left, (EQuality)c.Q, null));
                     }
                     catch { }
                 }
@@ -789,7 +789,7 @@ namespace DP_PoppyLab.DordeTia
                         ItemInstance pack = c.Pack.GetDefaultInstance(c.Items);
                         // Packaging is returned only where it fits.
                         if (pack != null && s.CanItemFit(pack, c.Items)) {
-                            Schedule2.PelveVex.Put(s, pack);
+                            Schedule2.StoragePut.Put(s, pack);
                         }
                     }
                     catch { }
@@ -900,7 +900,7 @@ namespace DP_PoppyLab.DordeTia
                     if (it == null) {
                         break;
                     }
-                    int put = Schedule2.PelveVex.Put(s, it);
+                    int put = Schedule2.StoragePut.Put(s, it);
                     r.N -= put;
                     moved += put;
                     // A short put means the storage is full, so this entry stops.
@@ -1005,7 +1005,7 @@ namespace DP_PoppyLab.DordeTia
                     if (it == null) {
                         break;
                     }
-                    Schedule2.PelveVex.Put(supply.S, it);
+                    Schedule2.StoragePut.Put(supply.S, it);
                     left -= q;
                     put += q;
                 }
@@ -1117,7 +1117,7 @@ namespace DP_PoppyLab.DordeTia
                     if (it == null || !supply.S.CanItemFit(it, q)) {
                         break;
                     }
-                    Schedule2.PelveVex.Put(supply.S, it);
+                    Schedule2.StoragePut.Put(supply.S, it);
                     left -= q;
                 }
                 Kit.Log?.Msg($"Dev stock: {want - left}x {def.Name} on the {supply.Name}.");

@@ -764,14 +764,14 @@ internal static partial class LabWorkers
             qsum += c.Q * c.Used;
             qn += c.Used;
             if (c.Left > 0 && c.Def != null)
-                try { PelveVex.Put(s, new ProductItemInstance(c.Def, c.Left, (EQuality)c.Q, null)); } catch { }
+                try { StoragePut.Put(s, new ProductItemInstance(c.Def, c.Left, (EQuality)c.Q, null)); } catch { }
             if (c.Pack != null)
                 try
                 {
                     // One emptied packaging goes back for each pack opened.
                     var pk = c.Pack.GetDefaultInstance(c.Items);
                     if (pk != null && s.CanItemFit(pk, c.Items))
-                        PelveVex.Put(s, pk);
+                        StoragePut.Put(s, pk);
                 }
                 catch { }
         }
@@ -889,7 +889,7 @@ internal static partial class LabWorkers
                 }
                 if (inst == null)
                     break;
-                int put = PelveVex.Put(s, inst);
+                int put = StoragePut.Put(s, inst);
                 e.N -= put;
                 did += put;
                 // The shelf took less than it was offered, so nothing more is tried for this
@@ -991,7 +991,7 @@ internal static partial class LabWorkers
                 var give = item.GetDefaultInstance(chunk);
                 if (give == null)
                     break;
-                PelveVex.Put(supply.S, give);
+                StoragePut.Put(supply.S, give);
                 left -= chunk;
                 made += chunk;
             }
@@ -1090,7 +1090,7 @@ internal static partial class LabWorkers
                 // Stocking stops at the first stack that doesn't fit.
                 if (inst == null || !supply.S.CanItemFit(inst, q))
                     break;
-                PelveVex.Put(supply.S, inst);
+                StoragePut.Put(supply.S, inst);
                 need -= q;
             }
             Kit.Log?.Msg($"Dev stock: {total - need}x {item.Name} on the {supply.Name}.");

@@ -561,14 +561,14 @@ namespace DP_VapeLab.DordeTia
                 // large pack weighs only what it gave.
                 qsum += c.Q * c.Used; qn += c.Used;
                 if (c.Left > 0 && c.Def != null)
-                    try { PelveVex.Put(s, new ProductItemInstance(c.Def, c.Left, (EQuality)c.Q, null)); } catch { }
+                    try { StoragePut.Put(s, new ProductItemInstance(c.Def, c.Left, (EQuality)c.Q, null)); } catch { }
                 // and the packaging that came off them goes back too, if it fits
                 if (c.Pack != null)
                     try
                     {
                         // One packaging item comes back for each pack taken off.
                         var pack = ((ItemDefinition)c.Pack).GetDefaultInstance(c.Items);
-                        if (pack != null && s.CanItemFit(pack, c.Items)) PelveVex.Put(s, pack);
+                        if (pack != null && s.CanItemFit(pack, c.Items)) StoragePut.Put(s, pack);
                     }
                     catch { }
             }
@@ -649,7 +649,7 @@ namespace DP_VapeLab.DordeTia
                     // A stack that fits only in part is remade at the size that fits.
                     if (fit < q) { q = fit; inst = Make(d, pd, r.Q, q); }
                     if (inst == null) break;
-                    int put = PelveVex.Put(s, inst);
+                    int put = StoragePut.Put(s, inst);
                     r.N -= put; done += put;
                     if (put < q) break;                 // shelf full; rest waits in the tray
                 }
@@ -714,7 +714,7 @@ namespace DP_VapeLab.DordeTia
                     int q = Math.Min(stack, left);
                     var inst = def.GetDefaultInstance(q);
                     if (inst == null) break;
-                    PelveVex.Put(supply.S, inst);
+                    StoragePut.Put(supply.S, inst);
                     left -= q; bought += q;
                 }
                 if (bought <= 0) continue;
@@ -781,7 +781,7 @@ namespace DP_VapeLab.DordeTia
                     // Stacking stops at the first chunk that won't fit, and the log reports only
                     // what went on.
                     if (inst == null || !supply.S.CanItemFit(inst, k)) break;
-                    PelveVex.Put(supply.S, inst);
+                    StoragePut.Put(supply.S, inst);
                     q -= k;
                 }
                 Kit.Log?.Msg($"Dev stock: {need.Qty * KeepLoaded * 2 - q}x {def.Name} on the {supply.Name}.");

@@ -795,7 +795,7 @@ namespace DordeTia
                 // The units left over from an opened pack go back on the shelf loose.
                 if (c.Left > 0 && c.Def != null)
                 {
-                    try { PelveVex.Put(s, new ProductItemInstance(c.Def, c.Left, (EQuality)c.Q, null)); } catch { }
+                    try { StoragePut.Put(s, new ProductItemInstance(c.Def, c.Left, (EQuality)c.Q, null)); } catch { }
                 }
                 if (c.Pack != null)
                 {
@@ -805,7 +805,7 @@ namespace DordeTia
                         // One empty packaging item per opened or taken pack, put back only when it
                         // fits.
                         var pack = c.Pack.GetDefaultInstance(c.Items);
-                        if (pack != null && s.CanItemFit(pack, c.Items)) PelveVex.Put(s, pack);
+                        if (pack != null && s.CanItemFit(pack, c.Items)) StoragePut.Put(s, pack);
                     }
                     catch { }
                 }
@@ -899,7 +899,7 @@ namespace DordeTia
                     if (room < q) { q = room; prod = Make(def, pd, b.Q, q); }
                     if (prod == null) break;
                     // Put returns how many it placed; only those are taken off the tray.
-                    int was = PelveVex.Put(s, prod);
+                    int was = StoragePut.Put(s, prod);
                     b.N -= was; put += was;
                     // Placing fewer than asked means the shelf is full; this entry stops there.
                     if (was < q) break;
@@ -977,7 +977,7 @@ namespace DordeTia
                     int q = Math.Min(limit, left);
                     var inst = def.GetDefaultInstance(q);
                     if (inst == null) break;
-                    PelveVex.Put(supply.S, inst);
+                    StoragePut.Put(supply.S, inst);
                     left -= q; put += q;
                 }
                 if (put <= 0) continue;
@@ -1066,7 +1066,7 @@ namespace DordeTia
                     // Stocking stops at the first stack that doesn't fit whole; products are made
                     // at quality 3.
                     if (inst == null || !shelf.S.CanItemFit(inst, q)) break;
-                    PelveVex.Put(shelf.S, inst);
+                    StoragePut.Put(shelf.S, inst);
                     left -= q;
                 }
                 Kit.Log?.Msg("Dev stock: " + (want - left) + "x " + def.Name + " on the " + shelf.Name + ".");

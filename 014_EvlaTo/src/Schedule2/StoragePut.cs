@@ -10,7 +10,7 @@ namespace Schedule2;
 
 // One place that knows how an item goes into a storage unit. This puts into specific slots and reports
 // how many went in, so a partial outcome is visible rather than silent.
-static class PelveVex
+static class StoragePut
 {
     // Into existing slots: fill matching stacks first, then empty slots. Returns the quantity actually placed.
     public static int Put(ST.StorageEntity s, IA.ItemInstance it)
