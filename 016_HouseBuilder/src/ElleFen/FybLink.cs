@@ -8,7 +8,7 @@ namespace ElleFen;
 /// Link to the Fortify companion mod. Every call into it goes through its own method so the
 /// interop is only resolved when that method actually runs.
 /// </summary>
-internal static class PrivonorLink
+internal static class FybLink
 {
     /// <summary>
     /// True only when the Fortify assembly is loaded and reports level 3 or higher.
