@@ -568,12 +568,12 @@ namespace DordeTia
                 if (!best.Relationship.IsUnlocked) best.Relationship.Unlock(S1API.Entities.NPCRelationship.UnlockType.Recommendation, true);
                 bool asked = best.Customer.ForceDealOffer();
                 Vector3 at = best.gameObject.transform.position;
-                string cola = "";
+                string offer = "";
                 // Falls back to an empty product list when the customer has no offered contract or
                 // the lookup throws.
-                try { cola = best.gameObject.GetComponent<Customer>()?.OfferedContractInfo?.Products?.GetCommaSeperatedString() ?? ""; }
+                try { offer = best.gameObject.GetComponent<Customer>()?.OfferedContractInfo?.Products?.GetCommaSeperatedString() ?? ""; }
                 catch { }
-                Kit.Log?.Msg("Dev: " + best.FirstName + " " + best.LastName + " at " + at + ", deal offered " + asked + ": " + cola
+                Kit.Log?.Msg("Dev: " + best.FirstName + " " + best.LastName + " at " + at + ", deal offered " + asked + ": " + offer
                     + ". Spots: " + string.Join(" ", Spots(LabHost.Def.Region, 0)));
                 FortifyApi.Notify(LabHost.Def.Title, best.FirstName + " wants a deal (test).");
             }

@@ -325,8 +325,8 @@ namespace DP_EdiblesKitchen.DordeTia
                     if (now - _repeatLoggedAt > 120f)
                     {
                         _repeatLoggedAt = now;
-                        string warez = ""; try { warez = info.Products.GetCommaSeperatedString(); } catch { }
-                        Kit.Log?.Warning($"{LabHost.Def.Title}: {name} asked for another deal ({warez}) {now - t:0} s after the last one; held back (one ask every 10 minutes).");
+                        string what = ""; try { what = info.Products.GetCommaSeperatedString(); } catch { }
+                        Kit.Log?.Warning($"{LabHost.Def.Title}: {name} asked for another deal ({what}) {now - t:0} s after the last one; held back (one ask every 10 minutes).");
                     }
                     return false;
                 }

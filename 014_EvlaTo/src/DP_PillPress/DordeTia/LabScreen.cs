@@ -1948,8 +1948,8 @@ namespace DP_PillPress.DordeTia
             string feed = "";
             // Only growing stations take a feed, and "pgr" is preferred over "fertilizer". It adds
             // one quality step on top of the hands-on result.
-            string orch = IsGrow(st.Spec) ? FirstHave("pgr", "fertilizer") : null;
-            if (orch != null) shift += 1;
+            string feedId = IsGrow(st.Spec) ? FirstHave("pgr", "fertilizer") : null;
+            if (feedId != null) shift += 1;
 
             // The shift is only in effect for this one Load call. The finally puts it back to zero
             // even if Load throws, so later loads from the panel or a worker never pick it up.
@@ -1966,12 +1966,12 @@ namespace DP_PillPress.DordeTia
             }
             // The feed is removed only after a load actually happened, and one unit is taken
             // however many batches were loaded.
-            if (orch != null)
+            if (feedId != null)
             {
                 try
                 {
-                    LabInv.Inv.RemoveAmountOfItem(orch, 1u);
-                    feed = ", fed with " + LabInv.ItemName(orch);
+                    LabInv.Inv.RemoveAmountOfItem(feedId, 1u);
+                    feed = ", fed with " + LabInv.ItemName(feedId);
                 }
                 catch { }
             }

@@ -303,7 +303,7 @@ internal static class TreeCut
         var stride = Math.Max(1, n / 2000);
         var total = 0;
         var ok = 0;
-        var argbix = true;
+        var allSmall = true;
         var lo = float.MaxValue;
         var hi = float.MinValue;
         var zlo = float.MaxValue;
@@ -313,7 +313,7 @@ internal static class TreeCut
             var p = px[i];
             total++;
             if (float.IsNaN(p.r) || float.IsNaN(p.g) || float.IsNaN(p.b) || float.IsInfinity(p.r) || float.IsInfinity(p.g) || float.IsInfinity(p.b)) continue;
-            if (Mathf.Abs(p.r) > 1.001f || Mathf.Abs(p.b) > 1.001f || Mathf.Abs(p.g) > 1.001f) argbix = false;
+            if (Mathf.Abs(p.r) > 1.001f || Mathf.Abs(p.b) > 1.001f || Mathf.Abs(p.g) > 1.001f) allSmall = false;
             var wx = p.r + off.x;
             var wy = p.g + off.y;
             var wz = p.b + off.z;
@@ -331,7 +331,7 @@ internal static class TreeCut
         // At least 98% of the samples must fall inside the box.
         if (total == 0 || ok < total * 0.98f) return false;
         // Values all within ±1 read as plain colour data rather than positions.
-        if (total > 20 && argbix) return false;
+        if (total > 20 && allSmall) return false;
         // Positions bunched within 3 units on both axes are also rejected.
         if (total > 20 && hi > lo && hi - lo < 3f && zhi - zlo < 3f) return false;
         return true;

@@ -34,27 +34,27 @@ namespace EvlaTo.DordeTia
                 {
                     if (r == null) continue;
                     // Output value: the product's or item's price times the quantity.
-                    float party = 0f;
-                    if (r.OutProduct != null) party = (def.Product(r.OutProduct)?.Price ?? 0f) * r.OutQty;
-                    else if (r.OutItem != null) party = (def.Item(r.OutItem)?.Price ?? 0f) * r.OutQty;
+                    float value = 0f;
+                    if (r.OutProduct != null) value = (def.Product(r.OutProduct)?.Price ?? 0f) * r.OutQty;
+                    else if (r.OutItem != null) value = (def.Item(r.OutItem)?.Price ?? 0f) * r.OutQty;
                     // A recipe whose output has no value keeps its time.
-                    if (party <= 0f) continue;
-                    float wengenCost = 0f;
+                    if (value <= 0f) continue;
+                    float cost = 0f;
                     foreach (var i in r.Inputs)
                     {
                         if (i == null) continue;
                         // A Qty below 1 counts as 1.
                         int n = Math.Max(1, i.Qty);
                         if (i.Item != null)
-                            wengenCost += (def.Item(i.Item)?.Price ?? 0f) * n; // item price
+                            cost += (def.Item(i.Item)?.Price ?? 0f) * n; // item price
                         else if (i.Product != null)
-                            wengenCost += (def.Product(i.Product)?.Price ?? 0f) * n; // product price
+                            cost += (def.Product(i.Product)?.Price ?? 0f) * n; // product price
                         else if (i.AnyOfType)
-                            wengenCost += BaseValue(i.Type ?? def.InputType) * n; // base value of the drug type
+                            cost += BaseValue(i.Type ?? def.InputType) * n; // base value of the drug type
                     }
                     // Net value, at least a quarter of the output; rounded up to whole
                     // 5-minute steps.
-                    float net = Math.Max(party * 0.25f, party - wengenCost);
+                    float net = Math.Max(value * 0.25f, value - cost);
                     // 100 / 160 * 60 = 37.5 minutes, 7.5 steps rounded up to 8, so 40 minutes.
                     float want = Mathf.Ceil(net / ValuePerHour * 60f / 5f) * 5f;
                     // Only raised, never lowered.

@@ -260,8 +260,8 @@ internal static class TreeCut
         if (n <= 0 || px == null || px.Length == 0) { return false; }
         // Samples about 2000 entries: n = 50000 gives step 25.
         int step = Math.Max(1, n / 2000);
-        int seen = 0, cleared = 0;
-        bool occupiedSmall = true;
+        int seen = 0, inRange = 0;
+        bool allSmall = true;
         float minX = float.MaxValue, maxX = float.MinValue, minZ = float.MaxValue, maxZ = float.MinValue;
         for (int i = 0; i < n && i < px.Length; i += step)
         {
@@ -269,12 +269,12 @@ internal static class TreeCut
             seen++;
             // NaN and infinite values are counted as seen but never as sane.
             if (!float.IsFinite(q.r) || !float.IsFinite(q.g) || !float.IsFinite(q.b)) { continue; }
-            if (Mathf.Abs(q.r) > 1.001f || Mathf.Abs(q.b) > 1.001f || Mathf.Abs(q.g) > 1.001f) { occupiedSmall = false; }
+            if (Mathf.Abs(q.r) > 1.001f || Mathf.Abs(q.b) > 1.001f || Mathf.Abs(q.g) > 1.001f) { allSmall = false; }
             float bx = q.r + off.x, by = q.g + off.y, bz = q.b + off.z;
             // The counter counts in-range samples. A sunk tree lies at y -5000 and still counts,
             // so a map this code already cut passes again.
             if (Mathf.Abs(bx) < 4000f && Mathf.Abs(bz) < 4000f
-                && by > -6000f && by < 2000f) { cleared++; }
+                && by > -6000f && by < 2000f) { inRange++; }
             // Trees above y -1000 give the bounds of the standing forest.
             if (by > -1000f)
             {
@@ -283,9 +283,9 @@ internal static class TreeCut
             }
         }
         // More than 2% out-of-range or non-finite samples rejects the map.
-        if (seen == 0 || cleared < seen * 0.98f) { return false; }
+        if (seen == 0 || inRange < seen * 0.98f) { return false; }
         // Values that all lie within a unit range are not world positions.
-        if (seen > 20 && occupiedSmall) { return false; }
+        if (seen > 20 && allSmall) { return false; }
         // Every tree packed within a few metres is not a real forest.
         if (seen > 20 && maxX > minX && (maxX - minX) < 3f && (maxZ - minZ) < 3f) { return false; }
         return true;

@@ -143,7 +143,7 @@ internal static class Locals
 
         if (added.Count > 0 && FortifyApi.DevKeys)
         {
-            string offfer = "";
+            string offer = "";
             // The sample status is reported once per customer until Reset; later additions log
             // names only.
             if (_reported.Add(me.Pointer))
@@ -153,11 +153,11 @@ internal static class Locals
                     var customer = me.GetComponent<Customer>();
                     string why = null;
                     bool ok = customer != null && customer.SampleOptionValid(ref why);
-                    offfer = rel.Unlocked ? " Already a customer." : ok ? " A sample can be offered now." : $" No sample yet: {why}.";
+                    offer = rel.Unlocked ? " Already a customer." : ok ? " A sample can be offered now." : $" No sample yet: {why}.";
                 }
-                catch (Exception e) { offfer = $" (sample check: {e.Message})"; }
+                catch (Exception e) { offer = $" (sample check: {e.Message})"; }
             }
-            Kit.Log?.Msg($"{title}: {me.FirstName} knows {string.Join(", ", added)}.{offfer}");
+            Kit.Log?.Msg($"{title}: {me.FirstName} knows {string.Join(", ", added)}.{offer}");
         }
     }
 }
