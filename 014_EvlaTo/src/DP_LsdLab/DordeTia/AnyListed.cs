@@ -6,7 +6,7 @@ using MelonLoader;
 using UnityEngine;
 using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.Product;
-using Il2CppElleFen = DP_LsdLab.ElleFen.FortifyApi;
+using FortifyApi = DP_LsdLab.ElleFen.FortifyApi;
 
 namespace DP_LsdLab.DordeTia;
 
@@ -60,10 +60,10 @@ internal static partial class AnyListed
                 h.Patch(AccessTools.Method(typeof(Customer), nameof(Customer.GetOrderableProductsWithQuantities)),
                     postfix: new HarmonyMethod(typeof(AnyListed), nameof(OrderablePostfix)) { priority = Priority.Last });
                 _mine = true;
-                WoodCore.Log?.Msg($"Customers order anything you list (set up by {by}{(On ? "" : "; switched off in [EldeLioOrders]")}).");
+                Kit.Log?.Msg($"Customers order anything you list (set up by {by}{(On ? "" : "; switched off in [EldeLioOrders]")}).");
             }
         }
-        catch (Exception e) { WoodCore.Log?.Warning("Customer orders: " + e.Message); }
+        catch (Exception e) { Kit.Log?.Warning("Customer orders: " + e.Message); }
     }
 
     private static void ContractPrefix(Customer __instance)
@@ -134,9 +134,9 @@ internal static partial class AnyListed
     public static void Loaded() { _surveyAt = UnityEngine.Time.unscaledTime + 30f; _surveyStep = 0; }
     public static void Update()
     {
-        if (!_mine || _surveyAt < 0f || UnityEngine.Time.unscaledTime < _surveyAt || !Il2CppElleFen.InGame) return;
+        if (!_mine || _surveyAt < 0f || UnityEngine.Time.unscaledTime < _surveyAt || !FortifyApi.InGame) return;
         // With DevKeys off the survey is cancelled until Loaded runs again.
-        if (!Il2CppElleFen.DevKeys) { _surveyAt = -1f; return; }
+        if (!FortifyApi.DevKeys) { _surveyAt = -1f; return; }
         try
         {
             var pm = ProductManager.Instance;
@@ -206,12 +206,12 @@ internal static partial class AnyListed
                 sb.Append($"\n  {who}: {n.Count} different, no order {none}/200: {string.Join(", ", lines)}");
                 shown++;
             }
-            WoodCore.Log?.Msg(sb.ToString());
+            Kit.Log?.Msg(sb.ToString());
             // Only products the survey listed itself are unlisted.
             foreach (var id in Listed) pm.SetProductListed(id, false);
             Listed.Clear();
         }
-        catch (Exception e) { _surveyAt = -1f; WoodCore.Log?.Warning("Survey: " + e.Message); }
+        catch (Exception e) { _surveyAt = -1f; Kit.Log?.Warning("Survey: " + e.Message); }
     }
 
 }

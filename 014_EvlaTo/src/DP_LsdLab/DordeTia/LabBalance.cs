@@ -1,6 +1,6 @@
 using System.Linq;
 using S1Api = S1API;
-using WoodCore = DP_LsdLab.ZenroLix.Kit;
+using Kit = DP_LsdLab.ZenroLix.Kit;
 
 namespace DP_LsdLab.DordeTia;
 
@@ -54,6 +54,6 @@ internal static class LabBalance
                 if (minutes > r.Minutes) { r.Minutes = minutes; changed++; }
             }
         }
-        if (changed > 0) WoodCore.Log?.Msg($"{def.Title}: {changed} recipe time(s) set to the Drug Pack pace (about ${ValuePerHour} of value an in-game hour).");
+        if (changed > 0) Kit.Log?.Msg($"{def.Title}: {changed} recipe time(s) set to the Drug Pack pace (about ${ValuePerHour} of value an in-game hour).");
     }
 }

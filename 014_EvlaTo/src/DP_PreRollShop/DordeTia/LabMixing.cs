@@ -11,7 +11,7 @@ using Il2CppScheduleOne.ObjectScripts;
 using Il2CppSystem.Collections.Generic;
 using DP_PreRollShop.ZenroLix;
 using ProductKind = S1API.Products.ProductKind;
-using ModMixer = S1API.Products.DrugType;
+using ModDrugType = S1API.Products.DrugType;
 using ModMap = S1API.Products.ProductMixingMap;
 using ModOut = S1API.Products.ProductMixingOutput;
 using ModOutDef = S1API.Products.ProductMixingOutputDefinition;
@@ -41,15 +41,15 @@ namespace DP_PreRollShop.DordeTia
                 ModMap map;
                 switch (def.Compat)
                 {
-                    case ModMixer.Marijuana: map = ModMap.Weed; break;
-                    case ModMixer.Methamphetamine: map = ModMap.Meth; break;
-                    case ModMixer.Cocaine: map = ModMap.CrackCocaine; break;
-                    case ModMixer.Shrooms: map = ModMap.PsychoShrooms; break;
-                    case ModMixer.MDMA:
+                    case ModDrugType.Marijuana: map = ModMap.Weed; break;
+                    case ModDrugType.Methamphetamine: map = ModMap.Meth; break;
+                    case ModDrugType.Cocaine: map = ModMap.CrackCocaine; break;
+                    case ModDrugType.Shrooms: map = ModMap.PsychoShrooms; break;
+                    case ModDrugType.MDMA:
                         map = ModMap.Meth;
                         Borrow(def, EDrugType.Methamphetamine);
                         break;
-                    case ModMixer.Heroin:
+                    case ModDrugType.Heroin:
                         map = ModMap.CrackCocaine;
                         Borrow(def, EDrugType.Cocaine);
                         break;
