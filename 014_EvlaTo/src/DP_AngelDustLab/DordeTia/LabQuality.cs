@@ -51,7 +51,7 @@ namespace DP_AngelDustLab.DordeTia
                     // minutes and Heavenly takes 6 in 20.
                     if (!go3 && best.Quality < 3)
                         list.Add(Step(best, 3, "Premium " + pname, 1.5f, 1.25f));
-                    list.Add(Step(best, 4, "Heavenly " + pname, 2f, 1.5f));
+                    list.Add(Step(best, Heavenly, "Heavenly " + pname, 2f, 1.5f));
                 }
                 // a recipe that takes street product gets a Refined copy, once
                 foreach (var rr in st.Recipes)

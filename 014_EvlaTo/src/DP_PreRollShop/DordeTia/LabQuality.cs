@@ -46,7 +46,7 @@ namespace DP_PreRollShop.DordeTia
                     // the Heavenly step.
                     if (!hasPremium && best.Quality < 3)
                         recipes.Add(Step(best, 3, "Premium " + brand, 1.5f, 1.25f));
-                    recipes.Add(Step(best, 4, "Heavenly " + brand, 2f, 1.5f));
+                    recipes.Add(Step(best, Heavenly, "Heavenly " + brand, 2f, 1.5f));
                 }
                 // Refined twins: every recipe that takes a street product gets a twin that spends twice
                 // the item inputs and comes out a quality better than what goes in.

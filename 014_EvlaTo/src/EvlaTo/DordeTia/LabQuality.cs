@@ -37,7 +37,7 @@ internal static class LabQuality
                 // Heavenly takes 4 and 20 minutes.
                 if (!premExists && best.Quality < 3)
                     all.Add(Step(best, 3, "Premium " + prodName, 1.5f, 1.25f));
-                all.Add(Step(best, 4, "Heavenly " + prodName, 2f, 1.5f));
+                all.Add(Step(best, Heavenly, "Heavenly " + prodName, 2f, 1.5f));
             }
             // Each recipe that takes street product also gets a refined version, unless one is there already.
             foreach (var r in s.Recipes) if (r?.OutProduct != null && r.Boost == 0
