@@ -134,7 +134,7 @@ namespace DordeTia
             for (int i = 0; i < view.childCount; i++)
             {
                 Transform c = view.GetChild(i);
-                if (c != (Transform)rt) kids.Add(c);
+                if (c != rt) kids.Add(c);
             }
             // Reparenting changes the view's child count and indices, so the children are moved
             // only after the whole list is taken. The content rect is itself a child and is
