@@ -76,7 +76,7 @@ public sealed class DrugPackMod : MelonMod
 
         // reads the phone shop pages to report what the npcs cannot express, and restores the
         // shelf overrides once after a load so they do not strand.
-        ShopFix2.Patch(HarmonyInstance);
+        ShopFix.Patch(HarmonyInstance);
 
         // an ingredient slot can hold more than one of a pack so a whole batch restocks at once.
         BulkOrders.Apply(HarmonyInstance, s => LoggerInstance.Msg(s));

@@ -12,7 +12,7 @@ namespace DrugPack
 {
     // Lets a lab supplier take orders of up to 40 items, as long as the stacks
     // fit into the smallest dead drop.
-    public static class ShopFix2
+    public static class ShopFix
     {
         private static bool _lab;
         /// <summary>
@@ -30,17 +30,17 @@ namespace DrugPack
             try
             {
                 h.Patch(AccessTools.Method(typeof(Supplier), "DeaddropRequested", null, null),
-                    prefix: new HarmonyMethod(typeof(ShopFix2), nameof(ReqPre)));
+                    prefix: new HarmonyMethod(typeof(ShopFix), nameof(ReqPre)));
 
                 h.Patch(AccessTools.Method(typeof(PhoneShopInterface), "Close", null, null),
-                    postfix: new HarmonyMethod(typeof(ShopFix2), nameof(ClosePost)));
+                    postfix: new HarmonyMethod(typeof(ShopFix), nameof(ClosePost)));
 
-                var can = new HarmonyMethod(typeof(ShopFix2), nameof(CanPost));
+                var can = new HarmonyMethod(typeof(ShopFix), nameof(CanPost));
                 // Running last, this postfix only refuses once every earlier patch has answered.
                 can.priority = Priority.Last;
                 h.Patch(AccessTools.Method(typeof(PhoneShopInterface), "CanConfirmOrder", null, null), postfix: can);
 
-                var tot = new HarmonyMethod(typeof(ShopFix2), nameof(UpdPost));
+                var tot = new HarmonyMethod(typeof(ShopFix), nameof(UpdPost));
                 // Running last keeps this label and button state from being overwritten by other
                 // postfixes.
                 tot.priority = Priority.Last;
@@ -52,18 +52,18 @@ namespace DrugPack
                     var m = AccessTools.Method(typeof(PhoneShopInterface), n, null, null);
                     if (m != null)
                     {
-                        var u = new HarmonyMethod(typeof(ShopFix2), nameof(UpdPost));
+                        var u = new HarmonyMethod(typeof(ShopFix), nameof(UpdPost));
                         u.priority = Priority.Last;
                         h.Patch(m, postfix: u);
                     }
                 }
 
-                var ap = new HarmonyMethod(typeof(ShopFix2), nameof(AppOpenPost));
+                var ap = new HarmonyMethod(typeof(ShopFix), nameof(AppOpenPost));
                 ap.priority = Priority.Last;
                 h.Patch(AccessTools.Method(typeof(DeliveryApp), "SetOpen", null, null), postfix: ap);
 
                 h.Patch(AccessTools.Method(typeof(DeliveryApp), "OnMinPass", null, null),
-                    postfix: new HarmonyMethod(typeof(ShopFix2), nameof(MinPost)));
+                    postfix: new HarmonyMethod(typeof(ShopFix), nameof(MinPost)));
             }
             catch (Exception ex)
             {
