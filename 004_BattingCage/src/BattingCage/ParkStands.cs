@@ -252,11 +252,11 @@ internal static class ParkStands
                 smoothed[k] = Mathf.Max(front[k], (front[k - 1] + front[k] * 2f + front[k + 1]) / 4f);
             front = smoothed;
 
-            var concreteMesh = new MB { Space = stands };
-            var wallMesh = new MB { Space = stands };
-            var railMesh = new MB { Space = stands };
-            var seatMesh = new MB { Space = stands };
-            var boxMesh = new MB { Space = stands };
+            var concreteMesh = new MeshBuilder { Space = stands };
+            var wallMesh = new MeshBuilder { Space = stands };
+            var railMesh = new MeshBuilder { Space = stands };
+            var seatMesh = new MeshBuilder { Space = stands };
+            var boxMesh = new MeshBuilder { Space = stands };
             // Equals Wall + 15 * Riser = 1.1 + 6.3, the height of the top tread, so the back
             // parapet rises from there.
             float backTop = 7.3999996f;
@@ -378,7 +378,7 @@ internal static class ParkStands
 
                     // Colour alternates per block between aisles and flips every 4 rows; block 1,
                     // rows 0-3 go to the boxes mesh.
-                    MB mesh = ((block + row / 4) & 1) == 0 ? seatMesh : boxMesh;
+                    MeshBuilder mesh = ((block + row / 4) & 1) == 0 ? seatMesh : boxMesh;
                     float f = Lerp(alongAt, front, a);
                     Vector3 halfWidth = u * (0.23f * scale);
                     mesh.Box(W(a, f + row * Tread + Riser, height + 0.44f), halfWidth, Vector3.up * 0.035f, i * (0.22f * scale), false);
@@ -451,7 +451,7 @@ internal static class ParkStands
     }
 
     /// <summary>Collects quads in world space and turns them into one mesh under <see cref="Space"/>.</summary>
-    private sealed class MB
+    private sealed class MeshBuilder
     {
         public Transform Space;
         public readonly List<Vector3> V = new List<Vector3>();
