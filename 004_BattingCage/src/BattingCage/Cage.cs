@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.PlayerScripts;
-using FybMain = ElleFen.FortifyApi;
+using FortifyApi = ElleFen.FortifyApi;
 using KeyInput = ElleFen.Keys;
 using Ui = ElleFen.Ui;
 
@@ -304,9 +304,9 @@ internal static class Cage
             hint = Inside(local) ? "Walk up to home plate to bat" : "Floodlight Batting Cage - walk in to home plate to bat";
             return true;
         }
-        var key = FybMain.UseKey;
+        var key = FortifyApi.UseKey;
         hint = $"[{key}] Step up to the plate      [P] Ferry to Floodlight Park";
-        if (FybMain.KeyDown(key))
+        if (FortifyApi.KeyDown(key))
             Enter(p);
         else if (KeyInput.Down(KeyCode.P))
             Park.Travel();
@@ -685,7 +685,7 @@ internal static class Cage
         var c = cage.TransformPoint(new Vector3(0f, 0f, 6.5f));
         string key = "bc_" + Mathf.RoundToInt(c.x * 2f) + "_" + Mathf.RoundToInt(c.z * 2f);
         if (Cleared.Add(key))
-            FybMain.AddTreeClearing(key, c, 10.5f);
+            FortifyApi.AddTreeClearing(key, c, 10.5f);
     }
 
     /// <summary>
@@ -696,7 +696,7 @@ internal static class Cage
         var c = cage.TransformPoint(new Vector3(0f, 0f, 6.5f));
         string key = "bc_" + Mathf.RoundToInt(c.x * 2f) + "_" + Mathf.RoundToInt(c.z * 2f);
         if (Cleared.Remove(key))
-            FybMain.RemoveTreeClearing(key);
+            FortifyApi.RemoveTreeClearing(key);
     }
 
     // ---- input --------------------------------------------------------------
@@ -713,14 +713,14 @@ internal static class Cage
                 SetSide(true);
             else if (KeyInput.Down(KeyCode.L))
                 SetSide(false);
-            if (FybMain.KeyDown(KeyCode.X))
+            if (FortifyApi.KeyDown(KeyCode.X))
                 Leave();
             return;
         }
         // Switching sides is blocked while a ball is on its way or in play.
         if (KeyInput.Down(KeyCode.H) && _ph != Phase.Pitch && _ph != Phase.InPlay)
             SetSide(!BatsRight);
-        if (FybMain.KeyDown(KeyCode.X))
+        if (FortifyApi.KeyDown(KeyCode.X))
         {
             if (InDerby) Say("Derby over", $"You quit with {_derbyHr} home runs.", Color.white);
             Leave();
@@ -956,7 +956,7 @@ internal static class Cage
             trail.time = 0.07f;
             trail.minVertexDistance = 0.05f;
             trail.widthCurve = AnimationCurve.Linear(0f, 0.04f, 1f, 0f);
-            trail.material = FybMain.Emissive(
+            trail.material = FortifyApi.Emissive(
                 "bc_pitchtrail",
                 new Color(1f, 1f, 1f, 0.55f),
                 new Color(0.9f, 0.9f, 0.9f),
@@ -1707,7 +1707,7 @@ internal static class Cage
         {
             _trail = new GameObject("bc_Trail");
             _line = _trail.AddComponent<LineRenderer>();
-            _line.material = FybMain.Emissive("bc_trail", new Color(1f, 1f, 1f, 0.6f), new Color(1.2f, 1.2f, 1.2f), 0.4f);
+            _line.material = FortifyApi.Emissive("bc_trail", new Color(1f, 1f, 1f, 0.6f), new Color(1.2f, 1.2f, 1.2f), 0.4f);
             _line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             _line.receiveShadows = false;
             _line.numCapVertices = 2;
