@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Il2CppInterop.Runtime;
-using S1DRM = Il2CppScheduleOne.UI.Phone.Delivery;
+using S1Delivery = Il2CppScheduleOne.UI.Phone.Delivery;
 using S1Shop = Il2CppScheduleOne.UI.Shop;
 using UnityEngine;
 
@@ -23,12 +23,12 @@ namespace DrugPack
                 // The key is set only after patching succeeds. A missing OpenShop or a throw
                 // leaves it unset, so a later call tries again.
                 if (System.AppDomain.CurrentDomain.GetData(Key) != null) return;
-                var m = HarmonyLib.AccessTools.Method(typeof(S1DRM.DeliveryApp), "OpenShop");
+                var m = HarmonyLib.AccessTools.Method(typeof(S1Delivery.DeliveryApp), "OpenShop");
                 if (m == null) return;
                 h.Patch(m, prefix: new HarmonyLib.HarmonyMethod(typeof(DeliveryShopFix), nameof(Prefix)));
                 // Re-link anything unmatched right after the app opens, before any click can
                 // reach a shop without its storefront.
-                var sm = HarmonyLib.AccessTools.Method(typeof(S1DRM.DeliveryApp), "SetOpen");
+                var sm = HarmonyLib.AccessTools.Method(typeof(S1Delivery.DeliveryApp), "SetOpen");
                 if (sm != null)
                     h.Patch(sm, postfix: new HarmonyLib.HarmonyMethod(typeof(DeliveryShopFix), nameof(SetOpenPostfix)));
                 System.AppDomain.CurrentDomain.SetData(Key, "DrugPack");
@@ -36,12 +36,12 @@ namespace DrugPack
             catch (System.Exception ex) { MelonLoader.MelonLogger.Warning("Drug Pack: deliveries fix: " + ex.Message); }
         }
 
-        private static void Prefix(S1DRM.DeliveryShop shop)
+        private static void Prefix(S1Delivery.DeliveryShop shop)
         {
             try { Link(shop); } catch (System.Exception ex) { MelonLoader.MelonLogger.Warning("Drug Pack: deliveries fix: " + ex.Message); }
         }
 
-        private static void SetOpenPostfix(S1DRM.DeliveryApp __instance, bool open)
+        private static void SetOpenPostfix(S1Delivery.DeliveryApp __instance, bool open)
         {
             // Wiring happens only when the app opens, never when it closes.
             if (!open || __instance == null) return;
@@ -52,7 +52,7 @@ namespace DrugPack
         // Buttons of unmatched shops get their own click handler once they can be linked: link
         // and open the shop, close it again on select, and hand the shop's panels to the screen.
         private static readonly HashSet<int> _wired = new HashSet<int>();
-        internal static int WireAll(S1DRM.DeliveryApp app)
+        internal static int WireAll(S1Delivery.DeliveryApp app)
         {
             int wired = 0;
             var list = app._shopElements;
@@ -85,10 +85,10 @@ namespace DrugPack
                 {
                     // The managed CloseShop is wrapped as an Il2Cpp delegate and combined onto
                     // OnSelect, so existing handlers stay.
-                    var closeAction = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<S1DRM.DeliveryShop>>(
-                        (System.Action<S1DRM.DeliveryShop>)a.CloseShop);
+                    var closeAction = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<S1Delivery.DeliveryShop>>(
+                        (System.Action<S1Delivery.DeliveryShop>)a.CloseShop);
                     shop.OnSelect = Il2CppSystem.Delegate.Combine(shop.OnSelect, closeAction)
-                        .Cast<Il2CppSystem.Action<S1DRM.DeliveryShop>>();
+                        .Cast<Il2CppSystem.Action<S1Delivery.DeliveryShop>>();
                 }
                 catch { }
                 // A shop linked in late arrives without its panels registered, so they're
@@ -108,7 +108,7 @@ namespace DrugPack
             return wired;
         }
 
-        internal static bool Link(S1DRM.DeliveryShop shop)
+        internal static bool Link(S1Delivery.DeliveryShop shop)
         {
             // An already matched shop also returns false, the same as "no match found".
             if (shop == null || shop.MatchingShop != null) return false;
