@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
-using Il2CppCollections = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte>;
+using Il2CppBytes = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte>;
 using MelonLoader;
 using MelonLoader.Utils;
 using ZenroLix;
@@ -338,7 +338,7 @@ internal static class Posters
     /// <summary>Decode PNG/JPG bytes to a clean, filterable texture.</summary>
     private static Texture2D FromBytes(byte[] bytes)
     {
-        var cs = new Il2CppCollections(bytes.Length);
+        var cs = new Il2CppBytes(bytes.Length);
         // Writes past the Il2Cpp array header (four pointer-sized fields) straight into its
         // element storage, so the whole image is copied in one block instead of setting each byte
         // through the wrapper.
