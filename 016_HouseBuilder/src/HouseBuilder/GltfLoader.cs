@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
-using WS_ResGz = Schedule2.Res;
+using Res = Schedule2.Res;
 
 namespace HouseBuilder
 {
@@ -21,7 +21,7 @@ namespace HouseBuilder
 
         public static GameObject LoadEmbedded(string fileName, Transform parent)
         {
-            using var s = WS_ResGz.Open(Assembly.GetExecutingAssembly(), "HouseBuilder.models." + fileName);
+            using var s = Res.Open(Assembly.GetExecutingAssembly(), "HouseBuilder.models." + fileName);
             if (s == null) throw new System.IO.FileNotFoundException("Embedded model missing: " + fileName);
             using var ms = new System.IO.MemoryStream();
             s.CopyTo(ms);

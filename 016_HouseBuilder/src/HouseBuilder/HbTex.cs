@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
-using WS_ResGz = Schedule2.Res;
+using Res = Schedule2.Res;
 
 namespace HouseBuilder
 {
@@ -24,7 +24,7 @@ namespace HouseBuilder
         {
             try
             {
-                using var s = WS_ResGz.Open(typeof(HbTex).Assembly, "HouseBuilder.tex." + name + ".jpg");
+                using var s = Res.Open(typeof(HbTex).Assembly, "HouseBuilder.tex." + name + ".jpg");
                 if (s == null) return null;
                 var ms = new System.IO.MemoryStream();
                 s.CopyTo(ms);
