@@ -87,7 +87,7 @@ namespace TobaccoBarnMod
             if (id == _lastId && _lastQty >= 0 && qty < _lastQty && !UnityEngine.Cursor.visible
                 && UnityEngine.Time.unscaledTime - _upAt < 8f)
             {
-                Kit_Warn_Info($"Tobacco Barn: smoked one ({_lastQty} -> {qty}).");
+                Kit_Info($"Tobacco Barn: smoked one ({_lastQty} -> {qty}).");
                 Puff();
                 // The kind comes from the ID text. 'golden-leaf-cigar' contains 'cigar',
                 // 'buzz-pods' contains 'pods', and anything else, such as classic-reds or
@@ -225,7 +225,7 @@ namespace TobaccoBarnMod
         /// Writes an info line to the shared kit log when one is set. Any logging failure is
         /// swallowed so it cannot interrupt Update.
         /// </summary>
-        static void Kit_Warn_Info(string s)
+        static void Kit_Info(string s)
         {
             try { ZenroLix.Kit.Log?.Msg(s); } catch { }
         }

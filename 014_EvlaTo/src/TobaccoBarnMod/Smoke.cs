@@ -63,7 +63,7 @@ namespace TobaccoBarnMod
             {
                 // Needs the same item as last frame and a lower quantity than last frame. A first
                 // frame with -1 never matches.
-                Kit_Warn_Info("Tobacco Barn: smoked one (" + _lastQty + " -> " + q + ").");
+                Kit_Info("Tobacco Barn: smoked one (" + _lastQty + " -> " + q + ").");
                 Puff();
                 // The checks run in order, and any ID with neither word is treated as a cigarette.
                 string what = id.Contains("cigar") ? "cigar" : id.Contains("pods") ? "pod" : "cigarette";
@@ -138,7 +138,7 @@ namespace TobaccoBarnMod
             }
         }
 
-        static void Kit_Warn_Info(string s)
+        static void Kit_Info(string s)
         {
             try { Kit.Log?.Msg(s); } catch { }
         }
