@@ -22,9 +22,9 @@ namespace Landlord
             Log = LoggerInstance;
             try
             {
-                GameLifecycle.OnLoadComplete += (System.Action)Rentals.Loaded;
-                GameLifecycle.OnSaveStart += (System.Action)Rentals.Save;
-                GameLifecycle.OnPreSceneChange += (System.Action)Rentals.Reset;
+                GameLifecycle.OnLoadComplete += Rentals.Loaded;
+                GameLifecycle.OnSaveStart += Rentals.Save;
+                GameLifecycle.OnPreSceneChange += Rentals.Reset;
                 Rentals.PatchSellProperty(HarmonyInstance);
                 Rentals.PatchDoors(HarmonyInstance);
                 Log.Msg("Landlord loaded. Open the Landlord app on your phone to rent out a property.");
