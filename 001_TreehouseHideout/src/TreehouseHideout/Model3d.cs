@@ -27,9 +27,9 @@ namespace TreehouseHideout
         /// </summary>
         public const float CabinHalfNew = 4.0f;
         /// <summary>
-        /// Deck edge coordinates, used only by the braces. They equal the edges Build derives from
-        /// the deck center -0.5 and its 11 by 12 size, so a change to either set needs the same
-        /// change to the other.
+        /// Deck edge coordinates, used by the braces and by TreeLot.OnDeck. They equal the edges
+        /// Build derives from the deck center -0.5 and its 11 by 12 size, so a change to either set
+        /// needs the same change to the other.
         /// </summary>
         public const float DeckX = 5.5f;
         public const float DeckZ0 = -6.5f, DeckZ1 = 5.5f;

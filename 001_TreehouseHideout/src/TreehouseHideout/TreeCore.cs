@@ -57,9 +57,9 @@ public class TreeCore : MelonMod
             HarmonyInstance.PatchAll(typeof(Schedule2.Game.PropKitSaveDelete));
             HarmonyInstance.PatchAll(typeof(Schedule2.Game.PropKitStaff));
 
-            // Prints a literal dollar sign before 30000 formatted with N0, which is 30,000 in an
-            // English culture.
-            Log.Msg($"Treehouse Hideout ready: a ${30000f:N0} treehouse out behind the RV in Westville.");
+            // Prints a literal dollar sign before the price formatted with N0, which is 30,000 in
+            // an English culture.
+            Log.Msg($"Treehouse Hideout ready: a ${TreeLot.Price:N0} treehouse out behind the RV in Westville.");
         }
         catch (Exception ex) { Log.Error("Treehouse Hideout failed to start: " + ex); }
     }

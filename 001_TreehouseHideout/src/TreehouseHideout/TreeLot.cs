@@ -468,7 +468,7 @@ namespace TreehouseHideout
             Vector3 l = Root.transform.InverseTransformPoint(p);
             // An 11 m wide, 12 m deep box from just under DeckTop to 19 m; local (3, 15.5, -6)
             // passes.
-            return Mathf.Abs(l.x) < 5.5f && l.z > -6.5f && l.z < 5.5f && l.y > 14.6f && l.y < 19f;
+            return Mathf.Abs(l.x) < Model3d.DeckX && l.z > Model3d.DeckZ0 && l.z < Model3d.DeckZ1 && l.y > 14.6f && l.y < 19f;
         }
         public static bool InCabin(Vector3 p)
         {
