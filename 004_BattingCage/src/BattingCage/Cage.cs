@@ -318,7 +318,7 @@ internal static class Cage
     /// net can catch the ball.
     /// </summary>
     private static bool Inside(Vector3 local) =>
-        Mathf.Abs(local.x) < 2.1f && local.z > -1.5f && local.z < 14.5f;
+        Mathf.Abs(local.x) < CageModels.HalfWidth && local.z > CageModels.Back && local.z < CageModels.Front;
 
     public static void Enter(ZenroLix.Placement.Placed p)
     {
@@ -1282,13 +1282,13 @@ internal static class Cage
             var was = _cage.InverseTransformPoint(_bp);
             var now = _cage.InverseTransformPoint(next);
             const float width = 2.05f,
-                height = 3.6f;
+                height = CageModels.Height;
             if (Inside(was) && was.y < height)
             {
                 bool side = Mathf.Abs(now.x) >= width && now.y < height;
                 bool catcher = now.z <= -1.45f && now.y < height;
                 bool far = now.z >= 14.45f && now.y < height;
-                bool roof = !_isHomer && now.y >= 3.55f && now.z < 6.0f;
+                bool roof = !_isHomer && now.y >= 3.55f && now.z < CageModels.RoofEnd;
                 if (side || catcher || far || roof)
                 {
                     Catch(next);
