@@ -1,6 +1,6 @@
 /*
  * State the host shares with the other players of its Steam lobby, and requests they send back.
- * Written from its callers: FortifyApi (Set, Get, Request, Listen, Take, Update, Reset) and 007's
+ * Written from its callers: FortifyApi (Set, Get, Request, Listen, Take, Update, Reset) and GalreNex's
  * CoopShare, which patches InLobby, HostMemberData and Update in every suite mod's copy. The host
  * publishes each changed value as its own lobby member data; a guest reads it there. A guest's
  * request is its own member data under "req <key>", numbered so a repeat still counts; the host

@@ -1,5 +1,5 @@
 /*
- * Written from its one caller, 003's S2Game.L: the log the property-kit code writes to. In this
+ * Written from its one caller, Schedule2Game's S2Game.L: the log the property-kit code writes to. In this
  * build the kit runs inside the Treehouse Hideout, so it writes to that mod's log.
  */
 namespace FirehouseRooftop

@@ -1,6 +1,6 @@
 /*
- * Written from its callers: 003's PropKit* patches, the Treehouse Hideout's TreeLot (Register, Tick,
- * Reset) and 016's House Builder, which reads Specs and each spec's Owned, Frame, Centre, W, D and
+ * Written from its callers: Schedule2Game's PropKit* patches, the Treehouse Hideout's TreeLot (Register, Tick,
+ * Reset) and the House Builder, which reads Specs and each spec's Owned, Frame, Centre, W, D and
  * Name by reflection. A mod registers a lot by code; once the lot's frame exists, Tick builds its
  * home: a game property under the frame, its bounds a box W wide, D deep and `height` high at
  * Centre. A code no place of the world has is the kit's: its saved data waits in the spec until the
