@@ -341,9 +341,9 @@ namespace HouseBuilder
                 // Entries with a missing object or spec are skipped, and the open doorway is never
                 // animated because IsDoor excludes it.
                 if (p == null || p.Go == null || p.Spec == null || !IsDoor(p.Spec.Id)) continue;
-                // Every target below is an offset from the pose Model built, and 0 returns the
-                // part to that built pose whenever Closed is false.
-                var open = !p.Closed;
+                // Every target below is an offset from the shut pose Model built, and 0 returns the
+                // part to that built pose whenever Closed is false: on a door a set Closed means open.
+                var shut = !p.Closed;
                 switch (p.Spec.Id)
                 {
                     case "hb_wall_slider":
@@ -351,14 +351,14 @@ namespace HouseBuilder
                         var slide = Find(p.Go.transform, "SlidePanel");
                         // At -0.88 the sliding leaf centre moves from 0.45 to -0.43, in front of
                         // the fixed leaf.
-                        Slide(slide, open ? 0 : -0.88f, dt);
+                        Slide(slide, shut ? 0 : -0.88f, dt);
                         break;
                     }
                     case "hb_wall_barn":
                     {
                         var rail = Find(p.Go.transform, "SlidePanel");
                         // At 1.4 m/s the barn door covers its 1.05 m of travel in about 0.75 s.
-                        Slide(rail, open ? 0 : 1.05f, dt);
+                        Slide(rail, shut ? 0 : 1.05f, dt);
                         break;
                     }
                     case "hb_wall_french":
@@ -367,14 +367,14 @@ namespace HouseBuilder
                         var l = Find(p.Go.transform, "FrenchL");
                         // The left leaf gets -100° and the right +100°, so the pair swing to the
                         // same side as mirror images.
-                        Swing(l, open ? 0 : -100, dt);
-                        Swing(Find(p.Go.transform, "FrenchR"), open ? 0 : 100, dt);
+                        Swing(l, shut ? 0 : -100, dt);
+                        Swing(Find(p.Go.transform, "FrenchR"), shut ? 0 : 100, dt);
                         break;
                     }
                     case "hb_wall_door_glass":
                     {
                         var pv = Find(p.Go.transform, "DoorPivotG");
-                        Swing(pv, open ? 0 : -100, dt);
+                        Swing(pv, shut ? 0 : -100, dt);
                         break;
                     }
                     case "hb_iwall_door":
@@ -382,7 +382,7 @@ namespace HouseBuilder
                         // This node is looked up by name on the placed object; if it is absent,
                         // Swing does nothing.
                         var pv = Find(p.Go.transform, "DoorPivotI");
-                        Swing(pv, open ? 0 : -100, dt);
+                        Swing(pv, shut ? 0 : -100, dt);
                         break;
                     }
                 }
