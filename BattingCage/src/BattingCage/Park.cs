@@ -16,7 +16,6 @@ using System.Reflection;
 using System.Text;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
-using Avatar = Il2CppScheduleOne.AvatarFramework.Avatar;
 using ZenroLix;
 
 namespace BattingCage
