@@ -359,7 +359,7 @@ internal static class TreeCut
                     }
                     cut += done;
                 }
-                // The manager is restarted so it picks up the changed positions.
+                // The manager is restarted so it picks up the changed or restored positions.
                 if (cut > 0 || hadSets) { try { mgr.DisableInstancing(); mgr.EnableInstancing(); } catch { } }
             }
 
